@@ -1,0 +1,16 @@
+using CyroRex.Components;
+using CyroRex.Interfaces;
+
+namespace CyroRex.Android
+{
+	public class EFCloudFile : IEFCloudFile
+	{
+		/// <summary>
+		/// Builds a path under the documents folder without checking that it exists.
+		/// </summary>
+		public string GetFilePathAndName(string name)
+		{
+			return System.IO.Path.Combine(ApplicationManager.DocumentsDirectory, name);
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CyroRex.Interfaces
+{
+    /// <summary>
+    /// Supplies the about text.
+    /// </summary>
+    public interface IAboutInfo
+    {
+        string AboutInformation();
+    }
+}

@@ -1,0 +1,50 @@
+using Utilities;
+using BrameNexCrypto;
+using Esri.ArcGISRuntime.Data;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.GeoProcessing;
+using Esri.ArcGISRuntime.Mapping;
+using Esri.ArcGISRuntime.Tasks.NetworkAnalysis;
+using Esri.ArcGISRuntime.Tasks.Geocoding;
+using Esri.ArcGISRuntime.Symbology;
+using Esri.ArcGISRuntime.Xamarin.Forms;
+using Esri.ArcGISRuntime.Tasks.Offline;
+using Xamarin.Forms;
+using CyroRex.Services;
+using CyroRex.Database;
+
+using Esri.ArcGISRuntime.Location;
+using Syncfusion.SfDataGrid.XForms;
+
+
+using SQLite;
+using Esri.ArcGISRuntime.UtilityNetworks;
+using CyroRex.Utilities;
+using Esri.ArcGISRuntime.Tasks.Query;
+using BrameNex.ViewModels;
+
+using System.Net.Http;
+using Esri.ArcGISRuntime.Tasks;
+
+
+namespace CyroRex.ViewModels
+{
+    /// <summary>
+    /// reusable tracing tab class supporting: electric, gas, water
+    /// </summary>
+    /// <seealso cref="Base.ViewModelBase" />
+
+    public partial class TracingToolViewModel : ViewModelBase
+    {
+        /// <summary>
+        /// Which network a trace runs against; only electric and gas are defined here, so a water
+        /// trace has no value to select.
+        /// </summary>
+        private enum TracingType { Electric, Gas };
+        /// <summary>
+        /// Applies to gas traces only, choosing whether tracing goes by squeeze points or by open
+        /// valves.
+        /// </summary>
+        private enum TracingTypeGas { Squeezes, OpenValves };
+    }
+}

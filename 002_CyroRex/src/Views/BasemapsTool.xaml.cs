@@ -1,0 +1,18 @@
+using Syncfusion.SfDataGrid.XForms;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace CyroRex.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class BasemapsTool : Grid
+    {
+	    /// <summary>
+	    /// Only loads the XAML layout. The grid has no code-behind logic.
+	    /// </summary>
+	    public BasemapsTool ()
+	    {
+		    InitializeComponent ();
+	    }
+    }
+}

@@ -1,0 +1,17 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace CyroRex.Views
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class SimulatorTool : Grid
+	{
+		public SimulatorTool ()
+		{
+			// This only loads the XAML layout and has no behavior of its own.
+			InitializeComponent ();
+		}
+
+
+    }
+}
