@@ -4,7 +4,6 @@ using CyroRex.Android.Renderer;
 using Xamarin.Forms.Platform.Android;
 
 using TimePickerRenderer = Xamarin.Forms.Platform.Android.TimePickerRenderer;
-using AndroidTimePicker = Android.Widget.TimePicker;
 using XFTimePicker = Xamarin.Forms.TimePicker;
 using Android.Content;
 
