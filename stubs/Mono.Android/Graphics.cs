@@ -5,6 +5,12 @@ using SkiaSharp;
 
 namespace Android.Graphics
 {
+    public enum Format
+    {
+        Opaque = -1,
+        Transparent = -2
+    }
+
     public struct Color
     {
         public Color(int argb)

@@ -53,6 +53,15 @@ namespace Android.Opengl
 
         public Rendermode RenderMode { get; set; } = Rendermode.Continuously;
 
+        public Android.Views.ISurfaceHolder Holder => this;
+
+        public Android.Graphics.Format Format { get; private set; } = Android.Graphics.Format.Opaque;
+
+        public void SetFormat(Android.Graphics.Format format)
+        {
+            Format = format;
+        }
+
         public int EGLContextClientVersion { get; private set; }
 
         public IEGLConfigChooser EGLConfigChooser { get; private set; }

@@ -68,6 +68,7 @@ namespace Android.Views
 
     public interface ISurfaceHolder : Android.Runtime.IJavaObject
     {
+        void SetFormat(Android.Graphics.Format format);
     }
 
     public interface IWindowManager : Android.Runtime.IJavaObject
