@@ -296,8 +296,23 @@ namespace Android.Views
         {
         }
 
+        bool layoutRequested;
+
+        /// <summary>
+        /// Measures and lays the view out again in its frame on the main looper, as the view root's
+        /// next traversal would; a view not yet laid out waits for its first layout.
+        /// </summary>
         public void RequestLayout()
         {
+            if (layoutRequested || Width <= 0 || Height <= 0)
+                return;
+            layoutRequested = true;
+            new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() =>
+            {
+                layoutRequested = false;
+                Measure(MeasureSpec.MakeMeasureSpec(Width, MeasureSpecMode.Exactly), MeasureSpec.MakeMeasureSpec(Height, MeasureSpecMode.Exactly));
+                Layout(Left, Top, Right, Bottom);
+            });
         }
 
         public virtual bool OnTouchEvent(MotionEvent e)
@@ -420,31 +435,37 @@ namespace Android.Views
 
         public virtual void AddView(View child)
         {
-            AddView(child, -1);
+            Add(child, -1, child.LayoutParameters);
         }
 
         public virtual void AddView(View child, int index)
         {
-            AddView(child, index, child.LayoutParameters ?? new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent));
+            Add(child, index, child.LayoutParameters);
         }
 
         public virtual void AddView(View child, int width, int height)
         {
-            AddView(child, -1, new LayoutParams(width, height));
+            Add(child, -1, new LayoutParams(width, height));
         }
 
         public virtual void AddView(View child, LayoutParams @params)
         {
-            AddView(child, -1, @params);
+            Add(child, -1, @params);
         }
 
         public virtual void AddView(View child, int index, LayoutParams @params)
         {
+            Add(child, index, @params);
+        }
+
+        void Add(View child, int index, LayoutParams @params)
+        {
             if (child.Parent != null)
                 throw new InvalidOperationException("The specified child already has a parent. You must call removeView() on the child's parent first.");
-            child.LayoutParameters = @params;
+            child.LayoutParameters = @params ?? new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
             child.Parent = this;
             children.Insert(index < 0 ? children.Count : index, child);
+            RequestLayout();
         }
 
         public virtual View GetChildAt(int index)
@@ -459,15 +480,40 @@ namespace Android.Views
 
         public virtual void RemoveView(View view)
         {
-            RemoveViewAt(children.IndexOf(view));
+            Remove(children.IndexOf(view), 1);
         }
 
         public virtual void RemoveViewAt(int index)
         {
-            RemoveViews(index, 1);
+            Remove(index, 1);
         }
 
         public virtual void RemoveViews(int start, int count)
+        {
+            Remove(start, count);
+        }
+
+        public virtual void RemoveAllViews()
+        {
+            Remove(0, children.Count);
+        }
+
+        public virtual void RemoveAllViewsInLayout()
+        {
+            Remove(0, children.Count);
+        }
+
+        public virtual void RemoveViewInLayout(View view)
+        {
+            Remove(children.IndexOf(view), 1);
+        }
+
+        public virtual void RemoveViewsInLayout(int start, int count)
+        {
+            Remove(start, count);
+        }
+
+        void Remove(int start, int count)
         {
             if (start < 0)
                 return;
@@ -478,26 +524,7 @@ namespace Android.Views
                 child.Parent = null;
                 child.DetachedFromWindow();
             }
-        }
-
-        public virtual void RemoveAllViews()
-        {
-            RemoveViews(0, children.Count);
-        }
-
-        public virtual void RemoveAllViewsInLayout()
-        {
-            RemoveAllViews();
-        }
-
-        public virtual void RemoveViewInLayout(View view)
-        {
-            RemoveView(view);
-        }
-
-        public virtual void RemoveViewsInLayout(int start, int count)
-        {
-            RemoveViews(start, count);
+            RequestLayout();
         }
 
         public virtual void BringChildToFront(View child)

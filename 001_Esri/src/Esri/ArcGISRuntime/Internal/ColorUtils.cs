@@ -12,7 +12,7 @@ namespace Esri.ArcGISRuntime.Internal
         /// <summary>
         /// A null color or any color that is not RGB maps to fully transparent white (alpha 0).
         /// </summary>
-        public static Drawing.Color FromCoreToPlatformColor(CoreColor coreColor)
+        public static Drawing.Color FromCoreToPlatformColor(this CoreColor coreColor)
         {
             CoreRGBColor rgbColor = coreColor as CoreRGBColor;
 

@@ -7,6 +7,7 @@ using RuntimeCoreNet.GeneratedWrappers;
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
+using Esri.ArcGISRuntime.UI.Controls;
 
 namespace Esri.ArcGISRuntime.UI
 {

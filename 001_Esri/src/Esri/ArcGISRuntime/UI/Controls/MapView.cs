@@ -686,6 +686,12 @@ namespace Esri.ArcGISRuntime.UI.Controls
         private static string[] s_ContinuousPanKeys = new string[] { "Left", "Right", "Up", "Down" };
         private static string[] s_ContinuousZoomKeys = new string[] { "Add", "Subtract" };
 
+        private CoreCoordinate2D GetCenterOfView()
+        {
+            var size = GetCoreViewSize();
+            return TransformToDrawSurface(size.Width / 2.0, size.Height / 2.0);
+        }
+
         /// <summary>
         /// Sets the current viewpoint to the specified value.
         /// </summary>
