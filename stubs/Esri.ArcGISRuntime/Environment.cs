@@ -1,6 +1,7 @@
-// Stand-in for ArcGIS Runtime's environment, resources and internal helpers.
+// Stand-in for ArcGIS Runtime's environment, licensing, errors, resources and internal helpers.
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 
 namespace Esri.ArcGISRuntime
 {
@@ -8,11 +9,66 @@ namespace Esri.ArcGISRuntime
     {
         public static bool IsInitialized { get; private set; }
 
+        /// <summary>The licence key set last; no key is valid on this host.</summary>
+        internal static string LicenseKey { get; private set; }
+
+        internal static bool IsLicenseValid { get; private set; }
+
+        /// <summary>Records the key as an invalid licence: no key, nor any extension key, is accepted here.</summary>
+        public static void SetLicense(string licenseKey, params string[] extensionLicenseKeys)
+        {
+            LicenseKey = licenseKey;
+            IsLicenseValid = false;
+        }
+
+        public static void Initialize()
+        {
+            IsInitialized = true;
+        }
+
         /// <summary>The engine needs no start-up on this host beyond noting that it is in use.</summary>
         internal static void OnBeforeFirstUseOfGeneratedWrapper()
         {
             IsInitialized = true;
         }
+    }
+
+    /// <summary>A licence as a portal describes it, in its JSON form.</summary>
+    public sealed class LicenseInfo
+    {
+        readonly string json;
+
+        internal LicenseInfo(string json)
+        {
+            this.json = json;
+        }
+
+        public string ToJson()
+        {
+            return json;
+        }
+    }
+
+    /// <summary>An error of the runtime itself, such as data it cannot open.</summary>
+    public class ArcGISException : Exception
+    {
+        internal ArcGISException(string message) : base(message)
+        {
+        }
+    }
+}
+
+namespace Esri.ArcGISRuntime.Http
+{
+    /// <summary>An error a service answers with, and its code.</summary>
+    public class ArcGISWebException : Exception
+    {
+        internal ArcGISWebException(string message, int code) : base(message)
+        {
+            Code = code;
+        }
+
+        public int Code { get; }
     }
 }
 
@@ -61,6 +117,15 @@ namespace Esri.ArcGISRuntime.Internal
         {
             OnDetachAction?.Invoke(instance.TryGetTarget(out var target) ? target : null, this);
             OnDetachAction = null;
+        }
+    }
+
+    /// <summary>The error a request to a service gets: no ArcGIS service answers on this host.</summary>
+    internal static class Unreachable
+    {
+        public static HttpRequestException Service(Uri uri)
+        {
+            return new HttpRequestException($"The service at {uri} could not be reached.");
         }
     }
 }

@@ -1,12 +1,15 @@
 // Stand-in for ArcGIS Runtime's geometry API: immutable geometries in a spatial reference;
-// the computations hand on to NetTopologySuite and projection to ProjNET (WGS 84 and Web Mercator).
+// the computations hand on to NetTopologySuite and projection to ProjNET (WGS 84, Web Mercator
+// and the WGS 84 UTM zones).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.Json;
 using NetTopologySuite.Geometries;
 using ProjNet.CoordinateSystems;
-using ProjNet.CoordinateSystems.Transformations;
 using Nts = NetTopologySuite.Geometries;
 
 namespace Esri.ArcGISRuntime.Geometry
@@ -80,6 +83,10 @@ namespace Esri.ArcGISRuntime.Geometry
                         return GeographicCoordinateSystem.WGS84;
                     case 3857:
                         return ProjectedCoordinateSystem.WebMercator;
+                    case int north when north > 32600 && north <= 32660:
+                        return ProjectedCoordinateSystem.WGS84_UTM(north - 32600, true);
+                    case int south when south > 32700 && south <= 32760:
+                        return ProjectedCoordinateSystem.WGS84_UTM(south - 32700, false);
                     default:
                         throw new ArgumentException("Projection to or from " + this + " is not supported.");
                 }
@@ -117,6 +124,52 @@ namespace Esri.ArcGISRuntime.Geometry
 
         internal Geometry CoreGeometry => this;
 
+        /// <summary>Whether the other geometry is of the same type and spatial reference, with the same coordinates.</summary>
+        public bool IsEqual(Geometry other)
+        {
+            return other != null && other.GeometryType == GeometryType && Equals(other.SpatialReference, SpatialReference)
+                && ToNts().EqualsExact(other.ToNts());
+        }
+
+        /// <summary>The geometry in the ArcGIS JSON geometry format.</summary>
+        public string ToJson()
+        {
+            using (var stream = new MemoryStream())
+            {
+                using (var writer = new Utf8JsonWriter(stream))
+                {
+                    writer.WriteStartObject();
+                    WriteJson(writer);
+                    if (SpatialReference != null)
+                    {
+                        writer.WriteStartObject("spatialReference");
+                        writer.WriteNumber("wkid", SpatialReference.Wkid);
+                        writer.WriteEndObject();
+                    }
+                    writer.WriteEndObject();
+                }
+                return Encoding.UTF8.GetString(stream.ToArray());
+            }
+        }
+
+        /// <summary>Writes the members of the JSON object that hold the coordinates.</summary>
+        internal abstract void WriteJson(Utf8JsonWriter writer);
+
+        internal static void WriteJsonPoints(Utf8JsonWriter writer, IEnumerable<MapPoint> points, bool hasZ)
+        {
+            writer.WriteStartArray();
+            foreach (var point in points)
+            {
+                writer.WriteStartArray();
+                writer.WriteNumberValue(point.X);
+                writer.WriteNumberValue(point.Y);
+                if (hasZ)
+                    writer.WriteNumberValue(point.HasZ ? point.Z : 0);
+                writer.WriteEndArray();
+            }
+            writer.WriteEndArray();
+        }
+
         /// <summary>The geometry as NetTopologySuite's, for the computations that hand on to it.</summary>
         internal abstract Nts.Geometry ToNts();
 
@@ -150,7 +203,10 @@ namespace Esri.ArcGISRuntime.Geometry
                     }
                     return new Polygon(rings, spatialReference);
                 case Nts.GeometryCollection collection:
-                    return collection.IsEmpty ? null : FromNts(collection.Union(), spatialReference);
+                    if (collection.IsEmpty)
+                        return null;
+                    var dimension = collection.Geometries.Max(g => g.Dimension);
+                    return FromNts(Factory.BuildGeometry(collection.Geometries.Where(g => g.Dimension == dimension)).Union(), spatialReference);
                 default:
                     throw new ArgumentException("Unsupported geometry " + geometry.GeometryType);
             }
@@ -206,6 +262,19 @@ namespace Esri.ArcGISRuntime.Geometry
             return core == null || hasSpatialReference || spatialReference == null ? core : new MapPoint(core.X, core.Y, core.Z, spatialReference);
         }
 
+        /// <summary>Whether the other point is in the same spatial reference with each coordinate within the tolerance.</summary>
+        public bool Equals(MapPoint other, double tolerance)
+        {
+            return other != null && Equals(other.SpatialReference, SpatialReference)
+                && Math.Abs(other.X - X) <= tolerance && Math.Abs(other.Y - Y) <= tolerance
+                && (!HasZ || !other.HasZ || Math.Abs(other.Z - Z) <= tolerance);
+        }
+
+        internal MapPoint WithSpatialReference(SpatialReference spatialReference)
+        {
+            return Equals(SpatialReference, spatialReference) ? this : new MapPoint(X, Y, Z, spatialReference);
+        }
+
         internal Coordinate ToCoordinate()
         {
             return HasZ ? new CoordinateZ(X, Y, Z) : new Coordinate(X, Y);
@@ -224,6 +293,19 @@ namespace Esri.ArcGISRuntime.Geometry
         internal override Geometry Map(Func<MapPoint, MapPoint> map, SpatialReference spatialReference)
         {
             return map(this);
+        }
+
+        internal override void WriteJson(Utf8JsonWriter writer)
+        {
+            if (IsEmpty)
+            {
+                writer.WriteNull("x");
+                return;
+            }
+            writer.WriteNumber("x", X);
+            writer.WriteNumber("y", Y);
+            if (HasZ)
+                writer.WriteNumber("z", Z);
         }
 
         public override string ToString()
@@ -289,18 +371,33 @@ namespace Esri.ArcGISRuntime.Geometry
             var corners = Corners().Select(map).ToList();
             return new Envelope(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Max(p => p.X), corners.Max(p => p.Y), spatialReference);
         }
+
+        internal override void WriteJson(Utf8JsonWriter writer)
+        {
+            if (IsEmpty)
+            {
+                writer.WriteNull("xmin");
+                return;
+            }
+            writer.WriteNumber("xmin", XMin);
+            writer.WriteNumber("ymin", YMin);
+            writer.WriteNumber("xmax", XMax);
+            writer.WriteNumber("ymax", YMax);
+        }
     }
 
     public class Multipoint : Geometry
     {
         public Multipoint(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(spatialReference)
         {
-            Points = points.ToList().AsReadOnly();
+            Points = points.Select(p => p.WithSpatialReference(spatialReference)).ToList().AsReadOnly();
         }
 
         public Multipoint(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference)
         {
         }
+
+        public override bool HasZ => Points.Any(p => p.HasZ);
 
         public IReadOnlyList<MapPoint> Points { get; }
 
@@ -317,6 +414,14 @@ namespace Esri.ArcGISRuntime.Geometry
         {
             return new Multipoint(Points.Select(map), spatialReference);
         }
+
+        internal override void WriteJson(Utf8JsonWriter writer)
+        {
+            if (HasZ)
+                writer.WriteBoolean("hasZ", true);
+            writer.WritePropertyName("points");
+            WriteJsonPoints(writer, Points, HasZ);
+        }
     }
 
     /// <summary>A line segment between two points of a part.</summary>
@@ -331,18 +436,58 @@ namespace Esri.ArcGISRuntime.Geometry
         public MapPoint StartPoint { get; }
 
         public MapPoint EndPoint { get; }
+
+        /// <summary>The points a run of segments passes through; parts give their own points, so a part of one point keeps it.</summary>
+        internal static List<MapPoint> PointsOf(IEnumerable<Segment> segments)
+        {
+            switch (segments)
+            {
+                case ReadOnlyPart part when !part.IsClosed:
+                    return part.points.ToList();
+                case Part part:
+                    return part.points.ToList();
+            }
+            var points = new List<MapPoint>();
+            foreach (var segment in segments)
+            {
+                if (points.Count == 0)
+                    points.Add(segment.StartPoint);
+                points.Add(segment.EndPoint);
+            }
+            return points;
+        }
+
+        /// <summary>The spatial reference of a part, or else of the first segment's start point.</summary>
+        internal static SpatialReference SpatialReferenceOf(IEnumerable<Segment> segments)
+        {
+            switch (segments)
+            {
+                case ReadOnlyPart part:
+                    return part.SpatialReference;
+                case Part part:
+                    return part.SpatialReference;
+                default:
+                    return segments.FirstOrDefault()?.StartPoint.SpatialReference;
+            }
+        }
     }
 
-    /// <summary>The points of one path of a polyline or ring of a polygon.</summary>
+    /// <summary>
+    /// The points of one path of a polyline or ring of a polygon; a ring's last segment runs back
+    /// to its first point, which it does not repeat.
+    /// </summary>
     public class ReadOnlyPart : IReadOnlyList<Segment>
     {
         internal readonly List<MapPoint> points;
 
-        internal ReadOnlyPart(IEnumerable<MapPoint> points, SpatialReference spatialReference)
+        internal ReadOnlyPart(IEnumerable<MapPoint> points, SpatialReference spatialReference, bool isClosed)
         {
-            this.points = points.ToList();
+            this.points = points.Select(p => p.WithSpatialReference(spatialReference)).ToList();
             SpatialReference = spatialReference;
+            IsClosed = isClosed;
         }
+
+        internal bool IsClosed { get; }
 
         public SpatialReference SpatialReference { get; }
 
@@ -354,9 +499,9 @@ namespace Esri.ArcGISRuntime.Geometry
 
         public MapPoint EndPoint => points.LastOrDefault();
 
-        public int Count => Math.Max(0, points.Count - 1);
+        public int Count => IsClosed && points.Count > 1 ? points.Count : Math.Max(0, points.Count - 1);
 
-        public Segment this[int index] => new Segment(points[index], points[index + 1]);
+        public Segment this[int index] => new Segment(points[index], points[(index + 1) % points.Count]);
 
         public IEnumerator<Segment> GetEnumerator()
         {
@@ -372,9 +517,9 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public abstract class Multipart : Geometry
     {
-        protected Multipart(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(spatialReference)
+        internal Multipart(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference, bool closedParts) : base(spatialReference)
         {
-            Parts = parts.Select(p => new ReadOnlyPart(p, spatialReference)).ToList().AsReadOnly();
+            Parts = parts.Select(p => new ReadOnlyPart(p, spatialReference, closedParts)).ToList().AsReadOnly();
         }
 
         public IReadOnlyList<ReadOnlyPart> Parts { get; }
@@ -386,6 +531,17 @@ namespace Esri.ArcGISRuntime.Geometry
         internal IEnumerable<IEnumerable<MapPoint>> MapParts(Func<MapPoint, MapPoint> map)
         {
             return Parts.Select(p => p.Points.Select(map).ToList());
+        }
+
+        /// <summary>Writes the parts as a JSON array of point arrays, each ring closed on its first point.</summary>
+        internal void WriteJsonParts(Utf8JsonWriter writer, string name)
+        {
+            if (HasZ)
+                writer.WriteBoolean("hasZ", true);
+            writer.WriteStartArray(name);
+            foreach (var part in Parts)
+                WriteJsonPoints(writer, part.IsClosed && part.PointCount > 0 ? part.Points.Concat(new[] { part.StartPoint }) : part.Points, HasZ);
+            writer.WriteEndArray();
         }
     }
 
@@ -399,7 +555,19 @@ namespace Esri.ArcGISRuntime.Geometry
         {
         }
 
-        public Polyline(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference)
+        public Polyline(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference, false)
+        {
+        }
+
+        public Polyline(IEnumerable<Segment> segments) : this(Segment.PointsOf(segments), Segment.SpatialReferenceOf(segments))
+        {
+        }
+
+        public Polyline(IEnumerable<IEnumerable<Segment>> parts) : this(parts, parts.Select(Segment.SpatialReferenceOf).FirstOrDefault())
+        {
+        }
+
+        public Polyline(IEnumerable<IEnumerable<Segment>> parts, SpatialReference spatialReference) : this(parts.Select(Segment.PointsOf).ToList(), spatialReference)
         {
         }
 
@@ -415,6 +583,11 @@ namespace Esri.ArcGISRuntime.Geometry
         {
             return new Polyline(MapParts(map), spatialReference);
         }
+
+        internal override void WriteJson(Utf8JsonWriter writer)
+        {
+            WriteJsonParts(writer, "paths");
+        }
     }
 
     public class Polygon : Multipart
@@ -427,7 +600,7 @@ namespace Esri.ArcGISRuntime.Geometry
         {
         }
 
-        public Polygon(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference)
+        public Polygon(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference, true)
         {
         }
 
@@ -453,113 +626,10 @@ namespace Esri.ArcGISRuntime.Geometry
         {
             return new Polygon(MapParts(map), spatialReference);
         }
-    }
 
-    public class ProximityResult
-    {
-        internal ProximityResult(MapPoint coordinate, double distance, int partIndex, int pointIndex)
+        internal override void WriteJson(Utf8JsonWriter writer)
         {
-            Coordinate = coordinate;
-            Distance = distance;
-            PartIndex = partIndex;
-            PointIndex = pointIndex;
-        }
-
-        public MapPoint Coordinate { get; }
-
-        public double Distance { get; }
-
-        public int PartIndex { get; }
-
-        public int PointIndex { get; }
-    }
-
-    public static class GeometryEngine
-    {
-        static readonly CoordinateTransformationFactory transformations = new CoordinateTransformationFactory();
-
-        public static Geometry Project(Geometry geometry, SpatialReference outputSpatialReference)
-        {
-            if (geometry == null || outputSpatialReference == null || geometry.SpatialReference == null || geometry.SpatialReference.Equals(outputSpatialReference))
-                return geometry;
-            var transform = transformations.CreateFromCoordinateSystems(geometry.SpatialReference.CoordinateSystem, outputSpatialReference.CoordinateSystem).MathTransform;
-            return geometry.Map(p =>
-            {
-                var (x, y) = transform.Transform(p.X, p.Y);
-                return new MapPoint(x, y, p.Z, outputSpatialReference);
-            }, outputSpatialReference);
-        }
-
-        public static Envelope CombineExtents(Geometry geometry1, Geometry geometry2)
-        {
-            var envelope = new Nts.Envelope(geometry1.ToNts().EnvelopeInternal);
-            envelope.ExpandToInclude(Project(geometry2, geometry1.SpatialReference).ToNts().EnvelopeInternal);
-            return Envelope.FromNts(envelope, geometry1.SpatialReference);
-        }
-
-        public static bool Intersects(Geometry geometry1, Geometry geometry2)
-        {
-            return geometry1.ToNts().Intersects(geometry2.ToNts());
-        }
-
-        public static bool Within(Geometry geometry1, Geometry geometry2)
-        {
-            return geometry1.ToNts().Within(geometry2.ToNts());
-        }
-
-        public static ProximityResult NearestCoordinate(Geometry geometry, MapPoint point)
-        {
-            var target = point.ToNts();
-            ProximityResult best = null;
-            foreach (var (partIndex, points, closed) in Paths(geometry))
-            {
-                for (int i = 0; i < points.Count; i++)
-                {
-                    int next = i + 1 < points.Count ? i + 1 : closed ? 0 : -1;
-                    Coordinate nearest;
-                    if (next < 0)
-                        nearest = points[i].ToCoordinate();
-                    else
-                        nearest = new LineSegment(points[i].ToCoordinate(), points[next].ToCoordinate()).ClosestPoint(target.Coordinate);
-                    double distance = nearest.Distance(target.Coordinate);
-                    if (best == null || distance < best.Distance)
-                        best = new ProximityResult(MapPoint.FromCoordinate(nearest, geometry.SpatialReference), distance, partIndex, i);
-                }
-            }
-            return best;
-        }
-
-        public static ProximityResult NearestVertex(Geometry geometry, MapPoint point)
-        {
-            ProximityResult best = null;
-            foreach (var (partIndex, points, _) in Paths(geometry))
-            {
-                for (int i = 0; i < points.Count; i++)
-                {
-                    double distance = points[i].ToCoordinate().Distance(point.ToCoordinate());
-                    if (best == null || distance < best.Distance)
-                        best = new ProximityResult(points[i], distance, partIndex, i);
-                }
-            }
-            return best;
-        }
-
-        /// <summary>The point lists of a geometry, with whether each closes on itself.</summary>
-        static IEnumerable<(int, IReadOnlyList<MapPoint>, bool)> Paths(Geometry geometry)
-        {
-            switch (geometry)
-            {
-                case MapPoint p:
-                    return new[] { (0, (IReadOnlyList<MapPoint>)new[] { p }, false) };
-                case Multipoint m:
-                    return m.Points.Select((p, i) => (i, (IReadOnlyList<MapPoint>)new[] { p }, false));
-                case Envelope e:
-                    return new[] { (0, (IReadOnlyList<MapPoint>)e.Corners().ToList(), true) };
-                case Multipart m:
-                    return m.Parts.Select((p, i) => (i, p.Points, m is Polygon));
-                default:
-                    return Enumerable.Empty<(int, IReadOnlyList<MapPoint>, bool)>();
-            }
+            WriteJsonParts(writer, "rings");
         }
     }
 }

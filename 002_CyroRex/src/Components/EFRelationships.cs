@@ -16,7 +16,6 @@ using CyroRex.Components;
 using CyroRex.Utils;
 using Xamarin.Forms;
 using Esri.ArcGISRuntime.UI;
-using Esri.ArcGISRuntime.Data.UtilityNetworks;
 
 namespace CyroRex.Components
 {

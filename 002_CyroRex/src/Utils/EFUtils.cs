@@ -21,7 +21,6 @@ using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Portal;
-using Esri.ArcGISRuntime.Portal.Offline;
 using Esri.ArcGISRuntime.Rasters;
 using Esri.ArcGISRuntime.Security;
 using Esri.ArcGISRuntime.Symbology;

@@ -2,7 +2,6 @@ using Utilities;
 using BrameNexCrypto;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
-using Esri.ArcGISRuntime.GeoProcessing;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Tasks.NetworkAnalysis;
 using Esri.ArcGISRuntime.Tasks.Geocoding;
@@ -18,9 +17,7 @@ using Syncfusion.SfDataGrid.XForms;
 
 
 using SQLite;
-using Esri.ArcGISRuntime.UtilityNetworks;
 using CyroRex.Utilities;
-using Esri.ArcGISRuntime.Tasks.Query;
 using BrameNex.ViewModels;
 
 using System.Net.Http;

@@ -16,7 +16,6 @@ using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.UI;
 using CyroRex.Models;
-using Esri.ArcGISRuntime.UtilityNetworks;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using Esri.ArcGISRuntime.Security;
 using Esri.ArcGISRuntime.Symbology;

@@ -8,7 +8,6 @@ using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.UI;
-using Esri.ArcGISRuntime.UtilityNetworks;
 using ICSharpCode.SharpZipLib.Zip;
 using Matcha.BackgroundService;
 using Newtonsoft.Json;

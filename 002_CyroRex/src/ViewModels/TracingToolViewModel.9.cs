@@ -12,7 +12,6 @@ using CyroRex.Models;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Mapping;
-using Esri.ArcGISRuntime.Tasks.Geoprocessing;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Portal;
 using Esri.ArcGISRuntime.Symbology;

@@ -14,7 +14,6 @@ using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.Symbology;
 using Xamarin.Forms;
 using static CyroRex.Components.EFEnums;
-using Esri.ArcGISRuntime.Data.Relationships;
 using System.Diagnostics;
 using CyroRex.Behaviors;
 using CyroRex.Services;

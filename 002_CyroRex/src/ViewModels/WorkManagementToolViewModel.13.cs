@@ -2,7 +2,6 @@ using AsyncAwaitBestPractices.MVVM;
 
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
-using Esri.ArcGISRuntime.GeoprocessingServices;
 using Esri.ArcGISRuntime.Mapping;
 
 using Xamarin.Forms;

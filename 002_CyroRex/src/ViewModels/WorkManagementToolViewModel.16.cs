@@ -5,7 +5,6 @@ using CyroRex.Components;
 using CyroRex.Services;
 using CyroRex.Utils;
 using Xamarin.Forms;
-using Esri.ArcGISRuntime.Tasks.Geoprocessing;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Extensions;

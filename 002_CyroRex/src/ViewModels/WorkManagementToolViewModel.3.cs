@@ -23,7 +23,6 @@ using Xamarin.Forms;
 using static CyroRex.Components.EFEnums;
 using Esri.ArcGISRuntime.Security;
 using Newtonsoft.Json;
-using Esri.ArcGISRuntime.Data.UtilityNetworks;
 using System.Net.Http;
 using Esri.ArcGISRuntime.Mapping;
 using CyroRex.Events;

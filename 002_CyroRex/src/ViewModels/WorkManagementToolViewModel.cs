@@ -17,7 +17,6 @@ using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Views;
 using Esri.ArcGISRuntime.Portal;
-using Esri.ArcGISRuntime.Tasks.Geoprocessing;
 using CyroRex.Models.FieldManagement;
 using static CyroRex.Components.EFEnums;
 

@@ -9,6 +9,7 @@ using CyroRex.Views;
 using System.Net;
 using CyroRex.Utils;
 using CyroRex.Security.Managers;
+using AuthenticationManager = Esri.ArcGISRuntime.Security.AuthenticationManager;
 namespace CyroRex.Security.Handlers
 {
     /// <summary>

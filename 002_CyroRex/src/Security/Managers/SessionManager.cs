@@ -26,6 +26,7 @@ using System.Security.Authentication;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Application = Xamarin.Forms.Application;
+using AuthenticationManager = Esri.ArcGISRuntime.Security.AuthenticationManager;
 
 namespace CyroRex.Security.Managers
 {

@@ -11,7 +11,6 @@ using CyroRex.ViewModels.DataManagement;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
-using Esri.ArcGISRuntime.Tasks.Geoprocessing;
 using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
 using ICSharpCode.SharpZipLib.Zip;

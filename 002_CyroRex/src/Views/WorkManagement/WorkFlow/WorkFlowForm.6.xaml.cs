@@ -13,7 +13,6 @@ using CyroRex.Views.WorkManagement.WorkManagement.EditorManagement;
 using CyroRex.Views.WorkManagement.WorkManagement.FormManagement;
 using BrameNex.Components.Forms.Components.MapView;
 using CyroRex.Views.WorkManagement.WorkFlow.WFControls;
-using ESRI.ArcGIS.Client.Geometry;
 using SignaturePad.Forms;
 using Syncfusion.SfDataGrid.XForms;
 using Xamarin.Essentials;

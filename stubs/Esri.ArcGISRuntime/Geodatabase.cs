@@ -1,0 +1,537 @@
+// Stand-in for ArcGIS Runtime's mobile geodatabases: a geodatabase is an SQLite file holding one
+// table per feature table, a column per field and the geometry as WKB, with metadata tables
+// describing the tables (gdb_tables), their fields (gdb_fields), coded value domains (gdb_domains,
+// gdb_coded_values), feature types (gdb_feature_types), subtypes (gdb_subtypes,
+// gdb_subtype_domains) and relationships (gdb_relationships), and tables holding attachments
+// (gdb_attachments) and the edits made since the file was taken (gdb_edits).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Esri.ArcGISRuntime.ArcGISServices;
+using Esri.ArcGISRuntime.Geometry;
+using Microsoft.Data.Sqlite;
+using NtsIO = NetTopologySuite.IO;
+using GdbTable = Esri.ArcGISRuntime.Data.GeodatabaseFeatureTable;
+
+namespace Esri.ArcGISRuntime.Data
+{
+    public sealed class Geodatabase
+    {
+        readonly object gate = new object();
+        readonly SqliteConnection connection;
+        SqliteTransaction transaction;
+
+        Geodatabase(string path, SqliteConnection connection)
+        {
+            Path = path;
+            this.connection = connection;
+        }
+
+        public string Path { get; }
+
+        public IReadOnlyList<GdbTable> GeodatabaseFeatureTables { get; private set; }
+
+        public bool IsInTransaction => transaction != null;
+
+        /// <summary>Opens an existing geodatabase file; one without the metadata tables fails to open.</summary>
+        public static Task<Geodatabase> OpenAsync(string path)
+        {
+            return Task.Run(() =>
+            {
+                var builder = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWrite, Pooling = false };
+                var connection = new SqliteConnection(builder.ToString());
+                try
+                {
+                    connection.Open();
+                    var geodatabase = new Geodatabase(path, connection);
+                    geodatabase.GeodatabaseFeatureTables = geodatabase.Read("SELECT table_name, layer_id FROM gdb_tables ORDER BY rowid",
+                        r => new GdbTable(geodatabase, r.GetString(0), r.GetInt64(1)));
+                    return geodatabase;
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
+            });
+        }
+
+        /// <summary>The table of the service layer with this id, or null.</summary>
+        public GdbTable GeodatabaseFeatureTable(long serviceLayerId)
+        {
+            return GeodatabaseFeatureTables.FirstOrDefault(t => t.ServiceLayerId == serviceLayerId);
+        }
+
+        /// <summary>The table of this name, in any case, or null.</summary>
+        public GdbTable GeodatabaseFeatureTable(string tableName)
+        {
+            return GeodatabaseFeatureTables.FirstOrDefault(t => string.Equals(t.TableName, tableName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public bool HasLocalEdits()
+        {
+            return Convert.ToInt64(Scalar("SELECT EXISTS (SELECT 1 FROM gdb_edits)")) != 0;
+        }
+
+        public void BeginTransaction()
+        {
+            lock (gate)
+            {
+                if (transaction != null)
+                    throw new InvalidOperationException("The geodatabase is already in a transaction.");
+                transaction = connection.BeginTransaction();
+            }
+        }
+
+        public void CommitTransaction()
+        {
+            lock (gate)
+            {
+                CurrentTransaction().Commit();
+                transaction = null;
+            }
+        }
+
+        public void RollbackTransaction()
+        {
+            lock (gate)
+            {
+                CurrentTransaction().Rollback();
+                transaction = null;
+            }
+        }
+
+        SqliteTransaction CurrentTransaction()
+        {
+            return transaction ?? throw new InvalidOperationException("The geodatabase is not in a transaction.");
+        }
+
+        /// <summary>Closes the file; an open transaction is rolled back.</summary>
+        public void Close()
+        {
+            lock (gate)
+            {
+                transaction?.Dispose();
+                transaction = null;
+                connection.Dispose();
+            }
+        }
+
+        internal List<T> Read<T>(string sql, Func<SqliteDataReader, T> map, params object[] values)
+        {
+            lock (gate)
+            {
+                using (var command = Command(sql, values))
+                using (var reader = command.ExecuteReader())
+                {
+                    var rows = new List<T>();
+                    while (reader.Read())
+                        rows.Add(map(reader));
+                    return rows;
+                }
+            }
+        }
+
+        internal object Scalar(string sql, params object[] values)
+        {
+            lock (gate)
+            {
+                using (var command = Command(sql, values))
+                    return command.ExecuteScalar();
+            }
+        }
+
+        /// <summary>Runs a statement and returns the number of rows it changed.</summary>
+        internal int Execute(string sql, params object[] values)
+        {
+            lock (gate)
+            {
+                using (var command = Command(sql, values))
+                    return command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>A command in the open transaction, if any, with the values bound to $p0, $p1, ...</summary>
+        SqliteCommand Command(string sql, object[] values)
+        {
+            var command = connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText = sql;
+            for (int i = 0; i < values.Length; i++)
+                command.Parameters.AddWithValue("$p" + i, values[i] ?? DBNull.Value);
+            return command;
+        }
+
+        internal static string Quote(string name)
+        {
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
+        }
+    }
+
+    /// <summary>
+    /// A feature table of a geodatabase. Loading reads its description from the metadata tables;
+    /// where clauses go to SQLite as they are and the spatial tests hand on to NetTopologySuite.
+    /// </summary>
+    public sealed class GeodatabaseFeatureTable : ArcGISFeatureTable
+    {
+        internal GeodatabaseFeatureTable(Geodatabase geodatabase, string tableName, long serviceLayerId)
+        {
+            Geodatabase = geodatabase;
+            TableName = tableName;
+            ServiceLayerId = serviceLayerId;
+        }
+
+        public Geodatabase Geodatabase { get; }
+
+        internal long ServiceLayerId { get; }
+
+        /// <summary>The field whose column holds the geometry, or null for a table without geometry.</summary>
+        Field GeometryField => Fields.FirstOrDefault(f => f.FieldType == FieldType.Geometry);
+
+        string Table => Geodatabase.Quote(TableName);
+
+        public override long NumberOfFeatures => Convert.ToInt64(Geodatabase.Scalar("SELECT COUNT(*) FROM " + Table));
+
+        protected override Task OnLoadAsync()
+        {
+            return Task.Run(() => ReadDescription());
+        }
+
+        void ReadDescription()
+        {
+            var description = Geodatabase.Read("SELECT display_name, layer_name, geometry_type, wkid, object_id_field, global_id_field, type_id_field, subtype_field, display_field, has_attachments FROM gdb_tables WHERE table_name = $p0",
+                r => new
+                {
+                    DisplayName = r.IsDBNull(0) ? TableName : r.GetString(0),
+                    LayerName = r.IsDBNull(1) ? TableName : r.GetString(1),
+                    GeometryType = r.IsDBNull(2) ? GeometryType.Unknown : (GeometryType)Enum.Parse(typeof(GeometryType), r.GetString(2)),
+                    SpatialReference = r.IsDBNull(3) ? null : SpatialReference.Create(r.GetInt32(3)),
+                    ObjectIdField = TextOrNull(r, 4),
+                    GlobalIdField = TextOrNull(r, 5),
+                    TypeIdField = TextOrNull(r, 6),
+                    SubtypeField = TextOrNull(r, 7),
+                    DisplayField = TextOrNull(r, 8),
+                    HasAttachments = !r.IsDBNull(9) && r.GetInt64(9) != 0
+                }, TableName).Single();
+            var domains = new Dictionary<string, Domain>(StringComparer.OrdinalIgnoreCase);
+            Domain DomainNamed(string name)
+            {
+                if (name == null)
+                    return null;
+                if (!domains.TryGetValue(name, out var domain))
+                    domains[name] = domain = ReadDomain(name);
+                return domain;
+            }
+            var fields = Geodatabase.Read("SELECT field_name, alias, field_type, length, editable, domain_name FROM gdb_fields WHERE table_name = $p0 ORDER BY rowid",
+                r => (Name: r.GetString(0), Alias: r.IsDBNull(1) ? r.GetString(0) : r.GetString(1), Type: (FieldType)Enum.Parse(typeof(FieldType), r.GetString(2)),
+                    Length: r.IsDBNull(3) ? 0 : r.GetInt32(3), Editable: r.IsDBNull(4) || r.GetInt64(4) != 0, Domain: TextOrNull(r, 5)), TableName)
+                .Select(f => new Field(f.Name, f.Alias, f.Type, f.Length, f.Editable, DomainNamed(f.Domain)))
+                .ToList();
+            FieldType TypeOf(string fieldName) => fields.First(f => string.Equals(f.Name, fieldName, StringComparison.OrdinalIgnoreCase)).FieldType;
+            var featureTypes = Geodatabase.Read("SELECT type_id, name FROM gdb_feature_types WHERE table_name = $p0 ORDER BY rowid",
+                r => new FeatureType(FieldValues.FromStorage(TypeOf(description.TypeIdField), r.GetValue(0)), r.GetString(1)), TableName);
+            var subtypes = Geodatabase.Read("SELECT subtype_code, name FROM gdb_subtypes WHERE table_name = $p0 ORDER BY rowid",
+                r => (Code: r.GetInt64(0), Name: r.GetString(1)), TableName)
+                .Select(s => new FeatureSubtype(FieldValues.FromStorage(TypeOf(description.SubtypeField), s.Code), s.Name,
+                    Geodatabase.Read("SELECT field_name, domain_name FROM gdb_subtype_domains WHERE table_name = $p0 AND subtype_code = $p1",
+                        r => (Field: r.GetString(0), Domain: r.GetString(1)), TableName, s.Code)
+                        .ToDictionary(d => d.Field, d => DomainNamed(d.Domain), StringComparer.OrdinalIgnoreCase)))
+                .ToList();
+            var relationships = Geodatabase.Read(
+                "SELECT r.relationship_id, r.name, r.cardinality, r.origin_table, r.origin_key, r.destination_key, o.layer_id, d.layer_id " +
+                "FROM gdb_relationships r JOIN gdb_tables o ON o.table_name = r.origin_table JOIN gdb_tables d ON d.table_name = r.destination_table " +
+                "WHERE r.origin_table = $p0 OR r.destination_table = $p0 ORDER BY r.rowid",
+                r =>
+                {
+                    bool origin = string.Equals(r.GetString(3), TableName, StringComparison.OrdinalIgnoreCase);
+                    return new RelationshipInfo(r.GetInt64(0), r.GetString(1), origin ? r.GetInt64(7) : r.GetInt64(6),
+                        origin ? RelationshipRole.Origin : RelationshipRole.Destination,
+                        (RelationshipCardinality)Enum.Parse(typeof(RelationshipCardinality), r.GetString(2)),
+                        origin ? r.GetString(4) : r.GetString(5));
+                }, TableName);
+
+            DisplayName = description.DisplayName;
+            GeometryType = description.GeometryType;
+            SpatialReference = description.SpatialReference;
+            GlobalIdField = description.GlobalIdField;
+            SubtypeField = description.SubtypeField;
+            FeatureSubtypes = subtypes;
+            HasAttachments = description.HasAttachments;
+            LayerInfo = new ArcGISFeatureLayerInfo(ServiceLayerId, description.LayerName, description.DisplayField, description.ObjectIdField, description.TypeIdField,
+                fields, featureTypes, relationships, new DrawingInfo(null));
+        }
+
+        CodedValueDomain ReadDomain(string name)
+        {
+            var fieldType = (FieldType)Enum.Parse(typeof(FieldType), (string)Geodatabase.Scalar("SELECT field_type FROM gdb_domains WHERE domain_name = $p0", name));
+            var codedValues = Geodatabase.Read("SELECT code, name FROM gdb_coded_values WHERE domain_name = $p0 ORDER BY rowid",
+                r => new CodedValue(FieldValues.FromStorage(fieldType, r.GetValue(0)), r.GetString(1)), name);
+            return new CodedValueDomain(codedValues);
+        }
+
+        static string TextOrNull(SqliteDataReader reader, int ordinal)
+        {
+            return reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
+        }
+
+        public Task<long> GetAddedFeaturesCountAsync() => CountEditsAsync("Add");
+
+        public Task<long> GetUpdatedFeaturesCountAsync() => CountEditsAsync("Update");
+
+        public Task<long> GetDeletedFeaturesCountAsync() => CountEditsAsync("Delete");
+
+        Task<long> CountEditsAsync(string editType)
+        {
+            return Task.Run(() => Convert.ToInt64(Geodatabase.Scalar("SELECT COUNT(*) FROM gdb_edits WHERE table_name = $p0 AND edit_type = $p1", TableName, editType)));
+        }
+
+        internal override IReadOnlyList<Feature> Query(QueryParameters parameters, CancellationToken cancellationToken)
+        {
+            var attributeFields = Fields.Where(f => f.FieldType != FieldType.Geometry).ToList();
+            var geometryField = GeometryField;
+            bool spatial = parameters.Geometry != null;
+            bool readGeometry = geometryField != null && (parameters.ReturnGeometry || spatial);
+            var columns = attributeFields.Select(f => Geodatabase.Quote(f.Name)).ToList();
+            if (readGeometry)
+                columns.Add(Geodatabase.Quote(geometryField.Name));
+
+            var conditions = new List<string>();
+            if (!string.IsNullOrWhiteSpace(parameters.WhereClause))
+                conditions.Add("(" + parameters.WhereClause + ")");
+            if (parameters.ObjectIds.Count > 0)
+                conditions.Add(Geodatabase.Quote(ObjectIdField) + " IN (" + string.Join(", ", parameters.ObjectIds) + ")");
+            var sql = "SELECT " + string.Join(", ", columns) + " FROM " + Table;
+            if (conditions.Count > 0)
+                sql += " WHERE " + string.Join(" AND ", conditions);
+            if (parameters.OrderByFields.Count > 0)
+                sql += " ORDER BY " + string.Join(", ", parameters.OrderByFields.Select(o => Geodatabase.Quote(o.FieldName) + (o.SortOrder == SortOrder.Descending ? " DESC" : " ASC")));
+            if (!spatial && parameters.MaxFeatures > 0)
+                sql += " LIMIT " + parameters.MaxFeatures;
+
+            var rows = Geodatabase.Read(sql, r =>
+            {
+                var attributes = attributeFields.Select((f, i) => new KeyValuePair<string, object>(f.Name, FieldValues.FromStorage(f.FieldType, r.GetValue(i)))).ToList();
+                var geometry = readGeometry && !r.IsDBNull(attributeFields.Count) ? ReadGeometry((byte[])r.GetValue(attributeFields.Count)) : null;
+                return (attributes, geometry);
+            });
+
+            var query = spatial ? GeometryEngine.Project(parameters.Geometry, SpatialReference).ToNts() : null;
+            var features = new List<Feature>();
+            foreach (var (attributes, geometry) in rows)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                if (spatial && (geometry == null || !QueryParameters.Relates(geometry.ToNts(), query, parameters.SpatialRelationship)))
+                    continue;
+                features.Add(NewFeature(attributes, parameters.ReturnGeometry ? GeometryEngine.Project(geometry, parameters.OutSpatialReference) : null));
+                if (parameters.MaxFeatures > 0 && features.Count == parameters.MaxFeatures)
+                    break;
+            }
+            return features;
+        }
+
+        internal override Envelope QueryExtent()
+        {
+            var geometryField = GeometryField;
+            if (geometryField == null)
+                return null;
+            var column = Geodatabase.Quote(geometryField.Name);
+            var extent = new NetTopologySuite.Geometries.Envelope();
+            foreach (var wkb in Geodatabase.Read("SELECT " + column + " FROM " + Table + " WHERE " + column + " IS NOT NULL", r => (byte[])r.GetValue(0)))
+                extent.ExpandToInclude(new NtsIO.WKBReader().Read(wkb).EnvelopeInternal);
+            return extent.IsNull ? null : Envelope.FromNts(extent, SpatialReference);
+        }
+
+        Geometry.Geometry ReadGeometry(byte[] wkb)
+        {
+            return Geometry.Geometry.FromNts(new NtsIO.WKBReader().Read(wkb), SpatialReference);
+        }
+
+        byte[] WriteGeometry(Geometry.Geometry geometry)
+        {
+            if (geometry == null || geometry.IsEmpty)
+                return null;
+            var stored = GeometryEngine.Project(geometry, SpatialReference);
+            return new NtsIO.WKBWriter(NtsIO.ByteOrder.LittleEndian, false, stored.HasZ).Write(stored.ToNts());
+        }
+
+        /// <summary>The fields a feature's row is written from: all but the object id and the geometry.</summary>
+        List<Field> WrittenFields => Fields.Where(f => f.FieldType != FieldType.OID && f.FieldType != FieldType.Geometry).ToList();
+
+        /// <summary>Inserts each feature, giving it a global id if it has none and then its object id.</summary>
+        internal override void Add(IReadOnlyList<Feature> features)
+        {
+            foreach (var feature in features)
+            {
+                if (GlobalIdField != null && feature.GetAttributeValue(GlobalIdField) == null)
+                    feature.Attributes[GlobalIdField] = Guid.NewGuid();
+                var fields = WrittenFields;
+                var values = fields.Select(f => FieldValues.ToStorage(f.FieldType, feature.GetAttributeValue(f.Name))).ToList();
+                var columns = fields.Select(f => Geodatabase.Quote(f.Name)).ToList();
+                if (GeometryField != null)
+                {
+                    columns.Add(Geodatabase.Quote(GeometryField.Name));
+                    values.Add(WriteGeometry(feature.Geometry));
+                }
+                var placeholders = values.Select((v, i) => "$p" + i);
+                long objectId = Convert.ToInt64(Geodatabase.Scalar("INSERT INTO " + Table + " (" + string.Join(", ", columns) + ") VALUES (" + string.Join(", ", placeholders) + ") RETURNING " + Geodatabase.Quote(ObjectIdField), values.ToArray()));
+                Stored(feature, objectId, fields, values);
+                Geodatabase.Execute("INSERT OR REPLACE INTO gdb_edits (table_name, object_id, edit_type) VALUES ($p0, $p1, 'Add')", TableName, objectId);
+            }
+        }
+
+        internal override void Update(IReadOnlyList<Feature> features)
+        {
+            foreach (var feature in features)
+            {
+                long objectId = ObjectIdOf(feature);
+                var fields = WrittenFields;
+                var values = fields.Select(f => FieldValues.ToStorage(f.FieldType, feature.GetAttributeValue(f.Name))).ToList();
+                var assignments = fields.Select((f, i) => Geodatabase.Quote(f.Name) + " = $p" + i).ToList();
+                if (GeometryField != null)
+                {
+                    assignments.Add(Geodatabase.Quote(GeometryField.Name) + " = $p" + values.Count);
+                    values.Add(WriteGeometry(feature.Geometry));
+                }
+                var sql = "UPDATE " + Table + " SET " + string.Join(", ", assignments) + " WHERE " + Geodatabase.Quote(ObjectIdField) + " = $p" + values.Count;
+                if (Geodatabase.Execute(sql, values.Append(objectId).ToArray()) == 0)
+                    throw NotInTable(objectId);
+                Stored(feature, objectId, fields, values.Take(fields.Count).ToList());
+                Geodatabase.Execute("INSERT OR IGNORE INTO gdb_edits (table_name, object_id, edit_type) VALUES ($p0, $p1, 'Update')", TableName, objectId);
+            }
+        }
+
+        internal override void Delete(IReadOnlyList<Feature> features)
+        {
+            foreach (var feature in features)
+            {
+                long objectId = ObjectIdOf(feature);
+                if (Geodatabase.Execute("DELETE FROM " + Table + " WHERE " + Geodatabase.Quote(ObjectIdField) + " = $p0", objectId) == 0)
+                    throw NotInTable(objectId);
+                Geodatabase.Execute("DELETE FROM gdb_attachments WHERE table_name = $p0 AND feature_id = $p1", TableName, objectId);
+                if (Geodatabase.Execute("DELETE FROM gdb_edits WHERE table_name = $p0 AND object_id = $p1 AND edit_type = 'Add'", TableName, objectId) == 0)
+                    Geodatabase.Execute("INSERT OR REPLACE INTO gdb_edits (table_name, object_id, edit_type) VALUES ($p0, $p1, 'Delete')", TableName, objectId);
+            }
+        }
+
+        /// <summary>The feature now holds its row's values as read back, and its attachment changes are stored.</summary>
+        void Stored(Feature feature, long objectId, List<Field> fields, List<object> values)
+        {
+            feature.FeatureTable = this;
+            feature.Attributes[ObjectIdField] = objectId;
+            for (int i = 0; i < fields.Count; i++)
+                feature.Attributes[fields[i].Name] = FieldValues.FromStorage(fields[i].FieldType, values[i]);
+            if (!(feature is ArcGISFeature arcGISFeature))
+                return;
+            foreach (var attachment in arcGISFeature.DeletedAttachments)
+                Geodatabase.Execute("DELETE FROM gdb_attachments WHERE attachment_id = $p0", attachment.Id);
+            foreach (var attachment in arcGISFeature.AddedAttachments)
+            {
+                attachment.Id = Convert.ToInt64(Geodatabase.Scalar("INSERT INTO gdb_attachments (table_name, feature_id, name, content_type, data) VALUES ($p0, $p1, $p2, $p3, $p4) RETURNING attachment_id",
+                    TableName, objectId, attachment.Name, attachment.ContentType, attachment.Data));
+            }
+            arcGISFeature.DeletedAttachments.Clear();
+            arcGISFeature.AddedAttachments.Clear();
+        }
+
+        long ObjectIdOf(Feature feature)
+        {
+            var objectId = feature.GetAttributeValue(ObjectIdField);
+            if (objectId == null)
+                throw new ArgumentException("The feature has not been added to " + TableName + ".");
+            return Convert.ToInt64(objectId, CultureInfo.InvariantCulture);
+        }
+
+        Exception NotInTable(long objectId)
+        {
+            return new ArgumentException("No feature with object id " + objectId + " is in " + TableName + ".");
+        }
+
+        internal Task<IReadOnlyList<Attachment>> ReadAttachmentsAsync(ArcGISFeature feature)
+        {
+            var objectId = feature.GetAttributeValue(ObjectIdField);
+            if (objectId == null)
+                return Task.FromResult<IReadOnlyList<Attachment>>(new List<Attachment>());
+            return Task.Run(() => (IReadOnlyList<Attachment>)Geodatabase.Read(
+                "SELECT attachment_id, name, content_type, length(data) FROM gdb_attachments WHERE table_name = $p0 AND feature_id = $p1 ORDER BY attachment_id",
+                r => new Attachment(this, r.GetInt64(0), r.GetString(1), TextOrNull(r, 2), r.IsDBNull(3) ? 0 : r.GetInt64(3)),
+                TableName, Convert.ToInt64(objectId, CultureInfo.InvariantCulture)));
+        }
+
+        internal Task<byte[]> ReadAttachmentDataAsync(long attachmentId)
+        {
+            return Task.Run(() => Geodatabase.Scalar("SELECT data FROM gdb_attachments WHERE attachment_id = $p0", attachmentId) as byte[]
+                ?? throw new InvalidOperationException("The attachment " + attachmentId + " is no longer stored."));
+        }
+    }
+
+    /// <summary>
+    /// Attribute values as the geodatabase stores them: integers and reals as such, dates as UTC
+    /// text "yyyy-MM-dd HH:mm:ss.fff", GUIDs as upper-case text in braces, blobs as blobs.
+    /// </summary>
+    internal static class FieldValues
+    {
+        const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff";
+
+        public static object ToStorage(FieldType fieldType, object value)
+        {
+            if (value == null || value is DBNull)
+                return DBNull.Value;
+            switch (fieldType)
+            {
+                case FieldType.Int16:
+                case FieldType.Int32:
+                case FieldType.OID:
+                    return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+                case FieldType.Float32:
+                case FieldType.Float64:
+                    return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                case FieldType.Date:
+                    var date = value is DateTimeOffset offset ? offset
+                        : value is DateTime dateTime ? new DateTimeOffset(dateTime)
+                        : DateTimeOffset.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                    return date.UtcDateTime.ToString(DateFormat, CultureInfo.InvariantCulture);
+                case FieldType.Guid:
+                case FieldType.GlobalID:
+                    var guid = value is Guid g ? g : Guid.Parse(Convert.ToString(value, CultureInfo.InvariantCulture));
+                    return guid.ToString("B").ToUpperInvariant();
+                case FieldType.Blob:
+                case FieldType.Raster:
+                    return (byte[])value;
+                default:
+                    return Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
+        }
+
+        public static object FromStorage(FieldType fieldType, object value)
+        {
+            if (value == null || value is DBNull)
+                return null;
+            switch (fieldType)
+            {
+                case FieldType.Int16:
+                    return Convert.ToInt16(value, CultureInfo.InvariantCulture);
+                case FieldType.Int32:
+                    return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+                case FieldType.OID:
+                    return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+                case FieldType.Float32:
+                    return Convert.ToSingle(value, CultureInfo.InvariantCulture);
+                case FieldType.Float64:
+                    return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                case FieldType.Date:
+                    return DateTimeOffset.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+                case FieldType.Guid:
+                case FieldType.GlobalID:
+                    return Guid.Parse((string)value);
+                case FieldType.Blob:
+                case FieldType.Raster:
+                    return (byte[])value;
+                default:
+                    return Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
+        }
+    }
+}
