@@ -50,10 +50,11 @@ namespace Android.OS
                 {
                     if (mainLooper == null)
                     {
-                        var ready = new ManualResetEventSlim();
-                        var thread = new System.Threading.Thread(() => { PrepareMainLooper(); ready.Set(); Loop(); }) { IsBackground = true, Name = "main" };
+                        var looper = new Looper();
+                        var thread = new System.Threading.Thread(() => Run(looper)) { IsBackground = true, Name = "main" };
+                        looper.Thread = Java.Lang.Thread.ForThread(thread);
+                        mainLooper = looper;
                         thread.Start();
-                        ready.Wait();
                     }
                     return mainLooper;
                 }
@@ -73,7 +74,11 @@ namespace Android.OS
         /// <summary>Runs the main queue on the calling thread until <see cref="Quit"/>.</summary>
         public static void Loop()
         {
-            var looper = mainLooper;
+            Run(mainLooper);
+        }
+
+        static void Run(Looper looper)
+        {
             SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(looper));
             foreach (var action in looper.queue.GetConsumingEnumerable())
             {

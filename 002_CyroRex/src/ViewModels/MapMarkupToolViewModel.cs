@@ -11,7 +11,6 @@ using CyroRex.Components.EFEnums;
 using CyroRex.Models;
 using CyroRex.Models.MapMarkup;
 using CyroRex.Utils;
-using ZXing.Mobile;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using Xamarin.Forms;

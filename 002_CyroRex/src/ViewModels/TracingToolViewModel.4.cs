@@ -19,7 +19,6 @@ using CyroRex.Models;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using Esri.ArcGISRuntime.Security;
 using Esri.ArcGISRuntime.Symbology;
-using Syncfusion.SfDataGrid.XForms.Renderers;
 using static CyroRex.Models.TracingToolSettings;
 using static CyroRex.Components.ConfigManager;
 using CyroRex.Models.LocalDBModels;

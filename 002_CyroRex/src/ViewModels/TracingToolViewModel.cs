@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using CyroRex.Utils;
 using Esri.ArcGISRuntime.Symbology;
 using CyroRex.Components.EFEnums;
-using Syncfusion.XForms.ComboBox;
 using System.IO.Compression;
 using CyroRex.Interfaces;
 

@@ -17,7 +17,6 @@ using CyroRex.Views.SignaturePad;
 using Plugin.Connectivity;
 using Syncfusion.Licensing;
 using Syncfusion.SfDataGrid.XForms;
-using Syncfusion.XForms.ComboBox;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

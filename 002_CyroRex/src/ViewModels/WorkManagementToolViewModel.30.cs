@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CyroRex.Components;
 using CyroRex.Components.CustomControls;
 using CyroRex.Components.ConfigManager;
-using Syncfusion.XForms.Buttons;
 using Xamarin.Forms;
 using AsyncAwaitBestPractices.MVVM;
 using EFCloud.Helpers;

@@ -35,7 +35,6 @@ using CyroRex.Views.WorkManagement.WorkFlow;
 using Esri.ArcGISRuntime.Tasks.NetworkAnalysis;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using static CyroRex.Values.Constants;
-using Syncfusion.XForms.TreeView;
 using EFCloud.Services.WorkManagement;
 
 namespace CyroRex.ViewModels

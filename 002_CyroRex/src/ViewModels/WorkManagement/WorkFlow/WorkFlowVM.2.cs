@@ -16,7 +16,6 @@ using CyroRex.Statics;
 
 using Plugin.Media;
 using CyroRex.Components.ConnectivityManager;
-using Syncfusion.XForms.ImageEditor;
 using CyroRex.Interfaces;
 using CyroRex.Controls.Toolbox.WorkRequest;
 

@@ -18,8 +18,6 @@ using SignaturePad.Forms;
 using Syncfusion.Data;
 using Syncfusion.Data.Extensions;
 using Syncfusion.SfImageEditor.XForms;
-using Syncfusion.XForms.ImageEditor;
-using Syncfusion.XForms.Internals;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -30,8 +30,6 @@ using Newtonsoft.Json;
 using Plugin.Permissions.Abstractions;
 using Syncfusion.Data.Extensions;
 using Syncfusion.SfDataGrid.XForms;
-using Syncfusion.SfTreeView.XForms;
-using SynMap = Syncfusion.SfTreeView.XForms;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

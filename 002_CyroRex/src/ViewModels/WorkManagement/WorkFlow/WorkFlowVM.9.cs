@@ -20,7 +20,6 @@ using CyroRex.Utils;
 using Esri.ArcGISRuntime.Symbology;
 using Newtonsoft.Json;
 using Syncfusion.Data.Extensions;
-using Syncfusion.SfNumericTextBox.XForms;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

@@ -18,7 +18,6 @@ using CyroRex.ViewModels;
 using CyroRex.ViewModels.WorkManagement.WorkOrders;
 using Newtonsoft.Json;
 using NLog;
-using Syncfusion.SfTreeView.XForms;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -18,8 +18,6 @@ using Matcha.BackgroundService;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Plugin.Connectivity;
-using Syncfusion.XForms.ComboBox;
-using Syncfusion.XForms.TreeView;
 using Xamarin.Forms;
 using Color = System.Drawing.Color;
 using ESRIGeometry = Esri.ArcGISRuntime.Geometry;

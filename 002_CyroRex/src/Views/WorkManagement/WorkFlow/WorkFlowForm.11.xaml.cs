@@ -1,7 +1,5 @@
 using CyroRex.Components;
 using System;
-using Syncfusion.SfComboBox.XForms;
-using Syncfusion.SfNumericTextBox.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Data.Common;
