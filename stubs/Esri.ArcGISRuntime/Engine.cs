@@ -235,15 +235,23 @@ namespace RuntimeCoreNet.GeneratedWrappers
     internal sealed class CoreIdentifyLayerResult
     {
         public CoreIdentifyLayerResult(ILayerContent layerContent, IReadOnlyList<GeoElement> geoElements, Exception error)
+            : this(layerContent, geoElements, new List<CoreIdentifyLayerResult>(), error)
+        {
+        }
+
+        public CoreIdentifyLayerResult(ILayerContent layerContent, IReadOnlyList<GeoElement> geoElements, IReadOnlyList<CoreIdentifyLayerResult> sublayerResults, Exception error)
         {
             LayerContent = layerContent;
             GeoElements = geoElements;
+            SublayerResults = sublayerResults;
             Error = error;
         }
 
         public ILayerContent LayerContent { get; }
 
         public IReadOnlyList<GeoElement> GeoElements { get; }
+
+        public IReadOnlyList<CoreIdentifyLayerResult> SublayerResults { get; }
 
         public Exception Error { get; }
     }
@@ -550,8 +558,12 @@ namespace RuntimeCoreNet.GeneratedWrappers
             return true;
         }
 
+        /// <summary>A scale within the limits of what the view shows; the plain view has none.</summary>
+        protected virtual double ClampScale(double scale) => scale;
+
         protected void SetView(double x, double y, double scale, double rotation)
         {
+            scale = ClampScale(scale);
             bool scaleChanged = scale != Scale;
             bool rotationChanged = rotation != Rotation;
             CenterX = x;
@@ -644,6 +656,7 @@ namespace RuntimeCoreNet.GeneratedWrappers
 
         public void InteractionZoomToScale(double scale, CoreCoordinate2D anchor)
         {
+            scale = ClampScale(scale);
             var before = ScreenToLocation(anchor);
             if (before == null)
                 return;
@@ -714,7 +727,7 @@ namespace RuntimeCoreNet.GeneratedWrappers
                 foreach (var layer in VisibleLayers)
                 {
                     var result = await Identify(layer, area, returnPopupsOnly, maximumResultsPerLayer).ConfigureAwait(false);
-                    if (result.GeoElements.Count > 0 || result.Error != null)
+                    if (result.GeoElements.Count > 0 || result.SublayerResults.Count > 0 || result.Error != null)
                         results.Add(result);
                 }
                 return new CoreArray(results);
@@ -726,6 +739,18 @@ namespace RuntimeCoreNet.GeneratedWrappers
         {
             if (layer == null || area == null || returnPopupsOnly)
                 return new CoreIdentifyLayerResult(layer, new List<GeoElement>(), null);
+            if (layer is GroupLayer group)
+            {
+                // A group answers through its visible layers, one sublayer result for each that found something.
+                var sublayerResults = new List<CoreIdentifyLayerResult>();
+                foreach (var child in group.Layers.Reverse().Where(l => l.IsVisible))
+                {
+                    var result = await Identify(child, area, false, maximumResults).ConfigureAwait(false);
+                    if (result.GeoElements.Count > 0 || result.SublayerResults.Count > 0 || result.Error != null)
+                        sublayerResults.Add(result);
+                }
+                return new CoreIdentifyLayerResult(layer, new List<GeoElement>(), sublayerResults, null);
+            }
             try
             {
                 return new CoreIdentifyLayerResult(layer, await layer.IdentifyAsync(area, maximumResults).ConfigureAwait(false), null);
@@ -752,6 +777,7 @@ namespace RuntimeCoreNet.GeneratedWrappers
 
         public CoreMapView(int isHighDpiWidth, int isHighDpiHeight, float scaleFactor, CorePulseThread pulseThread) : base(scaleFactor)
         {
+            LocationDisplay = new LocationDisplay(this);
         }
 
         public Map Map
@@ -770,7 +796,7 @@ namespace RuntimeCoreNet.GeneratedWrappers
 
         public ViewLabelProperties Labeling { get; set; } = new ViewLabelProperties();
 
-        public LocationDisplay LocationDisplay { get; } = new LocationDisplay();
+        public LocationDisplay LocationDisplay { get; }
 
         public CoreBackgroundGrid BackgroundGrid { get; set; }
 
@@ -815,6 +841,16 @@ namespace RuntimeCoreNet.GeneratedWrappers
         protected override Envelope FullExtent => ExtentOf(map?.AllLayers);
 
         protected override Layer FindLayer(CoreLayer coreLayer) => map?.AllLayers.FirstOrDefault(l => l.CoreLayer == coreLayer);
+
+        /// <summary>The map's scale limits, where it has them.</summary>
+        protected override double ClampScale(double scale)
+        {
+            if (map != null && map.MinScale > 0 && scale > map.MinScale)
+                scale = map.MinScale;
+            if (map != null && map.MaxScale > 0 && scale < map.MaxScale)
+                scale = map.MaxScale;
+            return scale;
+        }
 
         /// <summary>Loads the map, takes its spatial reference and shows its initial viewpoint or full extent.</summary>
         async Task ShowMapAsync(Map value)

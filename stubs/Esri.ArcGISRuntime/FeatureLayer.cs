@@ -58,6 +58,12 @@ namespace Esri.ArcGISRuntime.Mapping
 
         public override Envelope FullExtent => FeatureTable?.LoadStatus == LoadStatus.Loaded ? FeatureTable.QueryExtent() : null;
 
+        /// <summary>A layer of the same table, which then belongs to the clone.</summary>
+        internal override Layer CreateClone()
+        {
+            return new FeatureLayer(FeatureTable) { Renderer = Renderer, DefinitionExpression = DefinitionExpression, LabelsEnabled = LabelsEnabled, RenderingMode = RenderingMode };
+        }
+
         /// <summary>Loads the table; the layer takes its name and renderer from it unless given its own.</summary>
         protected override async Task OnLoadAsync()
         {

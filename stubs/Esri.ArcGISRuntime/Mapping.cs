@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Tasks.NetworkAnalysis;
 using RuntimeCoreNet.GeneratedWrappers;
 
 namespace Esri.ArcGISRuntime
@@ -124,6 +125,8 @@ namespace Esri.ArcGISRuntime.Mapping
         string Name { get; }
 
         bool IsVisible { get; set; }
+
+        IReadOnlyList<ILayerContent> SublayerContents { get; }
     }
 
     public abstract class Layer : Loadable, ILayerContent
@@ -158,6 +161,55 @@ namespace Esri.ArcGISRuntime.Mapping
 
         public virtual Envelope FullExtent => null;
 
+        /// <summary>The layers or sublayers this layer holds; a plain layer holds none.</summary>
+        public virtual IReadOnlyList<ILayerContent> SublayerContents { get; } = new List<ILayerContent>();
+
+        /// <summary>A new, unloaded layer of the same source, with this one's properties.</summary>
+        public Layer Clone()
+        {
+            var clone = CreateClone();
+            clone.Name = Name;
+            clone.Id = Id;
+            clone.Description = Description;
+            clone.IsVisible = IsVisible;
+            clone.Opacity = Opacity;
+            clone.MinScale = MinScale;
+            clone.MaxScale = MaxScale;
+            return clone;
+        }
+
+        /// <summary>A new layer of this one's type and source.</summary>
+        internal virtual Layer CreateClone()
+        {
+            throw new NotSupportedException(GetType().Name + " cannot be cloned.");
+        }
+
+        /// <summary>Loads layers one after another; a layer's failure stays with that layer.</summary>
+        internal static async Task LoadAllAsync(IEnumerable<Layer> layers)
+        {
+            foreach (var layer in layers.ToList())
+            {
+                try
+                {
+                    await layer.LoadAsync().ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>This layer and, for a layer holding others, those layers and theirs, parents first.</summary>
+        internal IEnumerable<Layer> SelfAndDescendants()
+        {
+            yield return this;
+            foreach (var child in SublayerContents.OfType<Layer>())
+            {
+                foreach (var layer in child.SelfAndDescendants())
+                    yield return layer;
+            }
+        }
+
         /// <summary>The elements of this layer in an area of the view; a layer without elements has none.</summary>
         internal virtual Task<IReadOnlyList<GeoElement>> IdentifyAsync(Envelope area, int maximumResults)
         {
@@ -177,7 +229,16 @@ namespace Esri.ArcGISRuntime.Mapping
 
         public string Name { get; set; }
 
-        protected override Task OnLoadAsync() => Task.WhenAll(BaseLayers.Concat(ReferenceLayers).Select(l => l.LoadAsync()));
+        /// <summary>The topographic basemap: a layer of Esri's world topographic map service.</summary>
+        public static Basemap CreateTopographic()
+        {
+            var basemap = new Basemap { Name = "Topographic" };
+            basemap.BaseLayers.Add(new ArcGISTiledLayer(new Uri("https://services.arcgisonline.com/ArcGIS/rest/services/World_Topo_Map/MapServer")));
+            return basemap;
+        }
+
+        /// <summary>Loads its layers; a layer that fails to load leaves the basemap loaded, as in a map.</summary>
+        protected override Task OnLoadAsync() => Layer.LoadAllAsync(BaseLayers.Concat(ReferenceLayers));
     }
 
     public class Map : Loadable
@@ -212,6 +273,25 @@ namespace Esri.ArcGISRuntime.Mapping
 
         public Viewpoint InitialViewpoint { get; set; }
 
+        /// <summary>The scale at which symbols and labels show at their own size; 0 for none.</summary>
+        public double ReferenceScale { get; set; }
+
+        /// <summary>The smallest scale (most zoomed out) the map is shown at; 0 for no limit.</summary>
+        public double MinScale { get; set; }
+
+        /// <summary>The largest scale (most zoomed in) the map is shown at; 0 for no limit.</summary>
+        public double MaxScale { get; set; }
+
+        /// <summary>The transportation networks the map's data holds; maps on this host hold none.</summary>
+        public IReadOnlyList<TransportationNetworkDataset> TransportationNetworks { get; } = new List<TransportationNetworkDataset>();
+
+        /// <summary>Clears the selection of every feature layer of the map, in groups too.</summary>
+        public void ClearSelection()
+        {
+            foreach (var layer in AllLayers.SelectMany(l => l.SelfAndDescendants()).OfType<FeatureLayer>())
+                layer.ClearSelection();
+        }
+
         /// <summary>The map's own, or that of its first layer with an extent, or Web Mercator.</summary>
         public SpatialReference SpatialReference => spatialReference
             ?? AllLayers.Select(l => l.FullExtent?.SpatialReference).FirstOrDefault(s => s != null)
@@ -221,16 +301,7 @@ namespace Esri.ArcGISRuntime.Mapping
         {
             if (Basemap != null)
                 await Basemap.LoadAsync().ConfigureAwait(false);
-            foreach (var layer in OperationalLayers.ToList())
-            {
-                try
-                {
-                    await layer.LoadAsync().ConfigureAwait(false);
-                }
-                catch (Exception)
-                {
-                }
-            }
+            await Layer.LoadAllAsync(OperationalLayers).ConfigureAwait(false);
             spatialReference = SpatialReference;
         }
     }
@@ -341,6 +412,45 @@ namespace Esri.ArcGISRuntime.Mapping
         public LayerViewState LayerViewState { get; }
     }
 
+    public sealed class IdentifyLayerResult
+    {
+        IdentifyLayerResult(CoreIdentifyLayerResult core)
+        {
+            LayerContent = core.LayerContent;
+            GeoElements = core.GeoElements;
+            SublayerResults = core.SublayerResults.Select(CreateFromCore).ToList();
+            Error = core.Error;
+        }
+
+        public ILayerContent LayerContent { get; }
+
+        public IReadOnlyList<GeoElement> GeoElements { get; }
+
+        public IReadOnlyList<IdentifyLayerResult> SublayerResults { get; }
+
+        public Exception Error { get; }
+
+        internal static IdentifyLayerResult CreateFromCore(CoreIdentifyLayerResult core) => core == null ? null : new IdentifyLayerResult(core);
+    }
+
+    internal sealed class IdentifyLayerResultList : List<IdentifyLayerResult>
+    {
+        public IdentifyLayerResultList(CoreArray core) : base(core.Cast<CoreIdentifyLayerResult>().Select(IdentifyLayerResult.CreateFromCore))
+        {
+        }
+    }
+
+    public sealed class MapConverter : TypeConverter
+    {
+    }
+
+    public sealed class SceneConverter : TypeConverter
+    {
+    }
+}
+
+namespace Esri.ArcGISRuntime.UI
+{
     public sealed class Camera
     {
         internal Camera(CoreCamera core)
@@ -361,40 +471,5 @@ namespace Esri.ArcGISRuntime.Mapping
         public double Pitch => CoreCamera.Pitch;
 
         internal static Camera CreateFromCore(CoreCamera core) => core == null ? null : new Camera(core);
-    }
-
-    public sealed class IdentifyLayerResult
-    {
-        IdentifyLayerResult(CoreIdentifyLayerResult core)
-        {
-            LayerContent = core.LayerContent;
-            GeoElements = core.GeoElements;
-            Error = core.Error;
-        }
-
-        public ILayerContent LayerContent { get; }
-
-        public IReadOnlyList<GeoElement> GeoElements { get; }
-
-        public IReadOnlyList<IdentifyLayerResult> SublayerResults { get; } = new List<IdentifyLayerResult>();
-
-        public Exception Error { get; }
-
-        internal static IdentifyLayerResult CreateFromCore(CoreIdentifyLayerResult core) => core == null ? null : new IdentifyLayerResult(core);
-    }
-
-    internal sealed class IdentifyLayerResultList : List<IdentifyLayerResult>
-    {
-        public IdentifyLayerResultList(CoreArray core) : base(core.Cast<CoreIdentifyLayerResult>().Select(IdentifyLayerResult.CreateFromCore))
-        {
-        }
-    }
-
-    public sealed class MapConverter : TypeConverter
-    {
-    }
-
-    public sealed class SceneConverter : TypeConverter
-    {
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for ArcGIS Runtime's UI API: graphics overlays, callouts, images, location display,
-// the sketch editor and the view options the Android controls read. Nothing is drawn.
+// Stand-in for ArcGIS Runtime's UI API: graphics overlays, callouts, images and the view options
+// the Android controls read. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -95,6 +95,12 @@ namespace Esri.ArcGISRuntime.UI
         Pen
     }
 
+    public enum GraphicsRenderingMode
+    {
+        Static,
+        Dynamic
+    }
+
     public enum LocationDisplayAutoPanMode
     {
         Off,
@@ -169,6 +175,24 @@ namespace Esri.ArcGISRuntime.UI
         public double SnapToNorthThreshold { get; set; } = 5;
         public double ZoomFactor { get; set; } = 2;
         public WheelZoomDirection WheelZoomDirection { get; set; }
+
+        public bool IsPanEnabled
+        {
+            get => CanPan;
+            set => CanPan = value;
+        }
+
+        public bool IsZoomEnabled
+        {
+            get => CanZoom;
+            set => CanZoom = value;
+        }
+
+        public bool IsRotateEnabled
+        {
+            get => CanRotate;
+            set => CanRotate = value;
+        }
     }
 
     public class SceneViewInteractionOptions
@@ -199,14 +223,49 @@ namespace Esri.ArcGISRuntime.UI
         internal static ViewLabelProperties CreateFromCore(ViewLabelProperties core) => core;
     }
 
+    /// <summary>The grid shown where the map has no data; a change is announced so the view takes it up.</summary>
     public class BackgroundGrid : INotifyPropertyChanged
     {
-        public BackgroundGrid(Color color, Color gridLineColor, float gridLineWidth, float gridSize)
+        Color color = Color.FromArgb(255, 192, 192, 192);
+        Color gridLineColor = Color.Black;
+
+        public BackgroundGrid()
         {
-            CoreBackgroundGrid = new CoreBackgroundGrid(color.ToCore(), gridLineColor.ToCore(), gridLineWidth, gridSize);
         }
 
-        internal CoreBackgroundGrid CoreBackgroundGrid { get; }
+        public BackgroundGrid(Color color, Color gridLineColor, float gridLineWidth, float gridSize)
+        {
+            this.color = color;
+            this.gridLineColor = gridLineColor;
+            GridLineWidth = gridLineWidth;
+            GridSize = gridSize;
+        }
+
+        public Color Color
+        {
+            get => color;
+            set
+            {
+                color = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Color)));
+            }
+        }
+
+        public Color GridLineColor
+        {
+            get => gridLineColor;
+            set
+            {
+                gridLineColor = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(GridLineColor)));
+            }
+        }
+
+        internal double GridLineWidth { get; } = 0.1;
+
+        internal double GridSize { get; } = 12;
+
+        internal CoreBackgroundGrid CoreBackgroundGrid => new CoreBackgroundGrid(color.ToCore(), gridLineColor.ToCore(), GridLineWidth, GridSize);
 
         public event PropertyChangedEventHandler PropertyChanged;
     }
@@ -258,6 +317,12 @@ namespace Esri.ArcGISRuntime.UI
         public double Height { get; }
 
         internal bool FlipByteOrder { get; set; }
+
+        /// <summary>The image as its encoded bytes.</summary>
+        public Task<System.IO.Stream> GetEncodedBufferAsync()
+        {
+            return Task.FromResult<System.IO.Stream>(new System.IO.MemoryStream(bytes, false));
+        }
 
         public Task<Android.Graphics.Bitmap> ToImageSourceAsync()
         {
@@ -330,6 +395,17 @@ namespace Esri.ArcGISRuntime.UI
             Symbol = symbol;
         }
 
+        public Graphic(Geometry.Geometry geometry, IEnumerable<KeyValuePair<string, object>> attributes) : this(geometry)
+        {
+            foreach (var attribute in attributes)
+                Attributes[attribute.Key] = attribute.Value;
+        }
+
+        public Graphic(Geometry.Geometry geometry, IEnumerable<KeyValuePair<string, object>> attributes, Symbol symbol) : this(geometry, attributes)
+        {
+            Symbol = symbol;
+        }
+
         public Geometry.Geometry Geometry { get; set; }
 
         public IDictionary<string, object> Attributes { get; } = new Dictionary<string, object>();
@@ -391,6 +467,26 @@ namespace Esri.ArcGISRuntime.UI
 
         public bool IsVisible { get; set; } = true;
 
+        public double Opacity { get; set; } = 1;
+
+        public GraphicsRenderingMode RenderingMode { get; set; } = GraphicsRenderingMode.Dynamic;
+
+        public bool IsPopupEnabled { get; set; }
+
+        public Color SelectionColor { get; set; } = Color.Cyan;
+
+        public IEnumerable<Graphic> SelectedGraphics => Graphics.Where(g => g.IsSelected).ToList();
+
+        /// <summary>The extent of the overlay's graphics, in the first graphic's spatial reference; null without graphics.</summary>
+        public Envelope Extent => Graphics.Select(g => g.Geometry).Where(g => g != null && !g.IsEmpty)
+            .Aggregate((Envelope)null, (extent, g) => extent == null ? g.Extent : GeometryEngine.CombineExtents(extent, g));
+
+        public void ClearSelection()
+        {
+            foreach (var graphic in Graphics)
+                graphic.IsSelected = false;
+        }
+
         internal GraphicsOverlay CoreGraphicsOverlay => this;
 
         internal static GraphicsOverlay CreateFromCore(GraphicsOverlay core) => core;
@@ -423,22 +519,6 @@ namespace Esri.ArcGISRuntime.UI
         public IdentifyGraphicsOverlayResultList(CoreArray core) : base(core.Cast<CoreIdentifyGraphicsOverlayResult>().Select(IdentifyGraphicsOverlayResult.CreateFromCore))
         {
         }
-    }
-
-    public class LocationDisplay
-    {
-        public bool IsEnabled { get; set; }
-
-        public LocationDisplayAutoPanMode AutoPanMode { get; set; }
-
-        internal static LocationDisplay CreateFromCore(LocationDisplay core) => core;
-    }
-
-    public class SketchEditor
-    {
-        public bool DisableNavigationOnPointerMove { get; private set; }
-
-        internal IMapView MapView { get; set; }
     }
 }
 

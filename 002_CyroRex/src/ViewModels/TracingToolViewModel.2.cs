@@ -17,7 +17,6 @@ using CyroRex.Utils;
 using Xamarin.Forms;
 using CyroRex.Components.EFEnums;
 using CyroRex.Models;
-using Esri.ArcGISRuntime.Symbology.Specialized;
 using Esri.ArcGISRuntime.Tasks.Offline;
 using System.Linq.Expressions;
 using System.Collections.ObjectModel;

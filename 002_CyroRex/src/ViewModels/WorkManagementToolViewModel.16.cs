@@ -21,7 +21,6 @@ using Esri.ArcGISRuntime.UI.Controls;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Mapping;
 using ZXing;
-using Esri.ArcGISRuntime.Mapping.Popups;
 using Syncfusion.SfDataGrid.XForms;
 using Syncfusion.SfDataGrid;
 using System.Xml.Serialization;

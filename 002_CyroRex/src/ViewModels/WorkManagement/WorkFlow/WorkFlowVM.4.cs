@@ -15,7 +15,6 @@ using Syncfusion.Data.Extensions;
 using Plugin.CurrentActivity;
 using CyroRex.Models.EFWorkOrders;
 using CyroRex.Models;
-using Esri.ArcGISRuntime.Mapping.Popups;
 using CyroRex.ViewModels.WorkManagement.EditWorkAsset;
 using CyroRex.Views.WorkManagement;
 using CyroRex.Views.WorkManagement.WorkFlow;

@@ -22,7 +22,6 @@ using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.UI;
-using Esri.ArcGISRuntime.UI.Editing;
 using Esri.ArcGISRuntime.UI.Controls;
 using BrameNexCrypto;
 using Matcha.BackgroundService;
