@@ -205,7 +205,7 @@ namespace CyroRex
 
         protected override async void OnStart()
         {
-            LocationManager.Start(iOsAllowsBackgroundLocationUpdates: true);
+            LocationManager.Start(isUsedInTheBackground: true, isCurrentlyRecordingGPSCoords: false);
             nlogLogger.Info("Current location permission for OnStart: " + LocationManager.LocationAuthorizationStatus);
             // The first check runs before the handler is attached, so the initial state is always
             // published once.

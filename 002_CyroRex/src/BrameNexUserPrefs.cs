@@ -30,7 +30,7 @@ namespace CyroRex
         /// </summary>
         protected override string GetUserPreferencesFilePath(bool usePortalPrefFile)
         {
-            var cyroRexFile = new CyroRexFile();
+            var cyroRexFile = new EFCloudFile();
             return cyroRexFile.GetFilePathAndName(GetUserPreferencesLeafFilename(usePortalPrefFile));
         }
     }

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.LocationManager))]
 namespace CyroRex
 {
     public class LocationManager : Interfaces.ILocationManager

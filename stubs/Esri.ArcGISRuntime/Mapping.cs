@@ -219,6 +219,8 @@ namespace Esri.ArcGISRuntime.Mapping
 
     public class LayerCollection : ObservableCollection<Layer>
     {
+        /// <summary>The layer with an id, or null.</summary>
+        public Layer this[string id] => this.FirstOrDefault(l => l.Id == id);
     }
 
     public class Basemap : Loadable

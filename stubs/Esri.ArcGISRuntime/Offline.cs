@@ -123,15 +123,43 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
         }
     }
 
+    /// <summary>Makes a geodatabase of the service's layers on the server and downloads it to a path.</summary>
+    public sealed class GenerateGeodatabaseJob : Job<Data.Geodatabase>
+    {
+        readonly Uri serviceUri;
+        readonly string geodatabasePath;
+
+        internal GenerateGeodatabaseJob(Uri serviceUri, string geodatabasePath)
+        {
+            this.serviceUri = serviceUri;
+            this.geodatabasePath = geodatabasePath;
+        }
+
+        /// <summary>The job as JSON: where the geodatabase goes, and where the server offers it (unset until it does).</summary>
+        public string ToJson()
+        {
+            return System.Text.Json.JsonSerializer.Serialize(new { generateGeodatabaseJob = new { geodatabasePath, serverDownloadUrl = (string)null } });
+        }
+
+        private protected override Task<Data.Geodatabase> WorkAsync()
+        {
+            return Task.FromException<Data.Geodatabase>(Unreachable.Service(serviceUri));
+        }
+    }
+
     /// <summary>A sync-enabled feature service; it loads by reading the service's description.</summary>
     public sealed class GeodatabaseSyncTask : Loadable
     {
         readonly Uri serviceUri;
 
-        GeodatabaseSyncTask(Uri serviceUri)
+        GeodatabaseSyncTask(Uri serviceUri, Credential credential)
         {
             this.serviceUri = serviceUri;
+            Credential = credential;
         }
+
+        /// <summary>The credential that signs the task's requests.</summary>
+        public Credential Credential { get; }
 
         /// <summary>What the service says of itself, read on load; the service cannot be reached, so it stays unset.</summary>
         public ArcGISFeatureServiceInfo ServiceInfo { get; }
@@ -139,7 +167,7 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
         /// <summary>A loaded task for the service; the credential would sign its requests, but the first one fails.</summary>
         public static async Task<GeodatabaseSyncTask> CreateAsync(Uri serviceUri, Credential credential)
         {
-            var task = new GeodatabaseSyncTask(serviceUri);
+            var task = new GeodatabaseSyncTask(serviceUri, credential);
             await task.LoadAsync().ConfigureAwait(false);
             return task;
         }
@@ -157,6 +185,11 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
         public Task<SyncGeodatabaseParameters> CreateDefaultSyncGeodatabaseParametersAsync(Data.Geodatabase geodatabase)
         {
             return Task.FromException<SyncGeodatabaseParameters>(Unreachable.Service(serviceUri));
+        }
+
+        public GenerateGeodatabaseJob GenerateGeodatabase(GenerateGeodatabaseParameters parameters, string pathToGeodatabase)
+        {
+            return new GenerateGeodatabaseJob(serviceUri, pathToGeodatabase);
         }
 
         public SyncGeodatabaseJob SyncGeodatabase(SyncGeodatabaseParameters syncParameters, Data.Geodatabase geodatabase)

@@ -494,6 +494,9 @@ namespace Esri.ArcGISRuntime.UI
 
     public class GraphicsOverlayCollection : ObservableCollection<GraphicsOverlay>
     {
+        /// <summary>The overlay with an id, or null.</summary>
+        public GraphicsOverlay this[string id] => this.FirstOrDefault(o => o.Id == id);
+
         internal GraphicsOverlayCollection CoreReference => this;
 
         internal static GraphicsOverlayCollection CreateFromCore(GraphicsOverlayCollection core, SynchronizationContext context) => core;

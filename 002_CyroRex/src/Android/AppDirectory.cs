@@ -4,6 +4,7 @@ using CyroRex.Components;
 using CyroRex.Interfaces;
 using System.Linq;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.AppDirectory))]
 namespace CyroRex.Android
 {
     public class AppDirectory : IAppDirectory

@@ -1,5 +1,6 @@
 using CyroRex.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.CloseApplication))]
 namespace CyroRex.Android
 {
 	public class CloseApplication : ICloseApplication

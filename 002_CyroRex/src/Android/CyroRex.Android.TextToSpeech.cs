@@ -3,6 +3,7 @@ using CyroRex.Interfaces;
 using System;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.TextToSpeech))]
 namespace CyroRex.Android
 {
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CyroRex.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.DeviceFonts))]
 namespace CyroRex.Android
 {
     /// <summary>

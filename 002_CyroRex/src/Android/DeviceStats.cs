@@ -1,6 +1,7 @@
 using CyroRex.Components;
 using CyroRex.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.DeviceStats))]
 namespace CyroRex.Android
 {
     /// <summary>

@@ -1,6 +1,7 @@
 using CyroRex.Components;
 using CyroRex.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.EFCloudFile))]
 namespace CyroRex.Android
 {
 	public class EFCloudFile : IEFCloudFile

@@ -5,6 +5,7 @@ using Plugin.FilePicker;
 using System.IO;
 using System;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.FilePicker))]
 namespace CyroRex.Android
 {
     /// <summary>

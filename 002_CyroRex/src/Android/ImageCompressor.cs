@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.IO;
 using System;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.ImageCompressor))]
 namespace CyroRex.Android
 {
     /// <summary>

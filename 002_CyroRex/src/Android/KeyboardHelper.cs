@@ -4,6 +4,7 @@ using Android.Views.InputMethods;
 using CyroRex.Interfaces;
 using Plugin.CurrentActivity;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.KeyboardHelper))]
 namespace CyroRex.Android
 {
     /// <summary>

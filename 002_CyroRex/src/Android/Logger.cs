@@ -4,6 +4,7 @@ using System.IO;
 using CyroRex.Interfaces;
 using CyroRex.Components;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.Logger))]
 namespace CyroRex.Android
 {
     /// <summary>

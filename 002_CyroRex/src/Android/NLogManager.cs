@@ -16,6 +16,7 @@ using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.NLogManager))]
 namespace CyroRex.Android
 {
     /// <summary>

@@ -8,6 +8,7 @@ using CyroRex.Utils;
 using Java.IO;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.OpenFile))]
 namespace CyroRex.Android
 {
     /// <summary>

@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Android.SymbolSource))]
 namespace CyroRex.Android
 {
     /// <summary>

@@ -2,7 +2,6 @@ using CyroRex.Events;
 using CyroRex.Interfaces;
 using CyroRex.Models;
 using CyroRex.Security.Managers;
-using EFCloud.Tools;
 using CyroRex.Utils;
 using CyroRex.ViewModels;
 using Esri.ArcGISRuntime.Data;

@@ -14,7 +14,7 @@ using System.IO;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using System.Linq;
-using EFSyncStatus = EFEnums.EFCreateSyncStatus;
+using EFSyncStatus = CyroRex.Components.EFEnums.EFCreateSyncStatus;
 
 namespace CyroRex.Components
 {

@@ -12,7 +12,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using static CyroRex.Models.EFConstants;
 
 namespace CyroRex.Components
 {
@@ -325,7 +324,7 @@ namespace CyroRex.Components
                                 // The href must start with basePath, because that prefix is cut
                                 // off before formatting.
                                 key = FormatDownloadLink(link.Attributes["href"].Value.Substring(basePath.Length));
-                                string wild = ConfigManager?.DownloadToolSettings?.WildCard ?? string.Empty;
+                                string wild = ConfigManager.DownloadToolSettings?.WildCard ?? string.Empty;
                                 // With a wildcard such as "*.zip", fileSpec is ".zip". With no
                                 // wildcard, fileSpec is "none" and wild is empty, so
                                 // Contains(wild) matches every key.
@@ -367,6 +366,35 @@ namespace CyroRex.Components
 
             return tcs.Task;
         }
+
+        /// <summary>
+        /// The file name a directory listing's link stands for: the link with its escapes undone,
+        /// e.g. "Area%201.zip" gives "Area 1.zip".
+        /// </summary>
+        private static string FormatDownloadLink(string link)
+        {
+            return Uri.UnescapeDataString(link);
+        }
+
+        /// <summary>
+        /// Stores the certificate the server at the URI presents, so that requests to that host
+        /// accept it even where it does not validate.
+        /// </summary>
+        private static void HttpCheckServerCertificationValidation(Uri uri)
+        {
+            using (var client = new System.Net.Sockets.TcpClient(uri.Host, uri.Port))
+            using (var sslStream = new System.Net.Security.SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+            {
+                sslStream.AuthenticateAsClient(uri.Host);
+                StoredServerCertificates[uri.Host] = sslStream.RemoteCertificate.GetCertHashString();
+            }
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None ||
+                (sender is HttpWebRequest request && certificate != null &&
+                 StoredServerCertificates.TryGetValue(request.RequestUri.Host, out var certificateHash) && certificateHash == certificate.GetCertHashString());
+        }
+
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> StoredServerCertificates = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
 
         /// <summary>
         /// Verifying URI

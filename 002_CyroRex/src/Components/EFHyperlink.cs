@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using static CyroRex.Models.EFConstants;
 using static CyroRex.Utils.EFUtils;
 
 namespace CyroRex.Components

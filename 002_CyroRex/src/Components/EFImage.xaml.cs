@@ -107,7 +107,7 @@ namespace CyroRex.Components
         private static void SetImageTransforms(EFImage eFImage)
         {
             // Any theme other than Light gets the inversion, unless IgnoreThemeChange is set.
-            if (ThemeUtil.GetCurrentTheme().Equals(Models.EFConstants.Theme.Light) || eFImage.IgnoreThemeChange)
+            if (ThemeUtil.GetCurrentTheme().Equals(ThemeUtil.Themes.Light) || eFImage.IgnoreThemeChange)
             {
                 if (eFImage.ImageToChange.Transformations.Count > 0)
                 {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CyroRex.Events;
 using CyroRex.Interfaces;
 using CyroRex.Models;
-using CyroRex.Models.LocationTracking;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Utils;
 using Esri.ArcGISRuntime;
@@ -740,7 +739,7 @@ namespace CyroRex.Components
                 //Grab the result route
                 foreach (Esri.ArcGISRuntime.Tasks.NetworkAnalysis.Route route in fc.Routes)
                 {
-                    PointToPointRoute.BrameNexRoute bramenexroute = new PointToPointRoute.BrameNexRoute()
+                    PointToPointRoute.EpochFieldRoute bramenexroute = new PointToPointRoute.EpochFieldRoute()
                     {
                         RouteName = route.RouteName,
                         RouteParameters = routeParameters,
@@ -1006,7 +1005,7 @@ namespace CyroRex.Components
 
                 case (int)GPSSettings.DeviceType.NMEA_FILE:
                     // Use NMEA file
-                    filePathAndName = DependencyService.Get<ICyroRexFile>().GetFilePathAndName(ConfigManager.GPSSettings.NMEAFilePath);
+                    filePathAndName = DependencyService.Get<IEFCloudFile>().GetFilePathAndName(ConfigManager.GPSSettings.NMEAFilePath);
                     ApplicationManager.MainMapView.LocationDisplay.DataSource = new FileGpsLocationProvider() { Path = filePathAndName };
                     break;
                 case (int)GPSSettings.DeviceType.INTERNAL_GPS_DEVICE:

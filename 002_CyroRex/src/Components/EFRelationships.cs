@@ -4,7 +4,7 @@ using CyroRex.Models;
 using Esri.ArcGISRuntime;
 using Esri.ArcGISRuntime.ArcGISServices;
 using Esri.ArcGISRuntime.Data;
-using ConfigManager = CyroRex.Utils.ConfigManager;
+using ConfigManager = CyroRex.Components.ConfigManager;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;

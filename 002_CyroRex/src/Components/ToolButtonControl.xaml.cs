@@ -3,7 +3,7 @@ using CyroRex.Utils;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using static CyroRex.EFEnums;
+using static CyroRex.Components.EFEnums;
 using static CyroRex.Utils.ThemeUtil;
 
 namespace CyroRex.Components

@@ -3,6 +3,7 @@ using Android.Speech.Tts;
 using CyroRex.Interfaces;
 using Java.Lang;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Droid.CompassCalibration))]
 namespace CyroRex.Droid
 {
     /// <summary>

@@ -8,6 +8,7 @@ using CyroRex.Models;
 // System
 using System.Net.Http;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CyroRex.Droid.HttpClientService))]
 namespace CyroRex.Droid
 {
     /// <summary>

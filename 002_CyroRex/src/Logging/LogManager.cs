@@ -33,7 +33,7 @@ namespace CyroRex.Logging
 
             if (ConfigManager.LoggingSettings != null && ConfigManager.LoggingSettings.IsActive)
             {
-                var fileManager = DependencyService.Get<ICyroRexFile>();
+                var fileManager = DependencyService.Get<IEFCloudFile>();
                 var logFile = Path.Combine(fileManager.GetFilePathAndName(LOG_FOLDER), LOG_FILE);
 
                 var processFolder = Path.Combine(fileManager.GetFilePathAndName(LOG_FOLDER),"Processing");
@@ -259,7 +259,7 @@ namespace CyroRex.Logging
             IList<string> logEntries = new List<string>();
             try
             {
-                var fileManager = DependencyService.Get<ICyroRexFile>();
+                var fileManager = DependencyService.Get<IEFCloudFile>();
                 List<string> logs = new List<string>();
                 logs.Add(Path.Combine(fileManager.GetFilePathAndName(LOG_FOLDER), LOG_FILE));
                 

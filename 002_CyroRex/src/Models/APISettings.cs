@@ -617,6 +617,8 @@ namespace CyroRex.Models
 
         public int DataDownloadParallelDownloads { get; set; }
 
+        public string WildCard { get; set; }
+
         public bool AuthorizeRequest { get; set; }
 
         public string AuthenticationType { get; set; }

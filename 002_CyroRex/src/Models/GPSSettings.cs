@@ -5,6 +5,18 @@ namespace CyroRex.Models
     public class GPSSettings
     {
         /// <summary>
+        /// The GPS sources UseGPSDevice chooses from.
+        /// </summary>
+        public enum DeviceType
+        {
+            SERIAL_PORT_GPS_DEVICE,
+            NMEA_FILE,
+            INTERNAL_GPS_DEVICE,
+            GPS_SIM_PROVIDER,
+            GPSD_SIM_PROVIDER
+        }
+
+        /// <summary>
         /// Unset numbers stay 0 and unset strings null; ShowPingAnimation alone defaults to true.
         /// </summary>
         public int UseGPSDevice { get; set; }

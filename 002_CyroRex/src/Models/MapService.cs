@@ -200,7 +200,7 @@ namespace CyroRex.Models
                 {
                     try
                     {
-                        this.OpenedMMPK = await MobileMapPackage.OpenAsync(mmpkFile);
+                        this.OpenedMMPK = await Esri.ArcGISRuntime.Mapping.MobileMapPackage.OpenAsync(mmpkFile);
                     }
                     catch (Exception)
                     {

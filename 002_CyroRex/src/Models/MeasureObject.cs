@@ -1,5 +1,5 @@
 using CyroRex.Components;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Utils;
 using System;
 using System.Xml.Serialization;

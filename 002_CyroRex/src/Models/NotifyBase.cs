@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using CyroRex.Components.ApplicationManager;
+using static CyroRex.Components.ApplicationManager;
 
 namespace CyroRex.Models
 {

@@ -1,20 +1,10 @@
 using AsyncAwaitBestPractices;
 using CyroRex.Components;
 using CyroRex.Events;
-using EFCloud.Experimental.Offline;
-using EFCloud.Experimental.Tools.Report;
-using EFCloud.Experimental.Tools.Report.Results;
-using EFCloud.Experimental.Tools.Report.Results.Templates;
-using EFCloud.Experimental.Tools.Report.Shared.Interfaces;
 using CyroRex.Extensions;
-using EFCloud.Helpers;
 using CyroRex.Interfaces;
 using CyroRex.Models;
-using CyroRex.Models.AttachmentInfo;
 using CyroRex.Models.ClickIntegration;
-using EFCloud.Resources.Strings;
-using EFCloud.Services;
-using EFCloud.SQLite;
 using Esri.ArcGISRuntime;
 using Esri.ArcGISRuntime.ArcGISServices;
 using Esri.ArcGISRuntime.Data;
@@ -56,8 +46,6 @@ using Xamarin.Forms.Internals;
 using Color = Xamarin.Forms.Color;
 using Device = Xamarin.Forms.Device;
 using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
-using EFCloud.Experimental;
-using EFCloud.Tools;
 using System.Xml.Serialization;
 
 namespace CyroRex.Utils
@@ -650,6 +638,16 @@ namespace CyroRex.Utils
         {
             var attr = File.GetAttributes(filePath);
             return attr.HasFlag(FileAttributes.Directory);
+        }
+
+        /// <summary>
+        /// Names of the application directories that GetAppDirectory looks up.
+        /// </summary>
+        public static class AppDirectory
+        {
+            public const string Download = "Download";
+            public const string Processed = "Processed";
+            public const string Temp = "Temp";
         }
 
         public static string GetAppDirectory(string appDir)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Data;
-using CyroRex.Components.ApplicationManager;
+using static CyroRex.Components.ApplicationManager;
 using CyroRex.Models.WorkManagement;
 using Esri.ArcGISRuntime.Mapping;
 

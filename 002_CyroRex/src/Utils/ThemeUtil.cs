@@ -1,6 +1,5 @@
 using CyroRex.Components;
 using CyroRex.Interfaces;
-using CyroRex.Objects;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Reflection;

@@ -13,7 +13,7 @@ using Esri.ArcGISRuntime.Geometry;
 using CyroRex.Events;
 using System.IO;
 using CyroRex.Models;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Utils;
 using CyroRex.Components;
 using CyroRex.Commanding;

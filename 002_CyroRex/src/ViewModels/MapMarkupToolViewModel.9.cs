@@ -8,7 +8,7 @@ using CyroRex.Components;
 using CyroRex.Components.Cache.Tables;
 using CyroRex.Components.Common;
 using CyroRex.Components.Download;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Components.Utilities;
 using CyroRex.DAL;
 using CyroRex.Events;

@@ -7,7 +7,7 @@ using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.UI;
 using CyroRex.Components;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Models;
 using CyroRex.Models.MapMarkup;
 using CyroRex.Utils;

@@ -22,7 +22,7 @@ using Plugin.Media.Abstractions;
 
 using CyroRex.Commanding;
 using CyroRex.Components;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Events;
 using CyroRex.Extensions;
 using CyroRex.Interfaces;

@@ -1,7 +1,7 @@
 using Esri.ArcGISRuntime.Location;
 using CyroRex.Commanding;
 using CyroRex.Components;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Components.GPS;
 using CyroRex.Events;
 using System;

@@ -16,7 +16,7 @@ using CyroRex.Services;
 using CyroRex.Components;
 using CyroRex.Views;
 using CyroRex.Events;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using Esri.ArcGISRuntime;
 using CyroRex.Views.Pages.BackgroundPages;
 

@@ -15,7 +15,7 @@ using CyroRex.Components;
 using CyroRex.Events;
 using CyroRex.Utils;
 using Xamarin.Forms;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using CyroRex.Models;
 using Esri.ArcGISRuntime.Tasks.Offline;
 using System.Linq.Expressions;

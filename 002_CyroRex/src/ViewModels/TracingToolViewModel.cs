@@ -16,7 +16,7 @@ using EFCloud.Webservices;
 using Newtonsoft.Json;
 using CyroRex.Utils;
 using Esri.ArcGISRuntime.Symbology;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 using System.IO.Compression;
 using CyroRex.Interfaces;
 

@@ -6,7 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using CyroRex.Components;
-using CyroRex.Components.ConfigManager;
+using static CyroRex.Components.ConfigManager;
 using CyroRex.Interfaces;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Utils;

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CyroRex.Components;
 using CyroRex.Components.CustomControls;
-using CyroRex.Components.ConfigManager;
+using static CyroRex.Components.ConfigManager;
 using Xamarin.Forms;
 using AsyncAwaitBestPractices.MVVM;
 using EFCloud.Helpers;

@@ -18,14 +18,14 @@ using CyroRex.Events;
 using CyroRex.Views;
 using CyroRex.Views.WorkManagement.WorkFlow;
 using CyroRex.Components;
-using CyroRex.Components.ConfigManager;
+using static CyroRex.Components.ConfigManager;
 using CyroRex.Components.FENLEMEX_SAER;
 using CyroRex.Extensions;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Models.WorkManagement.Requests;
 using CommonServiceLocator;
-using CyroRex.Components.EFEnums;
+using static CyroRex.Components.EFEnums;
 
 namespace CyroRex.ViewModels
 {

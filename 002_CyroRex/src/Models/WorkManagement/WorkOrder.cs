@@ -7,7 +7,7 @@ using System.Collections.Specialized;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Data;
 using CyroRex.ViewModels;
-using CyroRex.Components.ApplicationManager;
+using static CyroRex.Components.ApplicationManager;
 
 namespace CyroRex.Models.WorkManagement
 {

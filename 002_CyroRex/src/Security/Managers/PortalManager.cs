@@ -1,5 +1,3 @@
-using CyroRex.Helpers;
-using CyroRex.Resources.Language;
 using CyroRex.ViewModels;
 using CyroRex.Views;
 using System;

@@ -46,7 +46,7 @@ namespace CyroRex.Security.Managers
         /// </summary>
         private static bool _forceChallenge = false;
         private static INLogLogger nlogLogger = DependencyService.Get<INLogManager>().GetLog();
-        private static ICyroRexFile cyroRexFile = DependencyService.Get<ICyroRexFile>();
+        private static IEFCloudFile cyroRexFile = DependencyService.Get<IEFCloudFile>();
 
         public const string CANCEL_REASON = "Cancel Reason";
         public const string INVALID_LOGIN = "Invalid Login";
@@ -149,7 +149,7 @@ namespace CyroRex.Security.Managers
 
         /// <summary>
         /// tokenLifetime is in minutes. The three file names are resolved to full paths through
-        /// ICyroRexFile. Any failure is shown and logged, not thrown, so the instance can be left
+        /// IEFCloudFile. Any failure is shown and logged, not thrown, so the instance can be left
         /// partly set up.
         /// </summary>
         public SessionManager(string serviceUri, string clientId, string redirectUri, bool saveCredentials, bool persistSession, int tokenLifetime, string refreshTokenFile, string arcGISLicenseFile, string userDetailsFile, bool isIntegratedWindowsAuthentication)
@@ -531,7 +531,7 @@ namespace CyroRex.Security.Managers
         }
         public void DeleteConfigFile()
         {
-            var configFile = DependencyService.Get<ICyroRexFile>().GetFilePathAndName(APPLICATON_CONFIG_FILE_NAME_WITHOUT_PATH);
+            var configFile = DependencyService.Get<IEFCloudFile>().GetFilePathAndName(APPLICATON_CONFIG_FILE_NAME_WITHOUT_PATH);
             if (File.Exists(configFile))
             {
                 // Rename the file and then delete it
@@ -702,7 +702,7 @@ namespace CyroRex.Security.Managers
                     var itemId = portalItem.ItemId;
 
                     var fullPortalItem = await PortalItem.CreateAsync(this.PortalUser.Portal, itemId);
-                    var cyroRexFileService = DependencyService.Get<ICyroRexFile>();
+                    var cyroRexFileService = DependencyService.Get<IEFCloudFile>();
                     var unzippedConfigFileNameAndPath = string.Empty;
                     if (cyroRexFileService != null)
                     {
@@ -839,7 +839,7 @@ namespace CyroRex.Security.Managers
                     {
                         var sfmowPortalGroup = new SelectFromMultipleObjectsWindow("PortalGroups_ToolHeader32.png", "Select Portal Group", "Portal Groups:", portalList, false, false);
                         await Application.Current.MainPage.Navigation.PushModalAsync(sfmowPortalGroup);
-                        bool? pageResult = await sfmowPortalGroup.PageClosedTask;
+                        var pageResult = await sfmowPortalGroup.PageClosedTask;
                         if (pageResult != null)
                         {
                             nlogLogger.Info($"{sfmowPortalGroup.SelectedObject.ObjectHeader} portal group selected");
@@ -881,7 +881,7 @@ namespace CyroRex.Security.Managers
             DateTimeOffset? modified = DateTimeOffset.MinValue;
             var portalItem = await PortalItem.CreateAsync(this.PortalUser.Portal, itemId);
 
-            var cyroRexFileService = DependencyService.Get<ICyroRexFile>();
+            var cyroRexFileService = DependencyService.Get<IEFCloudFile>();
             var fileName = string.Empty;
             if (cyroRexFileService != null)
             {
@@ -941,7 +941,7 @@ namespace CyroRex.Security.Managers
             zh.UnzipFile(configFileNameAndPath, decompressFolderPath, false);
 
             var existingConfigFile = Path.Combine(decompressFolderPath, decompressedFileNameWithoutPath);
-            var cyroRexFileService = DependencyService.Get<ICyroRexFile>();
+            var cyroRexFileService = DependencyService.Get<IEFCloudFile>();
             if (cyroRexFileService != null)
             {
                 var finalConfigFileNameAndPath = cyroRexFileService.GetFilePathAndName(APPLICATON_CONFIG_FILE_NAME_WITHOUT_PATH);

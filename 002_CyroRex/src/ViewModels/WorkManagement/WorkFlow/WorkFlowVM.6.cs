@@ -3,7 +3,7 @@ using CyroRex.Api;
 using CyroRex.Api.ESRI.ESRIAPI;
 using CyroRex.Commanding;
 using CyroRex.Components;
-using CyroRex.Components.ApplicationManager;
+using static CyroRex.Components.ApplicationManager;
 using CyroRex.Data.Gateways.ToolGateways;
 using CyroRex.Enums;
 using CyroRex.Events;
