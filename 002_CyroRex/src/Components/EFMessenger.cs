@@ -109,7 +109,9 @@ namespace CyroRex.Components
         /// <param name="ex"></param>
         /// <param name="friendlyMsg"></param>
         /// <param name="exitApplication"></param>
-        public static async void ShowAndLogExceptions<T>(this T ex, string friendlyMsg = "", bool exitApplication = false) where T : Exception
+        /// <param name="showMessageToUser">False only logs the error, without the alert.</param>
+        /// <param name="showStackTrace">False leaves the detailed stack out of the alert.</param>
+        public static async void ShowAndLogExceptions<T>(this T ex, string friendlyMsg = "", bool exitApplication = false, bool showMessageToUser = true, bool showStackTrace = true) where T : Exception
         {
             // An empty or null friendlyMsg falls back to the exception's own message.
             string alertDisplayMsg = String.IsNullOrEmpty(friendlyMsg) ? ex.Message : friendlyMsg;
@@ -126,7 +128,7 @@ namespace CyroRex.Components
 
             // Class, method, stack and inner exception details are added to the alert text only
             // when the configured minimum log level passes VerifyMinLogLevel.
-            if (nLogManager.VerifyMinLogLevel(Logging.LogManager.GetLogLevelFromString(ConfigManager.LoggingSettings.MinLogLevel)))
+            if (showStackTrace && nLogManager.VerifyMinLogLevel(Logging.LogManager.GetLogLevelFromString(ConfigManager.LoggingSettings.MinLogLevel)))
             {
                 ex.GetDetailedStack(ref alertDisplayMsg);
             }
@@ -136,7 +138,8 @@ namespace CyroRex.Components
             // The method is async void, so callers cannot await it and exceptions thrown here are
             // not returned to them. The application closes only after the user dismisses the
             // alert.
-            await ShowAndLogMsg(alertDisplayMsg);
+            if (showMessageToUser)
+                await ShowAndLogMsg(alertDisplayMsg);
 
             if(exitApplication)
             {

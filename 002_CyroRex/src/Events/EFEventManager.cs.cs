@@ -130,7 +130,7 @@ namespace CyroRex.Events
         /// <summary>
         /// Event to signal when the currently selected tool changes
         /// </summary>
-        public static void EFToolChanged(object sender, EFEnums.EFTools currentTool, string dynToolName)
+        public static void EFToolChanged(object sender, EFEnums.EFTools currentTool, string dynToolName = "")
         {
             // The dynamic tool name identifies variable tools, such as a table row index. It is
             // not display text.

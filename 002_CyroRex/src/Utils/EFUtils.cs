@@ -473,7 +473,7 @@ namespace CyroRex.Utils
             return pinSymbol;
         }
 
-        public static async Task<PictureMarkerSymbol> GetPointLocationPictureMarkerSymbol(string filename, double width, double height, double yOffset)
+        public static async Task<PictureMarkerSymbol> GetPointLocationPictureMarkerSymbol(string filename, double width = 48.0, double height = 48.0, double yOffset = 24.0)
         {
             System.Reflection.Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
             var resourceName = thisAssembly.GetManifestResourceNames().FirstOrDefault(c => c.EndsWith(filename));

@@ -1406,7 +1406,7 @@ namespace CyroRex.ViewModels
         {
             SubscribeToMapViewTappedEvent(true);
             SetActiveTool(ActiveTool.AssignWorkOrder);
-            OnPropertyChanged("IsSelectWorkOrdersCheckBoxVisible");
+            OnPropertyChanged("IsSelectedWorkOrdersCheckBoxVisible");
             EFEventManager.MapToolChanged(this, EFEnums.MapToolType.AssignWorkOrder);
         }
 

@@ -7,16 +7,13 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Geometry;
 using CyroRex.Models;
-using EFCloud.Services;
 using CyroRex.Utils;
 using AsyncAwaitBestPractices.MVVM;
 using CyroRex.Components;
 using Xamarin.Forms;
 using Esri.ArcGISRuntime.Tasks.Offline;
 using System.Linq.Expressions;
-using EFCloud.Dialogs;
 using System.Collections;
-using BrameNexCrypto;
 using CyroRex.Interfaces;
 using Esri.ArcGISRuntime.Security;
 using CyroRex.Extensions;
@@ -24,7 +21,6 @@ using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Mapping;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Security.Managers;
-using CyroRex.Security.Models;
 
 namespace CyroRex.ViewModels
 {

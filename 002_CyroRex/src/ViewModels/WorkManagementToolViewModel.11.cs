@@ -298,7 +298,7 @@ namespace CyroRex.ViewModels
 
                 AddToOperationalLayers(geodatabase);
 
-                await WorkAreaGeodatabaseDownloaded();
+                await UpdateToolControls();
 
                 if (this.CheckForNewAssigments)
                 {
@@ -588,7 +588,7 @@ namespace CyroRex.ViewModels
                 //load the work order and related tables
                 if (!workOrder.WorkFeaturesLoaded)
                 {
-                    await LoadWorkOrder(m_WorkGeodatabase, workOrder);
+                    await LoadWorkOrder(m_WorkGeodatabase, workOrder, true);
                 }
 
                 GeodatabaseFeatureTable workOrderTable = m_LocalGDBStallion.GetGeodatabaseFeatureTable(m_WorkGeodatabase, "WorkOrder");

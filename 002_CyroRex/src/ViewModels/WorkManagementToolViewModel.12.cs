@@ -21,17 +21,6 @@ namespace CyroRex.ViewModels
 {
     public partial class WorkManagementToolViewModel : OfflineToolViewModel
     {
-        #region Global/Fields
-        public WorkOrder SelectedWorkOrder { get => WorkOrderList.SelectedWorkOrder; }
-        public ObservableCollection<WorkFeature> WorkFeatures { get; set; }
-        private GeodatabaseFeatureTable OutboundQueueGeodatabaseFeatureTable;
-        private Feature m_MoveFeature;
-        private bool m_ZoomToExtent;
-
-        //NLOG Logger
-        private static readonly INLogLogger nlogLogger = DependencyService.Get<INLogLogger>(); 
-        #endregion
-
         #region Methods
         /// <summary>
         /// The user can drag a work feature to a new location on the map.

@@ -10,7 +10,6 @@ using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Utils;
 using CyroRex.Views;
-using CyroRex.Views.Popups;
 using CyroRex.Views.WorkManagement;
 using Matcha.BackgroundService;
 using Newtonsoft.Json;

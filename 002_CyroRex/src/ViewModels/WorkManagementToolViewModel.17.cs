@@ -14,10 +14,8 @@ using Xamarin.Forms;
 using static CyroRex.Components.EFEnums;
 using static CyroRex.Utils.EFUtils;
 using static CyroRex.Components.ConfigManager;
-using static CyroRex.Components.ApplicationManager;
 using CyroRex.Extensions;
 using Syncfusion.SfDataGrid.XForms;
-using CyroRex.Components.DataGridFilter;
 using Esri.ArcGISRuntime.UI;
 using CyroRex.Models;
 using Color = System.Drawing.Color;
@@ -90,7 +88,7 @@ namespace CyroRex.ViewModels
             this.WorkPointFilterValues.Clear();
             this.WorkPointFilterValues.Add(FilterAll);
 
-            var filterWorkPointByAlias = WorkManagementToolSettings.WorkPointFilterByAlias;
+            var filterWorkPointByAlias = ConfigManager.WorkManagementToolSettings.WorkPointFilterByAlias;
 
             // See if field filter is to be seen ...
             if (ConfigManager.WorkManagementToolSettings.WorkPointFilterVisible)
@@ -458,7 +456,7 @@ namespace CyroRex.ViewModels
                 symbolField = (!String.IsNullOrEmpty(symbolField) ? symbolField : "work feature");
                 // The user name comparison ignores case. Either answer of no aborts before the
                 // form is built.
-                if (workFeature.Attributes[WorkOrderPoint_Employee_Name].ToString().ToLower() == SessionManager.UserName.ToLower())
+                if (workFeature.Attributes[WorkOrderPoint_Employee_Name].ToString().ToLower() == ApplicationManager.SessionManager.UserName.ToLower())
                 {
                     if (await EFMessenger.yesNoMsg
                         (
@@ -544,7 +542,7 @@ namespace CyroRex.ViewModels
                     // Process results of work flow ...
                     List<Esri.ArcGISRuntime.Data.Feature> workFeatures = new List<Esri.ArcGISRuntime.Data.Feature>() { SelectedWorkFeature.GeodatabaseFeature };
                     ProcessWorkflowResults((List<Esri.ArcGISRuntime.Data.Feature>)workFeatures, results);
-                    await SetWorkFeatureVisibility();
+                    await UpdateMapWithCurrentWorkOrdersAsync();
                     await GeodatabaseChanges();
                 }
                 wf.Dispose();

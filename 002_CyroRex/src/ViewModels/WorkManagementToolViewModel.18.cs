@@ -9,7 +9,6 @@ using CyroRex.Models.WorkManagement;
 using CyroRex.Extensions;
 using static CyroRex.Components.ConfigManager;
 using static CyroRex.Components.EFMessenger;
-using static CyroRex.Components.ApplicationManager;
 using Newtonsoft.Json;
 
 namespace CyroRex.ViewModels
@@ -122,7 +121,7 @@ namespace CyroRex.ViewModels
             }
 
             // before exit, set work feature visibility
-            SetWorkFeatureVisibility();
+            UpdateMapWithCurrentWorkOrdersAsync();
         }
 
         private void SetFilteredWorkFeatures(bool setSelectedWorkFeature)
@@ -230,7 +229,7 @@ namespace CyroRex.ViewModels
                                     SelectedWorkFeature.Status = WorkFeatureCompleteCodedValue;
                                     SelectedWorkFeature.StatusDescription = m_WorkStatusCodedValues[WorkFeatureCompleteCodedValue];
                                     SelectedWorkFeature.CompletionDate = DateTime.Now;
-                                    SelectedWorkFeature.EmployeeName = SessionManager.UserName;
+                                    SelectedWorkFeature.EmployeeName = ApplicationManager.SessionManager.UserName;
                                 }
 
                                 // if we can complete WF then update the values in the wf attribute panel that gets refreshed
@@ -557,6 +556,16 @@ namespace CyroRex.ViewModels
             EditMultipleWorkFeaturesCommand.IsEnabled = false;
         }
 
+        /// <summary>
+        /// The task types of the selected order's type that allow editing multiple features.
+        /// </summary>
+        private List<WorkOrderTaskType> MultiEditWorkOrderTaskTypes()
+        {
+            var wot = GetWorkOrderTypeForWorkOrder(SelectedWorkOrder);
+
+            return GetWorkOrderTaskTypesForWorkOrderType(wot).Where(taskType => taskType.EditMultipleFeatures).ToList();
+        }
+
 
         private bool AttributePanelOpen(Guid workOrderTaskTypeGlobalId)
         {
@@ -617,7 +626,7 @@ namespace CyroRex.ViewModels
                 // Errors are logged and shown rather than rethrown, so callers awaiting this task
                 // do not see the exception.
                 nlogLogger.Error(err,err.StackTrace);
-                ShowAndLogExceptions(err);
+                err.ShowAndLogExceptions();
             }
         }
 

@@ -3,12 +3,10 @@ using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Newtonsoft.Json;
 using CyroRex.Components;
-using CyroRex.Enumerations;
 using CyroRex.Events;
 using CyroRex.Interfaces;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Utilities;
 using CyroRex.Views;
 using Syncfusion.SfDataGrid.XForms;
 using System;
@@ -33,7 +31,7 @@ namespace CyroRex.ViewModels
       // The layer is made visible before the per-feature visibility is applied, so that pass works
       // on a shown layer.
       EFEventManager.LayerVisibilityChanged(this, workFeatureLayer.Name, true, true); 
-      await SetWorkFeatureVisibility();
+      await UpdateMapWithCurrentWorkOrdersAsync();
     }
 
     private void SetWorkLayerDefinition(Layer layer, WorkOrder workOrder, string globalIdWhereClause)

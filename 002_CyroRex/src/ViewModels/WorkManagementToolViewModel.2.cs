@@ -9,7 +9,6 @@ using System.Security.AccessControl;
 
 using CyroRex.Models.WorkManagement;
 using CyroRex.Commanding;
-using EFCloud.Databases;
 using CyroRex.Utils;
 using CyroRex.Models;
 using CyroRex.Views;

@@ -1,7 +1,6 @@
 using Android.Graphics;
 using Esri.ArcGISRuntime.Data;
 using CyroRex.Components;
-using EFCloud.Controls;
 using CyroRex.Interfaces;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;

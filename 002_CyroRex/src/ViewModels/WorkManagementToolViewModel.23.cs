@@ -1,11 +1,7 @@
 using AsyncAwaitBestPractices.MVVM;
 using CyroRex.Components;
-using CyroRex.Enums;
 using CyroRex.Extensions;
-using CyroRex.Helpers;
-using CyroRex.Models.MapFeatures;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Services;
 using Esri.ArcGISRuntime.Data;
 using System;
 using System.Collections.Generic;

@@ -1,22 +1,11 @@
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
-using CyroRex.Communications;
 using CyroRex.Components;
 using CyroRex.Extensions;
 using CyroRex.Events;
 using CyroRex.Interfaces;
 using CyroRex.Models;
-using CyroRexCrypto;
-using CyroRex.Models.DataManagement;
 using CyroRex.Models.WorkManagement;
-using CyroRex.ObjectProviders;
-using CyroRex.ViewModels.Dialogs;
-using CyroRex.ViewModels.Modal;
-using CyroRex.Views.Assets;
-using CyroRex.Views.Dialogs;
-using CyroRex.Views.LinearReference;
-using CyroRex.Views.Tools;
-using CyroRex.Views.Warnings;
 using Newtonsoft.Json;
 using Plugin.Connectivity;
 using System;
@@ -25,19 +14,12 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using CyroRex.Models.LinearReference;
 using Newtonsoft.Json.Serialization;
 using System.Net.Http;
-using Android.Media;
-using CyroRex.Controls;
-using BackgroundLocation.Forms.Android.Builder;
 
 using Android.OS;
-using Android.Webkit;
 using Matcha.BackgroundService;
 using Matcha.BackgroundService.Droid;
-using Java.Util;
-using CyroRex.Services.Builder;
 
 namespace CyroRex.ViewModels
 {

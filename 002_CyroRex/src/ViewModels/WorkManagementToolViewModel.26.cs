@@ -10,17 +10,12 @@ using Esri.ArcGISRuntime.Tasks.Offline;
 using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using CyroRex.Components;
-using CyroRex.Components.EFDialogs;
-using CyroRex.Components.EFDialogViews;
 using CyroRex.Events;
 using CyroRex.Extensions;
 using CyroRex.Interfaces;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Services;
 using CyroRex.Utils;
-using CyroRex.ViewModels.WorkManagement.Parcels;
-using BrameNexCrypto;
 using NLog;
 using System;
 using System.Collections.Concurrent;
@@ -44,7 +39,7 @@ namespace CyroRex.ViewModels
             // This returns true when any task type with the given id has at least one feature
             // class reference. It returns false when no task types match.
             bool result = false;
-            foreach (WorkOrderTaskType workOrderTaskType in m_WorkOrderTaskTypes.Where(wott => wott.ID == workOrderTypeGlobalId))
+            foreach (WorkOrderTaskType workOrderTaskType in m_WorkOrderTaskTypes.Where(wott => wott.WorkOrderTypeGlobalId == workOrderTypeGlobalId))
             {
                 if (workOrderTaskType != null)
                 {
@@ -162,7 +157,7 @@ namespace CyroRex.ViewModels
                         await LoadWorkGeodatabase();
                         await SetWorkFeatureLayerVisibility();
                         await GeodatabaseChanges();
-                        await LoadModifiedWorkOrders(m_WorkOrdersGdbPathAndName);
+                        await LoadModifiedWorkOrders();
                         IsBusy = false;
                     }
                     else if (ApplicationManager.ConnectedToInternet)
@@ -185,7 +180,7 @@ namespace CyroRex.ViewModels
                             await LoadWorkGeodatabase();
                             await SetWorkFeatureLayerVisibility();
                             await GeodatabaseChanges();
-                            await LoadModifiedWorkOrders(m_WorkOrdersGdbPathAndName);
+                            await LoadModifiedWorkOrders();
                         }
                         IsBusy = false;
                     }
@@ -361,7 +356,7 @@ namespace CyroRex.ViewModels
             if (velocity > speedLimit)
             {
                 nlogLogger.Info($"The device is travelling at {velocity} {speedUnits}.  Work Feature not completed.");
-                await TextToSpeech.SpeakAsync("The current speed exceeds the maximum speed allowed for completing work features");
+                await Xamarin.Essentials.TextToSpeech.SpeakAsync("The current speed exceeds the maximum speed allowed for completing work features");
                 return false;
             }
 

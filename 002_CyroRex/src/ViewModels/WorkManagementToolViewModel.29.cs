@@ -351,7 +351,7 @@ namespace CyroRex.ViewModels
                 // The status is parsed as a signed byte, so codes outside -128..127 throw here.
                 Int16 statusVal = Convert.ToSByte(newWorkFeature.Attributes[WorkOrderPoint_Status].ToString());
 
-                WorkOrderFeatureClassRef fcr = this.m_WorkOrderFeatureClassRefs.FirstOrDefault(w => w.WorkOrderTaskTypeGlobalID == wott.GlobalId);
+                WorkOrderFeatureClassRef fcr = this.m_WorkOrderFeatureClassRefs.FirstOrDefault(w => w.WorkOrderTaskTypeGlobalId == wott.GlobalId);
                 WorkFeature workFeature = new WorkFeature();
                 workFeature.WorkOrderTypeGlobalID = this.SelectedWorkOrder.WorkOrderTypeGlobalID;
                 workFeature.LayerName = layerName;
@@ -491,7 +491,7 @@ namespace CyroRex.ViewModels
                         if (result.PageClosed == true)
                         {
                             this.ProcessWorkflowResults(new List<Feature> { this.SelectedWorkFeature.GeodatabaseFeature }, result);
-                            await this.SetWorkFeatureVisibility();
+                            await this.UpdateMapWithCurrentWorkOrdersAsync();
                             await this.GeodatabaseChanges();
                         }
 

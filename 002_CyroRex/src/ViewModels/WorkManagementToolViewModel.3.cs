@@ -5,10 +5,7 @@ using CyroRex.Components;
 using CyroRex.Security.Managers;
 using CyroRex.Commanding;
 using CyroRex.Models;
-using CyroRex.Models.FormMetadata;
-using CyroRex.Models.ObjectCollections;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Repositories;
 using CyroRex.Security;
 using CyroRex.Utils;
 using CyroRex.Extensions;
@@ -184,7 +181,7 @@ namespace CyroRex.ViewModels
                 FeatureLayer workOrderPolygonLayer = ApplicationManager.MainMapView.Map.OperationalLayers[sPointMapLayerName] as FeatureLayer;
                 workOrderPolygonLayer?.ClearSelection();
 
-                bool bDownloaded = IsNecessaryDataDownloaded(workOrder);
+                IsNecessaryDataDownloaded(workOrder);
             }
             else
             {
@@ -432,7 +429,7 @@ namespace CyroRex.ViewModels
                             // formatting, so the comparison with LAST_UPDATED_TIME is made in the
                             // server's clock. Only work orders updated since that sync are added
                             // to the count.
-                            var tmswhereClause = WorkOrder_GlobalID + " in (" + tmpinClause + ") AND LAST_UPDATED_TIME > TIMESTAMP '" + lastSyncDateTime.FromLocalToServer().ToString("yyy-MM-dd HH:mm:ss") + "'";
+                            var tmswhereClause = WorkOrder_GlobalID + " in (" + tmpinClause + ") AND LAST_UPDATED_TIME > TIMESTAMP '" + DateTimeExtension.FromLocalToServer(lastSyncDateTime).ToString("yyy-MM-dd HH:mm:ss") + "'";
 
                             QueryParameters workOrderQueryParams = new QueryParameters();
                             workOrderQueryParams.WhereClause = tmswhereClause;

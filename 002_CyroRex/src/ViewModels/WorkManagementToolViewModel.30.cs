@@ -3,22 +3,15 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CyroRex.Components;
-using CyroRex.Components.CustomControls;
 using static CyroRex.Components.ConfigManager;
 using Xamarin.Forms;
 using AsyncAwaitBestPractices.MVVM;
-using EFCloud.Helpers;
 using CyroRex.Models;
-using CyroRex.Models.DAO;
 using CyroRex.Models.WorkManagement;
 using Esri.ArcGISRuntime.Data;
 using Plugin.Media.Abstractions;
-using EFCloud.Pages;
 using Plugin.Permissions.Abstractions;
 using Syncfusion.SfDataGrid.XForms;
-using EFCloud.Controls;
-using static CyroRex.Components.CustomControls.WorkAttachmentUserControl;
-using CyroRex.Models.Settings;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Security;
 using Esri.ArcGISRuntime.Xamarin.Forms;
@@ -29,8 +22,7 @@ namespace CyroRex.ViewModels
     public partial class WorkManagementToolViewModel : OfflineToolViewModel
     {
         // Selector between adding work order and adding related features
-        public enum EditingType { AddAdhocWorkOrder, AddAdhocWorkOrderFeatures, AddWorkFeature, EditWorkFeature, MoveWorkFeature, AddChildWorkOrders }
-        private enum MultiselectType { Complete, Incomplete, Edit }
+        public enum EditingType { AddAdhocWorkOrder, AddAdhocWorkOrderFeatures, AddWorkFeature, EditWorkFeature, MoveWorkFeature, AddChildWorkOrders, AddAdditionalWorkAsset, SplitWorkFeature }
 
         /// <summary>
         /// Builds one filter expression, applies it to the point, line and polygon work-feature
@@ -111,8 +103,8 @@ namespace CyroRex.ViewModels
                 string workOrdersGdbName = Path.GetFileNameWithoutExtension(m_WorkOrdersGdbPathAndName);
 
                 string layerName =
-                     $"{WorkManagementToolSettings.WorkFeatureMapLayerPrefix.Replace(" ", string.Empty)}" +
-                     $"{workOrdersGdbName.Replace(WorkManagementToolSettings.GdbPrefix, string.Empty)}" +
+                     $"{ConfigManager.WorkManagementToolSettings.WorkFeatureMapLayerPrefix.Replace(" ", string.Empty)}" +
+                     $"{workOrdersGdbName.Replace(ConfigManager.WorkManagementToolSettings.GdbPrefix, string.Empty)}" +
                      $"{"WorkOrderPoint".Replace(" ", string.Empty)}";
                 // A missing layer gives null, which is how loading is detected. A present layer is
                 // cast to FeatureLayer with no check.
@@ -126,8 +118,8 @@ namespace CyroRex.ViewModels
                 }
 
                 layerName =
-                     $"{WorkManagementToolSettings.WorkFeatureMapLayerPrefix.Replace(" ", string.Empty)}" +
-                     $"{workOrdersGdbName.Replace(WorkManagementToolSettings.GdbPrefix, string.Empty)}" +
+                     $"{ConfigManager.WorkManagementToolSettings.WorkFeatureMapLayerPrefix.Replace(" ", string.Empty)}" +
+                     $"{workOrdersGdbName.Replace(ConfigManager.WorkManagementToolSettings.GdbPrefix, string.Empty)}" +
                      $"{"WorkOrderLine".Replace(" ", string.Empty)}";
                 layer2 = ApplicationManager.MainMapView.Map.OperationalLayers[layerName];
                 if (layer2 != null)
@@ -137,8 +129,8 @@ namespace CyroRex.ViewModels
                 }
 
                 layerName =
-                     $"{WorkManagementToolSettings.WorkFeatureMapLayerPrefix.Replace(" ", string.Empty)}" +
-                     $"{workOrdersGdbName.Replace(WorkManagementToolSettings.GdbPrefix, string.Empty)}" +
+                     $"{ConfigManager.WorkManagementToolSettings.WorkFeatureMapLayerPrefix.Replace(" ", string.Empty)}" +
+                     $"{workOrdersGdbName.Replace(ConfigManager.WorkManagementToolSettings.GdbPrefix, string.Empty)}" +
                      $"{"WorkOrderPolygon".Replace(" ", string.Empty)}";
                 layer3 = ApplicationManager.MainMapView.Map.OperationalLayers[layerName];
                 if (layer3 != null)

@@ -9,14 +9,10 @@ using Esri.ArcGISRuntime.Tasks.Offline;
 using CyroRex.Components;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Models;
-using CyroRex.Models.WorkManagement.Tracking;
-using CyroRex.Models.WorkManagement.Configuration;
 using Esri.ArcGISRuntime.UI.Controls;
-using CyroRex.Layouts;
 using Esri.ArcGISRuntime.Geometry;
 using CyroRex.Extensions;
 using System.IO;
-using CyroRex.Enums;
 using CyroRex.Events;
 using CyroRex.Views.WorkManagement;
 using Xamarin.Forms;
@@ -183,7 +179,7 @@ namespace CyroRex.ViewModels
                     // Only rows changed since the last sync count. The last sync time is converted
                     // from local to server time and formatted as a SQL TIMESTAMP literal, because
                     // the service stores server time.
-                    string whereClause = $@"(GLOBALID IN ({globalidWhereString}) or (ASSIGNMENT_LIST like '%""AllWorkers""%' or LOWER(ASSIGNMENT_LIST) like '%""{escapedUserName}""%')) AND LAST_UPDATED_TIME > TIMESTAMP '{lastSyncDate.FromLocalToServer().ToString("yyyy-MM-dd HH:mm:ss")}'";
+                    string whereClause = $@"(GLOBALID IN ({globalidWhereString}) or (ASSIGNMENT_LIST like '%""AllWorkers""%' or LOWER(ASSIGNMENT_LIST) like '%""{escapedUserName}""%')) AND LAST_UPDATED_TIME > TIMESTAMP '{DateTimeExtension.FromLocalToServer(lastSyncDate).ToString("yyyy-MM-dd HH:mm:ss")}'";
                     nlogLogger.Trace(whereClause);
 
                     QueryParameters workOrderQueryParameters = new QueryParameters();
@@ -612,7 +608,7 @@ namespace CyroRex.ViewModels
         {
             this.WorkOrdersVisible = true;
             this.WorkPointsVisible = false;
-            SetWorkFeatureVisibility();
+            UpdateMapWithCurrentWorkOrdersAsync();
             WorkOrderOpen = false;
             // Leaving an order also stops breadcrumb recording, which is tied to the open order.
             nlogLogger.Trace(this.SelectedWorkOrder.SourceWorkId + " exited.");

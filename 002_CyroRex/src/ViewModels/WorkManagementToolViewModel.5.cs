@@ -341,7 +341,7 @@ namespace CyroRex.ViewModels
                     // The patrol is set first, then feature visibility is refreshed, then the map
                     // zooms, because the zoom relies on the patrol being set.
                     await SetHelicopterPatrol(selectPatrolWindow.SelectedObject.ObjectHeader);
-                    await SetWorkFeatureVisibility();
+                    await UpdateMapWithCurrentWorkOrdersAsync();
 
                     ZoomToHelicopterPatrol();
                 }

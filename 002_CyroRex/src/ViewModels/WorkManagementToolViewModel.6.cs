@@ -280,7 +280,7 @@ namespace CyroRex.ViewModels
                 FilteredWorkOrders.Clear();
 
                 SetFilteredWorkOrders();
-                await SetWorkFeatureVisibility();
+                await UpdateMapWithCurrentWorkOrdersAsync();
             }
             catch (Exception ex)
             {

@@ -10,31 +10,20 @@ using Esri.ArcGISRuntime.Data;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using Esri.ArcGISRuntime.Geometry;
-using EFCloud.Framework;
 using Newtonsoft.Json;
 using Syncfusion.TreeView.Engine;
 using CyroRex.Models.WorkManagement;
-using PropertyChanged;
 using CyroRex.Utils;
 using CyroRex.Models;
 using CyroRex.Views.WorkManagement;
-using EFCloud.Values;
-using EFCloud.Framework.Extensions;
 using Syncfusion.Data;
-using static CyroRex.Utils.Messenger;
 using System.Windows.Input;
 using CyroRex.Events;
 using CyroRex.Components;
-using EFCloud.Data.Model;
-using EFCloud.Enums;
 using Syncfusion.SfDataGrid.XForms;
-using CyroRex.Components.Extensions;
-using EFCloud.Services;
 using CyroRex.Views.WorkManagement.WorkFlow;
 using Esri.ArcGISRuntime.Tasks.NetworkAnalysis;
 using Esri.ArcGISRuntime.Xamarin.Forms;
-using static CyroRex.Values.Constants;
-using EFCloud.Services.WorkManagement;
 
 namespace CyroRex.ViewModels
 {
@@ -283,7 +272,7 @@ namespace CyroRex.ViewModels
             {
                 //trying to edit Completed Read Only
                 if (!await EFMessenger.yesNoMsg($"Editing a completed {(workFeatures.FirstOrDefault().Attributes[WorkOrderPoint_Symbol_Field] == null ? string.Empty : workFeatures.FirstOrDefault().Attributes[WorkOrderPoint_Symbol_Field].ToString().Split(SymbolFieldSeparator)[0])} is not allowed.{Environment.NewLine}{Environment.NewLine}Review Read Only Form?",
-                    title: "Edit Work Feature")) return false;
+                    theTitle: "Edit Work Feature")) return false;
             }
             else if (workFeatures.Count() == 1)
             {
@@ -292,13 +281,13 @@ namespace CyroRex.ViewModels
                 {
                     // this complete work point was done by me
                     if (!await EFMessenger.yesNoMsg($"You are attempting to edit a {(workFeatures.FirstOrDefault().Attributes[WorkOrderPoint_Symbol_Field] == null? string.Empty: workFeatures.FirstOrDefault().Attributes[WorkOrderPoint_Symbol_Field].ToString().Split(SymbolFieldSeparator)[0])} that you have already completed.{Environment.NewLine}{Environment.NewLine}Do you want to continue?",
-                        title: "Edit Work Feature")) return false;
+                        theTitle: "Edit Work Feature")) return false;
                 }
                 else if (countCompleteByOthers == 1)
                 {
                     // this complete work point was done by someone else
                     if (!await EFMessenger.yesNoMsg($"You are attempting to edit a {(workFeatures.FirstOrDefault().Attributes[WorkOrderPoint_Symbol_Field] == null ? string.Empty : workFeatures.FirstOrDefault().Attributes[WorkOrderPoint_Symbol_Field].ToString().Split(SymbolFieldSeparator)[0])} that another user already completed.{Environment.NewLine}{Environment.NewLine}Do you want to continue?",
-                        title: "Edit Work Feature")) return false;
+                        theTitle: "Edit Work Feature")) return false;
                 }
             }
             else if (countCompleteByMe > 0 &&  countCompleteByOthers > countCompleteByMe) //this is the case where we are editing a number of features and some of them have already been complete b this user - the conflict dialog will handle the case where the feature has been completed by another user.
@@ -310,7 +299,7 @@ namespace CyroRex.ViewModels
                     completedByMe += item.Key;               
                 }
                 if (!await EFMessenger.yesNoMsg($"You are attempting to edit the following that another user already completed:{completedByMe}{Environment.NewLine}Do you want to continue?",
-                        title: "Edit Work Features")) return false;
+                        theTitle: "Edit Work Features")) return false;
             }
             else if (countCompleteByMe > 0)
             {
@@ -322,7 +311,7 @@ namespace CyroRex.ViewModels
                     completedByMe += item.Key;
                 }
                 if (!await EFMessenger.yesNoMsg($"You are attempting to edit the following that you have already completed:{completedByMe}{Environment.NewLine}Do you want to continue?",
-                        title: "Edit Work Features")) return false;
+                        theTitle: "Edit Work Features")) return false;
             }
             else if (countPartiallyWorked>0)
             {
@@ -333,7 +322,7 @@ namespace CyroRex.ViewModels
                     partiallyWorked += item.Key;
                 }
                 if (!await EFMessenger.yesNoMsg($"You are attempting to edit the following that have been partially worked:{partiallyWorked}{Environment.NewLine}Do you want to continue?",
-                        title: "Edit Work Features")) return false;
+                        theTitle: "Edit Work Features")) return false;
             }
             return true;
         }
@@ -395,7 +384,7 @@ namespace CyroRex.ViewModels
                     if (results != null && results.PageClosed)
                     {
                         ProcessWorkflowResults(new List<Feature> { SelectedWorkFeature.GeodatabaseFeature }, results);
-                        await SetWorkFeatureVisibility();
+                        await UpdateMapWithCurrentWorkOrdersAsync();
 
                         await GeodatabaseChanges();
                     }

@@ -4,8 +4,6 @@ using System.Windows.Input;
 using CyroRex.Components;
 using CyroRex.Interfaces;
 using CyroRex.Events;
-using CyroRex.Views.Tools;
-using CyroRex.Data.Wrappers;
 using Esri.ArcGISRuntime.Data;
 using CyroRex.Models.WorkManagement;
 using Xamarin.Forms;
@@ -215,7 +213,7 @@ namespace CyroRex.ViewModels
             if (workFeatures.Any(wf => wf.GeodatabaseFeature.Geometry?.GeometryType == GeometryType.Polyline))
             {
                 var polylineFeatures = workFeatures.Where(wf => wf.GeodatabaseFeature.Geometry?.GeometryType == GeometryType.Polyline);
-                if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Length > 0)
+                if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Count > 0)
                 {
                     // When an exclusion list is configured, lines with a null or empty class name
                     // are dropped as well. Matching ignores case.
@@ -285,7 +283,7 @@ namespace CyroRex.ViewModels
             else if (workFeatures.Any(wf => wf.GeodatabaseFeature.Geometry?.GeometryType == GeometryType.Point))
             {
                 var pointsOnlyList = workFeatures.Where(wf => wf.GeodatabaseFeature.Geometry?.GeometryType == GeometryType.Point);
-                if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Length > 0)
+                if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Count > 0)
                 {
                     pointsOnlyList = pointsOnlyList.Where(
                         wp => !ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Contains(wp.FeatureClassName != null ? wp.FeatureClassName.ToLower() : string.Empty, StringComparer.OrdinalIgnoreCase));
@@ -322,7 +320,7 @@ namespace CyroRex.ViewModels
             {
                 var features = workFeatures.Where(wp => wp.GeodatabaseFeature.Geometry.GeometryType == GeometryType.Polygon);
 
-                if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Length > 0)
+                if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Count > 0)
                 {
                     features = features.Where(
                         wp => !ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Contains(wp.FeatureClassName != null ? wp.FeatureClassName.ToLower() : string.Empty, StringComparer.OrdinalIgnoreCase));

@@ -19,11 +19,9 @@ using CyroRex.Views;
 using CyroRex.Views.WorkManagement.WorkFlow;
 using CyroRex.Components;
 using static CyroRex.Components.ConfigManager;
-using CyroRex.Components.FENLEMEX_SAER;
 using CyroRex.Extensions;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Models.WorkManagement.Requests;
 using CommonServiceLocator;
 using static CyroRex.Components.EFEnums;
 
@@ -287,10 +285,8 @@ namespace CyroRex.ViewModels
                                 {
                                     bool result = await Task.Run(() =>
                                     {
-                                        // The attachment lookup is keyed by the selected work
-                                        // order's GlobalId, even when the feature belongs to
-                                        // another work order.
-                                        return AttachmentManager.GetModule().HasAttachment(SelectedWorkOrder.GlobalId, feature.Attributes[WorkOrderPoint_GlobalID].ToString(), AttachmentType.WorkFeature);
+                                        // The photo check reads the feature's attachment count.
+                                        return DoesWorkFeatureHavePhotos(feature);
                                     });
 
                                     if (!result)
@@ -366,7 +362,7 @@ namespace CyroRex.ViewModels
                             }
 
                             // Only completing adds a note about features that
-                            // WorkFeatureRequiresPhoto flags. The note says they have comments but
+                            // DoesWorkFeatureRequireAPhoto flags. The note says they have comments but
                             // no results; it does not block the action.
                             if (autoComplete)
                             {
@@ -375,7 +371,7 @@ namespace CyroRex.ViewModels
 
                                 foreach (Feature feature in features)
                                 {
-                                    if (await Task.Run(() => WorkFeatureRequiresPhoto(feature)))
+                                    if (await Task.Run(() => DoesWorkFeatureRequireAPhoto(feature)))
                                     {
                                         ++workFeaturesSkipped;
                                         if (workFeaturesSkipped == 1)
@@ -456,7 +452,7 @@ namespace CyroRex.ViewModels
                                 // searching the list.
                                 if (!workOrder.WorkFeaturesLoaded)
                                 {
-                                    await Task.Run(() => workOrder.LoadWorkFeatures());
+                                    await Task.Run(() => LoadWorkFeaturesForWorkOrder(workOrder, false));
                                 }
                                 WorkFeature wf = workOrder.WorkFeatures.FirstOrDefault(c => c.GlobalId.ToString().ToUpper().Replace("{", string.Empty).Replace("}", string.Empty) == feature.Attributes[WorkOrderPoint_GlobalID].ToString().ToUpper().Replace("{", string.Empty).Replace("}", string.Empty));
                                 // If the work order's list does not yet hold this feature, a
@@ -464,7 +460,7 @@ namespace CyroRex.ViewModels
                                 // in-memory list the same way for every feature.
                                 if (wf == null)
                                 {
-                                    bool workFeatureRequiresPhoto = await Task.Run(() => WorkFeatureRequiresPhoto(feature));
+                                    bool workFeatureRequiresPhoto = await Task.Run(() => DoesWorkFeatureRequireAPhoto(feature));
                                     string layerName = string.Empty;
                                     // The feature class field name differs per geometry table. If
                                     // the name does not map to a layer, the raw name is used.
@@ -644,7 +640,7 @@ namespace CyroRex.ViewModels
                             // In-memory counts and filters are refreshed before
                             // GeodatabaseChanges, so the UI shows the new totals.
                             SetCountText(this.SelectedWorkOrder);
-                            SetFilteredWorkFeatures();
+                            SetFilteredWorkFeatures(true);
                             SetCompleteWorkOrderEnabled(this.SelectedWorkOrder);
 
                             await GeodatabaseChanges();
@@ -777,7 +773,7 @@ namespace CyroRex.ViewModels
                                     polygonFeatureLayer.SelectFeatures(processFeatures);
                                 }
                                 WorkOrderTaskType selWott = this.m_WorkOrderTaskTypes.FirstOrDefault(t => t.GlobalId == selWottGlobalId);
-                                string wotName = this.m_WorkOrderFeatureClassRefs.FirstOrDefault(c => c.FeatureClassName == selWott.FeatureClassName)?.FeatureClassAliasName;
+                                string wotName = this.m_WorkOrderFeatureClassRefs.FirstOrDefault(c => c.WorkOrderTaskTypeGlobalId == selWott.GlobalId)?.FeatureClassAliasName;
                                 if (wotName == null)
                                     wotName = string.Empty;
                                 bool okToCheckForAssets = false;
@@ -829,7 +825,7 @@ namespace CyroRex.ViewModels
                                         var x = new List<Feature>() { this.SelectedWorkFeature.GeodatabaseFeature };
                                         ProcessWorkflowResults(x, pageResults);
 
-                                        await SetWorkFeatureVisibility();
+                                        await UpdateMapWithCurrentWorkOrdersAsync();
                                         await GeodatabaseChanges();
                                     }
                                     wfForm.Dispose();

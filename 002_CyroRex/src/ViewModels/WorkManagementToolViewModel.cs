@@ -11,13 +11,10 @@ using Esri.ArcGISRuntime;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using CyroRex.Components;
-using CyroRex.Components.SimpleMapObjects;
-using EpochField.Droid.Work_Management;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Views;
 using Esri.ArcGISRuntime.Portal;
-using CyroRex.Models.FieldManagement;
 using static CyroRex.Components.EFEnums;
 
 namespace CyroRex.ViewModels
@@ -688,6 +685,17 @@ namespace CyroRex.ViewModels
                     _HPWorkOrder = value;
                     OnPropertyChanged("HPWorkOrder");
                 }
+            }
+        }
+
+        /// <summary>
+        /// The work order types from which an ad hoc work order can be created.
+        /// </summary>
+        public List<WorkOrderType> AdhocWorkOrderTypes
+        {
+            get
+            {
+                return m_WorkOrderTypes.Where(w => w.CanCreateAdHocWorkOrder).ToList();
             }
         }
 

@@ -12,7 +12,6 @@ using Xamarin.Forms;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Models;
 using CyroRex.Behaviors;
-using CyroRex.Api;
 using System.Threading.Tasks;
 using CyroRex.Views;
 using CyroRex.Extensions;
@@ -21,7 +20,6 @@ using System.Numerics;
 using CyroRex.Events;
 using CyroRex.Interfaces;
 using Xamarin.Essentials;
-using CyroRex.Api.WorkOrders;
 using CyroRex.Commanding;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
@@ -1484,7 +1482,7 @@ namespace CyroRex.ViewModels
         /// </summary>
         private async void AddComment(object parameter)
         {
-            GetInfoFromUser win = new GetInfoFromUser(string.Empty, "Work Order Comment", "Add Work Order Comment", "AddNotes_ToolHeader.png", runPageModal: true, sideFormAlignment: LayoutOptions.Start, heightRequest: COMMENT_SCREEN_HEIGHT, widthRequest: COMMENT_SCREEN_WIDTH);
+            GetInfoFromUser win = new GetInfoFromUser(string.Empty, "Work Order Comment", "Add Work Order Comment", "AddNotes_ToolHeader.png", showCancelButton: true, verticleLayoutOptions: LayoutOptions.Start, screenHeightPercentage: COMMENT_SCREEN_HEIGHT, screenWidthPercentage: COMMENT_SCREEN_WIDTH);
             await Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(win, true);
             string results = await win.PageClosedTask;
 
@@ -1504,7 +1502,7 @@ namespace CyroRex.ViewModels
         {
             WorkOrderJsonFieldCommentValue workOrderJsonFieldCommentValue = parameter as WorkOrderJsonFieldCommentValue;
 
-            GetInfoFromUser win = new GetInfoFromUser(workOrderJsonFieldCommentValue.Comments, "Work Order Comment", "Edit Work Order Comment", string.Empty, runPageModal: true, sideFormAlignment: LayoutOptions.Start, heightRequest: COMMENT_SCREEN_HEIGHT, widthRequest: COMMENT_SCREEN_WIDTH);            
+            GetInfoFromUser win = new GetInfoFromUser(workOrderJsonFieldCommentValue.Comments, "Work Order Comment", "Edit Work Order Comment", string.Empty, showCancelButton: true, verticleLayoutOptions: LayoutOptions.Start, screenHeightPercentage: COMMENT_SCREEN_HEIGHT, screenWidthPercentage: COMMENT_SCREEN_WIDTH);            
             await Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(win, true);
             string results = await win.PageClosedTask;
 

@@ -32,6 +32,7 @@ namespace CyroRex.Models.WorkManagement
         public string CircuitId { get; set; }
         public Guid WorkOrderTypeGlobalID { get; set; }
         public Guid WorkOrderTaskTypeGlobalID { get; set; }
+        public Guid ParentWorkFeatureGlobalID { get; set; }
         public string SymbolField { get; set; }
         public string SortValue { get; set;}
         public string FeatureClassName { get; set; }

@@ -1,9 +1,7 @@
 using CyroRex.Commanding;
 using CyroRex.Components;
 using CyroRex.Events;
-using CyroRex.Models.Map;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Services;
 using CyroRex.Extensions;
 using System;
 using System.Collections.Generic;

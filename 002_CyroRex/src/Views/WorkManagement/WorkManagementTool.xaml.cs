@@ -1,6 +1,5 @@
 using CyroRex.Components;
 using CyroRex.Events;
-using CyroRex.Utilities;
 using CyroRex.ViewModels;
 using System;
 using Xamarin.Forms;

@@ -5,15 +5,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using CyroRex.Models.Base;
-using CyroRex.Models.Data;
-using CyroRex.Models.GeoData;
 using CyroRex.Models.WorkManagement;
-using CyroRex.View_Models;
-using CyroRex.Web;
 using CyroRex.Extensions;
-using CyroRex.Services;
-using CyroRex.DataStore.Database;
-using CyroRex.Models.Settings;
 
 namespace CyroRex.Views.WorkManagement
 {

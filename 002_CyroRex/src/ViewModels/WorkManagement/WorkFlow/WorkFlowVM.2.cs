@@ -10,14 +10,10 @@ using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using CyroRex.Models;
 using System.IO;
-using CyroRex.Enumerations.WorkManagement;
 using CyroRex.Extensions;
-using CyroRex.Statics;
 
 using Plugin.Media;
-using CyroRex.Components.ConnectivityManager;
 using CyroRex.Interfaces;
-using CyroRex.Controls.Toolbox.WorkRequest;
 
 namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 {
@@ -156,7 +152,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 
 				if (WorkFlowParams.WorkFeatures == null)
 				{
-					m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Status] = Convert.ToInt16(WorkActivityStatusEnum.Completed);
+					m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Status] = Convert.ToInt16(WorkPointCompleteCodedValue);
 					m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Completion_Date] = DateTime.Now.ToServerDateTime();
 					m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Employee_Name] = ApplicationManager.SessionManager.UserName;
 					m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Symbol_Field] = CalculateSymbol();
@@ -172,15 +168,15 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 					WorkFeature workFeature = await GetWorkFeature(m_WorkFeature);
 					// The in-memory status is set before the all-completed check below, so this
 					// feature already counts as done there.
-					workFeature.Status = Convert.ToInt32(WorkActivityStatusEnum.Completed);
+					workFeature.Status = Convert.ToInt16(WorkPointCompleteCodedValue);
 
 					await m_GDBStallion.UpdateFeature(workFeatureTable, m_WorkFeature);
 					// The queue record carries the work order's global ID and the feature's global
 					// ID. In this branch any geometry that is not a line is sent as a point
 					// message.
 					await EFUtils.CreateOutboundRecord(m_OutboundQueueGeodatabaseFeatureTable, (Guid)WorkFlowParams.WorkOrder.GlobalId,
-						m_WorkFeature.FeatureTable.GeometryType == GeometryType.Polyline ? QueueMessageEnum.WorkLineComplete.ToString() 
-						: QueueMessageEnum.WorkPointComplete.ToString(),
+						m_WorkFeature.FeatureTable.GeometryType == GeometryType.Polyline ? EFUtils.ChangeTypeWorkLineComplete 
+						: EFUtils.ChangeTypeWorkPointComplete,
 						m_WorkFeature.FeatureTable.GeometryType == GeometryType.Polyline ? (Guid)(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderLine_GlobalID]) : (Guid)(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_GlobalID]));
 
 					//set startdate and enddate
@@ -203,7 +199,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 						}
 
 						//check that all work features are completed
-						bool bAllWorkFeaturesCompleted = WorkFlowParams.WorkOrder.WorkFeatures.All(y => y.Status == Convert.ToInt32(WorkActivityStatusEnum.Completed));
+						bool bAllWorkFeaturesCompleted = WorkFlowParams.WorkOrder.WorkFeatures.All(y => y.Status == Convert.ToInt32(WorkPointCompleteCodedValue));
 						// The finish date is set only when every work feature of the order is
 						// completed and the order type asks for it.
 						if (WorkFlowParams.WorkOrderType.AutoSaveEndDate & bAllWorkFeaturesCompleted)
@@ -227,22 +223,22 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 					// date is set once the last feature in the list is completed.
 					foreach (Feature workFeature in WorkFlowParams.WorkFeatures)
 					{
-						workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Status] = Convert.ToInt16(WorkActivityStatusEnum.Completed);
+						workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Status] = Convert.ToInt16(WorkPointCompleteCodedValue);
 						workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Completion_Date] = DateTime.Now.ToServerDateTime();
 						workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Employee_Name] = ApplicationManager.SessionManager.UserName;
 						workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Symbol_Field] = CalculateSymbol();
 
 						//set the workfeature object to completed
 						WorkFeature selWorkFeature = await GetWorkFeature(workFeature);
-						selWorkFeature.Status = Convert.ToInt32(WorkActivityStatusEnum.Completed);
+						selWorkFeature.Status = Convert.ToInt16(WorkPointCompleteCodedValue);
 
 						await m_GDBStallion.UpdateFeature(workFeatureTable, workFeature);
 						// In this branch polygons get their own complete message and global ID
 						// field.
 						await EFUtils.CreateOutboundRecord(m_OutboundQueueGeodatabaseFeatureTable, (Guid)WorkFlowParams.WorkOrder.GlobalId,
-							workFeature.FeatureTable.GeometryType == GeometryType.Polyline ? QueueMessageEnum.WorkLineComplete.ToString()
-							: workFeature.FeatureTable.GeometryType == GeometryType.Point ? QueueMessageEnum.WorkPointComplete.ToString()
-							: QueueMessageEnum.WorkPolygonComplete.ToString(),
+							workFeature.FeatureTable.GeometryType == GeometryType.Polyline ? EFUtils.ChangeTypeWorkLineComplete
+							: workFeature.FeatureTable.GeometryType == GeometryType.Point ? EFUtils.ChangeTypeWorkPointComplete
+							: EFUtils.ChangeTypeWorkPolygonComplete,
 							workFeature.FeatureTable.GeometryType == GeometryType.Polyline ? (Guid)(workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderLine_GlobalID])
 							: workFeature.FeatureTable.GeometryType == GeometryType.Point ? (Guid)(workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_GlobalID])
 							: (Guid)(workFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_GlobalID]));
@@ -265,7 +261,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 							}
 
 							//check that all work features are completed
-							bool bAllWorkFeaturesCompleted = WorkFlowParams.WorkOrder.WorkFeatures.All(y => y.Status == Convert.ToInt32(WorkActivityStatusEnum.Completed));
+							bool bAllWorkFeaturesCompleted = WorkFlowParams.WorkOrder.WorkFeatures.All(y => y.Status == Convert.ToInt32(WorkPointCompleteCodedValue));
 							if (WorkFlowParams.WorkOrderType.AutoSaveEndDate & bAllWorkFeaturesCompleted)
 							{
 								WorkFlowParams.WorkOrder.FinishDate = DateTime.Now;
@@ -363,9 +359,9 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 				// The delete record is queued after the local delete and uses global IDs read from
 				// the feature still held in memory.
 				await EFUtils.CreateOutboundRecord(m_OutboundQueueGeodatabaseFeatureTable, (Guid)WorkFlowParams.WorkOrder.GlobalId,
-					m_WorkFeature.Geometry.GeometryType == GeometryType.Polyline ? QueueMessageEnum.WorkLineDelete.ToString()
-					: m_WorkFeature.Geometry.GeometryType == GeometryType.Point ? QueueMessageEnum.WorkPointDelete.ToString()
-					: QueueMessageEnum.WorkPolygonDelete.ToString(),
+					m_WorkFeature.Geometry.GeometryType == GeometryType.Polyline ? EFUtils.ChangeTypeWorkLineDelete
+					: m_WorkFeature.Geometry.GeometryType == GeometryType.Point ? EFUtils.ChangeTypeWorkPointDelete
+					: EFUtils.ChangeTypeWorkPolygonDelete,
 					m_WorkFeature.Geometry.GeometryType == GeometryType.Polyline ? (Guid)(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderLine_GlobalID])
 					: m_WorkFeature.Geometry.GeometryType == GeometryType.Point ? (Guid)(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_GlobalID])
 					: (Guid)(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_GlobalID]));

@@ -4,7 +4,6 @@ using AsyncAwaitBestPractices;
 using CyroRex.Commanding;
 using CyroRex.Components;
 using CyroRex.Interfaces;
-using CyroRex.Lib;
 using CyroRex.Models.WorkManagement;
 using CyroRex.Views;
 using Esri.ArcGISRuntime.Data;
@@ -26,11 +25,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using CyroRex.Utils;
-using WorkOrderActivityCode = CyroRex.Models.WorkManagement.WorkOrderActivityCode;
 using WorkOrderValueResult = CyroRex.Models.WorkManagement.WorkOrderValueResult;
 using CyroRex;
 using CyroRex.Models;
-using CyroRex.Models.AttachmentResult;
 using static CyroRex.Models.EFHierarchicalResultItem;
 using Xamarin.Forms;
 
@@ -171,6 +168,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
         public RelayCommand ToggleSortCommand { get; private set; }
 
         public RelayCommand FlowItemTappedCommand { get; private set; }
+
+        public RelayCommand SaveCommentCommand { get; private set; }
         #endregion Public Commands
 
         #region Private Commands
@@ -305,6 +304,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
             ClearCategoryValueCommand = new RelayCommand((item) => ClearCategoryValue(item)) { IsEnabled = true };
 
             ToggleSortCommand = new RelayCommand((item) => ToggleSort(item)) { IsEnabled = true };
+
+            SaveCommentCommand = new RelayCommand((item) => SaveComment(item)) { IsEnabled = true };
         }
 
         public async Task ShowChildren(object parameter)

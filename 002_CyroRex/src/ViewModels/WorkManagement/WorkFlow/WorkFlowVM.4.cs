@@ -13,12 +13,9 @@ using CyroRex.Interfaces;
 using CyroRex.Views;
 using Syncfusion.Data.Extensions;
 using Plugin.CurrentActivity;
-using CyroRex.Models.EFWorkOrders;
 using CyroRex.Models;
-using CyroRex.ViewModels.WorkManagement.EditWorkAsset;
 using CyroRex.Views.WorkManagement;
 using CyroRex.Views.WorkManagement.WorkFlow;
-using CyroRex.Models.POCO.WorkManagement;
 
 namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 {
@@ -412,7 +409,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                 // abc -> "{ABC}". A different casing or missing braces would return no rows.
                 string query = ApplicationManager.WorkManagementTool.RelationshipToComment_FclassRelationshipGlobalId + " = '{" + relationship.GlobalId.ToUpper() + "}'";
 
-                ObservableCollection<Feature> features = await ls.QueryFeatureTable(dbtable, query);
+                FeatureQueryResult features = await ls.QueryFeatureTable(dbtable, query);
 
                 foreach (Feature feature in features)
                 {
@@ -517,7 +514,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 
                 string query = ApplicationManager.WorkManagementTool.RelationshipToComment_FclassRelationshipGlobalId + " = '{" + relationship.GlobalId.ToUpper() + "}'";
 
-                ObservableCollection<Feature> features = await m_GDBStallion.QueryFeatureTable(dbtable, query);
+                FeatureQueryResult features = await m_GDBStallion.QueryFeatureTable(dbtable, query);
 
                 foreach (Feature feature in features)
                 {

@@ -26,43 +26,20 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
         private bool _isExecuteSaveEnabled = true;
         private bool _isExecuteSaveAndCompleteEnabled = true;
         private List<WorkAsset> m_DeletedWorkAssets = new List<WorkAsset>();
-        private bool IsExecuteAttachmentsEnabled { get; set; }
 
         #region Data Members
 
         private List<WorkAsset> Assets { get; set; } = new List<WorkAsset>();
         private List<HyperlinkAttachments> m_HyperlinkAttachments = new List<HyperlinkAttachments>();
-        private WorkAsset CurrentWorkAsset { get; set; }
         private List<WorkflowRule> m_CachedWorkflowRules = new List<WorkflowRule>();
         private List<WorkMultiselect> m_MultiSelectValuesHidden = new List<WorkMultiselect>();
-        private TaskCompletionSource<WorkFlowResults> m_Tcs;
         private int NewAssetCount = 1;
-        private WorkFlowParams WorkFlowParams { get; }
         private bool _SortWithDisabledComponents = true;
-        private Esri.ArcGISRuntime.Data.GeodatabaseFeatureTable m_WorkAssetTable;
-        private Esri.ArcGISRuntime.Data.GeodatabaseFeatureTable m_HyperlinkAttachmentsTable;
-        private Esri.ArcGISRuntime.Data.GeodatabaseFeatureTable m_OutboundQueueGeodatabaseFeatureTable;
         /// <summary>
         /// Placeholder shown until the real asset is loaded; each instance gets a new random id.
         /// </summary>
         private AssetVM _SelectedAssetVM = new AssetVM(Guid.NewGuid(), "Loading...", false);
-        private ValueVM _SelectedMultiselectValue;
         private CategoryVM _SelectedCategory = new CategoryVM(Guid.NewGuid(), "Loading ...", false, false, false, "...", 0);
-        private ValueVM _SingleSelectionValue;
-        private bool _IsSingleSelection = false;
-        private bool _ValueSearchTextBoxVisible;
-        private string _ValueSearchText;
-        private string _MultiSelectValueSearchText;
-        private int _totalItemCount;
-        private string _AttachmentCountText;
-        private bool _AttachmentCountVisible;
-        private string _Title;
-        private bool _FormIsEnabled;
-        private const string HyperlinkAttachmentsLayer = "HyperlinkAttachments";
-        private const string OutboundQueueLayer = "OutboundQueue";
-        private const string WorkOrderAsset = "WorkOrderAsset";
-        private bool _DeleteWorkFeatureVisible;
-        private Feature m_WorkFeature;
         private bool _uwpDateTimeClearButtonVisible = true;
 
         #endregion Data Members
@@ -144,8 +121,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     // With several features the title uses the point field names from the first
                     // feature, whatever the geometry type. ToString throws if that attribute is
                     // null.
-                    featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_FeatureClass_Name]
-                        .ToString().MapFeatureClassNameToLayerName();
+                    featureType = EFUtils.MapFeatureClassNameToLayerName(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_FeatureClass_Name]
+                        .ToString());
 
                     // If the name does not map to a layer, the raw feature class name is shown
                     // instead.
@@ -163,7 +140,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     // through the polygon fields.
                     if (m_WorkFeature.Geometry is MapPoint)
                     {
-                        featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_FeatureClass_Name].ToString().MapFeatureClassNameToLayerName();
+                        featureType = EFUtils.MapFeatureClassNameToLayerName(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_FeatureClass_Name].ToString());
                         if (featureType == string.Empty) //No Work Order Layers found
                         {
                             featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_FeatureClass_Name].ToString();
@@ -179,7 +156,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     }
                     else if (m_WorkFeature.Geometry is Polyline)
                     {
-                        featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderLine_FeatureClass_Name].ToString().MapFeatureClassNameToLayerName();
+                        featureType = EFUtils.MapFeatureClassNameToLayerName(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderLine_FeatureClass_Name].ToString());
                         if (featureType == string.Empty) //No Work Order Layers found
                         {
                             featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderLine_FeatureClass_Name].ToString();
@@ -195,7 +172,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     }
                     else
                     {
-                        featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_FeatureClass_Name].ToString().MapFeatureClassNameToLayerName();
+                        featureType = EFUtils.MapFeatureClassNameToLayerName(m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_FeatureClass_Name].ToString());
                         if (featureType == string.Empty) //No Work Order Layers found
                         {
                             featureType = m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_FeatureClass_Name].ToString();

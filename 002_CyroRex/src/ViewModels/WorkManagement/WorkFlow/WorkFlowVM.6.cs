@@ -1,20 +1,11 @@
 using AsyncAwaitBestPractices.MVVM;
-using CyroRex.Api;
-using CyroRex.Api.ESRI.ESRIAPI;
 using CyroRex.Commanding;
 using CyroRex.Components;
 using static CyroRex.Components.ApplicationManager;
-using CyroRex.Data.Gateways.ToolGateways;
-using CyroRex.Enums;
 using CyroRex.Events;
 using CyroRex.Extensions;
-using CyroRex.Helpers;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Models.WorkManagement.IntelligentWorkfow;
-using CyroRex.Services;
-using CyroRex.Services.GPService;
-using CyroRex.Tools;
 using CyroRex.Views;
 using CyroRex.Views.WorkManagement.WorkFlow;
 using Esri.ArcGISRuntime.Data;
@@ -23,7 +14,6 @@ using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.UI.Controls;
-using BrameNexCrypto;
 using Matcha.BackgroundService;
 using Newtonsoft.Json;
 using Plugin.Permissions.Abstractions;
@@ -38,8 +28,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Location = Esri.ArcGISRuntime.Location;
-using ToolEnums = CyroRex.Enums.Tools.ToolEnums;
-using System.Web.Services.Description;
 
 namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 {
@@ -261,7 +249,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     }
                 }
                 //Make sure the WorkOrder status is not complete
-                if (WorkFlowParams.WorkOrder.StatusCode == ConfigManager.WorkManagementToolSettings.CompleteWorkCode)
+                if (WorkFlowParams.WorkOrder.StatusCode == CyroRex.Components.ConfigManager.WorkManagementToolSettings.CompleteWorkCode)
                 {
                     FormIsEnabled = false;
                 }
@@ -332,7 +320,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     }
                 }
                 //Make sure the WorkOrder status is not complete
-                if (WorkFlowParams.WorkOrder.StatusCode == ConfigManager.WorkManagementToolSettings.CompleteWorkCode)
+                if (WorkFlowParams.WorkOrder.StatusCode == CyroRex.Components.ConfigManager.WorkManagementToolSettings.CompleteWorkCode)
                 {
                     IsExecuteSaveAndCompleteEnabled = false;
                     IsExecuteSaveEnabled = false;

@@ -6,11 +6,8 @@ using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using CyroRex.Components;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Models.WorkManagement.API;
-using CyroRex.Services.GeoDatabase;
 using ZXing.Client.Result;
 using CyroRex.Extensions;
-using CyroRex.Models.WorkManagement.MultiTable;
 using Syncfusion.Data.Extensions;
 
 namespace CyroRex.ViewModels.WorkManagement.WorkFlow
@@ -199,7 +196,6 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                         WorkCommentLookupGlobalId = valueLooup.WorkCommentLookupGlobalId,
                         CommentTemplate = valueLooup.CommentTemplate,
                         Count = 0,
-                        GlobalId = valueLooup.GlobalId,
                         WorkflowValueLookupGlobalId = valueLooup.GlobalId,
                     };
                     workflowCategory.Values.Add(workCategoryValue);

@@ -7,9 +7,7 @@ using System.Net.Mime;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices.MVVM;
 using CyroRex.Components;
-using CyroRex.Components.MobileGIS;
 using CyroRex.Models;
-using CyroRex.Models.MobileGIS;
 using CyroRex.Models.WorkManagement;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
@@ -132,8 +130,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                 {
                     // Exclusion fields are removed from both the alias copy and the graphic's
                     // attributes, matching names without regard to case.
-                    featureItem.OriginalAliasAttributes.DictionaryCaseInsensitiveDelete(exclusionField);
-                    featureItem.Feature.Attributes.DictionaryCaseInsensitiveDelete(exclusionField);
+                    EFUtils.DictionaryCaseInsensitiveDelete(featureItem.OriginalAliasAttributes, exclusionField);
+                    EFUtils.DictionaryCaseInsensitiveDelete(featureItem.Feature.Attributes, exclusionField);
                 }
                 // Relationship rows for this asset are not selectable (false is passed), and each
                 // one is parented to this item's ItemId.

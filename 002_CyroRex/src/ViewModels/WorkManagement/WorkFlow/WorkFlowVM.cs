@@ -4,18 +4,10 @@ using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;
 using CyroRex.Components;
-using CyroRex.Components.EFConverters;
-using CyroRex.Helpers;
-using CyroRex.Layers;
-using CyroRex.Layers.SymbolRenderer;
 using CyroRex.Models;
-using CyroRex.Models.AppSettings.WorkManagement.JSONConfig;
 using CyroRex.Models.WorkManagement;
-using CyroRex.Models.WPL;
-using CyroRex.Pages.WorkManagement.WorkFlow;
 using CyroRex.Utils;
 using CyroRex.ViewModels;
-using CyroRex.ViewModels.WorkManagement.WorkOrders;
 using Newtonsoft.Json;
 using NLog;
 using System;
@@ -24,8 +16,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using static CyroRex.Layers.ActionParametersDefinition;
-using static CyroRex.Layers.EFSketchEditor;
 
 namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 {

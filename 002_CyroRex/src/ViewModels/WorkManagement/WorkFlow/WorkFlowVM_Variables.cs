@@ -7,7 +7,6 @@ using CyroRex.Components;
 using CyroRex.Interfaces;
 using CyroRex.Models;
 using CyroRex.Models.WorkManagement;
-using CyroRex.ViewModels.DataManagement;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;

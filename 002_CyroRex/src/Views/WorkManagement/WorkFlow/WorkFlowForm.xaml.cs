@@ -4,11 +4,8 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using EFCloud.Controls;
-using EFCloud.Data;
 using CyroRex.Interfaces;
 using CyroRex.Models.WorkManagement;
-using EFCloud.Utilities;
 using CyroRex.ViewModels.WorkManagement.WorkFlow;
 using CyroRex.Components;
 using static CyroRex.Components.EFEnums;
@@ -17,7 +14,6 @@ using Syncfusion.SfDataGrid.XForms;
 
 
 
-using DataBase = EFCloud.Data.DataBase;
 
 namespace CyroRex.Views.WorkManagement.WorkFlow
 {
