@@ -394,7 +394,7 @@ namespace CyroRex.ViewModels
 
                 SetFeaturePropertyVisibility(MapMarkupShapeType.Null);
 
-                HideMultiSelectUI();
+                HideMultiSelectUI(null);
 
                 MapPoint mapPoint = ApplicationManager.MainMapView.ScreenToLocation(e.Position);
 
@@ -783,6 +783,50 @@ namespace CyroRex.ViewModels
             };
 
             await App.Current.MainPage.Navigation.PushAsync(scanner);
+        }
+
+        /// <summary>
+        /// Switches to the select tool. The feature is picked by the next map tap, which
+        /// MainMapView_GeoViewTapped handles for this tool type.
+        /// </summary>
+        private void SelectMapMarkupFeature(object parameter)
+        {
+            try
+            {
+                SetFeaturePropertyVisibility(MapMarkupShapeType.Null);
+
+                CompleteEditing();
+                CancelActiveSketch();
+                ActivateSelect();
+
+                EFEventManager.MapToolChanged(this, MapToolType.SelectMapMarkupFeature);
+            }
+            catch (Exception ex)
+            {
+                EFMessenger.ShowAndLogExceptions(ex);
+            }
+        }
+
+        /// <summary>
+        /// Switches to the copy/paste tool. The next map tap picks the feature to copy, which
+        /// MainMapView_GeoViewTapped passes to CopyPasteMapMarkupFeature(Geometry).
+        /// </summary>
+        private void CopyPasteMapMarkupFeature(object parameter)
+        {
+            try
+            {
+                SetFeaturePropertyVisibility(MapMarkupShapeType.Null);
+
+                CompleteEditing();
+                CancelActiveSketch();
+                ActivateSelect();
+
+                EFEventManager.MapToolChanged(this, MapToolType.CopyPasteMapMarkupFeature);
+            }
+            catch (Exception ex)
+            {
+                EFMessenger.ShowAndLogExceptions(ex);
+            }
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ namespace CyroRex.ViewModels
     using CyroRex.Views;
     using Esri.ArcGISRuntime.Data;
     using Esri.ArcGISRuntime.Geometry;
+    using Esri.ArcGISRuntime.Mapping;
     using Esri.ArcGISRuntime.Symbology;
     using Esri.ArcGISRuntime.UI;
     using Newtonsoft.Json;
@@ -225,7 +226,7 @@ namespace CyroRex.ViewModels
             }
         }
 
-        private async Task AddMapMarkupPointToFeatureClass(Geometry geom, bool selectFeature)
+        private async Task AddMapMarkupPointToFeatureClass(Geometry geom, bool selectFeature = false)
         {
             try
             {
@@ -288,7 +289,7 @@ namespace CyroRex.ViewModels
             }
         }
 
-        private async Task AddMapMarkupLineToFeatureClass(Geometry geom, bool selectFeature)
+        private async Task AddMapMarkupLineToFeatureClass(Geometry geom, bool selectFeature = false)
         {
             try
             {
@@ -329,7 +330,7 @@ namespace CyroRex.ViewModels
             }
         }
 
-        private async Task AddMapMarkupPolygonToFeatureClass(Geometry geom, bool selectFeature)
+        private async Task AddMapMarkupPolygonToFeatureClass(Geometry geom, bool selectFeature = false)
         {
             try
             {
@@ -369,7 +370,7 @@ namespace CyroRex.ViewModels
             }
         }
 
-        private async Task AddMapMarkupTextToFeatureClass(Geometry geom, bool selectFeature)
+        private async Task AddMapMarkupTextToFeatureClass(Geometry geom, bool selectFeature = false)
         {
             try
             {

@@ -358,6 +358,99 @@ namespace CyroRex.ViewModels
         }
 
         /// <summary>
+        /// Acts on the tool chosen in the draw tool palette. A tool with sub-tools opens them in the
+        /// palette and the back entry brings the top-level tools back. Any other tool sets the shape
+        /// type and sketch mode from its table and symbol value, shows the shape's properties and
+        /// starts drawing.
+        /// </summary>
+        private void HandleDrawToolSelection()
+        {
+            try
+            {
+                MapMarkupDrawTool drawTool = SelectedMapMarkupDrawTool;
+
+                // MultiPointPolygon can change before any draw tool has been chosen.
+                if (drawTool == null)
+                {
+                    return;
+                }
+
+                // The sketch in progress belongs to the previous tool, so it is cancelled while
+                // CurrentMapMarkupShape still names that tool's shape. The selection is cleared so
+                // the property resets made while drawing do not write to a selected feature.
+                CancelActiveSketch();
+                ClearSelected();
+
+                if (drawTool.ToolLabel == BackDrawToolLabel)
+                {
+                    MapMarkupDrawTools = new ObservableCollection<MapMarkupDrawTool>(m_OriginalDrawToolList);
+                    return;
+                }
+
+                if (drawTool.HasSubTools)
+                {
+                    MapMarkupDrawTools = drawTool.SubTools;
+                    return;
+                }
+
+                m_ActiveSymbol = drawTool.DrawToolSymbol;
+
+                // Symbol values are compared without regard to case, as IsNonZeroLeakPointFeature
+                // and IsDimensionLineFeature compare the stored SYMBOL attribute.
+                if (drawTool.IsText)
+                {
+                    CurrentMapMarkupShape = MapMarkupShapeType.Text;
+                    m_ActiveDrawShape = SketchCreationMode.Point;
+                }
+                else if (drawTool.FeatTab == m_MapMarkupPointFeatureTable)
+                {
+                    CurrentMapMarkupShape = string.Equals(drawTool.SymbolValue, ConfigManager.MapMarkupToolSettings.NonZeroLeakPointSymbolName, StringComparison.OrdinalIgnoreCase) ?
+                        MapMarkupShapeType.NonZeroLeakPoint : MapMarkupShapeType.Point;
+                    m_ActiveDrawShape = SketchCreationMode.Point;
+                }
+                else if (drawTool.FeatTab == m_MapMarkupLineFeatureTable)
+                {
+                    if (string.Equals(drawTool.SymbolValue, ConfigManager.MapMarkupToolSettings.FreehandLineSymbolName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        CurrentMapMarkupShape = MapMarkupShapeType.Freehand;
+                        m_ActiveDrawShape = SketchCreationMode.FreehandLine;
+                    }
+                    else
+                    {
+                        CurrentMapMarkupShape = string.Equals(drawTool.SymbolValue, ConfigManager.MapMarkupToolSettings.DimensionLineSymbolName, StringComparison.OrdinalIgnoreCase) ?
+                            MapMarkupShapeType.DimensionLine : MapMarkupShapeType.Polyline;
+                        m_ActiveDrawShape = SketchCreationMode.Polyline;
+                    }
+                }
+                else
+                {
+                    // The palette is built from the point, line, area and text tables only, so the
+                    // remaining tools draw areas.
+                    CurrentMapMarkupShape = string.Equals(drawTool.SymbolValue, ConfigManager.MapMarkupToolSettings.ZeroLeakPatternSymbolName, StringComparison.OrdinalIgnoreCase) ?
+                        MapMarkupShapeType.ZeroLeakPattern : MapMarkupShapeType.Polygon;
+                    m_ActiveDrawShape = MultiPointPolygon ? SketchCreationMode.Polygon : SketchCreationMode.FreehandPolygon;
+                }
+
+                // Points and text are placed showing the tool's own symbol. UnsetTool, and
+                // EditMapMarkupFeatureAsync for point features, put the default vertex symbol back.
+                if (m_ActiveDrawShape == SketchCreationMode.Point)
+                {
+                    ApplicationManager.MainMapView.SketchEditor.Style.SelectedVertexSymbol = m_ActiveSymbol;
+                }
+
+                // The shape's properties (angle, text, leak reading, length, comments) are shown
+                // while drawing, because each new feature takes them when it is stored.
+                SetFeaturePropertyVisibility(CurrentMapMarkupShape);
+
+                DrawMapMarkup();
+            }
+            catch (Exception ex)
+            {
+                EFMessenger.ShowAndLogExceptions(ex);
+            }
+        }
+
+        /// <summary>
         /// Pullin' data down and goin' deep ...
         /// </summary>
         private async Task PopulateMapMarkupDrawTools()

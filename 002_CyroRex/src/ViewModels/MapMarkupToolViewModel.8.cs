@@ -96,7 +96,7 @@ namespace CyroRex.ViewModels
                 foreach (var feat in results)
                 {
                     var strLabel = feat.GetAttributeValue(m_LabelTextFieldName) == null ? string.Empty : feat.GetAttributeValue(m_LabelTextFieldName).ToString();
-                    if (strLabel.IsAllLetters())
+                    if (EFUtils.IsAllLetters(strLabel))
                     {
                         m_AToZLabelList.Add(strLabel);
                     }
@@ -106,7 +106,7 @@ namespace CyroRex.ViewModels
                 string res = string.Empty;
                 if (val != "Z")
                 {
-                    res = val.IncrementLetter();
+                    res = EFUtils.IncrementLetter(val);
                 }
 
                 return res;

@@ -781,17 +781,10 @@ namespace CyroRex.ViewModels
             }
         }
 
-        public enum MapMarkupShapeType
-        {
-            Area,
-            Line,
-            Point,
-            Text
-        }
         /// <summary>
         /// Area is the starting shape before any draw tool is chosen.
         /// </summary>
-        private MapMarkupShapeType _currentMapMarkupShape = MapMarkupShapeType.Area;
+        private MapMarkupShapeType _currentMapMarkupShape = MapMarkupShapeType.Polygon;
         public MapMarkupShapeType CurrentMapMarkupShape
         {
             get { return _currentMapMarkupShape; }
