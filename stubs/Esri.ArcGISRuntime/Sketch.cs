@@ -21,6 +21,7 @@ namespace Esri.ArcGISRuntime.UI
         Polyline,
         Polygon,
         FreehandPolygon,
+        FreehandLine,
         Rectangle
     }
 
@@ -171,7 +172,7 @@ namespace Esri.ArcGISRuntime.UI
             Geometry = geometry == null || Equals(geometry.SpatialReference, mapView.SpatialReference) ? geometry : GeometryEngine.Project(geometry, mapView.SpatialReference);
             corner = null;
             freehand.Clear();
-            DisableNavigationOnPointerMove = mode == SketchCreationMode.FreehandPolygon;
+            DisableNavigationOnPointerMove = Freehand(mode);
             IsEnabled = true;
             sketch = new TaskCompletionSource<Geometry>(TaskCreationOptions.RunContinuationsAsynchronously);
             Refresh();
@@ -336,12 +337,12 @@ namespace Esri.ArcGISRuntime.UI
             var location = mapView.ScreenToLocation(e.Position.X, e.Position.Y);
             if (location == null)
                 return;
-            if (creationMode == SketchCreationMode.FreehandPolygon)
+            if (Freehand(creationMode))
             {
                 if (freehand.Count == 0)
                     beforeDrag = Geometry;
                 freehand.Add(location);
-                Geometry = new Polygon(freehand, location.SpatialReference);
+                Geometry = FreehandGeometry();
                 Refresh();
                 return;
             }
@@ -360,13 +361,19 @@ namespace Esri.ArcGISRuntime.UI
             Refresh();
         }
 
+        static bool Freehand(SketchCreationMode mode) => mode == SketchCreationMode.FreehandPolygon || mode == SketchCreationMode.FreehandLine;
+
+        Geometry FreehandGeometry() => creationMode == SketchCreationMode.FreehandLine
+            ? new Polyline(freehand.ToList(), freehand[0].SpatialReference)
+            : (Geometry)new Polygon(freehand.ToList(), freehand[0].SpatialReference);
+
         void OnPointerReleased(object sender, IDeviceIndependentPointingDevice device)
         {
             if (!IsEnabled)
                 return;
-            if (creationMode == SketchCreationMode.FreehandPolygon && freehand.Count > 0)
+            if (Freehand(creationMode) && freehand.Count > 0)
             {
-                var drawn = new Polygon(freehand.ToList(), freehand[0].SpatialReference);
+                var drawn = FreehandGeometry();
                 freehand.Clear();
                 Geometry = beforeDrag;
                 Change(drawn);

@@ -277,6 +277,7 @@ namespace Xamarin.Forms.Platform.Android
     internal sealed class PagePresenter
     {
         readonly Xamarin.Forms.Application application;
+        readonly HashSet<Page> enabled = new HashSet<Page>();
         Page shown;
 
         public PagePresenter(Xamarin.Forms.Application application)
@@ -322,10 +323,26 @@ namespace Xamarin.Forms.Platform.Android
             shown = top;
             if (top == null)
                 return;
-            for (Element element = top; element != null; element = element.Parent)
-                if (element is VisualElement visual)
-                    ((IVisualElementController)visual).IsPlatformEnabled = true;
+            Enable(top);
             top.SendAppearing();
+            var screen = Device.Info.ScaledScreenSize;
+            top.Layout(new Rectangle(0, 0, screen.Width, screen.Height));
+        }
+
+        /// <summary>Every element a shown page holds, and each one added later, is on the platform, as a renderer puts it there.</summary>
+        void Enable(Page page)
+        {
+            if (enabled.Add(page))
+                page.DescendantAdded += (s, e) => EnableElement(e.Element);
+            EnableElement(page);
+            foreach (var element in page.Descendants())
+                EnableElement(element);
+        }
+
+        static void EnableElement(Element element)
+        {
+            if (element is VisualElement visual)
+                ((IVisualElementController)visual).IsPlatformEnabled = true;
         }
     }
 

@@ -513,7 +513,7 @@ namespace CyroRex.Utils
             FlashGraphic(flashGraphic, false);
         }
 
-        public static void FlashGraphic(Graphic flashGraphic, bool IsStayHighlighted, bool clearAllHighlight = true)
+        public static void FlashGraphic(Graphic flashGraphic, bool IsStayHighlighted = false, bool clearAllHighlight = true, bool flashTwice = false)
         {
             // Runs on the UI thread because it changes map graphics. The overlay is fetched, or
             // created, on each call.
@@ -552,6 +552,8 @@ namespace CyroRex.Utils
                         Xamarin.Forms.Device.StartTimer(TimeSpan.FromMilliseconds(2000), delegate ()
                         {
                             ClearFlashGraphics();
+                            if (flashTwice)
+                                Xamarin.Forms.Device.StartTimer(TimeSpan.FromMilliseconds(300), () => { FlashGraphic(flashGraphic, false, clearAllHighlight); return false; });
                             return false;
                         });
                     }

@@ -782,7 +782,7 @@ namespace CyroRex.ViewModels
         }
 
         /// <summary>
-        /// Area is the starting shape before any draw tool is chosen.
+        /// Polygon is the starting shape before any draw tool is chosen.
         /// </summary>
         private MapMarkupShapeType _currentMapMarkupShape = MapMarkupShapeType.Polygon;
         public MapMarkupShapeType CurrentMapMarkupShape
