@@ -432,6 +432,12 @@ namespace Esri.ArcGISRuntime.UI
             this.owner = owner;
         }
 
+        public void AddRange(IEnumerable<Graphic> graphics)
+        {
+            foreach (var graphic in graphics.ToList())
+                Add(graphic);
+        }
+
         protected override void InsertItem(int index, Graphic item)
         {
             item.GraphicsOverlay = owner;

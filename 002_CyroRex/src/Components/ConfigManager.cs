@@ -434,6 +434,7 @@ namespace CyroRex.Components
             // This is raised only after all the awaited cleanup has finished. The sender is the
             // ConfigManager type, because this method is static.
             EFEventManager.ConfigLoaded(MethodBase.GetCurrentMethod().DeclaringType, new EventArgs());
+            EFEventManager.AppDataLoaded(MethodBase.GetCurrentMethod().DeclaringType, AppDataLoadedEventArgs.DataType.OperationalLayersConfig);
         }
         /// <summary>
         /// Deletes the mapmarkup geodatabase path.

@@ -26,7 +26,8 @@ namespace CyroRex.Components
             tracingTool,
             UnderConstruction,
             workManagementTool,
-            SimulatorTool
+            SimulatorTool,
+            EmptyTool
         }
 
         public enum ToolPanelState

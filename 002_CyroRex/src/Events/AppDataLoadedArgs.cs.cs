@@ -14,7 +14,8 @@ namespace CyroRex.Events
         public enum DataType
         {
             Basemaps,
-            OperationalLayers
+            OperationalLayers,
+            OperationalLayersConfig
         }
 
         public DataType LoadedDataType { get; set; }

@@ -921,7 +921,7 @@ namespace CyroRex.ViewModels
                 }
                 // The whole list, service entries plus map layer entries, is saved as a single
                 // JSON preference.
-                EpochFieldUserPrefs.Instance.SetNamedUserPreference(USER_DEAFULT_LAYER_VISIBILITIES, JToken.FromObject(MapLayerVisibililtyList), true);
+                BrameNexUserPrefs.Instance.SetNamedUserPreference(USER_DEAFULT_LAYER_VISIBILITIES, JToken.FromObject(MapLayerVisibililtyList), true);
                 EFMessenger.toastMsg("Operational layer visibility saved to user preferences");
             }
             catch(Exception ex)
@@ -958,7 +958,7 @@ namespace CyroRex.ViewModels
             nlogLogger.Trace("Entering LoadOperationalLayerState");
             try
             {
-                var toke = EpochFieldUserPrefs.Instance.GetNamedUserPreference(USER_DEAFULT_LAYER_VISIBILITIES, true);
+                var toke = BrameNexUserPrefs.Instance.GetNamedUserPreference(USER_DEAFULT_LAYER_VISIBILITIES, true);
                 if (toke != null)
                 {
                     // Extract the prefs from the JToken.
@@ -1051,7 +1051,7 @@ namespace CyroRex.ViewModels
             }
             // Stored as an empty list, not removed, so the next load restores nothing.
             MapLayerVisibililtyList.Clear();
-            EpochFieldUserPrefs.Instance.SetNamedUserPreference(USER_DEAFULT_LAYER_VISIBILITIES, JToken.FromObject(MapLayerVisibililtyList), true);
+            BrameNexUserPrefs.Instance.SetNamedUserPreference(USER_DEAFULT_LAYER_VISIBILITIES, JToken.FromObject(MapLayerVisibililtyList), true);
         }
 
         public override void SetTool() { }

@@ -1029,7 +1029,7 @@ namespace CyroRex.ViewModels
             {
                 //Locate it online
                 LocatorCandidates = EFLocationStallion.ConvertLocatorResultsToLocatorCandidates(
-                        await EFLocationStallion.FindLocation(addressItem.AddressText)
+                        await EFLocationStallion.FindLocation(addressItem.AddressText), false
                     );
 
                 // This assumes that a non-null result has at least one candidate. The top
@@ -1565,7 +1565,7 @@ namespace CyroRex.ViewModels
 
                 if (toStop)
                 {
-                    await CyroRex.Components.ApplicationManager.MainMapPage.StopGPS();
+                    await CyroRex.Components.ApplicationManager.MainMapPage.StopGPS(null);
                 }
             }
         }
@@ -2046,7 +2046,7 @@ namespace CyroRex.ViewModels
                             tempListView.ItemTemplate = new DataTemplate(() =>
                             {
                                 //View = method of TextCell, where textCell is data template of listview with stacklayout holding search route entry.
-                                return TextCell.TextCellWithIdEntryAndButton;
+                                return Controls.TextCell.TextCellWithIdEntryAndButton;
                             });
                             UIStackLayout.Children.Add(tempListView);
 

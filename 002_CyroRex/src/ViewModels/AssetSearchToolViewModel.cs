@@ -1751,7 +1751,7 @@ namespace CyroRex.ViewModels
                     if (testLayer.FeatureTable is GeodatabaseFeatureTable)
                     {
                         GeodatabaseFeatureTable testFeatureTable = testLayer.FeatureTable as GeodatabaseFeatureTable;
-                        if (testFeatureTable.LayerInfo != null && testFeatureTable.LayerInfo.ServiceLayerName.StripLayersScalePrefix().ToUpper() == layerName.ToUpper())
+                        if (testFeatureTable.LayerInfo != null && EFUtils.StripLayersScalePrefix(testFeatureTable.LayerInfo.ServiceLayerName).ToUpper() == layerName.ToUpper())
                         {
                             layers.Add(testLayer);
                         }
@@ -1776,7 +1776,7 @@ namespace CyroRex.ViewModels
                 if (testLayer.FeatureTable is GeodatabaseFeatureTable)
                 {
                     GeodatabaseFeatureTable testFeatureTable = testLayer.FeatureTable as GeodatabaseFeatureTable;
-                    if (testFeatureTable.LayerInfo.ServiceLayerName.StripLayersScalePrefix().ToUpper() == serviceLayerName.ToUpper())
+                    if (EFUtils.StripLayersScalePrefix(testFeatureTable.LayerInfo.ServiceLayerName).ToUpper() == serviceLayerName.ToUpper())
                         return testLayer;
 
                 }
@@ -1794,7 +1794,7 @@ namespace CyroRex.ViewModels
                     if (testFeatureLayer.FeatureTable is GeodatabaseFeatureTable)
                     {
                         GeodatabaseFeatureTable testFeatureTable = testFeatureLayer.FeatureTable as GeodatabaseFeatureTable;
-                        if (testFeatureTable.TableName.StripLayersScalePrefix().ToUpper() == featureClassName.ToUpper())
+                        if (EFUtils.StripLayersScalePrefix(testFeatureTable.TableName).ToUpper() == featureClassName.ToUpper())
                             return testLayer;
                     }
                 }
@@ -1973,17 +1973,17 @@ namespace CyroRex.ViewModels
                     {
                         case GeometryType.Point:
                             PictureMarkerSymbol pms = await EFUtils.GetPointLocationPictureMarkerSymbol();
-                            EFUtils.SetMapViewpoint(EFUtils.GetGeomCenter(efhri.Feature.Geometry), ConfigManager.AssetSearchToolSettings.ZoomScale);
+                            EFUtils.SetMapViewpoint(EFUtils.GetGeomCenter(efhri.Feature.Geometry), ConfigManager.AssetSearchToolSettings.ZoomScale, 0.5);
                             g = new Graphic(efhri.Feature.Geometry, efhri.Feature.Attributes, pms);
                             break;
                         case GeometryType.Polyline:
                             SimpleLineSymbol sls = EFUtils.GetLineHighlightSymbol();
-                            EFUtils.SetMapViewpoint(EFUtils.ExpandWebMercatorEnvelope(efhri.Feature.Geometry.Extent, 0.00002));
+                            EFUtils.SetMapViewpoint(EFUtils.ExpandWebMercatorEnvelope(efhri.Feature.Geometry.Extent, 0.00002), 0.5);
                             g = new Graphic(efhri.Feature.Geometry, efhri.Feature.Attributes, sls);
                             break;
                         case GeometryType.Polygon:
                             SimpleFillSymbol sfs = EFUtils.GetPolygonHighlightSymbol();
-                            EFUtils.SetMapViewpoint(EFUtils.ExpandWebMercatorEnvelope(efhri.Feature.Geometry.Extent, 0.00002));
+                            EFUtils.SetMapViewpoint(EFUtils.ExpandWebMercatorEnvelope(efhri.Feature.Geometry.Extent, 0.00002), 0.5);
                             g = new Graphic(efhri.Feature.Geometry, efhri.Feature.Attributes, sfs);
                             break;
                     }

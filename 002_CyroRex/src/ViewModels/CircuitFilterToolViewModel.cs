@@ -347,7 +347,7 @@ namespace CyroRex.ViewModels
                 foreach (CyroRex.Models.Circuit circuit in Circuits)
                 {
                     // Query parameters - using where clause: conductorFeederId = 'FEEDER ID'.
-                    string conductorWhereClause = ConfigManager.CircuitFilterToolSettings.ConductorFeederColumn + " = '" + circuit.CircuitID.SanitizeTickInString() + "'";
+                    string conductorWhereClause = ConfigManager.CircuitFilterToolSettings.ConductorFeederColumn + " = '" + EFUtils.SanitizeTickInString(circuit.CircuitID) + "'";
                     QueryParameters conductorQueryParams = new QueryParameters
                     {
                         MaxFeatures = ConfigManager.CircuitFilterToolSettings.MaxRecords,
@@ -469,7 +469,7 @@ namespace CyroRex.ViewModels
                         // "AB12". The raw entry text is returned, not the normalised one. Only
                         // direct Entry children are checked here, not entries nested in child
                         // StackLayouts.
-                        if (componentEntry.Text.SanitizeTickInString().ToUpper().Equals(feeder))
+                        if (EFUtils.SanitizeTickInString(componentEntry.Text).ToUpper().Equals(feeder))
                         {
                             return componentEntry.Text;
                         }
@@ -484,7 +484,7 @@ namespace CyroRex.ViewModels
         //
         private static string ToNumberLiteral(string value)
         {
-            string sanitized = value.SanitizeTickInString();
+            string sanitized = EFUtils.SanitizeTickInString(value);
             decimal number;
             // Values that parse as an invariant-culture decimal go in unquoted, and everything
             // else is quoted. For example "2010" gives 2010 and "A-10" gives 'A-10', so a
@@ -504,8 +504,8 @@ namespace CyroRex.ViewModels
                     // With ForceUppercaseSearch set, both the column and the value are
                     // upper-cased, so the comparison ignores case in the feeder table.
                     strWhereClause += (!ConfigManager.CircuitFilterToolSettings.ForceUppercaseSearch) ?
-                        queryField + " = '" + queryVal.SanitizeTickInString() + "'" :
-                        "Upper(" + queryField + ") = '" + queryVal.ToUpper().SanitizeTickInString() + "'";
+                        queryField + " = '" + EFUtils.SanitizeTickInString(queryVal) + "'" :
+                        "Upper(" + queryField + ") = '" + EFUtils.SanitizeTickInString(queryVal.ToUpper()) + "'";
                     break;
                 case "NUMBER":
                     strWhereClause += queryField + " = " + ToNumberLiteral(queryVal);
@@ -522,7 +522,7 @@ namespace CyroRex.ViewModels
         private string SetDefinitionExpressionByDataType(string queryField, string queryVal, string typedInFeederID)
         {
             string strWhereClause = string.Empty;
-            string sanitizedInput = queryVal.SanitizeTickInString();
+            string sanitizedInput = EFUtils.SanitizeTickInString(queryVal);
             switch (ConfigManager.CircuitFilterToolSettings.DataType)
             {
                 case "STRING":
@@ -538,7 +538,7 @@ namespace CyroRex.ViewModels
                         if (sanitizedInput != typedInFeederID.ToLower() && sanitizedInput != typedInFeederID.ToUpper() && typedInFeederID != string.Empty)
                         {
                             // We fell back to querying the back-end database, and there was at least a partial match.
-                            strWhereClause += " OR " + queryField + " = '" + typedInFeederID.SanitizeTickInString() + "'";
+                            strWhereClause += " OR " + queryField + " = '" + EFUtils.SanitizeTickInString(typedInFeederID) + "'";
                         }
                     }
                     else
@@ -662,7 +662,7 @@ namespace CyroRex.ViewModels
         {
             if (UsingSimpleCircuitFiltering())
             {
-                List<FeatureLayer> currentFeatureLayers = LayerObserver.Instance.GetFeatureLayers();
+                IReadOnlyList<FeatureLayer> currentFeatureLayers = LayerObserver.Instance.GetFeatureLayers();
                 foreach (FeatureLayer featureLayer in currentFeatureLayers)
                 {
                     foreach (CircuitDeviceLayer circDevLayer in ConfigManager.CircuitFilterToolSettings.CircuitDeviceLayers)

@@ -1948,7 +1948,7 @@ namespace CyroRex.ViewModels
                 {
                     throw new System.Exception("Not enough disk space for geodatabase stitching.");
                 }
-                List<string> fileList = zfm.UnzipFileGetResults(mmpk, unzipDirectory);
+                List<string> fileList = zfm.UnzipFileGetResults(mmpk, unzipDirectory, false);
                 foreach (string mmpkFile in fileList)
                 {
                     string ext = Path.GetExtension(mmpkFile);
@@ -2186,7 +2186,7 @@ namespace CyroRex.ViewModels
                             return false;
                         }
 
-                        List<string> zipFileEntryList = zipFile.UnzipFileGetResults(localDownloadPath, m_DownloadDirectory);
+                        List<string> zipFileEntryList = zipFile.UnzipFileGetResults(localDownloadPath, m_DownloadDirectory, false);
                         unzipped = true;
 
                         using (ZipArchive archive = zipFile.GetZipArchive(localDownloadPath))

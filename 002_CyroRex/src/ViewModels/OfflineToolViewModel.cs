@@ -20,7 +20,6 @@ using Esri.ArcGISRuntime.Tasks;
 using CyroRex.Utils;
 using CyroRex.Events;
 using Esri.ArcGISRuntime.Mapping;
-using EFCloud.Services.Cloud;
 using FFImageLoading.Transformations;
 using Xamarin.Essentials;
 using Esri.ArcGISRuntime.Xamarin.Forms;

@@ -12,13 +12,11 @@ using Xamarin.Forms;
 using System.Threading.Tasks;
 using CyroRex.Models;
 using CyroRex.Utils;
-using CyroRex.Services;
 using CyroRex.Components;
 using CyroRex.Views;
 using CyroRex.Events;
 using static CyroRex.Components.EFEnums;
 using Esri.ArcGISRuntime;
-using CyroRex.Views.Pages.BackgroundPages;
 
 namespace CyroRex.ViewModels
 {
@@ -422,7 +420,7 @@ namespace CyroRex.ViewModels
                 m_SelectedAsset_OpenValve = null;
 
                 ObservableCollection<SelectFromMultipleObject> itemCollection = new ObservableCollection<SelectFromMultipleObject>();
-                if (m_TracingTypeGas == TracingTypeGas.TraceNetwork)
+                if (m_TracingTypeGas == TracingTypeGas.Squeezes)
                 {
                     BusyContent = "Adding open valve point...";
                     itemCollection = m_SqueezeList;
@@ -448,7 +446,7 @@ namespace CyroRex.ViewModels
                 m_LastMapPoint = e.Location;
                 if (itemCollection.Count == 0)
                 {
-                    if (m_TracingTypeGas == TracingTypeGas.TraceNetwork)
+                    if (m_TracingTypeGas == TracingTypeGas.Squeezes)
                     {
                         EFMessenger.toastMsg("You did not select a pipe. Please try again...");
                     }
@@ -483,7 +481,7 @@ namespace CyroRex.ViewModels
                     sfmoClose = itemCollection[0];
                 }
 
-                if (m_TracingTypeGas == TracingTypeGas.TraceNetwork)
+                if (m_TracingTypeGas == TracingTypeGas.Squeezes)
                 {
                     m_SelectedAsset_Squeeze = sfmoClose;
                 }

@@ -22,7 +22,6 @@ using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 using SignaturePad.Forms;
 using Syncfusion.SfImageEditor.XForms;
-using CyroRex.Pages;
 
 namespace CyroRex.ViewModels
 {
@@ -464,7 +463,7 @@ namespace CyroRex.ViewModels
             int zoneObjectID = (int)feature.Attributes["EF_ZONE_OBJECTID"]; // if you click a device, line or other
             Esri.ArcGISRuntime.Data.Feature zone = await GetZoneAsync(zoneObjectID);
 
-            var zoneDevices = await GetZoneDevicesAsync(zone);
+            var zoneDevices = await GetZoneDevicesAsync(zone, false);
             // Devices, lines and others are added in that order to the caller's list, which is
             // also the list returned.
             allFeatures.AddRange(zoneDevices);
@@ -581,7 +580,7 @@ namespace CyroRex.ViewModels
         {
             // Only the electric trace needs its panels and tabs reset and its stop-point tap
             // handler detached; for gas, hiding the assets panel is enough.
-            if (m_TracingType == EFEnums.EFTraceType.Electric)
+            if (m_TracingType == TracingType.Electric)
             {
                 ElectricTraceAssetsVisible = false;
                 OptionsTraceVisible = true;

@@ -1,5 +1,3 @@
-using Utilities;
-using BrameNexCrypto;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
@@ -9,16 +7,12 @@ using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using Esri.ArcGISRuntime.Tasks.Offline;
 using Xamarin.Forms;
-using CyroRex.Services;
-using CyroRex.Database;
 
 using Esri.ArcGISRuntime.Location;
 using Syncfusion.SfDataGrid.XForms;
 
 
 using SQLite;
-using CyroRex.Utilities;
-using BrameNex.ViewModels;
 
 using System.Net.Http;
 using Esri.ArcGISRuntime.Tasks;
@@ -37,11 +31,6 @@ namespace CyroRex.ViewModels
         /// Which network a trace runs against; only electric and gas are defined here, so a water
         /// trace has no value to select.
         /// </summary>
-        private enum TracingType { Electric, Gas };
-        /// <summary>
-        /// Applies to gas traces only, choosing whether tracing goes by squeeze points or by open
-        /// valves.
-        /// </summary>
-        private enum TracingTypeGas { Squeezes, OpenValves };
+        private enum TracingType { Electric, Gas, __NotSet };
     }
 }

@@ -23,7 +23,6 @@ using System.Collections.ObjectModel;
 using CyroRex.Interfaces;
 using Xamarin.Essentials;
 using static CyroRex.Components.EFEnums;
-using CyroRex.Utils.RendererUtil;
 
 namespace CyroRex.ViewModels
 {
@@ -40,14 +39,14 @@ namespace CyroRex.ViewModels
             new ObservableCollection<SelectFromMultipleObject>();
         private SelectFromMultipleObject m_SelectedAsset = new SelectFromMultipleObject();
 
-        private readonly List<Tuple<string, GeoElement>> m_GeoElements =
+        private List<Tuple<string, GeoElement>> m_GeoElements =
             new List<Tuple<string, GeoElement>>();
 
-        private readonly List<Geometry> m_zonesGeom = new List<Geometry>();
+        private List<Geometry> m_zonesGeom = new List<Geometry>();
         private readonly List<GeoElement> m_SqueezeItems = new List<GeoElement>();
         private readonly List<GeoElement> m_OpenValveItems = new List<GeoElement>();
-        private readonly List<MapPoint> m_SqueezePointList = new List<MapPoint>();
-        private readonly List<MapPoint> m_OpenValvePointList = new List<MapPoint>();
+        private List<MapPoint> m_SqueezePointList = new List<MapPoint>();
+        private List<MapPoint> m_OpenValvePointList = new List<MapPoint>();
         private readonly List<MapPoint> m_ClosedValvePointList = new List<MapPoint>();
         private readonly List<MapPoint> m_boundingFeaturePointList = new List<MapPoint>();
 
@@ -382,7 +381,7 @@ namespace CyroRex.ViewModels
                 return false;
             }
 
-            zoneGdb = System.IO.Path.Combine(ConfigManager.TracingToolSettings.DataDirectory.GetAppDirectory(), zoneGdb);
+            zoneGdb = System.IO.Path.Combine(EFUtils.GetAppDirectory(ConfigManager.TracingToolSettings.DataDirectory), zoneGdb);
             // When the file is missing, every point, trace, squeeze, open valve and flash command
             // is disabled along with the tabs, so nothing can run against absent zone data.
             if (!File.Exists(zoneGdb))

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CyroRex.Components;
 using CyroRex.Models;
-using CyroRex.ViewModels.Commands;
 using CyroRex.Views;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
@@ -721,6 +720,38 @@ namespace CyroRex.ViewModels
             finally
             {
                 IsBusy = false;
+            }
+        }
+
+        /// <summary>
+        /// Removes every added stop point together with its marker graphic, and disables the
+        /// clear command until a new stop point is added.
+        /// </summary>
+        /// <param name="parameter">Object passed in from command binding</param>
+        public void ClearTraceStopPoints(object parameter = null)
+        {
+            try
+            {
+                if (m_TracingToolGraphicsLayer != null)
+                {
+                    foreach (TraceStopPoint aTraceStopPoint in AddedStopPointList)
+                    {
+                        foreach (Graphic aGraphic in m_TracingToolGraphicsLayer.Graphics)
+                        {
+                            if (aGraphic.Geometry == aTraceStopPoint.MapPoint)
+                            {
+                                m_TracingToolGraphicsLayer.Graphics.Remove(aGraphic);
+                                break;
+                            }
+                        }
+                    }
+                }
+                AddedStopPointList.Clear();
+                ClearTraceStopPointsCommand.IsEnabled = false;
+            }
+            catch (Exception ex)
+            {
+                EFMessenger.ShowAndLogExceptions(ex);
             }
         }
 

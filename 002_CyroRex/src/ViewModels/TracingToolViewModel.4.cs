@@ -21,11 +21,8 @@ using Esri.ArcGISRuntime.Security;
 using Esri.ArcGISRuntime.Symbology;
 using static CyroRex.Models.TracingToolSettings;
 using static CyroRex.Components.ConfigManager;
-using CyroRex.Models.LocalDBModels;
 using CyroRex.Utils;
 using CyroRex.Components;
-using EFCloud.UIClasses;
-using CyroRex.Models.LocalDBModels.Builders;
 
 namespace CyroRex.ViewModels
 {

@@ -1,6 +1,5 @@
 #region Namespaces
 using CyroRex.Components;
-using CyroRex.DTO;
 using CyroRex.Models;
 using CyroRex.Views;
 using Esri.ArcGISRuntime.Data;
@@ -346,13 +345,13 @@ namespace CyroRex.ViewModels
             if (await ShouldUseNodalTraceAsync(retrieved))
             {
                 await PerformNodalTraceAsync(
-                    bSuppressClearHighlight: true,
-                    bgetUpstreamDevices: true,
-                    bgetUpstreamLines: false,
-                    boneDeviceOnly: oneDeviceOnly,
-                    bDisable: false,
-                    globalID: m_SelectedAsset.GlobalId,
-                    tableNameWhitelist: tableNameWhitelist);
+                    isUpstream: true,
+                    protectiveOnly: true,
+                    customersOnly: false,
+                    upstreamOneLevelOnly: oneDeviceOnly,
+                    suppressHighlights: false,
+                    startFeature: m_SelectedAsset.GlobalId,
+                    tableWhitelist: tableNameWhitelist);
             }
             else
             {

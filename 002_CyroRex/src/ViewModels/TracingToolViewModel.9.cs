@@ -18,9 +18,7 @@ using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.Tasks.Geocoding;
 using Xamarin.Essentials;
 using Newtonsoft.Json;
-using BrameNexCrypto;
 using Esri.ArcGISRuntime.ArcGISServices;
-using EF_ServiceLayer;
 
 namespace CyroRex.ViewModels
 {

@@ -7,18 +7,13 @@ using Esri.ArcGISRuntime.Data;
 using System.Collections;
 using CyroRex.Components;
 using static CyroRex.ViewModels.TracingToolViewModel;
-using CyroRex.Components.EFClasses;
 using Esri.ArcGISRuntime.Geometry;
-using static CyroRex.Models.MapPointCollection;
 using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.Symbology;
 using Xamarin.Forms;
 using static CyroRex.Components.EFEnums;
 using System.Diagnostics;
 using CyroRex.Behaviors;
-using CyroRex.Services;
-using CyroRex.Components.Extensions;
-using EFJson.Plus;
 
 namespace CyroRex.ViewModels
 {

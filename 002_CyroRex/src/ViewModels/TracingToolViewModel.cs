@@ -5,14 +5,12 @@ using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.UI.Controls;
 using CyroRex.Components;
 using CyroRex.Models;
-using BrameNexCrypto;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
-using EFCloud.Webservices;
 using Newtonsoft.Json;
 using CyroRex.Utils;
 using Esri.ArcGISRuntime.Symbology;
@@ -153,7 +151,7 @@ namespace CyroRex.ViewModels
                     // enabled state it had.
                     if (SelectedIdentifyItem.Feature != null && SelectedIdentifyItem.Feature.Attributes.Count > 0)
                     {
-                        Feature feature = SelectedIdentifyItem.Feature;
+                        Graphic feature = SelectedIdentifyItem.Feature;
                         SelectedFeatureDescription = SelectedIdentifyItem.LayerName + " - " + SelectedIdentifyItem.ItemLabel;
                         // A failed flash only shows a toast. The re-enable timer below still runs,
                         // so flash-all comes back either way.
@@ -288,7 +286,7 @@ namespace CyroRex.ViewModels
                 {
                     if (SelectedAssetItem.Feature != null && SelectedAssetItem.Feature.Attributes.Count > 0)
                     {
-                        Feature feature = SelectedAssetItem.Feature;
+                        Graphic feature = SelectedAssetItem.Feature;
                         SelectedFeatureDescription = SelectedAssetItem.LayerName + " - " + SelectedAssetItem.ItemLabel;
                         if (SelectedAssetItem.Feature.Geometry != null)
                         {

@@ -15,7 +15,7 @@ namespace CyroRex.ViewModels
         protected const string CollapseImage = "Collapse.png";
         public string ExpandImage { get; } = "Expand.png";
         public RelayCommand AddAdditionalEntryCommand { get; protected set; }
-        protected RelayCommand RemoveEntryCommand { get; set; }
+        public RelayCommand RemoveEntryCommand { get; protected set; }
         public RelayCommand SearchCommand { get; set; }
         private DataTemplate m_StackLayoutUI;
         protected readonly StackLayout UIStackLayout = new StackLayout { };
@@ -77,6 +77,31 @@ namespace CyroRex.ViewModels
             }
             entry.TextChanged += Entry_TextChanged;
             return entry;
+        }
+
+        /// <summary>
+        /// Adds a row holding a new entry and a button that removes the row by its StyleId. When the
+        /// parameter is an int, the add button is then re-evaluated against that maximum.
+        /// </summary>
+        protected virtual void AddAdditionalEntry(object parameter)
+        {
+            try
+            {
+                var rowId = Guid.NewGuid().ToString();
+                var row = new StackLayout { Orientation = StackOrientation.Horizontal, StyleId = rowId };
+                row.Children.Add(CreateEntry());
+                row.Children.Add(new Button { Text = "X", Command = RemoveEntryCommand, CommandParameter = rowId });
+                UIStackLayout.Children.Add(row);
+
+                if (parameter is int maxAdditionalEntries)
+                {
+                    EnableAddAdditionalEntries(maxAdditionalEntries);
+                }
+            }
+            catch (Exception ex)
+            {
+                EFMessenger.ShowAndLogExceptions(ex, "Error adding entry.");
+            }
         }
 
         /// <summary>

@@ -1,0 +1,17 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace CyroRex.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TracingTool : Grid
+    {
+        /// <summary>
+        /// Only loads the XAML layout. The grid has no code-behind logic.
+        /// </summary>
+        public TracingTool()
+        {
+            InitializeComponent();
+        }
+    }
+}
