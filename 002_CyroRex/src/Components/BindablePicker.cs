@@ -21,6 +21,11 @@ namespace CyroRex.Components
         }
 
         /// <summary>
+        /// The selected item itself: no value path is named, so the value is the item.
+        /// </summary>
+        public object SelectedValue => SelectedItem;
+
+        /// <summary>
         /// Shows each item by the named property; with no name the items show their ToString().
         /// Setting the display binding refills the shown texts of an ItemsSource already set.
         /// </summary>

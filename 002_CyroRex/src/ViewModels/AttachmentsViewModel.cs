@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Data;
 using CyroRex.Commanding;
 using CyroRex.Components;
-using EFCloud.Enumerations;
 using CyroRex.Events;
 using CyroRex.Interfaces;
 using CyroRex.Models;

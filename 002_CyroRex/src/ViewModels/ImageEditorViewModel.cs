@@ -1,7 +1,6 @@
 using CyroRex.Commanding;
 using CyroRex.Components;
 using CyroRex.Events;
-using CyroRex.ViewModels.Tools.Identify;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.Xamarin.Forms;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EFCloud.Controls;
 using CyroRex.Components;
 using CyroRex.Models;
 using CyroRex.Commanding;
-using EFCloud.ValueConverters;
 using CyroRex.Utils;
 using CyroRex.Events;
 using Esri.ArcGISRuntime.Geometry;

@@ -49,7 +49,7 @@ namespace CyroRex.ViewModels
         private bool _mapExtentHistoryNewExtent = true;
         public long m_IsConnectedChangedCount = 0;
         public bool m_InitialZoomFull = false;
-        private static INLogLogger nlogLogger = Xamarin.Forms.DependencyService.Get<INLogManager>().GetLog(Extensions.FileNameExtension.GetFileName());
+        private static INLogLogger nlogLogger = Xamarin.Forms.DependencyService.Get<INLogManager>().GetLog();
         public bool m_GeoFenceMeEnabled = false;
         private System.Threading.SemaphoreSlim GeofencingLock;
         private MapPoint LastGeofencePoint;
@@ -1044,7 +1044,7 @@ namespace CyroRex.ViewModels
             await ActivateGPS();
         }
 
-        public async Task StopGPS(object parameter)
+        public async Task StopGPS(object parameter = null)
         {
             await ApplicationManager.MainMapView.SetViewpointRotationAsync(0);
             GPSToolImage = gpsToolImage;
@@ -1581,7 +1581,7 @@ namespace CyroRex.ViewModels
         private async void SetMapScale(object parameter)
         {
             GetInfoFromUser win = new GetInfoFromUser(String.Empty, "Enter Map Scale:", "Set Map Scale",
-                "MapMarkup_ToolHeader32.png", true);
+                "MapMarkup_ToolHeader32.png", true, LayoutOptions.Center);
 
             await Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(win);
 

@@ -1,4 +1,3 @@
-using CyroRex.Components.Logging;
 using CyroRex.Models.Logging;
 using System;
 using System.Collections.Concurrent;
@@ -6,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
-using static CyroRex.Models.HistoricalData.SMSVerifyItemBase;
 
 namespace CyroRex.ViewModels
 {

@@ -6,9 +6,7 @@ using CyroRex.Components.GPS;
 using CyroRex.Events;
 using System;
 using System.Runtime.CompilerServices;
-using CyroRex.Components.Utilities;
 using System.Timers;
-using CyroRex.Components.UiControls;
 
 namespace CyroRex.ViewModels
 {

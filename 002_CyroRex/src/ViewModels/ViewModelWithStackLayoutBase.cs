@@ -80,17 +80,28 @@ namespace CyroRex.ViewModels
         }
 
         /// <summary>
-        /// Adds a row holding a new entry and a button that removes the row by its StyleId. When the
-        /// parameter is an int, the add button is then re-evaluated against that maximum.
+        /// Adds one more row: an entry with a remove button, held in a StackLayout whose StyleId is
+        /// the id the remove button passes to RemoveEntry. A boxed int parameter is the maximum
+        /// number of entries, and the add button is re-evaluated against it.
         /// </summary>
         protected virtual void AddAdditionalEntry(object parameter)
         {
             try
             {
-                var rowId = Guid.NewGuid().ToString();
-                var row = new StackLayout { Orientation = StackOrientation.Horizontal, StyleId = rowId };
-                row.Children.Add(CreateEntry());
-                row.Children.Add(new Button { Text = "X", Command = RemoveEntryCommand, CommandParameter = rowId });
+                string rowId = (++ApplicationManager.UniqueIdCounter).ToString();
+                var row = new StackLayout
+                {
+                    Orientation = StackOrientation.Horizontal,
+                    StyleId = rowId
+                };
+                row.Children.Add(CreateEntry(false));
+                row.Children.Add(new ToolButtonControl
+                {
+                    Image = CollapseImage,
+                    WidthRequest = 40,
+                    Command = RemoveEntryCommand,
+                    CommandParameter = rowId
+                });
                 UIStackLayout.Children.Add(row);
 
                 if (parameter is int maxAdditionalEntries)

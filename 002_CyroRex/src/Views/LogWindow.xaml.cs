@@ -1,5 +1,4 @@
 using CyroRex.Components;
-using CyroRex.Messaging;
 using CyroRex.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using CyroRex.Commanding;
 using CyroRex.Components;
-using CyroRex.Components.Interfaces;
 using CyroRex.Models;
 using CyroRex.Utils;
 using Xamarin.Forms;

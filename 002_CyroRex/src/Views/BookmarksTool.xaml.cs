@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace CyroRex.Views
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class BookmarksTool : Grid
+	{
+		public BookmarksTool ()
+		{
+			InitializeComponent ();
+		}
+	}
+}
