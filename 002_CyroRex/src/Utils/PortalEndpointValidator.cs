@@ -69,7 +69,7 @@ namespace CyroRex.Utils
                 }
                 else
                 {
-                    baseEndPoint = String.Format("{0}://{1}/{2}/sharing/rest/", uri.Scheme, uri.Host, uri.Segments[1]);
+                    baseEndPoint = String.Format("{0}://{1}/{2}/sharing/rest/", uri.Scheme, uri.Authority, uri.Segments[1]);
                 }
 
                 Dictionary<string, string> postValues = new Dictionary<string, string>();

@@ -1,0 +1,248 @@
+// Stands in for the device's screen: prints the page shown (with the navigation and modal stacks
+// behind it) as indented lines of its visible elements with their names and texts, prints alerts,
+// and carries out the commands a user gives by touch.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Android.App;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+
+namespace Android.Launcher
+{
+    public static class Screen
+    {
+        public const int SettleMilliseconds = 1500;
+
+        public static TextWriter Output { get; set; }
+
+        public static void Attach()
+        {
+            PopupManager.Shown += (s, popup) => Output.WriteLine(Describe(popup));
+            ActivityThread.IntentSent += (s, intent) => Output.WriteLine("(no app on this device takes " + intent + ")");
+        }
+
+        static Page TopPage
+        {
+            get
+            {
+                var main = Xamarin.Forms.Application.Current?.MainPage;
+                if (main == null)
+                    return null;
+                var modals = main.Navigation.ModalStack;
+                var page = modals.Count > 0 ? modals[modals.Count - 1] : main;
+                return page is NavigationPage navigation ? navigation.CurrentPage : page;
+            }
+        }
+
+        public static void Print()
+        {
+            var main = Xamarin.Forms.Application.Current?.MainPage;
+            Output.WriteLine("== " + (ActivityThread.Current?.GetType().Name ?? "no activity"));
+            if (main == null)
+                return;
+            foreach (var page in main.Navigation.NavigationStack.Concat(main.Navigation.ModalStack))
+                Output.WriteLine("page " + Describe(page));
+            Print(TopPage, 1);
+            foreach (var popup in PopupManager.Pending)
+                Output.WriteLine(Describe(popup));
+        }
+
+        static void Print(Element element, int depth)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+                return;
+            Output.WriteLine(new string(' ', 2 * depth) + Describe(element));
+            foreach (var child in Children(element))
+                Print(child, depth + 1);
+        }
+
+        /// <summary>An element's children, a list's cells among them.</summary>
+        static IEnumerable<Element> Children(Element element)
+        {
+            if (element is ListView list)
+            {
+                var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+                for (int i = 0; i < cells.Count; i++)
+                    yield return cells[i];
+            }
+            else if (element is ViewCell cell)
+            {
+                if (cell.View != null)
+                    yield return cell.View;
+            }
+            else
+            {
+                foreach (var child in element.LogicalChildren)
+                    yield return child;
+            }
+        }
+
+        static string Text(object element)
+        {
+            switch (element)
+            {
+                case Entry entry:
+                    return entry.Text ?? "(" + entry.Placeholder + ")";
+                case Picker picker:
+                    return picker.SelectedItem != null ? picker.ItemDisplayBinding == null ? picker.SelectedItem.ToString() : picker.Items[picker.SelectedIndex] : "(" + picker.Title + ": " + string.Join(" | ", picker.Items) + ")";
+                case Switch toggle:
+                    return toggle.IsToggled ? "on" : "off";
+                case CheckBox box:
+                    return box.IsChecked ? "checked" : "unchecked";
+                case TextCell textCell:
+                    return textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " / " + textCell.Detail);
+                case Page page:
+                    return page.Title;
+                default:
+                    var property = element.GetType().GetProperty("Text") ?? element.GetType().GetProperty("ToolText");
+                    return property?.PropertyType == typeof(string) ? (string)property.GetValue(element) : null;
+            }
+        }
+
+        static string Describe(Element element)
+        {
+            string text = Text(element);
+            return element.GetType().Name + (string.IsNullOrEmpty(element.StyleId) ? "" : " [" + element.StyleId + "]") + (string.IsNullOrEmpty(text) ? "" : " \"" + text + "\"");
+        }
+
+        static string Describe(object popup)
+        {
+            switch (popup)
+            {
+                case AlertArguments alert:
+                    return "alert \"" + alert.Title + "\": \"" + alert.Message + "\" [" + alert.Accept + "]" + (alert.Cancel == null ? "" : " [" + alert.Cancel + "]");
+                case ActionSheetArguments sheet:
+                    return "choose \"" + sheet.Title + "\": " + string.Join(" ", sheet.Buttons.Select(b => "[" + b + "]")) + (sheet.Cancel == null ? "" : " [" + sheet.Cancel + "]");
+                case PromptArguments prompt:
+                    return "prompt \"" + prompt.Title + "\": \"" + prompt.Message + "\" [" + prompt.Accept + "] [" + prompt.Cancel + "]";
+                default:
+                    return popup.ToString();
+            }
+        }
+
+        /// <summary>The visible element a name or a text picks out on the page shown.</summary>
+        static Element Find(string key)
+        {
+            Element Search(Element element)
+            {
+                if (element is VisualElement visual && !visual.IsVisible)
+                    return null;
+                if (element.StyleId == key || Text(element) == key)
+                    return element;
+                return Children(element).Select(Search).FirstOrDefault(found => found != null);
+            }
+            return TopPage == null ? null : Search(TopPage);
+        }
+
+        public static void Run(string command)
+        {
+            string[] words = command.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string verb = words[0], first = words.Length > 1 ? words[1] : null, rest = words.Length > 2 ? words[2] : null;
+            string target = words.Length > 1 ? command.Substring(verb.Length).Trim() : null;
+            switch (verb)
+            {
+                case "tap":
+                    Tap(Find(target) ?? throw new ArgumentException("Nothing on the screen is named or reads " + target));
+                    break;
+                case "type":
+                    var field = Find(first) as InputView ?? throw new ArgumentException("No field named " + first);
+                    field.Text = rest ?? string.Empty;
+                    break;
+                case "pick":
+                    var picker = Find(first) as Picker ?? throw new ArgumentException("No picker named " + first);
+                    picker.SelectedIndex = int.TryParse(rest, out int index) ? index : picker.Items.IndexOf(rest);
+                    break;
+                case "maptap":
+                    MapTap(double.Parse(first), double.Parse(rest));
+                    break;
+                case "answer":
+                    Answer(target);
+                    break;
+                case "back":
+                    ActivityThread.Current?.OnBackPressed();
+                    break;
+                case "show":
+                    break;
+                default:
+                    Output.WriteLine("commands: tap NAME|TEXT, type NAME TEXT, pick NAME INDEX|TEXT, maptap X Y, answer BUTTON, back, show, quit");
+                    break;
+            }
+        }
+
+        static void Tap(Element element)
+        {
+            switch (element)
+            {
+                case Button button:
+                    ((IButtonController)button).SendClicked();
+                    return;
+                case Cell cell when cell.Parent is ListView list:
+                    var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+                    list.NotifyRowTapped(cells.IndexOf(cell), cell);
+                    return;
+                case Switch toggle:
+                    toggle.IsToggled = !toggle.IsToggled;
+                    return;
+                case CheckBox box:
+                    box.IsChecked = !box.IsChecked;
+                    return;
+            }
+            for (var current = element; current != null; current = current.Parent)
+            {
+                if (current is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                {
+                    foreach (var recognizer in view.GestureRecognizers.OfType<TapGestureRecognizer>())
+                        recognizer.SendTapped(view);
+                    return;
+                }
+                if (current is Cell cell && cell.Parent is ListView list)
+                {
+                    list.NotifyRowTapped(((ITemplatedItemsView<Cell>)list).TemplatedItems.IndexOf(cell), cell);
+                    return;
+                }
+            }
+            throw new ArgumentException(Describe(element) + " takes no taps");
+        }
+
+        /// <summary>A finger down and up at a point of the first map view, in device-independent units.</summary>
+        static void MapTap(double x, double y)
+        {
+            var map = TopPage?.Descendants().OfType<Esri.ArcGISRuntime.Xamarin.Forms.MapView>().FirstOrDefault(m => m.IsVisible)
+                ?? throw new ArgumentException("No map view on the screen");
+            float density = Android.Content.Res.Resources.System.DisplayMetrics.Density;
+            float px = (float)(x * density), py = (float)(y * density);
+            long now = Environment.TickCount64;
+            var surface = map.NativeView;
+            for (int i = 0; i < surface.ChildCount; i++)
+            {
+                if (surface.GetChildAt(i) is Android.Opengl.GLSurfaceView glSurface)
+                {
+                    glSurface.OnTouchEvent(Android.Views.MotionEvent.Obtain(now, now, Android.Views.MotionEventActions.Down, px, py, 0));
+                    glSurface.OnTouchEvent(Android.Views.MotionEvent.Obtain(now, now + 50, Android.Views.MotionEventActions.Up, px, py, 0));
+                    return;
+                }
+            }
+            throw new InvalidOperationException("The map view has no surface yet");
+        }
+
+        static void Answer(string button)
+        {
+            var popup = PopupManager.Pending.FirstOrDefault() ?? throw new ArgumentException("No alert is shown");
+            switch (popup)
+            {
+                case AlertArguments alert:
+                    alert.SetResult(button == alert.Accept);
+                    break;
+                case ActionSheetArguments sheet:
+                    sheet.SetResult(button);
+                    break;
+                case PromptArguments prompt:
+                    prompt.SetResult(button == prompt.Cancel ? null : button);
+                    break;
+            }
+        }
+    }
+}
