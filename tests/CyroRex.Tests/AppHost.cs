@@ -1,9 +1,14 @@
 // Starts the app once for the test run as the start command does (the launcher's Main on a thread
-// of its own, with a device folder of its own), and runs test code on the app's main thread.
+// of its own, with a device folder of its own, its log in console.log there), and runs test code on
+// the app's main thread.
 using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
+using CyroRex.Components;
+using CyroRex.Security.Managers;
+using Android.Launcher;
 using Android.OS;
 using Xamarin.Forms;
 using Xunit;
@@ -16,6 +21,9 @@ namespace CyroRex.Tests
     {
         static readonly Lazy<TextWriter> screen = new Lazy<TextWriter>(Start);
         static AnonymousPipeServerStream input;
+        static bool configLoaded;
+        [ThreadStatic]
+        static bool onMain;
 
         public static string DeviceFolder { get; } = Path.Combine(Path.GetTempPath(), "cyrorex-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -23,6 +31,8 @@ namespace CyroRex.Tests
         {
             var output = TextWriter.Synchronized(new StringWriter());
             Console.SetOut(output);
+            Directory.CreateDirectory(DeviceFolder);
+            Console.SetError(TextWriter.Synchronized(new StreamWriter(Path.Combine(DeviceFolder, "console.log")) { AutoFlush = true }));
             input = new AnonymousPipeServerStream(PipeDirection.Out);
             Console.SetIn(new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, input.ClientSafePipeHandle)));
             new Thread(() => global::Android.Launcher.Program.Main(new[] { "--device", DeviceFolder })) { IsBackground = true, Name = "main" }.Start();
@@ -35,6 +45,8 @@ namespace CyroRex.Tests
         public static T OnMain<T>(Func<T> function)
         {
             _ = screen.Value;
+            if (onMain)
+                return function();
             T result = default;
             Exception error = null;
             using (var done = new ManualResetEventSlim())
@@ -43,6 +55,7 @@ namespace CyroRex.Tests
                 {
                     try
                     {
+                        onMain = true;
                         result = function();
                     }
                     catch (Exception e)
@@ -51,6 +64,7 @@ namespace CyroRex.Tests
                     }
                     finally
                     {
+                        onMain = false;
                         done.Set();
                     }
                 });
@@ -68,6 +82,68 @@ namespace CyroRex.Tests
             {
                 action();
                 return true;
+            });
+        }
+
+        /// <summary>Runs the task the function starts on the main thread, and waits for it to end.</summary>
+        public static void OnMainAsync(Func<Task> function, int milliseconds = 60000)
+        {
+            var task = OnMain(function);
+            if (!task.Wait(milliseconds))
+                throw new TimeoutException("The task did not end");
+        }
+
+        /// <summary>
+        /// Behind sign-in: sets the session a sign-in leaves, then loads the configuration the portal
+        /// would hand over (data/ApplicationConfig.debug.xml, which the app prefers to the downloaded
+        /// one) as the app does once signed in.
+        /// </summary>
+        public static void LoadConfig()
+        {
+            lock (screen)
+            {
+                if (configLoaded)
+                    return;
+                configLoaded = true;
+                OnMain(() =>
+                {
+                    // What a sign-in leaves behind: the session, the user and the portal group.
+                    ApplicationManager.LoadAppSettings();
+                    var settings = ApplicationManager.AppSetts;
+                    ApplicationManager.SessionManager = new SessionManager(settings.ServiceUri, settings.ClientId, settings.RedirectUri, settings.SaveCredentials, settings.PersistSession, settings.TokenLifetime, settings.RefreshTokenFile, settings.ArcGISLicenseFile, settings.UserDetailsFile, settings.IsIntegratedWindowsAuthentication);
+                    ApplicationManager.GlobalUserId = "crew1";
+                    ApplicationManager.SelectedPortalGroupId = "group1";
+                });
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "ApplicationConfig.debug.xml"), Path.Combine(ApplicationManager.DocumentsDirectory, "ApplicationConfig.debug.xml"), true);
+                OnMain(() => new ConfigManager(ApplicationManager.AppSetts));
+                Assert.True(ConfigManager.ConfigLoaded);
+                OnMainAsync(ConfigManager.PostAuthenticationConfiguration);
+            }
+        }
+
+        /// <summary>Carries out a user's command (tap, type, pick, maptap, answer, back) as the launcher does.</summary>
+        public static void Do(string command)
+        {
+            OnMain(() => Screen.Run(command));
+        }
+
+        /// <summary>What the screen shows now, as the launcher prints it.</summary>
+        public static string Show()
+        {
+            return OnMain(() =>
+            {
+                var printed = new StringWriter();
+                var output = Screen.Output;
+                Screen.Output = printed;
+                try
+                {
+                    Screen.Print();
+                }
+                finally
+                {
+                    Screen.Output = output;
+                }
+                return printed.ToString();
             });
         }
 
