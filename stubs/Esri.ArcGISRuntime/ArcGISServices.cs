@@ -47,7 +47,7 @@ namespace Esri.ArcGISRuntime.ArcGISServices
         public string KeyField { get; }
     }
 
-    /// <summary>How a layer's features are drawn; the geodatabases of this host record no renderer, so theirs is null.</summary>
+    /// <summary>How a layer's features are drawn; null where a geodatabase records no drawing info for its table.</summary>
     public sealed class DrawingInfo
     {
         internal DrawingInfo(Renderer renderer)

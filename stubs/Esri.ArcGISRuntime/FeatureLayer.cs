@@ -70,7 +70,7 @@ namespace Esri.ArcGISRuntime.Mapping
             if (FeatureTable == null)
                 throw new InvalidOperationException("The layer has no feature table.");
             await FeatureTable.LoadAsync().ConfigureAwait(false);
-            if (Name == null)
+            if (string.IsNullOrEmpty(Name))
                 Name = FeatureTable.DisplayName;
             if (Renderer == null)
                 Renderer = FeatureTable.LayerInfo?.DrawingInfo?.Renderer;

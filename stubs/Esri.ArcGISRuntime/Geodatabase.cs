@@ -3,7 +3,8 @@
 // describing the tables (gdb_tables), their fields (gdb_fields), coded value domains (gdb_domains,
 // gdb_coded_values), feature types (gdb_feature_types), subtypes (gdb_subtypes,
 // gdb_subtype_domains) and relationships (gdb_relationships), and tables holding attachments
-// (gdb_attachments) and the edits made since the file was taken (gdb_edits).
+// (gdb_attachments) and the edits made since the file was taken (gdb_edits); gdb_tables may also hold
+// each layer's drawing info as the service gave it (JSON, column drawing_info).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -46,6 +47,12 @@ namespace Esri.ArcGISRuntime.Data
                 try
                 {
                     connection.Open();
+                    // Another opening of the file (the map's layers, a second reader) holds its locks briefly: wait for them.
+                    using (var busyTimeout = connection.CreateCommand())
+                    {
+                        busyTimeout.CommandText = "PRAGMA busy_timeout = 30000";
+                        busyTimeout.ExecuteNonQuery();
+                    }
                     var geodatabase = new Geodatabase(path, connection);
                     geodatabase.GeodatabaseFeatureTables = geodatabase.Read("SELECT table_name, layer_id FROM gdb_tables ORDER BY rowid",
                         r => new GdbTable(geodatabase, r.GetString(0), r.GetInt64(1)));
@@ -253,6 +260,16 @@ namespace Esri.ArcGISRuntime.Data
                         origin ? r.GetString(4) : r.GetString(5));
                 }, TableName);
 
+            // The drawing info the service gave the layer (JSON), where the file records it.
+            var drawingInfo = Convert.ToInt64(Geodatabase.Scalar("SELECT COUNT(*) FROM pragma_table_info('gdb_tables') WHERE name = 'drawing_info'")) == 0 ? null
+                : Geodatabase.Scalar("SELECT drawing_info FROM gdb_tables WHERE table_name = $p0", TableName) as string;
+            Symbology.Renderer renderer = null;
+            if (drawingInfo != null)
+            {
+                using (var json = System.Text.Json.JsonDocument.Parse(drawingInfo))
+                    renderer = json.RootElement.TryGetProperty("renderer", out var r) ? Symbology.Renderer.FromJson(r.GetRawText()) : null;
+            }
+
             DisplayName = description.DisplayName;
             GeometryType = description.GeometryType;
             SpatialReference = description.SpatialReference;
@@ -261,7 +278,7 @@ namespace Esri.ArcGISRuntime.Data
             FeatureSubtypes = subtypes;
             HasAttachments = description.HasAttachments;
             LayerInfo = new ArcGISFeatureLayerInfo(ServiceLayerId, description.LayerName, description.DisplayField, description.ObjectIdField, description.TypeIdField,
-                fields, featureTypes, relationships, new DrawingInfo(null));
+                fields, featureTypes, relationships, new DrawingInfo(renderer));
         }
 
         CodedValueDomain ReadDomain(string name)

@@ -135,7 +135,7 @@ namespace Esri.ArcGISRuntime.Mapping
 
         internal CoreLayer CoreLayer { get; } = new CoreLayer();
 
-        public string Name { get; set; }
+        public string Name { get; set; } = string.Empty;
 
         public string Id { get; set; } = Guid.NewGuid().ToString();
 

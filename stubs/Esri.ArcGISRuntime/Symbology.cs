@@ -50,6 +50,48 @@ namespace Esri.ArcGISRuntime.Symbology
             int pixels = (int)Math.Ceiling(SwatchSize * screenDpi / 96);
             return Task.FromResult(new RuntimeImage(RuntimeImage.BlankPng(pixels, pixels)));
         }
+
+        /// <summary>A symbol from its ArcGIS REST JSON (esriSMS, esriSLS, esriSFS, esriTS, esriPMS).</summary>
+        public static Symbol FromJson(string json)
+        {
+            using (var document = System.Text.Json.JsonDocument.Parse(json))
+                return FromJson(document.RootElement);
+        }
+
+        internal static Symbol FromJson(System.Text.Json.JsonElement json)
+        {
+            string Text(string name) => json.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
+            double Number(string name, double otherwise) => json.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.Number ? value.GetDouble() : otherwise;
+            Color ColorOf(Color otherwise)
+            {
+                if (!json.TryGetProperty("color", out var rgba) || rgba.ValueKind != System.Text.Json.JsonValueKind.Array)
+                    return otherwise;
+                var c = rgba.EnumerateArray().Select(v => v.GetInt32()).ToList();
+                return Color.FromArgb(c.Count > 3 ? c[3] : 255, c[0], c[1], c[2]);
+            }
+            switch (Text("type"))
+            {
+                case "esriSMS":
+                    return new SimpleMarkerSymbol(Text("style") == "esriSMSDiamond" ? SimpleMarkerSymbolStyle.Diamond : SimpleMarkerSymbolStyle.Circle, ColorOf(Color.LightGray), Number("size", 8));
+                case "esriSLS":
+                    return new SimpleLineSymbol(Text("style") == "esriSLSDash" ? SimpleLineSymbolStyle.Dash : SimpleLineSymbolStyle.Solid, ColorOf(Color.LightGray), Number("width", 1));
+                case "esriSFS":
+                    return new SimpleFillSymbol { Color = ColorOf(Color.LightGray), Outline = json.TryGetProperty("outline", out var outline) ? FromJson(outline) as LineSymbol : null };
+                case "esriTS":
+                    var font = json.TryGetProperty("font", out var f) ? f : default;
+                    return new TextSymbol
+                    {
+                        Text = Text("text"),
+                        Color = ColorOf(Color.Black),
+                        Size = font.ValueKind == System.Text.Json.JsonValueKind.Object && font.TryGetProperty("size", out var size) ? size.GetDouble() : 8,
+                        FontFamily = font.ValueKind == System.Text.Json.JsonValueKind.Object && font.TryGetProperty("family", out var family) ? family.GetString() : null
+                    };
+                case "esriPMS":
+                    return new PictureMarkerSymbol(new RuntimeImage(Convert.FromBase64String(Text("imageData")))) { Width = Number("width", 0), Height = Number("height", 0) };
+                default:
+                    throw new ArgumentException("Unknown symbol type " + Text("type") + ".");
+            }
+        }
     }
 
     public class SimpleMarkerSymbol : Symbol
@@ -76,7 +118,7 @@ namespace Esri.ArcGISRuntime.Symbology
 
     public class PictureMarkerSymbol : Symbol
     {
-        PictureMarkerSymbol(RuntimeImage image)
+        internal PictureMarkerSymbol(RuntimeImage image)
         {
             Width = image.Width;
             Height = image.Height;
@@ -154,6 +196,39 @@ namespace Esri.ArcGISRuntime.Symbology
     {
         /// <summary>The symbol an element is drawn with.</summary>
         public abstract Symbol GetSymbol(GeoElement geoElement, bool overrideSymbol = false);
+
+        /// <summary>A renderer from its ArcGIS REST JSON: "simple", or "uniqueValue" on up to three fields.</summary>
+        public static Renderer FromJson(string json)
+        {
+            using (var document = System.Text.Json.JsonDocument.Parse(json))
+            {
+                var root = document.RootElement;
+                string Text(System.Text.Json.JsonElement element, string name) => element.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
+                switch (Text(root, "type"))
+                {
+                    case "simple":
+                        return new SimpleRenderer(Symbol.FromJson(root.GetProperty("symbol")));
+                    case "uniqueValue":
+                        var renderer = new UniqueValueRenderer();
+                        foreach (var field in new[] { "field1", "field2", "field3" }.Select(f => Text(root, f)).Where(f => !string.IsNullOrEmpty(f)))
+                            renderer.FieldNames.Add(field);
+                        string delimiter = Text(root, "fieldDelimiter") ?? ",";
+                        foreach (var info in root.GetProperty("uniqueValueInfos").EnumerateArray())
+                        {
+                            var value = info.GetProperty("value");
+                            string text = value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : value.GetRawText();
+                            var values = renderer.FieldNames.Count > 1 ? text.Split(delimiter) : new[] { text };
+                            var uniqueValue = new UniqueValue(Text(info, "description"), Text(info, "label"), Symbol.FromJson(info.GetProperty("symbol")), values[0]);
+                            foreach (var other in values.Skip(1))
+                                uniqueValue.Values.Add(other);
+                            renderer.UniqueValues.Add(uniqueValue);
+                        }
+                        return renderer;
+                    default:
+                        throw new ArgumentException("Unknown renderer type " + Text(root, "type") + ".");
+                }
+            }
+        }
     }
 
     public class SimpleRenderer : Renderer

@@ -417,6 +417,8 @@ namespace CyroRex.ViewModels
                                     singleFeatGeom = Esri.ArcGISRuntime.Geometry.GeometryEngine.Buffer(relfeatGeom, 100).Extent;
                                     break;
 
+                                case GeometryType.Point:
+                                case GeometryType.Polyline:
                                 case GeometryType.Polygon:
                                 case GeometryType.Multipoint:
                                     singleFeatGeom = relfeatGeom.Extent;

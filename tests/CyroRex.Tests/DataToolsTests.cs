@@ -1,0 +1,831 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CyroRex.Components;
+using CyroRex.Events;
+using CyroRex.Interfaces;
+using CyroRex.Utils;
+using CyroRex.ViewModels;
+using CyroRex.Views;
+using Esri.ArcGISRuntime.Data;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Mapping;
+using Microsoft.Data.Sqlite;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace CyroRex.Tests
+{
+    public class DataToolsTests
+    {
+        const string PortalSettingsUrl = "http://127.0.0.1:8380/PortalSettings.xml";
+        const string AssetService = "Test Assets";
+
+        // Portal selection and sign-in
+
+        [Fact]
+        public void LogInReadsPortalSettingsFromServerAndReturnsToPortalSelectionWhenSignInIsUnreachable()
+        {
+            var settings = AppHost.OnMain(() => ApplicationManager.AppSetts);
+            var session = AppHost.OnMain(() => ApplicationManager.SessionManager);
+            int pushes = 0;
+            EventHandler<ModalPushedEventArgs> pushed = (s, e) => pushes++;
+            AppHost.OnMain(() => Xamarin.Forms.Application.Current.ModalPushed += pushed);
+            try
+            {
+                OpenPortalSelection();
+                AppHost.Do("type PortalUrl " + PortalSettingsUrl);
+                AppHost.Do("tap Continue");
+
+                AppHost.Until(() => pushes == 2 && TopModalShowsPortalSelection());
+                AppHost.OnMain(() =>
+                {
+                    Assert.Equal("http://127.0.0.1:8380/portal", ApplicationManager.AppSetts.ServiceUri);
+                    Assert.Equal("cyrorex", ApplicationManager.AppSetts.ClientId);
+                    Assert.NotSame(session, ApplicationManager.SessionManager);
+                    Assert.False(ApplicationManager.LoginAuthenticated);
+                    Assert.False(File.Exists(PortalSettingsFile()));
+                });
+            }
+            finally
+            {
+                AppHost.OnMain(() => Xamarin.Forms.Application.Current.ModalPushed -= pushed);
+                ClosePortalSelection();
+                AppHost.OnMain(() =>
+                {
+                    ApplicationManager.AppSetts = settings;
+                    ApplicationManager.SessionManager = session;
+                });
+            }
+        }
+
+        [Fact]
+        public void PortalSelectionRejectsMissingEmptyAndMalformedSettingsUrls()
+        {
+            var settings = AppHost.OnMain(() => ApplicationManager.AppSetts);
+            try
+            {
+                OpenPortalSelection();
+
+                AppHost.Do("type PortalUrl " + "http://127.0.0.1:8380/NoSuchPortalSettings.xml");
+                AppHost.Do("tap Continue");
+                Answer("the server is not responding", "Ok");
+
+                AppHost.Do("type PortalUrl ");
+                AppHost.Do("tap Continue");
+                Answer("Please enter a URL.", "Ok");
+
+                AppHost.Do("type PortalUrl not a url");
+                AppHost.Do("tap Continue");
+                Answer("Check that the spelling is correct", "Ok");
+
+                AppHost.OnMain(() =>
+                {
+                    Assert.True(TopModalShowsPortalSelection());
+                    Assert.Same(settings, ApplicationManager.AppSetts);
+                    Assert.False(File.Exists(PortalSettingsFile()));
+                });
+            }
+            finally
+            {
+                ClosePortalSelection();
+            }
+        }
+
+        // Add data tool
+
+        [Fact]
+        public async Task ConfiguredLocalGeodatabaseLayerIsOnTheMapAndItsVisibilityToggles()
+        {
+            await AssetLayer();
+
+            AppHost.Do("tap Add Data");
+            try
+            {
+                var service = AppHost.OnMain(() => ApplicationManager.AddDataTool.OperationalLayers.Single(ms => ms.Label == AssetService));
+                var layer = (FeatureLayer)AppHost.OnMain(() => ServiceLayers().Single());
+                Assert.Equal("TA_PolesPoles", layer.Id);
+                Assert.Equal(3, layer.FeatureTable.NumberOfFeatures);
+                Assert.True(layer.IsVisible);
+
+                AppHost.Until(() => AppHost.Show().Contains("\"" + AssetService + "\""));
+                AppHost.Do("tap " + AssetService);
+                Assert.False(service.Visible);
+                Assert.False(layer.IsVisible);
+
+                AppHost.Do("tap " + AssetService);
+                Assert.True(service.Visible);
+                Assert.True(layer.IsVisible);
+            }
+            finally
+            {
+                CloseTool();
+            }
+        }
+
+        [Fact]
+        public void TurningOnAServiceWithoutDataOnTheDeviceWarnsAndLeavesItOff()
+        {
+            AppHost.LoadConfig();
+
+            AppHost.Do("tap Add Data");
+            try
+            {
+                var service = AppHost.OnMain(() => ApplicationManager.AddDataTool.OperationalLayers.Single(ms => ms.Label == "Missing Assets"));
+                AppHost.Until(() => AppHost.Show().Contains("\"Missing Assets\""));
+                AppHost.Do("tap Missing Assets");
+
+                Answer("No files for operational layer Missing Assets exist on device ...", "Ok");
+                AppHost.Until(() => !service.Visible);
+                Assert.Empty(AppHost.OnMain(() => ApplicationManager.MainMap.OperationalLayers.Where(l => l.Name == "Missing Assets").ToList()));
+            }
+            finally
+            {
+                CloseTool();
+            }
+        }
+
+        // Asset search tool
+
+        [Fact]
+        public async Task AssetSearchFindsThePoleOnTheMapLayer()
+        {
+            await AssetLayer();
+            var tool = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+
+            AppHost.Do("tap Asset Search");
+            try
+            {
+                AppHost.Until(() => AppHost.Show().Contains("Entry [POLE_ID]"));
+                AppHost.Do("type POLE_ID P-102");
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => tool.ShowAssetList);
+                AppHost.OnMain(() =>
+                {
+                    var found = Assert.Single(tool.CurrentBindableSearchResultItem);
+                    Assert.Equal("P-102", found.ItemLabel);
+                    Assert.Equal("P-102", found.RealFeature.Attributes["POLE_ID"]);
+                    Assert.Same(found, tool.SelectedSearchResultItem);
+                });
+                AppHost.Until(() => Overlay("AssetSearchToolGraphicsLayer").Graphics.Count == 1);
+                var marked = AppHost.OnMain(() => (MapPoint)Overlay("AssetSearchToolGraphicsLayer").Graphics.Single().Geometry);
+                Assert.Equal(-10300100, marked.X, 3);
+                Assert.Equal(3700100, marked.Y, 3);
+            }
+            finally
+            {
+                CloseAssetSearch(tool);
+            }
+        }
+
+        [Fact]
+        public async Task AssetSearchJoinsUppercasePrefixAndSanitizedNumberConditions()
+        {
+            await AssetLayer();
+            var tool = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+
+            AppHost.Do("tap Asset Search");
+            try
+            {
+                AppHost.Until(() => AppHost.Show().Contains("Picker \"Poles\""));
+                AppHost.Do("pick Poles PolesByPrefix");
+                AppHost.Until(() => AppHost.Show().Contains("Entry [HEIGHT]"));
+
+                AppHost.Do("type POLE_ID p-1");
+                AppHost.Do("tap Search");
+                AppHost.Until(() => tool.ShowAssetList);
+                Assert.Equal(new[] { "P-101", "P-102" }, AppHost.OnMain(() => tool.CurrentBindableSearchResultItem.Select(r => r.ItemLabel).OrderBy(l => l).ToArray()));
+
+                AppHost.Do("tap Search");
+                AppHost.Do("type HEIGHT 40 ft");
+                AppHost.Do("tap Search");
+                AppHost.Until(() => tool.ShowAssetList && tool.CurrentBindableSearchResultItem.Count == 1);
+                Assert.Equal("P-102", AppHost.OnMain(() => tool.CurrentBindableSearchResultItem.Single().ItemLabel));
+            }
+            finally
+            {
+                CloseAssetSearch(tool);
+            }
+        }
+
+        [Fact]
+        public async Task AssetSearchReportsNoMatchAndALayerMissingFromTheMap()
+        {
+            await AssetLayer();
+            var tool = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+
+            AppHost.Do("tap Asset Search");
+            try
+            {
+                AppHost.Until(() => AppHost.Show().Contains("Entry [POLE_ID]"));
+                AppHost.Do("type POLE_ID P-999");
+                AppHost.Do("tap Search");
+                AppHost.Until(() => Toast() == "No features returned from asset search ...");
+                Assert.False(AppHost.OnMain(() => tool.ShowAssetList));
+
+                AppHost.Do("pick Poles Transformers");
+                AppHost.Until(() => AppHost.Show().Contains("Entry [XFMR_ID]"));
+                AppHost.Do("type XFMR_ID T-1");
+                AppHost.Do("tap Search");
+                Answer("Cannot find Transformers layer in the map", "Ok");
+                Assert.False(AppHost.OnMain(() => tool.ShowAssetList));
+            }
+            finally
+            {
+                CloseAssetSearch(tool);
+            }
+        }
+
+        [Fact]
+        public async Task RoutingToAFoundAssetPutsItAtTheEndOfTheRouteStops()
+        {
+            await AssetLayer();
+            var assets = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+            var addresses = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+
+            AppHost.Do("tap Asset Search");
+            try
+            {
+                AppHost.Until(() => AppHost.Show().Contains("Entry [POLE_ID]"));
+                AppHost.Do("type POLE_ID P-101");
+                AppHost.Do("tap Search");
+                AppHost.Until(() => assets.ShowAssetList);
+                AppHost.Do("tap Route");
+                Answer("Would you like to route to or from this location?", "To");
+
+                AppHost.Until(() => addresses.PerformRouteSearch && ApplicationManager.MainMapPage.AddressSearchToolVisible);
+                AppHost.OnMain(() =>
+                {
+                    Assert.Equal(new[] { "Start:", "End:" }, addresses.AddressItems.Select(i => i.AddressLabel));
+                    var end = addresses.AddressItems[1];
+                    Assert.Equal("[Poles]", end.AddressText);
+                    var stop = (MapPoint)GeometryEngine.Project(end.LocationPoint, SpatialReferences.WebMercator);
+                    Assert.Equal(-10300000, stop.X, 3);
+                    Assert.Equal(3700000, stop.Y, 3);
+                    Assert.False(addresses.SearchCommand.IsEnabled);
+                });
+            }
+            finally
+            {
+                CloseAssetSearch(assets);
+                AppHost.OnMain(() => addresses.PerformRouteSearch = false);
+            }
+        }
+
+        // Address search tool
+
+        [Fact]
+        public void LatLongSearchMarksTheEnteredCoordinatesOnTheMap()
+        {
+            AppHost.LoadConfig();
+            var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+
+            AppHost.Do("tap Address Search");
+            try
+            {
+                AppHost.Do("tap Lat/Long");
+                AppHost.OnMain(() =>
+                {
+                    tool.LatitudeText = "29.95";
+                    tool.LongitudeText = "-90.07";
+                });
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => AddressOverlay().Graphics.Count == 1);
+                AppHost.OnMain(() =>
+                {
+                    var candidate = Assert.Single(tool.LocatorCandidates);
+                    Assert.Equal("Lat: 29.95, Long: -90.07", candidate.Address);
+                    var marked = (MapPoint)AddressOverlay().Graphics.Single().Geometry;
+                    Assert.Equal(-90.07, marked.X, 6);
+                    Assert.Equal(29.95, marked.Y, 6);
+                    Assert.Equal(4326, marked.SpatialReference.Wkid);
+                });
+            }
+            finally
+            {
+                CloseAddressSearch(tool);
+            }
+        }
+
+        [Fact]
+        public void LatLongEntryKeepsOnlyNumberCharactersAndRejectsOutOfRangeValues()
+        {
+            AppHost.LoadConfig();
+            var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+
+            AppHost.Do("tap Address Search");
+            try
+            {
+                AppHost.Do("tap Lat/Long");
+                AppHost.OnMain(() =>
+                {
+                    tool.LatitudeText = " 1-2.3.4x ";
+                    Assert.Equal("12.34", tool.LatitudeText);
+                    tool.LongitudeText = "";
+                    Assert.False(tool.LatLongSearchCommand.IsEnabled);
+
+                    tool.LatitudeText = "-95";
+                    tool.LongitudeText = "10";
+                    Assert.True(tool.LatLongSearchCommand.IsEnabled);
+                });
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => Toast() != null && Toast().StartsWith("Invalid lat/long values."));
+                AppHost.OnMain(() =>
+                {
+                    Assert.Empty(tool.LocatorCandidates);
+                    Assert.Empty(AddressOverlay().Graphics);
+                });
+            }
+            finally
+            {
+                CloseAddressSearch(tool);
+            }
+        }
+
+        [Fact]
+        public void AddressSearchWithAnUnreadableLocatorEndsInTheAppsErrorAndStaysDisabled()
+        {
+            AppHost.LoadConfig();
+            var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+            string locator = Path.Combine(DataDirectory(), "Addresses.loc");
+            File.WriteAllText(locator, string.Empty);
+
+            AppHost.Do("tap Address Search");
+            try
+            {
+                Answer("Error initializing locator service.", "Ok");
+                AppHost.OnMain(() => tool.AddressItems[0].AddressText = "100 Main St");
+                AppHost.Do("tap Search");
+
+                AppHost.OnMain(() =>
+                {
+                    Assert.False(EFLocationStallion.ELS_LocalLocatorServiceStarted);
+                    Assert.False(tool.SearchCommand.IsEnabled);
+                    Assert.Empty(tool.LocatorCandidates);
+                    Assert.IsType<MapPage>(((NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage);
+                });
+            }
+            finally
+            {
+                File.Delete(locator);
+                CloseAddressSearch(tool);
+            }
+        }
+
+        // Download tool
+
+        [Fact]
+        public async Task DownloadToolFetchesThePackageFromTheDownloadServerAndInstallsItAtTheNextStart()
+        {
+            AppHost.LoadConfig();
+            var tool = AppHost.OnMain(() => (DownloadToolViewModel)ToolView<DownloadTool>().BindingContext);
+            string served = Path.Combine(AppContext.BaseDirectory, "portal", "Area1.geodatabase");
+            await BuildPoles(served, ("A-1", 30, -10450000, 3550000));
+            string download = AppHost.OnMain(() => EFUtils.GetAppDirectory("Download"));
+            string installed = Path.Combine(DataDirectory(), "Area1.geodatabase");
+            var downloadFilesBefore = Directory.GetFiles(download);
+
+            AppHost.Do("tap Download");
+            try
+            {
+                AnswerFirstUseMessage();
+                AppHost.Until(() => Package(tool).Status == "Not downloaded");
+                AppHost.OnMain(() => tool.DownloadPackageCommand.Execute("Area 1"));
+
+                Answer("Please close BrameNex and restart to install downloaded data files", "Ok");
+                Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(Path.Combine(download, "Area1.geodatabase")));
+                AppHost.Until(() => Package(tool).Status == "Pending installation");
+
+                AppHost.OnMainAsync(() => new EFDownloadManager().InstallDownloadedData());
+                Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(installed));
+                Assert.False(File.Exists(Path.Combine(download, "Area1.geodatabase")));
+
+                AppHost.Until(() => Package(tool).Status == "Installed");
+                ClearToast();
+                AppHost.OnMain(() => tool.DownloadPackageCommand.Execute("Area 1"));
+                AppHost.Until(() => Toast() == "No new files to download for Area 1 ...");
+                Assert.False(File.Exists(Path.Combine(download, "Area1.geodatabase")));
+            }
+            finally
+            {
+                CloseTool();
+                foreach (var file in Directory.GetFiles(download).Except(downloadFilesBefore))
+                    File.Delete(file);
+                File.Delete(installed);
+                File.Delete(Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Processed")), "Area1.geodatabase"));
+                File.Delete(served);
+            }
+        }
+
+        [Fact]
+        public void DownloadToolSkipsAPackageTheServerDoesNotHold()
+        {
+            AppHost.LoadConfig();
+            var tool = AppHost.OnMain(() => (DownloadToolViewModel)ToolView<DownloadTool>().BindingContext);
+            string download = AppHost.OnMain(() => EFUtils.GetAppDirectory("Download"));
+            var downloadFilesBefore = Directory.GetFiles(download);
+
+            AppHost.Do("tap Download");
+            try
+            {
+                AnswerFirstUseMessage();
+                ClearToast();
+                AppHost.OnMain(() => tool.DownloadPackageCommand.Execute("Area 1"));
+
+                AppHost.Until(() => Toast() == "No new files to download for Area 1 ...");
+                Assert.Empty(Directory.GetFiles(download).Except(downloadFilesBefore));
+                AppHost.OnMain(() =>
+                {
+                    Assert.False(Package(tool).Downloading);
+                    Assert.True(Package(tool).DownloadEnabled);
+                    Assert.Equal("Not downloaded", Package(tool).Status);
+                });
+            }
+            finally
+            {
+                CloseTool();
+            }
+        }
+
+        /// <summary>
+        /// The download tool's message on its first use, which holds back its status updates until
+        /// answered; it shows once, after the configuration loads.
+        /// </summary>
+        static void AnswerFirstUseMessage()
+        {
+            bool Answered() => AppHost.OnMain(() =>
+            {
+                var alert = PopupManager.Pending.OfType<AlertArguments>().FirstOrDefault(a => a.Message.StartsWith("This appears to be your first time using BrameNex."));
+                alert?.SetResult(true);
+                return alert != null;
+            });
+            for (var deadline = DateTime.UtcNow.AddSeconds(3); DateTime.UtcNow < deadline && !Answered();)
+                System.Threading.Thread.Sleep(100);
+        }
+
+        static void ClearToast()
+        {
+            AppHost.OnMain(() => ApplicationManager.Parent.FindByName<Label>("lblToastMessage").Text = null);
+        }
+
+        // Offline sync and geodatabase admin
+
+        [Fact]
+        public async Task SyncOfAnOfflineGeodatabaseEndsInTheAppsUnreachableMessagesAndKeepsItsData()
+        {
+            AppHost.LoadConfig();
+            var settings = AppHost.OnMain(() => new Models.Base.OfflineGeodatabaseSettings
+            {
+                EnvironmentPaths = ConfigManager.MapMarkupToolSettings.EnvironmentPaths,
+                DataDirectory = "Data",
+                GdbName = "SyncedPoles.geodatabase"
+            });
+            string path = Path.Combine(AppHost.OnMain(() => EFUtils.CreatePortalGroupSubdirectory(EFUtils.GetAppDirectory("Data"))), settings.GdbName);
+            await BuildPoles(path, ("S-1", 30, -10450000, 3550000));
+            var tool = AppHost.OnMain(() => new SyncedTool());
+            try
+            {
+                var sync = AppHost.OnMain(() => tool.SyncOrCreateDatabaseIfNotExistsAsync(settings));
+
+                Answer("Error syncing offline database.  Please ensure your internet connection is active.", "Ok");
+                Answer("Unable to sync offline database.  Please ensure your internet connection is active.", "Ok");
+                Assert.True(sync.Wait(30000));
+                Assert.False(tool.IsBusy);
+                var geodatabase = await Geodatabase.OpenAsync(path);
+                Assert.Equal(1, geodatabase.GeodatabaseFeatureTable("Poles").NumberOfFeatures);
+                geodatabase.Close();
+            }
+            finally
+            {
+                AppHost.OnMain(() => tool.Dispose());
+                File.Delete(path);
+            }
+        }
+
+        /// <summary>A tool keeping an offline geodatabase, as the map markup and work management tools do.</summary>
+        sealed class SyncedTool : OfflineToolViewModel
+        {
+            public SyncedTool() : base("Test Poles") { }
+
+            protected override Task<bool> ProcessRetrievedGeodatabaseAsync(Geodatabase geodatabase, EFGenerateGeodatabaseJob generateGeodatabaseJob) => Task.FromResult(false);
+
+            protected override Task SyncOfflineDB() => Task.CompletedTask;
+
+            public override void EFEventManager_evConfigLoaded(object sender, EventArgs e) { }
+
+            public override void EFEventManager_evMapToolChanged(object sender, EFMapToolChangedEventArgs e) { }
+
+            public override void EFEventManager_evEFToolChanged(object sender, EFToolChangedEventArgs e) { }
+
+            public override void SetTool() { }
+
+            public override void UnsetTool() { }
+        }
+
+        [Fact]
+        public async Task GeodatabaseAdminListsTheMarkupGeodatabaseAndMarksItForDeletion()
+        {
+            using (var markup = await AdminGeodatabase())
+            {
+                var admin = OpenGeodatabaseAdmin();
+                try
+                {
+                    var listed = Assert.Single(admin.Geodatabases);
+                    Assert.Equal("Map Markup", listed.Name);
+                    Assert.Equal(markup.Path, listed.Filepath);
+
+                    AppHost.Do("tap Delete");
+                    Assert.True(File.Exists(markup.Path + ".delete"));
+                    Assert.Equal(Models.GeodatabaseStatus.Delete, listed.Status);
+                    Assert.Contains("Button \"Undo\"", AppHost.Show());
+                }
+                finally
+                {
+                    CloseGeodatabaseAdmin(admin);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task GeodatabaseAdminUndoAndADeclinedConfirmationKeepTheGeodatabase()
+        {
+            using (var markup = await AdminGeodatabase())
+            {
+                var admin = OpenGeodatabaseAdmin();
+                try
+                {
+                    AppHost.Do("tap Delete");
+                    AppHost.Do("tap Undo");
+                    Assert.False(File.Exists(markup.Path + ".delete"));
+                    Assert.Equal(Models.GeodatabaseStatus.OK, admin.Geodatabases.Single().Status);
+
+                    AppHost.Do("tap Delete");
+                    AppHost.Do("tap Close");
+                    Answer("Are you sure you want to delete the geodatabases?", "No");
+                    AppHost.Until(() => admin.Geodatabases.Count == 1 && admin.Geodatabases[0].Status == Models.GeodatabaseStatus.OK);
+                    Assert.False(File.Exists(markup.Path + ".delete"));
+                    Assert.True(File.Exists(markup.Path));
+                    Assert.IsType<GeodatabaseAdminWindow>(AppHost.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Last()));
+                }
+                finally
+                {
+                    CloseGeodatabaseAdmin(admin);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The map markup tool's geodatabase on the device, under a name of its own while the test
+        /// runs; the configured name comes back and the file goes when it is disposed.
+        /// </summary>
+        sealed class MarkupGeodatabase : IDisposable
+        {
+            readonly string configuredName;
+
+            public MarkupGeodatabase(string path, string configuredName)
+            {
+                Path = path;
+                this.configuredName = configuredName;
+            }
+
+            public string Path { get; }
+
+            public void Dispose()
+            {
+                AppHost.OnMain(() => ConfigManager.MapMarkupToolSettings.GdbName = configuredName);
+                File.Delete(Path + ".delete");
+                File.Delete(Path);
+            }
+        }
+
+        static async Task<MarkupGeodatabase> AdminGeodatabase()
+        {
+            AppHost.LoadConfig();
+            string configured = AppHost.OnMain(() => ConfigManager.MapMarkupToolSettings.GdbName);
+            string path = AppHost.OnMain(() =>
+            {
+                ConfigManager.MapMarkupToolSettings.GdbName = "AdminMarkup.geodatabase";
+                return Path.Combine(EFUtils.CreatePortalGroupSubdirectory(EFUtils.GetAppDirectory(ConfigManager.MapMarkupToolSettings.DataDirectory)), "AdminMarkup.geodatabase");
+            });
+            var markup = new MarkupGeodatabase(path, configured);
+            await BuildPoles(path, ("M-1", 30, -10450000, 3550000));
+            return markup;
+        }
+
+        static GeodatabaseAdminViewModel OpenGeodatabaseAdmin()
+        {
+            AppHost.Do("tap Administrative Tools");
+            AppHost.Do("tap Geodatabase Admin");
+            AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is GeodatabaseAdminWindow);
+            var admin = AppHost.OnMain(() => (GeodatabaseAdminViewModel)Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext);
+            AppHost.OnMain(() => admin.SelectedGeodatabaseAdminTool = admin.GeodatabaseAdminTools.Single(t => t.Label == "Map Markup"));
+            AppHost.Until(() => admin.Geodatabases.Count == 1);
+            return admin;
+        }
+
+        static void CloseGeodatabaseAdmin(GeodatabaseAdminViewModel admin)
+        {
+            AppHost.OnMain(() =>
+            {
+                foreach (var listed in admin.Geodatabases.ToList())
+                    admin.UndoCommand.Execute(listed);
+            });
+            AppHost.Do("tap Close");
+            AppHost.Until(() => !(Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is GeodatabaseAdminWindow));
+            CloseTool();
+        }
+
+        static Models.DownloadPackageSettings Package(DownloadToolViewModel tool)
+        {
+            return tool.DownloadPackages.Single(p => p.PackageName == "Area 1");
+        }
+
+        static Esri.ArcGISRuntime.UI.GraphicsOverlay AddressOverlay()
+        {
+            return Overlay("AddressSearchToolGraphicsLayer");
+        }
+
+        static Esri.ArcGISRuntime.UI.GraphicsOverlay Overlay(string id)
+        {
+            return ApplicationManager.MainMapView.GraphicsOverlays.Single(o => o.Id == id);
+        }
+
+        static void CloseAddressSearch(AddressSearchToolViewModel tool)
+        {
+            AppHost.OnMain(() =>
+            {
+                tool.ClearLatLongSearchCommand.Execute(null);
+                tool.AddressTabTappedCommand.Execute(null);
+                tool.ClearAddressSearchCommand.Execute(null);
+            });
+            CloseTool();
+        }
+
+        static string Toast()
+        {
+            return ApplicationManager.Parent.FindByName<Label>("lblToastMessage").Text;
+        }
+
+        static void CloseAssetSearch(AssetSearchToolViewModel tool)
+        {
+            AppHost.OnMain(() =>
+            {
+                tool.ViewSearchUICommand.Execute(null);
+                tool.AssetSearchClearCommand.Execute(null);
+                if (tool.AssetSearches?.Count > 0)
+                    tool.CurrentAssetSearch = tool.AssetSearches[0];
+            });
+            CloseTool();
+        }
+
+        // Helpers
+
+        static void OpenPortalSelection()
+        {
+            AppHost.OnMain(() =>
+            {
+                if (ApplicationManager.MainMapPage.LogInToolButtonVisible)
+                    AppHost.Do("tap Log In");
+                else
+                    ApplicationManager.MainMapPage.LogInCommand.Execute(null);
+            });
+            AppHost.Until(TopModalShowsPortalSelection);
+        }
+
+        static void ClosePortalSelection()
+        {
+            AppHost.Until(TopModalShowsPortalSelection);
+            AppHost.Do("tap Cancel");
+            AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Count == 0);
+        }
+
+        static bool TopModalShowsPortalSelection()
+        {
+            var modals = Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack;
+            return modals.Count > 0 && modals[modals.Count - 1] is ContentPage page && page.Content is PortalSelection;
+        }
+
+        static string PortalSettingsFile()
+        {
+            return DependencyService.Get<IEFCloudFile>().GetFilePathAndName("PortalSettingsFile.txt");
+        }
+
+        /// <summary>Waits for the alert whose message holds the text and answers it with the button.</summary>
+        static void Answer(string messagePart, string button)
+        {
+            AlertArguments Shown() => PopupManager.Pending.OfType<AlertArguments>().FirstOrDefault(a => a.Message != null && a.Message.Contains(messagePart));
+            AppHost.Until(() => Shown() != null);
+            AppHost.OnMain(() =>
+            {
+                var alert = Shown();
+                alert.SetResult(button == alert.Accept);
+            });
+        }
+
+        static T ToolView<T>() where T : View
+        {
+            return ApplicationManager.Parent.FindByName<Grid>("ToolPanelGrid").Children.OfType<T>().Single();
+        }
+
+        static void CloseTool()
+        {
+            AppHost.OnMain(() =>
+            {
+                EFEventManager.EFToolChanged(null, EFEnums.EFTools.EmptyTool);
+                ApplicationManager.Parent.SetToolPanelState(EFEnums.ToolPanelState.Close);
+            });
+        }
+
+        static string DataDirectory()
+        {
+            return AppHost.OnMain(() => EFUtils.GetAppDirectory("Data"));
+        }
+
+        static System.Collections.Generic.List<Layer> ServiceLayers()
+        {
+            return ApplicationManager.MainMap.OperationalLayers.Where(l => l.Name == AssetService).ToList();
+        }
+
+        /// <summary>
+        /// The configured local geodatabase (Data/TestAssetsPoles.geodatabase with its Poles
+        /// table) is on the device before the configuration loads; when the configuration had
+        /// loaded before, its layer is added as the add data tool adds a service's layers.
+        /// </summary>
+        static async Task AssetLayer()
+        {
+            string data = Path.Combine(AppHost.OnMain(() => ApplicationManager.DocumentsDirectory), "Data");
+            string path = Path.Combine(data, "TestAssetsPoles.geodatabase");
+            if (!File.Exists(path))
+            {
+                Directory.CreateDirectory(data);
+                await BuildPoles(path, ("P-101", 35, -10300000, 3700000), ("P-102", 40, -10300100, 3700100), ("Q-201", 40, -10300200, 3700200));
+            }
+            AppHost.LoadConfig();
+            AppHost.Until(() => !ApplicationManager.AddDataTool.m_InitialLoad);
+            if (AppHost.OnMain(() => ServiceLayers().Count) == 0)
+                AppHost.OnMainAsync(() => ApplicationManager.AddDataTool.AddLayerToMap(ApplicationManager.AddDataTool.OperationalLayers.Single(ms => ms.Label == AssetService), EFEnums.LayerLoadType.MapServiceLayer));
+        }
+
+        /// <summary>
+        /// A geodatabase as the runtime keeps it: its metadata tables and a Poles point table in Web
+        /// Mercator, with the poles added through the runtime's feature table.
+        /// </summary>
+        static async Task BuildPoles(string path, params (string Id, int Height, double X, double Y)[] poles)
+        {
+            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
+            {
+                connection.Open();
+                Execute(connection,
+                    "CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER);" +
+                    "CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT);" +
+                    "CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT);" +
+                    "CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT);" +
+                    "CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT);" +
+                    "CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT);" +
+                    "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT);" +
+                    "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT);" +
+                    "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB);" +
+                    "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id));" +
+                    "CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY, GLOBALID TEXT, POLE_ID TEXT, HEIGHT INTEGER, SHAPE BLOB);");
+                Execute(connection, "INSERT INTO gdb_tables VALUES ($p0, 0, $p0, $p0, 'Point', 3857, 'OBJECTID', 'GLOBALID', NULL, NULL, 'POLE_ID', 0)", "Poles");
+                foreach (var (name, alias, type) in new[] { ("OBJECTID", "Object ID", "OID"), ("GLOBALID", "Global ID", "GlobalID"), ("POLE_ID", "Pole ID", "Text"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })
+                    Execute(connection, "INSERT INTO gdb_fields VALUES ($p0, $p1, $p2, $p3, NULL, 1, NULL)", "Poles", name, alias, type);
+            }
+            var geodatabase = await Geodatabase.OpenAsync(path);
+            try
+            {
+                var table = geodatabase.GeodatabaseFeatureTable("Poles");
+                await table.LoadAsync();
+                foreach (var pole in poles)
+                {
+                    var feature = table.CreateFeature();
+                    feature.Attributes["POLE_ID"] = pole.Id;
+                    feature.Attributes["HEIGHT"] = pole.Height;
+                    feature.Geometry = new MapPoint(pole.X, pole.Y, SpatialReferences.WebMercator);
+                    await table.AddFeatureAsync(feature);
+                }
+            }
+            finally
+            {
+                geodatabase.Close();
+            }
+        }
+
+        static void Execute(SqliteConnection connection, string sql, params object[] values)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("$p" + i, values[i]);
+                command.ExecuteNonQuery();
+            }
+        }
+    }
+}

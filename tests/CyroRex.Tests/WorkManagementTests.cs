@@ -1,0 +1,431 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CyroRex.Components;
+using CyroRex.Converters;
+using CyroRex.Models.WorkManagement;
+using CyroRex.Utils;
+using CyroRex.ViewModels;
+using CyroRex.ViewModels.WorkManagement.WorkFlow;
+using CyroRex.Views.WorkManagement;
+using CyroRex.Views.WorkManagement.WorkFlow;
+using Esri.ArcGISRuntime.Data;
+using Esri.ArcGISRuntime.Geometry;
+using Microsoft.Data.Sqlite;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace CyroRex.Tests
+{
+    public class WorkManagementTests : IDisposable
+    {
+        static readonly Guid WorkOrderTypeId = Guid.NewGuid();
+        static readonly Guid InspectTaskId = Guid.NewGuid();
+        static readonly Guid SurveyTaskId = Guid.NewGuid();
+        static readonly Guid ConditionCategoryId = Guid.NewGuid();
+        static readonly Guid RottenValueId = Guid.NewGuid();
+        static readonly Guid WorkOrderId = Guid.NewGuid();
+        static readonly Guid OtherCrewWorkOrderId = Guid.NewGuid();
+        static readonly Guid Pole17 = Guid.NewGuid();
+        static readonly Guid Pole18 = Guid.NewGuid();
+        static readonly Guid Pole19 = Guid.NewGuid();
+        static readonly Guid Pole20 = Guid.NewGuid();
+        static readonly Guid Pole21 = Guid.NewGuid();
+        static readonly Guid Span4 = Guid.NewGuid();
+        static readonly Guid Lot9 = Guid.NewGuid();
+        static readonly Guid Lot10 = Guid.NewGuid();
+        static readonly Lazy<WorkArea> Work = new Lazy<WorkArea>(OpenWorkArea);
+
+        sealed class WorkArea
+        {
+            public string Path;
+            public WorkManagementToolViewModel Tool;
+            public bool FirstOpenLeftGeodatabase;
+            public bool FirstOpenLeftBusy;
+            public string FirstOpenToast;
+            public Esri.ArcGISRuntime.Mapping.Viewpoint Viewpoint;
+        }
+
+        public void Dispose()
+        {
+            if (!Work.IsValueCreated)
+                return;
+            var tool = Work.Value.Tool;
+            AppHost.OnMain(() =>
+            {
+                if (tool.WorkOrderOpen)
+                    tool.BackToWorkOrdersCommand.Execute(null);
+                return ApplicationManager.MainMapView.SetViewpointAsync(Work.Value.Viewpoint);
+            });
+        }
+
+        [Fact]
+        public void CrewSeesOnlyItsWorkOrders()
+        {
+            var tool = OpenTool();
+
+            var workOrders = AppHost.OnMain(() => tool.WorkOrders.Select(w => (w.SourceWorkId, w.StatusDescription)).ToList());
+
+            Assert.Equal(new[] { ("WO-100", "Assigned") }, workOrders);
+        }
+
+        [Fact]
+        public void OpeningWorkOrderListsItsPointsLinesAndPolygonsWithStatus()
+        {
+            var tool = OpenWorkOrder();
+
+            var features = AppHost.OnMain(() => tool.WorkFeatures.ToDictionary(f => f.GlobalId, f => (f.FeatureClassAliasName, f.DisplayValue, f.StatusDescription, f.GeodatabaseFeature.Geometry.GeometryType)));
+
+            Assert.Equal(("Utility Pole", "Pole 21", "Complete", GeometryType.Point), features[Pole21]);
+            Assert.Equal(("Conductor", "Span 4", "New", GeometryType.Polyline), features[Span4]);
+            Assert.Equal(("Easement", "Lot 9", "In Progress", GeometryType.Polygon), features[Lot9]);
+            Assert.Equal(8, features.Count);
+        }
+
+        [Fact]
+        public void AllOkNotWorkedAndCompleteWriteStatusAndCompletionToGeodatabase()
+        {
+            var tool = OpenWorkOrder();
+
+            AppHost.OnMain(() => tool.AllOkCommand.Execute(Pole17));
+            Answer("Complete Work - All OK", "Yes");
+            AppHost.Until(() => Row("WorkOrderPoint", Pole17, "STATUS").Equals(0L));
+
+            Assert.Equal("crew1", Row("WorkOrderPoint", Pole17, "EMPLOYEE_NAME"));
+            Assert.InRange(DateTime.Parse((string)Row("WorkOrderPoint", Pole17, "COMPLETION_DATE")), DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
+
+            AppHost.OnMain(() => tool.NotWorkedCommand.Execute(Pole18));
+            Answer("Incomplete", "Yes");
+            AppHost.Until(() => Row("WorkOrderPoint", Pole18, "STATUS").Equals(1L));
+
+            Assert.Equal(DBNull.Value, Row("WorkOrderPoint", Pole18, "COMPLETION_DATE"));
+            Assert.Equal("New", AppHost.OnMain(() => tool.WorkFeatures.Single(f => f.GlobalId == Pole18).StatusDescription));
+
+            AppHost.OnMain(() => tool.CompleteWorkFeatureCommand.Execute(Lot10));
+            Answer("Complete Work Feature", "Yes");
+            AppHost.Until(() => Row("WorkOrderPolygon", Lot10, "STATUS").Equals(0L));
+
+            Assert.Equal("crew1", Row("WorkOrderPolygon", Lot10, "EMPLOYEE_NAME"));
+        }
+
+        [Fact]
+        public void WorkpointColourShowsNotActiveStatusAsCompleted()
+        {
+            var converter = new WorkpointColorConvertor();
+            var (completed, notCompleted) = AppHost.OnMain(() =>
+            {
+                ThemeUtil.GetCurrentTheme();
+                return (ThemeUtil.GetEFColor(ThemeUtil.EFColors.WorkOrderStatusCompletedColor), ThemeUtil.GetEFColor(ThemeUtil.EFColors.WorkOrderStatusNotCompletedColor));
+            });
+
+            Assert.NotEqual(completed, notCompleted);
+            Assert.Equal(completed, converter.Convert((sbyte)WorkFeatureStatus.NotActive, typeof(Color), null, null));
+            Assert.Equal(notCompleted, converter.Convert((sbyte)1, typeof(Color), null, null));
+            Assert.Equal(notCompleted, converter.Convert((short)2, typeof(Color), null, null));
+            Assert.Equal(completed, converter.Convert((short)-1, typeof(Color), null, null));
+        }
+
+        [Fact]
+        public void WorkFlowFormAnswersAreWrittenWhenCompleted()
+        {
+            var tool = OpenWorkOrder();
+            var form = OpenWorkFlowForm(tool, Pole19);
+
+            AppHost.OnMain(() =>
+            {
+                form.CategorySelectionChangedCommand.Execute(ConditionCategoryId);
+                form.SingleSelectionValue = form.SingleSelectValues.Single(v => v.GlobalId == RottenValueId);
+                form.SingleSelectionCommand.Execute(null);
+                form.SaveAndCompleteCommand.Execute(null);
+            });
+            Answer("Complete", "Yes");
+            AppHost.Until(() => Row("WorkOrderPoint", Pole19, "STATUS").Equals(0L));
+
+            var results = (string)Asset(Pole19, "WORK_ORDER_VALUE_RESULT_JSON");
+            Assert.Contains(RottenValueId.ToString(), results, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("Rotten", results);
+            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm));
+        }
+
+        [Fact]
+        public void RequiredWorkFlowItemsBlockCompletion()
+        {
+            var tool = OpenWorkOrder();
+
+            AppHost.OnMain(() => tool.CompleteWorkFeatureCommand.Execute(Pole20));
+            Answer("WARNING", "Ok", "cannot be completed until all required data is entered");
+
+            var form = OpenWorkFlowForm(tool, Pole20);
+            try
+            {
+                AppHost.OnMain(() => form.SaveAndCompleteCommand.Execute(null));
+                Answer("WARNING", "Ok", "Condition");
+            }
+            finally
+            {
+                AppHost.Do("tap closeBtn");
+            }
+
+            Assert.Equal(1L, Row("WorkOrderPoint", Pole20, "STATUS"));
+            Assert.Equal(DBNull.Value, Asset(Pole20, "WORK_ORDER_VALUE_RESULT_JSON"));
+        }
+
+        [Fact]
+        public void WorkOrderFormSaveWritesFieldValues()
+        {
+            var tool = OpenWorkOrder();
+
+            AppHost.OnMain(() => tool.ViewEditWorkOrderCommand.Execute(WorkOrderId));
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkOrderForm);
+            AppHost.Do("type CREW_NOTES Pole 17 leaning");
+            AppHost.Do("tap Save");
+            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkOrderForm));
+
+            Assert.Contains("Pole 17 leaning", (string)Row("WorkOrder", WorkOrderId, "WORK_ORDER_JSON_FIELD_VALUES"));
+            Assert.True(Convert.ToInt64(Scalar("SELECT COUNT(*) FROM OutboundQueue WHERE CHANGE_TYPE = 'WorkOrderUpdate' AND EPOCH_WORK_GLOBALID = $p0", Stored(WorkOrderId))) > 0);
+        }
+
+        [Fact]
+        public void ColumnNamesComeFromMappingsOfGeodatabaseType()
+        {
+            AppHost.LoadConfig();
+
+            Assert.Equal("STATUS", AppHost.OnMain(() => EFUtils.MapGeodatabaseColumn("mobile", "workorderpoint", "Status")));
+            Assert.Throws<AggregateException>(() => AppHost.OnMain(() => EFUtils.MapGeodatabaseColumn("Mobile", "WorkOrderPoint", "NO_SUCH_COLUMN")));
+            Assert.Throws<AggregateException>(() => AppHost.OnMain(() => EFUtils.MapGeodatabaseColumn("Enterprise", "WorkOrderPoint", "STATUS")));
+        }
+
+        [Fact]
+        public void WorkGeodatabaseIsNotCreatedWhileServicesAreUnreachable()
+        {
+            var work = Work.Value;
+
+            Assert.False(work.FirstOpenLeftGeodatabase);
+            Assert.False(work.FirstOpenLeftBusy);
+            Assert.Equal("Internet connection has been lost ...", work.FirstOpenToast);
+        }
+
+        static WorkManagementToolViewModel OpenTool()
+        {
+            var tool = Work.Value.Tool;
+            AppHost.Do("tap Work Management");
+            AppHost.Until(() => !tool.IsBusy && tool.WorkOrders.Any(), 60000);
+            return tool;
+        }
+
+        static WorkManagementToolViewModel OpenWorkOrder()
+        {
+            var tool = OpenTool();
+            AppHost.OnMain(() => tool.ViewWorkFeaturesCommand.Execute(WorkOrderId));
+            AppHost.Until(() => !tool.IsBusy && tool.WorkPointsVisible && tool.WorkFeatures.Any(), 60000);
+            return tool;
+        }
+
+        static WorkFlowVM OpenWorkFlowForm(WorkManagementToolViewModel tool, Guid workFeature)
+        {
+            AppHost.OnMain(() => tool.EditWorkFeatureCommand.Execute(workFeature));
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
+            var form = AppHost.OnMain(() => (WorkFlowVM)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext);
+            AppHost.Until(() => form.WorkflowLoaded);
+            return form;
+        }
+
+        /// <summary>Answers the alert whose title and message hold the given texts.</summary>
+        static void Answer(string title, string button, string message = "")
+        {
+            AlertArguments alert = null;
+            AppHost.Until(() => (alert = PopupManager.Pending.OfType<AlertArguments>().FirstOrDefault(a => a.Title.Contains(title) && a.Message.Contains(message))) != null);
+            AppHost.OnMain(() => alert.SetResult(button == alert.Accept));
+        }
+
+        /// <summary>
+        /// The first open of the tool finds no work on the device and tries to create it through the
+        /// sync service; then the crew's work geodatabase is built where the tool looks for it, and
+        /// the tool is opened on it.
+        /// </summary>
+        static WorkArea OpenWorkArea()
+        {
+            AppHost.LoadConfig();
+            var work = new WorkArea();
+            AppHost.OnMain(() =>
+            {
+                ApplicationManager.SelectedPortalGroupName = "Line Crews";
+                work.Viewpoint = ApplicationManager.MainMapView.GetCurrentViewpoint(Esri.ArcGISRuntime.Mapping.ViewpointType.BoundingGeometry);
+                work.Path = Path.Combine(EFUtils.CreatePortalGroupSubdirectory(EFUtils.GetAppDirectory(ConfigManager.WorkManagementToolSettings.DataDirectory)), ConfigManager.WorkManagementToolSettings.GdbName);
+                work.Tool = (WorkManagementToolViewModel)ApplicationManager.Parent.FindByName<Grid>("ToolPanelGrid").Children.OfType<WorkManagementTool>().Single().BindingContext;
+            });
+            var toast = AppHost.OnMain(() => ApplicationManager.Parent.FindByName<Label>("lblToastMessage"));
+            AppHost.OnMain(() => toast.Text = null);
+            AppHost.Do("tap Work Management");
+            AppHost.Until(() => toast.Text != null && !work.Tool.IsBusy);
+            work.FirstOpenToast = AppHost.OnMain(() => toast.Text);
+            work.FirstOpenLeftBusy = AppHost.OnMain(() => work.Tool.IsBusy);
+            work.FirstOpenLeftGeodatabase = File.Exists(work.Path);
+            BuildWorkGeodatabase(work.Path).GetAwaiter().GetResult();
+            return work;
+        }
+
+        static async Task BuildWorkGeodatabase(string path)
+        {
+            var tables = AppHost.OnMain(() => ConfigManager.GeodatabaseColumnMappings.Geodatabases.Single(g => g.Type == ConfigManager.WorkManagementToolSettings.SyncGeodatabaseType).GeodatabaseTables
+                .ToDictionary(t => t.Name, t => t.GeodatabaseColumnMappings.Select(c => c.ActualColumnName).ToList()));
+            tables["WorkOrderLine"] = tables["WorkOrderLine"].Union(tables["WorkOrderPoint"]).ToList();
+            tables["WorkOrderPolygon"] = tables["WorkOrderPoint"];
+            tables["OutboundQueue"] = new List<string> { "GLOBALID", "EPOCH_WORK_GLOBALID", "CHANGE_TYPE", "CHANGE_RECORD_GLOBALID", "CREATION_DATE", "STATUS" };
+            var geometries = new Dictionary<string, string> { ["WorkOrder"] = "Polygon", ["WorkOrderPoint"] = "Point", ["WorkOrderLine"] = "Polyline", ["WorkOrderPolygon"] = "Polygon" };
+            using (var connection = Open(path, SqliteOpenMode.ReadWriteCreate))
+            {
+                Execute(connection, "CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER)");
+                Execute(connection, "CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT)");
+                Execute(connection, "CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT)");
+                Execute(connection, "CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT)");
+                Execute(connection, "CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT)");
+                Execute(connection, "CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT)");
+                Execute(connection, "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT)");
+                Execute(connection, "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT)");
+                Execute(connection, "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB)");
+                Execute(connection, "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id))");
+                foreach (var (domain, codes) in new[] { ("WorkFeatureStatus", new[] { "Complete", "New", "In Progress" }), ("WorkOrderStatus", new[] { "Complete", "Assigned", "In Progress" }) })
+                {
+                    Execute(connection, "INSERT INTO gdb_domains VALUES ($p0, 'Int16')", domain);
+                    for (int code = 0; code < codes.Length; code++)
+                        Execute(connection, "INSERT INTO gdb_coded_values VALUES ($p0, $p1, $p2)", domain, code, codes[code]);
+                }
+                int layerId = 1;
+                foreach (var table in tables)
+                {
+                    geometries.TryGetValue(table.Key, out var geometryType);
+                    Execute(connection, "INSERT INTO gdb_tables VALUES ($p0, $p1, $p0, $p0, $p2, $p3, 'OBJECTID', 'GLOBALID', NULL, NULL, NULL, 1)", table.Key, layerId++, geometryType, geometryType == null ? null : (object)3857);
+                    Execute(connection, "INSERT INTO gdb_fields VALUES ($p0, 'OBJECTID', NULL, 'OID', NULL, 0, NULL)", table.Key);
+                    var columns = new List<string> { "\"OBJECTID\" INTEGER PRIMARY KEY AUTOINCREMENT" };
+                    foreach (var column in table.Value.Where(c => c != "OBJECTID"))
+                    {
+                        bool status = column == "STATUS" && table.Key != "OutboundQueue";
+                        string domain = !status ? null : table.Key == "WorkOrder" ? "WorkOrderStatus" : "WorkFeatureStatus";
+                        Execute(connection, "INSERT INTO gdb_fields VALUES ($p0, $p1, NULL, $p2, NULL, 1, $p3)", table.Key, column, status ? "Int16" : FieldTypeOf(column), domain);
+                        columns.Add("\"" + column + "\"");
+                    }
+                    if (geometryType != null)
+                    {
+                        Execute(connection, "INSERT INTO gdb_fields VALUES ($p0, 'SHAPE', NULL, 'Geometry', NULL, 1, NULL)", table.Key);
+                        columns.Add("\"SHAPE\" BLOB");
+                    }
+                    Execute(connection, "CREATE TABLE \"" + table.Key + "\" (" + string.Join(", ", columns) + ")");
+                }
+            }
+
+            var geodatabase = await Geodatabase.OpenAsync(path);
+            try
+            {
+                var mercator = SpatialReference.Create(3857);
+                MapPoint At(double x, double y) => new MapPoint(-9000000 + x, 5000000 + y, mercator);
+                var area = new Polygon(new[] { At(0, 0), At(1000, 0), At(1000, 1000), At(0, 1000) }, mercator);
+                await Add(geodatabase, "WorkOrderType", null, ("GLOBALID", WorkOrderTypeId), ("WORK_ORDER_TYPE", "Pole Inspection"), ("CAN_COMPLETE", "true"),
+                    ("WORK_ORDER_FIELD_JSON", "[{\"objectId\":1,\"fieldNameCol\":\"CREW_NOTES\",\"fieldTypeCol\":\"String\",\"fieldLengthCol\":\"200\",\"isEditableCol\":true,\"enumeratedTypeCol\":\"\"}]"));
+                await Add(geodatabase, "WorkOrderTaskType", null, ("GLOBALID", InspectTaskId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("WORK_ORDER_TASK_TYPE", "Inspect"), ("ONE_CLICK_COMPLETE", "true"), ("CAN_EDIT_COMPLETED_WORK", "true"), ("JSON_CONFIG", "{}"));
+                await Add(geodatabase, "WorkOrderTaskType", null, ("GLOBALID", SurveyTaskId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("WORK_ORDER_TASK_TYPE", "Survey"), ("JSON_CONFIG", "{}"));
+                await Add(geodatabase, "WorkflowCategoryLookup", null, ("GLOBALID", ConditionCategoryId), ("WORK_ORDER_TASK_TYPE_GLOBALID", SurveyTaskId), ("CATEGORY_NAME", "Condition"), ("CATEGORY_SEQUENCE", 1), ("IS_REQUIRED", "true"), ("IS_MULTISELECT", "false"));
+                await Add(geodatabase, "WorkflowValueLookup", null, ("GLOBALID", Guid.NewGuid()), ("WORKFLOW_CAT_LOOKUP_GLOBALID", ConditionCategoryId), ("VALUE", "Good"), ("VALUE_SEQUENCE", 1));
+                await Add(geodatabase, "WorkflowValueLookup", null, ("GLOBALID", RottenValueId), ("WORKFLOW_CAT_LOOKUP_GLOBALID", ConditionCategoryId), ("VALUE", "Rotten"), ("VALUE_SEQUENCE", 2));
+                await Add(geodatabase, "WorkOrderFeatureClassRef", null, ("GLOBALID", Guid.NewGuid()), ("WORK_ORDER_TASK_TYPE_GLOBALID", InspectTaskId), ("FEATURE_CLASS_NAME", "Pole"), ("FEATURE_CLASS_ALIAS_NAME", "Utility Pole"));
+                await Add(geodatabase, "WorkOrder", area, ("GLOBALID", WorkOrderId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("SOURCE_WORK_ID", "WO-100"), ("STATUS", 1), ("WORK_ORDER_JSON_FIELD_VALUES", "{\"CREW_NOTES\":\"\"}"));
+                await Add(geodatabase, "WorkOrder", area, ("GLOBALID", OtherCrewWorkOrderId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("SOURCE_WORK_ID", "WO-200"), ("STATUS", 1));
+                await Add(geodatabase, "UserAssignment", null, ("GLOBALID", Guid.NewGuid()), ("PORTAL_USERNAME", "Crew1"), ("WORK_ORDER_GLOBALID", WorkOrderId));
+                await Add(geodatabase, "UserAssignment", null, ("GLOBALID", Guid.NewGuid()), ("PORTAL_USERNAME", "crew2"), ("WORK_ORDER_GLOBALID", OtherCrewWorkOrderId));
+                await Add(geodatabase, "WorkOrderPoint", At(500, 500), WorkFeature(Pole17, InspectTaskId, "Pole", "Pole 17", 1));
+                await Add(geodatabase, "WorkOrderPoint", At(400, 400), WorkFeature(Pole18, InspectTaskId, "Pole", "Pole 18", 0));
+                await Add(geodatabase, "WorkOrderPoint", At(300, 300), WorkFeature(Pole19, SurveyTaskId, "Pole", "Pole 19", 1));
+                await Add(geodatabase, "WorkOrderPoint", At(200, 200), WorkFeature(Pole20, SurveyTaskId, "Pole", "Pole 20", 1));
+                await Add(geodatabase, "WorkOrderPoint", At(600, 600), WorkFeature(Pole21, InspectTaskId, "Pole", "Pole 21", 0));
+                await Add(geodatabase, "WorkOrderLine", new Polyline(new[] { At(100, 100), At(900, 100) }, mercator), WorkFeature(Span4, InspectTaskId, "Conductor", "Span 4", 1));
+                await Add(geodatabase, "WorkOrderPolygon", area, WorkFeature(Lot9, InspectTaskId, "Easement", "Lot 9", 2));
+                await Add(geodatabase, "WorkOrderPolygon", new Polygon(new[] { At(0, 0), At(500, 0), At(500, 500) }, mercator), WorkFeature(Lot10, InspectTaskId, "Easement", "Lot 10", 1));
+                foreach (var pole in new[] { Pole19, Pole20 })
+                    await Add(geodatabase, "WorkOrderAsset", null, ("GLOBALID", Guid.NewGuid()), ("WORK_ORDER_POINT_GLOBALID", pole), ("ASSET_GLOBALID", Guid.NewGuid()), ("FEATURE_CLASS_NAME", "Pole"));
+            }
+            finally
+            {
+                geodatabase.Close();
+            }
+            using (var connection = Open(path, SqliteOpenMode.ReadWrite))
+                Execute(connection, "DELETE FROM gdb_edits");
+        }
+
+        static (string, object)[] WorkFeature(Guid id, Guid taskType, string featureClass, string display, int status)
+        {
+            return new (string, object)[] { ("GLOBALID", id), ("WORK_ORDER_GLOBALID", WorkOrderId), ("WORK_ORDER_TASK_TYPE_GLOBALID", taskType), ("FEATURE_CLASS_NAME", featureClass), ("DISPLAY_VALUE", display), ("STATUS", status), ("SYMBOL_FIELD", featureClass + "|" + status) };
+        }
+
+        static async Task Add(Geodatabase geodatabase, string tableName, Esri.ArcGISRuntime.Geometry.Geometry geometry, params (string Name, object Value)[] values)
+        {
+            var table = geodatabase.GeodatabaseFeatureTable(tableName);
+            await table.LoadAsync();
+            var feature = table.CreateFeature();
+            feature.Geometry = geometry;
+            foreach (var (name, value) in values)
+                feature.Attributes[name] = value;
+            await table.AddFeatureAsync(feature);
+        }
+
+        static string FieldTypeOf(string column)
+        {
+            if (column == "GLOBALID")
+                return "GlobalID";
+            if (column.EndsWith("GLOBALID"))
+                return "Guid";
+            if (column.EndsWith("_DATE") && !column.StartsWith("AUTO_SAVE") || column == "LAST_UPDATED_TIME")
+                return "Date";
+            if (column.EndsWith("_COUNT") || column.EndsWith("SEQUENCE") || column == "GROUP_ID" || column == "BREADCRUMB_TIME_INTERVAL_SECS")
+                return "Int32";
+            if (column == "UNIT_COST" || column == "SEGMENT_DISTANCE_METERS" || column == "BREADCRUMB_DIST_INTERVAL_MTRS")
+                return "Float64";
+            return "Text";
+        }
+
+        /// <summary>A GUID as the geodatabase stores it.</summary>
+        static string Stored(Guid id) => id.ToString("B").ToUpperInvariant();
+
+        static object Row(string table, Guid globalId, string column)
+        {
+            return Scalar("SELECT \"" + column + "\" FROM \"" + table + "\" WHERE GLOBALID = $p0", Stored(globalId));
+        }
+
+        static object Asset(Guid workPoint, string column)
+        {
+            return Scalar("SELECT \"" + column + "\" FROM WorkOrderAsset WHERE WORK_ORDER_POINT_GLOBALID = $p0", Stored(workPoint));
+        }
+
+        static object Scalar(string sql, params object[] values)
+        {
+            using (var connection = Open(Work.Value.Path, SqliteOpenMode.ReadOnly))
+            using (var command = Command(connection, sql, values))
+                return command.ExecuteScalar();
+        }
+
+        static SqliteConnection Open(string path, SqliteOpenMode mode)
+        {
+            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = mode, Pooling = false }.ToString());
+            connection.Open();
+            return connection;
+        }
+
+        static void Execute(SqliteConnection connection, string sql, params object[] values)
+        {
+            using (var command = Command(connection, sql, values))
+                command.ExecuteNonQuery();
+        }
+
+        static SqliteCommand Command(SqliteConnection connection, string sql, object[] values)
+        {
+            var command = connection.CreateCommand();
+            command.CommandText = sql;
+            for (int i = 0; i < values.Length; i++)
+                command.Parameters.AddWithValue("$p" + i, values[i] ?? DBNull.Value);
+            return command;
+        }
+    }
+}
