@@ -130,6 +130,8 @@ namespace Esri.ArcGISRuntime.Xamarin.Forms
 
         public MapPoint ScreenToLocation(FormsPoint screenPoint) => NativeView.ScreenToLocation(ToNative(screenPoint));
 
+        public FormsPoint LocationToScreen(MapPoint location) => FromNative(NativeView.LocationToScreen(location));
+
         public Viewpoint GetCurrentViewpoint(ViewpointType viewpointType) => NativeView.GetCurrentViewpoint(viewpointType);
 
         public Task<bool> SetViewpointAsync(Viewpoint viewpoint) => NativeView.SetViewpointAsync(viewpoint);
