@@ -433,13 +433,16 @@ namespace Esri.ArcGISRuntime.Data
             }
         }
 
-        /// <summary>The feature now holds its row's values as read back, and its attachment changes are stored.</summary>
+        /// <summary>The feature now holds its row's values as read back (a date set as a DateTime stays as set), and its attachment changes are stored.</summary>
         void Stored(Feature feature, long objectId, List<Field> fields, List<object> values)
         {
             feature.FeatureTable = this;
             feature.Attributes[ObjectIdField] = objectId;
             for (int i = 0; i < fields.Count; i++)
-                feature.Attributes[fields[i].Name] = FieldValues.FromStorage(fields[i].FieldType, values[i]);
+            {
+                if (!(feature.Attributes.TryGetValue(fields[i].Name, out var value) && value is DateTime))
+                    feature.Attributes[fields[i].Name] = FieldValues.FromStorage(fields[i].FieldType, values[i]);
+            }
             if (!(feature is ArcGISFeature arcGISFeature))
                 return;
             foreach (var attachment in arcGISFeature.DeletedAttachments)

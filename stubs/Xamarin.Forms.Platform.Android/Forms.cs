@@ -264,7 +264,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             lock (pending)
                 pending.Add(args);
-            result.ContinueWith(t => { lock (pending) pending.Remove(args); });
+            result.ContinueWith(t => { lock (pending) pending.Remove(args); }, TaskContinuationOptions.ExecuteSynchronously);
             Shown?.Invoke(null, args);
         }
     }

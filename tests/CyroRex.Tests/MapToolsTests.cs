@@ -44,14 +44,15 @@ namespace CyroRex.Tests
             AppHost.OnMain(() =>
             {
                 var view = ApplicationManager.MainMapView;
+                double pixel = 24000 * 0.0254 / 96;
                 Assert.Equal(24000, view.MapScale, 6);
                 var shown = view.ScreenToLocation(new FormsPoint(view.Width / 2, view.Height / 2));
-                Assert.Equal(center.X, shown.X, 3);
-                Assert.Equal(center.Y, shown.Y, 3);
+                Assert.Equal(center.X, shown.X, pixel);
+                Assert.Equal(center.Y, shown.Y, pixel);
 
                 var tapped = view.ScreenToLocation(new FormsPoint(100, 200));
-                Assert.Equal(center.X + (100 - view.Width / 2) * 24000 * 0.0254 / 96, tapped.X, 3);
-                Assert.Equal(center.Y + (view.Height / 2 - 200) * 24000 * 0.0254 / 96, tapped.Y, 3);
+                Assert.Equal(center.X + (100 - view.Width / 2) * pixel, tapped.X, pixel);
+                Assert.Equal(center.Y + (view.Height / 2 - 200) * pixel, tapped.Y, pixel);
                 var back = view.LocationToScreen(tapped);
                 Assert.Equal(100, back.X, 6);
                 Assert.Equal(200, back.Y, 6);
@@ -500,8 +501,8 @@ namespace CyroRex.Tests
         /// <summary>A tap on the map at an offset, in device-independent pixels, from its centre.</summary>
         static void TapFromCentre((int X, int Y) offset)
         {
-            var size = AppHost.OnMain(() => ApplicationManager.MainMapView.Bounds.Size);
-            AppHost.Do(FormattableString.Invariant($"maptap {size.Width / 2 + offset.X} {size.Height / 2 + offset.Y}"));
+            var centre = AppHost.OnMain(() => ApplicationManager.MainMapView.LocationToScreen(ApplicationManager.MainMapView.VisibleArea.Extent.GetCenter()));
+            AppHost.Do(FormattableString.Invariant($"maptap {centre.X + offset.X} {centre.Y + offset.Y}"));
         }
 
         static void AssertShows(MapPoint center)

@@ -93,7 +93,7 @@ namespace CyroRex.Tests
 
             AppHost.OnMain(() => tool.AllOkCommand.Execute(Pole17));
             Answer("Complete Work - All OK", "Yes");
-            AppHost.Until(() => Row("WorkOrderPoint", Pole17, "STATUS").Equals(0L));
+            AppHost.Until(() => Row("WorkOrderPoint", Pole17, "STATUS").Equals(0L) && !tool.IsBusy);
 
             Assert.Equal("crew1", Row("WorkOrderPoint", Pole17, "EMPLOYEE_NAME"));
             Assert.InRange(DateTime.Parse((string)Row("WorkOrderPoint", Pole17, "COMPLETION_DATE")), DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
@@ -103,7 +103,7 @@ namespace CyroRex.Tests
             AppHost.Until(() => Row("WorkOrderPoint", Pole18, "STATUS").Equals(1L));
 
             Assert.Equal(DBNull.Value, Row("WorkOrderPoint", Pole18, "COMPLETION_DATE"));
-            Assert.Equal("New", AppHost.OnMain(() => tool.WorkFeatures.Single(f => f.GlobalId == Pole18).StatusDescription));
+            AppHost.Until(() => tool.WorkFeatures.Single(f => f.GlobalId == Pole18).StatusDescription == "New");
 
             AppHost.OnMain(() => tool.CompleteWorkFeatureCommand.Execute(Lot10));
             Answer("Complete Work Feature", "Yes");
@@ -148,7 +148,8 @@ namespace CyroRex.Tests
             var results = (string)Asset(Pole19, "WORK_ORDER_VALUE_RESULT_JSON");
             Assert.Contains(RottenValueId.ToString(), results, StringComparison.OrdinalIgnoreCase);
             Assert.Contains("Rotten", results);
-            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm));
+            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm) && Application.Current.MainPage.IsVisible);
+            Assert.Equal("Complete", AppHost.OnMain(() => tool.WorkFeatures.Single(f => f.GlobalId == Pole19).StatusDescription));
         }
 
         [Fact]
