@@ -58,7 +58,7 @@ namespace CyroRex.ViewModels
 
         private List<CachedDefinitionExpression> CachedDefinitionExpressions = new List<CachedDefinitionExpression>();
 
-        private EFTools m_CurrentToolType = EFTools.CircuitFilterTool;
+        private EFTools m_CurrentToolType = EFTools.EmptyTool;
 
         private CyroRex.Models.Circuit _SelectedCircuit = null;
         public CyroRex.Models.Circuit SelectedCircuit

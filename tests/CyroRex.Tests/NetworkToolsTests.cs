@@ -1,0 +1,534 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CyroRex.Components;
+using CyroRex.Utils;
+using CyroRex.Utils.Tracing;
+using CyroRex.ViewModels;
+using CyroRex.Views;
+using Esri.ArcGISRuntime.Data;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Mapping;
+using Microsoft.Data.Sqlite;
+using Xamarin.Forms;
+using Xunit;
+
+namespace CyroRex.Tests
+{
+    public class NetworkToolsTests
+    {
+        const double X0 = -10480000, Y0 = 3520000;
+
+        static readonly Guid F1 = Id('a', 1), L1 = Id('a', 2), T1 = Id('a', 3), L2 = Id('a', 4), T2 = Id('a', 5), L3 = Id('a', 6), F2 = Id('a', 7),
+            L4 = Id('b', 1), T3 = Id('b', 2), L5 = Id('c', 1);
+
+        static readonly object dataGate = new object();
+        static bool dataBuilt;
+
+        [Fact]
+        public void ElectricDownstreamTraceFromAPickedDeviceListsTheAssetsDownstreamOfIt()
+        {
+            WithTracing(tracing =>
+            {
+                PickTraceStart(At(20, 0), "T-1");
+
+                var results = RunTrace(tracing);
+                Assert.Equal(new[] { "T-1", "T-2", "T-3" }, results["TRANSFORMER"]);
+                Assert.Equal(new[] { "L-2", "L-3" }, results["PRIMARY_CONDUCTOR"]);
+                Assert.Equal(new[] { "F-2" }, results["FUSE"]);
+                Assert.Equal(6, AppHost.OnMain(() => tracing.AssetItemsCount));
+                Assert.Equal(40, TracedLineLength(), 3);
+            });
+        }
+
+        [Fact]
+        public void UpstreamProtectiveTraceListsOnlyTheWhitelistedDevicesAboveTheStart()
+        {
+            WithTracing(tracing =>
+            {
+                AppHost.OnMain(() => tracing.CurrentElectricTraceOption = tracing.ElectricTraceOptions.Single(o => o.Label == "Upstream Protective Devices"));
+                PickTraceStart(At(20, 0), "T-1");
+
+                var results = RunTrace(tracing);
+                Assert.Equal(new[] { "FUSE" }, results.Keys);
+                Assert.Equal(new[] { "F-1" }, results["FUSE"]);
+                Assert.Equal(20, TracedLineLength(), 3);
+            });
+        }
+
+        [Fact]
+        public void StopPointOnALineEndsTheTraceThereAndOneOnTheStartDeviceIsRefused()
+        {
+            WithTracing(tracing =>
+            {
+                PickTraceStart(At(20, 0), "T-1");
+                AddStopPoint(At(20, -10));
+                AppHost.Until(() => tracing.AddedStopPointList.Count == 1);
+
+                var results = RunTrace(tracing);
+                Assert.Equal(new[] { "L-2", "L-3" }, results["PRIMARY_CONDUCTOR"]);
+                Assert.False(results.ContainsKey("FUSE"));
+                Assert.Equal(40, TracedLineLength(), 3);
+
+                AddStopPoint(At(20, 0));
+                AppHost.Until(() => AppHost.Show().Contains("[lblTitle] \"Add Stop Point\""));
+                AppHost.Do("tap T-1");
+                AppHost.Do("tap OK");
+                AppHost.Until(() => tracing.AddedStopPointList.Count == 2);
+                AppHost.Do("tap Options");
+                AppHost.Do("tap Start Trace");
+                AnswerAlert("The start point is the same asset as at least one stop point");
+                AppHost.Until(() => !tracing.IsBusy);
+                Assert.Equal(0, TracedLineLength());
+            });
+        }
+
+        [Fact]
+        public void TapOffTheNetworkKeepsWaitingForATracePointAndTheStartCanBeLeftOutOfTheResults()
+        {
+            bool excludeStartPoint = ConfigManager.TracingToolSettings.ExcludeStartPoint;
+            WithTracing(tracing =>
+            {
+                AppHost.Do("tap Add Trace Point");
+                MapTap(At(0, 20));
+                AppHost.Until(() => !tracing.IsBusy);
+                Assert.False(AppHost.OnMain(() => tracing.StartTraceCommand.IsEnabled));
+
+                ConfigManager.TracingToolSettings.ExcludeStartPoint = true;
+                MapTap(At(40, 0));
+                ChooseTraceStart("T-2");
+
+                var results = RunTrace(tracing);
+                Assert.Equal(new[] { "TRANSFORMER" }, results.Keys);
+                Assert.Equal(new[] { "T-3" }, results["TRANSFORMER"]);
+            }, () => ConfigManager.TracingToolSettings.ExcludeStartPoint = excludeStartPoint);
+        }
+
+        [Fact]
+        public void NodalTraceRefusesStartsItCannotTraceFrom()
+        {
+            Assert.Equal(TracingResult.TiePoint, NodalTrace(T3).Result);
+            Assert.Equal(TracingResult.NoStartFound, NodalTrace(L5).Result);
+            Assert.Equal(TracingResult.StartAndStopAreSame, NodalTrace(T1, stops: Braced(T1).ToLowerInvariant()).Result);
+            Assert.Equal(TracingResult.NoStartFound, NodalTrace(T1, subtypes: "Underground").Result);
+            Assert.Equal(TracingResult.Success, NodalTrace(T1, subtypes: "overhead").Result);
+        }
+
+        [Fact]
+        public void FirstUpstreamDeviceTraceStopsAtTheFirstDeviceTheWhitelistHolds()
+        {
+            var anyDevice = NodalTrace(F2, upstream: true, oneLevel: true);
+            var firstFuse = NodalTrace(F2, upstream: true, oneLevel: true, whitelist: "FUSE");
+
+            Assert.Equal(new[] { Braced(T1) }, anyDevice.ResultSet["TRANSFORMER"]);
+            Assert.Equal(new[] { Braced(F2) }, anyDevice.ResultSet["FUSE"]);
+            Assert.Equal(new[] { Braced(F1), Braced(F2) }, firstFuse.ResultSet["FUSE"].OrderBy(id => id));
+            Assert.DoesNotContain(anyDevice.TraversedRecords, r => r.AssetGlobalID == Braced(L1));
+        }
+
+        [Fact]
+        public void CircuitViewerShowsTheConductorsOfTheCircuitFound()
+        {
+            WithCircuitViewer(viewer =>
+            {
+                SearchCircuits(viewer, "FEEDERID A100", "A100");
+                Assert.Equal(new[] { "A100" }, AppHost.OnMain(() => viewer.Feeders.ToArray()));
+                Assert.Equal(60, CircuitLineLength("CircuitViewerToolGraphics"), 3);
+            });
+        }
+
+        [Fact]
+        public void CircuitViewerLikeSearchListsEachMatchingCircuitOnceInOrderAndATapShowsThatOne()
+        {
+            WithCircuitViewer(viewer =>
+            {
+                AppHost.Do("tap off");
+                SearchCircuits(viewer, "FEEDERID a10", "A100");
+                Assert.Equal(new[] { "A100", "A101" }, AppHost.OnMain(() => viewer.Feeders.ToArray()));
+
+                AppHost.Do("tap A101");
+                WaitForCircuit(viewer, "A101");
+                Assert.Equal(40, CircuitLineLength("CircuitViewerToolGraphics"), 3);
+            });
+        }
+
+        [Fact]
+        public void CircuitViewerNumberSearchMatchesTheValueAndRefusesText()
+        {
+            WithCircuitViewer(viewer =>
+            {
+                SearchCircuits(viewer, "VOLTAGE 25.0", "B200");
+                Assert.Equal(40, CircuitLineLength("CircuitViewerToolGraphics"), 3);
+
+                AppHost.Do("type VOLTAGE 25 kV");
+                AppHost.Do("tap Search");
+                AnswerAlert("Error querying feeder table.");
+                AppHost.Until(() => !viewer.IsBusy);
+                Assert.Empty(AppHost.OnMain(() => viewer.Feeders.ToArray()));
+                Assert.Equal(0, CircuitLineLength("CircuitViewerToolGraphics"));
+            });
+        }
+
+        [Fact]
+        public void CircuitFilterNarrowsTheDeviceLayersToTheCircuitsEntered()
+        {
+            WithNetworkLayers(() =>
+            {
+                var filter = OpenCircuitFilter();
+                TypeCircuit(0, "a100");
+                AppHost.Do("tap Search");
+                AppHost.Until(() => filter.Circuits.Count == 1 && !filter.IsBusy);
+
+                Assert.Equal("A100", AppHost.OnMain(() => filter.Circuits[0].CircuitID));
+                Assert.Equal(new[] { "T-1", "T-2" }, ShownTransformers());
+                Assert.Equal(60, CircuitLineLength("CircuitFilterToolGraphics"), 3);
+
+                AppHost.Do("tap Clear");
+                Assert.Equal(new[] { "T-1", "T-2", "T-3" }, ShownTransformers());
+            });
+        }
+
+        [Fact]
+        public void AddCircuitStopsAtMaxCircuitsAndEachCircuitFoundTakesTheNextColour()
+        {
+            WithNetworkLayers(() =>
+            {
+                var filter = OpenCircuitFilter();
+                AppHost.Do("tap Add Circuit");
+                Assert.Equal(2, EntryCount());
+                Assert.False(AppHost.OnMain(() => filter.AddAdditionalEntryCommand.IsEnabled));
+
+                TypeCircuit(0, "B200");
+                TypeCircuit(1, "A100");
+                AppHost.Do("tap Search");
+                AppHost.Until(() => filter.Circuits.Count == 2 && !filter.IsBusy);
+                Assert.Equal(new[] { "A100 #FF0000", "B200 #0000FF" }, AppHost.OnMain(() => filter.Circuits.Select(c => c.CircuitID + " " + c.ColorHexNoAlpha).ToArray()));
+                Assert.Equal(new[] { "T-1", "T-2", "T-3" }, ShownTransformers());
+
+                AppHost.Do("tap Clear");
+                Assert.False(AppHost.OnMain(() => filter.SearchCommand.IsEnabled));
+                RemoveAddedCircuitRow();
+                Assert.Equal(1, EntryCount());
+                Assert.True(AppHost.OnMain(() => filter.AddAdditionalEntryCommand.IsEnabled));
+            });
+        }
+
+        static TracingResults NodalTrace(Guid start, bool upstream = false, bool oneLevel = false, string stops = null, string subtypes = null, string whitelist = null)
+        {
+            BuildData();
+            List<string> List(string item) => item == null ? new List<string>() : new List<string> { item };
+            return NodalTracingEngine.Instance.PerformTrace(Path.Combine(DataDirectory(), "ElectricZones.geodatabase"), upstream, upstream, false, oneLevel, true,
+                Braced(start), List(stops), List(subtypes), List(whitelist));
+        }
+
+        /// <summary>Opens the circuit viewer, runs the action, then clears the search and sets the like-search switch back.</summary>
+        static void WithCircuitViewer(Action<CircuitViewerToolViewModel> action)
+        {
+            BuildData();
+            var viewer = ToolView<CircuitViewerTool, CircuitViewerToolViewModel>();
+            AppHost.Do("tap Circuit Viewer");
+            AppHost.Until(() => AppHost.Show().Contains("Entry [FEEDERID]"));
+            bool likeSearch = AppHost.OnMain(() => viewer.PerformLikeSearch);
+            try
+            {
+                action(viewer);
+            }
+            finally
+            {
+                AppHost.Do("tap Clear");
+                AppHost.OnMain(() => viewer.PerformLikeSearch = likeSearch);
+            }
+        }
+
+        static void SearchCircuits(CircuitViewerToolViewModel viewer, string fieldAndValue, string firstFeeder)
+        {
+            AppHost.Do("type " + fieldAndValue);
+            AppHost.Do("tap Search");
+            WaitForCircuit(viewer, firstFeeder);
+        }
+
+        static void WaitForCircuit(CircuitViewerToolViewModel viewer, string feeder)
+        {
+            AppHost.Until(() => viewer.SelectedFeeder == feeder && !viewer.IsBusy && CircuitLineLength("CircuitViewerToolGraphics") > 0);
+        }
+
+        static CircuitFilterToolViewModel OpenCircuitFilter()
+        {
+            var filter = ToolView<CircuitFilterTool, CircuitFilterToolViewModel>();
+            AppHost.Do("tap Circuit Filter");
+            AppHost.Until(() => !filter.IsBusy && EntryCount() > 0);
+            return filter;
+        }
+
+        static IEnumerable<Entry> Entries() =>
+            ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).RootPage.FindByName<Grid>("ToolPanelGrid").Children.OfType<CircuitFilterTool>().Single().Descendants().OfType<Entry>();
+
+        static int EntryCount() => AppHost.OnMain(() => Entries().Count());
+
+        static void TypeCircuit(int index, string circuit) => AppHost.OnMain(() => Entries().ElementAt(index).Text = circuit);
+
+        static void RemoveAddedCircuitRow()
+        {
+            AppHost.OnMain(() =>
+            {
+                var remove = Entries().Select(e => e.Parent).OfType<StackLayout>().SelectMany(row => row.Children.OfType<Components.ToolButtonControl>()).Single();
+                remove.Command.Execute(remove.CommandParameter);
+            });
+        }
+
+        static string[] ShownTransformers()
+        {
+            var layer = AppHost.OnMain(() => ApplicationManager.MainMap.OperationalLayers.OfType<FeatureLayer>().Single(l => l.Name == "TRANSFORMER"));
+            var shown = layer.SelectFeaturesAsync(new QueryParameters { WhereClause = "1=1" }, Esri.ArcGISRuntime.Mapping.SelectionMode.New).GetAwaiter().GetResult();
+            layer.ClearSelection();
+            return shown.Select(f => (string)f.Attributes["NAME"]).OrderBy(n => n).ToArray();
+        }
+
+        static double CircuitLineLength(string overlay) =>
+            AppHost.OnMain(() => LineLength(EFUtils.GetToolGraphicsLayer(overlay).Graphics.Select(g => g.Geometry)));
+
+        static double LineLength(IEnumerable<Esri.ArcGISRuntime.Geometry.Geometry> lines) =>
+            lines.OfType<Polyline>().SelectMany(l => l.Parts).Sum(part => part.Points.Zip(part.Points.Skip(1), (a, b) => Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y))).Sum());
+
+        /// <summary>Opens the tracing tool over the network's layers, runs the action, then clears the trace and restores the first trace option.</summary>
+        static void WithTracing(Action<TracingToolViewModel> action, Action restore = null)
+        {
+            WithNetworkLayers(() =>
+            {
+                var tracing = ToolView<TracingTool, TracingToolViewModel>();
+                AppHost.Do("tap Tracing");
+                AppHost.Until(() => tracing.AddTracePointCommand.IsEnabled && !tracing.IsBusy);
+                try
+                {
+                    action(tracing);
+                }
+                finally
+                {
+                    restore?.Invoke();
+                    AppHost.OnMain(() =>
+                    {
+                        tracing.CurrentElectricTraceOption = tracing.ElectricTraceOptions[0];
+                        tracing.ClearTrace(null);
+                    });
+                    AppHost.Until(() => !tracing.IsBusy);
+                }
+            });
+        }
+
+        /// <summary>Adds a trace point by a tap on the map at the location, choosing the named asset among those found there.</summary>
+        static void PickTraceStart(MapPoint location, string asset)
+        {
+            AppHost.Do("tap Add Trace Point");
+            MapTap(location);
+            ChooseTraceStart(asset);
+        }
+
+        static void ChooseTraceStart(string asset)
+        {
+            AppHost.Until(() => AppHost.Show().Contains("\"" + asset + "\""));
+            AppHost.Do("tap " + asset);
+            AppHost.Do("tap OK");
+            AppHost.Until(() => ToolView<TracingTool, TracingToolViewModel>().StartTraceCommand.IsEnabled);
+        }
+
+        static void AddStopPoint(MapPoint location)
+        {
+            AppHost.Do("tap Stop Points");
+            AppHost.Do("tap Add Stop Point");
+            MapTap(location);
+        }
+
+        /// <summary>Starts the trace from the options page, waits for it to end and returns its result list: each layer's assets by their display names.</summary>
+        static Dictionary<string, string[]> RunTrace(TracingToolViewModel tracing)
+        {
+            AppHost.Do("tap Options");
+            AppHost.Do("tap Start Trace");
+            AppHost.Until(() => tracing.ZoomToTraceCommand.IsEnabled && !tracing.IsBusy);
+            return AppHost.OnMain(() => tracing.AssetItems.ToDictionary(g => g.ItemLabel, g => g.SubItems.Select(i => i.ItemLabel).OrderBy(n => n).ToArray()));
+        }
+
+        static double TracedLineLength() =>
+            AppHost.OnMain(() => LineLength(EFUtils.GetToolGraphicsLayer("TracingToolGraphics").Graphics .Where(g => g.Symbol is Esri.ArcGISRuntime.Symbology.SimpleLineSymbol).Select(g => g.Geometry)));
+
+        /// <summary>Waits for the alert whose message holds the text, and answers its accept button.</summary>
+        static void AnswerAlert(string text)
+        {
+            Xamarin.Forms.Internals.AlertArguments Alert() => Xamarin.Forms.Platform.Android.PopupManager.Pending.OfType<Xamarin.Forms.Internals.AlertArguments>().FirstOrDefault(a => a.Message.Contains(text));
+            AppHost.Until(() => Alert() != null);
+            AppHost.OnMain(() => Alert().SetResult(true));
+        }
+
+        /// <summary>A tap on the map at the location, a moment after the last one so that the two are not taken for a double tap.</summary>
+        static void MapTap(MapPoint location)
+        {
+            System.Threading.Thread.Sleep(global::Android.Views.ViewConfiguration.DoubleTapTimeout + 200);
+            var screen = AppHost.OnMain(() =>
+            {
+                var view = ApplicationManager.MainMapView;
+                var origin = view.ScreenToLocation(new Point(0, 0));
+                var unit = view.ScreenToLocation(new Point(100, 100));
+                var p = (MapPoint)GeometryEngine.Project(location, view.SpatialReference);
+                return new Point(Math.Round((p.X - origin.X) / (unit.X - origin.X) * 100, 1), Math.Round((p.Y - origin.Y) / (unit.Y - origin.Y) * 100, 1));
+            });
+            AppHost.Do(FormattableString.Invariant($"maptap {screen.X} {screen.Y}"));
+        }
+
+        static TViewModel ToolView<TView, TViewModel>() where TView : View =>
+            AppHost.OnMain(() => (TViewModel)((NavigationPage)Xamarin.Forms.Application.Current.MainPage).RootPage.FindByName<Grid>("ToolPanelGrid").Children.OfType<TView>().Single().BindingContext);
+
+        /// <summary>Runs the action with the network's feature layers in the map, as the downloaded data would put them, and takes them out after.</summary>
+        static void WithNetworkLayers(Action action)
+        {
+            BuildData();
+            var network = Geodatabase.OpenAsync(Path.Combine(DataDirectory(), "ElectricNetwork.geodatabase")).GetAwaiter().GetResult();
+            var added = new[] { "PRIMARY_CONDUCTOR", "TRANSFORMER", "FUSE" }.Select(name => new FeatureLayer(network.GeodatabaseFeatureTable(name)) { Name = name }).ToList();
+            added.ForEach(l => l.LoadAsync().GetAwaiter().GetResult());
+            AppHost.OnMain(() => added.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Add(l)));
+            AppHost.OnMainAsync(() => ApplicationManager.MainMapView.SetViewpointAsync(new Viewpoint(new MapPoint(X0 + 20, Y0 + 20, SpatialReferences.WebMercator), 2000)));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                while (AppHost.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Count) > 0)
+                    AppHost.Do("tap Cancel");
+                AppHost.OnMain(() => added.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Remove(l)));
+                network.Close();
+            }
+        }
+
+        static string DataDirectory() =>
+            AppHost.OnMain(() => EFUtils.GetAppDirectory("Data"));
+
+        static MapPoint At(double dx, double dy) => new MapPoint(X0 + dx, Y0 + dy, SpatialReferences.WebMercator);
+
+        static Polyline Line(params (double dx, double dy)[] points) => new Polyline(points.Select(p => At(p.dx, p.dy)), SpatialReferences.WebMercator);
+
+        static Guid Id(char zone, int n) => new Guid($"{zone}0000000-0000-0000-0000-{n:D12}");
+
+        static string Braced(Guid id) => id.ToString("B").ToUpperInvariant();
+
+        /// <summary>The network (feeders A100, A101, B200) with its circuit table, and the zone geodatabase
+        /// the tracing tool reads: one nodal zone whose devices and lines are linked by their node codes.</summary>
+        static void BuildData()
+        {
+            AppHost.LoadConfig();
+            lock (dataGate)
+            {
+                if (dataBuilt)
+                    return;
+                string dir = DataDirectory();
+                Directory.CreateDirectory(dir);
+
+                var network = new GdbWriter(Path.Combine(dir, "ElectricNetwork.geodatabase"));
+                network.Table("FUSE", "Point", "NAME", "OBJECTID OID", "GLOBALID GlobalID", "NAME Text", "FEEDERID Text", "SHAPE Geometry");
+                network.Table("TRANSFORMER", "Point", "NAME", "OBJECTID OID", "GLOBALID GlobalID", "NAME Text", "FEEDERID Text", "SHAPE Geometry");
+                network.Table("PRIMARY_CONDUCTOR", "Polyline", "NAME", "OBJECTID OID", "GLOBALID GlobalID", "NAME Text", "FEEDERID Text", "SHAPE Geometry");
+                network.Table("CIRCUIT", null, "FEEDERID", "OBJECTID OID", "FEEDERID Text", "VOLTAGE Float64");
+                network.Rows("FUSE", (At(0, 0), new object[] { F1, "F-1", "A100" }), (At(20, -20), new object[] { F2, "F-2", "A100" }));
+                network.Rows("TRANSFORMER", (At(20, 0), new object[] { T1, "T-1", "A100" }), (At(40, 0), new object[] { T2, "T-2", "A100" }), (At(40, 40), new object[] { T3, "T-3", "B200" }));
+                network.Rows("PRIMARY_CONDUCTOR",
+                    (Line((0, 0), (20, 0)), new object[] { L1, "L-1", "A100" }),
+                    (Line((20, 0), (40, 0)), new object[] { L2, "L-2", "A100" }),
+                    (Line((20, 0), (20, -20)), new object[] { L3, "L-3", "A100" }),
+                    (Line((0, 40), (40, 40)), new object[] { L4, "L-4", "B200" }),
+                    (Line((0, 80), (40, 80)), new object[] { L5, "L-5", "A101" }));
+                network.Rows("CIRCUIT", (null, new object[] { "A100", 12.47 }), (null, new object[] { "A101", 12.47 }), (null, new object[] { "B200", 25.0 }));
+
+                var zones = new GdbWriter(Path.Combine(dir, "ElectricZones.geodatabase"));
+                zones.Table("EF_FEATURE_CLASS_CODE", null, null, "OBJECTID OID", "FEATURE_CLASS_CODE Int16", "FEATURE_CLASS_NAME Text");
+                zones.Table("EF_ZONE_TYPE", null, null, "OBJECTID OID", "ZONE_TYPE Text", "ZONE_SUBTYPE Text", "IS_NODAL_TRACE Int16");
+                zones.Table("EF_ZONE", "Polyline", null, "OBJECTID OID", "EF_ZONE_TYPE_ID Int32", "SHAPE Geometry");
+                zones.Table("EF_ZONE_DEVICE", null, null, "OBJECTID OID", "EF_ZONE_OBJECTID Int32", "DEV_FEATURE_CLASS_NAME Int16", "DEV_FEATURE_CLASS_OBJECTID Text",
+                    "NODE_CODE_1 Text", "NODE_CODE_2 Text", "IS_START Int16", "IS_END Int16", "IS_TIE_POINT Int16");
+                zones.Table("EF_ZONE_LINE", null, null, "OBJECTID OID", "EF_ZONE_OBJECTID Int32", "LINE_FEATURE_CLASS_NAME Int16", "LINE_FEATURE_CLASS_OBJECTID Text",
+                    "NODE_CODE_1 Text", "NODE_CODE_2 Text");
+                zones.Table("EF_ZONE_OTHER_FEATURE", null, null, "OBJECTID OID", "EF_ZONE_OBJECTID Int32", "OTHER_FEATURE_CLASS_NAME Int16", "OTHER_FEATURE_CLASS_OBJECTID Text",
+                    "NODE_CODE_1 Text", "NODE_CODE_2 Text");
+                zones.Rows("EF_FEATURE_CLASS_CODE", (null, new object[] { 1, "FUSE" }), (null, new object[] { 2, "TRANSFORMER" }), (null, new object[] { 3, "PRIMARY_CONDUCTOR" }));
+                zones.Rows("EF_ZONE_TYPE", (null, new object[] { "Feeder", "Overhead", 1 }));
+                zones.Rows("EF_ZONE", (Line((0, 0), (20, 0), (40, 0)), new object[] { 1 }));
+                zones.Rows("EF_ZONE_DEVICE",
+                    (null, new object[] { 1, 1, Braced(F1), "0", "N1", 1, 0, 0 }),
+                    (null, new object[] { 1, 2, Braced(T1), "N2", "N3", 0, 0, 0 }),
+                    (null, new object[] { 1, 2, Braced(T2), "N4", "N5", 0, 0, 0 }),
+                    (null, new object[] { 1, 1, Braced(F2), "N6", "N7", 0, 1, 0 }),
+                    (null, new object[] { 1, 2, Braced(T3), "N5", "N8", 0, 0, 1 }));
+                zones.Rows("EF_ZONE_LINE",
+                    (null, new object[] { 1, 3, Braced(L1), "N1", "N2" }),
+                    (null, new object[] { 1, 3, Braced(L2), "N3", "N4" }),
+                    (null, new object[] { 1, 3, Braced(L3), "N3", "N6" }),
+                    (null, new object[] { 1, 3, Braced(L4), "N8", "N9" }));
+                dataBuilt = true;
+            }
+        }
+
+        /// <summary>A geodatabase in the stand-in's storage (metadata tables, one SQLite table per feature table); rows go in through the runtime's API.</summary>
+        sealed class GdbWriter
+        {
+            readonly string path;
+            long nextLayerId;
+
+            public GdbWriter(string path)
+            {
+                this.path = path;
+                File.Delete(path);
+                Execute("CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER)");
+                Execute("CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT)");
+                Execute("CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT)");
+                Execute("CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT)");
+                Execute("CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT)");
+                Execute("CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT)");
+                Execute("CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT)");
+                Execute("CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT)");
+                Execute("CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY AUTOINCREMENT, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB)");
+                Execute("CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id))");
+            }
+
+            /// <summary>A table of the given fields, each "NAME Type" with a runtime field type; geometryType null for a table without geometry.</summary>
+            public void Table(string name, string geometryType, string displayField, params string[] fields)
+            {
+                var parsed = fields.Select(f => f.Split(' ')).Select(f => (Name: f[0], Type: f[1])).ToList();
+                var columns = parsed.Select(f => "\"" + f.Name + "\" " + (f.Type == "OID" ? "INTEGER PRIMARY KEY AUTOINCREMENT" : f.Type == "Geometry" ? "BLOB" : f.Type.StartsWith("Int") ? "INTEGER" : f.Type.StartsWith("Float") ? "REAL" : "TEXT"));
+                Execute("CREATE TABLE \"" + name + "\" (" + string.Join(", ", columns) + ")");
+                Execute("INSERT INTO gdb_tables (table_name, layer_id, geometry_type, wkid, object_id_field, global_id_field, display_field, has_attachments) VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, 0)",
+                    name, nextLayerId++, geometryType, geometryType == null ? null : (object)3857, parsed.First(f => f.Type == "OID").Name,
+                    parsed.FirstOrDefault(f => f.Type == "GlobalID").Name, displayField);
+                foreach (var field in parsed)
+                    Execute("INSERT INTO gdb_fields (table_name, field_name, field_type, editable) VALUES ($p0, $p1, $p2, 1)", name, field.Name, field.Type);
+            }
+
+            /// <summary>Adds rows of the values of the table's fields after the object id, in order, and their geometries.</summary>
+            public void Rows(string tableName, params (Esri.ArcGISRuntime.Geometry.Geometry Shape, object[] Values)[] rows)
+            {
+                var geodatabase = Geodatabase.OpenAsync(path).GetAwaiter().GetResult();
+                var table = geodatabase.GeodatabaseFeatureTable(tableName);
+                table.LoadAsync().GetAwaiter().GetResult();
+                var fields = table.Fields.Where(f => f.FieldType != FieldType.OID && f.FieldType != FieldType.Geometry).ToList();
+                foreach (var (shape, values) in rows)
+                {
+                    var feature = table.CreateFeature();
+                    for (int i = 0; i < values.Length; i++)
+                        feature.SetAttributeValue(fields[i], values[i]);
+                    feature.Geometry = shape;
+                    table.AddFeatureAsync(feature).GetAwaiter().GetResult();
+                }
+                geodatabase.Close();
+                Execute("DELETE FROM gdb_edits");
+            }
+
+            void Execute(string sql, params object[] values)
+            {
+                using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("$p" + i, values[i] ?? DBNull.Value);
+                command.ExecuteNonQuery();
+            }
+        }
+    }
+}
