@@ -130,7 +130,7 @@ namespace Android.Launcher
             {
                 if (element is VisualElement visual && !visual.IsVisible)
                     return null;
-                if (element.StyleId == key || Text(element) == key)
+                if (element.StyleId == key || !(element is Page) && Text(element) == key)
                     return element;
                 return Children(element).Select(Search).FirstOrDefault(found => found != null);
             }

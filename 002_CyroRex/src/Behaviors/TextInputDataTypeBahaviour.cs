@@ -71,7 +71,7 @@ namespace CyroRex.Behaviors
                     // The first pattern takes an optional sign, then digits with an optional
                     // fraction or a bare fraction: "-12." and ".5" pass, "05" does not. Text
                     // passes if any pattern matches.
-                    var expressions = new List<string>() { "^[+-]?(([1-9][0-9]*)?[0-9](\\.[0-9]*)?|\\.[0-9]+)$", "-", "-." };
+                    var expressions = new List<string>() { "^[+-]?(([1-9][0-9]*)?[0-9](\\.[0-9]*)?|\\.[0-9]+)$", "^-$", "^-\\.$" };
                     expressions.ForEach(exp =>
                     {
                         Regex regEx = new Regex(exp);
