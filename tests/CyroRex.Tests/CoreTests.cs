@@ -156,16 +156,12 @@ namespace CyroRex.Tests
         static FeatureLayer PolesLayer()
         {
             var path = Path.Combine(AppHost.DeviceFolder, "Poles-" + Guid.NewGuid().ToString("N") + ".geodatabase");
+            TestGeodatabase.Create(path);
             using (var connection = new SqliteConnection("Data Source=" + path))
             {
                 connection.Open();
                 var command = connection.CreateCommand();
                 command.CommandText =
-                    "CREATE TABLE gdb_tables(table_name TEXT, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER);" +
-                    "CREATE TABLE gdb_fields(table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT);" +
-                    "CREATE TABLE gdb_feature_types(table_name TEXT, type_id, name TEXT); CREATE TABLE gdb_subtypes(table_name TEXT, subtype_code INTEGER, name TEXT);" +
-                    "CREATE TABLE gdb_relationships(relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, destination_table TEXT, origin_key TEXT, destination_key TEXT);" +
-                    "CREATE TABLE gdb_edits(table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY(table_name, object_id));" +
                     "CREATE TABLE Poles(OBJECTID INTEGER PRIMARY KEY, FACILITYID TEXT, SHAPE BLOB);" +
                     "INSERT INTO gdb_tables VALUES($table, 0, $table, $table, 'Point', 3857, 'OBJECTID', NULL, NULL, NULL, 'FACILITYID', 0);" +
                     "INSERT INTO gdb_fields VALUES($table, 'OBJECTID', NULL, 'OID', 0, 0, NULL), ($table, 'FACILITYID', NULL, 'Text', 20, 1, NULL), ($table, 'SHAPE', NULL, 'Geometry', 0, 1, NULL);";

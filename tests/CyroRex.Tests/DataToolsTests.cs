@@ -778,20 +778,11 @@ namespace CyroRex.Tests
         /// </summary>
         static async Task BuildPoles(string path, params (string Id, int Height, double X, double Y)[] poles)
         {
+            TestGeodatabase.Create(path);
             using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
             {
                 connection.Open();
                 Execute(connection,
-                    "CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER);" +
-                    "CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT);" +
-                    "CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT);" +
-                    "CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT);" +
-                    "CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT);" +
-                    "CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT);" +
-                    "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT);" +
-                    "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT);" +
-                    "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB);" +
-                    "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id));" +
                     "CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY, GLOBALID TEXT, POLE_ID TEXT, HEIGHT INTEGER, SHAPE BLOB);");
                 Execute(connection, "INSERT INTO gdb_tables VALUES ($p0, 0, $p0, $p0, 'Point', 3857, 'OBJECTID', 'GLOBALID', NULL, NULL, 'POLE_ID', 0)", "Poles");
                 foreach (var (name, alias, type) in new[] { ("OBJECTID", "Object ID", "OID"), ("GLOBALID", "Global ID", "GlobalID"), ("POLE_ID", "Pole ID", "Text"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })

@@ -524,6 +524,7 @@ namespace CyroRex.Tests
                 (Name: Header, Id: 4L, Type: "Polygon", Fields: "TITLE:Text,CREATION_DATE:Date,CREATED_BY:Text,SHARED_WITH:Text,WORK_ORDER_GLOBALID:Guid,WORK_ORDER_DISPLAY_VALUE:Text", Renderer: (string)null),
                 (Name: Sharing, Id: 5L, Type: (string)null, Fields: "MAPMARKUP_GLOBALID:Guid,PORTAL_USERNAME:Text", Renderer: (string)null)
             };
+            TestGeodatabase.Create(path);
             using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
             {
                 connection.Open();
@@ -535,16 +536,7 @@ namespace CyroRex.Tests
                         command.Parameters.AddWithValue("$p" + i, values[i] ?? DBNull.Value);
                     command.ExecuteNonQuery();
                 }
-                Run("CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER, drawing_info TEXT)");
-                Run("CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT)");
-                Run("CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT)");
-                Run("CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT)");
-                Run("CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT)");
-                Run("CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT)");
-                Run("CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT)");
-                Run("CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT)");
-                Run("CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY AUTOINCREMENT, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB)");
-                Run("CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id))");
+                Run("ALTER TABLE gdb_tables ADD COLUMN drawing_info TEXT");
                 foreach (var table in tables)
                 {
                     var fields = new List<(string Name, string Type)> { ("OBJECTID", "OID"), ("GLOBALID", "GlobalID") };

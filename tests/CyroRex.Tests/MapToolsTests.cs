@@ -541,6 +541,7 @@ namespace CyroRex.Tests
             string prefix = "MapToolsPoles";
             string file = prefix + Guid.NewGuid().ToString("N") + ".geodatabase";
             string path = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Data")), file);
+            TestGeodatabase.Create(path);
             using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path + ";Pooling=False"))
             {
                 connection.Open();
@@ -554,16 +555,6 @@ namespace CyroRex.Tests
                         command.ExecuteNonQuery();
                     }
                 }
-                Run("CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER)");
-                Run("CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT)");
-                Run("CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT)");
-                Run("CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT)");
-                Run("CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT)");
-                Run("CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT)");
-                Run("CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT)");
-                Run("CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, destination_table TEXT, origin_key TEXT, destination_key TEXT)");
-                Run("CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY AUTOINCREMENT, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB)");
-                Run("CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id))");
                 Run("CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY AUTOINCREMENT, POLE_ID TEXT, HEIGHT INTEGER, SHAPE BLOB)");
                 Run("INSERT INTO gdb_tables VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, NULL, NULL, NULL, $p7, 0)", "Poles", 0, "Poles", "Poles", "Point", 3857, "OBJECTID", "POLE_ID");
                 foreach (var (name, alias, type) in new[] { ("OBJECTID", "OBJECTID", "OID"), ("POLE_ID", "Pole ID", "Text"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })

@@ -278,18 +278,9 @@ namespace CyroRex.Tests
             tables["WorkOrderPolygon"] = tables["WorkOrderPoint"];
             tables["OutboundQueue"] = new List<string> { "GLOBALID", "EPOCH_WORK_GLOBALID", "CHANGE_TYPE", "CHANGE_RECORD_GLOBALID", "CREATION_DATE", "STATUS" };
             var geometries = new Dictionary<string, string> { ["WorkOrder"] = "Polygon", ["WorkOrderPoint"] = "Point", ["WorkOrderLine"] = "Polyline", ["WorkOrderPolygon"] = "Polygon" };
+            TestGeodatabase.Create(path);
             using (var connection = Open(path, SqliteOpenMode.ReadWriteCreate))
             {
-                Execute(connection, "CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER)");
-                Execute(connection, "CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT)");
-                Execute(connection, "CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT)");
-                Execute(connection, "CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT)");
-                Execute(connection, "CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT)");
-                Execute(connection, "CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT)");
-                Execute(connection, "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT)");
-                Execute(connection, "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT)");
-                Execute(connection, "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB)");
-                Execute(connection, "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id))");
                 foreach (var (domain, codes) in new[] { ("WorkFeatureStatus", new[] { "Complete", "New", "In Progress" }), ("WorkOrderStatus", new[] { "Complete", "Assigned", "In Progress" }) })
                 {
                     Execute(connection, "INSERT INTO gdb_domains VALUES ($p0, 'Int16')", domain);
