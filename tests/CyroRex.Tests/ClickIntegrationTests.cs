@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -25,10 +24,10 @@ namespace CyroRex.Tests
         public ClickIntegrationTests()
         {
             AppHost.LoadConfig();
-            layer = AddPolesLayer(("P-1", Lone), ("P-2", Pair), ("P-3", Offset(151)));
+            layer = MapToolsTests.AddPolesLayer(("P-1", 10, Lone), ("P-2", 10, Pair), ("P-3", 10, Offset(151)));
             AppHost.Do("tap Click Integration");
-            WaitForMapLayout();
-            Navigate(() => EFUtils.SetMapViewpoint(Centre, 4000, 0.5));
+            MapToolsTests.WaitForMapLayout();
+            MapToolsTests.Navigate(() => EFUtils.SetMapViewpoint(Centre, 4000, 0.5));
             AppHost.OnMain(() => ApplicationManager.Parent.FindByName<Label>("lblToastMessage").Text = null);
         }
 
@@ -55,7 +54,7 @@ namespace CyroRex.Tests
             Assert.Equal(Lone.X, Number(link, "x"), 0);
             Assert.Equal(Lone.Y, Number(link, "y"), 0);
             Assert.StartsWith("clickmobile://initiatework/?", link);
-            Assert.Contains("asset=<MVObject><AssetID>P-1</AssetID><AssetType>ClickPoles</AssetType>", link);
+            Assert.Contains("asset=<MVObject><AssetID>P-1</AssetID><AssetType>Poles</AssetType>", link);
             Assert.Contains("<Attribute><Name>HEIGHT</Name><Value>10</Value></Attribute>", link);
         }
 
@@ -95,7 +94,7 @@ namespace CyroRex.Tests
                 AppHost.OnMain(() => tool.CheckBoxCheckedCommand.Execute(second.InternalIdentifier));
                 string link = Assert.Single(LinksSentWhile(() => AppHost.Do("tap Save"), links => links.Count > 0));
                 Assert.StartsWith("clickmobile://addasset/?assets=<Data><Assets>", link);
-                var sent = Assert.Single(Regex.Matches(link, "<Asset><lat>(.*?)</lat><lng>(.*?)</lng><AssetId>(.*?)</AssetId><AssetType>ClickPoles</AssetType>"));
+                var sent = Assert.Single(Regex.Matches(link, "<Asset><lat>(.*?)</lat><lng>(.*?)</lng><AssetId>(.*?)</AssetId><AssetType>Poles</AssetType>"));
                 var place = (MapPoint)GeometryEngine.Project(AppHost.OnMain(() => second.AssetGeometry), SpatialReferences.Wgs84);
                 Assert.Equal(AppHost.OnMain(() => second.ClickId), sent.Groups[3].Value);
                 Assert.Equal(place.Y, double.Parse(sent.Groups[1].Value, CultureInfo.InvariantCulture), 6);
@@ -140,89 +139,6 @@ namespace CyroRex.Tests
             }
             lock (links)
                 return links.ToList();
-        }
-
-        static void WaitForMapLayout()
-        {
-            Thread.Sleep(600);
-            AppHost.Until(() =>
-            {
-                var view = ApplicationManager.MainMapView;
-                var shown = view.VisibleArea?.Extent;
-                return shown != null && Math.Abs(shown.Width / view.UnitsPerPixel - view.Width) < 0.5 && Math.Abs(shown.Height / view.UnitsPerPixel - view.Height) < 0.5;
-            });
-        }
-
-        static void Navigate(Action move)
-        {
-            int completed = 0;
-            EventHandler done = (s, e) => Interlocked.Increment(ref completed);
-            AppHost.OnMain(() => ApplicationManager.MainMapView.NavigationCompleted += done);
-            try
-            {
-                AppHost.OnMain(move);
-                AppHost.Until(() => Volatile.Read(ref completed) > 0);
-            }
-            finally
-            {
-                AppHost.OnMain(() => ApplicationManager.MainMapView.NavigationCompleted -= done);
-            }
-        }
-
-        /// <summary>A geodatabase of poles (POLE_ID, HEIGHT 10) in the app's data folder, its layer added to the map as the Add Data tool adds one.</summary>
-        static FeatureLayer AddPolesLayer(params (string Id, MapPoint Location)[] poles)
-        {
-            string file = "ClickPoles" + Guid.NewGuid().ToString("N") + ".geodatabase";
-            string path = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Data")), file);
-            TestGeodatabase.Create(path);
-            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path + ";Pooling=False"))
-            {
-                connection.Open();
-                void Run(string sql, params object[] values)
-                {
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.CommandText = sql;
-                        for (int i = 0; i < values.Length; i++)
-                            command.Parameters.AddWithValue("$p" + i, values[i]);
-                        command.ExecuteNonQuery();
-                    }
-                }
-                Run("CREATE TABLE ClickPoles (OBJECTID INTEGER PRIMARY KEY AUTOINCREMENT, POLE_ID TEXT, HEIGHT INTEGER, SHAPE BLOB)");
-                Run("INSERT INTO gdb_tables VALUES ($p0, 0, $p0, $p0, 'Point', 3857, 'OBJECTID', NULL, NULL, NULL, 'POLE_ID', 0)", "ClickPoles");
-                foreach (var (name, alias, type) in new[] { ("OBJECTID", "OBJECTID", "OID"), ("POLE_ID", "Pole ID", "Text"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })
-                    Run("INSERT INTO gdb_fields VALUES ($p0, $p1, $p2, $p3, 0, 1, NULL)", "ClickPoles", name, alias, type);
-            }
-
-            AppHost.OnMainAsync(async () =>
-            {
-                var geodatabase = await Esri.ArcGISRuntime.Data.Geodatabase.OpenAsync(path);
-                var table = geodatabase.GeodatabaseFeatureTables.Single();
-                await table.LoadAsync();
-                foreach (var (id, location) in poles)
-                {
-                    var feature = table.CreateFeature();
-                    feature.SetAttributeValue("POLE_ID", id);
-                    feature.SetAttributeValue("HEIGHT", 10);
-                    feature.Geometry = location;
-                    await table.AddFeatureAsync(feature);
-                }
-                geodatabase.Close();
-                await ApplicationManager.AddDataTool.AddLayerToMap(new CyroRex.Models.MapService
-                {
-                    Label = "Click Poles",
-                    ServiceType = "FeatureLayer",
-                    IsLocal = true,
-                    Visible = true,
-                    Alpha = 1,
-                    DataDirectory = "Data",
-                    GdbPrefix = Path.GetFileNameWithoutExtension(file),
-                    LocalLayerNames = new List<string> { "ClickPoles" },
-                    MapServiceDataSources = new List<CyroRex.Models.MapServiceDataSource>()
-                }, EFEnums.LayerLoadType.MapServiceLayer);
-            });
-            return AppHost.OnMain(() => ApplicationManager.MainMap.OperationalLayers.OfType<FeatureLayer>()
-                .Single(l => ((Esri.ArcGISRuntime.Data.GeodatabaseFeatureTable)l.FeatureTable).Geodatabase.Path == path));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Waits until the map view has taken the size its page gives it (a tool panel opening or closing resizes it).</summary>
-        static void WaitForMapLayout()
+        internal static void WaitForMapLayout()
         {
             Thread.Sleep(600);
             AppHost.Until(() =>
@@ -516,7 +516,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Does something that moves the map, and waits until the map view reports the navigation done.</summary>
-        static void Navigate(Action move)
+        internal static void Navigate(Action move)
         {
             int completed = 0;
             EventHandler done = (s, e) => Interlocked.Increment(ref completed);
@@ -536,7 +536,7 @@ namespace CyroRex.Tests
         /// A geodatabase of poles (a point table in Web Mercator) in the app's data folder, its
         /// layer added to the map as the Add Data tool adds a local operational layer.
         /// </summary>
-        static FeatureLayer AddPolesLayer(params (string Id, int Height, MapPoint Location)[] poles)
+        internal static FeatureLayer AddPolesLayer(params (string Id, int Height, MapPoint Location)[] poles)
         {
             string prefix = "MapToolsPoles";
             string file = prefix + Guid.NewGuid().ToString("N") + ".geodatabase";
