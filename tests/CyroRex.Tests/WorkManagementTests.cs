@@ -35,6 +35,7 @@ namespace CyroRex.Tests
         static readonly Guid Pole19 = Guid.NewGuid();
         static readonly Guid Pole20 = Guid.NewGuid();
         static readonly Guid Pole21 = Guid.NewGuid();
+        static readonly Guid Pole22 = Guid.NewGuid();
         static readonly Guid Span4 = Guid.NewGuid();
         static readonly Guid Lot9 = Guid.NewGuid();
         static readonly Guid Lot10 = Guid.NewGuid();
@@ -83,7 +84,7 @@ namespace CyroRex.Tests
             Assert.Equal(("Utility Pole", "Pole 21", "Complete", GeometryType.Point), features[Pole21]);
             Assert.Equal(("Conductor", "Span 4", "New", GeometryType.Polyline), features[Span4]);
             Assert.Equal(("Easement", "Lot 9", "In Progress", GeometryType.Polygon), features[Lot9]);
-            Assert.Equal(8, features.Count);
+            Assert.Equal(9, features.Count);
         }
 
         [Fact]
@@ -188,6 +189,86 @@ namespace CyroRex.Tests
 
             Assert.Contains("Pole 17 leaning", (string)Row("WorkOrder", WorkOrderId, "WORK_ORDER_JSON_FIELD_VALUES"));
             Assert.True(Convert.ToInt64(Scalar("SELECT COUNT(*) FROM OutboundQueue WHERE CHANGE_TYPE = 'WorkOrderUpdate' AND EPOCH_WORK_GLOBALID = $p0", Stored(WorkOrderId))) > 0);
+        }
+
+        [Fact]
+        public void PhotoTakenOnWorkFlowFormIsStoredAsAttachmentOfWorkAssetOnSave()
+        {
+            var tool = OpenWorkOrder();
+            int before = AssetAttachments(Pole22).Count;
+
+            TakePhotoAndSave(tool, before);
+
+            var stored = AssetAttachments(Pole22);
+            Assert.Equal(before + 1, stored.Count);
+            var (name, contentType, data) = stored.Last();
+            Assert.EndsWith(".png", name);
+            Assert.Equal("image/png", contentType);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, data.Take(4));
+        }
+
+        [Fact]
+        public void AttachmentDeletedOnAttachmentsPageLeavesGeodatabaseOnSave()
+        {
+            var tool = OpenWorkOrder();
+            TakePhotoAndSave(tool, AssetAttachments(Pole22).Count);
+            var before = AssetAttachments(Pole22).Select(a => a.Name).ToList();
+
+            var form = OpenWorkFlowForm(tool, Pole22);
+            var page = OpenAttachmentsPage(before.Count);
+            AppHost.OnMain(() => page.DeleteAttachmentCommand.Execute(page.Attachments.Last().Id));
+            Answer("Delete Attachment", "Yes");
+            AppHost.Until(() => page.Attachments.Count == before.Count - 1);
+            CloseAttachmentsPageAndSave(tool, form);
+
+            Assert.Equal(before.Take(before.Count - 1), AssetAttachments(Pole22).Select(a => a.Name));
+        }
+
+        /// <summary>Opens Pole 22's form, takes a photo with the device's camera on its attachments page, and saves the form.</summary>
+        static void TakePhotoAndSave(WorkManagementToolViewModel tool, int stored)
+        {
+            var form = OpenWorkFlowForm(tool, Pole22);
+            var page = OpenAttachmentsPage(stored);
+            string photo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            using (var bitmap = new SkiaSharp.SKBitmap(40, 30))
+                File.WriteAllBytes(photo, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+            EventHandler<global::Android.Content.Intent> camera = (s, intent) => intent.SetDataAndType(intent.Action == "android.media.action.IMAGE_CAPTURE" ? global::Android.Net.Uri.Parse(new Uri(photo).AbsoluteUri) : intent.Data, intent.Type);
+            global::Android.App.ActivityThread.IntentSent += camera;
+            try
+            {
+                AppHost.Do("tap Camera");
+                AppHost.Until(() => page.Attachments.Count == stored + 1);
+            }
+            finally
+            {
+                global::Android.App.ActivityThread.IntentSent -= camera;
+                File.Delete(photo);
+            }
+            CloseAttachmentsPageAndSave(tool, form);
+        }
+
+        static AttachmentsViewModel OpenAttachmentsPage(int stored)
+        {
+            AppHost.Do("tap Attachments");
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.Attachments);
+            var page = AppHost.OnMain(() => (AttachmentsViewModel)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext);
+            AppHost.Until(() => page.Attachments.Count == stored);
+            return page;
+        }
+
+        /// <summary>Closes the attachments page, answers the form's required category and saves the form.</summary>
+        static void CloseAttachmentsPageAndSave(WorkManagementToolViewModel tool, WorkFlowVM form)
+        {
+            AppHost.Do("tap closeBtn");
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
+            AppHost.OnMain(() =>
+            {
+                form.CategorySelectionChangedCommand.Execute(ConditionCategoryId);
+                form.SingleSelectionValue = form.SingleSelectValues.Single(v => v.GlobalId == RottenValueId);
+                form.SingleSelectionCommand.Execute(null);
+            });
+            AppHost.Do("tap Save");
+            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm) && !tool.IsBusy);
         }
 
         [Fact]
@@ -333,10 +414,11 @@ namespace CyroRex.Tests
                 await Add(geodatabase, "WorkOrderPoint", At(300, 300), WorkFeature(Pole19, SurveyTaskId, "Pole", "Pole 19", 1));
                 await Add(geodatabase, "WorkOrderPoint", At(200, 200), WorkFeature(Pole20, SurveyTaskId, "Pole", "Pole 20", 1));
                 await Add(geodatabase, "WorkOrderPoint", At(600, 600), WorkFeature(Pole21, InspectTaskId, "Pole", "Pole 21", 0));
+                await Add(geodatabase, "WorkOrderPoint", At(700, 700), WorkFeature(Pole22, SurveyTaskId, "Pole", "Pole 22", 1));
                 await Add(geodatabase, "WorkOrderLine", new Polyline(new[] { At(100, 100), At(900, 100) }, mercator), WorkFeature(Span4, InspectTaskId, "Conductor", "Span 4", 1));
                 await Add(geodatabase, "WorkOrderPolygon", area, WorkFeature(Lot9, InspectTaskId, "Easement", "Lot 9", 2));
                 await Add(geodatabase, "WorkOrderPolygon", new Polygon(new[] { At(0, 0), At(500, 0), At(500, 500) }, mercator), WorkFeature(Lot10, InspectTaskId, "Easement", "Lot 10", 1));
-                foreach (var pole in new[] { Pole19, Pole20 })
+                foreach (var pole in new[] { Pole19, Pole20, Pole22 })
                     await Add(geodatabase, "WorkOrderAsset", null, ("GLOBALID", Guid.NewGuid()), ("WORK_ORDER_POINT_GLOBALID", pole), ("ASSET_GLOBALID", Guid.NewGuid()), ("FEATURE_CLASS_NAME", "Pole"));
             }
             finally
@@ -389,6 +471,14 @@ namespace CyroRex.Tests
         static object Asset(Guid workPoint, string column)
         {
             return Scalar("SELECT \"" + column + "\" FROM WorkOrderAsset WHERE WORK_ORDER_POINT_GLOBALID = $p0", Stored(workPoint));
+        }
+
+        /// <summary>The stored attachments of the work point's asset, oldest first.</summary>
+        static List<(string Name, string ContentType, byte[] Data)> AssetAttachments(Guid workPoint)
+        {
+            using (var connection = Open(Work.Value.Path, SqliteOpenMode.ReadOnly))
+            using (var reader = Command(connection, "SELECT a.name, a.content_type, a.data FROM gdb_attachments a JOIN WorkOrderAsset w ON a.table_name = 'WorkOrderAsset' AND a.feature_id = w.OBJECTID WHERE w.WORK_ORDER_POINT_GLOBALID = $p0 ORDER BY a.attachment_id", new object[] { Stored(workPoint) }).ExecuteReader())
+                return reader.Cast<System.Data.IDataRecord>().Select(r => (r.GetString(0), r.GetString(1), (byte[])r.GetValue(2))).ToList();
         }
 
         static object Scalar(string sql, params object[] values)
