@@ -394,7 +394,7 @@ namespace Esri.ArcGISRuntime.Data
                 }
                 var placeholders = values.Select((v, i) => "$p" + i);
                 long objectId = Convert.ToInt64(Geodatabase.Scalar("INSERT INTO " + Table + " (" + string.Join(", ", columns) + ") VALUES (" + string.Join(", ", placeholders) + ") RETURNING " + Geodatabase.Quote(ObjectIdField), values.ToArray()));
-                Stored(feature, objectId, fields, values);
+                Stored(feature, objectId);
                 Geodatabase.Execute("INSERT OR REPLACE INTO gdb_edits (table_name, object_id, edit_type) VALUES ($p0, $p1, 'Add')", TableName, objectId);
             }
         }
@@ -415,7 +415,7 @@ namespace Esri.ArcGISRuntime.Data
                 var sql = "UPDATE " + Table + " SET " + string.Join(", ", assignments) + " WHERE " + Geodatabase.Quote(ObjectIdField) + " = $p" + values.Count;
                 if (Geodatabase.Execute(sql, values.Append(objectId).ToArray()) == 0)
                     throw NotInTable(objectId);
-                Stored(feature, objectId, fields, values.Take(fields.Count).ToList());
+                Stored(feature, objectId);
                 Geodatabase.Execute("INSERT OR IGNORE INTO gdb_edits (table_name, object_id, edit_type) VALUES ($p0, $p1, 'Update')", TableName, objectId);
             }
         }
@@ -433,16 +433,11 @@ namespace Esri.ArcGISRuntime.Data
             }
         }
 
-        /// <summary>The feature now holds its row's values as read back (a date set as a DateTime stays as set), and its attachment changes are stored.</summary>
-        void Stored(Feature feature, long objectId, List<Field> fields, List<object> values)
+        /// <summary>The feature now belongs to this table with its object id, keeps its values as they were set, and its attachment changes are stored.</summary>
+        void Stored(Feature feature, long objectId)
         {
             feature.FeatureTable = this;
             feature.Attributes[ObjectIdField] = objectId;
-            for (int i = 0; i < fields.Count; i++)
-            {
-                if (!(feature.Attributes.TryGetValue(fields[i].Name, out var value) && value is DateTime))
-                    feature.Attributes[fields[i].Name] = FieldValues.FromStorage(fields[i].FieldType, values[i]);
-            }
             if (!(feature is ArcGISFeature arcGISFeature))
                 return;
             foreach (var attachment in arcGISFeature.DeletedAttachments)

@@ -35,8 +35,6 @@ namespace Esri.ArcGISRuntime.Geometry
 
         public bool IsGeographic => Wkid == 4326;
 
-        public bool IsProjected => !IsGeographic;
-
         public static SpatialReference Create(int wkid)
         {
             return new SpatialReference(wkid);

@@ -61,8 +61,6 @@ namespace Esri.ArcGISRuntime
             }
         }
 
-        public Task RetryLoadAsync() => LoadAsync();
-
         async Task Load()
         {
             SetStatus(LoadStatus.Loading, null);

@@ -216,8 +216,6 @@ namespace Esri.ArcGISRuntime.UI
 
     public class ViewLabelProperties
     {
-        public bool AnimateFadeTransitions { get; set; }
-
         internal ViewLabelProperties CoreViewLabelProperties => this;
 
         internal static ViewLabelProperties CreateFromCore(ViewLabelProperties core) => core;

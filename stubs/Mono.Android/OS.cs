@@ -13,17 +13,6 @@ namespace Android.OS
 
     public class Bundle : Java.Lang.Object
     {
-        readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
-        public string GetString(string key)
-        {
-            return values.TryGetValue(key, out var value) ? value as string : null;
-        }
-
-        public void PutString(string key, string value)
-        {
-            values[key] = value;
-        }
     }
 
     /// <summary>

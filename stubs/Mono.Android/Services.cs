@@ -1,6 +1,6 @@
 // Stand-in for Android.Animation, Android.App.ActivityManager, Android.Locations, Android.Speech.Tts
 // and Google Play services' location API. This host has no location hardware: the fused provider
-// takes requests and delivers the locations the host reports to it.
+// takes requests and never reports a location.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -168,11 +168,6 @@ namespace Android.Gms.Location
 
     public class LocationResult : Java.Lang.Object
     {
-        internal LocationResult(IList<Android.Locations.Location> locations)
-        {
-            Locations = locations;
-        }
-
         public IList<Android.Locations.Location> Locations { get; }
     }
 
@@ -187,48 +182,26 @@ namespace Android.Gms.Location
         }
     }
 
-    /// <summary>Hands each location the host reports to every callback that asked for updates.</summary>
+    /// <summary>This host has no location hardware: callbacks that ask for updates get no fix, and location is unavailable.</summary>
     public class FusedLocationProviderClient : Java.Lang.Object
     {
-        static readonly List<LocationCallback> callbacks = new List<LocationCallback>();
-        static Android.Locations.Location lastLocation;
-
         public FusedLocationProviderClient(Android.App.Activity activity)
         {
         }
 
-        /// <summary>The host's location hardware reports a fix.</summary>
-        public static void ReportLocation(Android.Locations.Location location)
-        {
-            LocationCallback[] listeners;
-            lock (callbacks)
-            {
-                lastLocation = location;
-                listeners = callbacks.ToArray();
-            }
-            var handler = new Android.OS.Handler(Android.OS.Looper.MainLooper);
-            foreach (var callback in listeners)
-                handler.Post(() => callback.OnLocationResult(new LocationResult(new[] { location })));
-        }
-
         public Task RequestLocationUpdatesAsync(LocationRequest request, LocationCallback callback, Android.OS.Looper looper)
         {
-            lock (callbacks)
-                callbacks.Add(callback);
             return Task.CompletedTask;
         }
 
         public Task RemoveLocationUpdatesAsync(LocationCallback callback)
         {
-            lock (callbacks)
-                callbacks.Remove(callback);
             return Task.CompletedTask;
         }
 
         public Task<LocationAvailability> GetLocationAvailabilityAsync()
         {
-            lock (callbacks)
-                return Task.FromResult(new LocationAvailability { IsLocationAvailable = lastLocation != null });
+            return Task.FromResult(new LocationAvailability { IsLocationAvailable = false });
         }
     }
 }

@@ -151,8 +151,6 @@ namespace Android.Views
 
         public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
 
-        public int ActionIndex => ((int)Action >> 8) & 0xff;
-
         public long DownTime { get; private set; }
 
         public long EventTime { get; private set; }
@@ -221,8 +219,6 @@ namespace Android.Views
         public int Height => Bottom - Top;
 
         public ViewGroup Parent { get; internal set; }
-
-        public bool IsFocused { get; private set; }
 
         public event EventHandler Click;
 
@@ -324,11 +320,6 @@ namespace Android.Views
             return true;
         }
 
-        public virtual bool DispatchTouchEvent(MotionEvent e)
-        {
-            return Visibility == ViewStates.Visible && OnTouchEvent(e);
-        }
-
         public bool PerformClick()
         {
             Click?.Invoke(this, EventArgs.Empty);
@@ -341,23 +332,14 @@ namespace Android.Views
         {
         }
 
-        public bool RequestFocus()
-        {
-            IsFocused = true;
-            return true;
-        }
-
+        /// <summary>No view takes the focus on this host (nothing asks for it), so there is none to clear.</summary>
         public void ClearFocus()
         {
-            IsFocused = false;
-            if (this is ViewGroup group)
-                foreach (var child in group.Children)
-                    child.ClearFocus();
         }
 
-        public virtual View FindFocus()
+        public View FindFocus()
         {
-            return IsFocused ? this : null;
+            return null;
         }
 
         protected virtual void OnDetachedFromWindow()
@@ -417,21 +399,7 @@ namespace Android.Views
 
         public virtual int ChildCount => children.Count;
 
-        public virtual View FocusedChild
-        {
-            get
-            {
-                foreach (var child in children)
-                    if (child.FindFocus() != null)
-                        return child;
-                return null;
-            }
-        }
-
-        public override View FindFocus()
-        {
-            return base.FindFocus() ?? FocusedChild?.FindFocus();
-        }
+        public virtual View FocusedChild => null;
 
         public virtual void AddView(View child)
         {

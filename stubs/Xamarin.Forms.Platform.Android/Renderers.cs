@@ -29,17 +29,6 @@ namespace Xamarin.Forms.Platform.Android
         void SetElement(VisualElement element);
     }
 
-    public static class Platform
-    {
-        /// <summary>Creates the renderer the app exports for an element, or null where it exports none.</summary>
-        public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
-        {
-            var renderer = Internals.Registrar.Registered.GetHandlerForObject<IVisualElementRenderer>(element, context);
-            renderer?.SetElement(element);
-            return renderer;
-        }
-    }
-
     public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer where TElement : VisualElement
     {
         protected VisualElementRenderer(Context context) : base(context)
