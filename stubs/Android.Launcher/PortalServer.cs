@@ -1,10 +1,12 @@
 // Stand-in for the organisation's web server that holds the portal settings file the app's
 // portal selection reads and the data packages its download tool fetches: it serves the files of
-// a folder on 127.0.0.1.
+// a folder on 127.0.0.1, and the portal (Portal.cs) that the portal settings name.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using System.Web;
 
 namespace Android.Launcher
 {
@@ -13,19 +15,48 @@ namespace Android.Launcher
         public const string Prefix = "http://127.0.0.1:8380/";
 
         /// <summary>
-        /// Serves each file of the folder at its name, with its size and last change, the part a
-        /// Range header asks for, and only the headers for HEAD; anything else is not found.
+        /// Answers the portal's requests, and serves each file of the folder at its name, with its
+        /// size and last change, the part a Range header asks for, and only the headers for HEAD;
+        /// anything else is not found.
         /// </summary>
         public static void Start(string folder)
         {
+            var portal = new Portal(folder);
             var listener = new HttpListener();
             listener.Prefixes.Add(Prefix);
-            listener.Start();
+            try
+            {
+                listener.Start();
+            }
+            catch (HttpListenerException)
+            {
+                // Another launcher on this machine (another device folder) serves these files already.
+                Console.Error.WriteLine("The server on " + Prefix + " is already running.");
+                return;
+            }
             Task.Run(async () =>
             {
                 while (listener.IsListening)
                 {
                     var context = await listener.GetContextAsync();
+                    var parameters = HttpUtility.ParseQueryString(context.Request.Url.Query);
+                    if (context.Request.HasEntityBody)
+                        parameters.Add(HttpUtility.ParseQueryString(await new StreamReader(context.Request.InputStream).ReadToEndAsync()));
+                    try
+                    {
+                        if (portal.Answer(context, parameters.AllKeys.Where(k => k != null).ToDictionary(k => k, k => parameters[k])))
+                        {
+                            context.Response.Close();
+                            continue;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.Error.WriteLine(ex);
+                        context.Response.StatusCode = 500;
+                        context.Response.Close();
+                        continue;
+                    }
                     var path = Path.Combine(folder, Path.GetFileName(context.Request.Url.AbsolutePath));
                     if (File.Exists(path))
                     {

@@ -1,7 +1,13 @@
 // Stand-in for ArcGIS Runtime's environment, licensing, errors, resources and internal helpers.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Esri.ArcGISRuntime.Http;
+using Esri.ArcGISRuntime.Security;
 
 namespace Esri.ArcGISRuntime
 {
@@ -126,6 +132,72 @@ namespace Esri.ArcGISRuntime.Internal
         public static HttpRequestException Service(Uri uri)
         {
             return new HttpRequestException($"The service at {uri} could not be reached.");
+        }
+    }
+
+    /// <summary>
+    /// Requests to ArcGIS REST endpoints: they ask for JSON and carry the token of the credential
+    /// that covers the address; an error the service answers with is thrown as an ArcGISWebException.
+    /// </summary>
+    internal static class ArcGISRest
+    {
+        static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
+        public static Task<JsonElement> GetAsync(Uri uri, params (string Name, string Value)[] parameters)
+        {
+            return SendAsync(uri, false, parameters);
+        }
+
+        public static Task<JsonElement> PostAsync(Uri uri, params (string Name, string Value)[] parameters)
+        {
+            return SendAsync(uri, true, parameters);
+        }
+
+        /// <summary>The body of the answer to a GET, such as an item's data.</summary>
+        public static async Task<Stream> GetStreamAsync(Uri uri)
+        {
+            var response = await client.GetAsync(WithQuery(uri, Parameters(uri, new (string, string)[0]))).ConfigureAwait(false);
+            byte[] bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+            if (response.Content.Headers.ContentType?.MediaType == "application/json")
+                Check(JsonDocument.Parse(bytes).RootElement);
+            response.EnsureSuccessStatusCode();
+            return new MemoryStream(bytes);
+        }
+
+        static async Task<JsonElement> SendAsync(Uri uri, bool post, (string Name, string Value)[] parameters)
+        {
+            var all = Parameters(uri, parameters);
+            var response = post
+                ? await client.PostAsync(uri, new FormUrlEncodedContent(all)).ConfigureAwait(false)
+                : await client.GetAsync(WithQuery(uri, all)).ConfigureAwait(false);
+            string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!body.TrimStart().StartsWith("{"))
+            {
+                response.EnsureSuccessStatusCode();
+                throw new HttpRequestException($"The service at {uri} did not answer in JSON.");
+            }
+            return Check(JsonDocument.Parse(body).RootElement);
+        }
+
+        static JsonElement Check(JsonElement answer)
+        {
+            if (answer.TryGetProperty("error", out var error))
+                throw new ArcGISWebException(error.TryGetProperty("message", out var message) ? message.GetString() : "The service answered with an error.", error.TryGetProperty("code", out var code) ? code.GetInt32() : 0);
+            return answer;
+        }
+
+        static List<KeyValuePair<string, string>> Parameters(Uri uri, (string Name, string Value)[] parameters)
+        {
+            var all = parameters.Where(p => p.Value != null).Select(p => new KeyValuePair<string, string>(p.Name, p.Value)).ToList();
+            all.Add(new KeyValuePair<string, string>("f", "json"));
+            if (AuthenticationManager.Current.FindCredential(uri) is TokenCredential credential && !string.IsNullOrEmpty(credential.Token))
+                all.Add(new KeyValuePair<string, string>("token", credential.Token));
+            return all;
+        }
+
+        static string WithQuery(Uri uri, List<KeyValuePair<string, string>> parameters)
+        {
+            return uri.AbsoluteUri + (uri.Query.Length > 0 ? "&" : "?") + string.Join("&", parameters.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
         }
     }
 }

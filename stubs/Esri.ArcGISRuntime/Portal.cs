@@ -1,10 +1,11 @@
-// Stand-in for ArcGIS Runtime's portal API. The portal is a sign-in service and is not rebuilt:
-// it cannot be reached, so a portal fails to load and every request to it fails; it hands out no
-// licence.
+// Stand-in for ArcGIS Runtime's portal API: a portal, its users, groups and items, read from the
+// portal's REST API (sharing/rest) with the signed-in user's token. The portal hands out no licence
+// here, so PortalInfo.LicenseInfo stays unset.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Internal;
 
@@ -78,11 +79,11 @@ namespace Esri.ArcGISRuntime.Portal
 
         internal Uri Uri { get; }
 
-        /// <summary>The signed-in user, read on load; the portal cannot be reached, so it stays unset.</summary>
-        public PortalUser User { get; }
+        /// <summary>The signed-in user, read on load; unset when no credential covers the portal.</summary>
+        public PortalUser User { get; private set; }
 
-        /// <summary>The portal's description, read on load; the portal cannot be reached, so it stays unset.</summary>
-        public PortalInfo PortalInfo { get; }
+        /// <summary>The portal's description, read on load.</summary>
+        public PortalInfo PortalInfo { get; private set; }
 
         public static async Task<ArcGISPortal> CreateAsync(Uri uri)
         {
@@ -91,19 +92,39 @@ namespace Esri.ArcGISRuntime.Portal
             return portal;
         }
 
-        protected override Task OnLoadAsync()
+        /// <summary>An address of the portal's REST API.</summary>
+        internal Uri Endpoint(string path)
         {
-            return Task.FromException(Unreachable.Service(Uri));
+            return new Uri(Uri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/" + path);
+        }
+
+        protected override async Task OnLoadAsync()
+        {
+            var self = await ArcGISRest.GetAsync(Endpoint("portals/self")).ConfigureAwait(false);
+            PortalInfo = new PortalInfo(self.TryGetProperty("licenseInfo", out var license) ? new LicenseInfo(license.GetRawText()) : null);
+            User = self.TryGetProperty("user", out var user) ? PortalUser.FromJson(this, user) : null;
         }
 
         public Task<PortalQueryResultSet<PortalItem>> FindItemsAsync(PortalQueryParameters queryParameters)
         {
-            return Task.FromException<PortalQueryResultSet<PortalItem>>(Unreachable.Service(Uri));
+            return FindAsync("search", queryParameters, item => PortalItem.FromJson(this, item));
         }
 
         public Task<PortalQueryResultSet<PortalUser>> FindUsersAsync(PortalQueryParameters queryParameters)
         {
-            return Task.FromException<PortalQueryResultSet<PortalUser>>(Unreachable.Service(Uri));
+            return FindAsync("community/users", queryParameters, user => PortalUser.FromJson(this, user));
+        }
+
+        async Task<PortalQueryResultSet<T>> FindAsync<T>(string path, PortalQueryParameters query, Func<JsonElement, T> read)
+        {
+            var found = await ArcGISRest.GetAsync(Endpoint(path), ("q", query.Query), ("num", query.Limit > 0 ? query.Limit.ToString() : null),
+                ("sortField", query.SortField), ("sortOrder", query.SortField == null ? null : query.SortOrder == PortalQuerySortOrder.Ascending ? "asc" : "desc")).ConfigureAwait(false);
+            return new PortalQueryResultSet<T>(found.GetProperty("results").EnumerateArray().Select(read).ToList(), found.GetProperty("total").GetInt32());
+        }
+
+        internal static string Text(JsonElement element, string name)
+        {
+            return element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         }
     }
 
@@ -128,9 +149,17 @@ namespace Esri.ArcGISRuntime.Portal
 
         public IEnumerable<PortalGroup> Groups { get; }
 
-        public Task<PortalUserContent> GetContentAsync()
+        internal static PortalUser FromJson(ArcGISPortal portal, JsonElement user)
         {
-            return Task.FromException<PortalUserContent>(Unreachable.Service(Portal.Uri));
+            var groups = user.TryGetProperty("groups", out var list) ? list.EnumerateArray().Select(g => PortalGroup.FromJson(portal, g)).ToList() : new List<PortalGroup>();
+            return new PortalUser(portal, ArcGISPortal.Text(user, "username"), ArcGISPortal.Text(user, "fullName"), ArcGISPortal.Text(user, "email"), groups);
+        }
+
+        /// <summary>The items the user owns.</summary>
+        public async Task<PortalUserContent> GetContentAsync()
+        {
+            var content = await ArcGISRest.GetAsync(Portal.Endpoint("content/users/" + Uri.EscapeDataString(UserName))).ConfigureAwait(false);
+            return new PortalUserContent(content.GetProperty("items").EnumerateArray().Select(i => PortalItem.FromJson(Portal, i)).ToList());
         }
     }
 
@@ -165,9 +194,20 @@ namespace Esri.ArcGISRuntime.Portal
 
         public string Owner { get; }
 
-        public Task<PortalGroupUsers> GetGroupUsersAsync()
+        internal static PortalGroup FromJson(ArcGISPortal portal, JsonElement group)
         {
-            return Task.FromException<PortalGroupUsers>(Unreachable.Service(portal.Uri));
+            return new PortalGroup(portal, ArcGISPortal.Text(group, "id"), ArcGISPortal.Text(group, "title"), ArcGISPortal.Text(group, "description"), ArcGISPortal.Text(group, "owner"));
+        }
+
+        public async Task<PortalGroupUsers> GetGroupUsersAsync()
+        {
+            var users = await ArcGISRest.GetAsync(portal.Endpoint("community/groups/" + Uri.EscapeDataString(GroupId) + "/users")).ConfigureAwait(false);
+            return new PortalGroupUsers(Names(users, "admins"), Names(users, "users"));
+        }
+
+        static IReadOnlyList<string> Names(JsonElement answer, string name)
+        {
+            return answer.GetProperty(name).EnumerateArray().Select(n => n.GetString()).ToList();
         }
     }
 
@@ -224,20 +264,30 @@ namespace Esri.ArcGISRuntime.Portal
 
         public Uri ServiceUrl { get; }
 
-        /// <summary>The item as the portal describes it; the portal cannot be reached.</summary>
-        public static Task<PortalItem> CreateAsync(ArcGISPortal portal, string itemId)
+        internal static PortalItem FromJson(ArcGISPortal portal, JsonElement item)
         {
-            return Task.FromException<PortalItem>(Unreachable.Service(portal.Uri));
+            string url = ArcGISPortal.Text(item, "url");
+            DateTimeOffset.TryParse(ArcGISPortal.Text(item, "modified"), out var modified);
+            return new PortalItem(portal, ArcGISPortal.Text(item, "id"), ArcGISPortal.Text(item, "title"), ArcGISPortal.Text(item, "name"), modified, string.IsNullOrEmpty(url) ? null : new Uri(url));
+        }
+
+        /// <summary>The item as the portal describes it.</summary>
+        public static async Task<PortalItem> CreateAsync(ArcGISPortal portal, string itemId)
+        {
+            return FromJson(portal, await ArcGISRest.GetAsync(portal.Endpoint("content/items/" + Uri.EscapeDataString(itemId))).ConfigureAwait(false));
         }
 
         public Task<Stream> GetDataAsync()
         {
-            return Task.FromException<Stream>(Unreachable.Service(portal.Uri));
+            return ArcGISRest.GetStreamAsync(portal.Endpoint("content/items/" + Uri.EscapeDataString(ItemId) + "/data"));
         }
 
-        public Task<PortalItemGroups> GetGroupsAsync()
+        /// <summary>The groups the item is shared with: those the user administers, those the user is a member of, and the others.</summary>
+        public async Task<PortalItemGroups> GetGroupsAsync()
         {
-            return Task.FromException<PortalItemGroups>(Unreachable.Service(portal.Uri));
+            var groups = await ArcGISRest.GetAsync(portal.Endpoint("content/items/" + Uri.EscapeDataString(ItemId) + "/groups")).ConfigureAwait(false);
+            IReadOnlyList<PortalGroup> Read(string name) => groups.GetProperty(name).EnumerateArray().Select(g => PortalGroup.FromJson(portal, g)).ToList();
+            return new PortalItemGroups(Read("admin"), Read("member"), Read("other"));
         }
     }
 }

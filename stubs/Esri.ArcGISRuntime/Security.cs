@@ -1,13 +1,17 @@
 // Stand-in for ArcGIS Runtime's security: credentials and the authentication manager that holds
-// them. Servers are not rebuilt: getting or refreshing a token asks a server that cannot be
-// reached, so it fails.
+// them. An OAuth sign-in asks the authorize handler for the portal's sign-in (the browser step),
+// then the portal's token endpoint for the token; a refresh token is exchanged there too.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Security.Authentication;
+using System.Text.Json;
 using System.Threading.Tasks;
+using Esri.ArcGISRuntime.Http;
 using Esri.ArcGISRuntime.Internal;
+using Esri.ArcGISRuntime.Portal;
 
 namespace Esri.ArcGISRuntime.Security
 {
@@ -72,10 +76,22 @@ namespace Esri.ArcGISRuntime.Security
 
         public GenerateTokenOptions GenerateTokenOptions { get; set; }
 
-        /// <summary>Asks the server for a new token with the refresh token; the server cannot be reached.</summary>
-        public Task RefreshTokenAsync()
+        /// <summary>Asks the server for a new token with the refresh token; a refused refresh token is thrown as the server's error.</summary>
+        public async Task RefreshTokenAsync()
         {
-            return Task.FromException(Unreachable.Service(ServiceUri));
+            var server = AuthenticationManager.Current.FindServer(ServiceUri);
+            var token = await ArcGISRest.PostAsync(AuthenticationManager.TokenEndpoint(server?.ServerUri ?? ServiceUri), ("grant_type", "refresh_token"),
+                ("refresh_token", OAuthRefreshToken), ("client_id", server?.OAuthClientInfo?.ClientId)).ConfigureAwait(false);
+            Read(token);
+        }
+
+        /// <summary>Takes the token, its expiry and its user from the token endpoint's answer, and a new refresh token when there is one.</summary>
+        internal void Read(JsonElement token)
+        {
+            Token = token.GetProperty("access_token").GetString();
+            ExpirationDate = DateTimeOffset.UtcNow.AddSeconds(token.GetProperty("expires_in").GetDouble());
+            UserName = ArcGISPortal.Text(token, "username") ?? UserName;
+            OAuthRefreshToken = ArcGISPortal.Text(token, "refresh_token") ?? OAuthRefreshToken;
         }
     }
 
@@ -117,13 +133,10 @@ namespace Esri.ArcGISRuntime.Security
         Task<Credential> CreateCredentialAsync(CredentialRequestInfo info);
     }
 
-    /// <summary>The browser step of an OAuth sign-in; it would follow the server's first answer, which never comes here.</summary>
+    /// <summary>The browser step of an OAuth sign-in: it shows the authorize address and hands back the parameters the server redirects to the callback address with.</summary>
     public interface IOAuthAuthorizeHandler
     {
-    }
-
-    public class OAuthAuthorizeHandler : IOAuthAuthorizeHandler
-    {
+        Task<IDictionary<string, string>> AuthorizeAsync(Uri serviceUri, Uri authorizeUri, Uri callbackUri);
     }
 
     /// <summary>Answers a challenge by signing in to the server, and keeps the credentials it got when allowed to.</summary>
@@ -218,13 +231,38 @@ namespace Esri.ArcGISRuntime.Security
                 servers.Add(serverInfo);
         }
 
-        /// <summary>Signs in to the server of the address, the registered one if any; the server cannot be reached.</summary>
-        internal Task<Credential> GenerateCredentialAsync(Uri serviceUri)
+        /// <summary>The server registered last whose address covers the address.</summary>
+        internal ServerInfo FindServer(Uri serviceUri)
         {
-            ServerInfo server;
             lock (servers)
-                server = servers.LastOrDefault(s => Covers(s.ServerUri, serviceUri));
-            return Task.FromException<Credential>(Unreachable.Service(server?.ServerUri ?? serviceUri));
+                return servers.LastOrDefault(s => Covers(s.ServerUri, serviceUri));
+        }
+
+        internal static Uri TokenEndpoint(Uri serverUri)
+        {
+            return new Uri(serverUri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/oauth2/token");
+        }
+
+        /// <summary>
+        /// Signs in to the registered OAuth server of the address: the authorize handler gets an
+        /// authorization code for the user, which the token endpoint exchanges for a token and a
+        /// refresh token. A sign-in the server refuses is an AuthenticationException.
+        /// </summary>
+        internal async Task<Credential> GenerateCredentialAsync(Uri serviceUri)
+        {
+            var server = FindServer(serviceUri);
+            if (server?.OAuthClientInfo == null || OAuthAuthorizeHandler == null)
+                throw new ArcGISWebException($"No OAuth sign-in is registered for {serviceUri}.", 499);
+            var client = server.OAuthClientInfo;
+            string query = $"client_id={Uri.EscapeDataString(client.ClientId ?? string.Empty)}&response_type=code&expiration={(int)TokenExpirationInterval.TotalMinutes}&redirect_uri={Uri.EscapeDataString(client.RedirectUri.OriginalString)}";
+            var answer = await OAuthAuthorizeHandler.AuthorizeAsync(server.ServerUri, new Uri(server.ServerUri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/oauth2/authorize?" + query), client.RedirectUri).ConfigureAwait(false);
+            if (!answer.TryGetValue("code", out string code))
+                throw new AuthenticationException(answer.TryGetValue("error_description", out string error) ? error : "The sign-in was refused.");
+            var token = await ArcGISRest.PostAsync(TokenEndpoint(server.ServerUri), ("grant_type", "authorization_code"), ("code", code), ("client_id", client.ClientId),
+                ("redirect_uri", client.RedirectUri.OriginalString), ("expiration", ((int)TokenExpirationInterval.TotalMinutes).ToString())).ConfigureAwait(false);
+            var credential = new OAuthTokenCredential { ServiceUri = server.ServerUri, GenerateTokenOptions = new GenerateTokenOptions { TokenAuthenticationType = server.TokenAuthenticationType } };
+            credential.Read(token);
+            return credential;
         }
 
         Credential Find(Uri requestUri, IEnumerable<Credential> candidates)

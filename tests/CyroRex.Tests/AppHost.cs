@@ -95,8 +95,8 @@ namespace CyroRex.Tests
 
         /// <summary>
         /// Behind sign-in: sets the session a sign-in leaves, then loads the configuration the portal
-        /// would hand over (data/ApplicationConfig.debug.xml, which the app prefers to the downloaded
-        /// one) as the app does once signed in.
+        /// hands over (the launcher's portal/ApplicationConfig.xml, put where the app prefers it to
+        /// the downloaded one) as the app does once signed in.
         /// </summary>
         public static void LoadConfig()
         {
@@ -114,7 +114,7 @@ namespace CyroRex.Tests
                     ApplicationManager.GlobalUserId = "crew1";
                     ApplicationManager.SelectedPortalGroupId = "group1";
                 });
-                File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "ApplicationConfig.debug.xml"), Path.Combine(ApplicationManager.DocumentsDirectory, "ApplicationConfig.debug.xml"), true);
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "portal", "ApplicationConfig.xml"), Path.Combine(ApplicationManager.DocumentsDirectory, "ApplicationConfig.debug.xml"), true);
                 OnMain(() => new ConfigManager(ApplicationManager.AppSetts));
                 Assert.True(ConfigManager.ConfigLoaded);
                 OnMainAsync(ConfigManager.PostAuthenticationConfiguration);

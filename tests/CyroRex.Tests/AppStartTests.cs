@@ -1,4 +1,9 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using Android.App;
+using CyroRex.Components;
 using Xamarin.Forms;
 using Xunit;
 
@@ -6,6 +11,8 @@ namespace CyroRex.Tests
 {
     public class AppStartTests
     {
+        const string PortalSettingsUrl = "http://127.0.0.1:8380/PortalSettings.xml";
+
         [Fact]
         public void LauncherStartOfSplashActivityReachesMapPage()
         {
@@ -13,6 +20,87 @@ namespace CyroRex.Tests
 
             Assert.IsType<MapPage>(page);
             Assert.IsType<MainActivity>(ActivityThread.Current);
+        }
+
+        [Fact]
+        public void StartCommandSignsANewUserInThroughThePortalAndARestartSignsInAgainWithoutAPrompt()
+        {
+            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+
+            string first = Launch(device, null, "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue",
+                "type UserName crew9", "type Password valve7", "tap Sign In", "answer Ok",
+                "type UserName crew2", "type Password valve7", "tap Sign In", "answer Ok",
+                "tap BrameNexCloud_Test_TestUtility-Gas", "tap OK", "answer Ok", "answer Ok", "answer Ok", "answer Ok", "show");
+            Assert.Contains("alert \"BrameNex Mobile: INFO\": \"Could not log in. Check your username and password and try again.\"", first);
+            Assert.Contains("Label \"BrameNexCloud_Test_TestUtility-Electric\"", first);
+            string signedIn = LastScreen(first);
+            Assert.Contains("ToolButtonControl \"Work Management\"", signedIn);
+            Assert.Contains("ToolButtonControl \"Map Markup\"", signedIn);
+            Assert.Contains("Label \"crew2\"", signedIn);
+            Assert.Contains("Label \"BrameNexCloud_Test_TestUtility-Gas\"", signedIn);
+
+            string restarted = Launch(device, "bramenex://zoomtocoord?lat=35.2&lng=-80.8", "answer Ok", "answer Ok", "answer Ok", "show");
+            Assert.DoesNotContain("Sign in", restarted);
+            Assert.Contains("Label \"crew2\"", LastScreen(restarted));
+            Assert.Contains("Label \"1:1,500\"", LastScreen(restarted));
+        }
+
+        [Fact]
+        public void CancelOnThePortalsSignInPageReturnsToPortalSelection()
+        {
+            var (settings, session) = AppHost.OnMain(() => (ApplicationManager.AppSetts, ApplicationManager.SessionManager));
+            try
+            {
+                DataToolsTests.OpenPortalSelection();
+                AppHost.Do("type PortalUrl " + PortalSettingsUrl);
+                AppHost.Do("tap Continue");
+                AppHost.Until(() => AppHost.Show().Contains("Entry [UserName]"));
+                AppHost.Do("tap Cancel");
+
+                AppHost.Until(DataToolsTests.TopModalShowsPortalSelection);
+                AppHost.OnMain(() =>
+                {
+                    Assert.Equal("http://127.0.0.1:8380/portal", ApplicationManager.AppSetts.ServiceUri);
+                    Assert.Equal("cyrorex", ApplicationManager.AppSetts.ClientId);
+                    Assert.Null(ApplicationManager.SessionManager.Credential);
+                    Assert.False(File.Exists(DataToolsTests.PortalSettingsFile()));
+                });
+            }
+            finally
+            {
+                DataToolsTests.ClosePortalSelection();
+                AppHost.OnMain(() =>
+                {
+                    ApplicationManager.AppSetts = settings;
+                    ApplicationManager.SessionManager = session;
+                });
+            }
+        }
+
+        /// <summary>
+        /// Runs the start command (the launcher, on the device folder and with the link given) with
+        /// the commands a user types, and hands back what the screen showed.
+        /// </summary>
+        static string Launch(string device, string link, params string[] commands)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "Android.Launcher.dll"), "--device", device }.Concat(link == null ? new string[0] : new[] { "--intent", link }))
+                start.ArgumentList.Add(argument);
+            using (var launcher = Process.Start(start))
+            {
+                launcher.ErrorDataReceived += (s, e) => { };
+                launcher.BeginErrorReadLine();
+                var screen = launcher.StandardOutput.ReadToEndAsync();
+                foreach (string command in commands.Append("quit"))
+                    launcher.StandardInput.WriteLine(command);
+                Assert.True(launcher.WaitForExit(180000), "The launcher did not end");
+                return screen.Result;
+            }
+        }
+
+        static string LastScreen(string screen)
+        {
+            return screen.Substring(screen.LastIndexOf("== "));
         }
     }
 }

@@ -409,7 +409,7 @@ namespace CyroRex.Tests
 
             var help = AppHost.OnMain(() => ((Xamarin.Forms.UrlWebViewSource)((Xamarin.Forms.WebView)new HelpWindow("measure.htm").FindByName("helpWebView")).Source).Url);
 
-            Assert.Equal("http://localhost/helpmeasure.htm", help);
+            Assert.Equal("http://127.0.0.1:8380/helpmeasure.htm", help);
         }
 
         [Fact]
@@ -420,7 +420,7 @@ namespace CyroRex.Tests
             string HelpUrlIn(string name) => AppHost.OnMain(() => { ConfigManager.AppEnvironment = name; return ConfigManager.GeneralAppSettings.HelpUrl; });
             try
             {
-                Assert.Equal("http://localhost/help", HelpUrlIn("TEST"));
+                Assert.Equal("http://127.0.0.1:8380/help", HelpUrlIn("TEST"));
                 Assert.Equal("", HelpUrlIn("Staging"));
                 Answer("Unable to find current environment path for class:  property HelpUrl");
             }

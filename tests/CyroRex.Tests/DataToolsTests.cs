@@ -27,42 +27,6 @@ namespace CyroRex.Tests
         // Portal selection and sign-in
 
         [Fact]
-        public void LogInReadsPortalSettingsFromServerAndReturnsToPortalSelectionWhenSignInIsUnreachable()
-        {
-            var settings = AppHost.OnMain(() => ApplicationManager.AppSetts);
-            var session = AppHost.OnMain(() => ApplicationManager.SessionManager);
-            int pushes = 0;
-            EventHandler<ModalPushedEventArgs> pushed = (s, e) => pushes++;
-            AppHost.OnMain(() => Xamarin.Forms.Application.Current.ModalPushed += pushed);
-            try
-            {
-                OpenPortalSelection();
-                AppHost.Do("type PortalUrl " + PortalSettingsUrl);
-                AppHost.Do("tap Continue");
-
-                AppHost.Until(() => pushes == 2 && TopModalShowsPortalSelection());
-                AppHost.OnMain(() =>
-                {
-                    Assert.Equal("http://127.0.0.1:8380/portal", ApplicationManager.AppSetts.ServiceUri);
-                    Assert.Equal("cyrorex", ApplicationManager.AppSetts.ClientId);
-                    Assert.NotSame(session, ApplicationManager.SessionManager);
-                    Assert.False(ApplicationManager.LoginAuthenticated);
-                    Assert.False(File.Exists(PortalSettingsFile()));
-                });
-            }
-            finally
-            {
-                AppHost.OnMain(() => Xamarin.Forms.Application.Current.ModalPushed -= pushed);
-                ClosePortalSelection();
-                AppHost.OnMain(() =>
-                {
-                    ApplicationManager.AppSetts = settings;
-                    ApplicationManager.SessionManager = session;
-                });
-            }
-        }
-
-        [Fact]
         public void PortalSelectionRejectsMissingEmptyAndMalformedSettingsUrls()
         {
             var settings = AppHost.OnMain(() => ApplicationManager.AppSetts);
@@ -686,7 +650,7 @@ namespace CyroRex.Tests
 
         // Helpers
 
-        static void OpenPortalSelection()
+        internal static void OpenPortalSelection()
         {
             AppHost.OnMain(() =>
             {
@@ -698,26 +662,26 @@ namespace CyroRex.Tests
             AppHost.Until(TopModalShowsPortalSelection);
         }
 
-        static void ClosePortalSelection()
+        internal static void ClosePortalSelection()
         {
             AppHost.Until(TopModalShowsPortalSelection);
             AppHost.Do("tap Cancel");
             AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Count == 0);
         }
 
-        static bool TopModalShowsPortalSelection()
+        internal static bool TopModalShowsPortalSelection()
         {
             var modals = Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack;
             return modals.Count > 0 && modals[modals.Count - 1] is ContentPage page && page.Content is PortalSelection;
         }
 
-        static string PortalSettingsFile()
+        internal static string PortalSettingsFile()
         {
             return DependencyService.Get<IEFCloudFile>().GetFilePathAndName("PortalSettingsFile.txt");
         }
 
         /// <summary>Waits for the alert whose message holds the text and answers it with the button.</summary>
-        static void Answer(string messagePart, string button)
+        internal static void Answer(string messagePart, string button)
         {
             AlertArguments Shown() => PopupManager.Pending.OfType<AlertArguments>().FirstOrDefault(a => a.Message != null && a.Message.Contains(messagePart));
             AppHost.Until(() => Shown() != null);
@@ -733,7 +697,7 @@ namespace CyroRex.Tests
             return ApplicationManager.Parent.FindByName<Grid>("ToolPanelGrid").Children.OfType<T>().Single();
         }
 
-        static void CloseTool()
+        internal static void CloseTool()
         {
             AppHost.OnMain(() =>
             {
