@@ -1,12 +1,16 @@
 // Stand-in for the organisation's web server that holds the portal settings file the app's
 // portal selection reads and the data packages its download tool fetches: it serves the files of
-// a folder on 127.0.0.1, and the portal (Portal.cs) that the portal settings name.
+// a folder on 127.0.0.1, and the portal (Portal.cs) that the portal settings name. The folder keeps
+// its geodatabases as SQL (NAME.geodatabase.sql), which the server turns into the files it serves.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Web;
+using Esri.ArcGISRuntime.Data;
+using Microsoft.Data.Sqlite;
+using NetTopologySuite.IO;
 
 namespace Android.Launcher
 {
@@ -21,6 +25,7 @@ namespace Android.Launcher
         /// </summary>
         public static void Start(string folder)
         {
+            BuildGeodatabases(folder);
             var portal = new Portal(folder);
             var listener = new HttpListener();
             listener.Prefixes.Add(Prefix);
@@ -83,6 +88,33 @@ namespace Android.Launcher
                     context.Response.Close();
                 }
             });
+        }
+
+        /// <summary>
+        /// Makes each NAME.geodatabase.sql of the folder into the geodatabase NAME.geodatabase, newer
+        /// than its SQL: the runtime's metadata tables, then the statements, in which wkt('...')
+        /// gives the stored form of a geometry written as well-known text.
+        /// </summary>
+        static void BuildGeodatabases(string folder)
+        {
+            foreach (string script in Directory.GetFiles(folder, "*.geodatabase.sql"))
+            {
+                string path = script.Substring(0, script.Length - ".sql".Length);
+                if (File.Exists(path) && File.GetLastWriteTimeUtc(path) > File.GetLastWriteTimeUtc(script))
+                    continue;
+                File.Delete(path);
+                Geodatabase.CreateFile(path);
+                using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
+                {
+                    connection.Open();
+                    connection.CreateFunction("wkt", (string text) => new WKBWriter(ByteOrder.LittleEndian, false).Write(new WKTReader().Read(text)));
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.CommandText = File.ReadAllText(script);
+                        command.ExecuteNonQuery();
+                    }
+                }
+            }
         }
     }
 }

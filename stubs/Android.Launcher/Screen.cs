@@ -96,6 +96,8 @@ namespace Android.Launcher
                     return textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " / " + textCell.Detail);
                 case Page page:
                     return page.Title;
+                case Esri.ArcGISRuntime.Xamarin.Forms.MapView map:
+                    return FormattableString.Invariant($"{map.Width:0} x {map.Height:0}");
                 default:
                     var property = element.GetType().GetProperty("Text") ?? element.GetType().GetProperty("ToolText");
                     return property?.PropertyType == typeof(string) ? (string)property.GetValue(element) : null;
@@ -123,18 +125,31 @@ namespace Android.Launcher
             }
         }
 
-        /// <summary>The visible element a name or a text picks out on the page shown.</summary>
+        /// <summary>
+        /// The visible element a name or a text picks out on the page shown; "A > B" picks the B
+        /// nearest to A (in the smallest part of the page that holds both), such as a button of the
+        /// list row that reads A.
+        /// </summary>
         static Element Find(string key)
         {
-            Element Search(Element element)
+            Element Search(Element element, string wanted)
             {
                 if (element is VisualElement visual && !visual.IsVisible)
                     return null;
-                if (element.StyleId == key || !(element is Page) && Text(element) == key)
+                if (element.StyleId == wanted || !(element is Page) && Text(element) == wanted)
                     return element;
-                return Children(element).Select(Search).FirstOrDefault(found => found != null);
+                return Children(element).Select(child => Search(child, wanted)).FirstOrDefault(found => found != null);
             }
-            return TopPage == null ? null : Search(TopPage);
+            int split = key.IndexOf(" > ", StringComparison.Ordinal);
+            if (TopPage == null || split < 0)
+                return TopPage == null ? null : Search(TopPage, key);
+            for (var scope = Search(TopPage, key.Substring(0, split)); scope != null; scope = scope.Parent)
+            {
+                var found = Search(scope, key.Substring(split + 3));
+                if (found != null)
+                    return found;
+            }
+            return null;
         }
 
         public static void Run(string command)

@@ -156,7 +156,7 @@ namespace CyroRex.Tests
         static FeatureLayer PolesLayer()
         {
             var path = Path.Combine(AppHost.DeviceFolder, "Poles-" + Guid.NewGuid().ToString("N") + ".geodatabase");
-            TestGeodatabase.Create(path);
+            Geodatabase.CreateFile(path);
             using (var connection = new SqliteConnection("Data Source=" + path))
             {
                 connection.Open();

@@ -345,55 +345,15 @@ namespace CyroRex.Tests
         // Download tool
 
         [Fact]
-        public async Task DownloadToolFetchesThePackageFromTheDownloadServerAndInstallsItAtTheNextStart()
-        {
-            AppHost.LoadConfig();
-            var tool = AppHost.OnMain(() => (DownloadToolViewModel)ToolView<DownloadTool>().BindingContext);
-            string served = Path.Combine(AppContext.BaseDirectory, "portal", "Area1.geodatabase");
-            await BuildPoles(served, ("A-1", 30, -10450000, 3550000));
-            string download = AppHost.OnMain(() => EFUtils.GetAppDirectory("Download"));
-            string installed = Path.Combine(DataDirectory(), "Area1.geodatabase");
-            var downloadFilesBefore = Directory.GetFiles(download);
-
-            AppHost.Do("tap Download");
-            try
-            {
-                AnswerFirstUseMessage();
-                AppHost.Until(() => Package(tool).Status == "Not downloaded");
-                AppHost.OnMain(() => tool.DownloadPackageCommand.Execute("Area 1"));
-
-                Answer("Please close BrameNex and restart to install downloaded data files", "Ok");
-                Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(Path.Combine(download, "Area1.geodatabase")));
-                AppHost.Until(() => Package(tool).Status == "Pending installation");
-
-                AppHost.OnMainAsync(() => new EFDownloadManager().InstallDownloadedData());
-                Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(installed));
-                Assert.False(File.Exists(Path.Combine(download, "Area1.geodatabase")));
-
-                AppHost.Until(() => Package(tool).Status == "Installed");
-                ClearToast();
-                AppHost.OnMain(() => tool.DownloadPackageCommand.Execute("Area 1"));
-                AppHost.Until(() => Toast() == "No new files to download for Area 1 ...");
-                Assert.False(File.Exists(Path.Combine(download, "Area1.geodatabase")));
-            }
-            finally
-            {
-                CloseTool();
-                foreach (var file in Directory.GetFiles(download).Except(downloadFilesBefore))
-                    File.Delete(file);
-                File.Delete(installed);
-                File.Delete(Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Processed")), "Area1.geodatabase"));
-                File.Delete(served);
-            }
-        }
-
-        [Fact]
         public void DownloadToolSkipsAPackageTheServerDoesNotHold()
         {
             AppHost.LoadConfig();
             var tool = AppHost.OnMain(() => (DownloadToolViewModel)ToolView<DownloadTool>().BindingContext);
             string download = AppHost.OnMain(() => EFUtils.GetAppDirectory("Download"));
             var downloadFilesBefore = Directory.GetFiles(download);
+            var served = AppHost.OnMain(() => ConfigManager.DownloadToolSettings.DataDownloadPackages.Single(p => p.PackageName == "Area 1").DataDownloadFiles)
+                .Select(f => Path.Combine(AppContext.BaseDirectory, "portal", f.FileToDownload)).ToList();
+            served.ForEach(f => File.Move(f, f + ".withheld"));
 
             AppHost.Do("tap Download");
             try
@@ -414,6 +374,7 @@ namespace CyroRex.Tests
             finally
             {
                 CloseTool();
+                served.ForEach(f => File.Move(f + ".withheld", f));
             }
         }
 
@@ -742,7 +703,7 @@ namespace CyroRex.Tests
         /// </summary>
         static async Task BuildPoles(string path, params (string Id, int Height, double X, double Y)[] poles)
         {
-            TestGeodatabase.Create(path);
+            Geodatabase.CreateFile(path);
             using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
             {
                 connection.Open();

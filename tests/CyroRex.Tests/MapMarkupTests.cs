@@ -524,7 +524,7 @@ namespace CyroRex.Tests
                 (Name: Header, Id: 4L, Type: "Polygon", Fields: "TITLE:Text,CREATION_DATE:Date,CREATED_BY:Text,SHARED_WITH:Text,WORK_ORDER_GLOBALID:Guid,WORK_ORDER_DISPLAY_VALUE:Text", Renderer: (string)null),
                 (Name: Sharing, Id: 5L, Type: (string)null, Fields: "MAPMARKUP_GLOBALID:Guid,PORTAL_USERNAME:Text", Renderer: (string)null)
             };
-            TestGeodatabase.Create(path);
+            Geodatabase.CreateFile(path);
             using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
             {
                 connection.Open();

@@ -215,7 +215,7 @@ namespace CyroRex.Tests
         [Fact]
         public void ChoosingABasemapPutsItsTilesUnderTheMap()
         {
-            string streets = TilePackage("MapToolsStreets.tpk"), imagery = TilePackage("MapToolsImagery.tpk");
+            string streets = TilePackage("Streets.tpk"), imagery = TilePackage("Imagery.tpk");
             var before = AppHost.OnMain(() => ApplicationManager.MainMap.Basemap.BaseLayers.ToList());
             AppHost.Do("tap Basemaps");
             try
@@ -541,7 +541,7 @@ namespace CyroRex.Tests
             string prefix = "MapToolsPoles";
             string file = prefix + Guid.NewGuid().ToString("N") + ".geodatabase";
             string path = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Data")), file);
-            TestGeodatabase.Create(path);
+            Esri.ArcGISRuntime.Data.Geodatabase.CreateFile(path);
             using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path + ";Pooling=False"))
             {
                 connection.Open();

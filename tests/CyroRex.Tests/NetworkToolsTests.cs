@@ -10,7 +10,6 @@ using CyroRex.Views;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
-using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 using Xunit;
 
@@ -404,14 +403,12 @@ namespace CyroRex.Tests
 
         static MapPoint At(double dx, double dy) => new MapPoint(X0 + dx, Y0 + dy, SpatialReferences.WebMercator);
 
-        static Polyline Line(params (double dx, double dy)[] points) => new Polyline(points.Select(p => At(p.dx, p.dy)), SpatialReferences.WebMercator);
-
         static Guid Id(char zone, int n) => new Guid($"{zone}0000000-0000-0000-0000-{n:D12}");
 
         static string Braced(Guid id) => id.ToString("B").ToUpperInvariant();
 
         /// <summary>The network (feeders A100, A101, B200) with its circuit table, and the zone geodatabase
-        /// the tracing tool reads: one nodal zone whose devices and lines are linked by their node codes.</summary>
+        /// the tracing tool reads, as the download tool puts the launcher's Area 1 data on the device.</summary>
         static void BuildData()
         {
             AppHost.LoadConfig();
@@ -421,104 +418,9 @@ namespace CyroRex.Tests
                     return;
                 string dir = DataDirectory();
                 Directory.CreateDirectory(dir);
-
-                var network = new GdbWriter(Path.Combine(dir, "ElectricNetwork.geodatabase"));
-                network.Table("FUSE", "Point", "NAME", "OBJECTID OID", "GLOBALID GlobalID", "NAME Text", "FEEDERID Text", "SHAPE Geometry");
-                network.Table("TRANSFORMER", "Point", "NAME", "OBJECTID OID", "GLOBALID GlobalID", "NAME Text", "FEEDERID Text", "SHAPE Geometry");
-                network.Table("PRIMARY_CONDUCTOR", "Polyline", "NAME", "OBJECTID OID", "GLOBALID GlobalID", "NAME Text", "FEEDERID Text", "SHAPE Geometry");
-                network.Table("CIRCUIT", null, "FEEDERID", "OBJECTID OID", "FEEDERID Text", "VOLTAGE Float64");
-                network.Rows("FUSE", (At(0, 0), new object[] { F1, "F-1", "A100" }), (At(20, -20), new object[] { F2, "F-2", "A100" }));
-                network.Rows("TRANSFORMER", (At(20, 0), new object[] { T1, "T-1", "A100" }), (At(40, 0), new object[] { T2, "T-2", "A100" }), (At(40, 40), new object[] { T3, "T-3", "B200" }));
-                network.Rows("PRIMARY_CONDUCTOR",
-                    (Line((0, 0), (20, 0)), new object[] { L1, "L-1", "A100" }),
-                    (Line((20, 0), (40, 0)), new object[] { L2, "L-2", "A100" }),
-                    (Line((20, 0), (20, -20)), new object[] { L3, "L-3", "A100" }),
-                    (Line((0, 40), (40, 40)), new object[] { L4, "L-4", "B200" }),
-                    (Line((0, 80), (40, 80)), new object[] { L5, "L-5", "A101" }));
-                network.Rows("CIRCUIT", (null, new object[] { "A100", 12.47 }), (null, new object[] { "A101", 12.47 }), (null, new object[] { "B200", 25.0 }));
-
-                var zones = new GdbWriter(Path.Combine(dir, "ElectricZones.geodatabase"));
-                zones.Table("EF_FEATURE_CLASS_CODE", null, null, "OBJECTID OID", "FEATURE_CLASS_CODE Int16", "FEATURE_CLASS_NAME Text");
-                zones.Table("EF_ZONE_TYPE", null, null, "OBJECTID OID", "ZONE_TYPE Text", "ZONE_SUBTYPE Text", "IS_NODAL_TRACE Int16");
-                zones.Table("EF_ZONE", "Polyline", null, "OBJECTID OID", "EF_ZONE_TYPE_ID Int32", "SHAPE Geometry");
-                zones.Table("EF_ZONE_DEVICE", null, null, "OBJECTID OID", "EF_ZONE_OBJECTID Int32", "DEV_FEATURE_CLASS_NAME Int16", "DEV_FEATURE_CLASS_OBJECTID Text",
-                    "NODE_CODE_1 Text", "NODE_CODE_2 Text", "IS_START Int16", "IS_END Int16", "IS_TIE_POINT Int16");
-                zones.Table("EF_ZONE_LINE", null, null, "OBJECTID OID", "EF_ZONE_OBJECTID Int32", "LINE_FEATURE_CLASS_NAME Int16", "LINE_FEATURE_CLASS_OBJECTID Text",
-                    "NODE_CODE_1 Text", "NODE_CODE_2 Text");
-                zones.Table("EF_ZONE_OTHER_FEATURE", null, null, "OBJECTID OID", "EF_ZONE_OBJECTID Int32", "OTHER_FEATURE_CLASS_NAME Int16", "OTHER_FEATURE_CLASS_OBJECTID Text",
-                    "NODE_CODE_1 Text", "NODE_CODE_2 Text");
-                zones.Rows("EF_FEATURE_CLASS_CODE", (null, new object[] { 1, "FUSE" }), (null, new object[] { 2, "TRANSFORMER" }), (null, new object[] { 3, "PRIMARY_CONDUCTOR" }));
-                zones.Rows("EF_ZONE_TYPE", (null, new object[] { "Feeder", "Overhead", 1 }));
-                zones.Rows("EF_ZONE", (Line((0, 0), (20, 0), (40, 0)), new object[] { 1 }));
-                zones.Rows("EF_ZONE_DEVICE",
-                    (null, new object[] { 1, 1, Braced(F1), "0", "N1", 1, 0, 0 }),
-                    (null, new object[] { 1, 2, Braced(T1), "N2", "N3", 0, 0, 0 }),
-                    (null, new object[] { 1, 2, Braced(T2), "N4", "N5", 0, 0, 0 }),
-                    (null, new object[] { 1, 1, Braced(F2), "N6", "N7", 0, 1, 0 }),
-                    (null, new object[] { 1, 2, Braced(T3), "N5", "N8", 0, 0, 1 }));
-                zones.Rows("EF_ZONE_LINE",
-                    (null, new object[] { 1, 3, Braced(L1), "N1", "N2" }),
-                    (null, new object[] { 1, 3, Braced(L2), "N3", "N4" }),
-                    (null, new object[] { 1, 3, Braced(L3), "N3", "N6" }),
-                    (null, new object[] { 1, 3, Braced(L4), "N8", "N9" }));
+                foreach (string name in new[] { "ElectricNetwork.geodatabase", "ElectricZones.geodatabase" })
+                    File.Copy(Path.Combine(AppContext.BaseDirectory, "portal", name), Path.Combine(dir, name), true);
                 dataBuilt = true;
-            }
-        }
-
-        /// <summary>A geodatabase in the stand-in's storage (metadata tables, one SQLite table per feature table); rows go in through the runtime's API.</summary>
-        sealed class GdbWriter
-        {
-            readonly string path;
-            long nextLayerId;
-
-            public GdbWriter(string path)
-            {
-                this.path = path;
-                File.Delete(path);
-                TestGeodatabase.Create(path);
-            }
-
-            /// <summary>A table of the given fields, each "NAME Type" with a runtime field type; geometryType null for a table without geometry.</summary>
-            public void Table(string name, string geometryType, string displayField, params string[] fields)
-            {
-                var parsed = fields.Select(f => f.Split(' ')).Select(f => (Name: f[0], Type: f[1])).ToList();
-                var columns = parsed.Select(f => "\"" + f.Name + "\" " + (f.Type == "OID" ? "INTEGER PRIMARY KEY AUTOINCREMENT" : f.Type == "Geometry" ? "BLOB" : f.Type.StartsWith("Int") ? "INTEGER" : f.Type.StartsWith("Float") ? "REAL" : "TEXT"));
-                Execute("CREATE TABLE \"" + name + "\" (" + string.Join(", ", columns) + ")");
-                Execute("INSERT INTO gdb_tables (table_name, layer_id, geometry_type, wkid, object_id_field, global_id_field, display_field, has_attachments) VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, 0)",
-                    name, nextLayerId++, geometryType, geometryType == null ? null : (object)3857, parsed.First(f => f.Type == "OID").Name,
-                    parsed.FirstOrDefault(f => f.Type == "GlobalID").Name, displayField);
-                foreach (var field in parsed)
-                    Execute("INSERT INTO gdb_fields (table_name, field_name, field_type, editable) VALUES ($p0, $p1, $p2, 1)", name, field.Name, field.Type);
-            }
-
-            /// <summary>Adds rows of the values of the table's fields after the object id, in order, and their geometries.</summary>
-            public void Rows(string tableName, params (Esri.ArcGISRuntime.Geometry.Geometry Shape, object[] Values)[] rows)
-            {
-                var geodatabase = Geodatabase.OpenAsync(path).GetAwaiter().GetResult();
-                var table = geodatabase.GeodatabaseFeatureTable(tableName);
-                table.LoadAsync().GetAwaiter().GetResult();
-                var fields = table.Fields.Where(f => f.FieldType != FieldType.OID && f.FieldType != FieldType.Geometry).ToList();
-                foreach (var (shape, values) in rows)
-                {
-                    var feature = table.CreateFeature();
-                    for (int i = 0; i < values.Length; i++)
-                        feature.SetAttributeValue(fields[i], values[i]);
-                    feature.Geometry = shape;
-                    table.AddFeatureAsync(feature).GetAwaiter().GetResult();
-                }
-                geodatabase.Close();
-                Execute("DELETE FROM gdb_edits");
-            }
-
-            void Execute(string sql, params object[] values)
-            {
-                using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
-                connection.Open();
-                using var command = connection.CreateCommand();
-                command.CommandText = sql;
-                for (int i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("$p" + i, values[i] ?? DBNull.Value);
-                command.ExecuteNonQuery();
             }
         }
     }

@@ -359,7 +359,7 @@ namespace CyroRex.Tests
             tables["WorkOrderPolygon"] = tables["WorkOrderPoint"];
             tables["OutboundQueue"] = new List<string> { "GLOBALID", "EPOCH_WORK_GLOBALID", "CHANGE_TYPE", "CHANGE_RECORD_GLOBALID", "CREATION_DATE", "STATUS" };
             var geometries = new Dictionary<string, string> { ["WorkOrder"] = "Polygon", ["WorkOrderPoint"] = "Point", ["WorkOrderLine"] = "Polyline", ["WorkOrderPolygon"] = "Polygon" };
-            TestGeodatabase.Create(path);
+            Geodatabase.CreateFile(path);
             using (var connection = Open(path, SqliteOpenMode.ReadWriteCreate))
             {
                 foreach (var (domain, codes) in new[] { ("WorkFeatureStatus", new[] { "Complete", "New", "In Progress" }), ("WorkOrderStatus", new[] { "Complete", "Assigned", "In Progress" }) })
