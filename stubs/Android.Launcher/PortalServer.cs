@@ -91,13 +91,14 @@ namespace Android.Launcher
         }
 
         /// <summary>
-        /// Makes each NAME.geodatabase.sql of the folder into the geodatabase NAME.geodatabase, newer
-        /// than its SQL: the runtime's metadata tables, then the statements, in which wkt('...')
-        /// gives the stored form of a geometry written as well-known text.
+        /// Makes each NAME.geodatabase.sql of the folder and its subfolders (the feature services'
+        /// folder, services) into the geodatabase NAME.geodatabase, newer than its SQL: the
+        /// runtime's metadata tables, then the statements, in which wkt('...') gives the stored form
+        /// of a geometry written as well-known text.
         /// </summary>
         static void BuildGeodatabases(string folder)
         {
-            foreach (string script in Directory.GetFiles(folder, "*.geodatabase.sql"))
+            foreach (string script in Directory.GetFiles(folder, "*.geodatabase.sql", SearchOption.AllDirectories))
             {
                 string path = script.Substring(0, script.Length - ".sql".Length);
                 if (File.Exists(path) && File.GetLastWriteTimeUtc(path) > File.GetLastWriteTimeUtc(script))
