@@ -81,7 +81,7 @@ namespace CyroRex.Tests
         /// Runs the start command (the launcher, on the device folder and with the link given) with
         /// the commands a user types, and hands back what the screen showed.
         /// </summary>
-        static string Launch(string device, string link, params string[] commands)
+        internal static string Launch(string device, string link, params string[] commands)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "Android.Launcher.dll"), "--device", device }.Concat(link == null ? new string[0] : new[] { "--intent", link }))
@@ -98,7 +98,7 @@ namespace CyroRex.Tests
             }
         }
 
-        static string LastScreen(string screen)
+        internal static string LastScreen(string screen)
         {
             return screen.Substring(screen.LastIndexOf("== "));
         }

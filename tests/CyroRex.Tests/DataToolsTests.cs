@@ -205,9 +205,10 @@ namespace CyroRex.Tests
         }
 
         [Fact]
-        public async Task RoutingToAFoundAssetPutsItAtTheEndOfTheRouteStops()
+        public async Task DirectionsToAFoundAssetListTheirStopsWithTheLegsLength()
         {
             await AssetLayer();
+            AddressesAndStreets();
             var assets = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
             var addresses = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
 
@@ -230,8 +231,19 @@ namespace CyroRex.Tests
                     var stop = (MapPoint)GeometryEngine.Project(end.LocationPoint, SpatialReferences.WebMercator);
                     Assert.Equal(-10300000, stop.X, 3);
                     Assert.Equal(3700000, stop.Y, 3);
-                    Assert.False(addresses.SearchCommand.IsEnabled);
                 });
+                AppHost.Until(() => EFLocationStallion.ELS_RoutingServiceStarted && EFLocationStallion.LocationInitialized());
+                AppHost.Do("type AddressText 100 Main St");
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => addresses.DirectionInfo?.Count > 0 && !addresses.IsBusy);
+                AppHost.OnMain(() =>
+                {
+                    Assert.Equal(new[] { "Depart from 100 Main St, Alexandria, LA 71301", "Go straight 3.49 mi to stop 2", "Arrive at [Poles]" }, addresses.DirectionInfo.Select(d => d.ManeuverType));
+                    Assert.Equal(3.5, addresses.TotalRouteDistance);
+                    Assert.Equal("mi", addresses.DistanceUnits);
+                });
+                Assert.Contains("Label \"Go straight 3.49 mi to stop 2\"", AppHost.Show());
             }
             finally
             {
@@ -313,33 +325,80 @@ namespace CyroRex.Tests
         }
 
         [Fact]
-        public void AddressSearchWithAnUnreadableLocatorEndsInTheAppsErrorAndStaysDisabled()
+        public void AddressSearchListsTheMatchingAddressesBestFirstAndMarksTheBest()
         {
             AppHost.LoadConfig();
+            AddressesAndStreets();
             var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
-            string locator = Path.Combine(DataDirectory(), "Addresses.loc");
-            File.WriteAllText(locator, string.Empty);
 
             AppHost.Do("tap Address Search");
             try
             {
-                Answer("Error initializing locator service.", "Ok");
-                AppHost.OnMain(() => tool.AddressItems[0].AddressText = "100 Main St");
+                AppHost.Until(EFLocationStallion.LocationInitialized);
+                AppHost.Do("type AddressText 100 Main St");
                 AppHost.Do("tap Search");
 
+                AppHost.Until(() => AddressOverlay().Graphics.Count == 1);
                 AppHost.OnMain(() =>
                 {
-                    Assert.False(EFLocationStallion.ELS_LocalLocatorServiceStarted);
-                    Assert.False(tool.SearchCommand.IsEnabled);
+                    Assert.Equal(new[] { ("100 Main St, Alexandria, LA 71301", 50), ("200 Main St, Alexandria, LA 71301", 29) }, tool.LocatorCandidates.Take(2).Select(c => (c.Address, c.Score)));
+                    var marked = (MapPoint)AddressOverlay().Graphics.Single().Geometry;
+                    Assert.Equal(-92.55, marked.X, 6);
+                    Assert.Equal(31.47, marked.Y, 6);
+                });
+                Assert.Contains("Label \"100 Main St, Alexandria, LA 71301\"", AppHost.Show());
+            }
+            finally
+            {
+                CloseAddressSearch(tool);
+            }
+        }
+
+        [Fact]
+        public void AddressSearchForATextMatchingNoAddressSaysSo()
+        {
+            AppHost.LoadConfig();
+            AddressesAndStreets();
+            var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+            ClearToast();
+
+            AppHost.Do("tap Address Search");
+            try
+            {
+                AppHost.Until(EFLocationStallion.LocationInitialized);
+                AppHost.Do("type AddressText 9 Zebra Crossing");
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => Toast() == "Unable to find location ...");
+                AppHost.OnMain(() =>
+                {
                     Assert.Empty(tool.LocatorCandidates);
-                    Assert.IsType<MapPage>(((NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage);
+                    Assert.Empty(AddressOverlay().Graphics);
                 });
             }
             finally
             {
-                File.Delete(locator);
                 CloseAddressSearch(tool);
             }
+        }
+
+        [Fact]
+        public void AnUnreadableLocatorFileEndsInTheAppsErrorAndTheAddressSearchStaysOff()
+        {
+            AppHost.LoadConfig();
+            string device = Path.Combine(Path.GetTempPath(), "cyrorex-locator-" + Guid.NewGuid().ToString("N"));
+            string data = Path.Combine(device, Path.GetRelativePath(AppHost.DeviceFolder, DataDirectory()));
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "Addresses.loc"), "100 Main St, Alexandria\n");
+
+            string screen = AppStartTests.Launch(device, null, "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue",
+                "type UserName crew1", "type Password pole42", "tap Sign In", "answer Ok", "answer Ok", "answer Ok", "answer Ok", "answer Ok",
+                "tap Address Search", "answer Ok", "type AddressText 100 Main St", "tap Search", "show");
+            Assert.Contains("alert \"BrameNex Mobile: Error\": \"Error initializing locator service.", screen);
+            string searched = AppStartTests.LastScreen(screen);
+            Assert.Contains("Entry [AddressText] \"100 Main St\"", searched);
+            Assert.DoesNotContain("alert", searched);
+            Assert.DoesNotContain("Alexandria", searched);
         }
 
         // Download tool
@@ -709,6 +768,16 @@ namespace CyroRex.Tests
         static string DataDirectory()
         {
             return AppHost.OnMain(() => EFUtils.GetAppDirectory("Data"));
+        }
+
+        /// <summary>
+        /// The configured locator (Data/Addresses.loc, addresses near the poles) and routing file
+        /// (Data/Streets.network with its Streets network in imperial units) are on the device.
+        /// </summary>
+        static void AddressesAndStreets()
+        {
+            File.WriteAllLines(Path.Combine(DataDirectory(), "Addresses.loc"), new[] { "100 Main St,Alexandria,LA,71301,-92.55,31.47", "200 Main St,Alexandria,LA,71301,-92.56,31.47", "5 Oak Ave,Pineville,LA,71360,-92.43,31.32" });
+            File.WriteAllText(Path.Combine(DataDirectory(), "Streets.network"), "Streets,Imperial\n");
         }
 
         static System.Collections.Generic.List<Layer> ServiceLayers()

@@ -8,7 +8,8 @@ namespace CyroRex.Controls
     public static class TextCell
     {
         /// <summary>
-        /// A new row on every read: the item's label, an entry for its text and a remove button.
+        /// A new row on every read: the item's label, an entry for its text (named AddressText) and
+        /// a remove button.
         /// The row binds to an item with AddressLabel, AddressText, IsReadOnly, IsRemovable and ID;
         /// the button runs the list's view model RemoveEntryCommand with the item's ID.
         /// </summary>
@@ -24,6 +25,7 @@ namespace CyroRex.Controls
 
                 Entry entry = new Entry
                 {
+                    StyleId = "AddressText",
                     VerticalOptions = LayoutOptions.Center,
                     HorizontalOptions = LayoutOptions.FillAndExpand
                 };
