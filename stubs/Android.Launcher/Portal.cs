@@ -156,6 +156,12 @@ namespace Android.Launcher
             return token;
         }
 
+        /// <summary>The user an access token of this portal was given to, while it holds; else null.</summary>
+        public JsonNode SignedInUser(string token)
+        {
+            return Verify(token, "access");
+        }
+
         string Sign(string kind, string userName, TimeSpan lifetime)
         {
             string body = kind + "." + userName + "." + DateTimeOffset.UtcNow.Add(lifetime).ToUnixTimeSeconds();

@@ -1,6 +1,7 @@
 // Stand-in for the organisation's web server that holds the portal settings file the app's
 // portal selection reads and the data packages its download tool fetches: it serves the files of
-// a folder on 127.0.0.1, and the portal (Portal.cs) that the portal settings name. The folder keeps
+// a folder on 127.0.0.1, the portal (Portal.cs) that the portal settings name and the feature
+// services (FeatureServices.cs) that the configuration names. The folder keeps
 // its geodatabases as SQL (NAME.geodatabase.sql), which the server turns into the files it serves.
 using System;
 using System.IO;
@@ -27,6 +28,7 @@ namespace Android.Launcher
         {
             BuildGeodatabases(folder);
             var portal = new Portal(folder);
+            var services = new FeatureServices(folder, portal);
             var listener = new HttpListener();
             listener.Prefixes.Add(Prefix);
             try
@@ -49,7 +51,8 @@ namespace Android.Launcher
                         parameters.Add(HttpUtility.ParseQueryString(await new StreamReader(context.Request.InputStream).ReadToEndAsync()));
                     try
                     {
-                        if (portal.Answer(context, parameters.AllKeys.Where(k => k != null).ToDictionary(k => k, k => parameters[k])))
+                        var asked = parameters.AllKeys.Where(k => k != null).ToDictionary(k => k, k => parameters[k]);
+                        if (portal.Answer(context, asked) || services.Answer(context, asked))
                         {
                             context.Response.Close();
                             continue;

@@ -190,7 +190,7 @@ namespace Esri.ArcGISRuntime.Internal
         {
             var all = parameters.Where(p => p.Value != null).Select(p => new KeyValuePair<string, string>(p.Name, p.Value)).ToList();
             all.Add(new KeyValuePair<string, string>("f", "json"));
-            if (AuthenticationManager.Current.FindCredential(uri) is TokenCredential credential && !string.IsNullOrEmpty(credential.Token))
+            if (!all.Any(p => p.Key == "token") && AuthenticationManager.Current.FindCredential(uri) is TokenCredential credential && !string.IsNullOrEmpty(credential.Token))
                 all.Add(new KeyValuePair<string, string>("token", credential.Token));
             return all;
         }

@@ -3,7 +3,8 @@
 // describing the tables (gdb_tables), their fields (gdb_fields), coded value domains (gdb_domains,
 // gdb_coded_values), feature types (gdb_feature_types), subtypes (gdb_subtypes,
 // gdb_subtype_domains) and relationships (gdb_relationships), and tables holding attachments
-// (gdb_attachments) and the edits made since the file was taken (gdb_edits); gdb_tables may also hold
+// (gdb_attachments), the edits made since the file was taken (gdb_edits) and, for a geodatabase
+// taken from a feature service, the service and its replica (gdb_replica); gdb_tables may also hold
 // each layer's drawing info as the service gave it (JSON, column drawing_info).
 using System;
 using System.Collections.Generic;
@@ -54,7 +55,8 @@ namespace Esri.ArcGISRuntime.Data
                     "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT);" +
                     "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT);" +
                     "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY AUTOINCREMENT, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB);" +
-                    "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id));";
+                    "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id));" +
+                    "CREATE TABLE gdb_replica (service_url TEXT, replica_id TEXT);";
                 command.ExecuteNonQuery();
             }
         }
@@ -146,6 +148,94 @@ namespace Esri.ArcGISRuntime.Data
                 transaction?.Dispose();
                 transaction = null;
                 connection.Dispose();
+            }
+        }
+
+        /// <summary>The file as it stands now, open transaction aside.</summary>
+        internal byte[] ToBytes()
+        {
+            string copy = System.IO.Path.GetTempFileName();
+            try
+            {
+                lock (gate)
+                {
+                    using (var target = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = copy, Pooling = false }.ToString()))
+                        connection.BackupDatabase(target);
+                }
+                return System.IO.File.ReadAllBytes(copy);
+            }
+            finally
+            {
+                System.IO.File.Delete(copy);
+            }
+        }
+
+        /// <summary>Takes in the changes a service sent at a sync, as its own, and forgets the edits it sent.</summary>
+        internal void ApplySync(System.Text.Json.JsonElement changes)
+        {
+            lock (gate)
+            {
+                using (var sync = connection.BeginTransaction())
+                {
+                    ApplyChanges(connection, sync, changes);
+                    using (var forget = connection.CreateCommand())
+                    {
+                        forget.Transaction = sync;
+                        forget.CommandText = "DELETE FROM gdb_edits";
+                        forget.ExecuteNonQuery();
+                    }
+                    sync.Commit();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Applies changes to rows, each {"table", "op": add|update|delete, "keyColumn", "key",
+        /// "values": {column: value}}, a value being null, a number, a text or {"base64": bytes}; a
+        /// row deleted takes its attachments with it.
+        /// </summary>
+        internal static void ApplyChanges(SqliteConnection connection, SqliteTransaction transaction, System.Text.Json.JsonElement changes)
+        {
+            foreach (var change in changes.EnumerateArray())
+            {
+                string table = Quote(change.GetProperty("table").GetString()), op = change.GetProperty("op").GetString();
+                var values = change.TryGetProperty("values", out var v) ? v.EnumerateObject().Select(p => (Column: Quote(p.Name), Value: FromJson(p.Value))).ToList() : null;
+                var command = connection.CreateCommand();
+                command.Transaction = transaction;
+                string where = op == "add" ? null : " WHERE " + Quote(change.GetProperty("keyColumn").GetString()) + " = $key";
+                if (where != null)
+                    command.Parameters.AddWithValue("$key", change.GetProperty("key").GetString());
+                for (int i = 0; values != null && i < values.Count; i++)
+                    command.Parameters.AddWithValue("$p" + i, values[i].Value);
+                if (op == "add")
+                    command.CommandText = "INSERT INTO " + table + " (" + string.Join(", ", values.Select(c => c.Column)) + ") VALUES (" + string.Join(", ", values.Select((c, i) => "$p" + i)) + ")";
+                else if (op == "update")
+                    command.CommandText = "UPDATE " + table + " SET " + string.Join(", ", values.Select((c, i) => c.Column + " = $p" + i)) + where;
+                else
+                    command.CommandText = "DELETE FROM gdb_attachments WHERE table_name = $table AND feature_id IN (SELECT rowid FROM " + table + where + "); DELETE FROM " + table + where;
+                command.Parameters.AddWithValue("$table", change.GetProperty("table").GetString());
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>A stored value as a sync carries it in JSON: bytes as {"base64": ...}.</summary>
+        internal static object ToJson(object value)
+        {
+            return value is byte[] bytes ? new Dictionary<string, string> { ["base64"] = Convert.ToBase64String(bytes) } : value is DBNull ? null : value;
+        }
+
+        internal static object FromJson(System.Text.Json.JsonElement value)
+        {
+            switch (value.ValueKind)
+            {
+                case System.Text.Json.JsonValueKind.Number:
+                    return value.TryGetInt64(out long whole) ? whole : value.GetDouble();
+                case System.Text.Json.JsonValueKind.String:
+                    return value.GetString();
+                case System.Text.Json.JsonValueKind.Object:
+                    return Convert.FromBase64String(value.GetProperty("base64").GetString());
+                default:
+                    return DBNull.Value;
             }
         }
 

@@ -1,8 +1,13 @@
 // Stand-in for ArcGIS Runtime's offline tasks: generating and syncing geodatabases through a
-// sync-enabled feature service. The service is not rebuilt: it cannot be reached, so the task
-// fails to load, its requests fail and its sync jobs end Failed.
+// sync-enabled feature service, asked over HTTP. The service makes a geodatabase of the layers and
+// area asked and offers it for download (createReplica); a sync sends it the device's geodatabase
+// and takes in the changes it sends back (synchronizeReplica).
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.ArcGISServices;
 using Esri.ArcGISRuntime.Geometry;
@@ -71,6 +76,9 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
         public bool ReturnAttachments { get; set; }
 
         public AttachmentSyncDirection AttachmentSyncDirection { get; set; }
+
+        /// <summary>The area the layers that use the geometry are taken from.</summary>
+        internal Geometry.Geometry Extent { get; set; }
     }
 
     public class SyncLayerOption
@@ -107,43 +115,58 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
         public IReadOnlyList<Data.FeatureEditResult> EditResults { get; }
     }
 
-    /// <summary>Sends a geodatabase's edits to its service and brings the service's back; the first request to the service fails.</summary>
+    /// <summary>Sends a geodatabase to its service with the layers to sync, and takes in the service's changes; a result for each layer.</summary>
     public sealed class SyncGeodatabaseJob : Job<IReadOnlyList<SyncLayerResult>>
     {
-        readonly Uri serviceUri;
+        readonly GeodatabaseSyncTask task;
+        readonly SyncGeodatabaseParameters parameters;
+        readonly Data.Geodatabase geodatabase;
 
-        internal SyncGeodatabaseJob(Uri serviceUri)
+        internal SyncGeodatabaseJob(GeodatabaseSyncTask task, SyncGeodatabaseParameters parameters, Data.Geodatabase geodatabase)
         {
-            this.serviceUri = serviceUri;
+            this.task = task;
+            this.parameters = parameters;
+            this.geodatabase = geodatabase;
         }
 
-        private protected override Task<IReadOnlyList<SyncLayerResult>> WorkAsync()
+        private protected override async Task<IReadOnlyList<SyncLayerResult>> WorkAsync()
         {
-            return Task.FromException<IReadOnlyList<SyncLayerResult>>(Unreachable.Service(serviceUri));
+            var layers = JsonSerializer.Serialize(parameters.LayerOptions.Select(o => new { id = o.LayerId, syncDirection = o.SyncDirection.ToString() }));
+            var answer = await task.SendAsync("synchronizeReplica", ("replicaID", GeodatabaseSyncTask.ReplicaId(geodatabase)), ("syncLayers", layers),
+                ("geodatabase", Convert.ToBase64String(geodatabase.ToBytes()))).ConfigureAwait(false);
+            geodatabase.ApplySync(answer.GetProperty("changes"));
+            return answer.GetProperty("layers").EnumerateArray().Select(layer => new SyncLayerResult(layer.GetProperty("id").GetInt64(), layer.GetProperty("name").GetString(),
+                layer.GetProperty("editResults").EnumerateArray().Select(e => new Data.FeatureEditResult(e.GetProperty("objectId").GetInt64(), Guid.Parse(e.GetProperty("globalId").GetString()),
+                    Enum.Parse<Data.EditOperation>(e.GetProperty("editOperation").GetString()), null)).ToList())).ToList();
         }
     }
 
     /// <summary>Makes a geodatabase of the service's layers on the server and downloads it to a path.</summary>
     public sealed class GenerateGeodatabaseJob : Job<Data.Geodatabase>
     {
-        readonly Uri serviceUri;
+        readonly GeodatabaseSyncTask task;
+        readonly GenerateGeodatabaseParameters parameters;
         readonly string geodatabasePath;
+        string serverDownloadUrl;
 
-        internal GenerateGeodatabaseJob(Uri serviceUri, string geodatabasePath)
+        internal GenerateGeodatabaseJob(GeodatabaseSyncTask task, GenerateGeodatabaseParameters parameters, string geodatabasePath)
         {
-            this.serviceUri = serviceUri;
+            this.task = task;
+            this.parameters = parameters;
             this.geodatabasePath = geodatabasePath;
         }
 
         /// <summary>The job as JSON: where the geodatabase goes, and where the server offers it (unset until it does).</summary>
         public string ToJson()
         {
-            return System.Text.Json.JsonSerializer.Serialize(new { generateGeodatabaseJob = new { geodatabasePath, serverDownloadUrl = (string)null } });
+            return JsonSerializer.Serialize(new { generateGeodatabaseJob = new { geodatabasePath, serverDownloadUrl } });
         }
 
-        private protected override Task<Data.Geodatabase> WorkAsync()
+        private protected override async Task<Data.Geodatabase> WorkAsync()
         {
-            return Task.FromException<Data.Geodatabase>(Unreachable.Service(serviceUri));
+            var offered = await task.CreateReplicaAsync(parameters, false).ConfigureAwait(false);
+            serverDownloadUrl = offered.GetProperty("responseUrl").GetString();
+            return await GeodatabaseSyncTask.DownloadAsync(serverDownloadUrl, geodatabasePath).ConfigureAwait(false);
         }
     }
 
@@ -151,6 +174,7 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
     public sealed class GeodatabaseSyncTask : Loadable
     {
         readonly Uri serviceUri;
+        IReadOnlyList<long> layerIds;
 
         GeodatabaseSyncTask(Uri serviceUri, Credential credential)
         {
@@ -161,10 +185,10 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
         /// <summary>The credential that signs the task's requests.</summary>
         public Credential Credential { get; }
 
-        /// <summary>What the service says of itself, read on load; the service cannot be reached, so it stays unset.</summary>
-        public ArcGISFeatureServiceInfo ServiceInfo { get; }
+        /// <summary>What the service says of itself, read on load.</summary>
+        public ArcGISFeatureServiceInfo ServiceInfo { get; private set; }
 
-        /// <summary>A loaded task for the service; the credential would sign its requests, but the first one fails.</summary>
+        /// <summary>A loaded task for the service; the credential's token signs its requests.</summary>
         public static async Task<GeodatabaseSyncTask> CreateAsync(Uri serviceUri, Credential credential)
         {
             var task = new GeodatabaseSyncTask(serviceUri, credential);
@@ -172,34 +196,91 @@ namespace Esri.ArcGISRuntime.Tasks.Offline
             return task;
         }
 
-        protected override Task OnLoadAsync()
+        protected override async Task OnLoadAsync()
         {
-            return Task.FromException(Unreachable.Service(serviceUri));
+            var service = await SendAsync(null).ConfigureAwait(false);
+            layerIds = service.GetProperty("layers").EnumerateArray().Concat(service.GetProperty("tables").EnumerateArray()).Select(l => l.GetProperty("id").GetInt64()).ToList();
+            var extent = service.GetProperty("fullExtent");
+            ServiceInfo = new ArcGISFeatureServiceInfo(extent.ValueKind == JsonValueKind.Null ? null : new Envelope(extent.GetProperty("xmin").GetDouble(), extent.GetProperty("ymin").GetDouble(),
+                extent.GetProperty("xmax").GetDouble(), extent.GetProperty("ymax").GetDouble(), SpatialReference.Create(extent.GetProperty("spatialReference").GetProperty("wkid").GetInt32())));
         }
 
-        public Task<GenerateGeodatabaseParameters> CreateDefaultGenerateGeodatabaseParametersAsync(Geometry.Geometry areaOfInterest)
+        /// <summary>A request to the service (or one of its operations) with the credential's token; an error it answers with is thrown.</summary>
+        internal Task<JsonElement> SendAsync(string operation, params (string Name, string Value)[] parameters)
         {
-            return Task.FromException<GenerateGeodatabaseParameters>(Unreachable.Service(serviceUri));
+            var uri = new Uri(serviceUri.AbsoluteUri.TrimEnd('/') + (operation == null ? string.Empty : "/" + operation));
+            var token = ("token", (Credential as TokenCredential)?.Token);
+            return operation == null ? ArcGISRest.GetAsync(uri, token) : ArcGISRest.PostAsync(uri, parameters.Append(token).ToArray());
         }
 
+        /// <summary>
+        /// Asks the service for a geodatabase of the layers, each with its where clause, the area in
+        /// the service's spatial reference (latitudes beyond Web Mercator's reach cut to it), and
+        /// the attachments when asked; only the data when it is not to be synced.
+        /// </summary>
+        internal Task<JsonElement> CreateReplicaAsync(GenerateGeodatabaseParameters parameters, bool dataOnly)
+        {
+            string area = null;
+            if (parameters.Extent != null && ServiceInfo?.FullExtent != null)
+            {
+                var extent = parameters.Extent.Extent;
+                if (extent.SpatialReference?.Wkid == 4326)
+                    extent = new Envelope(extent.XMin, Math.Max(extent.YMin, -85.0511), extent.XMax, Math.Min(extent.YMax, 85.0511), extent.SpatialReference);
+                var projected = GeometryEngine.Project(extent, ServiceInfo.FullExtent.SpatialReference).Extent;
+                area = JsonSerializer.Serialize(new { xmin = projected.XMin, ymin = projected.YMin, xmax = projected.XMax, ymax = projected.YMax });
+            }
+            var layers = JsonSerializer.Serialize(parameters.LayerOptions.Select(o => new { id = o.LayerId, where = o.WhereClause, useGeometry = o.UseGeometry, includeRelated = o.IncludeRelated }));
+            return SendAsync("createReplica", ("layers", layers), ("geometry", area), ("returnAttachments", parameters.ReturnAttachments ? "true" : "false"), ("dataOnly", dataOnly ? "true" : null));
+        }
+
+        /// <summary>The geodatabase the service offers at the address, downloaded to the path and opened.</summary>
+        internal static async Task<Data.Geodatabase> DownloadAsync(string offered, string path)
+        {
+            using (var data = await ArcGISRest.GetStreamAsync(new Uri(offered)).ConfigureAwait(false))
+            using (var file = File.Create(path))
+                await data.CopyToAsync(file).ConfigureAwait(false);
+            return await Data.Geodatabase.OpenAsync(path).ConfigureAwait(false);
+        }
+
+        /// <summary>The replica a geodatabase taken from a service was registered as.</summary>
+        internal static string ReplicaId(Data.Geodatabase geodatabase)
+        {
+            return geodatabase.Scalar("SELECT replica_id FROM gdb_replica") as string ?? throw new ArcGISException(geodatabase.Path + " was not taken from a feature service.");
+        }
+
+        /// <summary>Every layer of the service, with the area given, in the area's spatial reference.</summary>
+        public async Task<GenerateGeodatabaseParameters> CreateDefaultGenerateGeodatabaseParametersAsync(Geometry.Geometry areaOfInterest)
+        {
+            await LoadAsync().ConfigureAwait(false);
+            var parameters = new GenerateGeodatabaseParameters { Extent = areaOfInterest, OutSpatialReference = areaOfInterest?.SpatialReference, SyncModel = SyncModel.Layer };
+            foreach (long id in layerIds)
+                parameters.LayerOptions.Add(new GenerateLayerOption(id) { UseGeometry = true });
+            return parameters;
+        }
+
+        /// <summary>Each layer of the geodatabase, both ways.</summary>
         public Task<SyncGeodatabaseParameters> CreateDefaultSyncGeodatabaseParametersAsync(Data.Geodatabase geodatabase)
         {
-            return Task.FromException<SyncGeodatabaseParameters>(Unreachable.Service(serviceUri));
+            var parameters = new SyncGeodatabaseParameters();
+            foreach (var table in geodatabase.GeodatabaseFeatureTables)
+                parameters.LayerOptions.Add(new SyncLayerOption(table.ServiceLayerId, SyncDirection.Bidirectional));
+            return Task.FromResult(parameters);
         }
 
         public GenerateGeodatabaseJob GenerateGeodatabase(GenerateGeodatabaseParameters parameters, string pathToGeodatabase)
         {
-            return new GenerateGeodatabaseJob(serviceUri, pathToGeodatabase);
+            return new GenerateGeodatabaseJob(this, parameters, pathToGeodatabase);
         }
 
         public SyncGeodatabaseJob SyncGeodatabase(SyncGeodatabaseParameters syncParameters, Data.Geodatabase geodatabase)
         {
-            return new SyncGeodatabaseJob(serviceUri);
+            return new SyncGeodatabaseJob(this, syncParameters, geodatabase);
         }
 
+        /// <summary>Tells the service to forget the geodatabase's replica.</summary>
         public Task UnregisterGeodatabaseAsync(Data.Geodatabase geodatabase)
         {
-            return Task.FromException(Unreachable.Service(serviceUri));
+            return SendAsync("unRegisterReplica", ("replicaID", ReplicaId(geodatabase)));
         }
     }
 }
