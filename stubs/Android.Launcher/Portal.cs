@@ -1,7 +1,8 @@
 // Stand-in for the organisation's portal, a sign-in service that is not rebuilt: it answers the
-// part of the portal's REST API the app's sign-in and its jobs ask for (OAuth sign-in, the portal's
-// description with the signed-in user, searches for items and users, items and their data, groups
-// and their users) from portal.json in the launcher's portal folder. It hands out no licence.
+// part of the portal's REST API the app's sign-in and its jobs ask for (OAuth sign-in, or a network
+// credential sent as Basic authorization as Windows authentication would give it, tokens, the
+// portal's description with the signed-in user, searches for items and users, items and their data,
+// groups and their users) from portal.json in the launcher's portal folder. It hands out no licence.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -62,7 +63,26 @@ namespace Android.Launcher
                 Send(context, Token(parameters));
                 return true;
             }
-            var user = Verify(Get(parameters, "token"), "access");
+            string authorization = context.Request.Headers["Authorization"];
+            var user = Verify(Get(parameters, "token"), "access") ?? NetworkUser(authorization);
+            if (user == null && authorization != null)
+            {
+                // A network credential the portal does not hold: Windows authentication asks again.
+                context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"portal\"");
+                return true;
+            }
+            if (route == "generateToken")
+            {
+                user ??= Users.FirstOrDefault(u => (string)u["username"] == Get(parameters, "username") && !string.IsNullOrEmpty(Get(parameters, "password")) && (string)u["password"] == Get(parameters, "password"));
+                int minutes = int.TryParse(Get(parameters, "expiration"), out int asked) && asked > 0 ? asked : 120;
+                Send(context, user == null ? Error(400, "Unable to generate token.") : new JsonObject
+                {
+                    ["token"] = Sign("access", (string)user["username"], TimeSpan.FromMinutes(minutes)),
+                    ["expires"] = DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeMilliseconds()
+                });
+                return true;
+            }
             if (user == null)
             {
                 Send(context, Error(Get(parameters, "token") == null ? 499 : 498, Get(parameters, "token") == null ? "Token Required" : "Invalid token."));
@@ -154,6 +174,15 @@ namespace Android.Launcher
             if (byCode)
                 token["refresh_token"] = Sign("refresh", userName, TimeSpan.FromDays(14));
             return token;
+        }
+
+        /// <summary>The user whose name and password a Basic authorization header carries, as the portal holds them; else null.</summary>
+        JsonNode NetworkUser(string authorization)
+        {
+            if (authorization == null || !authorization.StartsWith("Basic "))
+                return null;
+            string[] credential = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(':', 2);
+            return Users.FirstOrDefault(u => (string)u["username"] == credential[0] && credential.Length > 1 && credential[1].Length > 0 && (string)u["password"] == credential[1]);
         }
 
         /// <summary>The user an access token of this portal was given to, while it holds; else null.</summary>

@@ -156,7 +156,7 @@ namespace Esri.ArcGISRuntime.Internal
         /// <summary>The body of the answer to a GET, such as an item's data.</summary>
         public static async Task<Stream> GetStreamAsync(Uri uri)
         {
-            var response = await client.GetAsync(WithQuery(uri, Parameters(uri, new (string, string)[0]))).ConfigureAwait(false);
+            var response = await client.SendAsync(Request(HttpMethod.Get, uri, Parameters(uri, new (string, string)[0]))).ConfigureAwait(false);
             byte[] bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
             if (response.Content.Headers.ContentType?.MediaType == "application/json")
                 Check(JsonDocument.Parse(bytes).RootElement);
@@ -167,9 +167,7 @@ namespace Esri.ArcGISRuntime.Internal
         static async Task<JsonElement> SendAsync(Uri uri, bool post, (string Name, string Value)[] parameters)
         {
             var all = Parameters(uri, parameters);
-            var response = post
-                ? await client.PostAsync(uri, new FormUrlEncodedContent(all)).ConfigureAwait(false)
-                : await client.GetAsync(WithQuery(uri, all)).ConfigureAwait(false);
+            var response = await client.SendAsync(Request(post ? HttpMethod.Post : HttpMethod.Get, uri, all)).ConfigureAwait(false);
             string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!body.TrimStart().StartsWith("{"))
             {
@@ -195,9 +193,16 @@ namespace Esri.ArcGISRuntime.Internal
             return all;
         }
 
-        static string WithQuery(Uri uri, List<KeyValuePair<string, string>> parameters)
+        /// <summary>A GET with the parameters in its query or a POST with them as a form; without a token, the network credential that covers the address signs it in (Basic).</summary>
+        static HttpRequestMessage Request(HttpMethod method, Uri uri, List<KeyValuePair<string, string>> parameters)
         {
-            return uri.AbsoluteUri + (uri.Query.Length > 0 ? "&" : "?") + string.Join("&", parameters.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
+            var request = method == HttpMethod.Post
+                ? new HttpRequestMessage(method, uri) { Content = new FormUrlEncodedContent(parameters) }
+                : new HttpRequestMessage(method, uri.AbsoluteUri + (uri.Query.Length > 0 ? "&" : "?") + string.Join("&", parameters.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value))));
+            if (!parameters.Any(p => p.Key == "token") && AuthenticationManager.Current.FindCredential(uri, AuthenticationType.NetworkCredential) is ArcGISNetworkCredential network
+                && network.Credentials?.GetCredential(uri, "Basic") is System.Net.NetworkCredential signIn)
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(signIn.UserName + ":" + signIn.Password)));
+            return request;
         }
     }
 }

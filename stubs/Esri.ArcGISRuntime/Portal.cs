@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Internal;
+using Esri.ArcGISRuntime.Security;
 
 namespace Esri.ArcGISRuntime.Portal
 {
@@ -98,11 +99,20 @@ namespace Esri.ArcGISRuntime.Portal
             return new Uri(Uri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/" + path);
         }
 
+        /// <summary>
+        /// Reads the portal's description and its signed-in user. A user signed in with a network
+        /// credential also gets a token from the portal, for the services that take tokens.
+        /// </summary>
         protected override async Task OnLoadAsync()
         {
             var self = await ArcGISRest.GetAsync(Endpoint("portals/self")).ConfigureAwait(false);
             PortalInfo = new PortalInfo(self.TryGetProperty("licenseInfo", out var license) ? new LicenseInfo(license.GetRawText()) : null);
             User = self.TryGetProperty("user", out var user) ? PortalUser.FromJson(this, user) : null;
+            if (User != null && AuthenticationManager.Current.FindCredential(Uri, AuthenticationType.NetworkCredential) != null && !(AuthenticationManager.Current.FindCredential(Uri, AuthenticationType.Token) is ArcGISTokenCredential))
+            {
+                var token = await ArcGISRest.PostAsync(Endpoint("generateToken"), ("expiration", ((int)AuthenticationManager.Current.TokenExpirationInterval.TotalMinutes).ToString())).ConfigureAwait(false);
+                AuthenticationManager.Current.AddCredential(new ArcGISTokenCredential { ServiceUri = Uri, Token = token.GetProperty("token").GetString(), ExpirationDate = DateTimeOffset.FromUnixTimeMilliseconds(token.GetProperty("expires").GetInt64()) });
+            }
         }
 
         public Task<PortalQueryResultSet<PortalItem>> FindItemsAsync(PortalQueryParameters queryParameters)

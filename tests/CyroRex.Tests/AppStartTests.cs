@@ -46,6 +46,21 @@ namespace CyroRex.Tests
         }
 
         [Fact]
+        public void IntegratedWindowsSignInGoesThroughTheAppsLogInPageAndRefusesAWrongUser()
+        {
+            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+
+            string screen = Launch(device, null, "tap Log In", "type PortalUrl http://127.0.0.1:8380/PortalSettingsIWA.xml", "tap Continue",
+                "type Username crew9", "type Password valve7", "tap Log In", "show", "answer Ok",
+                "tap Continue", "type Username crew1", "type Password pole42", "tap Log In", "answer Ok", "answer Ok", "answer Ok", "show");
+            Assert.Contains("alert \"BrameNex Mobile: INFO\": \"Invalid username or password\"", screen);
+            Assert.Contains("PortalSelection", screen.Substring(screen.IndexOf("Invalid username or password")));
+            string signedIn = LastScreen(screen);
+            Assert.Contains("ToolButtonControl \"Work Management\"", signedIn);
+            Assert.Contains("Label \"crew1\"", signedIn);
+        }
+
+        [Fact]
         public void DownloadedAreaHoldsTheLayersThatAssetSearchIdentifyAndTracingWorkOn()
         {
             string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
