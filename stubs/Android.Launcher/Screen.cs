@@ -1,11 +1,15 @@
 // Stands in for the device's screen: prints the page shown (with the navigation and modal stacks
 // behind it) as indented lines of its visible elements with their names and texts, prints alerts,
-// and carries out the commands a user gives by touch.
+// carries out the commands a user gives by touch, and plays the device's camera, gallery and file
+// picker, which hand back the file the user names.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Android.App;
+using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
@@ -16,12 +20,38 @@ namespace Android.Launcher
     {
         public const int SettleMilliseconds = 1500;
 
+        /// <summary>The intents of the camera, the gallery and the file picker, which ask for a file.</summary>
+        static readonly string[] fileActions = { "android.media.action.IMAGE_CAPTURE", "android.intent.action.PICK", "android.intent.action.GET_CONTENT" };
+
+        /// <summary>The renderer each touched view has, as the platform keeps one for a shown view.</summary>
+        static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
+
+        /// <summary>The file the user named for the next camera, gallery or file-picker intent.</summary>
+        static string file;
+
         public static TextWriter Output { get; set; }
 
         public static void Attach()
         {
             PopupManager.Shown += (s, popup) => Output.WriteLine(Describe(popup));
-            ActivityThread.IntentSent += (s, intent) => Output.WriteLine("(no app on this device takes " + intent + ")");
+            ActivityThread.IntentSent += (s, intent) => Reply(intent);
+        }
+
+        /// <summary>
+        /// The device's other apps: the camera, gallery or file picker hands back the file named
+        /// with the file command, once, and is cancelled when none is named; no app takes the rest.
+        /// </summary>
+        static void Reply(Intent intent)
+        {
+            if (!fileActions.Contains(intent.Action))
+            {
+                Output.WriteLine("(no app on this device takes " + intent + ")");
+                return;
+            }
+            string chosen = Interlocked.Exchange(ref file, null);
+            if (chosen != null)
+                intent.SetDataAndType(Android.Net.Uri.Parse(new Uri(chosen).AbsoluteUri), intent.Type);
+            Output.WriteLine("(" + intent.Action + (chosen == null ? " cancelled" : " answered with " + chosen) + ")");
         }
 
         static Page TopPage
@@ -59,7 +89,7 @@ namespace Android.Launcher
                 Print(child, depth + 1);
         }
 
-        /// <summary>An element's children, a list's cells among them.</summary>
+        /// <summary>An element's children, a list's cells and a collection view's items among them.</summary>
         static IEnumerable<Element> Children(Element element)
         {
             if (element is ListView list)
@@ -67,6 +97,11 @@ namespace Android.Launcher
                 var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
                 for (int i = 0; i < cells.Count; i++)
                     yield return cells[i];
+            }
+            else if (element is ItemsView items)
+            {
+                foreach (var item in Items(items))
+                    yield return item;
             }
             else if (element is ViewCell cell)
             {
@@ -78,6 +113,27 @@ namespace Android.Launcher
                 foreach (var child in element.LogicalChildren)
                     yield return child;
             }
+        }
+
+        /// <summary>
+        /// A collection view's items as views of its item template, made as its renderer makes
+        /// them: an item keeps its view while it stays in the source.
+        /// </summary>
+        static List<Element> Items(ItemsView items)
+        {
+            var source = items.ItemsSource?.Cast<object>().ToList() ?? new List<object>();
+            var shown = items.LogicalChildren.ToList();
+            foreach (var gone in shown.Where(view => !source.Contains(view.BindingContext)))
+                items.RemoveLogicalChild(gone);
+            return source.Select(item => shown.FirstOrDefault(view => Equals(view.BindingContext, item)) ?? Realize(items, item)).ToList();
+        }
+
+        static Element Realize(ItemsView items, object item)
+        {
+            var view = (View)items.ItemTemplate.CreateContent(item, items);
+            view.BindingContext = item;
+            items.AddLogicalChild(view);
+            return view;
         }
 
         static string Text(object element)
@@ -158,6 +214,13 @@ namespace Android.Launcher
                 case "maptap":
                     MapTap(double.Parse(first), double.Parse(rest));
                     break;
+                case "drag":
+                    var view = Find(first) ?? throw new ArgumentException("Nothing on the screen is named or reads " + first);
+                    Touch(TouchTarget(view), rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(double.Parse).ToArray());
+                    break;
+                case "file":
+                    file = target == null ? null : Path.GetFullPath(target);
+                    break;
                 case "answer":
                     Answer(target);
                     break;
@@ -167,7 +230,7 @@ namespace Android.Launcher
                 case "show":
                     break;
                 default:
-                    Output.WriteLine("commands: tap NAME|TEXT, type NAME TEXT, pick NAME INDEX|TEXT, maptap X Y, answer BUTTON, back, show, quit");
+                    Output.WriteLine("commands: tap NAME|TEXT, type NAME TEXT, pick NAME INDEX|TEXT, maptap X Y, drag NAME X Y X Y ..., file [PATH], answer BUTTON, back, show, quit");
                     break;
             }
         }
@@ -203,8 +266,24 @@ namespace Android.Launcher
                     list.NotifyRowTapped(((ITemplatedItemsView<Cell>)list).TemplatedItems.IndexOf(cell), cell);
                     return;
                 }
+                if (current is View item && current.Parent is ItemsView items)
+                {
+                    TapItem(items, item);
+                    return;
+                }
             }
             throw new ArgumentException(Describe(element) + " takes no taps");
+        }
+
+        /// <summary>A collection view's item: a view that selects one selects it; in others the item's own button takes the tap.</summary>
+        static void TapItem(ItemsView items, View item)
+        {
+            if (items is SelectableItemsView selectable && selectable.SelectionMode == SelectionMode.Single)
+            {
+                selectable.SelectedItem = item.BindingContext;
+                return;
+            }
+            Tap(item.Descendants().OfType<Button>().FirstOrDefault(button => button.IsVisible) ?? throw new ArgumentException(Describe(item) + " takes no taps"));
         }
 
         /// <summary>A finger down and up at a point of the first map view, in device-independent units.</summary>
@@ -212,20 +291,46 @@ namespace Android.Launcher
         {
             var map = TopPage?.Descendants().OfType<Esri.ArcGISRuntime.Xamarin.Forms.MapView>().FirstOrDefault(m => m.IsVisible)
                 ?? throw new ArgumentException("No map view on the screen");
-            float density = Android.Content.Res.Resources.System.DisplayMetrics.Density;
-            float px = (float)(x * density), py = (float)(y * density);
-            long now = Environment.TickCount64;
-            var surface = map.NativeView;
-            for (int i = 0; i < surface.ChildCount; i++)
+            Touch(TouchTarget(map), x, y);
+        }
+
+        /// <summary>The Android view that takes a view's touches: the map's surface, or the renderer the app exports for the view.</summary>
+        static Android.Views.View TouchTarget(Element element)
+        {
+            if (element is Esri.ArcGISRuntime.Xamarin.Forms.MapView map)
             {
-                if (surface.GetChildAt(i) is Android.Opengl.GLSurfaceView glSurface)
+                var surface = map.NativeView;
+                for (int i = 0; i < surface.ChildCount; i++)
                 {
-                    glSurface.OnTouchEvent(Android.Views.MotionEvent.Obtain(now, now, Android.Views.MotionEventActions.Down, px, py, 0));
-                    glSurface.OnTouchEvent(Android.Views.MotionEvent.Obtain(now, now + 50, Android.Views.MotionEventActions.Up, px, py, 0));
-                    return;
+                    if (surface.GetChildAt(i) is Android.Opengl.GLSurfaceView glSurface)
+                        return glSurface;
                 }
+                throw new InvalidOperationException("The map view has no surface yet");
             }
-            throw new InvalidOperationException("The map view has no surface yet");
+            var renderer = renderers.GetValue((VisualElement)element, visual =>
+            {
+                var created = Registrar.Registered.GetHandlerForObject<IVisualElementRenderer>(visual, ActivityThread.Current);
+                created?.SetElement(visual);
+                return created;
+            });
+            return renderer?.View ?? throw new ArgumentException(Describe(element) + " takes no touches");
+        }
+
+        /// <summary>
+        /// A finger down at the first point (X Y, in device-independent units of the view), moved
+        /// through the others a tenth of a second apart, and lifted at the last.
+        /// </summary>
+        static void Touch(Android.Views.View view, params double[] points)
+        {
+            float density = Android.Content.Res.Resources.System.DisplayMetrics.Density;
+            long now = Environment.TickCount64;
+            int last = points.Length / 2 - 1;
+            Android.Views.MotionEvent At(Android.Views.MotionEventActions action, int i, long time) =>
+                Android.Views.MotionEvent.Obtain(now, time, action, (float)(points[2 * i] * density), (float)(points[2 * i + 1] * density), 0);
+            view.OnTouchEvent(At(Android.Views.MotionEventActions.Down, 0, now));
+            for (int i = 1; i <= last; i++)
+                view.OnTouchEvent(At(Android.Views.MotionEventActions.Move, i, now + 100 * i));
+            view.OnTouchEvent(At(Android.Views.MotionEventActions.Up, last, now + 100 * last + 50));
         }
 
         static void Answer(string button)

@@ -1,9 +1,8 @@
 // Stand-in for Syncfusion's SfImageEditor for Xamarin.Forms: the editor holds the image of its
-// source and keeps which toolbar items are hidden; saving offers the image to ImageSaving,
+// source under a toolbar whose items can be hidden; its Save offers the image to ImageSaving,
 // whose handler may cancel the editor's own save, and otherwise writes it to the device's
 // Pictures folder and raises ImageSaved. Nothing is drawn on this host, so no edit is made.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -36,12 +35,21 @@ namespace Syncfusion.SfImageEditor.XForms
     {
     }
 
-    public class SfImageEditor : View
+    public class SfImageEditor : ContentView
     {
         public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source), typeof(ImageSource), typeof(SfImageEditor));
 
         static readonly HttpClient http = new HttpClient();
-        readonly HashSet<string> hiddenToolbarItems = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        readonly StackLayout toolbar = new StackLayout { Orientation = StackOrientation.Horizontal };
+
+        /// <summary>The toolbar: Save.</summary>
+        public SfImageEditor()
+        {
+            var save = new Button { Text = "Save" };
+            save.Clicked += async (s, e) => await Save();
+            toolbar.Children.Add(save);
+            Content = toolbar;
+        }
 
         public event ImageSavingEventHandler ImageSaving;
 
@@ -57,17 +65,13 @@ namespace Syncfusion.SfImageEditor.XForms
         /// <summary>Shows or hides the toolbar items named in a comma-separated list.</summary>
         public void SetToolbarItemVisibility(string toolbarItemNames, bool isVisible)
         {
-            foreach (var name in toolbarItemNames.Split(',').Select(n => n.Trim()).Where(n => n.Length > 0))
-            {
-                if (isVisible)
-                    hiddenToolbarItems.Remove(name);
-                else
-                    hiddenToolbarItems.Add(name);
-            }
+            var names = toolbarItemNames.Split(',').Select(n => n.Trim());
+            foreach (var item in toolbar.Children.OfType<Button>().Where(b => names.Contains(b.Text, StringComparer.OrdinalIgnoreCase)))
+                item.IsVisible = isVisible;
         }
 
         /// <summary>The toolbar's save: the held image goes to ImageSaving and, unless cancelled, to the Pictures folder.</summary>
-        public async Task Save()
+        async Task Save()
         {
             var source = Source ?? throw new InvalidOperationException("The editor holds no image.");
             byte[] image = await ReadAsync(source).ConfigureAwait(false);

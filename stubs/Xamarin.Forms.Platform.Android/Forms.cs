@@ -365,9 +365,12 @@ namespace Xamarin.Forms.Platform.Android
             application?.SendResume();
         }
 
+        /// <summary>Back goes to the modal page on top, else to the main page (a navigation page hands it to its page on top).</summary>
         public override void OnBackPressed()
         {
-            if (application?.MainPage?.SendBackButtonPressed() == true)
+            var modals = application?.MainPage?.Navigation.ModalStack;
+            var top = modals != null && modals.Count > 0 ? modals[modals.Count - 1] : application?.MainPage;
+            if (top?.SendBackButtonPressed() == true)
                 return;
             base.OnBackPressed();
         }

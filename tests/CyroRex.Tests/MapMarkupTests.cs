@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Android.Opengl;
-using Android.Views;
 using CyroRex.Components;
 using CyroRex.Events;
 using CyroRex.Models;
@@ -20,7 +18,6 @@ using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 using static CyroRex.Components.EFEnums;
-using EsriMapView = Esri.ArcGISRuntime.Xamarin.Forms.MapView;
 
 namespace CyroRex.Tests
 {
@@ -366,19 +363,7 @@ namespace CyroRex.Tests
         static void MapDrag(params (double X, double Y)[] points)
         {
             AppHost.Until(() => !ApplicationManager.MainMapView.IsNavigating);
-            AppHost.OnMain(() =>
-            {
-                var map = (EsriMapView)ApplicationManager.Parent.FindByName<EsriMapView>("efMapView");
-                var native = (global::Android.Views.ViewGroup)typeof(EsriMapView).GetProperty("NativeView", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(map);
-                var surface = Enumerable.Range(0, native.ChildCount).Select(native.GetChildAt).OfType<GLSurfaceView>().Single();
-                float density = global::Android.Content.Res.Resources.System.DisplayMetrics.Density;
-                long time = Environment.TickCount64;
-                MotionEvent At(MotionEventActions action, int i) => MotionEvent.Obtain(time, time + 100 * i, action, (float)(points[i].X * density), (float)(points[i].Y * density), 0);
-                surface.OnTouchEvent(At(MotionEventActions.Down, 0));
-                for (int i = 1; i < points.Length; i++)
-                    surface.OnTouchEvent(At(MotionEventActions.Move, i));
-                surface.OnTouchEvent(At(MotionEventActions.Up, points.Length - 1));
-            });
+            AppHost.Do("drag efMapView " + string.Join(" ", points.Select(p => FormattableString.Invariant($"{p.X} {p.Y}"))));
         }
 
         /// <summary>Where the map shows a location on the screen, in device-independent units.</summary>

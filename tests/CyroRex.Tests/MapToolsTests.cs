@@ -489,6 +489,32 @@ namespace CyroRex.Tests
             }
         }
 
+        [Fact]
+        public void BackClosesTheHelpWindowButNotTheLogWindowAndLeavesTheAppRunning()
+        {
+            OpenLogWindow();
+            AppHost.Do("back");
+            Assert.IsType<CyroRex.Views.LogWindow>(AppHost.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault()));
+            AppHost.Do("tap closeBtn");
+            AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Count == 0);
+            bool connected = AppHost.OnMain(() => ApplicationManager.ConnectedToInternet);
+            try
+            {
+                AppHost.OnMain(() => ApplicationManager.ConnectedToInternet = true);
+                AppHost.Do("tap Help");
+                AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.HelpWindow);
+                AppHost.Do("back");
+                AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Count == 0);
+            }
+            finally
+            {
+                AppHost.OnMain(() => ApplicationManager.ConnectedToInternet = connected);
+            }
+
+            Assert.IsType<MainActivity>(global::Android.App.ActivityThread.Current);
+            Assert.False(global::Android.App.ActivityThread.Current.IsFinishing);
+        }
+
         static double Result(string prefix, string unit)
         {
             string text = AppHost.OnMain(() => ApplicationManager.MeasureTool.MeasureResult);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CyroRex.Components;
 using CyroRex.Converters;
@@ -28,6 +29,7 @@ namespace CyroRex.Tests
         static readonly Guid SurveyTaskId = Guid.NewGuid();
         static readonly Guid ConditionCategoryId = Guid.NewGuid();
         static readonly Guid RottenValueId = Guid.NewGuid();
+        static readonly Guid SignatureCommentId = Guid.NewGuid();
         static readonly Guid WorkOrderId = Guid.NewGuid();
         static readonly Guid OtherCrewWorkOrderId = Guid.NewGuid();
         static readonly Guid Pole17 = Guid.NewGuid();
@@ -136,13 +138,8 @@ namespace CyroRex.Tests
             var tool = OpenWorkOrder();
             var form = OpenWorkFlowForm(tool, Pole19);
 
-            AppHost.OnMain(() =>
-            {
-                form.CategorySelectionChangedCommand.Execute(ConditionCategoryId);
-                form.SingleSelectionValue = form.SingleSelectValues.Single(v => v.GlobalId == RottenValueId);
-                form.SingleSelectionCommand.Execute(null);
-                form.SaveAndCompleteCommand.Execute(null);
-            });
+            AnswerCondition(form);
+            AppHost.Do("tap Save And Complete");
             Answer("Complete", "Yes");
             AppHost.Until(() => Row("WorkOrderPoint", Pole19, "STATUS").Equals(0L));
 
@@ -224,6 +221,54 @@ namespace CyroRex.Tests
             Assert.Equal(before.Take(before.Count - 1), AssetAttachments(Pole22).Select(a => a.Name));
         }
 
+        [Fact]
+        public void SignatureDrawnOnTheFormsSignatureCommentIsSavedWithTheAsset()
+        {
+            var tool = OpenWorkOrder();
+            var form = OpenWorkFlowForm(tool, Pole22);
+
+            AppHost.Do("tap Crew Signature:");
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CommentEditor editor && editor.SignatureVisible);
+            AppHost.Do("drag signatureView 20 20 120 60 220 30");
+            AppHost.Do("tap Save");
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
+            AnswerCondition(form);
+            AppHost.Do("tap Save");
+            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm) && !tool.IsBusy);
+
+            var results = System.Text.Json.JsonDocument.Parse((string)Asset(Pole22, "WORK_ORDER_COMMENT_RESULT_JSON")).RootElement.EnumerateArray();
+            var signature = results.Single(r => Guid.Parse(r.GetProperty("Workflow_Comment_Lookup_GlobalID").GetString()) == SignatureCommentId);
+            using (var image = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(signature.GetProperty("Comment_Result").GetString())))
+                Assert.True(image.Width > 200 && image.Height > 40);
+        }
+
+        [Fact]
+        public void AttachmentEditedInTheImageEditorIsSavedWithItsSaveButton()
+        {
+            var tool = OpenWorkOrder();
+            while (AssetAttachments(Pole22).Count < 2)
+                TakePhotoAndSave(tool, AssetAttachments(Pole22).Count);
+            var stored = AssetAttachments(Pole22).Select(a => a.Name).ToList();
+            AppHost.OnMain(() => ConfigManager.WorkManagementToolSettings.CanEditAttachments = true);
+            try
+            {
+                var form = OpenWorkFlowForm(tool, Pole22);
+                OpenAttachmentsPage(stored.Count);
+                AppHost.Do("tap " + stored[0]);
+                AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.ImageEditor);
+                AppHost.Do("tap Save");
+                Answer("INFO", "Ok", "Image has been updated");
+                AppHost.Do("tap closeBtn");
+                CloseAttachmentsPageAndSave(tool, form);
+            }
+            finally
+            {
+                AppHost.OnMain(() => ConfigManager.WorkManagementToolSettings.CanEditAttachments = false);
+            }
+
+            Assert.Equal(stored.Skip(1).Append(stored[0]), AssetAttachments(Pole22).Select(a => a.Name));
+        }
+
         /// <summary>Opens Pole 22's form, takes a photo with the device's camera on its attachments page, and saves the form.</summary>
         static void TakePhotoAndSave(WorkManagementToolViewModel tool, int stored)
         {
@@ -232,16 +277,16 @@ namespace CyroRex.Tests
             string photo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
             using (var bitmap = new SkiaSharp.SKBitmap(40, 30))
                 File.WriteAllBytes(photo, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
-            EventHandler<global::Android.Content.Intent> camera = (s, intent) => intent.SetDataAndType(intent.Action == "android.media.action.IMAGE_CAPTURE" ? global::Android.Net.Uri.Parse(new Uri(photo).AbsoluteUri) : intent.Data, intent.Type);
-            global::Android.App.ActivityThread.IntentSent += camera;
             try
             {
+                // Photos are named by the second they are taken in, so the one before must be a second old.
+                Thread.Sleep(1000);
+                AppHost.Do("file " + photo);
                 AppHost.Do("tap Camera");
                 AppHost.Until(() => page.Attachments.Count == stored + 1);
             }
             finally
             {
-                global::Android.App.ActivityThread.IntentSent -= camera;
                 File.Delete(photo);
             }
             CloseAttachmentsPageAndSave(tool, form);
@@ -261,12 +306,7 @@ namespace CyroRex.Tests
         {
             AppHost.Do("tap closeBtn");
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
-            AppHost.OnMain(() =>
-            {
-                form.CategorySelectionChangedCommand.Execute(ConditionCategoryId);
-                form.SingleSelectionValue = form.SingleSelectValues.Single(v => v.GlobalId == RottenValueId);
-                form.SingleSelectionCommand.Execute(null);
-            });
+            AnswerCondition(form);
             AppHost.Do("tap Save");
             AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm) && !tool.IsBusy);
         }
@@ -314,6 +354,15 @@ namespace CyroRex.Tests
             var form = AppHost.OnMain(() => (WorkFlowVM)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext);
             AppHost.Until(() => form.WorkflowLoaded);
             return form;
+        }
+
+        /// <summary>Opens the form's Condition category and answers Rotten by tapping their items.</summary>
+        static void AnswerCondition(WorkFlowVM form)
+        {
+            AppHost.Do("tap Condition:");
+            AppHost.Until(() => form.SingleSelectValues.Any(v => v.GlobalId == RottenValueId));
+            AppHost.Do("tap Rotten");
+            AppHost.Until(() => form.WFCategories.Single(c => c.GlobalId == ConditionCategoryId).Value == "Rotten");
         }
 
         /// <summary>Answers the alert whose title and message hold the given texts.</summary>
@@ -404,6 +453,7 @@ namespace CyroRex.Tests
                 await Add(geodatabase, "WorkflowCategoryLookup", null, ("GLOBALID", ConditionCategoryId), ("WORK_ORDER_TASK_TYPE_GLOBALID", SurveyTaskId), ("CATEGORY_NAME", "Condition"), ("CATEGORY_SEQUENCE", 1), ("IS_REQUIRED", "true"), ("IS_MULTISELECT", "false"));
                 await Add(geodatabase, "WorkflowValueLookup", null, ("GLOBALID", Guid.NewGuid()), ("WORKFLOW_CAT_LOOKUP_GLOBALID", ConditionCategoryId), ("VALUE", "Good"), ("VALUE_SEQUENCE", 1));
                 await Add(geodatabase, "WorkflowValueLookup", null, ("GLOBALID", RottenValueId), ("WORKFLOW_CAT_LOOKUP_GLOBALID", ConditionCategoryId), ("VALUE", "Rotten"), ("VALUE_SEQUENCE", 2));
+                await Add(geodatabase, "WorkOrderCommentLookup", null, ("GLOBALID", SignatureCommentId), ("WORK_ORDER_TASK_TYPE_GLOBALID", SurveyTaskId), ("COMMENT_DATA_TYPE", "SIGNATURE"), ("LABEL", "Crew Signature"), ("IS_REQUIRED", "false"), ("COMMENT_SEQUENCE", 1));
                 await Add(geodatabase, "WorkOrderFeatureClassRef", null, ("GLOBALID", Guid.NewGuid()), ("WORK_ORDER_TASK_TYPE_GLOBALID", InspectTaskId), ("FEATURE_CLASS_NAME", "Pole"), ("FEATURE_CLASS_ALIAS_NAME", "Utility Pole"));
                 await Add(geodatabase, "WorkOrder", area, ("GLOBALID", WorkOrderId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("SOURCE_WORK_ID", "WO-100"), ("STATUS", 1), ("WORK_ORDER_JSON_FIELD_VALUES", "{\"CREW_NOTES\":\"\"}"));
                 await Add(geodatabase, "WorkOrder", area, ("GLOBALID", OtherCrewWorkOrderId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("SOURCE_WORK_ID", "WO-200"), ("STATUS", 1));
