@@ -348,9 +348,11 @@ namespace Android.Launcher
             view.OnTouchEvent(At(Android.Views.MotionEventActions.Up, last, now + 100 * last + 50));
         }
 
+        /// <summary>Answers the first alert shown that has the button, else the first alert shown.</summary>
         static void Answer(string button)
         {
-            var popup = PopupManager.Pending.FirstOrDefault() ?? throw new ArgumentException("No alert is shown");
+            bool Has(object shown) => shown is AlertArguments a ? a.Accept == button || a.Cancel == button : shown is ActionSheetArguments s && (s.Cancel == button || s.Buttons.Contains(button));
+            var popup = PopupManager.Pending.FirstOrDefault(Has) ?? PopupManager.Pending.FirstOrDefault() ?? throw new ArgumentException("No alert is shown");
             switch (popup)
             {
                 case AlertArguments alert:

@@ -11,6 +11,8 @@ using CyroRex.ViewModels;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace CyroRex.Tests
@@ -104,6 +106,27 @@ namespace CyroRex.Tests
             {
                 AppHost.OnMain(() => ConfigManager.ClickIntegrationToolSettings.MaxAssets = max);
             }
+        }
+
+        [Fact]
+        public void AssignWorkOrderListsTheTasksAtATappedPlaceAndAssignsTheOnePicked()
+        {
+            var place = (MapPoint)GeometryEngine.Project(Pair, SpatialReferences.Wgs84);
+            string task(string callId) => FormattableString.Invariant($"{{\"callID\":\"{callId}\",\"number\":\"1\",\"lat\":{place.Y},\"lng\":{place.X},\"type\":\"Outage\"}}");
+            CoreTests.OpenLink("bramenex://selfassigntasks?json=" + Uri.EscapeDataString("{\"Tasks\":[" + task("C-7") + "," + task("C-8") + "]}"));
+            AppHost.Until(() => Tool().AssignWorkOrderCommand.IsEnabled && !Tool().IsBusy);
+            MapToolsTests.Navigate(() => EFUtils.SetMapViewpoint(Centre, 4000, 0.5));
+            AppHost.Do("tap Assign Work Order");
+
+            Tap(Pair);
+            AppHost.Until(() => Toast() == "Multiple tasks selected. Please select a task from the list ...");
+            var links = LinksSentWhile(() =>
+            {
+                AppHost.Do("tap C-8 > Select");
+                AppHost.Until(() => PopupManager.Pending.OfType<AlertArguments>().Any(a => a.Message.Contains("CallId: C-8")));
+                AppHost.Do("answer Yes");
+            }, sent => sent.Count == 1);
+            Assert.EndsWith("selfassign/?callid=C-8&number=1", Assert.Single(links));
         }
 
         static MapPoint Offset(double dx, double dy = 0) => new MapPoint(Centre.X + dx, Centre.Y + dy, SpatialReferences.WebMercator);

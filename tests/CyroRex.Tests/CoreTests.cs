@@ -124,7 +124,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Hands a link to the app as the launcher's --intent does, then shows the running app again.</summary>
-        static void OpenLink(string link)
+        internal static void OpenLink(string link)
         {
             var app = AppHost.OnMain(() => Xamarin.Forms.Application.Current);
             var current = ActivityThread.Current;
