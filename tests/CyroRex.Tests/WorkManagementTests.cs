@@ -87,6 +87,7 @@ namespace CyroRex.Tests
             Assert.Equal(("Conductor", "Span 4", "New", GeometryType.Polyline), features[Span4]);
             Assert.Equal(("Easement", "Lot 9", "In Progress", GeometryType.Polygon), features[Lot9]);
             Assert.Equal(9, features.Count);
+            Assert.Equal(9, AppHost.OnMain(() => tool.FilteredWorkFeatures.Count));
         }
 
         [Fact]

@@ -267,6 +267,7 @@ namespace CyroRex.ViewModels
 						_selectedWorkPointFilter = FilterAll;
 					}
 					OnPropertyChanged(nameof(SelectedWorkPointFilter));
+					SetFilteredWorkFeatures(true);
 				}
 			}
 		}
@@ -406,8 +407,10 @@ namespace CyroRex.ViewModels
 				{
 					_workFeatures = value;
 					OnPropertyChanged(nameof(WorkFeatures));
-					// A new feature list rebuilds the work feature filter values.
+					// A new feature list rebuilds the work feature filter values and the features
+					// the filter shows.
 					SetWorkFeatureFilter();
+					SetFilteredWorkFeatures(true);
 				}
 			}
 		}
