@@ -461,7 +461,7 @@ namespace CyroRex.Tests
         // Offline sync and geodatabase admin
 
         [Fact]
-        public async Task SyncOfAnOfflineGeodatabaseEndsInTheAppsUnreachableMessagesAndKeepsItsData()
+        public async Task SyncOfAGeodatabaseTheServiceDidNotMakeEndsInTheAppsErrorMessagesAndKeepsItsData()
         {
             AppHost.LoadConfig();
             var settings = AppHost.OnMain(() => new Models.Base.OfflineGeodatabaseSettings

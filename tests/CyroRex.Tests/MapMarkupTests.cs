@@ -227,7 +227,7 @@ namespace CyroRex.Tests
         }
 
         [Fact]
-        public void WithoutMarkupGeodatabaseOpeningToolAsksUnreachableSyncServiceAndGetsNone()
+        public void WithoutMarkupGeodatabaseOpeningToolCreatesItFromTheMarkupServiceWithTheMarkupsSharedWithTheCrew()
         {
             AppHost.LoadConfig();
             var (group, authenticated, connected, registered) = AppHost.OnMain(() => (ApplicationManager.SelectedPortalGroupId, ApplicationManager.LoginAuthenticated, ApplicationManager.ConnectedToInternet, ApplicationManager.MapMarkupTool));
@@ -245,10 +245,10 @@ namespace CyroRex.Tests
                 AppHost.Until(() => typeof(OfflineToolViewModel).GetProperty("OfflineGeodatabaseSettings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(fresh) != null);
                 AppHost.OnMain(() => fresh.SetTool());
 
-                AppHost.Until(() => PopupManager.Pending.OfType<AlertArguments>().Any(a => a.Message.StartsWith("Error creating offline database")));
-                AppHost.Until(() => AppHost.Show().Contains("Cannot display your list of map markups"));
-                Assert.False(File.Exists(GeodatabasePath()));
-                Assert.False(AppHost.OnMain(() => fresh.AddNewMapMarkupCommand.IsEnabled));
+                AppHost.Until(() => fresh.AddNewMapMarkupCommand.IsEnabled && !fresh.IsBusy, 60000);
+                Assert.True(File.Exists(GeodatabasePath()));
+                AppHost.OnMain(() => fresh.SelectedMapMarkupOwner = "Shared With Me");
+                AppHost.Until(() => fresh.MapMarkups.Any(m => m.Title == "Leaning pole P-1002"));
             }
             finally
             {
