@@ -2,9 +2,11 @@
 // portal selection reads and the data packages its download tool fetches: it serves the files of
 // a folder on 127.0.0.1, the portal (Portal.cs) that the portal settings name and the feature
 // services (FeatureServices.cs) that the configuration names. The folder keeps
-// its geodatabases as SQL (NAME.geodatabase.sql), which the server turns into the files it serves.
+// its geodatabases as SQL (NAME.geodatabase.sql), which the server turns into the files it serves,
+// and its mobile map packages as folders of their files (NAME.mmpk.d), which it zips.
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -27,6 +29,7 @@ namespace Android.Launcher
         public static void Start(string folder)
         {
             BuildGeodatabases(folder);
+            BuildPackages(folder);
             var portal = new Portal(folder);
             var services = new FeatureServices(folder, portal);
             var listener = new HttpListener();
@@ -117,6 +120,28 @@ namespace Android.Launcher
                         command.CommandText = File.ReadAllText(script);
                         command.ExecuteNonQuery();
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Makes each folder NAME.mmpk.d of the folder into the mobile map package NAME.mmpk, newer
+        /// than its files: a zip of the files it holds other than SQL (the geodatabases built from
+        /// theirs, a locator file, a routing file).
+        /// </summary>
+        static void BuildPackages(string folder)
+        {
+            foreach (string contents in Directory.GetDirectories(folder, "*.mmpk.d"))
+            {
+                string package = contents.Substring(0, contents.Length - ".d".Length);
+                string[] files = Directory.GetFiles(contents);
+                if (File.Exists(package) && files.All(f => File.GetLastWriteTimeUtc(f) < File.GetLastWriteTimeUtc(package)))
+                    continue;
+                File.Delete(package);
+                using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+                {
+                    foreach (string file in files.Where(f => !f.EndsWith(".sql")))
+                        zip.CreateEntryFromFile(file, Path.GetFileName(file));
                 }
             }
         }

@@ -282,8 +282,8 @@ namespace Esri.ArcGISRuntime.Mapping
         /// <summary>The largest scale (most zoomed in) the map is shown at; 0 for no limit.</summary>
         public double MaxScale { get; set; }
 
-        /// <summary>The transportation networks the map's data holds; maps on this host hold none.</summary>
-        public IReadOnlyList<TransportationNetworkDataset> TransportationNetworks { get; } = new List<TransportationNetworkDataset>();
+        /// <summary>The transportation networks the map's data holds: those of its mobile map package's routing files; other maps hold none.</summary>
+        public IReadOnlyList<TransportationNetworkDataset> TransportationNetworks { get; internal set; } = new List<TransportationNetworkDataset>();
 
         /// <summary>Clears the selection of every feature layer of the map, in groups too.</summary>
         public void ClearSelection()

@@ -61,7 +61,7 @@ namespace CyroRex.Tests
         }
 
         [Fact]
-        public void DownloadedAreaHoldsTheLayersThatAssetSearchIdentifyAndTracingWorkOn()
+        public void DownloadedAreaHoldsTheLayersAndMapPackageThatAssetSearchIdentifyAndTracingWorkOn()
         {
             string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
             Launch(device, null, "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue", "type UserName crew1", "type Password pole42", "tap Sign In",
@@ -71,8 +71,9 @@ namespace CyroRex.Tests
                 "tap Asset Search", "type POLE_ID P-1002", "tap Search", "tap Identify", "maptap 89 431", "show",
                 "tap Tracing", "tap Add Trace Point", "maptap 89 431", "tap T-1", "tap OK", "tap Options", "tap Start Trace", "show");
             Assert.Contains("Label \"P-1002\"", restarted);
-            Assert.Contains("Label \"Results: 3\"", restarted);
+            Assert.Contains("Label \"Results: 4\"", restarted);
             Assert.Contains("Label \"TA_Area1Poles\"", restarted);
+            Assert.Contains("Label \"Lighting\"", restarted);
             Assert.Contains("Label \"TRANSFORMER - T-1\"", LastScreen(restarted));
             Assert.Matches("Label \"Results:\"\\s+Label \"6\"", LastScreen(restarted));
         }

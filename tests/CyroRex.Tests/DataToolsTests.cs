@@ -23,6 +23,7 @@ namespace CyroRex.Tests
     {
         const string PortalSettingsUrl = "http://127.0.0.1:8380/PortalSettings.xml";
         const string AssetService = "Test Assets";
+        const string PackageService = "Lighting";
 
         // Portal selection and sign-in
 
@@ -109,6 +110,74 @@ namespace CyroRex.Tests
             finally
             {
                 CloseTool();
+            }
+        }
+
+        [Fact]
+        public void MobileMapPackageLayersAreOnTheMapAndInTheAddDataListTurnOffAndOnAndIdentifyFindsThem()
+        {
+            var service = AddPackageLayers(path => File.Copy(Path.Combine(AppContext.BaseDirectory, "portal", "Lighting.mmpk"), path, true));
+
+            AppHost.Do("tap Add Data");
+            try
+            {
+                AppHost.Until(() => PackageLayers().Count == 2);
+                var layers = AppHost.OnMain(PackageLayers);
+                Assert.Equal(new[] { "Streetlights", "ServicePoints" }, layers.Select(l => l.Name));
+
+                AppHost.Until(() => AppHost.Show().Contains("\"" + PackageService + "\""));
+                AppHost.Do("tap " + PackageService + " > >");
+                Assert.Matches("CheckBox \"checked\"\\s+Label \"ServicePoints\"[^=]*CheckBox \"checked\"\\s+Label \"Streetlights\"", AppHost.Show());
+                AppHost.Do("tap Streetlights > checked");
+                Assert.False(layers[0].IsVisible);
+                Assert.True(layers[1].IsVisible);
+                AppHost.Do("tap Streetlights > unchecked");
+                Assert.True(layers[0].IsVisible);
+
+                AppHost.Do("tap Maps");
+                AppHost.Do("tap " + PackageService);
+                Assert.All(layers, l => Assert.False(l.IsVisible));
+                AppHost.Do("tap " + PackageService);
+                Assert.All(layers, l => Assert.True(l.IsVisible));
+
+                MapToolsTests.Navigate(() => EFUtils.SetMapViewpoint(new MapPoint(-10479980, 3520000, SpatialReferences.WebMercator), 2000, 0.5));
+                AppHost.Do("tap Identify");
+                MapToolsTests.WaitForMapLayout();
+                MapToolsTests.TapFromCentre((0, 0));
+                AppHost.Until(() => ApplicationManager.IdentifyTool.FeatureAttributes.Count > 0);
+                Assert.Equal("Streetlights - SL-1", AppHost.OnMain(() => ApplicationManager.IdentifyTool.SelectedFeatureDescription));
+            }
+            finally
+            {
+                AppHost.Do("tap Pan");
+                CloseTool();
+                RemovePackage(service);
+            }
+        }
+
+        [Fact]
+        public void AnUnreadablePackageGivesItsServiceNoLayersAndIsOpenedAgainOnceReadable()
+        {
+            var service = AddPackageLayers(path => File.WriteAllText(path, "not a zip"));
+
+            AppHost.Do("tap Add Data");
+            try
+            {
+                Assert.Null(AppHost.OnMain(() => service.OpenedMMPK));
+                AppHost.Until(() => AppHost.Show().Contains("\"" + PackageService + "\""));
+                AppHost.Do("tap " + PackageService + " > >");
+                Assert.Empty(AppHost.OnMain(() => ApplicationManager.AddDataTool.Layers));
+                Assert.Empty(AppHost.OnMain(PackageLayers));
+                AppHost.Do("tap Maps");
+
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "portal", "Lighting.mmpk"), PackagePath(), true);
+                AppHost.OnMainAsync(() => ApplicationManager.AddDataTool.AddLayerToMap(service, EFEnums.LayerLoadType.MapServiceLayer));
+                AppHost.Until(() => PackageLayers().Count == 2);
+            }
+            finally
+            {
+                CloseTool();
+                RemovePackage(service);
             }
         }
 
@@ -739,6 +808,46 @@ namespace CyroRex.Tests
         {
             File.WriteAllLines(Path.Combine(DataDirectory(), "Addresses.loc"), new[] { "100 Main St,Alexandria,LA,71301,-92.55,31.47", "200 Main St,Alexandria,LA,71301,-92.56,31.47", "5 Oak Ave,Pineville,LA,71360,-92.43,31.32" });
             File.WriteAllText(Path.Combine(DataDirectory(), "Streets.network"), "Streets,Imperial\n");
+        }
+
+        static string PackagePath()
+        {
+            string folder = AppHost.OnMain(EFUtils.GetMMPKDirectory);
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, "Lighting.mmpk");
+        }
+
+        /// <summary>
+        /// Puts the package file of the configured Lighting service on the device (where the
+        /// download tool installs it) and adds the service's layers as the add data tool adds them.
+        /// </summary>
+        static CyroRex.Models.MapService AddPackageLayers(Action<string> writePackage)
+        {
+            AppHost.LoadConfig();
+            AppHost.Until(() => !ApplicationManager.AddDataTool.m_InitialLoad);
+            writePackage(PackagePath());
+            var service = AppHost.OnMain(() => ApplicationManager.AddDataTool.OperationalLayers.Single(ms => ms.Label == PackageService));
+            AppHost.OnMainAsync(() => ApplicationManager.AddDataTool.AddLayerToMap(service, EFEnums.LayerLoadType.MapServiceLayer));
+            return service;
+        }
+
+        /// <summary>Takes the package's layers off the map, forgets the opened package and removes its files from the device.</summary>
+        static void RemovePackage(CyroRex.Models.MapService service)
+        {
+            AppHost.OnMain(() =>
+            {
+                PackageLayers().ForEach(l => ApplicationManager.MainMap.OperationalLayers.Remove(l));
+                ApplicationManager.IdentifiableLayers.RemoveAll(l => l.ParentLayerName == PackageService);
+                service.OpenedMMPK = null;
+            });
+            File.Delete(PackagePath());
+            if (Directory.Exists(PackagePath() + ".d"))
+                Directory.Delete(PackagePath() + ".d", true);
+        }
+
+        static System.Collections.Generic.List<Layer> PackageLayers()
+        {
+            return ApplicationManager.MainMap.OperationalLayers.Where(l => l.Id == PackageService).ToList();
         }
 
         static System.Collections.Generic.List<Layer> ServiceLayers()

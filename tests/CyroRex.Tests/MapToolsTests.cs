@@ -525,7 +525,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>A tap on the map at an offset, in device-independent pixels, from its centre.</summary>
-        static void TapFromCentre((int X, int Y) offset)
+        internal static void TapFromCentre((int X, int Y) offset)
         {
             var centre = AppHost.OnMain(() => ApplicationManager.MainMapView.LocationToScreen(ApplicationManager.MainMapView.VisibleArea.Extent.GetCenter()));
             AppHost.Do(FormattableString.Invariant($"maptap {centre.X + offset.X} {centre.Y + offset.Y}"));
