@@ -264,11 +264,8 @@ namespace CyroRex.Tests
             try
             {
                 AppHost.Do("tap Lat/Long");
-                AppHost.OnMain(() =>
-                {
-                    tool.LatitudeText = "29.95";
-                    tool.LongitudeText = "-90.07";
-                });
+                AppHost.Do("type LatitudeText 29.95");
+                AppHost.Do("type LongitudeText -90.07");
                 AppHost.Do("tap Search");
 
                 AppHost.Until(() => AddressOverlay().Graphics.Count == 1);

@@ -17,6 +17,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
+using ZXing.Net.Mobile.Forms;
 using static CyroRex.Components.EFEnums;
 
 namespace CyroRex.Tests
@@ -119,7 +120,7 @@ namespace CyroRex.Tests
             var markup = NewMarkup(tool, Unique("Text"));
 
             Choose(tool, "Black Text");
-            AppHost.OnMain(() => tool.Text = "Gas valve\rclosed");
+            AppHost.Do("type Text Gas valve\rclosed");
             MapTap(180, 120);
 
             var text = Drawn(Text, markup).Single();
@@ -132,14 +133,11 @@ namespace CyroRex.Tests
         public void MarkupTappedInListIsSelectedAndMapZoomsToIt()
         {
             var tool = OpenTool();
-            var first = NewMarkup(tool, Unique("First"));
-            Choose(tool, "Red Dot");
-            var point = MapTap(200, 150);
-            Drawn(Point, first);
-            StopDrawing(tool);
+            var (first, point) = MarkupWithPoint(tool, "First");
             NewMarkup(tool, Unique("Second"));
 
-            AppHost.OnMain(() => tool.ItemTappedCommand.Execute(first));
+            AppHost.Do("tap Map Markups");
+            AppHost.Do("tap " + first.Title);
 
             AppHost.Until(() => tool.SelectedMapMarkup?.GlobalId == first.GlobalId);
             var visible = AppHost.OnMain(() => ApplicationManager.MainMapView.VisibleArea.Extent);
@@ -152,16 +150,13 @@ namespace CyroRex.Tests
         public void OtherMarkupsAreHiddenWhileOnlyTheSelectedOneIsToBeShown()
         {
             var tool = OpenTool();
-            var first = NewMarkup(tool, Unique("Shown"));
-            Choose(tool, "Red Dot");
-            var point = MapTap(200, 150);
-            Drawn(Point, first);
-            StopDrawing(tool);
+            var (first, point) = MarkupWithPoint(tool, "Shown");
             NewMarkup(tool, Unique("Selected"));
 
-            AppHost.OnMain(() => tool.DisplayCurrentMapMarkupOnly = true);
+            AppHost.Do("tap Map Markups");
+            AppHost.Do("tap DisplayCurrentMapMarkupOnly");
             var hidden = Identify(ScreenOf(point));
-            AppHost.OnMain(() => tool.DisplayCurrentMapMarkupOnly = false);
+            AppHost.Do("tap DisplayCurrentMapMarkupOnly");
             var shown = Identify(ScreenOf(point));
 
             Assert.DoesNotContain(hidden, f => Equals(f.Attributes["MAPMARKUP_GLOBALID"], first.GlobalId));
@@ -172,16 +167,13 @@ namespace CyroRex.Tests
         public void CopiedMarkupTakesSuggestedTitleAndCopiesOfItsFeatures()
         {
             var tool = OpenTool();
-            var source = NewMarkup(tool, Unique("Copy source"));
-            Choose(tool, "Red Dot");
-            var point = MapTap(200, 150);
-            Drawn(Point, source);
-            StopDrawing(tool);
+            var (source, point) = MarkupWithPoint(tool, "Copy source");
 
-            AppHost.OnMain(() => tool.CopyMapMarkupCommand.Execute(source.GlobalId));
+            AppHost.Do("tap Map Markups");
+            AppHost.Do("tap " + source.Title + " > Copy");
             AppHost.Until(() => AppHost.Show().Contains("Copy Map Markup"));
             Assert.Contains("[tbNewName] \"" + source.Title + " (copy)\"", AppHost.Show());
-            AppHost.OnMain(() => ((IEntryController)((Page)PopupPage()).FindByName<Entry>("tbNewName")).SendCompleted());
+            AppHost.Do("tap Save");
 
             AppHost.Until(() => tool.SelectedMapMarkup?.Title == source.Title + " (copy)" && !tool.IsBusy);
             var copy = AppHost.OnMain(() => tool.SelectedMapMarkup);
@@ -195,15 +187,12 @@ namespace CyroRex.Tests
         public void DeletedMarkupLosesItsFeaturesAfterConfirmation()
         {
             var tool = OpenTool();
-            var markup = NewMarkup(tool, Unique("Delete"));
-            Choose(tool, "Red Dot");
-            MapTap(200, 150);
-            Drawn(Point, markup);
-            StopDrawing(tool);
+            var markup = MarkupWithPoint(tool, "Delete").Markup;
 
-            AppHost.OnMain(() => tool.DeleteMapMarkupCommand.Execute(markup.GlobalId));
+            AppHost.Do("tap Map Markups");
+            AppHost.Do("tap " + markup.Title + " > Delete");
             Answer("Are you sure you want to delete " + markup.Title + "?", "No");
-            AppHost.OnMain(() => tool.DeleteMapMarkupCommand.Execute(markup.GlobalId));
+            AppHost.Do("tap " + markup.Title + " > Delete");
             Answer("Are you sure you want to delete " + markup.Title + "?", "Yes");
 
             AppHost.Until(() => !tool.MapMarkups.Any(m => m.GlobalId == markup.GlobalId) && !tool.IsBusy);
@@ -212,15 +201,33 @@ namespace CyroRex.Tests
         }
 
         [Fact]
+        public void BarcodeScannedForSelectedPointIsStoredWithIt()
+        {
+            var tool = OpenTool();
+            var (markup, point) = MarkupWithPoint(tool, "Barcode", 330, 60);
+
+            AppHost.Do("tap Select");
+            var (x, y) = ScreenOf(point);
+            MapTap(x, y);
+            AppHost.Until(() => AppHost.Show().Contains("\"Scan Barcode\""));
+            AppHost.Do("tap Scan Barcode");
+            AppHost.Until(() => Scanner()?.IsScanning == true || PopupManager.Pending.OfType<AlertArguments>().Any(a => a.Message.Contains("camera")));
+            AppHost.OnMain(() => PopupManager.Pending.OfType<AlertArguments>().FirstOrDefault(a => a.Message.Contains("camera"))?.SetResult(false));
+            AppHost.Until(() => Scanner()?.IsScanning == true);
+            ShowToCamera("P-1002");
+
+            AppHost.Until(() => Equals(Rows(Point, markup).Single().Attributes["BARCODE"], "P-1002"));
+            AppHost.Until(() => Scanner() == null);
+        }
+
+        [Fact]
         public void NewMarkupTitleMustDifferFromExistingOnesIgnoringCase()
         {
             var tool = OpenTool();
             var markup = NewMarkup(tool, Unique("Valve"));
 
-            AppHost.OnMain(() => tool.AddNewMapMarkupCommand.Execute(null));
-            AppHost.Until(() => AppHost.Show().Contains("New Map Markup"));
-            AppHost.Do("type tbNewName " + markup.Title.ToUpperInvariant());
-            AppHost.Do("tap Save");
+            AppHost.Do("tap Map Markups");
+            Add(markup.Title.ToUpperInvariant());
 
             AppHost.Until(() => AppHost.Show().Contains("a map markup with this name already exists"));
             Assert.Single(Rows(Header, f => string.Equals((string)f.Attributes["TITLE"], markup.Title, StringComparison.OrdinalIgnoreCase)));
@@ -268,6 +275,7 @@ namespace CyroRex.Tests
         public void SymbolNamesOfSettingsDecideShapeOfEachDrawTool()
         {
             var tool = OpenTool();
+            NewMarkup(tool, Unique("Tools"));
 
             Assert.Equal(new[] { "Red Area", "Red Dot", "Leak", "Red Line", "Freehand", "Dimension Line", "Zero Leak Pattern", "Black Text" }, AppHost.OnMain(() => tool.MapMarkupDrawTools.Select(t => t.ToolLabel).ToArray()));
             var shapes = new[] { "Red Area", "Zero Leak Pattern", "Red Line", "Freehand", "Dimension Line", "Red Dot", "Black Text" }
@@ -298,13 +306,14 @@ namespace CyroRex.Tests
             MapDrag((100, 300), (250, 300), (250, 400), (100, 400));
             Drawn(Area, markup);
             Choose(tool, "Leak", "Leak Point");
-            AppHost.OnMain(() => tool.AToZChecked = true);
+            AppHost.OnMain(() => tool.AToZVisible = true);
+            AppHost.Do("tap AToZChecked");
             MapTap(150, 250);
             AppHost.Until(() => Rows(Point, markup).Count == 1);
             MapTap(250, 350);
             AppHost.Until(() => Rows(Point, markup).Count == 2);
-            AppHost.OnMain(() => tool.PctLELChecked = true);
-            AppHost.OnMain(() => tool.LeakPercentage = 25);
+            AppHost.Do("tap PctLELChecked");
+            AppHost.Do("type LeakPercentage 25");
             MapTap(200, 450);
             AppHost.Until(() => Rows(Point, markup).Count == 3);
             StopDrawing(tool);
@@ -323,7 +332,7 @@ namespace CyroRex.Tests
 
             Choose(tool, "Black Text");
             MapTap(150, 150);
-            AppHost.OnMain(() => tool.Text = "Meter");
+            AppHost.Do("type Text Meter");
             MapTap(250, 250);
 
             Assert.Equal("Meter", Drawn(Text, markup).Single().Attributes["LABEL_TEXT"]);
@@ -341,11 +350,15 @@ namespace CyroRex.Tests
             return Rows(table, markup);
         }
 
-        /// <summary>Taps a draw tool in the tool's palette (a parent tool first opens its sub-tools).</summary>
+        /// <summary>Taps a draw tool in the tool's palette (a parent tool first opens its sub-tools), back from a drawn shape's properties.</summary>
         static void Choose(MapMarkupToolViewModel tool, params string[] labels)
         {
             foreach (var label in labels)
-                AppHost.OnMain(() => tool.ItemTappedCommand.Execute(tool.MapMarkupDrawTools.Single(t => t.ToolLabel == label)));
+            {
+                if (!AppHost.OnMain(() => tool.MapMarkupDrawToolsVisible))
+                    AppHost.Do("tap Draw Tools");
+                AppHost.Do("tap " + label);
+            }
             AppHost.OnMain(() => { });
         }
 
@@ -385,11 +398,27 @@ namespace CyroRex.Tests
         }
 
 
-        /// <summary>Ends the drawing a chosen tool keeps going, as the tool's Complete Edits button does.</summary>
+        /// <summary>Ends the drawing a chosen tool keeps going with the tool's Complete Edits button.</summary>
         static void StopDrawing(MapMarkupToolViewModel tool)
         {
-            AppHost.OnMain(() => tool.CompleteEditsCommand.Execute(null));
+            AppHost.Do("tap Complete Edits");
             AppHost.OnMain(() => { });
+        }
+
+        /// <summary>The barcode scanner's page, while it is shown.</summary>
+        static ZXingScannerPage Scanner() => AppHost.OnMain(() => Application.Current.MainPage.Navigation.NavigationStack.LastOrDefault() as ZXingScannerPage);
+
+        /// <summary>Holds a barcode of the text before the device's camera: its picture comes into the camera folder.</summary>
+        static void ShowToCamera(string text)
+        {
+            var barcode = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.CODE_128, Options = new ZXing.Common.EncodingOptions { Width = 300, Height = 100, Margin = 10 } }.Write(text);
+            string frame = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            using (var bitmap = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(barcode.Width, barcode.Height, SkiaSharp.SKColorType.Bgra8888)))
+            {
+                System.Runtime.InteropServices.Marshal.Copy(barcode.Pixels, 0, bitmap.GetPixels(), barcode.Pixels.Length);
+                File.WriteAllBytes(frame, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+            }
+            File.Move(frame, Path.Combine(AppHost.DeviceFolder, "camera", Path.GetFileName(frame)));
         }
 
         /// <summary>Waits for the yes/no question and answers it.</summary>
@@ -402,8 +431,6 @@ namespace CyroRex.Tests
                 alert.SetResult(button == alert.Accept);
             });
         }
-
-        static object PopupPage() => AppHost.OnMain(() => Application.Current.MainPage.Navigation.ModalStack.Last());
 
         static string Unique(string title) => title + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -449,15 +476,37 @@ namespace CyroRex.Tests
             Alpha = 1
         };
 
+        /// <summary>A new markup holding a red dot placed with a map tap, its drawing ended.</summary>
+        static (Models.MapMarkup.MapMarkup Markup, MapPoint Point) MarkupWithPoint(MapMarkupToolViewModel tool, string title, double x = 200, double y = 150)
+        {
+            var markup = NewMarkup(tool, Unique(title));
+            Choose(tool, "Red Dot");
+            var point = MapTap(x, y);
+            Drawn(Point, markup);
+            StopDrawing(tool);
+            return (markup, point);
+        }
+
+        /// <summary>Makes a markup with the panel's New Map Markup button and opens it for drawing with its Edit button.</summary>
         static Models.MapMarkup.MapMarkup NewMarkup(MapMarkupToolViewModel tool, string title)
         {
-            AppHost.OnMain(() => tool.AddNewMapMarkupCommand.Execute(null));
-            AppHost.Until(() => AppHost.Show().Contains("New Map Markup"));
-            AppHost.Do("type tbNewName " + title);
-            AppHost.Do("tap Save");
+            if (AppHost.OnMain(() => tool.ShowMapMarkupEdit))
+                AppHost.Do("tap Map Markups");
+            Add(title);
             AppHost.Until(() => tool.SelectedMapMarkup?.Title == title && !tool.IsBusy);
             AppHost.Until(() => !ApplicationManager.MainMapView.IsNavigating);
+            AppHost.Do("tap " + title + " > Edit");
+            AppHost.Until(() => tool.MapMarkupDrawToolsVisible);
             return AppHost.OnMain(() => tool.SelectedMapMarkup);
+        }
+
+        /// <summary>Asks for a new markup with the title.</summary>
+        static void Add(string title)
+        {
+            AppHost.Do("tap New Map Markup");
+            AppHost.Until(() => AppHost.Show().Contains("[tbNewName]"));
+            AppHost.Do("type tbNewName " + title);
+            AppHost.Do("tap Save");
         }
 
         /// <summary>Answers every alert that offers only "Ok", and returns their messages.</summary>

@@ -260,7 +260,7 @@ namespace CyroRex.Tests
             WaitForMapLayout();
             var saved = AppHost.OnMain(() => ApplicationManager.MainMapView.VisibleArea.Extent);
             string name = "Depot " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            AppHost.OnMain(() => ApplicationManager.BookmarksTool.BookmarkText = name);
+            AppHost.Do("type BookmarkText " + name);
             AppHost.Do("tap Add");
             try
             {
@@ -282,19 +282,14 @@ namespace CyroRex.Tests
             AppHost.Do("tap Bookmarks");
             foreach (var name in new[] { first, second, first })
             {
-                AppHost.OnMain(() => ApplicationManager.BookmarksTool.BookmarkText = name);
+                AppHost.Do("type BookmarkText " + name);
                 AppHost.Do("tap Add");
             }
             Answer("Unable to Add bookmark because a bookmark with this name already exists ...");
-            int id = AppHost.OnMain(() => ApplicationManager.BookmarksTool.Bookmarks.Single(b => b.BookmarkName == second).Id);
-            AppHost.OnMain(() =>
-            {
-                var tool = ApplicationManager.BookmarksTool;
-                Assert.Single(tool.Bookmarks, b => b.BookmarkName == first);
-                tool.BookmarkEditNameCommand.Execute(id);
-                tool.Bookmarks.Single(b => b.Id == id).NewName = first;
-                tool.SaveNameEditCommand.Execute(id);
-            });
+            Assert.Single(AppHost.OnMain(() => ApplicationManager.BookmarksTool.Bookmarks.ToList()), b => b.BookmarkName == first);
+            AppHost.Do("tap " + second + " > Edit");
+            AppHost.Do("type NewName " + first);
+            AppHost.Do("tap NewName > Save");
             Answer("Unable to Edit bookmark because a bookmark with this name already exists ...");
             Assert.Single(AppHost.OnMain(() => ApplicationManager.BookmarksTool.Bookmarks.ToList()), b => b.BookmarkName == second);
 
@@ -322,8 +317,8 @@ namespace CyroRex.Tests
                 AssertShows(start);
 
                 AppHost.Do("tap GPS Simulator");
-                AppHost.Do("type 30.25 30.3");
-                AppHost.Do("type -94.15 -94.2");
+                AppHost.Do("type tbLatitude 30.3");
+                AppHost.Do("type tbLongitude -94.2");
                 AppHost.Do("tap Set Coordinates");
                 AppHost.OnMain(() =>
                 {

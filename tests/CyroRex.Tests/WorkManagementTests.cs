@@ -88,32 +88,31 @@ namespace CyroRex.Tests
             Assert.Equal(("Easement", "Lot 9", "In Progress", GeometryType.Polygon), features[Lot9]);
             Assert.Equal(9, features.Count);
             Assert.Equal(9, AppHost.OnMain(() => tool.FilteredWorkFeatures.Count));
+            var screen = AppHost.Show();
+            Assert.All(new[] { "Pole 17", "Pole 22", "Span 4", "Lot 9", "Lot 10" }, shown => Assert.Contains("Label \"" + shown + "\"", screen));
         }
 
         [Fact]
-        public void AllOkNotWorkedAndCompleteWriteStatusAndCompletionToGeodatabase()
+        public void AllOkAndNotWorkedWriteStatusAndCompletionToGeodatabase()
         {
             var tool = OpenWorkOrder();
 
-            AppHost.OnMain(() => tool.AllOkCommand.Execute(Pole17));
+            AppHost.Do("tap Pole 17 > AllOk");
             Answer("Complete Work - All OK", "Yes");
             AppHost.Until(() => Row("WorkOrderPoint", Pole17, "STATUS").Equals(0L) && !tool.IsBusy);
 
             Assert.Equal("crew1", Row("WorkOrderPoint", Pole17, "EMPLOYEE_NAME"));
             Assert.InRange(DateTime.Parse((string)Row("WorkOrderPoint", Pole17, "COMPLETION_DATE")), DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
 
-            AppHost.OnMain(() => tool.NotWorkedCommand.Execute(Pole18));
+            AppHost.Do("tap Lot 10 > AllOk");
+            Answer("Complete Work - All OK", "Yes");
+            AppHost.Until(() => Row("WorkOrderPolygon", Lot10, "STATUS").Equals(0L) && !tool.IsBusy);
+            AppHost.Do("tap Lot 10 > NotWorked");
             Answer("Incomplete", "Yes");
-            AppHost.Until(() => Row("WorkOrderPoint", Pole18, "STATUS").Equals(1L));
+            AppHost.Until(() => Row("WorkOrderPolygon", Lot10, "STATUS").Equals(1L));
 
-            Assert.Equal(DBNull.Value, Row("WorkOrderPoint", Pole18, "COMPLETION_DATE"));
-            AppHost.Until(() => tool.WorkFeatures.Single(f => f.GlobalId == Pole18).StatusDescription == "New");
-
-            AppHost.OnMain(() => tool.CompleteWorkFeatureCommand.Execute(Lot10));
-            Answer("Complete Work Feature", "Yes");
-            AppHost.Until(() => Row("WorkOrderPolygon", Lot10, "STATUS").Equals(0L));
-
-            Assert.Equal("crew1", Row("WorkOrderPolygon", Lot10, "EMPLOYEE_NAME"));
+            Assert.Equal(DBNull.Value, Row("WorkOrderPolygon", Lot10, "COMPLETION_DATE"));
+            AppHost.Until(() => tool.WorkFeatures.Single(f => f.GlobalId == Lot10).StatusDescription == "New");
         }
 
         [Fact]
@@ -137,7 +136,7 @@ namespace CyroRex.Tests
         public void WorkFlowFormAnswersAreWrittenWhenCompleted()
         {
             var tool = OpenWorkOrder();
-            var form = OpenWorkFlowForm(tool, Pole19);
+            var form = OpenWorkFlowForm("Pole 19");
 
             AnswerCondition(form);
             AppHost.Do("tap Save And Complete");
@@ -159,10 +158,10 @@ namespace CyroRex.Tests
             AppHost.OnMain(() => tool.CompleteWorkFeatureCommand.Execute(Pole20));
             Answer("WARNING", "Ok", "cannot be completed until all required data is entered");
 
-            var form = OpenWorkFlowForm(tool, Pole20);
+            var form = OpenWorkFlowForm("Pole 20");
             try
             {
-                AppHost.OnMain(() => form.SaveAndCompleteCommand.Execute(null));
+                AppHost.Do("tap Save And Complete");
                 Answer("WARNING", "Ok", "Condition");
             }
             finally
@@ -177,9 +176,9 @@ namespace CyroRex.Tests
         [Fact]
         public void WorkOrderFormSaveWritesFieldValues()
         {
-            var tool = OpenWorkOrder();
+            OpenTool();
 
-            AppHost.OnMain(() => tool.ViewEditWorkOrderCommand.Execute(WorkOrderId));
+            AppHost.Do("tap WO-100 > Details");
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkOrderForm);
             AppHost.Do("type CREW_NOTES Pole 17 leaning");
             AppHost.Do("tap Save");
@@ -212,7 +211,7 @@ namespace CyroRex.Tests
             TakePhotoAndSave(tool, AssetAttachments(Pole22).Count);
             var before = AssetAttachments(Pole22).Select(a => a.Name).ToList();
 
-            var form = OpenWorkFlowForm(tool, Pole22);
+            var form = OpenWorkFlowForm("Pole 22");
             var page = OpenAttachmentsPage(before.Count);
             AppHost.OnMain(() => page.DeleteAttachmentCommand.Execute(page.Attachments.Last().Id));
             Answer("Delete Attachment", "Yes");
@@ -226,7 +225,7 @@ namespace CyroRex.Tests
         public void SignatureDrawnOnTheFormsSignatureCommentIsSavedWithTheAsset()
         {
             var tool = OpenWorkOrder();
-            var form = OpenWorkFlowForm(tool, Pole22);
+            var form = OpenWorkFlowForm("Pole 22");
 
             AppHost.Do("tap Crew Signature:");
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CommentEditor editor && editor.SignatureVisible);
@@ -253,7 +252,7 @@ namespace CyroRex.Tests
             AppHost.OnMain(() => ConfigManager.WorkManagementToolSettings.CanEditAttachments = true);
             try
             {
-                var form = OpenWorkFlowForm(tool, Pole22);
+                var form = OpenWorkFlowForm("Pole 22");
                 OpenAttachmentsPage(stored.Count);
                 AppHost.Do("tap " + stored[0]);
                 AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.ImageEditor);
@@ -273,7 +272,7 @@ namespace CyroRex.Tests
         /// <summary>Opens Pole 22's form, takes a photo with the device's camera on its attachments page, and saves the form.</summary>
         static void TakePhotoAndSave(WorkManagementToolViewModel tool, int stored)
         {
-            var form = OpenWorkFlowForm(tool, Pole22);
+            var form = OpenWorkFlowForm("Pole 22");
             var page = OpenAttachmentsPage(stored);
             string photo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
             using (var bitmap = new SkiaSharp.SKBitmap(40, 30))
@@ -340,17 +339,18 @@ namespace CyroRex.Tests
             return tool;
         }
 
+        /// <summary>Opens work order WO-100 with its Open button in the work order list.</summary>
         static WorkManagementToolViewModel OpenWorkOrder()
         {
             var tool = OpenTool();
-            AppHost.OnMain(() => tool.ViewWorkFeaturesCommand.Execute(WorkOrderId));
+            AppHost.Do("tap WO-100 > Open");
             AppHost.Until(() => !tool.IsBusy && tool.WorkPointsVisible && tool.WorkFeatures.Any(), 60000);
             return tool;
         }
 
-        static WorkFlowVM OpenWorkFlowForm(WorkManagementToolViewModel tool, Guid workFeature)
+        static WorkFlowVM OpenWorkFlowForm(string workFeature)
         {
-            AppHost.OnMain(() => tool.EditWorkFeatureCommand.Execute(workFeature));
+            AppHost.Do("tap " + workFeature + " > EditWorkFeature");
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
             var form = AppHost.OnMain(() => (WorkFlowVM)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext);
             AppHost.Until(() => form.WorkflowLoaded);

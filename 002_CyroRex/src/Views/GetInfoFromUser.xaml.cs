@@ -109,13 +109,13 @@ namespace CyroRex.Views
             {
                 tbNewName.Focus();
                 if (!string.IsNullOrEmpty(tbNewName.Text))
-                    btnSave.ToolEnabled = true;
+                    ((RelayCommand)btnSave.Command).IsEnabled = true;
             }
             else if (commentEditor.IsVisible)
             {
                 commentEditor.Focus();
                 if (!string.IsNullOrEmpty(commentEditor.Text))
-                    btnSave.ToolEnabled = true;
+                    ((RelayCommand)btnSave.Command).IsEnabled = true;
             }
         }
         #region EVENTS
