@@ -263,6 +263,8 @@ namespace CyroRex.Tests
                 {
                     fresh?.UnsetTool();
                     fresh?.Dispose();
+                    foreach (var created in ApplicationManager.MainMap.OperationalLayers.OfType<FeatureLayer>().Where(l => (l.FeatureTable as GeodatabaseFeatureTable)?.Geodatabase.Path.Contains(ApplicationManager.SelectedPortalGroupId) == true).ToList())
+                        ApplicationManager.MainMap.OperationalLayers.Remove(created);
                     ApplicationManager.SelectedPortalGroupId = group;
                     ApplicationManager.LoginAuthenticated = authenticated;
                     ApplicationManager.ConnectedToInternet = connected;
