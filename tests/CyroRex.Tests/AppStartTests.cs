@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Android.App;
 using CyroRex.Components;
+using Microsoft.Data.Sqlite;
 using Xamarin.Forms;
 using Xunit;
 
@@ -76,6 +77,45 @@ namespace CyroRex.Tests
             Assert.Contains("Label \"Lighting\"", restarted);
             Assert.Contains("Label \"TRANSFORMER - T-1\"", LastScreen(restarted));
             Assert.Matches("Label \"Results:\"\\s+Label \"6\"", LastScreen(restarted));
+        }
+
+        [Fact]
+        public void CrewCompletesWorkAndMarksUpTheMapAndSyncsBothWithTheServicesThatSendBackTheirOwnChanges()
+        {
+            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+            string work = Path.Combine(AppContext.BaseDirectory, "portal", "services", "WorkManagement.geodatabase");
+            string markups = Path.Combine(AppContext.BaseDirectory, "portal", "services", "MapMarkup.geodatabase");
+            string title = "Crossarm " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Sql(work, "UPDATE WorkOrderPoint SET STATUS = 1, COMPLETION_DATE = NULL WHERE DISPLAY_VALUE IN ('P-1001', 'P-1004')");
+
+            string first = Launch(device, null, new[] { "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue", "type UserName crew1", "type Password pole42", "tap Sign In",
+                "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 12))
+                .Concat(new[] { "tap WO-100 > Open", "show", "tap P-1001 > AllOk", "answer Yes", "tap Sync" }).Concat(Enumerable.Repeat("show", 6)).ToArray());
+            Assert.Contains("Label \"P-1002\"", first);
+            Assert.Equal(0L, Sql(work, "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1001'"));
+
+            Sql(work, "UPDATE WorkOrderPoint SET STATUS = 0 WHERE DISPLAY_VALUE = 'P-1004'");
+            Launch(device, null, new[] { "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 6)).Append("tap Sync")
+                .Concat(Enumerable.Repeat("show", 6)).Append("tap Map Markup").Concat(Enumerable.Repeat("show", 8))
+                .Concat(new[] { "tap New Map Markup", "type tbNewName " + title, "tap Save", "tap " + title + " > Edit", "tap Red Dot", "maptap 89 431", "tap Complete Edits", "tap Map Markups", "tap Sync" })
+                .Concat(Enumerable.Repeat("show", 6)).ToArray());
+            Assert.Equal(0L, Sql(Path.Combine(device, "cache", "Data", "electric", "crew1", "WM_Crew.geodatabase"), "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1004'"));
+            Assert.Equal(1L, Sql(markups, "SELECT COUNT(*) FROM EFMapMarkup_Point p JOIN EFMapMarkup m ON m.GLOBALID = p.MAPMARKUP_GLOBALID WHERE m.TITLE = $p0", title));
+        }
+
+        static object Sql(string path, string sql, params object[] values)
+        {
+            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    for (int i = 0; i < values.Length; i++)
+                        command.Parameters.AddWithValue("$p" + i, values[i]);
+                    return command.ExecuteScalar();
+                }
+            }
         }
 
         [Fact]

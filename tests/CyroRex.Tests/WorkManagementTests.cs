@@ -249,22 +249,14 @@ namespace CyroRex.Tests
             while (AssetAttachments(Pole22).Count < 2)
                 TakePhotoAndSave(tool, AssetAttachments(Pole22).Count);
             var stored = AssetAttachments(Pole22).Select(a => a.Name).ToList();
-            AppHost.OnMain(() => ConfigManager.WorkManagementToolSettings.CanEditAttachments = true);
-            try
-            {
-                var form = OpenWorkFlowForm("Pole 22");
-                OpenAttachmentsPage(stored.Count);
-                AppHost.Do("tap " + stored[0]);
-                AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.ImageEditor);
-                AppHost.Do("tap Save");
-                Answer("INFO", "Ok", "Image has been updated");
-                AppHost.Do("tap closeBtn");
-                CloseAttachmentsPageAndSave(tool, form);
-            }
-            finally
-            {
-                AppHost.OnMain(() => ConfigManager.WorkManagementToolSettings.CanEditAttachments = false);
-            }
+            var form = OpenWorkFlowForm("Pole 22");
+            OpenAttachmentsPage(stored.Count);
+            AppHost.Do("tap " + stored[0]);
+            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.ImageEditor);
+            AppHost.Do("tap Save");
+            Answer("INFO", "Ok", "Image has been updated");
+            AppHost.Do("tap closeBtn");
+            CloseAttachmentsPageAndSave(tool, form);
 
             Assert.Equal(stored.Skip(1).Append(stored[0]), AssetAttachments(Pole22).Select(a => a.Name));
         }

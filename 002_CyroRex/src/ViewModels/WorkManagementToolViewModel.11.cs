@@ -336,8 +336,8 @@ namespace CyroRex.ViewModels
         private void LoadGpsBreadcrumbs()
         {
             // Breadcrumbs are optional. Without a configured prefix, or a matching operational
-            // layer entry, nothing is added.
-            if (string.IsNullOrWhiteSpace(ConfigManager.WorkManagementToolSettings.GPSBreadcrumbMapLayerPrefix))
+            // layer entry, nothing is added; nor before the work geodatabase is opened.
+            if (m_WorkGeodatabase == null || string.IsNullOrWhiteSpace(ConfigManager.WorkManagementToolSettings.GPSBreadcrumbMapLayerPrefix))
                 return;
 
             var overallMapService = ConfigManager.OperationalLayers.FirstOrDefault(ms => ms.MapLayerPrefix == ConfigManager.WorkManagementToolSettings.GPSBreadcrumbMapLayerPrefix);
