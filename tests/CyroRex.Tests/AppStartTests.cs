@@ -89,14 +89,14 @@ namespace CyroRex.Tests
             Sql(work, "UPDATE WorkOrderPoint SET STATUS = 1, COMPLETION_DATE = NULL WHERE DISPLAY_VALUE IN ('P-1001', 'P-1004')");
 
             string first = Launch(device, null, new[] { "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue", "type UserName crew1", "type Password pole42", "tap Sign In",
-                "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 12))
+                "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 16))
                 .Concat(new[] { "tap WO-100 > Open", "show", "tap P-1001 > AllOk", "answer Yes", "tap Sync" }).Concat(Enumerable.Repeat("show", 6)).ToArray());
             Assert.Contains("Label \"P-1002\"", first);
             Assert.Equal(0L, Sql(work, "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1001'"));
 
             Sql(work, "UPDATE WorkOrderPoint SET STATUS = 0 WHERE DISPLAY_VALUE = 'P-1004'");
             Launch(device, null, new[] { "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 6)).Append("tap Sync")
-                .Concat(Enumerable.Repeat("show", 6)).Append("tap Map Markup").Concat(Enumerable.Repeat("show", 8))
+                .Concat(Enumerable.Repeat("show", 6)).Append("tap Map Markup").Concat(Enumerable.Repeat("show", 10))
                 .Concat(new[] { "tap New Map Markup", "type tbNewName " + title, "tap Save", "tap " + title + " > Edit", "tap Red Dot", "maptap 89 431", "tap Complete Edits", "tap Map Markups", "tap Sync" })
                 .Concat(Enumerable.Repeat("show", 6)).ToArray());
             Assert.Equal(0L, Sql(Path.Combine(device, "cache", "Data", "electric", "crew1", "WM_Crew.geodatabase"), "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1004'"));
