@@ -46,9 +46,9 @@ namespace Android.Launcher
             parameters.TryGetValue("token", out string token);
             object answer;
             if (parts.Length < 2 || parts[1] != "FeatureServer" || !File.Exists(service))
-                answer = Error(404, "Service " + string.Join("/", parts.Take(2)) + " not found.");
+                answer = Portal.Error(404, "Service " + string.Join("/", parts.Take(2)) + " not found.");
             else if (!string.IsNullOrEmpty(token) && portal.SignedInUser(token) == null)
-                answer = Error(498, "Invalid token.");
+                answer = Portal.Error(498, "Invalid token.");
             else
             {
                 using (var connection = Open(service))
@@ -70,7 +70,7 @@ namespace Android.Launcher
                             answer = new { success = true };
                             break;
                         default:
-                            answer = Error(400, "Invalid URL");
+                            answer = Portal.Error(400, "Invalid URL");
                             break;
                     }
                 }
@@ -87,7 +87,7 @@ namespace Android.Launcher
             var tables = Tables(connection, "main");
             var extent = new Envelope();
             foreach (var table in tables.Where(t => t.Shape != null))
-                foreach (var wkb in Read(connection, "SELECT " + Quote(table.Shape) + " FROM " + Quote(table.Name) + " WHERE " + Quote(table.Shape) + " IS NOT NULL", r => (byte[])r.GetValue(0)))
+                foreach (var wkb in Read(connection, "SELECT " + Geodatabase.Quote(table.Shape) + " FROM " + Geodatabase.Quote(table.Name) + " WHERE " + Geodatabase.Quote(table.Shape) + " IS NOT NULL", r => (byte[])r.GetValue(0)))
                     extent.ExpandToInclude(new WKBReader().Read(wkb).EnvelopeInternal);
             int wkid = tables.Select(t => t.Wkid).FirstOrDefault(w => w != 0);
             return new
@@ -124,7 +124,7 @@ namespace Android.Launcher
                         Execute(replica, "INSERT INTO " + catalog + " SELECT * FROM service." + catalog + " WHERE table_name = $p0", table.Name);
                     Execute(replica, Read(replica, "SELECT sql FROM service.sqlite_master WHERE type = 'table' AND name = $p0", r => r.GetString(0), table.Name).Single());
                     string ids = string.Join(", ", Select(connection, table, layer, parameters).Keys);
-                    Execute(replica, "INSERT INTO " + Quote(table.Name) + " SELECT * FROM service." + Quote(table.Name) + " WHERE " + Quote(table.ObjectId) + " IN (" + ids + ")");
+                    Execute(replica, "INSERT INTO " + Geodatabase.Quote(table.Name) + " SELECT * FROM service." + Geodatabase.Quote(table.Name) + " WHERE " + Geodatabase.Quote(table.ObjectId) + " IN (" + ids + ")");
                     if (parameters.TryGetValue("returnAttachments", out string attachments) && attachments == "true")
                         Execute(replica, "INSERT INTO gdb_attachments (table_name, feature_id, name, content_type, data) SELECT table_name, feature_id, name, content_type, data FROM service.gdb_attachments WHERE table_name = $p0 AND feature_id IN (" + ids + ")", table.Name);
                 }
@@ -156,7 +156,7 @@ namespace Android.Launcher
             string replicaId = parameters["replicaID"], snapshot = Snapshot(name, replicaId);
             var registered = Read(connection, "SELECT layers, geometry FROM service_replicas WHERE replica_id = $p0", r => (Layers: r.GetString(0), Area: r.IsDBNull(1) ? null : r.GetString(1)), replicaId);
             if (registered.Count == 0 || !File.Exists(snapshot))
-                return Error(400, "Replica " + replicaId + " is not registered with the service.");
+                return Portal.Error(400, "Replica " + replicaId + " is not registered with the service.");
             var queries = JsonDocument.Parse(registered[0].Layers).RootElement;
             var area = registered[0].Area == null ? null : new Dictionary<string, string> { ["geometry"] = registered[0].Area };
             string device = Path.GetTempFileName();
@@ -171,9 +171,9 @@ namespace Android.Launcher
                 var table = Tables(connection, "device").FirstOrDefault(t => t.LayerId == layerId);
                 if (table?.GlobalId == null || direction == "None")
                     continue;
-                string t = Quote(table.Name), gid = Quote(table.GlobalId), oid = Quote(table.ObjectId);
+                string t = Geodatabase.Quote(table.Name), gid = Geodatabase.Quote(table.GlobalId), oid = Geodatabase.Quote(table.ObjectId);
                 var columns = Read(connection, "SELECT name FROM pragma_table_info($p0, 'device') WHERE name <> $p1", r => r.GetString(0), table.Name, table.ObjectId);
-                string list = string.Join(", ", columns.Select(Quote)), differs = string.Join(" OR ", columns.Select(c => "d." + Quote(c) + " IS NOT s." + Quote(c)));
+                string list = string.Join(", ", columns.Select(Geodatabase.Quote)), differs = string.Join(" OR ", columns.Select(c => "d." + Geodatabase.Quote(c) + " IS NOT s." + Geodatabase.Quote(c)));
                 var edits = new List<object>();
                 if (direction == "Upload" || direction == "Bidirectional")
                 {
@@ -253,8 +253,8 @@ namespace Android.Launcher
                 var e = JsonDocument.Parse(envelope).RootElement;
                 area = new GeometryFactory().ToGeometry(new Envelope(e.GetProperty("xmin").GetDouble(), e.GetProperty("xmax").GetDouble(), e.GetProperty("ymin").GetDouble(), e.GetProperty("ymax").GetDouble()));
             }
-            string shape = table.Shape == null ? "NULL" : Quote(table.Shape);
-            return Read(connection, $"SELECT {Quote(table.ObjectId)}, {(table.GlobalId == null ? "NULL" : Quote(table.GlobalId))}, {shape} FROM main.{Quote(table.Name)} WHERE ({where})",
+            string shape = table.Shape == null ? "NULL" : Geodatabase.Quote(table.Shape);
+            return Read(connection, $"SELECT {Geodatabase.Quote(table.ObjectId)}, {(table.GlobalId == null ? "NULL" : Geodatabase.Quote(table.GlobalId))}, {shape} FROM main.{Geodatabase.Quote(table.Name)} WHERE ({where})",
                     r => (Id: r.GetInt64(0), Key: r.IsDBNull(1) ? null : r.GetString(1), Shape: r.IsDBNull(2) ? null : (byte[])r.GetValue(2)))
                 .Where(row => area == null || row.Shape != null && new WKBReader().Read(row.Shape).Intersects(area))
                 .ToDictionary(row => row.Id, row => row.Key);
@@ -278,16 +278,11 @@ namespace Android.Launcher
             return Path.Combine(folder, "services", service + ".replicas", replicaId + ".geodatabase");
         }
 
-        static SqliteConnection Open(string path)
+        internal static SqliteConnection Open(string path)
         {
             var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
             connection.Open();
             return connection;
-        }
-
-        static string Quote(string name)
-        {
-            return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
 
         static void Execute(SqliteConnection connection, string sql, params object[] values)
@@ -316,11 +311,6 @@ namespace Android.Launcher
                     return rows;
                 }
             }
-        }
-
-        static object Error(int code, string message)
-        {
-            return new { error = new { code, message } };
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Android.Launcher
             }
             if (route == "generateToken")
             {
-                user ??= Users.FirstOrDefault(u => (string)u["username"] == Get(parameters, "username") && !string.IsNullOrEmpty(Get(parameters, "password")) && (string)u["password"] == Get(parameters, "password"));
+                user ??= Holder(Get(parameters, "username"), Get(parameters, "password"));
                 int minutes = int.TryParse(Get(parameters, "expiration"), out int asked) && asked > 0 ? asked : 120;
                 Send(context, user == null ? Error(400, "Unable to generate token.") : new JsonObject
                 {
@@ -146,10 +146,8 @@ namespace Android.Launcher
         /// </summary>
         void Authorize(HttpListenerContext context, IDictionary<string, string> parameters)
         {
-            string userName = Get(parameters, "username"), password = Get(parameters, "password");
-            var user = Users.FirstOrDefault(u => (string)u["username"] == userName);
-            bool valid = user != null && !string.IsNullOrEmpty(password) && (string)user["password"] == password;
-            string answer = valid
+            string userName = Get(parameters, "username");
+            string answer = Holder(userName, Get(parameters, "password")) != null
                 ? "code=" + Uri.EscapeDataString(Sign("code", userName, TimeSpan.FromMinutes(5)))
                 : "error=access_denied&error_description=" + Uri.EscapeDataString("Invalid username or password.");
             context.Response.StatusCode = (int)HttpStatusCode.Redirect;
@@ -182,7 +180,13 @@ namespace Android.Launcher
             if (authorization == null || !authorization.StartsWith("Basic "))
                 return null;
             string[] credential = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(':', 2);
-            return Users.FirstOrDefault(u => (string)u["username"] == credential[0] && credential.Length > 1 && credential[1].Length > 0 && (string)u["password"] == credential[1]);
+            return Holder(credential[0], credential.Length > 1 ? credential[1] : null);
+        }
+
+        /// <summary>The user the portal holds with this name and this password, which is not empty; else null.</summary>
+        JsonNode Holder(string userName, string password)
+        {
+            return string.IsNullOrEmpty(password) ? null : Users.FirstOrDefault(u => (string)u["username"] == userName && (string)u["password"] == password);
         }
 
         /// <summary>The user an access token of this portal was given to, while it holds; else null.</summary>
@@ -327,7 +331,7 @@ namespace Android.Launcher
             return parameters.TryGetValue(name, out string value) && value.Length > 0 ? value : null;
         }
 
-        static JsonObject Error(int code, string message)
+        internal static JsonObject Error(int code, string message)
         {
             return new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
         }

@@ -12,7 +12,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web;
 using Esri.ArcGISRuntime.Data;
-using Microsoft.Data.Sqlite;
 using NetTopologySuite.IO;
 
 namespace Android.Launcher
@@ -111,9 +110,8 @@ namespace Android.Launcher
                     continue;
                 File.Delete(path);
                 Geodatabase.CreateFile(path);
-                using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
+                using (var connection = FeatureServices.Open(path))
                 {
-                    connection.Open();
                     connection.CreateFunction("wkt", (string text) => new WKBWriter(ByteOrder.LittleEndian, false).Write(new WKTReader().Read(text)));
                     using (var command = connection.CreateCommand())
                     {

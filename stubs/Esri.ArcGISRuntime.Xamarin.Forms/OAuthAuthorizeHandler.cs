@@ -5,9 +5,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using System.Web;
 using Xamarin.Forms;
 
 namespace Esri.ArcGISRuntime.Security
@@ -43,8 +43,8 @@ namespace Esri.ArcGISRuntime.Security
                     if (location == null || !location.OriginalString.StartsWith(callbackUri.OriginalString))
                         throw new HttpRequestException($"The sign-in page at {authorizeUri.GetLeftPart(UriPartial.Path)} answered {(int)response.StatusCode}.");
                     await Close();
-                    done.TrySetResult(location.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
-                        .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => p.Length > 1 ? WebUtility.UrlDecode(p[1]) : string.Empty));
+                    var answer = HttpUtility.ParseQueryString(location.Query);
+                    done.TrySetResult(answer.AllKeys.Where(k => k != null).ToDictionary(k => k, k => answer[k]));
                 }
                 catch (Exception ex)
                 {

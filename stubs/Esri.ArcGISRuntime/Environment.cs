@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Http;
@@ -126,7 +128,7 @@ namespace Esri.ArcGISRuntime.Internal
         }
     }
 
-    /// <summary>The error a request to a service gets: no ArcGIS service answers on this host.</summary>
+    /// <summary>The error a request to an online service that is not rebuilt here gets (the online locator).</summary>
     internal static class Unreachable
     {
         public static HttpRequestException Service(Uri uri)
@@ -142,6 +144,18 @@ namespace Esri.ArcGISRuntime.Internal
     internal static class ArcGISRest
     {
         static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
+        /// <summary>An address of the REST API (sharing/rest) of the portal at the address.</summary>
+        public static Uri Sharing(Uri portal, string path)
+        {
+            return new Uri(portal.AbsoluteUri.TrimEnd('/') + "/sharing/rest/" + path);
+        }
+
+        /// <summary>A string member of a JSON answer; null when it is missing or not a string.</summary>
+        public static string Text(JsonElement element, string name)
+        {
+            return element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        }
 
         public static Task<JsonElement> GetAsync(Uri uri, params (string Name, string Value)[] parameters)
         {
@@ -201,7 +215,7 @@ namespace Esri.ArcGISRuntime.Internal
                 : new HttpRequestMessage(method, uri.AbsoluteUri + (uri.Query.Length > 0 ? "&" : "?") + string.Join("&", parameters.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value))));
             if (!parameters.Any(p => p.Key == "token") && AuthenticationManager.Current.FindCredential(uri, AuthenticationType.NetworkCredential) is ArcGISNetworkCredential network
                 && network.Credentials?.GetCredential(uri, "Basic") is System.Net.NetworkCredential signIn)
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(signIn.UserName + ":" + signIn.Password)));
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(signIn.UserName + ":" + signIn.Password)));
             return request;
         }
     }

@@ -133,20 +133,7 @@ namespace Esri.ArcGISRuntime.Mapping
         QueryParameters Shown(QueryParameters parameters)
         {
             var conditions = new[] { DefinitionExpression, parameters.WhereClause }.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => "(" + c + ")");
-            var shown = new QueryParameters
-            {
-                WhereClause = string.Join(" AND ", conditions),
-                Geometry = parameters.Geometry,
-                SpatialRelationship = parameters.SpatialRelationship,
-                ReturnGeometry = parameters.ReturnGeometry,
-                OutSpatialReference = parameters.OutSpatialReference,
-                MaxFeatures = parameters.MaxFeatures
-            };
-            foreach (var orderBy in parameters.OrderByFields)
-                shown.OrderByFields.Add(orderBy);
-            foreach (var objectId in parameters.ObjectIds)
-                shown.ObjectIds.Add(objectId);
-            return shown;
+            return parameters.WithWhereClause(string.Join(" AND ", conditions));
         }
     }
 }

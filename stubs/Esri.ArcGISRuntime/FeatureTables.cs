@@ -71,17 +71,8 @@ namespace Esri.ArcGISRuntime.Data
         /// <summary>The features the service selects with the where clause, narrowed by the rest of the parameters.</summary>
         internal override IReadOnlyList<Feature> Query(QueryParameters parameters, CancellationToken cancellationToken)
         {
-            string whereClause = parameters.WhereClause;
-            var table = FetchAsync(whereClause).GetAwaiter().GetResult();
-            parameters.WhereClause = null;
-            try
-            {
-                return table.Query(parameters, cancellationToken);
-            }
-            finally
-            {
-                parameters.WhereClause = whereClause;
-            }
+            var table = FetchAsync(parameters.WhereClause).GetAwaiter().GetResult();
+            return table.Query(parameters.WithWhereClause(null), cancellationToken);
         }
 
         internal override void Add(IReadOnlyList<Feature> features) => throw ReadOnly();

@@ -44,20 +44,22 @@ namespace Esri.ArcGISRuntime.Data
             using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
             {
                 connection.Open();
-                var command = connection.CreateCommand();
-                command.CommandText =
-                    "CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER);" +
-                    "CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT);" +
-                    "CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT);" +
-                    "CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT);" +
-                    "CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT);" +
-                    "CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT);" +
-                    "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT);" +
-                    "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT);" +
-                    "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY AUTOINCREMENT, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB);" +
-                    "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id));" +
-                    "CREATE TABLE gdb_replica (service_url TEXT, replica_id TEXT);";
-                command.ExecuteNonQuery();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText =
+                        "CREATE TABLE gdb_tables (table_name TEXT PRIMARY KEY, layer_id INTEGER, display_name TEXT, layer_name TEXT, geometry_type TEXT, wkid INTEGER, object_id_field TEXT, global_id_field TEXT, type_id_field TEXT, subtype_field TEXT, display_field TEXT, has_attachments INTEGER);" +
+                        "CREATE TABLE gdb_fields (table_name TEXT, field_name TEXT, alias TEXT, field_type TEXT, length INTEGER, editable INTEGER, domain_name TEXT);" +
+                        "CREATE TABLE gdb_domains (domain_name TEXT PRIMARY KEY, field_type TEXT);" +
+                        "CREATE TABLE gdb_coded_values (domain_name TEXT, code, name TEXT);" +
+                        "CREATE TABLE gdb_feature_types (table_name TEXT, type_id, name TEXT);" +
+                        "CREATE TABLE gdb_subtypes (table_name TEXT, subtype_code INTEGER, name TEXT);" +
+                        "CREATE TABLE gdb_subtype_domains (table_name TEXT, subtype_code INTEGER, field_name TEXT, domain_name TEXT);" +
+                        "CREATE TABLE gdb_relationships (relationship_id INTEGER, name TEXT, cardinality TEXT, origin_table TEXT, origin_key TEXT, destination_table TEXT, destination_key TEXT);" +
+                        "CREATE TABLE gdb_attachments (attachment_id INTEGER PRIMARY KEY AUTOINCREMENT, table_name TEXT, feature_id INTEGER, name TEXT, content_type TEXT, data BLOB);" +
+                        "CREATE TABLE gdb_edits (table_name TEXT, object_id INTEGER, edit_type TEXT, PRIMARY KEY (table_name, object_id));" +
+                        "CREATE TABLE gdb_replica (service_url TEXT, replica_id TEXT);";
+                    command.ExecuteNonQuery();
+                }
             }
         }
 
@@ -200,21 +202,23 @@ namespace Esri.ArcGISRuntime.Data
             {
                 string table = Quote(change.GetProperty("table").GetString()), op = change.GetProperty("op").GetString();
                 var values = change.TryGetProperty("values", out var v) ? v.EnumerateObject().Select(p => (Column: Quote(p.Name), Value: FromJson(p.Value))).ToList() : null;
-                var command = connection.CreateCommand();
-                command.Transaction = transaction;
-                string where = op == "add" ? null : " WHERE " + Quote(change.GetProperty("keyColumn").GetString()) + " = $key";
-                if (where != null)
-                    command.Parameters.AddWithValue("$key", change.GetProperty("key").GetString());
-                for (int i = 0; values != null && i < values.Count; i++)
-                    command.Parameters.AddWithValue("$p" + i, values[i].Value);
-                if (op == "add")
-                    command.CommandText = "INSERT INTO " + table + " (" + string.Join(", ", values.Select(c => c.Column)) + ") VALUES (" + string.Join(", ", values.Select((c, i) => "$p" + i)) + ")";
-                else if (op == "update")
-                    command.CommandText = "UPDATE " + table + " SET " + string.Join(", ", values.Select((c, i) => c.Column + " = $p" + i)) + where;
-                else
-                    command.CommandText = "DELETE FROM gdb_attachments WHERE table_name = $table AND feature_id IN (SELECT rowid FROM " + table + where + "); DELETE FROM " + table + where;
-                command.Parameters.AddWithValue("$table", change.GetProperty("table").GetString());
-                command.ExecuteNonQuery();
+                using (var command = connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    string where = op == "add" ? null : " WHERE " + Quote(change.GetProperty("keyColumn").GetString()) + " = $key";
+                    if (where != null)
+                        command.Parameters.AddWithValue("$key", change.GetProperty("key").GetString());
+                    for (int i = 0; values != null && i < values.Count; i++)
+                        command.Parameters.AddWithValue("$p" + i, values[i].Value);
+                    if (op == "add")
+                        command.CommandText = "INSERT INTO " + table + " (" + string.Join(", ", values.Select(c => c.Column)) + ") VALUES (" + string.Join(", ", values.Select((c, i) => "$p" + i)) + ")";
+                    else if (op == "update")
+                        command.CommandText = "UPDATE " + table + " SET " + string.Join(", ", values.Select((c, i) => c.Column + " = $p" + i)) + where;
+                    else
+                        command.CommandText = "DELETE FROM gdb_attachments WHERE table_name = $table AND feature_id IN (SELECT rowid FROM " + table + where + "); DELETE FROM " + table + where;
+                    command.Parameters.AddWithValue("$table", change.GetProperty("table").GetString());
+                    command.ExecuteNonQuery();
+                }
             }
         }
 
@@ -224,7 +228,7 @@ namespace Esri.ArcGISRuntime.Data
             return value is byte[] bytes ? new Dictionary<string, string> { ["base64"] = Convert.ToBase64String(bytes) } : value is DBNull ? null : value;
         }
 
-        internal static object FromJson(System.Text.Json.JsonElement value)
+        static object FromJson(System.Text.Json.JsonElement value)
         {
             switch (value.ValueKind)
             {

@@ -1,6 +1,6 @@
 // Stand-in for ArcGIS Runtime's portal API: a portal, its users, groups and items, read from the
-// portal's REST API (sharing/rest) with the signed-in user's token. The portal hands out no licence
-// here, so PortalInfo.LicenseInfo stays unset.
+// portal's REST API (sharing/rest) with the signed-in user's token. PortalInfo.LicenseInfo is the
+// licence the portal sends, unset when it sends none (the launcher's portal hands out none).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -96,7 +96,7 @@ namespace Esri.ArcGISRuntime.Portal
         /// <summary>An address of the portal's REST API.</summary>
         internal Uri Endpoint(string path)
         {
-            return new Uri(Uri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/" + path);
+            return ArcGISRest.Sharing(Uri, path);
         }
 
         /// <summary>
@@ -131,11 +131,6 @@ namespace Esri.ArcGISRuntime.Portal
                 ("sortField", query.SortField), ("sortOrder", query.SortField == null ? null : query.SortOrder == PortalQuerySortOrder.Ascending ? "asc" : "desc")).ConfigureAwait(false);
             return new PortalQueryResultSet<T>(found.GetProperty("results").EnumerateArray().Select(read).ToList(), found.GetProperty("total").GetInt32());
         }
-
-        internal static string Text(JsonElement element, string name)
-        {
-            return element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-        }
     }
 
     public sealed class PortalUser
@@ -162,7 +157,7 @@ namespace Esri.ArcGISRuntime.Portal
         internal static PortalUser FromJson(ArcGISPortal portal, JsonElement user)
         {
             var groups = user.TryGetProperty("groups", out var list) ? list.EnumerateArray().Select(g => PortalGroup.FromJson(portal, g)).ToList() : new List<PortalGroup>();
-            return new PortalUser(portal, ArcGISPortal.Text(user, "username"), ArcGISPortal.Text(user, "fullName"), ArcGISPortal.Text(user, "email"), groups);
+            return new PortalUser(portal, ArcGISRest.Text(user, "username"), ArcGISRest.Text(user, "fullName"), ArcGISRest.Text(user, "email"), groups);
         }
 
         /// <summary>The items the user owns.</summary>
@@ -206,7 +201,7 @@ namespace Esri.ArcGISRuntime.Portal
 
         internal static PortalGroup FromJson(ArcGISPortal portal, JsonElement group)
         {
-            return new PortalGroup(portal, ArcGISPortal.Text(group, "id"), ArcGISPortal.Text(group, "title"), ArcGISPortal.Text(group, "description"), ArcGISPortal.Text(group, "owner"));
+            return new PortalGroup(portal, ArcGISRest.Text(group, "id"), ArcGISRest.Text(group, "title"), ArcGISRest.Text(group, "description"), ArcGISRest.Text(group, "owner"));
         }
 
         public async Task<PortalGroupUsers> GetGroupUsersAsync()
@@ -276,9 +271,9 @@ namespace Esri.ArcGISRuntime.Portal
 
         internal static PortalItem FromJson(ArcGISPortal portal, JsonElement item)
         {
-            string url = ArcGISPortal.Text(item, "url");
-            DateTimeOffset.TryParse(ArcGISPortal.Text(item, "modified"), out var modified);
-            return new PortalItem(portal, ArcGISPortal.Text(item, "id"), ArcGISPortal.Text(item, "title"), ArcGISPortal.Text(item, "name"), modified, string.IsNullOrEmpty(url) ? null : new Uri(url));
+            string url = ArcGISRest.Text(item, "url");
+            DateTimeOffset.TryParse(ArcGISRest.Text(item, "modified"), out var modified);
+            return new PortalItem(portal, ArcGISRest.Text(item, "id"), ArcGISRest.Text(item, "title"), ArcGISRest.Text(item, "name"), modified, string.IsNullOrEmpty(url) ? null : new Uri(url));
         }
 
         /// <summary>The item as the portal describes it.</summary>

@@ -56,6 +56,25 @@ namespace Esri.ArcGISRuntime.Data
         /// <summary>At most this many features; 0 for all.</summary>
         public int MaxFeatures { get; set; }
 
+        /// <summary>A copy of these parameters with another where clause.</summary>
+        internal QueryParameters WithWhereClause(string whereClause)
+        {
+            var copy = new QueryParameters
+            {
+                WhereClause = whereClause,
+                Geometry = Geometry,
+                SpatialRelationship = SpatialRelationship,
+                ReturnGeometry = ReturnGeometry,
+                OutSpatialReference = OutSpatialReference,
+                MaxFeatures = MaxFeatures
+            };
+            foreach (var orderBy in OrderByFields)
+                copy.OrderByFields.Add(orderBy);
+            foreach (var objectId in ObjectIds)
+                copy.ObjectIds.Add(objectId);
+            return copy;
+        }
+
         /// <summary>Whether a feature's geometry stands in the asked relationship to the query geometry.</summary>
         internal static bool Relates(Nts.Geometry feature, Nts.Geometry query, SpatialRelationship relationship)
         {

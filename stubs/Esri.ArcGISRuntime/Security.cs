@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Http;
 using Esri.ArcGISRuntime.Internal;
-using Esri.ArcGISRuntime.Portal;
 
 namespace Esri.ArcGISRuntime.Security
 {
@@ -80,7 +79,7 @@ namespace Esri.ArcGISRuntime.Security
         public async Task RefreshTokenAsync()
         {
             var server = AuthenticationManager.Current.FindServer(ServiceUri);
-            var token = await ArcGISRest.PostAsync(AuthenticationManager.TokenEndpoint(server?.ServerUri ?? ServiceUri), ("grant_type", "refresh_token"),
+            var token = await ArcGISRest.PostAsync(ArcGISRest.Sharing(server?.ServerUri ?? ServiceUri, "oauth2/token"), ("grant_type", "refresh_token"),
                 ("refresh_token", OAuthRefreshToken), ("client_id", server?.OAuthClientInfo?.ClientId)).ConfigureAwait(false);
             Read(token);
         }
@@ -90,8 +89,8 @@ namespace Esri.ArcGISRuntime.Security
         {
             Token = token.GetProperty("access_token").GetString();
             ExpirationDate = DateTimeOffset.UtcNow.AddSeconds(token.GetProperty("expires_in").GetDouble());
-            UserName = ArcGISPortal.Text(token, "username") ?? UserName;
-            OAuthRefreshToken = ArcGISPortal.Text(token, "refresh_token") ?? OAuthRefreshToken;
+            UserName = ArcGISRest.Text(token, "username") ?? UserName;
+            OAuthRefreshToken = ArcGISRest.Text(token, "refresh_token") ?? OAuthRefreshToken;
         }
     }
 
@@ -238,11 +237,6 @@ namespace Esri.ArcGISRuntime.Security
                 return servers.LastOrDefault(s => Covers(s.ServerUri, serviceUri));
         }
 
-        internal static Uri TokenEndpoint(Uri serverUri)
-        {
-            return new Uri(serverUri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/oauth2/token");
-        }
-
         /// <summary>
         /// Signs in to the registered OAuth server of the address: the authorize handler gets an
         /// authorization code for the user, which the token endpoint exchanges for a token and a
@@ -255,10 +249,10 @@ namespace Esri.ArcGISRuntime.Security
                 throw new ArcGISWebException($"No OAuth sign-in is registered for {serviceUri}.", 499);
             var client = server.OAuthClientInfo;
             string query = $"client_id={Uri.EscapeDataString(client.ClientId ?? string.Empty)}&response_type=code&expiration={(int)TokenExpirationInterval.TotalMinutes}&redirect_uri={Uri.EscapeDataString(client.RedirectUri.OriginalString)}";
-            var answer = await OAuthAuthorizeHandler.AuthorizeAsync(server.ServerUri, new Uri(server.ServerUri.AbsoluteUri.TrimEnd('/') + "/sharing/rest/oauth2/authorize?" + query), client.RedirectUri).ConfigureAwait(false);
+            var answer = await OAuthAuthorizeHandler.AuthorizeAsync(server.ServerUri, ArcGISRest.Sharing(server.ServerUri, "oauth2/authorize?" + query), client.RedirectUri).ConfigureAwait(false);
             if (!answer.TryGetValue("code", out string code))
                 throw new AuthenticationException(answer.TryGetValue("error_description", out string error) ? error : "The sign-in was refused.");
-            var token = await ArcGISRest.PostAsync(TokenEndpoint(server.ServerUri), ("grant_type", "authorization_code"), ("code", code), ("client_id", client.ClientId),
+            var token = await ArcGISRest.PostAsync(ArcGISRest.Sharing(server.ServerUri, "oauth2/token"), ("grant_type", "authorization_code"), ("code", code), ("client_id", client.ClientId),
                 ("redirect_uri", client.RedirectUri.OriginalString), ("expiration", ((int)TokenExpirationInterval.TotalMinutes).ToString())).ConfigureAwait(false);
             var credential = new OAuthTokenCredential { ServiceUri = server.ServerUri, GenerateTokenOptions = new GenerateTokenOptions { TokenAuthenticationType = server.TokenAuthenticationType } };
             credential.Read(token);

@@ -308,10 +308,16 @@ namespace Xamarin.Forms.Platform.Android
         {
             get
             {
-                var modals = application.MainPage?.Navigation.ModalStack;
-                var page = modals != null && modals.Count > 0 ? modals[modals.Count - 1] : application.MainPage;
+                var page = TopModal(application);
                 return page is NavigationPage navigation ? navigation.CurrentPage : page;
             }
+        }
+
+        /// <summary>The modal page on top, else the main page.</summary>
+        internal static Page TopModal(Xamarin.Forms.Application application)
+        {
+            var modals = application?.MainPage?.Navigation.ModalStack;
+            return modals != null && modals.Count > 0 ? modals[modals.Count - 1] : application?.MainPage;
         }
 
         void Update()
@@ -368,9 +374,7 @@ namespace Xamarin.Forms.Platform.Android
         /// <summary>Back goes to the modal page on top, else to the main page (a navigation page hands it to its page on top).</summary>
         public override void OnBackPressed()
         {
-            var modals = application?.MainPage?.Navigation.ModalStack;
-            var top = modals != null && modals.Count > 0 ? modals[modals.Count - 1] : application?.MainPage;
-            if (top?.SendBackButtonPressed() == true)
+            if (PagePresenter.TopModal(application)?.SendBackButtonPressed() == true)
                 return;
             base.OnBackPressed();
         }

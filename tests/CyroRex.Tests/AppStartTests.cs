@@ -12,7 +12,10 @@ namespace CyroRex.Tests
 {
     public class AppStartTests
     {
-        const string PortalSettingsUrl = "http://127.0.0.1:8380/PortalSettings.xml";
+        internal const string PortalSettingsUrl = "http://127.0.0.1:8380/PortalSettings.xml";
+
+        /// <summary>What a new user types to sign in as crew1 on the portal selection page.</summary>
+        internal static readonly string[] SignInCrew1 = { "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue", "type UserName crew1", "type Password pole42", "tap Sign In" };
 
         [Fact]
         public void LauncherStartOfSplashActivityReachesMapPage()
@@ -26,7 +29,7 @@ namespace CyroRex.Tests
         [Fact]
         public void StartCommandSignsANewUserInThroughThePortalAndARestartSignsInAgainWithoutAPrompt()
         {
-            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+            string device = NewDevice();
 
             string first = Launch(device, null, "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue",
                 "type UserName crew9", "type Password valve7", "tap Sign In", "answer Ok",
@@ -49,7 +52,7 @@ namespace CyroRex.Tests
         [Fact]
         public void IntegratedWindowsSignInGoesThroughTheAppsLogInPageAndRefusesAWrongUser()
         {
-            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+            string device = NewDevice();
 
             string screen = Launch(device, null, "tap Log In", "type PortalUrl http://127.0.0.1:8380/PortalSettingsIWA.xml", "tap Continue",
                 "type Username crew9", "type Password valve7", "tap Log In", "show", "answer Ok",
@@ -64,9 +67,8 @@ namespace CyroRex.Tests
         [Fact]
         public void DownloadedAreaHoldsTheLayersAndMapPackageThatAssetSearchIdentifyAndTracingWorkOn()
         {
-            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
-            Launch(device, null, "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue", "type UserName crew1", "type Password pole42", "tap Sign In",
-                "answer Ok", "answer Ok", "answer Ok", "tap Download", "answer Ok", "tap Area 1 > Download", "answer Ok");
+            string device = NewDevice();
+            Launch(device, null, SignInCrew1.Concat(new[] { "answer Ok", "answer Ok", "answer Ok", "tap Download", "answer Ok", "tap Area 1 > Download", "answer Ok" }).ToArray());
 
             string restarted = Launch(device, null, "answer Ok", "answer Ok", "answer Ok",
                 "tap Asset Search", "type POLE_ID P-1002", "tap Search", "tap Identify", "maptap 89 431", "show",
@@ -82,14 +84,13 @@ namespace CyroRex.Tests
         [Fact]
         public void CrewCompletesWorkAndMarksUpTheMapAndSyncsBothWithTheServicesThatSendBackTheirOwnChanges()
         {
-            string device = Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+            string device = NewDevice();
             string work = Path.Combine(AppContext.BaseDirectory, "portal", "services", "WorkManagement.geodatabase");
             string markups = Path.Combine(AppContext.BaseDirectory, "portal", "services", "MapMarkup.geodatabase");
             string title = "Crossarm " + Guid.NewGuid().ToString("N").Substring(0, 6);
             Sql(work, "UPDATE WorkOrderPoint SET STATUS = 1, COMPLETION_DATE = NULL WHERE DISPLAY_VALUE IN ('P-1001', 'P-1004')");
 
-            string first = Launch(device, null, new[] { "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue", "type UserName crew1", "type Password pole42", "tap Sign In",
-                "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 16))
+            string first = Launch(device, null, SignInCrew1.Concat(new[] { "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }).Concat(Enumerable.Repeat("show", 16))
                 .Concat(new[] { "tap WO-100 > Open", "show", "tap P-1001 > AllOk", "answer Yes", "tap Sync" }).Concat(Enumerable.Repeat("show", 6)).ToArray());
             Assert.Contains("Label \"P-1002\"", first);
             Assert.Equal(0L, Sql(work, "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1001'"));
@@ -101,21 +102,6 @@ namespace CyroRex.Tests
                 .Concat(Enumerable.Repeat("show", 6)).ToArray());
             Assert.Equal(0L, Sql(Path.Combine(device, "cache", "Data", "electric", "crew1", "WM_Crew.geodatabase"), "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1004'"));
             Assert.Equal(1L, Sql(markups, "SELECT COUNT(*) FROM EFMapMarkup_Point p JOIN EFMapMarkup m ON m.GLOBALID = p.MAPMARKUP_GLOBALID WHERE m.TITLE = $p0", title));
-        }
-
-        static object Sql(string path, string sql, params object[] values)
-        {
-            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
-            {
-                connection.Open();
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = sql;
-                    for (int i = 0; i < values.Length; i++)
-                        command.Parameters.AddWithValue("$p" + i, values[i]);
-                    return command.ExecuteScalar();
-                }
-            }
         }
 
         [Fact]
@@ -161,7 +147,6 @@ namespace CyroRex.Tests
                 start.ArgumentList.Add(argument);
             using (var launcher = Process.Start(start))
             {
-                launcher.ErrorDataReceived += (s, e) => { };
                 launcher.BeginErrorReadLine();
                 var screen = launcher.StandardOutput.ReadToEndAsync();
                 foreach (string command in commands.Append("quit"))
@@ -174,6 +159,19 @@ namespace CyroRex.Tests
         internal static string LastScreen(string screen)
         {
             return screen.Substring(screen.LastIndexOf("== "));
+        }
+
+        /// <summary>A new device folder for the start command.</summary>
+        internal static string NewDevice()
+        {
+            return Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
+        }
+
+        static object Sql(string path, string sql, params object[] values)
+        {
+            using (var connection = WorkManagementTests.Open(path, SqliteOpenMode.ReadWrite))
+            using (var command = WorkManagementTests.Command(connection, sql, values))
+                return command.ExecuteScalar();
         }
     }
 }

@@ -112,8 +112,8 @@ namespace CyroRex.Tests
         public void AssignWorkOrderListsTheTasksAtATappedPlaceAndAssignsTheOnePicked()
         {
             var place = (MapPoint)GeometryEngine.Project(Pair, SpatialReferences.Wgs84);
-            string task(string callId) => FormattableString.Invariant($"{{\"callID\":\"{callId}\",\"number\":\"1\",\"lat\":{place.Y},\"lng\":{place.X},\"type\":\"Outage\"}}");
-            CoreTests.OpenLink("bramenex://selfassigntasks?json=" + Uri.EscapeDataString("{\"Tasks\":[" + task("C-7") + "," + task("C-8") + "]}"));
+            string TaskJson(string callId) => FormattableString.Invariant($"{{\"callID\":\"{callId}\",\"number\":\"1\",\"lat\":{place.Y},\"lng\":{place.X},\"type\":\"Outage\"}}");
+            CoreTests.OpenLink("bramenex://selfassigntasks?json=" + Uri.EscapeDataString("{\"Tasks\":[" + TaskJson("C-7") + "," + TaskJson("C-8") + "]}"));
             AppHost.Until(() => Tool().AssignWorkOrderCommand.IsEnabled && !Tool().IsBusy);
             MapToolsTests.Navigate(() => EFUtils.SetMapViewpoint(Centre, 4000, 0.5));
             AppHost.Do("tap Assign Work Order");

@@ -21,7 +21,6 @@ namespace CyroRex.Tests
 {
     public class DataToolsTests
     {
-        const string PortalSettingsUrl = "http://127.0.0.1:8380/PortalSettings.xml";
         const string AssetService = "Test Assets";
         const string PackageService = "Lighting";
 
@@ -452,14 +451,13 @@ namespace CyroRex.Tests
         public void AnUnreadableLocatorFileEndsInTheAppsErrorAndTheAddressSearchStaysOff()
         {
             AppHost.LoadConfig();
-            string device = Path.Combine(Path.GetTempPath(), "cyrorex-locator-" + Guid.NewGuid().ToString("N"));
+            string device = AppStartTests.NewDevice();
             string data = Path.Combine(device, Path.GetRelativePath(AppHost.DeviceFolder, DataDirectory()));
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, "Addresses.loc"), "100 Main St, Alexandria\n");
 
-            string screen = AppStartTests.Launch(device, null, "tap Log In", "type PortalUrl " + PortalSettingsUrl, "tap Continue",
-                "type UserName crew1", "type Password pole42", "tap Sign In", "answer Ok", "answer Ok", "answer Ok", "answer Ok", "answer Ok",
-                "tap Address Search", "answer Ok", "type AddressText 100 Main St", "tap Search", "show");
+            string screen = AppStartTests.Launch(device, null, AppStartTests.SignInCrew1.Concat(new[] { "answer Ok", "answer Ok", "answer Ok", "answer Ok", "answer Ok",
+                "tap Address Search", "answer Ok", "type AddressText 100 Main St", "tap Search", "show" }).ToArray());
             Assert.Contains("alert \"BrameNex Mobile: Error\": \"Error initializing locator service.", screen);
             string searched = AppStartTests.LastScreen(screen);
             Assert.Contains("Entry [AddressText] \"100 Main St\"", searched);
@@ -767,7 +765,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Waits for the alert whose message holds the text and answers it with the button.</summary>
-        internal static void Answer(string messagePart, string button)
+        static void Answer(string messagePart, string button)
         {
             AlertArguments Shown() => PopupManager.Pending.OfType<AlertArguments>().FirstOrDefault(a => a.Message != null && a.Message.Contains(messagePart));
             AppHost.Until(() => Shown() != null);
@@ -783,7 +781,7 @@ namespace CyroRex.Tests
             return ApplicationManager.Parent.FindByName<Grid>("ToolPanelGrid").Children.OfType<T>().Single();
         }
 
-        internal static void CloseTool()
+        static void CloseTool()
         {
             AppHost.OnMain(() =>
             {

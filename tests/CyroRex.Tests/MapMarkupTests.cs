@@ -420,7 +420,7 @@ namespace CyroRex.Tests
                 System.Runtime.InteropServices.Marshal.Copy(barcode.Pixels, 0, bitmap.GetPixels(), barcode.Pixels.Length);
                 File.WriteAllBytes(frame, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
             }
-            File.Move(frame, Path.Combine(AppHost.DeviceFolder, "camera", Path.GetFileName(frame)));
+            File.Move(frame, Path.Combine(global::Android.App.ActivityThread.Folder("camera"), Path.GetFileName(frame)));
         }
 
         /// <summary>Waits for the yes/no question and answers it.</summary>

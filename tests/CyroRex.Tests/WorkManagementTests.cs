@@ -231,10 +231,7 @@ namespace CyroRex.Tests
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CommentEditor editor && editor.SignatureVisible);
             AppHost.Do("drag signatureView 20 20 120 60 220 30");
             AppHost.Do("tap Save");
-            AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
-            AnswerCondition(form);
-            AppHost.Do("tap Save");
-            AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm) && !tool.IsBusy);
+            SaveForm(tool, form);
 
             var results = System.Text.Json.JsonDocument.Parse((string)Asset(Pole22, "WORK_ORDER_COMMENT_RESULT_JSON")).RootElement.EnumerateArray();
             var signature = results.Single(r => Guid.Parse(r.GetProperty("Workflow_Comment_Lookup_GlobalID").GetString()) == SignatureCommentId);
@@ -297,6 +294,12 @@ namespace CyroRex.Tests
         static void CloseAttachmentsPageAndSave(WorkManagementToolViewModel tool, WorkFlowVM form)
         {
             AppHost.Do("tap closeBtn");
+            SaveForm(tool, form);
+        }
+
+        /// <summary>Back on the work-flow form: answers its required category and saves it.</summary>
+        static void SaveForm(WorkManagementToolViewModel tool, WorkFlowVM form)
+        {
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
             AnswerCondition(form);
             AppHost.Do("tap Save");
@@ -531,7 +534,7 @@ namespace CyroRex.Tests
                 return command.ExecuteScalar();
         }
 
-        static SqliteConnection Open(string path, SqliteOpenMode mode)
+        internal static SqliteConnection Open(string path, SqliteOpenMode mode)
         {
             var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = mode, Pooling = false }.ToString());
             connection.Open();
@@ -544,7 +547,7 @@ namespace CyroRex.Tests
                 command.ExecuteNonQuery();
         }
 
-        static SqliteCommand Command(SqliteConnection connection, string sql, object[] values)
+        internal static SqliteCommand Command(SqliteConnection connection, string sql, object[] values)
         {
             var command = connection.CreateCommand();
             command.CommandText = sql;
