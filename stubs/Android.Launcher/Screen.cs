@@ -84,7 +84,7 @@ namespace Android.Launcher
         {
             if (element is VisualElement visual && !visual.IsVisible)
                 return;
-            Output.WriteLine(new string(' ', 2 * depth) + Describe(element));
+            Output.WriteLine(new string(' ', 2 * depth) + Describe(element) + (Enabled(element, false) ? "" : " disabled") + (Selected(element) ? " selected" : ""));
             foreach (var child in Children(element))
                 Print(child, depth + 1);
         }
@@ -128,6 +128,34 @@ namespace Android.Launcher
             return source.Select(item => shown.FirstOrDefault(view => Equals(view.BindingContext, item)) ?? Realize(items, item)).ToList();
         }
 
+        /// <summary>
+        /// Whether the element takes touches: it is enabled (a tool button also by its ToolEnabled),
+        /// and with its ancestors, as a disabled layout's views take none either.
+        /// </summary>
+        static bool Enabled(Element element, bool ancestors)
+        {
+            for (var current = element; current != null; current = ancestors ? current.Parent : null)
+            {
+                if (current is VisualElement visual && (!visual.IsEnabled || current.GetType().GetProperty("ToolEnabled")?.GetValue(current) is false))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>Whether the element is a list's selected row or a collection view's selected item.</summary>
+        static bool Selected(Element element)
+        {
+            switch (element.Parent)
+            {
+                case ListView list:
+                    return element is Cell && list.SelectedItem != null && Equals(list.SelectedItem, element.BindingContext);
+                case SelectableItemsView items:
+                    return element.BindingContext != null && (Equals(items.SelectedItem, element.BindingContext) || items.SelectedItems?.Contains(element.BindingContext) == true);
+                default:
+                    return false;
+            }
+        }
+
         static Element Realize(ItemsView items, object item)
         {
             var view = (View)items.ItemTemplate.CreateContent(item, items);
@@ -152,6 +180,8 @@ namespace Android.Launcher
                     return textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " / " + textCell.Detail);
                 case Page page:
                     return page.Title;
+                case BoxView box:
+                    return box.Color.IsDefault ? null : box.Color.ToHex();
                 case Esri.ArcGISRuntime.Xamarin.Forms.MapView map:
                     return FormattableString.Invariant($"{map.Width:0} x {map.Height:0}");
                 default:
@@ -183,29 +213,48 @@ namespace Android.Launcher
 
         /// <summary>
         /// The visible element a name or a text picks out on the page shown; "A > B" picks the B
-        /// nearest to A (in the smallest part of the page that holds both), such as a button of the
-        /// list row that reads A.
+        /// nearest to A other than A (in the smallest part of the page that holds both), such as a
+        /// button of the list row that reads A; B may also be a kind of view, such as Entry.
         /// </summary>
         static Element Find(string key)
         {
-            Element Search(Element element, string wanted)
+            Element Search(Element element, string wanted, Element skip = null)
             {
                 if (element is VisualElement visual && !visual.IsVisible)
                     return null;
-                if (element.StyleId == wanted || !(element is Page) && Text(element) == wanted)
+                if (element != skip && (element.StyleId == wanted || !(element is Page) && Text(element) == wanted || skip != null && element.GetType().Name == wanted))
                     return element;
-                return Children(element).Select(child => Search(child, wanted)).FirstOrDefault(found => found != null);
+                return Children(element).Select(child => Search(child, wanted, skip)).FirstOrDefault(found => found != null);
             }
             int split = key.IndexOf(" > ", StringComparison.Ordinal);
             if (TopPage == null || split < 0)
                 return TopPage == null ? null : Search(TopPage, key);
-            for (var scope = Search(TopPage, key.Substring(0, split)); scope != null; scope = scope.Parent)
+            var near = Search(TopPage, key.Substring(0, split));
+            for (var scope = near; scope != null; scope = scope.Parent)
             {
-                var found = Search(scope, key.Substring(split + 3));
+                var found = Search(scope, key.Substring(split + 3), near);
                 if (found != null)
                     return found;
             }
             return null;
+        }
+
+        /// <summary>
+        /// A command's target and its value: "NAME VALUE", or "A > B VALUE" for the B nearest to A,
+        /// where B is one word.
+        /// </summary>
+        static (string Key, string Value) Field(string target)
+        {
+            int split = target.IndexOf(" > ", StringComparison.Ordinal);
+            string[] words = target.Substring(split < 0 ? 0 : split + 3).Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            return ((split < 0 ? "" : target.Substring(0, split + 3)) + words[0], words.Length > 1 ? words[1] : null);
+        }
+
+        /// <summary>The visible element that a command's key picks out, if it takes touches.</summary>
+        static Element FindEnabled(string key)
+        {
+            var element = Find(key) ?? throw new ArgumentException("Nothing on the screen is named or reads " + key);
+            return Enabled(element, true) ? element : throw new ArgumentException(Describe(element) + " is disabled and takes no touches");
         }
 
         public static void Run(string command)
@@ -216,15 +265,17 @@ namespace Android.Launcher
             switch (verb)
             {
                 case "tap":
-                    Tap(Find(target) ?? throw new ArgumentException("Nothing on the screen is named or reads " + target));
+                    Tap(FindEnabled(target));
                     break;
                 case "type":
-                    var field = Find(first) as InputView ?? throw new ArgumentException("No field named " + first);
-                    field.Text = rest ?? string.Empty;
+                    var (name, text) = Field(target);
+                    var field = FindEnabled(name) as InputView ?? throw new ArgumentException("No field named " + name);
+                    field.Text = text ?? string.Empty;
                     break;
                 case "pick":
-                    var picker = Find(first) as Picker ?? throw new ArgumentException("No picker named " + first);
-                    picker.SelectedIndex = int.TryParse(rest, out int index) ? index : picker.Items.IndexOf(rest);
+                    var (pickerName, item) = Field(target);
+                    var picker = FindEnabled(pickerName) as Picker ?? throw new ArgumentException("No picker named " + pickerName);
+                    picker.SelectedIndex = int.TryParse(item, out int index) ? index : picker.Items.IndexOf(item);
                     break;
                 case "maptap":
                     MapTap(double.Parse(first), double.Parse(rest));
@@ -245,7 +296,7 @@ namespace Android.Launcher
                 case "show":
                     break;
                 default:
-                    Output.WriteLine("commands: tap NAME|TEXT, type NAME TEXT, pick NAME INDEX|TEXT, maptap X Y, drag NAME X Y X Y ..., file [PATH], answer BUTTON, back, show, quit");
+                    Output.WriteLine("commands: tap NAME|TEXT, type NAME TEXT, pick NAME INDEX|TEXT (NAME also A > B: the B nearest to A), maptap X Y, drag NAME X Y X Y ..., file [PATH], answer BUTTON, back, show, quit");
                     break;
             }
         }

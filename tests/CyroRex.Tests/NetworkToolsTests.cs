@@ -175,7 +175,7 @@ namespace CyroRex.Tests
             WithNetworkLayers(() =>
             {
                 var filter = OpenCircuitFilter();
-                TypeCircuit(0, "a100");
+                AppHost.Do("type Add Circuit > Entry a100");
                 AppHost.Do("tap Search");
                 AppHost.Until(() => filter.Circuits.Count == 1 && !filter.IsBusy);
 
@@ -198,8 +198,8 @@ namespace CyroRex.Tests
                 Assert.Equal(2, EntryCount());
                 Assert.False(AppHost.OnMain(() => filter.AddAdditionalEntryCommand.IsEnabled));
 
-                TypeCircuit(0, "B200");
-                TypeCircuit(1, "A100");
+                AppHost.Do("type Add Circuit > Entry B200");
+                AppHost.Do("type B200 > Entry A100");
                 AppHost.Do("tap Search");
                 AppHost.Until(() => filter.Circuits.Count == 2 && !filter.IsBusy);
                 Assert.Equal(new[] { "A100 #FF0000", "B200 #0000FF" }, AppHost.OnMain(() => filter.Circuits.Select(c => c.CircuitID + " " + c.ColorHexNoAlpha).ToArray()));
@@ -264,8 +264,6 @@ namespace CyroRex.Tests
             ((NavigationPage)Xamarin.Forms.Application.Current.MainPage).RootPage.FindByName<Grid>("ToolPanelGrid").Children.OfType<CircuitFilterTool>().Single().Descendants().OfType<Entry>();
 
         static int EntryCount() => AppHost.OnMain(() => Entries().Count());
-
-        static void TypeCircuit(int index, string circuit) => AppHost.OnMain(() => Entries().ElementAt(index).Text = circuit);
 
         static void RemoveAddedCircuitRow()
         {
