@@ -1,6 +1,7 @@
 // The host's part of Android for the app on this machine: it starts the activity the app marks
-// MainLauncher (or hands a link to the activity that takes it), runs the main thread, serves the
-// portal settings file, and stands in for the screen (Screen.cs).
+// MainLauncher (or hands a link to the activity that takes it), puts the app's drawables in the
+// device folder, runs the main thread, serves the portal settings file, and stands in for the
+// screen (Screen.cs).
 using System;
 using System.IO;
 using System.Threading;
@@ -29,6 +30,9 @@ namespace Android.Launcher
             }
 
             ActivityThread.DeviceFolder = device;
+            // The app's drawables come with it, as an installed app's do.
+            foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "drawable")))
+                File.Copy(file, Path.Combine(ActivityThread.Folder("drawable"), Path.GetFileName(file)), true);
             Screen.Output = Console.Out;
             Console.SetOut(Console.Error);
             PortalServer.Start(Path.Combine(AppContext.BaseDirectory, "portal"));
