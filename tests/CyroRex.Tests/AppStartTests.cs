@@ -71,8 +71,8 @@ namespace CyroRex.Tests
             Launch(device, null, SignInCrew1.Concat(new[] { "answer Ok", "answer Ok", "answer Ok", "tap Download", "answer Ok", "tap Area 1 > Download", "answer Ok" }).ToArray());
 
             string restarted = Launch(device, null, "answer Ok", "answer Ok", "answer Ok",
-                "tap Asset Search", "type POLE_ID P-1002", "tap Search", "tap Identify", "maptap 89 431", "show",
-                "tap Tracing", "tap Add Trace Point", "maptap 89 431", "tap T-1", "tap OK", "tap Options", "tap Start Trace", "show");
+                "tap Asset Search", "type POLE_ID P-1002", "tap Search", "tap Identify", "maptap 89 407", "show",
+                "tap Tracing", "tap Add Trace Point", "maptap 89 407", "tap T-1", "tap OK", "tap Options", "tap Start Trace", "show");
             Assert.Contains("Label \"P-1002\"", restarted);
             Assert.Contains("Label \"Results: 4\"", restarted);
             Assert.Contains("Label \"TA_Area1Poles\"", restarted);
@@ -98,7 +98,7 @@ namespace CyroRex.Tests
             Sql(work, "UPDATE WorkOrderPoint SET STATUS = 0 WHERE DISPLAY_VALUE = 'P-1004'");
             Launch(device, null, new[] { "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }.Concat(Enumerable.Repeat("show", 6)).Append("tap Sync")
                 .Concat(Enumerable.Repeat("show", 6)).Append("tap Map Markup").Concat(Enumerable.Repeat("show", 10))
-                .Concat(new[] { "tap New Map Markup", "type tbNewName " + title, "tap Save", "tap " + title + " > Edit", "tap Red Dot", "maptap 89 431", "tap Complete Edits", "tap Map Markups", "tap Sync" })
+                .Concat(new[] { "tap New Map Markup", "type tbNewName " + title, "tap Save", "tap " + title + " > Edit", "tap Red Dot", "maptap 89 407", "tap Complete Edits", "tap Map Markups", "tap Sync" })
                 .Concat(Enumerable.Repeat("show", 6)).ToArray());
             Assert.Equal(0L, Sql(Path.Combine(device, "cache", "Data", "electric", "crew1", "WM_Crew.geodatabase"), "SELECT STATUS FROM WorkOrderPoint WHERE DISPLAY_VALUE = 'P-1004'"));
             Assert.Equal(1L, Sql(markups, "SELECT COUNT(*) FROM EFMapMarkup_Point p JOIN EFMapMarkup m ON m.GLOBALID = p.MAPMARKUP_GLOBALID WHERE m.TITLE = $p0", title));
