@@ -106,18 +106,19 @@ namespace CyroRex.ViewModels
 
             var dataDir = EFUtils.GetAppDirectory(ConfigManager.TracingToolSettings.DataDirectory);
 
-            // Each zone geodatabase loads only if its trace tab is active and the file exists; a
-            // missing file is skipped silently.
-            if (ElectricTraceVisible && File.Exists(Path.Combine(dataDir, ConfigManager.TracingToolSettings.ElectricZoneGdb)))
-            {
-                var lgdb = await m_LocalGDBStallion.OpenGeodatabase(Path.Combine(dataDir, ConfigManager.TracingToolSettings.ElectricZoneGdb));
-                await AddZoneFeatureLayersToMap(lgdb, electricZoneGDBCache, "Electric");
-            }
-
-            if (GasTraceVisible && File.Exists(Path.Combine(dataDir, ConfigManager.TracingToolSettings.GasZoneGdb)))
+            // Each zone geodatabase loads if its network has a trace tab and the file exists; a
+            // missing file is skipped silently. Electric loads last, as the zone cache follows the
+            // last one loaded and the tabs start on electric when it has one.
+            if (GasTabVisible && File.Exists(Path.Combine(dataDir, ConfigManager.TracingToolSettings.GasZoneGdb)))
             {
                 var lgdb = await m_LocalGDBStallion.OpenGeodatabase(Path.Combine(dataDir, ConfigManager.TracingToolSettings.GasZoneGdb));
                 await AddZoneFeatureLayersToMap(lgdb, gasZoneGDBCache, "Gas");
+            }
+
+            if (ElectricTabVisible && File.Exists(Path.Combine(dataDir, ConfigManager.TracingToolSettings.ElectricZoneGdb)))
+            {
+                var lgdb = await m_LocalGDBStallion.OpenGeodatabase(Path.Combine(dataDir, ConfigManager.TracingToolSettings.ElectricZoneGdb));
+                await AddZoneFeatureLayersToMap(lgdb, electricZoneGDBCache, "Electric");
             }
 
             // Set even when neither geodatabase was found, so zone loading is not retried.
