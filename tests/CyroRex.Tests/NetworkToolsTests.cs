@@ -416,10 +416,61 @@ namespace CyroRex.Tests
                     return;
                 string dir = DataDirectory();
                 Directory.CreateDirectory(dir);
-                foreach (string name in new[] { "ElectricNetwork.geodatabase", "ElectricZones.geodatabase" })
+                foreach (string name in new[] { "ElectricNetwork.geodatabase", "ElectricZones.geodatabase", "GasNetwork.geodatabase", "GasZones.geodatabase" })
                     File.Copy(Path.Combine(AppContext.BaseDirectory, "portal", name), Path.Combine(dir, name), true);
                 dataBuilt = true;
             }
+        }
+
+        [Fact]
+        public void GasTraceFromAMainEndsAtItsValveAndTheSqueezeAndAnOpenValveLetsItIntoTheNextZone()
+        {
+            WithTracing(tracing =>
+            {
+                var gas = Geodatabase.OpenAsync(Path.Combine(DataDirectory(), "GasNetwork.geodatabase")).GetAwaiter().GetResult();
+                var layers = gas.GeodatabaseFeatureTables.Select(table => new FeatureLayer(table) { Name = table.TableName }).ToList();
+                layers.ForEach(l => l.LoadAsync().GetAwaiter().GetResult());
+                AppHost.OnMain(() => layers.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Add(l)));
+                try
+                {
+                    AppHost.Do("tap Gas");
+                    AppHost.Do("pick Electric > Picker Gas");
+                    AppHost.Do("tap Add Trace Point");
+                    MapTap(At(20, -105));
+                    AppHost.Until(() => tracing.StartTraceCommand.IsEnabled && !tracing.IsBusy);
+                    AppHost.Do("tap Add Squeeze");
+                    MapTap(At(20, -135));
+                    AppHost.Until(() => tracing.RemoveSqueezePointCommand.IsEnabled && !tracing.IsBusy);
+
+                    var results = RunGasTrace(tracing);
+                    Assert.Equal(new[] { "GV-1" }, results["GAS_VALVE"]);
+                    Assert.Equal(new[] { "GC-1" }, results["GAS_CUSTOMER"]);
+                    Assert.Equal(new[] { "GM-2", "GM-3" }, results["MAIN_PIPE"]);
+                    Assert.Equal(new[] { "GS-1" }, results["SERVICE_PIPE"]);
+
+                    AppHost.Do("tap Open Valves");
+                    AppHost.Do("tap Add Open Valve");
+                    MapTap(At(20, -90));
+                    AppHost.Until(() => tracing.RemoveOpenValvePointCommand.IsEnabled && !tracing.IsBusy);
+                    AppHost.Do("pick Squeezes > Picker Pipes Only");
+                    Assert.Equal(new[] { "GM-1", "GM-2", "GM-3" }, RunGasTrace(tracing)["MAIN_PIPE"]);
+                }
+                finally
+                {
+                    AppHost.Do("tap Electric");
+                    AppHost.Do("pick Electric > Picker Electric");
+                    AppHost.OnMain(() => layers.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Remove(l)));
+                    gas.Close();
+                }
+            });
+        }
+
+        /// <summary>Starts the gas trace, waits for its results and returns them as RunTrace does.</summary>
+        static Dictionary<string, string[]> RunGasTrace(TracingToolViewModel tracing)
+        {
+            AppHost.Do("tap Start Trace");
+            AppHost.Until(() => tracing.GasTraceAssetsVisible && !tracing.IsBusy);
+            return AppHost.OnMain(() => tracing.AssetItems.ToDictionary(g => g.ItemLabel, g => g.SubItems.Select(i => i.ItemLabel).OrderBy(n => n).ToArray()));
         }
     }
 }
