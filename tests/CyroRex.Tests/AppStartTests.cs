@@ -78,7 +78,7 @@ namespace CyroRex.Tests
             Assert.Contains("Label \"TA_Area1Poles\"", restarted);
             Assert.Contains("Label \"Lighting\"", restarted);
             Assert.Contains("Label \"TRANSFORMER - T-1\"", LastScreen(restarted));
-            Assert.Matches("Label \"Results:\"\\s+Label \"6\"", LastScreen(restarted));
+            Assert.Matches("Label \"Results:\"\\s+Label \"8\"", LastScreen(restarted));
         }
 
         [Fact]
