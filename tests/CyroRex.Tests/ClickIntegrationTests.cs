@@ -56,7 +56,7 @@ namespace CyroRex.Tests
             Assert.Equal(Lone.X, Number(link, "x"), 0);
             Assert.Equal(Lone.Y, Number(link, "y"), 0);
             Assert.StartsWith("clickmobile://initiatework/?", link);
-            Assert.Contains("asset=<MVObject><AssetID>P-1</AssetID><AssetType>Poles</AssetType>", link);
+            Assert.Contains("asset=<MVObject><AssetID>1</AssetID><AssetType>Poles</AssetType>", link);
             Assert.Contains("<Attribute><Name>HEIGHT</Name><Value>10</Value></Attribute>", link);
         }
 
@@ -69,11 +69,11 @@ namespace CyroRex.Tests
             Assert.Empty(LinksSentWhile(() => Tap(Empty), _ => Toast() == "No assets found at that location ..."));
 
             Assert.Empty(LinksSentWhile(() => Tap(Pair), _ => Toast()?.StartsWith("Multiple assets selected.") == true));
-            Assert.Equal(new[] { "P-2", "P-3" }, AppHost.OnMain(() => tool.AssetList.Select(a => a.ClickId).OrderBy(id => id).ToArray()));
+            Assert.Equal(new[] { "2", "3" }, AppHost.OnMain(() => tool.AssetList.Select(a => a.ClickId).OrderBy(id => id).ToArray()));
 
-            var chosen = AppHost.OnMain(() => tool.AssetList.Single(a => a.ClickId == "P-3").InternalIdentifier);
+            var chosen = AppHost.OnMain(() => tool.AssetList.Single(a => a.ClickId == "3").InternalIdentifier);
             string link = Assert.Single(LinksSentWhile(() => AppHost.OnMain(() => tool.CheckBoxCheckedCommand.Execute(chosen)), links => links.Count > 0));
-            Assert.Contains("<AssetID>P-3</AssetID>", link);
+            Assert.Contains("<AssetID>3</AssetID>", link);
         }
 
         [Fact]
@@ -127,6 +127,113 @@ namespace CyroRex.Tests
                 AppHost.Do("answer Yes");
             }, sent => sent.Count == 1);
             Assert.EndsWith("selfassign/?callid=C-8&number=1", Assert.Single(links));
+        }
+
+        [Fact]
+        public void LinkAtTheStartIsActedOnOnceTheDownloadedLayersAreOnTheMap()
+        {
+            string device = AppStartTests.NewDevice();
+            AppStartTests.Launch(device, null, AppStartTests.SignInCrew1.Concat(new[] { "answer Ok", "answer Ok", "answer Ok", "tap Download", "answer Ok", "tap Area 1 > Download", "answer Ok" }).ToArray());
+
+            string screen = AppStartTests.Launch(device, "bramenex://zoomtoassets?json=" + Uri.EscapeDataString("{\"objects\":[{\"name\":\"Poles\",\"ids\":[1001,1003]}]}"), "answer Ok", "answer Ok", "answer Ok", "show");
+            Assert.DoesNotContain("Cannot find Poles layer", screen);
+            Assert.DoesNotContain("No files for operational layer", screen);
+            Assert.InRange(int.Parse(Regex.Match(AppStartTests.LastScreen(screen), "Label \"1:([0-9,]+)\"").Groups[1].Value, NumberStyles.AllowThousands, CultureInfo.InvariantCulture), 1, 2000);
+        }
+
+        [Fact]
+        public void ZoomToAssetsLinkHighlightsThePolesOfTheClickIdsItNames()
+        {
+            try
+            {
+                CoreTests.OpenLink("bramenex://zoomtoassets?json=" + Uri.EscapeDataString("{\"objects\":[{\"name\":\"Poles\",\"ids\":[1,3]}]}"));
+
+                AppHost.Until(() => CoreTests.LinkPins().Count == 2);
+                Assert.Equal(new[] { Lone.X, Offset(151).X }, CoreTests.LinkPins().Select(g => ((MapPoint)g.Geometry).X).OrderBy(x => x));
+                var visible = AppHost.OnMain(() => ApplicationManager.MainMapView.VisibleArea);
+                Assert.All(CoreTests.LinkPins(), g => Assert.True(GeometryEngine.Contains(visible, g.Geometry)));
+            }
+            finally
+            {
+                CoreTests.ClearLinkPins();
+            }
+        }
+
+        [Fact]
+        public void SetAssetStatusSendsClickTheStatusChosenForTheHighlightedPolesInTheBox()
+        {
+            var tool = Tool();
+            CoreTests.OpenLink("bramenex://highlightassets?json=" + Uri.EscapeDataString("{\"objects\":{\"Poles\":[{\"id\":\"1\",\"status\":\"NotVisited\"},{\"id\":\"2\",\"status\":\"NotVisited\"}]}}"));
+            AppHost.Until(() => tool.SetAssetStatusCommand.IsEnabled && !tool.IsBusy && tool.AssetList.Count == 2);
+            MapToolsTests.Navigate(() => EFUtils.SetMapViewpoint(Centre, 4000, 0.5));
+            try
+            {
+                AppHost.Do("tap Set Asset Status");
+                Tap(Offset(-50, -50));
+                Thread.Sleep(global::Android.Views.ViewConfiguration.DoubleTapTimeout + 200);
+                Tap(Offset(200, 50));
+                AppHost.Until(() => tool.IsSelectedAssetsButtonVisible && !tool.IsBusy && tool.AssetList.Count == 2);
+                AppHost.Do("pick VisitedStatuses Visited");
+
+                string link = Assert.Single(LinksSentWhile(() => AppHost.Do("tap Save"), links => links.Count > 0));
+                Assert.StartsWith("clickmobile://survey/?assets=<Data><Assets>", link);
+                Assert.Contains("<Asset><AssetID>1</AssetID><Status>Visited</Status></Asset>", link);
+                Assert.Contains("<Asset><AssetID>2</AssetID><Status>Visited</Status></Asset>", link);
+            }
+            finally
+            {
+                AppHost.OnMain(() => tool.BackCommand.Execute(null));
+            }
+        }
+
+        [Fact]
+        public void ShowTaskInfoOpensTheTaskOfATappedLinkPinInClick()
+        {
+            var place = (MapPoint)GeometryEngine.Project(Pair, SpatialReferences.Wgs84);
+            try
+            {
+                CoreTests.OpenLink("bramenex://zoomtocoords?json=" + Uri.EscapeDataString(FormattableString.Invariant($"{{\"coords\":[{{\"lat\":{place.Y},\"lng\":{place.X},\"callid\":\"C-9\",\"number\":\"2\",\"type\":\"Outage\"}}]}}")));
+                AppHost.Until(() => CoreTests.LinkPins().Count == 1);
+                MapToolsTests.Navigate(() => EFUtils.SetMapViewpoint(Centre, 4000, 0.5));
+                AppHost.Do("tap Show Task Info");
+
+                Assert.EndsWith("jumptotask/?callid=C-9&number=2", Assert.Single(LinksSentWhile(() => Tap(Pair), links => links.Count > 0)));
+            }
+            finally
+            {
+                CoreTests.ClearLinkPins();
+            }
+        }
+
+        [Fact]
+        public void LaunchClickOpensClick()
+        {
+            Assert.Equal("clickmobile://jumptoapp/", Assert.Single(LinksSentWhile(() => AppHost.Do("tap Launch Click"), links => links.Count > 0)));
+        }
+
+        [Fact]
+        public void MapScreenshotAttachesTheMapToTheObjectALinkNamesOnce()
+        {
+            Assert.Contains("ToolButtonControl \"Map Screenshot\" disabled", AppHost.Show());
+            CoreTests.OpenLink("bramenex://attachtoobject?json=" + Uri.EscapeDataString("{\"object\":\"Task\",\"identifier\":\"C-7\",\"attachmentUdp\":\"MapImage\"}"));
+            AppHost.Until(() => Tool().MapScreenShotCommand.IsEnabled);
+
+            string link = Assert.Single(LinksSentWhile(() => AppHost.Do("tap Map Screenshot"), links => links.Count > 0));
+            Assert.Matches("^clickmobile://addattachment/\\?image=iVBORw0KGgo[A-Za-z0-9+/=]+&object=Task&identifier=C-7&udp=MapImage$", link);
+            Assert.False(AppHost.OnMain(() => Tool().MapScreenShotCommand.IsEnabled));
+        }
+
+        [Fact]
+        public void ReturnFormDataSendsClickTheConfiguredFieldsOfTheTappedPole()
+        {
+            var task = (MapPoint)GeometryEngine.Project(Lone, SpatialReferences.Wgs84);
+            CoreTests.OpenLink("bramenex://retrieveformdata?json=" + Uri.EscapeDataString(FormattableString.Invariant(
+                $"{{\"FormExternalRefId\":\"F-77\",\"FormType\":\"Inspection\",\"Status\":\"Open\",\"AssetCategory\":\"Pole\",\"TaskLatitude\":{task.Y},\"TaskLongitude\":{task.X}}}")));
+            AppHost.Until(() => Tool().ReturnFormDataCommand.IsEnabled);
+
+            string link = Assert.Single(LinksSentWhile(() => Tap(Lone), links => links.Count > 0));
+            Assert.StartsWith("clickmobile://returnformdata/?formdata=<Data><FormExternalRefId>F-77</FormExternalRefId><FormType>Inspection</FormType><Status>Open</Status><AssetCategory>Pole</AssetCategory>" +
+                "<AssetData><AssetAttribute><Name>ASSET_ID</Name><Value>1</Value></AssetAttribute><AssetAttribute><Name>POLE_ID</Name><Value>P-1</Value></AssetAttribute><AssetAttribute><Name>HEIGHT</Name><Value>10</Value></AssetAttribute>", link);
         }
 
         static MapPoint Offset(double dx, double dy = 0) => new MapPoint(Centre.X + dx, Centre.Y + dy, SpatialReferences.WebMercator);

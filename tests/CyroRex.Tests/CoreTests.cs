@@ -141,9 +141,9 @@ namespace CyroRex.Tests
             });
         }
 
-        static System.Collections.Generic.List<Graphic> LinkPins() => AppHost.OnMain(() => EFUtils.GetToolGraphicsLayer("UrlSchemeRequest").Graphics.ToList());
+        internal static System.Collections.Generic.List<Graphic> LinkPins() => AppHost.OnMain(() => EFUtils.GetToolGraphicsLayer("UrlSchemeRequest").Graphics.ToList());
 
-        static void ClearLinkPins()
+        internal static void ClearLinkPins()
         {
             AppHost.OnMain(() =>
             {

@@ -881,9 +881,9 @@ namespace CyroRex.Tests
             {
                 connection.Open();
                 Execute(connection,
-                    "CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY, GLOBALID TEXT, POLE_ID TEXT, HEIGHT INTEGER, SHAPE BLOB);");
+                    "CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY, GLOBALID TEXT, POLE_ID TEXT, ASSET_ID INTEGER, HEIGHT INTEGER, SHAPE BLOB);");
                 Execute(connection, "INSERT INTO gdb_tables VALUES ($p0, 0, $p0, $p0, 'Point', 3857, 'OBJECTID', 'GLOBALID', NULL, NULL, 'POLE_ID', 0)", "Poles");
-                foreach (var (name, alias, type) in new[] { ("OBJECTID", "Object ID", "OID"), ("GLOBALID", "Global ID", "GlobalID"), ("POLE_ID", "Pole ID", "Text"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })
+                foreach (var (name, alias, type) in new[] { ("OBJECTID", "Object ID", "OID"), ("GLOBALID", "Global ID", "GlobalID"), ("POLE_ID", "Pole ID", "Text"), ("ASSET_ID", "Asset ID", "Int32"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })
                     Execute(connection, "INSERT INTO gdb_fields VALUES ($p0, $p1, $p2, $p3, NULL, 1, NULL)", "Poles", name, alias, type);
             }
             var geodatabase = await Geodatabase.OpenAsync(path);
@@ -895,6 +895,7 @@ namespace CyroRex.Tests
                 {
                     var feature = table.CreateFeature();
                     feature.Attributes["POLE_ID"] = pole.Id;
+                    feature.Attributes["ASSET_ID"] = int.Parse(pole.Id.Substring(2));
                     feature.Attributes["HEIGHT"] = pole.Height;
                     feature.Geometry = new MapPoint(pole.X, pole.Y, SpatialReferences.WebMercator);
                     await table.AddFeatureAsync(feature);

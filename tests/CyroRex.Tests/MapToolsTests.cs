@@ -554,8 +554,9 @@ namespace CyroRex.Tests
         }
 
         /// <summary>
-        /// A geodatabase of poles (a point table in Web Mercator) in the app's data folder, its
-        /// layer added to the map as the Add Data tool adds a local operational layer.
+        /// A geodatabase of poles (a point table in Web Mercator; each pole's asset id is the number
+        /// in its pole id) in the app's data folder, its layer added to the map as the Add Data tool
+        /// adds a local operational layer.
         /// </summary>
         internal static FeatureLayer AddPolesLayer(params (string Id, int Height, MapPoint Location)[] poles)
         {
@@ -576,9 +577,9 @@ namespace CyroRex.Tests
                         command.ExecuteNonQuery();
                     }
                 }
-                Run("CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY AUTOINCREMENT, POLE_ID TEXT, HEIGHT INTEGER, SHAPE BLOB)");
+                Run("CREATE TABLE Poles (OBJECTID INTEGER PRIMARY KEY AUTOINCREMENT, POLE_ID TEXT, ASSET_ID INTEGER, HEIGHT INTEGER, SHAPE BLOB)");
                 Run("INSERT INTO gdb_tables VALUES ($p0, $p1, $p2, $p3, $p4, $p5, $p6, NULL, NULL, NULL, $p7, 0)", "Poles", 0, "Poles", "Poles", "Point", 3857, "OBJECTID", "POLE_ID");
-                foreach (var (name, alias, type) in new[] { ("OBJECTID", "OBJECTID", "OID"), ("POLE_ID", "Pole ID", "Text"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })
+                foreach (var (name, alias, type) in new[] { ("OBJECTID", "OBJECTID", "OID"), ("POLE_ID", "Pole ID", "Text"), ("ASSET_ID", "Asset ID", "Int32"), ("HEIGHT", "Height", "Int32"), ("SHAPE", "Shape", "Geometry") })
                     Run("INSERT INTO gdb_fields VALUES ($p0, $p1, $p2, $p3, 0, 1, NULL)", "Poles", name, alias, type);
             }
 
@@ -591,6 +592,7 @@ namespace CyroRex.Tests
                 {
                     var feature = table.CreateFeature();
                     feature.SetAttributeValue("POLE_ID", id);
+                    feature.SetAttributeValue("ASSET_ID", int.Parse(id.Substring(2)));
                     feature.SetAttributeValue("HEIGHT", height);
                     feature.Geometry = location;
                     await table.AddFeatureAsync(feature);

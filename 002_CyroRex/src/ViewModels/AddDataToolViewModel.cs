@@ -424,7 +424,8 @@ namespace CyroRex.ViewModels
 
         /// <summary>
         /// Builds the map layers once the operational-layer config has been loaded. Other data
-        /// types are ignored, apart from the one-time notification in finally.
+        /// types are ignored; the call that loaded the config raises the one-time notification in
+        /// finally, once it has added the layers.
         /// </summary>
         private async void EFEventManager_evAppDataLoaded(object sender, AppDataLoadedEventArgs e)
         {
@@ -475,7 +476,7 @@ namespace CyroRex.ViewModels
             {
                 // The finally runs even after a failure, so dependents still receive the
                 // OperationalLayers notification on first load.
-                if(m_InitialLoad)
+                if(m_InitialLoad && e.LoadedDataType == AppDataLoadedEventArgs.DataType.OperationalLayersConfig)
                 {
                     m_InitialLoad = false;
                     EFEventManager.AppDataLoaded(this, AppDataLoadedEventArgs.DataType.OperationalLayers);
