@@ -46,8 +46,9 @@ namespace CyroRex.Tests
         {
             WithTracing(tracing =>
             {
-                AppHost.OnMain(() => tracing.CurrentElectricTraceOption = tracing.ElectricTraceOptions.Single(o => o.Label == "Upstream Protective Devices"));
                 PickTraceStart(At(20, 0), "T-1");
+                AppHost.Do("tap Options");
+                AppHost.Do("pick Options > Picker Upstream Protective Devices");
 
                 var results = RunTrace(tracing);
                 Assert.Equal(new[] { "FUSE" }, results.Keys);
@@ -213,6 +214,65 @@ namespace CyroRex.Tests
             });
         }
 
+        [Fact]
+        public void ZoomToTraceFramesTheTracedLines()
+        {
+            WithTracing(tracing =>
+            {
+                PickTraceStart(At(20, 0), "T-1");
+                RunTrace(tracing);
+                AppHost.OnMainAsync(() => ApplicationManager.MainMapView.SetViewpointAsync(new Viewpoint(At(5000, 5000), 50000)));
+
+                AppHost.Do("tap Zoom To Trace");
+                AppHost.Until(() => ApplicationManager.MainMapView.MapScale < 2000);
+                var visible = AppHost.OnMain(() => ApplicationManager.MainMapView.VisibleArea);
+                Assert.True(GeometryEngine.Contains(visible, new Envelope(At(20, -20), At(40, 0))));
+            });
+        }
+
+        [Fact]
+        public void ExportSharesTheTracedAssetsAsACsvFile()
+        {
+            WithTracing(tracing =>
+            {
+                PickTraceStart(At(20, 0), "T-1");
+                RunTrace(tracing);
+                string file = null;
+                EventHandler<global::Android.Content.Intent> shared = (s, intent) => file = intent.Data?.ToString();
+                global::Android.App.ActivityThread.IntentSent += shared;
+                try
+                {
+                    AppHost.Do("tap Export");
+                    AppHost.Until(() => file != null);
+                }
+                finally
+                {
+                    global::Android.App.ActivityThread.IntentSent -= shared;
+                }
+
+                var lines = File.ReadAllLines(file);
+                Assert.Equal("\"OBJECTID\",\"GLOBALID\",\"NAME\",\"FEEDERID\"", lines[0]);
+                Assert.Equal(new[] { "F-2", "L-2", "L-3", "T-1", "T-2", "T-3" }, lines.Skip(1).Select(l => l.Split(',')[2].Trim('"')).OrderBy(n => n));
+            }, layerName: "Electric Network");
+        }
+
+        [Fact]
+        public void RelatedItemsOfATracedTransformerListItsUnits()
+        {
+            WithTracing(tracing =>
+            {
+                PickTraceStart(At(20, 0), "T-1");
+                RunTrace(tracing);
+                string[] Listed() => tracing.CurrentBindableAssetItems.Select(i => i.ItemLabel).ToArray();
+
+                AppHost.Do("tap T-1");
+                AppHost.Do("tap Related Items");
+                AppHost.Until(() => Listed().SequenceEqual(new[] { "Transformer Units" }));
+                AppHost.Do("tap Related Items");
+                AppHost.Until(() => Listed().SequenceEqual(new[] { "T-1 A", "T-1 B" }) && !tracing.IsBusy);
+            }, layerName: "Electric Network");
+        }
+
         static TracingResults NodalTrace(Guid start, bool upstream = false, bool oneLevel = false, string stops = null, string subtypes = null, string whitelist = null)
         {
             BuildData();
@@ -289,7 +349,7 @@ namespace CyroRex.Tests
             lines.OfType<Polyline>().SelectMany(l => l.Parts).Sum(part => part.Points.Zip(part.Points.Skip(1), (a, b) => Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y))).Sum());
 
         /// <summary>Opens the tracing tool over the network's layers, runs the action, then clears the trace and restores the first trace option.</summary>
-        static void WithTracing(Action<TracingToolViewModel> action, Action restore = null)
+        static void WithTracing(Action<TracingToolViewModel> action, Action restore = null, string layerName = null)
         {
             WithNetworkLayers(() =>
             {
@@ -310,7 +370,7 @@ namespace CyroRex.Tests
                     });
                     AppHost.Until(() => !tracing.IsBusy);
                 }
-            });
+            }, layerName);
         }
 
         /// <summary>Adds a trace point by a tap on the map at the location, choosing the named asset among those found there.</summary>
@@ -374,12 +434,15 @@ namespace CyroRex.Tests
         static TViewModel ToolView<TView, TViewModel>() where TView : View =>
             AppHost.OnMain(() => (TViewModel)((NavigationPage)Xamarin.Forms.Application.Current.MainPage).RootPage.FindByName<Grid>("ToolPanelGrid").Children.OfType<TView>().Single().BindingContext);
 
-        /// <summary>Runs the action with the network's feature layers in the map, as the downloaded data would put them, and takes them out after.</summary>
-        static void WithNetworkLayers(Action action)
+        /// <summary>
+        /// Runs the action with the network's feature layers in the map, as the downloaded data would put them (each named
+        /// by its table, or all by the layer name given, as the add data tool names them by their service), and takes them out after.
+        /// </summary>
+        static void WithNetworkLayers(Action action, string layerName = null)
         {
             BuildData();
             var network = Geodatabase.OpenAsync(Path.Combine(DataDirectory(), "ElectricNetwork.geodatabase")).GetAwaiter().GetResult();
-            var added = new[] { "PRIMARY_CONDUCTOR", "TRANSFORMER", "FUSE" }.Select(name => new FeatureLayer(network.GeodatabaseFeatureTable(name)) { Name = name }).ToList();
+            var added = new[] { "PRIMARY_CONDUCTOR", "TRANSFORMER", "FUSE" }.Select(name => new FeatureLayer(network.GeodatabaseFeatureTable(name)) { Name = layerName ?? name }).ToList();
             added.ForEach(l => l.LoadAsync().GetAwaiter().GetResult());
             AppHost.OnMain(() => added.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Add(l)));
             AppHost.OnMainAsync(() => ApplicationManager.MainMapView.SetViewpointAsync(new Viewpoint(new MapPoint(X0 + 20, Y0 + 20, SpatialReferences.WebMercator), 2000)));

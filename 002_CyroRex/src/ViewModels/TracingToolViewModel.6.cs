@@ -190,14 +190,15 @@ namespace CyroRex.ViewModels
                         }
                         resultTypeLSTItem.SubItems.Add(featureTypeLSTItem);
                         // First lookup uses the group key (a layer or service name). If it yields
-                        // nothing, the table name is tried instead, and failures there are
-                        // ignored.
+                        // nothing, the table name is tried instead, under the layer's name (a
+                        // local geodatabase's layers bear their service's label), and failures
+                        // there are ignored.
                         featureTypeLSTItem.SubItems = EFRelationships.GetPossibleRelationships(assetItem.FeatureTable.FeatureLayer.Id, key, featureTypeLSTItem.ItemId, featureTypeLSTItem.RealFeature);
                         if (featureTypeLSTItem.SubItems == null || featureTypeLSTItem.SubItems.Count == 0)
                         {
                             try
                             {
-                                featureTypeLSTItem.SubItems = EFRelationships.GetPossibleRelationships(assetItem.FeatureTable.FeatureLayer.Id, featureTypeLSTItem.RealFeature.FeatureTable.TableName, featureTypeLSTItem.ItemId, featureTypeLSTItem.RealFeature);
+                                featureTypeLSTItem.SubItems = EFRelationships.GetPossibleRelationships(assetItem.FeatureTable.FeatureLayer.Name, featureTypeLSTItem.RealFeature.FeatureTable.TableName, featureTypeLSTItem.ItemId, featureTypeLSTItem.RealFeature);
                             }
                             catch
                             {
