@@ -45,13 +45,13 @@ namespace CyroRex.Components
         }
 
         /// <summary>
-        /// Bindings set the value without calling the CLR setter. Calling the setter here keeps
-        /// IsVisible in sync. Setting the same value again raises no further change, so this does
-        /// not loop.
+        /// Bindings set the value without calling the CLR setter, so IsVisible is kept in sync
+        /// here. Calling the setter instead would set the value from code, which drops a one-way
+        /// binding and leaves the indicator shown after the first busy spell.
         /// </summary>
         static void handleIsBusyChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            ((EFBusyIndicator)bindable).IsBusy = (bool)newValue;
+            ((EFBusyIndicator)bindable).IsVisible = (bool)newValue;
         }
 
         //BusyContent - message on busy indicator

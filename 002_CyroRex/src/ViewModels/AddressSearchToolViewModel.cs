@@ -1069,12 +1069,10 @@ namespace CyroRex.ViewModels
         {
             try
             {
-                // Both commands are disabled first, so any failure or unmet condition leaves them
-                // off.
+                // Search is disabled first, so any failure or unmet condition leaves it off. Adding
+                // stops follows the route mode, as the route set-up turns it on.
                 SearchCommand.IsEnabled = false;
-                // AddAdditionalEntryCommand is never turned back on here, so any address text
-                // change disables adding stops.
-                AddAdditionalEntryCommand.IsEnabled = false;
+                AddAdditionalEntryCommand.IsEnabled = m_AddressSearchType == AddressSearchTypes.RouteSearch && !IsExternalRoutingSoftwareAvailableAndConfigured;
                 switch (m_AddressSearchType)
                 {
                     case AddressSearchTypes.AddressSearch:
