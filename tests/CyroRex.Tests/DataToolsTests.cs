@@ -260,10 +260,10 @@ namespace CyroRex.Tests
                 Assert.False(AppHost.OnMain(() => tool.ShowAssetList));
 
                 AppHost.Do("pick Poles Transformers");
-                AppHost.Until(() => AppHost.Show().Contains("Entry [XFMR_ID]"));
-                AppHost.Do("type XFMR_ID T-1");
+                AppHost.Until(() => AppHost.Show().Contains("Entry [NAME]"));
+                AppHost.Do("type NAME T-1");
                 AppHost.Do("tap Search");
-                Answer("Cannot find Transformers layer in the map", "Ok");
+                Answer("Cannot find TRANSFORMER layer in the map", "Ok");
                 Assert.False(AppHost.OnMain(() => tool.ShowAssetList));
             }
             finally
@@ -914,6 +914,222 @@ namespace CyroRex.Tests
                 for (int i = 0; i < values.Length; i++)
                     command.Parameters.AddWithValue("$p" + i, values[i]);
                 command.ExecuteNonQuery();
+            }
+        }
+
+        // Area 1's drawings, inspections and network in the asset search; stops and the GPS location in the address search
+
+        [Fact]
+        public void AFoundPoleOpensItsDrawingWhileAPoleWithoutOneHasNoLink()
+        {
+            var tool = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+            WithArea1Layers(AssetService, "TestAssetsArea1.geodatabase", () =>
+            {
+                AppHost.Do("tap Asset Search");
+                try
+                {
+                    FindAsset(tool, "POLE_ID", "P-1001");
+                    Assert.Contains("Button \"Hyperlinks\" disabled", AppHost.Show());
+                    AppHost.Do("tap Search");
+                    FindAsset(tool, "POLE_ID", "P-1002");
+
+                    var opened = Assert.Single(IntentsSent("tap Hyperlinks"));
+                    Assert.Equal("application/pdf", opened.Type);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "portal", "P-1002.pdf")), File.ReadAllBytes(opened.Data.ToString()));
+                }
+                finally
+                {
+                    CloseAssetSearch(tool);
+                }
+            });
+        }
+
+        [Fact]
+        public void AFoundPoleGoesUpToItsServiceAndDownToItsInspections()
+        {
+            var tool = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+            string[] Listed() => AppHost.OnMain(() => tool.CurrentBindableSearchResultItem.Select(r => r.ItemLabel).ToArray());
+            WithArea1Layers(AssetService, "TestAssetsArea1.geodatabase", () =>
+            {
+                AppHost.Do("tap Asset Search");
+                try
+                {
+                    FindAsset(tool, "POLE_ID", "P-1002");
+                    AppHost.Do("tap P-1002 > <");
+                    Assert.Equal(new[] { AssetService }, Listed());
+                    AppHost.Do("tap Test Assets > >");
+                    AppHost.Do("tap P-1002 > >");
+                    Assert.Equal(new[] { "Pole Inspections" }, Listed());
+                    AppHost.Do("tap Pole Inspections > >");
+
+                    AppHost.Until(() => tool.CurrentBindableSearchResultItem.Count == 2);
+                    Assert.Equal(new[] { "I-101", "I-102" }, Listed());
+                    Assert.Contains(AppHost.OnMain(() => tool.FeatureAttributes.Cast<CyroRex.Models.FeatureAttribute>().ToList()), a => a.FieldName == "Condition" && (string)a.FieldValue == "Good");
+                    Assert.DoesNotContain("Loading related items", AppHost.Show());
+                }
+                finally
+                {
+                    CloseAssetSearch(tool);
+                }
+            });
+        }
+
+        [Fact]
+        public void TheTransformerSearchFindsATransformerOfTheElectricNetwork()
+        {
+            var tool = AppHost.OnMain(() => (AssetSearchToolViewModel)ToolView<AssetSearchTool>().BindingContext);
+            WithArea1Layers("Electric Network", "ElectricNetwork.geodatabase", () =>
+            {
+                AppHost.Do("tap Asset Search");
+                try
+                {
+                    AppHost.Until(() => AppHost.Show().Contains("Picker \"Poles\""));
+                    AppHost.Do("pick Poles Transformers");
+                    FindAsset(tool, "NAME", "T-1");
+                    Assert.Equal("TRANSFORMER", AppHost.OnMain(() => tool.SelectedSearchResultItem.ItemSublabel));
+                    AppHost.Do("tap T-1 > <");
+                    Assert.Equal("Electric Network", AppHost.OnMain(() => Assert.Single(tool.CurrentBindableSearchResultItem).ItemLabel));
+                }
+                finally
+                {
+                    CloseAssetSearch(tool);
+                }
+            });
+        }
+
+        [Fact]
+        public void ARouteThroughAnAddedStopGoesToEachStopInTurn()
+        {
+            AppHost.LoadConfig();
+            AddressesAndStreets();
+            var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+
+            AppHost.Do("tap Address Search");
+            try
+            {
+                AppHost.Do("tap Route > Switch");
+                AppHost.Until(() => EFLocationStallion.ELS_RoutingServiceStarted && EFLocationStallion.LocationInitialized());
+                AppHost.Do("type Start: > AddressText 100 Main St");
+                AppHost.Do("type End: > AddressText 5 Oak Ave");
+                AppHost.Do("tap Add Stop");
+                AppHost.Until(() => tool.AddressItems.Count == 3);
+                AppHost.Do("type Stop 1: > AddressText 200 Main St");
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => tool.DirectionInfo?.Count > 0 && !tool.IsBusy);
+                Assert.Equal(new[] { "Depart from 100 Main St, Alexandria, LA 71301", "Go straight 0.59 mi to stop 2", "Stop (1) at 200 Main St, Alexandria, LA 71301",
+                    "Go straight 12.88 mi to stop 3", "Arrive at 5 Oak Ave, Pineville, LA 71360" }, AppHost.OnMain(() => tool.DirectionInfo.Select(d => d.ManeuverType).ToArray()));
+            }
+            finally
+            {
+                CloseAddressSearch(tool);
+                AppHost.OnMain(() => tool.PerformRouteSearch = false);
+            }
+        }
+
+        [Fact]
+        public void UseGpsLocationFindsTheAddressWhereTheSimulatorIs()
+        {
+            AppHost.LoadConfig();
+            AddressesAndStreets();
+            var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
+
+            AppHost.Do("tap GPS");
+            try
+            {
+                AppHost.Until(() => ApplicationManager.MainMapView.LocationDisplay.Location != null);
+                AppHost.Do("tap GPS Simulator");
+                AppHost.Do("type tbLatitude 31.32");
+                AppHost.Do("type tbLongitude -92.43");
+                AppHost.Do("tap Set Coordinates");
+                AppHost.Do("tap Address Search");
+                AppHost.Until(EFLocationStallion.LocationInitialized);
+                AppHost.Do("tap Use GPS Location");
+                AppHost.Until(() => tool.AddressItems[0].AddressText == "[Your Current Location]");
+                AppHost.Do("tap Search");
+
+                AppHost.Until(() => tool.LocatorCandidates?.Count > 0);
+                Assert.Equal("5 Oak Ave, Pineville, LA 71360", AppHost.OnMain(() => tool.LocatorCandidates[0].Address));
+            }
+            finally
+            {
+                CloseAddressSearch(tool);
+                MapToolsTests.StopGps();
+            }
+        }
+
+        static void FindAsset(AssetSearchToolViewModel tool, string field, string value)
+        {
+            AppHost.Until(() => AppHost.Show().Contains("Entry [" + field + "]"));
+            AppHost.Do("type " + field + " " + value);
+            AppHost.Do("tap Search");
+            AppHost.Until(() => tool.ShowAssetList && tool.SelectedSearchResultItem?.ItemLabel == value);
+        }
+
+        /// <summary>Carries out the commands and hands back the intents the app sent to the device's other apps meanwhile.</summary>
+        internal static System.Collections.Generic.List<global::Android.Content.Intent> IntentsSent(params string[] commands)
+        {
+            var sent = new System.Collections.Generic.List<global::Android.Content.Intent>();
+            EventHandler<global::Android.Content.Intent> handler = (s, intent) => { lock (sent) sent.Add(intent); };
+            global::Android.App.ActivityThread.IntentSent += handler;
+            try
+            {
+                foreach (string command in commands)
+                    AppHost.Do(command);
+            }
+            finally
+            {
+                global::Android.App.ActivityThread.IntentSent -= handler;
+            }
+            lock (sent)
+                return sent.ToList();
+        }
+
+        /// <summary>
+        /// Runs the action with the service's layers made from the launcher's Area 1 geodatabase in
+        /// place of the service's other layers, and Area 1's pole drawing on the device, as the
+        /// download tool puts them; the geodatabase is kept in the Temp folder, so the service's
+        /// test geodatabase in the data folder stays the only one the service loads there.
+        /// </summary>
+        internal static void WithArea1Layers(string service, string file, Action action)
+        {
+            AppHost.LoadConfig();
+            AppHost.Until(() => !ApplicationManager.AddDataTool.m_InitialLoad);
+            string portal = Path.Combine(AppContext.BaseDirectory, "portal");
+            string copy = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Temp")), file);
+            if (!File.Exists(copy))
+                File.Copy(Path.Combine(portal, file), copy);
+            File.Copy(Path.Combine(portal, "P-1002.pdf"), Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Drawings")), "P-1002.pdf"), true);
+            var configured = AppHost.OnMain(() => ApplicationManager.AddDataTool.OperationalLayers.Single(ms => ms.Label == service));
+            var others = AppHost.OnMain(() => ApplicationManager.MainMap.OperationalLayers.Where(l => l.Name == service).ToList());
+            int identifiable = AppHost.OnMain(() => ApplicationManager.IdentifiableLayers.Count);
+            AppHost.OnMain(() => others.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Remove(l)));
+            AppHost.OnMainAsync(() => ApplicationManager.AddDataTool.AddLayerToMap(new CyroRex.Models.MapService
+            {
+                Label = service,
+                ServiceType = configured.ServiceType,
+                IsLocal = true,
+                Visible = true,
+                Alpha = 1,
+                DataDirectory = "Temp",
+                GdbPrefix = Path.GetFileNameWithoutExtension(file),
+                MapLayerPrefix = configured.MapLayerPrefix,
+                LocalLayerNames = configured.LocalLayerNames,
+                MapServiceDataSources = new System.Collections.Generic.List<CyroRex.Models.MapServiceDataSource>()
+            }, EFEnums.LayerLoadType.MapServiceLayer));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                AppHost.OnMain(() =>
+                {
+                    foreach (var layer in ApplicationManager.MainMap.OperationalLayers.Where(l => l.Name == service).ToList())
+                        ApplicationManager.MainMap.OperationalLayers.Remove(layer);
+                    ApplicationManager.IdentifiableLayers.RemoveRange(identifiable, ApplicationManager.IdentifiableLayers.Count - identifiable);
+                    others.ForEach(l => ApplicationManager.MainMap.OperationalLayers.Add(l));
+                });
             }
         }
     }

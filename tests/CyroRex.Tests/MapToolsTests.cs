@@ -222,6 +222,7 @@ namespace CyroRex.Tests
             {
                 AppHost.Do("tap Imagery");
                 AppHost.Until(() => BaseTiles() == imagery);
+                Assert.Matches("ViewCell selected\\s+StackLayout\\s+Image\\s+Label \"Imagery\"", AppHost.Show());
                 AppHost.Do("tap Streets");
                 AppHost.Until(() => BaseTiles() == streets);
                 Assert.Equal(1, AppHost.OnMain(() => ApplicationManager.MainMap.Basemap.BaseLayers.Count));
@@ -693,7 +694,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Taps the GPS button until the GPS is off again.</summary>
-        static void StopGps()
+        internal static void StopGps()
         {
             for (int i = 0; i < 3 && AppHost.OnMain(() => ApplicationManager.MainMapPage.GPSToolTaps) != 0; i++)
                 AppHost.Do("tap GPS");
@@ -706,6 +707,35 @@ namespace CyroRex.Tests
             AppHost.Do("tap View Log");
             AppHost.Until(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is CyroRex.Views.LogWindow);
             return AppHost.OnMain(() => (CyroRex.ViewModels.LogViewModel)Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext);
+        }
+
+        // Identify on Area 1's data
+
+        [Fact]
+        public void IdentifyingAnArea1PoleOpensItsDrawingAndListsItsInspections()
+        {
+            var identify = AppHost.OnMain(() => ApplicationManager.IdentifyTool);
+            DataToolsTests.WithArea1Layers("Test Assets", "TestAssetsArea1.geodatabase", () =>
+            {
+                Navigate(() => EFUtils.SetMapViewpoint(new MapPoint(-10479980, 3520000, SpatialReferences.WebMercator), 2000, 0.5));
+                AppHost.Do("tap Identify");
+                try
+                {
+                    WaitForMapLayout();
+                    TapFromCentre((0, 0));
+                    AppHost.Until(() => identify.SelectedIdentifyItem?.ItemLabel == "P-1002");
+                    Assert.Equal("application/pdf", Assert.Single(DataToolsTests.IntentsSent("tap Hyperlink")).Type);
+
+                    AppHost.Do("tap P-1002 > Related");
+                    AppHost.Do("tap Pole Inspections > Related");
+                    AppHost.Until(() => identify.CurrentBindableIdentifyItem.Count == 2);
+                    Assert.Equal(new[] { "I-101", "I-102" }, AppHost.OnMain(() => identify.CurrentBindableIdentifyItem.Select(i => i.ItemLabel).ToArray()));
+                }
+                finally
+                {
+                    AppHost.Do("tap Pan");
+                }
+            });
         }
     }
 }

@@ -16,3 +16,21 @@ INSERT INTO Poles (GLOBALID, POLE_ID, HEIGHT, SHAPE) VALUES
     ('{D0000000-0000-0000-0000-000000000004}', 'P-1004', 30, wkt('POINT (-10479980 3519980)')),
     ('{D0000000-0000-0000-0000-000000000005}', 'P-2001', 45, wkt('POINT (-10480000 3520040)')),
     ('{D0000000-0000-0000-0000-000000000006}', 'P-2002', 45, wkt('POINT (-10479960 3520040)'));
+
+-- The poles' inspections, related to their poles by POLE_ID: two of P-1002 and one of P-1001.
+CREATE TABLE PoleInspections (OBJECTID INTEGER PRIMARY KEY AUTOINCREMENT, GLOBALID TEXT, INSPECTION_ID TEXT, POLE_ID TEXT, INSPECTED TEXT, CONDITION TEXT);
+INSERT INTO gdb_tables (table_name, layer_id, display_name, layer_name, geometry_type, wkid, object_id_field, global_id_field, display_field, has_attachments)
+VALUES ('PoleInspections', 1, 'Pole Inspections', 'PoleInspections', NULL, NULL, 'OBJECTID', 'GLOBALID', 'INSPECTION_ID', 0);
+INSERT INTO gdb_fields (table_name, field_name, alias, field_type, editable) VALUES
+    ('PoleInspections', 'OBJECTID', 'OBJECTID', 'OID', 0),
+    ('PoleInspections', 'GLOBALID', 'Global ID', 'GlobalID', 0),
+    ('PoleInspections', 'INSPECTION_ID', 'Inspection', 'Text', 1),
+    ('PoleInspections', 'POLE_ID', 'Pole ID', 'Text', 1),
+    ('PoleInspections', 'INSPECTED', 'Inspected', 'Date', 1),
+    ('PoleInspections', 'CONDITION', 'Condition', 'Text', 1);
+INSERT INTO gdb_relationships (relationship_id, name, cardinality, origin_table, origin_key, destination_table, destination_key) VALUES
+    (1, 'PoleInspections', 'OneToMany', 'Poles', 'POLE_ID', 'PoleInspections', 'POLE_ID');
+INSERT INTO PoleInspections (GLOBALID, INSPECTION_ID, POLE_ID, INSPECTED, CONDITION) VALUES
+    ('{D1000000-0000-0000-0000-000000000001}', 'I-101', 'P-1002', '2023-04-18 00:00:00.000', 'Good'),
+    ('{D1000000-0000-0000-0000-000000000002}', 'I-102', 'P-1002', '2025-03-11 00:00:00.000', 'Cracked crossarm'),
+    ('{D1000000-0000-0000-0000-000000000003}', 'I-103', 'P-1001', '2025-03-11 00:00:00.000', 'Good');
