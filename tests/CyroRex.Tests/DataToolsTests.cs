@@ -1054,6 +1054,7 @@ namespace CyroRex.Tests
             finally
             {
                 CloseAddressSearch(tool);
+                AppHost.OnMain(() => ((CyroRex.Components.GPS.GpsSimulatorLocationDataSource)ApplicationManager.MainMapView.LocationDisplay.DataSource).SetCoordinates(ConfigManager.GPSSettings.SimulatorStartLongitude, ConfigManager.GPSSettings.SimulatorStartLatitude));
                 MapToolsTests.StopGps();
             }
         }

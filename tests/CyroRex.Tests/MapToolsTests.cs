@@ -718,6 +718,7 @@ namespace CyroRex.Tests
             DataToolsTests.WithArea1Layers("Test Assets", "TestAssetsArea1.geodatabase", () =>
             {
                 Navigate(() => EFUtils.SetMapViewpoint(new MapPoint(-10479980, 3520000, SpatialReferences.WebMercator), 2000, 0.5));
+                AppHost.OnMain(() => ConfigManager.IdentifyToolSettings.IdentifyLayers.Add("Test Assets"));
                 AppHost.Do("tap Identify");
                 try
                 {
@@ -733,6 +734,7 @@ namespace CyroRex.Tests
                 }
                 finally
                 {
+                    AppHost.OnMain(() => ConfigManager.IdentifyToolSettings.IdentifyLayers.Remove("Test Assets"));
                     AppHost.Do("tap Pan");
                 }
             });

@@ -134,7 +134,7 @@ namespace Esri.ArcGISRuntime.UI
                         _geoView.OnGeoViewManipulationComplete(point, Device(e));
                         return true;
                     }
-                    bool doubleTap = e.EventTime - _lastTapTime < ViewConfiguration.DoubleTapTimeout && _lastTap != null
+                    bool doubleTap = _lastTapTime > e.EventTime - ViewConfiguration.DoubleTapTimeout && _lastTap != null
                         && Math.Abs(_lastTap.X - point.X) < 4 * _touchSlop && Math.Abs(_lastTap.Y - point.Y) < 4 * _touchSlop;
                     _lastTapTime = doubleTap ? long.MinValue : e.EventTime;
                     _lastTap = point;
