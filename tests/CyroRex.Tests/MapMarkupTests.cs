@@ -206,9 +206,12 @@ namespace CyroRex.Tests
             var tool = OpenTool();
             var (markup, point) = MarkupWithPoint(tool, "Barcode", 330, 60);
 
+            // Close in on the point, so the select tool's tolerance (map scale times its factor) takes
+            // no other test's markup, and tap the map's centre, which stays on it as the panel is laid out.
+            AppHost.OnMainAsync(() => ApplicationManager.MainMapView.SetViewpointAsync(new Viewpoint(point, 2000)));
             AppHost.Do("tap Select");
-            var (x, y) = ScreenOf(point);
-            MapTap(x, y);
+            AppHost.Until(() => !ApplicationManager.MainMapView.IsNavigating);
+            AppHost.OnMain(() => AppHost.Do(FormattableString.Invariant($"maptap {ApplicationManager.MainMapView.Width / 2} {ApplicationManager.MainMapView.Height / 2}")));
             AppHost.Until(() => AppHost.Show().Contains("\"Scan Barcode\""));
             AppHost.Do("tap Scan Barcode");
             AppHost.Until(() => Scanner()?.IsScanning == true || PopupManager.Pending.OfType<AlertArguments>().Any(a => a.Message.Contains("camera")));
