@@ -360,12 +360,13 @@ namespace CyroRex
     public class SqliteConstants
     {
         /// <summary>
-        /// For example, path "/data/app" and fileName "x.db" give "Data Source=/data/app/x.db;".
+        /// For example, path "/data/app" and fileName "x.db" give "Data Source=/data/app/x.db;Pooling=False;".
+        /// Each connection opens the file as it is then, as a stitch master replaced by a new copy.
         /// </summary>
         public static string GetSqliteConnectionString(string path, string fileName = ApplicationInitializer.CloudDatabaseFileName)
         {
             var dbPath = Path.Combine(path, fileName);
-            return "Data Source=" + dbPath + ";";
+            return "Data Source=" + dbPath + ";Pooling=False;";
         }
 
     }

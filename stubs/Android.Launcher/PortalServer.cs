@@ -3,7 +3,8 @@
 // a folder on 127.0.0.1, the portal (Portal.cs) that the portal settings name and the feature
 // services (FeatureServices.cs) that the configuration names. The folder keeps
 // its geodatabases as SQL (NAME.geodatabase.sql), which the server turns into the files it serves,
-// and its mobile map packages as folders of their files (NAME.mmpk.d), which it zips.
+// and its mobile map packages and other zips as folders of their files (NAME.mmpk.d, NAME.zip.d),
+// which it zips.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -21,9 +22,10 @@ namespace Android.Launcher
         public const string Prefix = "http://127.0.0.1:8380/";
 
         /// <summary>
-        /// Answers the portal's requests, and serves each file of the folder at its name, with its
-        /// size and last change, the part a Range header asks for, and only the headers for HEAD;
-        /// anything else is not found.
+        /// Answers the portal's requests, and serves each file of the folder at its name (a file of
+        /// a subfolder at its path in the folder, after the address's first segment, as
+        /// download/NAME/NAME.json), with its size and last change, the part a Range header asks
+        /// for, and only the headers for HEAD; anything else is not found.
         /// </summary>
         public static void Start(string folder)
         {
@@ -67,7 +69,9 @@ namespace Android.Launcher
                         context.Response.Close();
                         continue;
                     }
-                    var path = Path.Combine(folder, Path.GetFileName(context.Request.Url.AbsolutePath));
+                    var path = Path.Combine(folder, string.Concat(context.Request.Url.Segments.Skip(2)));
+                    if (!File.Exists(path))
+                        path = Path.Combine(folder, Path.GetFileName(context.Request.Url.AbsolutePath));
                     if (File.Exists(path))
                     {
                         context.Response.ContentType = "text/xml";
@@ -99,7 +103,8 @@ namespace Android.Launcher
         /// Makes each NAME.geodatabase.sql of the folder and its subfolders (the feature services'
         /// folder, services) into the geodatabase NAME.geodatabase, newer than its SQL: the
         /// runtime's metadata tables, then the statements, in which wkt('...') gives the stored form
-        /// of a geometry written as well-known text.
+        /// of a geometry written as well-known text, then the catalog the runtime gives a
+        /// geodatabase it opens.
         /// </summary>
         static void BuildGeodatabases(string folder)
         {
@@ -119,27 +124,30 @@ namespace Android.Launcher
                         command.ExecuteNonQuery();
                     }
                 }
+                Geodatabase.OpenAsync(path).GetAwaiter().GetResult().Close();
             }
         }
 
         /// <summary>
-        /// Makes each folder NAME.mmpk.d of the folder into the mobile map package NAME.mmpk, newer
-        /// than its files: a zip of the files it holds other than SQL (the geodatabases built from
-        /// theirs, a locator file, a routing file).
+        /// Makes each folder NAME.mmpk.d or NAME.zip.d of the folder and its subfolders into the
+        /// mobile map package NAME.mmpk or the zip NAME.zip, newer than its files: a zip of the files
+        /// it holds other than SQL (the geodatabases built from theirs, a locator file, a routing
+        /// file, a package made first from a folder within it), at their paths in it.
         /// </summary>
         static void BuildPackages(string folder)
         {
-            foreach (string contents in Directory.GetDirectories(folder, "*.mmpk.d"))
+            foreach (string contents in Directory.GetDirectories(folder, "*.d", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
             {
                 string package = contents.Substring(0, contents.Length - ".d".Length);
-                string[] files = Directory.GetFiles(contents);
+                string[] files = Directory.GetFiles(contents, "*", SearchOption.AllDirectories)
+                    .Where(f => !Path.GetRelativePath(contents, f).Split(Path.DirectorySeparatorChar).SkipLast(1).Any(d => d.EndsWith(".d"))).ToArray();
                 if (File.Exists(package) && files.All(f => File.GetLastWriteTimeUtc(f) < File.GetLastWriteTimeUtc(package)))
                     continue;
                 File.Delete(package);
                 using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
                 {
                     foreach (string file in files.Where(f => !f.EndsWith(".sql")))
-                        zip.CreateEntryFromFile(file, Path.GetFileName(file));
+                        zip.CreateEntryFromFile(file, Path.GetRelativePath(contents, file));
                 }
             }
         }

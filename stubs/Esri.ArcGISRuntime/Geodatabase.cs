@@ -5,7 +5,11 @@
 // gdb_subtype_domains) and relationships (gdb_relationships), and tables holding attachments
 // (gdb_attachments), the edits made since the file was taken (gdb_edits) and, for a geodatabase
 // taken from a feature service, the service and its replica (gdb_replica); gdb_tables may also hold
-// each layer's drawing info as the service gave it (JSON, column drawing_info).
+// each layer's drawing info as the service gave it (JSON, column drawing_info). Beside them it holds
+// what the app's own SQL reads of a geodatabase (the stitching of downloaded geodatabases, the work
+// sync), worked out from those callers: the catalog (GDB_ItemTypes, GDB_Items, GDB_TableRegistry,
+// GDB_ColumnRegistry, GDB_Layers), a view {table}_evw of each table's rows and the spatial index
+// st_spindex__{table}_{shape} of each feature table.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -63,7 +67,7 @@ namespace Esri.ArcGISRuntime.Data
             }
         }
 
-        /// <summary>Opens an existing geodatabase file; one without the metadata tables fails to open.</summary>
+        /// <summary>Opens an existing geodatabase file, giving it the catalog it lacks; one without the metadata tables fails to open.</summary>
         public static Task<Geodatabase> OpenAsync(string path)
         {
             return Task.Run(() =>
@@ -80,6 +84,7 @@ namespace Esri.ArcGISRuntime.Data
                         busyTimeout.ExecuteNonQuery();
                     }
                     var geodatabase = new Geodatabase(path, connection);
+                    geodatabase.WriteCatalog();
                     geodatabase.GeodatabaseFeatureTables = geodatabase.Read("SELECT table_name, layer_id FROM gdb_tables ORDER BY rowid",
                         r => new GdbTable(geodatabase, r.GetString(0), r.GetInt64(1)));
                     return geodatabase;
@@ -90,6 +95,43 @@ namespace Esri.ArcGISRuntime.Data
                     throw;
                 }
             });
+        }
+
+        /// <summary>
+        /// Gives the file, where it lacks them, the catalog the app's own SQL reads: the views
+        /// GDB_ItemTypes and GDB_Items (each table with its geometry column as DatasetInfo1, and the
+        /// replica of a geodatabase taken from a service as an item of the type 'Sync Replica'),
+        /// GDB_TableRegistry (each table's row id column) and GDB_ColumnRegistry (the object id,
+        /// global id and geometry columns as sde_type 2, 12 and 8, with object_flags 3, 256 and 0);
+        /// and for each table a view {table}_evw of its rows and, for a feature table, the spatial
+        /// index st_spindex__{table}_{shape} (each feature's envelope by its row id) and the extent
+        /// of the index in GDB_Layers.
+        /// </summary>
+        void WriteCatalog()
+        {
+            Execute("CREATE VIEW IF NOT EXISTS GDB_ItemTypes (UUID, Name) AS VALUES ('{200239EE-A08C-4E02-A27A-89D801028C70}', 'Sync Replica');" +
+                "CREATE VIEW IF NOT EXISTS GDB_Items (ObjectID, Type, Name, DatasetInfo1) AS SELECT t.rowid, NULL, t.table_name, (SELECT field_name FROM gdb_fields f WHERE f.table_name = t.table_name AND f.field_type = 'Geometry') FROM gdb_tables t " +
+                "UNION ALL SELECT (SELECT COUNT(*) FROM gdb_tables) + r.rowid, (SELECT UUID FROM GDB_ItemTypes WHERE Name = 'Sync Replica'), r.replica_id, NULL FROM gdb_replica r;" +
+                "CREATE VIEW IF NOT EXISTS GDB_TableRegistry (table_name, rowid_column) AS SELECT table_name, object_id_field FROM gdb_tables;" +
+                "CREATE VIEW IF NOT EXISTS GDB_ColumnRegistry (table_name, column_name, sde_type, object_flags) AS SELECT table_name, field_name, CASE field_type WHEN 'OID' THEN 2 WHEN 'GlobalID' THEN 12 ELSE 8 END, " +
+                "CASE field_type WHEN 'OID' THEN 3 WHEN 'GlobalID' THEN 256 ELSE 0 END FROM gdb_fields WHERE field_type IN ('OID', 'GlobalID', 'Geometry');" +
+                "CREATE TABLE IF NOT EXISTS GDB_Layers (table_name TEXT PRIMARY KEY, minx REAL, miny REAL, maxx REAL, maxy REAL)");
+            var tables = Read("SELECT table_name, (SELECT field_name FROM gdb_fields f WHERE f.table_name = t.table_name AND f.field_type = 'Geometry') FROM gdb_tables t WHERE table_name || '_evw' NOT IN (SELECT name FROM sqlite_master)",
+                r => (Name: r.GetString(0), Shape: r.IsDBNull(1) ? null : r.GetString(1)));
+            foreach (var (name, shape) in tables)
+            {
+                Execute("CREATE VIEW " + Quote(name + "_evw") + " AS SELECT * FROM " + Quote(name));
+                if (shape == null)
+                    continue;
+                string index = Quote("st_spindex__" + name + "_" + shape);
+                Execute("CREATE TABLE " + index + " (pkid INTEGER, minx REAL, maxx REAL, miny REAL, maxy REAL)");
+                foreach (var (id, wkb) in Read("SELECT rowid, " + Quote(shape) + " FROM " + Quote(name) + " WHERE " + Quote(shape) + " IS NOT NULL", r => (r.GetInt64(0), (byte[])r.GetValue(1))))
+                {
+                    var envelope = new NtsIO.WKBReader().Read(wkb).EnvelopeInternal;
+                    Execute("INSERT INTO " + index + " VALUES ($p0, $p1, $p2, $p3, $p4)", id, envelope.MinX, envelope.MaxX, envelope.MinY, envelope.MaxY);
+                }
+                Execute("INSERT INTO GDB_Layers SELECT $p0, IFNULL(MIN(minx), 0), IFNULL(MIN(miny), 0), IFNULL(MAX(maxx), 0), IFNULL(MAX(maxy), 0) FROM " + index, name);
+            }
         }
 
         /// <summary>The table of the service layer with this id, or null.</summary>

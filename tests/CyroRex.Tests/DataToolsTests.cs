@@ -916,5 +916,90 @@ namespace CyroRex.Tests
                 command.ExecuteNonQuery();
             }
         }
+
+        // Stitched and incremental downloads
+
+        [Fact]
+        public async Task DownloadingAStitchedPackageJoinsItsRegionsIntoOneMasterHoldingEachFeatureOnce()
+        {
+            var tool = OpenDownloadTool();
+            try
+            {
+                DownloadToInstall(tool, "Area 2");
+
+                string master = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Download")), "Area2Poles.geodatabase");
+                Assert.Equal(new[] { "P-3001", "P-3002", "P-3003", "P-3004", "P-3005" }, await Values(master, "RegionPoles", "POLE_ID"));
+                string lights = Directory.GetFiles(AppHost.OnMain(() => EFUtils.GetAppDirectory("Temp")), "Area2Lighting.geodatabase", SearchOption.AllDirectories).Single();
+                Assert.Equal(new[] { "SL-31", "SL-32", "SL-33" }, await Values(lights, "RegionLights", "LIGHT_ID"));
+            }
+            finally
+            {
+                CloseDownloadTool();
+            }
+        }
+
+        [Fact]
+        public async Task AnIncrementalFileComesWithItsRegionAndTheServersChangeFilesAreAppliedToItAtTheNextDownload()
+        {
+            var tool = OpenDownloadTool();
+            try
+            {
+                string region = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Incremental/Area3/Area3poles")), "Area3Poles.geodatabase");
+                DownloadToInstall(tool, "Area 3");
+                Assert.Equal(new[] { "P-4001:40", "P-4002:35", "P-4003:30" }, await Values(region, "TrackedPoles", "POLE_ID", "HEIGHT"));
+
+                DownloadToInstall(tool, "Area 3");
+                Assert.Equal(new[] { "P-4002:45", "P-4003:30", "P-4004:40" }, await Values(region, "TrackedPoles", "POLE_ID", "HEIGHT"));
+
+                ClearToast();
+                AppHost.OnMain(() => tool.DownloadPackageCommand.Execute("Area 3"));
+                AppHost.Until(() => Toast() == "No new files to download for Area 3 ...");
+            }
+            finally
+            {
+                CloseDownloadTool();
+            }
+        }
+
+        /// <summary>The download tool, open behind sign-in and past its first-use message.</summary>
+        static DownloadToolViewModel OpenDownloadTool()
+        {
+            AppHost.LoadConfig();
+            var tool = AppHost.OnMain(() => (DownloadToolViewModel)ToolView<DownloadTool>().BindingContext);
+            AppHost.Do("tap Download");
+            AnswerFirstUseMessage();
+            return tool;
+        }
+
+        /// <summary>Installs what was downloaded, as the app's next start does, and closes the tool.</summary>
+        static void CloseDownloadTool()
+        {
+            AppHost.OnMainAsync(() => new EFDownloadManager().InstallDownloadedData());
+            CloseTool();
+        }
+
+        /// <summary>Downloads a package until the tool asks for a restart to install it.</summary>
+        static void DownloadToInstall(DownloadToolViewModel tool, string package)
+        {
+            AppHost.OnMain(() => tool.DownloadPackageCommand.Execute(package));
+            Answer("Please close BrameNex and restart to install downloaded data files", "Ok");
+        }
+
+        /// <summary>The values of the fields of each feature of a table of a geodatabase file, joined by colons, in order.</summary>
+        static async Task<string[]> Values(string path, string tableName, params string[] fields)
+        {
+            var geodatabase = await Geodatabase.OpenAsync(path);
+            try
+            {
+                var table = geodatabase.GeodatabaseFeatureTable(tableName);
+                await table.LoadAsync();
+                var features = await table.QueryFeaturesAsync(new QueryParameters());
+                return features.Select(f => string.Join(":", fields.Select(f.GetAttributeValue))).OrderBy(v => v).ToArray();
+            }
+            finally
+            {
+                geodatabase.Close();
+            }
+        }
     }
 }
