@@ -101,8 +101,9 @@ namespace Android.Launcher
 
         /// <summary>
         /// A geodatabase of the layers asked, each with the rows its where clause and, where it says
-        /// so, the area select, offered for download at the replica's address; registered for
-        /// syncs unless only the data is asked for.
+        /// so, the area select, and the catalog the runtime gives a geodatabase it opens, offered
+        /// for download at the replica's address; registered for syncs unless only the data is
+        /// asked for.
         /// </summary>
         object CreateReplica(SqliteConnection connection, string name, IDictionary<string, string> parameters, Uri request)
         {
@@ -134,6 +135,7 @@ namespace Android.Launcher
                 Execute(replica, "INSERT INTO gdb_replica (service_url, replica_id) VALUES ($p0, $p1)", request.GetLeftPart(UriPartial.Path).Replace("/createReplica", string.Empty), replicaId);
                 Execute(replica, "DETACH DATABASE service");
             }
+            Geodatabase.OpenAsync(file).GetAwaiter().GetResult().Close();
             if (!(parameters.TryGetValue("dataOnly", out string dataOnly) && dataOnly == "true"))
             {
                 Execute(connection, "CREATE TABLE IF NOT EXISTS service_replicas (replica_id TEXT PRIMARY KEY, layers TEXT, geometry TEXT)");

@@ -132,7 +132,8 @@ namespace Android.Launcher
         /// Makes each folder NAME.mmpk.d or NAME.zip.d of the folder and its subfolders into the
         /// mobile map package NAME.mmpk or the zip NAME.zip, newer than its files: a zip of the files
         /// it holds other than SQL (the geodatabases built from theirs, a locator file, a routing
-        /// file, a package made first from a folder within it), at their paths in it.
+        /// file, a package made first from a folder within it), at their paths in it; a package as
+        /// new as its files is kept.
         /// </summary>
         static void BuildPackages(string folder)
         {
@@ -141,7 +142,7 @@ namespace Android.Launcher
                 string package = contents.Substring(0, contents.Length - ".d".Length);
                 string[] files = Directory.GetFiles(contents, "*", SearchOption.AllDirectories)
                     .Where(f => !Path.GetRelativePath(contents, f).Split(Path.DirectorySeparatorChar).SkipLast(1).Any(d => d.EndsWith(".d"))).ToArray();
-                if (File.Exists(package) && files.All(f => File.GetLastWriteTimeUtc(f) < File.GetLastWriteTimeUtc(package)))
+                if (File.Exists(package) && files.All(f => File.GetLastWriteTimeUtc(f) <= File.GetLastWriteTimeUtc(package)))
                     continue;
                 File.Delete(package);
                 using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
