@@ -939,14 +939,25 @@ namespace CyroRex.Tests
         }
 
         [Fact]
-        public async Task AnIncrementalFileComesWithItsRegionAndTheServersChangeFilesAreAppliedToItAtTheNextDownload()
+        public async Task ADeviceWhoseRegionPredatesTheChangeFilesFetchesAndAppliesThemAtItsNextDownload()
         {
             var tool = OpenDownloadTool();
             try
             {
-                string region = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Incremental/Area3/Area3poles")), "Area3Poles.geodatabase");
                 DownloadToInstall(tool, "Area 3");
-                Assert.Equal(new[] { "P-4001:40", "P-4002:35", "P-4003:30" }, await Values(region, "TrackedPoles", "POLE_ID", "HEIGHT"));
+                var applied = ((System.Collections.Generic.Dictionary<string, CyroRex.Components.IncrementalData.PackageTrackingData>)typeof(DownloadToolViewModel)
+                    .GetProperty("IncrementalTrackingData", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(tool))["Area 3"].ClientTrackingData["Area 3 poles"].AppliedIncrementalFiles;
+                AppHost.Until(() => applied.Count == 2);
+                // Area 3 as a device that downloaded it before the change files were published holds it: the
+                // region without their changes, and its client tracking data listing none of them as applied.
+                AppHost.OnMain(() => applied.Clear());
+                string region = Path.Combine(AppHost.OnMain(() => EFUtils.GetAppDirectory("Incremental/Area3/Area3poles")), "Area3Poles.geodatabase");
+                using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = region, Pooling = false }.ToString()))
+                {
+                    connection.Open();
+                    Execute(connection, "INSERT INTO TrackedPoles (OBJECTID, GLOBALID, POLE_ID, HEIGHT, SHAPE) SELECT 1, '{D3000000-0000-0000-0000-000000000001}', 'P-4001', 40, SHAPE FROM TrackedPoles WHERE OBJECTID = 2;" +
+                        "UPDATE TrackedPoles SET HEIGHT = 35 WHERE OBJECTID = 2; DELETE FROM TrackedPoles WHERE OBJECTID = 4");
+                }
 
                 DownloadToInstall(tool, "Area 3");
                 Assert.Equal(new[] { "P-4002:45", "P-4003:30", "P-4004:40" }, await Values(region, "TrackedPoles", "POLE_ID", "HEIGHT"));

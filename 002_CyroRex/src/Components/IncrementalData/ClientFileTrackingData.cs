@@ -328,10 +328,9 @@ namespace CyroRex.Components.IncrementalData
 
         /// <summary>
         /// Downloads the region zip, extracts it over the existing region files, keeps a copy in
-        /// the replica folder and notifies the caller. It then records every removed package as
-        /// applied, as the region holds them; the available ones are fetched and applied to it at
-        /// the next download. On any error the message is logged and shown, and the client json is
-        /// not saved.
+        /// the replica folder and notifies the caller. It then records every available and removed
+        /// package as applied, so none of them is fetched or stitched onto the new region. On any
+        /// error the message is logged and shown, and the client json is not saved.
         /// </summary>
         async Task DownloadAndStitchRegion()
         {
@@ -369,6 +368,12 @@ namespace CyroRex.Components.IncrementalData
                 File.Delete(regionGdbZipPath);
                 if (LoadServerData())
                 {
+                    foreach (var serverFileIncrementalName in ServerData.AvailableIncrementalFiles)
+                    {
+                        if (!AppliedIncrementalFiles.Contains(serverFileIncrementalName.GeodatabaseName))
+                            AppliedIncrementalFiles.Add(serverFileIncrementalName.GeodatabaseName);
+                    }
+
                     foreach (var serverFileRemovedName in ServerData.RemovedIncrementalFiles)
                     {
                         if (!AppliedIncrementalFiles.Contains(serverFileRemovedName.GeodatabaseName))
