@@ -1,7 +1,8 @@
 // Stand-in for the organisation's feature services, servers that cannot be had here: each service
 // is a geodatabase in the Esri stand-in's form, services/NAME.geodatabase of the launcher's folder
 // (made from its SQL), answered at arcgis/rest/services/NAME/FeatureServer. It describes itself,
-// makes offline geodatabases of the layers and area asked (createReplica), takes a device's
+// makes offline geodatabases of the layers and area asked, with the rows related to those of a
+// layer that includes related rows (createReplica), takes a device's
 // geodatabase at a sync, applies the device's edits and sends back what changed on the service
 // since the last sync (synchronizeReplica), and forgets a replica (unRegisterReplica). A replica's
 // state at its last sync is kept in services/NAME.replicas/ID.geodatabase.
@@ -101,8 +102,9 @@ namespace Android.Launcher
 
         /// <summary>
         /// A geodatabase of the layers asked, each with the rows its where clause and, where it says
-        /// so, the area select, offered for download at the replica's address; registered for
-        /// syncs unless only the data is asked for.
+        /// so, the area select, and the rows related to those of a layer that includes related
+        /// rows, offered for download at the replica's address; registered for syncs unless only
+        /// the data is asked for.
         /// </summary>
         object CreateReplica(SqliteConnection connection, string name, IDictionary<string, string> parameters, Uri request)
         {
@@ -110,6 +112,7 @@ namespace Android.Launcher
             string file = Path.Combine(folder, replicaId + ".geodatabase");
             var layers = JsonDocument.Parse(parameters["layers"]).RootElement;
             var tables = Tables(connection, "main").Where(t => layers.EnumerateArray().Any(l => l.GetProperty("id").GetInt64() == t.LayerId)).ToList();
+            var selection = Selection(connection, tables, layers, parameters);
             Geodatabase.CreateFile(file);
             using (var replica = Open(file))
             {
@@ -119,11 +122,10 @@ namespace Android.Launcher
                 Execute(replica, "INSERT INTO gdb_domains SELECT * FROM service.gdb_domains; INSERT INTO gdb_coded_values SELECT * FROM service.gdb_coded_values");
                 foreach (var table in tables)
                 {
-                    var layer = layers.EnumerateArray().First(l => l.GetProperty("id").GetInt64() == table.LayerId);
                     foreach (string catalog in new[] { "gdb_tables", "gdb_fields", "gdb_feature_types", "gdb_subtypes", "gdb_subtype_domains" })
                         Execute(replica, "INSERT INTO " + catalog + " SELECT * FROM service." + catalog + " WHERE table_name = $p0", table.Name);
                     Execute(replica, Read(replica, "SELECT sql FROM service.sqlite_master WHERE type = 'table' AND name = $p0", r => r.GetString(0), table.Name).Single());
-                    string ids = string.Join(", ", Select(connection, table, layer, parameters).Keys);
+                    string ids = string.Join(", ", selection[table.Name].Keys);
                     Execute(replica, "INSERT INTO " + Geodatabase.Quote(table.Name) + " SELECT * FROM service." + Geodatabase.Quote(table.Name) + " WHERE " + Geodatabase.Quote(table.ObjectId) + " IN (" + ids + ")");
                     if (parameters.TryGetValue("returnAttachments", out string attachments) && attachments == "true")
                         Execute(replica, "INSERT INTO gdb_attachments (table_name, feature_id, name, content_type, data) SELECT table_name, feature_id, name, content_type, data FROM service.gdb_attachments WHERE table_name = $p0 AND feature_id IN (" + ids + ")", table.Name);
@@ -203,8 +205,8 @@ namespace Android.Launcher
                 results.Add(new { id = layerId, name = table.Name, editResults = edits });
                 if (direction == "Download" || direction == "Bidirectional")
                 {
-                    var query = queries.EnumerateArray().FirstOrDefault(q => q.GetProperty("id").GetInt64() == layerId);
-                    var selected = query.ValueKind == JsonValueKind.Undefined ? new Dictionary<long, string>() : Select(connection, Tables(connection, "main").First(s => s.Name == table.Name), query, area ?? new Dictionary<string, string>());
+                    var registeredTables = Tables(connection, "main").Where(s => queries.EnumerateArray().Any(q => q.GetProperty("id").GetInt64() == s.LayerId)).ToList();
+                    var selected = Selection(connection, registeredTables, queries, area ?? new Dictionary<string, string>()).GetValueOrDefault(table.Name, new Dictionary<long, string>());
                     long next = Read(connection, $"SELECT IFNULL(MAX({oid}), 0) FROM device.{t}", r => r.GetInt64(0)).Single();
                     var onDevice = new HashSet<string>(Read(connection, $"SELECT {gid} FROM device.{t}", r => r.GetString(0)));
                     foreach (var (id, key) in selected.Select(s => (s.Key, s.Value)))
@@ -236,6 +238,32 @@ namespace Android.Launcher
             File.Copy(device, snapshot, true);
             File.Delete(device);
             return new { layers = results, changes };
+        }
+
+        /// <summary>
+        /// The rows each table's layer query selects (Select), with, for a query that includes
+        /// related rows, the rows of the other tables related to its rows through the service's
+        /// relationships, on either side.
+        /// </summary>
+        static Dictionary<string, Dictionary<long, string>> Selection(SqliteConnection connection, List<Table> tables, JsonElement layers, IDictionary<string, string> parameters)
+        {
+            var queries = tables.ToDictionary(t => t.Name, t => layers.EnumerateArray().First(l => l.GetProperty("id").GetInt64() == t.LayerId));
+            var selected = tables.ToDictionary(t => t.Name, t => Select(connection, t, queries[t.Name], parameters));
+            var own = selected.ToDictionary(s => s.Key, s => string.Join(", ", s.Value.Keys));
+            foreach (var table in tables.Where(t => queries[t.Name].TryGetProperty("includeRelated", out var related) && related.ValueKind == JsonValueKind.True))
+            {
+                foreach (var (other, otherKey, key) in Read(connection, "SELECT destination_table, destination_key, origin_key FROM main.gdb_relationships WHERE origin_table = $p0 " +
+                    "UNION ALL SELECT origin_table, origin_key, destination_key FROM main.gdb_relationships WHERE destination_table = $p0", r => (r.GetString(0), r.GetString(1), r.GetString(2)), table.Name))
+                {
+                    var relatedTable = tables.FirstOrDefault(t => t.Name == other);
+                    if (relatedTable == null)
+                        continue;
+                    foreach (var (id, globalId) in Read(connection, $"SELECT {Geodatabase.Quote(relatedTable.ObjectId)}, {(relatedTable.GlobalId == null ? "NULL" : Geodatabase.Quote(relatedTable.GlobalId))} FROM main.{Geodatabase.Quote(other)} " +
+                        $"WHERE {Geodatabase.Quote(otherKey)} IN (SELECT {Geodatabase.Quote(key)} FROM main.{Geodatabase.Quote(table.Name)} WHERE {Geodatabase.Quote(table.ObjectId)} IN ({own[table.Name]}))", r => (r.GetInt64(0), r.IsDBNull(1) ? null : r.GetString(1))))
+                        selected[other][id] = globalId;
+                }
+            }
+            return selected;
         }
 
         /// <summary>

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CyroRex.Components;
 using CyroRex.Events;
 using CyroRex.Interfaces;
+using CyroRex.Models;
 using CyroRex.Utils;
 using CyroRex.ViewModels;
 using CyroRex.Views;
@@ -94,11 +96,20 @@ namespace CyroRex.Tests
         public void TurningOnAServiceWithoutDataOnTheDeviceWarnsAndLeavesItOff()
         {
             AppHost.LoadConfig();
+            // A service of the Test Assets kind whose geodatabase no package supplies.
+            var service = new MapService { Label = "Missing Assets", ServiceType = "LocalFeature", GdbPrefix = "MissingAssets", MapLayerPrefix = "MA_", Alpha = 1, DataDirectory = "Data", IsLocal = true,
+                LocalLayerNames = new List<string> { "Poles" }, MapServiceDataSources = new List<MapServiceDataSource>() };
+            AppHost.OnMain(() =>
+            {
+                // Subscribed as the tool subscribes the configuration's services when they load.
+                var changed = typeof(AddDataToolViewModel).GetMethod("MapService_PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                service.PropertyChanged += (sender, e) => changed.Invoke(ApplicationManager.AddDataTool, new[] { sender, e });
+                ApplicationManager.AddDataTool.OperationalLayers.Add(service);
+            });
 
             AppHost.Do("tap Add Data");
             try
             {
-                var service = AppHost.OnMain(() => ApplicationManager.AddDataTool.OperationalLayers.Single(ms => ms.Label == "Missing Assets"));
                 AppHost.Until(() => AppHost.Show().Contains("\"Missing Assets\""));
                 AppHost.Do("tap Missing Assets");
 
@@ -108,6 +119,7 @@ namespace CyroRex.Tests
             }
             finally
             {
+                AppHost.OnMain(() => ApplicationManager.AddDataTool.OperationalLayers.Remove(service));
                 CloseTool();
             }
         }

@@ -182,10 +182,10 @@ namespace CyroRex.ViewModels
                         ConfigManager.WorkManagementToolSettings.NewWorkCode.ToString());
 
                 // The same feature is looked up again in SelectedWorkOrder.WorkFeatures by
-                // ObjectId. That copy gets the reset status and symbol field as well, so the
+                // GlobalId. That copy gets the reset status and symbol field as well, so the
                 // order's own list matches the selected feature.
                 var selectedWorkFeaturePersisted =
-                    SelectedWorkOrder.WorkFeatures.FirstOrDefault(a => a.ObjectId == SelectedWorkFeature.ObjectId);
+                    SelectedWorkOrder.WorkFeatures.FirstOrDefault(a => a.GlobalId == SelectedWorkFeature.GlobalId);
 
                 selectedWorkFeaturePersisted.GeodatabaseFeature.Attributes[WorkOrderPoint_Status] =
                     ConfigManager.WorkManagementToolSettings.NewWorkCode;
