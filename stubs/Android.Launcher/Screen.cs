@@ -4,8 +4,10 @@
 // picker, which hand back the file the user names.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Android.App;
@@ -172,6 +174,10 @@ namespace Android.Launcher
                     return entry.Text ?? "(" + entry.Placeholder + ")";
                 case Picker picker:
                     return picker.SelectedItem != null ? picker.ItemDisplayBinding == null ? picker.SelectedItem.ToString() : picker.Items[picker.SelectedIndex] : "(" + picker.Title + ": " + string.Join(" | ", picker.Items) + ")";
+                case DatePicker date:
+                    return date.Date.ToString(date.Format, CultureInfo.InvariantCulture);
+                case TimePicker time:
+                    return DateTime.Today.Add(time.Time).ToString(time.Format, CultureInfo.InvariantCulture);
                 case Switch toggle:
                     return toggle.IsToggled ? "on" : "off";
                 case CheckBox box:
@@ -274,8 +280,20 @@ namespace Android.Launcher
                     break;
                 case "pick":
                     var (pickerName, item) = Field(target);
-                    var picker = FindEnabled(pickerName) as Picker ?? throw new ArgumentException("No picker named " + pickerName);
-                    picker.SelectedIndex = int.TryParse(item, out int index) ? index : picker.Items.IndexOf(item);
+                    switch (FindEnabled(pickerName))
+                    {
+                        case Picker picker:
+                            picker.SelectedIndex = int.TryParse(item, out int index) ? index : picker.Items.IndexOf(item);
+                            break;
+                        case DatePicker date:
+                            date.Date = DateTime.Parse(item, CultureInfo.InvariantCulture);
+                            break;
+                        case TimePicker time:
+                            time.Time = DateTime.Parse(item, CultureInfo.InvariantCulture).TimeOfDay;
+                            break;
+                        default:
+                            throw new ArgumentException("No picker named " + pickerName);
+                    }
                     break;
                 case "maptap":
                     MapTap(double.Parse(first), double.Parse(rest));
@@ -317,6 +335,12 @@ namespace Android.Launcher
                     return;
                 case CheckBox box:
                     box.IsChecked = !box.IsChecked;
+                    return;
+                case InputView field:
+                    // A finger on an entry or editor gives it the focus, which its renderer reports.
+                    var focused = (BindablePropertyKey)typeof(VisualElement).GetField("IsFocusedPropertyKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
+                    ((IElementController)field).SetValueFromRenderer(focused, false);
+                    ((IElementController)field).SetValueFromRenderer(focused, true);
                     return;
             }
             for (var current = element; current != null; current = current.Parent)

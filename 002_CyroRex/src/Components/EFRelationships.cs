@@ -93,8 +93,7 @@ namespace CyroRex.Components
             {
                 relationships = new ObservableCollection<EFHierarchicalResultItem>();
 
-                string objectIDName =
-                    EFUtils.FindAliasFromColumnName(gdbFeatureTable.LayerInfo, gdbFeatureTable.ObjectIdField);
+                string objectIDName = gdbFeatureTable.ObjectIdField;
                 string displayFieldName = EFUtils.SafeGetDisplayFieldName(gdbFeatureTable.LayerInfo, gdbFeatureTable);
                 foreach (Esri.ArcGISRuntime.Data.Feature feat in features)
                 {

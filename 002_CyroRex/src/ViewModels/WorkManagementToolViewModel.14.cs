@@ -59,6 +59,8 @@ namespace CyroRex.ViewModels
                         await GetAddWorkFeatureCandidates(e);
                         break;
 
+                    case WorkManagementToolViewModel.EditingType.EditWorkFeature:
+                    case WorkManagementToolViewModel.EditingType.MoveWorkFeature:
                     case WorkManagementToolViewModel.EditingType.AddAdditionalWorkAsset:
                     case WorkManagementToolViewModel.EditingType.SplitWorkFeature:
                         await ProcessMapSelection(e.Position);

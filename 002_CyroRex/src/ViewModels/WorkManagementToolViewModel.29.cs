@@ -364,7 +364,7 @@ namespace CyroRex.ViewModels
                 workFeature.DisplayValue = newWorkFeature.Attributes[WorkOrderPoint_Display_Value] == null ? string.Empty : newWorkFeature.Attributes[WorkOrderPoint_Display_Value].ToString();
                 workFeature.Status = statusVal;
                 workFeature.StatusDescription = m_WorkStatusCodedValues[statusVal];
-                workFeature.CreationDate = newWorkFeature.Attributes[WorkOrderPoint_Creation_Date] == null ? DateTime.MinValue : ((DateTimeOffset)newWorkFeature.Attributes[WorkOrderPoint_Creation_Date]).ToLocalDateTime();
+                workFeature.CreationDate = newWorkFeature.Attributes[WorkOrderPoint_Creation_Date] == null ? DateTime.MinValue : ((DateTimeOffset)(DateTime)newWorkFeature.Attributes[WorkOrderPoint_Creation_Date]).ToLocalDateTime();
                 workFeature.CompletionDate = newWorkFeature.Attributes[WorkOrderPoint_Completion_Date] == null ? DateTime.MaxValue : ((DateTimeOffset)newWorkFeature.Attributes[WorkOrderPoint_Completion_Date]).ToLocalDateTime();
                 workFeature.EmployeeName = newWorkFeature.Attributes[WorkOrderPoint_Employee_Name] == null ? string.Empty : newWorkFeature.Attributes[WorkOrderPoint_Employee_Name].ToString();
                 workFeature.CompleteWorkFeatureEnabled = false;

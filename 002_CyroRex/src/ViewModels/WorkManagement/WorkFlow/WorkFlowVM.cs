@@ -128,7 +128,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     // With no layer name, the label borrows the first loaded asset's layer name;
                     // for example, if Assets[0].LayerName is "Pole", ObjectId 42 is labelled
                     // "Pole-42", otherwise "Asset-42".
-                    if (assetDisplayValue == String.Empty)
+                    if (String.IsNullOrEmpty(assetDisplayValue))
                     {
                         if (Assets.Count > 0 && Assets[0].LayerName != String.Empty)
                         {
