@@ -105,6 +105,27 @@ namespace CyroRex.Tests
         }
 
         [Fact]
+        public void CrewFillsTheSurveyWhoseRuleRequiresTheRotLocationAddsAHazardAndTheSyncTakesBothToTheService()
+        {
+            string device = NewDevice();
+            string work = Path.Combine(AppContext.BaseDirectory, "portal", "services", "WorkManagement.geodatabase");
+            Sql(work, "DELETE FROM WorkOrderPoint WHERE FEATURE_CLASS_NAME = 'Hazard'");
+            Sql(work, "UPDATE WorkOrderAsset SET WORK_ORDER_COMMENT_RESULT_JSON = NULL, WORK_ORDER_VALUE_RESULT_JSON = NULL WHERE WORK_ORDER_POINT_GLOBALID = '{F7000000-0000-0000-0000-000000000003}'");
+
+            string screen = Launch(device, null, SignInCrew1.Concat(new[] { "answer Ok", "answer Ok", "answer Ok", "tap Work Management" }).Concat(Enumerable.Repeat("show", 16))
+                .Concat(new[] { "tap WO-100 > Open", "show", "tap P-1003 > EditWorkFeature", "show", "show", "tap Condition:", "tap Rotten", "show", "tap Replace the pole", "tap OK", "tap Save",
+                    "tap Rot Location: > Entry", "type commentEntry Rot at the ground line", "tap Save", "tap Crossarms: > Entry", "type commentInteger 2", "tap Save",
+                    "pick Last Treated: > ExtendedDatePicker 5/1/2019", "tap Save", "show", "tap Add Work Tools", "tap Add Work Feature", "maptap 89 431", "show",
+                    "show", "tap Save", "show", "tap Sync" }).Concat(Enumerable.Repeat("show", 6)).ToArray());
+
+            Assert.Contains("Label [lblMessage] \"Select an activity type:\"", screen);
+            Assert.Matches("Required: .* - Rot Location", screen);
+            string answers = (string)Sql(work, "SELECT WORK_ORDER_COMMENT_RESULT_JSON || WORK_ORDER_VALUE_RESULT_JSON FROM WorkOrderAsset WHERE WORK_ORDER_POINT_GLOBALID = '{F7000000-0000-0000-0000-000000000003}'");
+            Assert.All(new[] { "Rot at the ground line", "\"2\"", "2019", "\"Value_ActivityCodes\":\"REPLACE\"" }, answer => Assert.Contains(answer, answers));
+            Assert.Equal(1L, Sql(work, "SELECT COUNT(*) FROM WorkOrderPoint WHERE FEATURE_CLASS_NAME = 'Hazard'"));
+        }
+
+        [Fact]
         public void CancelOnThePortalsSignInPageReturnsToPortalSelection()
         {
             var (settings, session) = AppHost.OnMain(() => (ApplicationManager.AppSetts, ApplicationManager.SessionManager));
@@ -167,7 +188,7 @@ namespace CyroRex.Tests
             return Path.Combine(Path.GetTempPath(), "cyrorex-start-" + Guid.NewGuid().ToString("N"));
         }
 
-        static object Sql(string path, string sql, params object[] values)
+        internal static object Sql(string path, string sql, params object[] values)
         {
             using (var connection = WorkManagementTests.Open(path, SqliteOpenMode.ReadWrite))
             using (var command = WorkManagementTests.Command(connection, sql, values))

@@ -236,6 +236,20 @@ namespace CyroRex.Tests
         [Fact]
         public void WithoutMarkupGeodatabaseOpeningToolCreatesItFromTheMarkupServiceWithTheMarkupsSharedWithTheCrew()
         {
+            FromTheMarkupService(fresh =>
+            {
+                Assert.True(File.Exists(GeodatabasePath()));
+                AppHost.OnMain(() => fresh.SelectedMapMarkupOwner = "Shared With Me");
+                AppHost.Until(() => fresh.MapMarkups.Any(m => m.Title == "Leaning pole P-1002"));
+            });
+        }
+
+        /// <summary>
+        /// Opens a fresh markup tool in a portal group of its own, whose first opening makes the
+        /// markup geodatabase from the markup service, checks it and takes its layers off the map.
+        /// </summary>
+        static void FromTheMarkupService(Action<MapMarkupToolViewModel> check)
+        {
             AppHost.LoadConfig();
             var (group, authenticated, connected, registered) = AppHost.OnMain(() => (ApplicationManager.SelectedPortalGroupId, ApplicationManager.LoginAuthenticated, ApplicationManager.ConnectedToInternet, ApplicationManager.MapMarkupTool));
             MapMarkupToolViewModel fresh = null;
@@ -253,9 +267,7 @@ namespace CyroRex.Tests
                 AppHost.OnMain(() => fresh.SetTool());
 
                 AppHost.Until(() => fresh.AddNewMapMarkupCommand.IsEnabled && !fresh.IsBusy, 60000);
-                Assert.True(File.Exists(GeodatabasePath()));
-                AppHost.OnMain(() => fresh.SelectedMapMarkupOwner = "Shared With Me");
-                AppHost.Until(() => fresh.MapMarkups.Any(m => m.Title == "Leaning pole P-1002"));
+                check(fresh);
             }
             finally
             {
@@ -365,7 +377,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Taps the map and returns the map location under the finger.</summary>
-        static MapPoint MapTap(double x, double y)
+        internal static MapPoint MapTap(double x, double y)
         {
             Thread.Sleep(400);
             AppHost.Until(() => !ApplicationManager.MainMapView.IsNavigating);
@@ -382,7 +394,7 @@ namespace CyroRex.Tests
         }
 
         /// <summary>Where the map shows a location on the screen, in device-independent units.</summary>
-        static (double X, double Y) ScreenOf(MapPoint location)
+        internal static (double X, double Y) ScreenOf(MapPoint location)
         {
             AppHost.Until(() => !ApplicationManager.MainMapView.IsNavigating);
             var (origin, unit) = AppHost.OnMain(() => (ApplicationManager.MainMapView.ScreenToLocation(new Xamarin.Forms.Point(0, 0)), ApplicationManager.MainMapView.ScreenToLocation(new Xamarin.Forms.Point(1, 1))));
@@ -594,6 +606,30 @@ namespace CyroRex.Tests
         {
             var infos = values.Select(v => new { value = v.Value, label = v.Label, description = "", symbol = new { type = v.SymbolType, color = new[] { 255, 0, 0, 255 } } });
             return System.Text.Json.JsonSerializer.Serialize(new { renderer = new { type = "uniqueValue", field1 = "SYMBOL", uniqueValueInfos = infos } });
+        }
+
+        [Fact]
+        public void MarkupSharedWithAllReachesTheOtherCrewsOfTheGroupFromTheMarkupService()
+        {
+            string title = Unique("Shared with all"), group = "Line Crews", markup = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+            string service = Path.Combine(AppContext.BaseDirectory, "portal", "services", "MapMarkup.geodatabase");
+            // What gisadmin's Share With All leaves on the service: the group in the markup's list and a sharing row.
+            AppStartTests.Sql(service, "INSERT INTO EFMapMarkup (GLOBALID, TITLE, CREATION_DATE, CREATED_BY, SHARED_WITH) VALUES ($p0, $p1, '2026-11-05 10:00:00.000', 'gisadmin', $p2)", markup, title, group + "|");
+            AppStartTests.Sql(service, "INSERT INTO EFMapMarkup_Sharing (GLOBALID, MAPMARKUP_GLOBALID, PORTAL_USERNAME) VALUES ($p0, $p1, $p2)", "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", markup, group);
+            var named = AppHost.OnMain(() => ApplicationManager.SelectedPortalGroupName);
+            try
+            {
+                AppHost.OnMain(() => ApplicationManager.SelectedPortalGroupName = group);
+                FromTheMarkupService(fresh =>
+                {
+                    AppHost.OnMain(() => fresh.SelectedMapMarkupOwner = "Shared With Me");
+                    AppHost.Until(() => fresh.MapMarkups.Any(m => m.Title == title));
+                });
+            }
+            finally
+            {
+                AppHost.OnMain(() => ApplicationManager.SelectedPortalGroupName = named);
+            }
         }
     }
 }

@@ -27,6 +27,7 @@ namespace CyroRex.Tests
         static readonly Guid WorkOrderTypeId = Guid.NewGuid();
         static readonly Guid InspectTaskId = Guid.NewGuid();
         static readonly Guid SurveyTaskId = Guid.NewGuid();
+        static readonly Guid HazardTaskId = Guid.NewGuid();
         static readonly Guid ConditionCategoryId = Guid.NewGuid();
         static readonly Guid RottenValueId = Guid.NewGuid();
         static readonly Guid SignatureCommentId = Guid.NewGuid();
@@ -104,15 +105,21 @@ namespace CyroRex.Tests
             Assert.Equal("crew1", Row("WorkOrderPoint", Pole17, "EMPLOYEE_NAME"));
             Assert.InRange(DateTime.Parse((string)Row("WorkOrderPoint", Pole17, "COMPLETION_DATE")), DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
 
-            AppHost.Do("tap Lot 10 > AllOk");
-            Answer("Complete Work - All OK", "Yes");
-            AppHost.Until(() => Row("WorkOrderPolygon", Lot10, "STATUS").Equals(0L) && !tool.IsBusy);
-            AppHost.Do("tap Lot 10 > NotWorked");
-            Answer("Incomplete", "Yes");
-            AppHost.Until(() => Row("WorkOrderPolygon", Lot10, "STATUS").Equals(1L));
+            AllOkThenNotWorked(tool, "Lot 10", "WorkOrderPolygon", Lot10);
 
             Assert.Equal(DBNull.Value, Row("WorkOrderPolygon", Lot10, "COMPLETION_DATE"));
             AppHost.Until(() => tool.WorkFeatures.Single(f => f.GlobalId == Lot10).StatusDescription == "New");
+        }
+
+        /// <summary>Completes a work feature with its All OK button, then sets it back with Not Worked.</summary>
+        static void AllOkThenNotWorked(WorkManagementToolViewModel tool, string name, string table, Guid id)
+        {
+            AppHost.Do("tap " + name + " > AllOk");
+            Answer("Complete Work - All OK", "Yes");
+            AppHost.Until(() => Row(table, id, "STATUS").Equals(0L) && !tool.IsBusy);
+            AppHost.Do("tap " + name + " > NotWorked");
+            Answer("Incomplete", "Yes");
+            AppHost.Until(() => Row(table, id, "STATUS").Equals(1L));
         }
 
         [Fact]
@@ -446,6 +453,8 @@ namespace CyroRex.Tests
                     ("WORK_ORDER_FIELD_JSON", "[{\"objectId\":1,\"fieldNameCol\":\"CREW_NOTES\",\"fieldTypeCol\":\"String\",\"fieldLengthCol\":\"200\",\"isEditableCol\":true,\"enumeratedTypeCol\":\"\"}]"));
                 await Add(geodatabase, "WorkOrderTaskType", null, ("GLOBALID", InspectTaskId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("WORK_ORDER_TASK_TYPE", "Inspect"), ("ONE_CLICK_COMPLETE", "true"), ("CAN_EDIT_COMPLETED_WORK", "true"), ("JSON_CONFIG", "{}"));
                 await Add(geodatabase, "WorkOrderTaskType", null, ("GLOBALID", SurveyTaskId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("WORK_ORDER_TASK_TYPE", "Survey"), ("JSON_CONFIG", "{}"));
+                await Add(geodatabase, "WorkOrderTaskType", null, ("GLOBALID", HazardTaskId), ("WORK_ORDER_TYPE_GLOBALID", WorkOrderTypeId), ("WORK_ORDER_TASK_TYPE", "Hazard"), ("DESCRIPTION", "Tree over the line"),
+                    ("NEW_FEATURE_GEOMETRY_TYPE", "Point"), ("CAN_ADD_WORK_FEATURES", "true"), ("CAN_MOVE_WORK_FEATURES", "true"), ("CAN_DELETE_WORK_FEATURES", "true"), ("JSON_CONFIG", "{}"));
                 await Add(geodatabase, "WorkflowCategoryLookup", null, ("GLOBALID", ConditionCategoryId), ("WORK_ORDER_TASK_TYPE_GLOBALID", SurveyTaskId), ("CATEGORY_NAME", "Condition"), ("CATEGORY_SEQUENCE", 1), ("IS_REQUIRED", "true"), ("IS_MULTISELECT", "false"));
                 await Add(geodatabase, "WorkflowValueLookup", null, ("GLOBALID", Guid.NewGuid()), ("WORKFLOW_CAT_LOOKUP_GLOBALID", ConditionCategoryId), ("VALUE", "Good"), ("VALUE_SEQUENCE", 1));
                 await Add(geodatabase, "WorkflowValueLookup", null, ("GLOBALID", RottenValueId), ("WORKFLOW_CAT_LOOKUP_GLOBALID", ConditionCategoryId), ("VALUE", "Rotten"), ("VALUE_SEQUENCE", 2));
@@ -554,6 +563,88 @@ namespace CyroRex.Tests
             for (int i = 0; i < values.Length; i++)
                 command.Parameters.AddWithValue("$p" + i, values[i] ?? DBNull.Value);
             return command;
+        }
+
+        [Fact]
+        public void NotWorkedOnALineSetsTheLineBackAndLeavesThePointOfTheSameObjectIdAlone()
+        {
+            var tool = OpenWorkOrder();
+            Assert.Equal(Row("WorkOrderPoint", Pole17, "OBJECTID"), Row("WorkOrderLine", Span4, "OBJECTID"));
+            var pole = AppHost.OnMain(() => tool.WorkFeatures.Single(f => f.GlobalId == Pole17).GeodatabaseFeature);
+            var poleSymbol = AppHost.OnMain(() => pole.Attributes["SYMBOL_FIELD"]);
+
+            AllOkThenNotWorked(tool, "Span 4", "WorkOrderLine", Span4);
+
+            Assert.EndsWith("|1", (string)Row("WorkOrderLine", Span4, "SYMBOL_FIELD"));
+            Assert.Equal(poleSymbol, AppHost.OnMain(() => pole.Attributes["SYMBOL_FIELD"]));
+        }
+
+        [Fact]
+        public void CompleteOfAnOrderWithOpenWorkTakesNoTap()
+        {
+            OpenTool();
+
+            var refused = Assert.Throws<AggregateException>(() => AppHost.Do("tap WO-100 > Complete"));
+
+            Assert.Contains("disabled", refused.InnerException.Message);
+            Assert.Equal(1L, Row("WorkOrder", WorkOrderId, "STATUS"));
+        }
+
+        [Fact]
+        public void AssetTabOfAClassThatNoMapLayerShowsIsNamedByTheAssetsObjectId()
+        {
+            OpenWorkOrder();
+            var form = OpenWorkFlowForm("Pole 19");
+            try
+            {
+                AppHost.Until(() => form.AssetTabs.Any());
+                Assert.Equal("Asset-" + Asset(Pole19, "OBJECTID"), AppHost.OnMain(() => form.AssetTabs.First().DisplayValue));
+            }
+            finally
+            {
+                AppHost.Do("tap closeBtn");
+            }
+        }
+
+        [Fact]
+        public void WorkFeatureAddedAtAMapTapIsMovedByTheNextTapsAndDeleted()
+        {
+            var tool = OpenWorkOrder();
+            var mercator = SpatialReference.Create(3857);
+            try
+            {
+                AppHost.Do("tap Add Work Tools");
+                AppHost.Do("tap Add Work Feature");
+                var spot = MapMarkupTests.ScreenOf(new MapPoint(-9000000 + 800, 5000000 + 200, mercator));
+                var at = MapMarkupTests.MapTap(spot.X, spot.Y);
+                AppHost.Until(() => tool.WorkFeatures.Any(f => f.WorkOrderTaskTypeGlobalID == HazardTaskId) && Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm);
+                var hazard = AppHost.OnMain(() => tool.WorkFeatures.Single(f => f.WorkOrderTaskTypeGlobalID == HazardTaskId));
+                AppHost.Do("tap Save");
+                AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkFlowForm) && !tool.IsBusy);
+                Assert.Equal("Hazard", Row("WorkOrderPoint", hazard.GlobalId, "FEATURE_CLASS_NAME"));
+                Assert.NotNull(Asset(hazard.GlobalId, "OBJECTID"));
+
+                AppHost.Do("tap Other Work Tools");
+                AppHost.Do("tap Move Work Feature");
+                var from = MapMarkupTests.ScreenOf(at);
+                MapMarkupTests.MapTap(from.X, from.Y);
+                var to = MapMarkupTests.ScreenOf(new MapPoint(-9000000 + 850, 5000000 + 250, mercator));
+                var moved = MapMarkupTests.MapTap(to.X, to.Y);
+                AppHost.Until(() => Convert.ToInt64(Scalar("SELECT COUNT(*) FROM OutboundQueue WHERE CHANGE_TYPE = 'WorkPointMove' AND CHANGE_RECORD_GLOBALID = $p0", Stored(hazard.GlobalId))) > 0);
+                var stored = AppHost.OnMain(() => (MapPoint)hazard.GeodatabaseFeature.Geometry);
+                Assert.InRange(GeometryEngine.Distance(stored, moved), 0, 5);
+                Assert.InRange(GeometryEngine.Distance(stored, at), 50, 100);
+
+                AppHost.Do("tap Pan");
+                AppHost.Do("tap " + hazard.DisplayValue + " > DeleteWorkFeature");
+                Answer("Delete", "Yes");
+                AppHost.Until(() => Row("WorkOrderPoint", hazard.GlobalId, "OBJECTID") == null && !tool.IsBusy);
+                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM OutboundQueue WHERE CHANGE_TYPE = 'WorkPointDelete' AND CHANGE_RECORD_GLOBALID = $p0", Stored(hazard.GlobalId))));
+            }
+            finally
+            {
+                AppHost.Do("tap Pan");
+            }
         }
     }
 }
