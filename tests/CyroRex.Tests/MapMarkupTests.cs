@@ -520,6 +520,7 @@ namespace CyroRex.Tests
         /// <summary>Asks for a new markup with the title.</summary>
         static void Add(string title)
         {
+            AppHost.Until(() => AppHost.Show().Contains("\"New Map Markup\""));
             AppHost.Do("tap New Map Markup");
             AppHost.Until(() => AppHost.Show().Contains("[tbNewName]"));
             AppHost.Do("type tbNewName " + title);
