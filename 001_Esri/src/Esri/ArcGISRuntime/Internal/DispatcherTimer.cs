@@ -85,8 +85,9 @@ namespace Esri.ArcGISRuntime.Internal
                 Dispatcher.RunAsyncAction(() =>
                 {
                     // Ticks that were queued before Stop or Dispose are dropped. Once disposed,
-                    // _timer is null here and this line throws.
-                    if (tick != null && _timer.Enabled)
+                    // _timer is null here and the tick is skipped.
+                    Timer timer = _timer;
+                    if (tick != null && timer != null && timer.Enabled)
                     {
                         tick(sender, e);
                     }
