@@ -513,8 +513,8 @@ namespace Esri.ArcGISRuntime.UI.Controls
 				double scaleFactor = GetScaleFactor();
 
 				// Adjust available drawing area to take the view insets into account
-				Size availableSize = new Size(this.MeasuredWidth - (int)Math.Round(ViewInsetsLeft * scaleFactor) + (int)Math.Round(ViewInsetsRight * scaleFactor), 
-											  this.MeasuredHeight - (int)Math.Round(ViewInsetsTop * scaleFactor) + (int)Math.Round(ViewInsetsBottom * scaleFactor));
+				Size availableSize = new Size(this.MeasuredWidth - (int)Math.Round(ViewInsetsLeft * scaleFactor) - (int)Math.Round(ViewInsetsRight * scaleFactor), 
+											  this.MeasuredHeight - (int)Math.Round(ViewInsetsTop * scaleFactor) - (int)Math.Round(ViewInsetsBottom * scaleFactor));
 
 				_callout.Update(size, availableSize, callOutLocation, false);
 			}
