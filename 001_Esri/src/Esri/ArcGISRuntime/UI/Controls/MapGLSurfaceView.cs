@@ -201,12 +201,11 @@ namespace Esri.ArcGISRuntime.UI.Controls
         public event EventHandler Unloaded;
 
         /// <summary>
-        /// Throws NullReferenceException if nobody has subscribed to Unloaded, which would escape
-        /// SurfaceDestroyed.
+        /// Does nothing if nobody has subscribed to Unloaded.
         /// </summary>
         private void OnUnloaded()
         {
-            (Unloaded).Invoke(this, EventArgs.Empty);
+            Unloaded?.Invoke(this, EventArgs.Empty);
         }
     }
 }
