@@ -645,9 +645,9 @@ namespace Esri.ArcGISRuntime.UI.Controls
                     if (zoomStep != 0)
                     {
                         // A zoom step of -2 per second with "Add" shrinks the scale. After 50 ms
-                        // the factor is 1 - 0.002*50 = 0.9, which zooms in by 10%. Very long gaps
-                        // can drive this factor to zero or below.
-                        double scale = 1.0 + (zoomStep / 1000.0) * elapsedMilliseconds;
+                        // the factor is e^(-0.002*50), about 0.905, which zooms in by about 10%.
+                        // The factor stays above zero however long the gap.
+                        double scale = Math.Exp((zoomStep / 1000.0) * elapsedMilliseconds);
                         CoreReference.InteractionZoomToScale(scale * CoreReference.Scale, GetCenterOfView());
                     }
                     isRepeatNavigating = true;
