@@ -126,8 +126,8 @@ namespace Esri.ArcGISRuntime.UI.Controls
         /// <summary>
         /// Returns the angle in degrees between the line through pointers 0 and 1 now and in the
         /// previous event, or 0 when either event lacks two pointers. Example: previous line along
-        /// +x (0 rad), current along +y (pi/2 rad) gives 90. A turn across the Atan2 seam at pi can
-        /// return a value near ±360.
+        /// +x (0 rad), current along +y (pi/2 rad) gives 90. A turn across the Atan2 seam at pi is
+        /// wrapped so the result stays within ±180.
         /// </summary>
         private double CalculateRotation(MotionEvent currentEvent)
         {
@@ -153,7 +153,13 @@ namespace Esri.ArcGISRuntime.UI.Controls
                 double val1 = System.Math.Atan2(cvy, cvx);
                 double val2 = System.Math.Atan2(pvy, pvx);
 
-                value = ((val1 - val2) * 180.0) / System.Math.PI;
+                double delta = val1 - val2;
+                if (delta > System.Math.PI)
+                    delta -= 2 * System.Math.PI;
+                else if (delta < -System.Math.PI)
+                    delta += 2 * System.Math.PI;
+
+                value = (delta * 180.0) / System.Math.PI;
             }
             return value;
         }
