@@ -176,18 +176,22 @@ namespace Esri.ArcGISRuntime.UI.Controls
         return;
       }
 
+      var maxWidth = 0;
+      var maxHeight = 0;
       for (int i = 0; i < this.ChildCount; i++)
       {
         if (this.GetChildAt(i) is Android.Opengl.GLSurfaceView)
         {
           MeasureChild(GetChildAt(i), widthMeasureSpec, heightMeasureSpec);
+          maxWidth = System.Math.Max(maxWidth, GetChildAt(i).MeasuredWidth);
+          maxHeight = System.Math.Max(maxHeight, GetChildAt(i).MeasuredHeight);
         }
       }
 
-      // The only size asked for is the padding. ResolveSize then takes the size from the parent's
-      // measure spec.
-      var maxWidth = this.PaddingLeft + this.PaddingRight;
-      var maxHeight = this.PaddingTop + this.PaddingBottom;
+      // The size asked for is the largest measured child plus the padding. ResolveSize then fits it
+      // to the parent's measure spec.
+      maxWidth += this.PaddingLeft + this.PaddingRight;
+      maxHeight += this.PaddingTop + this.PaddingBottom;
 
       var widthAndState = ResolveSize(maxWidth, widthMeasureSpec);
       var heightAndState = ResolveSize(maxHeight, heightMeasureSpec);
