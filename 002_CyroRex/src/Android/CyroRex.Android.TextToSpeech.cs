@@ -48,13 +48,19 @@ namespace CyroRex.Android
                     SayThis = _thingsToSay.Dequeue();
                 }
             }
-            if (SayThis != null)
+            try
             {
-                await Xamarin.Essentials.TextToSpeech.SpeakAsync(SayThis);
-                // Recurses until the queue is empty; the flag is cleared only on the way back out.
-                await SayNext();
+                if (SayThis != null)
+                {
+                    await Xamarin.Essentials.TextToSpeech.SpeakAsync(SayThis);
+                    // Recurses until the queue is empty; the flag is cleared only on the way back out.
+                    await SayNext();
+                }
             }
-            _speaking = false;
+            finally
+            {
+                _speaking = false;
+            }
         }
     }
 }
