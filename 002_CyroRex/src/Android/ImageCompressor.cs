@@ -16,9 +16,9 @@ namespace CyroRex.Android
         {
             var bitmap = BitmapFactory.DecodeFile(imagePath);
 
-            // OpenOrCreate does not truncate, so a longer older file keeps its trailing bytes past
+            // Create truncates an existing file, so no trailing bytes of an older file remain past
             // the new data.
-            using (var fs = new FileStream(compressedFilePath, FileMode.OpenOrCreate))
+            using (var fs = new FileStream(compressedFilePath, FileMode.Create))
             {
                 // The ratio is cast to int and used as the JPEG quality, so values are expected in
                 // 0 to 100.
