@@ -33,11 +33,11 @@ namespace CyroRex.Android
         }
 
         /// <summary>
-        /// The args are not applied to the text, so placeholders reach the log unformatted.
+        /// The args are applied to the text, so placeholders reach the log formatted.
         /// </summary>
         public void Debug(string text, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Debug, log.Name, text);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Debug, log.Name, null, text, args);
             // Passing this type as the wrapper type makes NLog report the caller of these methods
             // as the callsite.
             log.Log(typeof(NLogLogger), logEvent);
@@ -45,20 +45,20 @@ namespace CyroRex.Android
 
         public void Error(string text, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Error, log.Name, text);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Error, log.Name, null, text, args);
             log.Log(typeof(NLogLogger), logEvent);
         }
 
         public void Error(Exception exception, string message, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Error, log.Name, message);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Error, log.Name, null, message, args);
             logEvent.Exception = exception;
             log.Log(typeof(NLogLogger), logEvent);
         }
 
         public void Fatal(string text, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Fatal, log.Name, text);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Fatal, log.Name, null, text, args);
             log.Log(typeof(NLogLogger), logEvent);
         }
 
@@ -72,19 +72,19 @@ namespace CyroRex.Android
 
         public void Info(string text, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Info, log.Name, text);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Info, log.Name, null, text, args);
             log.Log(typeof(NLogLogger), logEvent);
         }
 
         public void Trace(string text, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Trace, log.Name, text);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Trace, log.Name, null, text, args);
             log.Log(typeof(NLogLogger), logEvent);
         }
 
         public void Warn(string text, params object[] args)
         {
-            var logEvent = new LogEventInfo(NLog.LogLevel.Warn, log.Name, text);
+            var logEvent = new LogEventInfo(NLog.LogLevel.Warn, log.Name, null, text, args);
             log.Log(typeof(NLogLogger), logEvent);
         }
     }
@@ -131,9 +131,8 @@ namespace CyroRex.Android
             // matches on.
             sqliteTarget.Name = SQLITE_TARGET_NAME;
             // The fields are separated by "|" and in the same order as the parameters of the
-            // insert command below, eleven fields for twelve columns, with username missing from
-            // the layout.
-            sqliteTarget.Layout = "${longdate}|${level:uppercase=true}|${callsite:filename=true:includeSourcePath=true}|${exception:format=type}|${exception:format=message}|${exception:format=stackTrace}|${exception:format=:innerFormat=ShortType,Message,Method:MaxInnerExceptionLevel=1:InnerExceptionSeparator=}|${message}|${version}|${platform}|${devicename}";
+            // insert command below, twelve fields for twelve columns.
+            sqliteTarget.Layout = "${longdate}|${level:uppercase=true}|${callsite:filename=true:includeSourcePath=true}|${exception:format=type}|${exception:format=message}|${exception:format=stackTrace}|${exception:format=:innerFormat=ShortType,Message,Method:MaxInnerExceptionLevel=1:InnerExceptionSeparator=}|${message}|${username}|${version}|${platform}|${devicename}";
             sqliteTarget.ConnectionString = SqliteConstants.GetSqliteConnectionString(logDirectory, LOG_FILE);
             sqliteTarget.DatabaseFilePath = System.IO.Path.Combine(efCloudFile.GetFilePathAndName(LOG_FOLDER), LOG_FILE);
             // Column and parameter names must stay in step with the LogEntries table and with how
