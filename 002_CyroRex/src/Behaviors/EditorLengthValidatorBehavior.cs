@@ -64,7 +64,7 @@ namespace CyroRex.Behaviors
 
             // Over-long text is replaced by the previous value, so a paste that would pass the
             // limit is dropped whole rather than cut.
-            if (entryText.Length > MaxLength)
+            if (entryText != null && entryText.Length > MaxLength)
             {
                 // Unhooking around the reset keeps the write-back from re-entering this handler.
                 entry.TextChanged -= OnEditorTextChanged;
