@@ -26,7 +26,7 @@ namespace CyroRex.Behaviors
 
             // Reverting to the old text rejects the whole edit, not just the extra characters;
             // unhooking keeps the reset from running this check again.
-            if (entryText.Length > MaxLength)
+            if (entryText != null && entryText.Length > MaxLength)
             {
                 entry.TextChanged -= OnEntryTextChanged;
                 entry.Text = e.OldTextValue;
