@@ -435,7 +435,16 @@ namespace CyroRex.Components
             {
                 if (SessionManager != null)
                 {
-                    await SessionManager.SignIn(false);
+                    try
+                    {
+                        await SessionManager.SignIn(false);
+                    }
+                    catch (Exception signInEx)
+                    {
+                        nlogLogger.Error(signInEx, signInEx.Message);
+                        // Clear the portal selection so it can be re-selected
+                        PortalManager.Reset();
+                    }
                 }
 
             }
