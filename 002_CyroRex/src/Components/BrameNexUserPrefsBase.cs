@@ -14,6 +14,8 @@ namespace CyroRex.Components
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
+        private bool _lastReadFailed;
+
         #region Helper Methods
 
         protected BrameNexUserPrefsBase()
@@ -23,6 +25,7 @@ namespace CyroRex.Components
         public JObject GetAllUserPreferences(bool usePortalPrefFile)
         {
             JObject userPrefs = new JObject();
+            _lastReadFailed = false;
 
             // Read the whole file into memory then parse it
             string prefsFilePath = GetUserPreferencesFilePath(usePortalPrefFile);
@@ -39,6 +42,7 @@ namespace CyroRex.Components
                         userPrefs = (JObject) JToken.ReadFrom(reader);
                     }
                 }
+                catch (IOException) { _lastReadFailed = true; }
                 catch { /* Oh well */ }
             }
             else
@@ -65,6 +69,8 @@ namespace CyroRex.Components
         public void SetNamedUserPreference(string preferenceKey, JToken preferences, bool usePortalPrefFile = false)
         {
             JObject userPrefs = GetAllUserPreferences(usePortalPrefFile);
+
+            if (_lastReadFailed) return;
 
             userPrefs[preferenceKey] = preferences;
 
