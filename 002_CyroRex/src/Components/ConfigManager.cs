@@ -408,7 +408,7 @@ namespace CyroRex.Components
             await m_DownloadManager.DeleteTemporaryData();
 
             //check for downloaded data
-            if (DownloadToolSettings.Visible)
+            if (DownloadToolSettings != null && DownloadToolSettings.Visible)
             {
                 // Packages marked for deletion are removed before new data is installed, and
                 // stitched files are cleaned up after installation.
