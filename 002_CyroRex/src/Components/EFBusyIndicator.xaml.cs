@@ -81,7 +81,7 @@ namespace CyroRex.Components
         //Current ViewModel - need this so we can call search method
         //search method needs to use a token so we can cancel it.
         public static readonly Xamarin.Forms.BindableProperty CurrentViewModelProperty =
-             Xamarin.Forms.BindableProperty.Create("CurrentViewModel", typeof(object), typeof(EFBusyIndicator), string.Empty, Xamarin.Forms.BindingMode.TwoWay,propertyChanged:handleCurrentViewModelChanged);
+             Xamarin.Forms.BindableProperty.Create("CurrentViewModel", typeof(object), typeof(EFBusyIndicator), null, Xamarin.Forms.BindingMode.TwoWay,propertyChanged:handleCurrentViewModelChanged);
         public CyroRex.ViewModels.ViewModelBase CurrentViewModel
         {
             get { return (CyroRex.ViewModels.ViewModelBase)GetValue(CurrentViewModelProperty); }
