@@ -160,7 +160,7 @@ namespace CyroRex.Components
             Device.BeginInvokeOnMainThread(() =>
             {
                 EFCheckBox ecb = (EFCheckBox)bindable;
-                ecb.lblCheckBoxText.Text = newValue.ToString();
+                ecb.lblCheckBoxText.Text = newValue?.ToString();
 
                 // only show if there is serious text in the checkbox
                 if (string.IsNullOrEmpty(ecb.lblCheckBoxText.Text))
