@@ -682,6 +682,7 @@ namespace CyroRex.Components
                         // if we unzipped a file, we now have a directory called *.processing, rename files accordingly
                         // for the files directories starting with .processing, rename to the download directory and actual file name
                         string prevDir = string.Empty;
+                        HashSet<string> movedDirs = new HashSet<string>();
                         
                         foreach (ZipArchiveEntry entry in files)
                         {
@@ -701,10 +702,10 @@ namespace CyroRex.Components
                             }
 
                             // move this folder (if it exists, attempt to rename first to dir.deleted, then delete)
-                            string dir = Path.GetDirectoryName(entry.FullName);
-                            // prevDir only skips repeats from consecutive entries. It relies on
-                            // the archive listing each folder's entries together.
-                            if (prevDir != dir)
+                            string dir = entry.FullName.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries)[0];
+                            // Only the top-level folder of each entry is moved, and each one once,
+                            // whatever order the archive lists its entries in.
+                            if (prevDir != dir && !movedDirs.Contains(dir))
                             {
                                 string destPath = Path.Combine(appDir, dir);
                                 if (Directory.Exists(destPath))
@@ -724,6 +725,7 @@ namespace CyroRex.Components
                                 // why the existing folder is cleared above.
                                 Directory.Move(Path.Combine(downloadDir, dir), destPath);
                                 prevDir = dir;
+                                movedDirs.Add(dir);
                             }
                         }
 
