@@ -92,11 +92,15 @@ namespace CyroRex.Components
                             // The range runs from localFileSize through httpFileSize.
                             // localFileSize has advanced by every byte written, so a retry asks
                             // only for the remainder.
-                            configuration.RangeHeaderValue = new RangeHeaderValue(localFileSize, httpFileSize);
+                            configuration.RangeHeaderValue = new RangeHeaderValue(localFileSize, httpFileSize > 0 ? httpFileSize : (long?)null);
                             LoadCredentials(configuration);
 
                             using (HttpResponseMessage webResponse = await DependencyService.Get<IHttpClientService>().GetHttpClient(configuration).GetAsync(uri, HttpCompletionOption.ResponseHeadersRead))
                             {
+                                if (webResponse.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                                    return;
+                                webResponse.EnsureSuccessStatusCode();
+
                                 // The read is blocking, but it only wraps content that is already
                                 // available because of ResponseHeadersRead.
                                 using (Stream responseStream = webResponse.Content.ReadAsStreamAsync().Result)
@@ -319,7 +323,7 @@ namespace CyroRex.Components
                         foreach (HtmlNode link in htmlDoc.DocumentNode.SelectNodes("//a[@href]"))
                         {
                             var dtrValue = link.NextSibling;
-                            if (dtrValue != null)
+                            if (dtrValue != null && link.Attributes["href"].Value.Length >= basePath.Length)
                             {
                                 // The href must start with basePath, because that prefix is cut
                                 // off before formatting.
@@ -337,7 +341,7 @@ namespace CyroRex.Components
                                     // The date comes from the first token of the next cell and the
                                     // time from the cell after it.
                                     string datevalue = dtrValue.InnerText.Replace("%#%#", "").Split(' ', '\t')[0].Replace("<td>", "").Replace("</td>", "").Trim() + " " +
-                                        dtrValue.NextSibling.InnerText.Replace("%#%#", "").Split(' ', '\t')[0].Replace("<td>", "").Replace("</td>", "").Trim();
+                                        (dtrValue.NextSibling?.InnerText ?? string.Empty).Replace("%#%#", "").Split(' ', '\t')[0].Replace("<td>", "").Replace("</td>", "").Trim();
 
                                     if (DateTime.TryParse(datevalue, out dateVal))
                                     {
@@ -409,8 +413,8 @@ namespace CyroRex.Components
             {
                 try
                 {
-                    WebResponse response = request.EndGetResponse(iar);
-                    tcs.TrySetResult(true);
+                    using (WebResponse response = request.EndGetResponse(iar))
+                        tcs.TrySetResult(true);
                 }
                 catch
                 {
@@ -421,8 +425,8 @@ namespace CyroRex.Components
 
                         //Retry accessing the URI
                         WebRequest retryRequest = WebRequest.Create(uri);
-                        HttpWebResponse response = (HttpWebResponse)retryRequest.GetResponse();
-                        tcs.TrySetResult(response != null);
+                        using (HttpWebResponse response = (HttpWebResponse)retryRequest.GetResponse())
+                            tcs.TrySetResult(response != null);
                     }
                     catch (Exception exc)
                     {
