@@ -107,10 +107,9 @@ namespace CyroRex.Components
 
                                 if (filePath != null)
                                 {
-                                    // The shared configured Hyperlink object is added and mutated,
-                                    // not cloned, so its path and search text persist between
-                                    // calls.
-                                    hyperlinks.Add(hyperlink);
+                                    // A copy of the configured Hyperlink object is added and given
+                                    // this feature's path and search text.
+                                    hyperlinks.Add(hyperlink.Clone());
                                     hyperlinks[hyperlinks.Count() - 1].HyperlinkPath = filePath;
                                     hyperlinks[hyperlinks.Count() - 1].SearchText = searchFieldValue;
                                 }
@@ -125,7 +124,7 @@ namespace CyroRex.Components
                                     string filePath = Path.Combine(hyperlink.Directory, fieldValue.Substring(hyperlink.PrimaryFilePrefix.Length));
                                     if (File.Exists(filePath))
                                     {
-                                        hyperlinks.Add(hyperlink);
+                                        hyperlinks.Add(hyperlink.Clone());
                                         hyperlinks[hyperlinks.Count() - 1].HyperlinkPath = filePath;
                                     }
                                 }

@@ -47,6 +47,14 @@ namespace CyroRex.Models
             }
         }
 
+        /// <summary>
+        /// A copy to be given one feature's path and search text.
+        /// </summary>
+        public Hyperlink Clone()
+        {
+            return (Hyperlink)MemberwiseClone();
+        }
+
 
 
     }
