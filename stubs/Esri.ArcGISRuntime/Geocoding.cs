@@ -117,6 +117,15 @@ namespace Esri.ArcGISRuntime.Tasks.Geocoding
             return Task.FromResult(results);
         }
 
+        /// <summary>The matches scoring at least the minimum score, at most the maximum count of them (all when 0), in the output spatial reference.</summary>
+        public async Task<IReadOnlyList<GeocodeResult>> GeocodeAsync(string searchText, GeocodeParameters parameters)
+        {
+            var results = (await GeocodeAsync(searchText).ConfigureAwait(false)).Where(r => (double)r.Attributes["Score"] >= parameters.MinScore);
+            if (parameters.MaxResults > 0)
+                results = results.Take(parameters.MaxResults);
+            return results.Select(r => parameters.OutputSpatialReference == null ? r : new GeocodeResult(r.Attributes, (MapPoint)GeometryEngine.Project(r.DisplayLocation, parameters.OutputSpatialReference))).ToList();
+        }
+
         public Task<IReadOnlyList<GeocodeResult>> GeocodeAsync(SuggestResult suggestResult) => GeocodeAsync(suggestResult.Label);
 
         /// <summary>The addresses in which every word of the text begins a word, as typing goes.</summary>

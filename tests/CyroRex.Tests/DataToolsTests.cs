@@ -419,7 +419,7 @@ namespace CyroRex.Tests
                 AppHost.OnMain(() =>
                 {
                     Assert.Equal(new[] { ("100 Main St, Alexandria, LA 71301", 50), ("200 Main St, Alexandria, LA 71301", 29) }, tool.LocatorCandidates.Take(2).Select(c => (c.Address, c.Score)));
-                    var marked = (MapPoint)AddressOverlay().Graphics.Single().Geometry;
+                    var marked = (MapPoint)GeometryEngine.Project(AddressOverlay().Graphics.Single().Geometry, SpatialReferences.Wgs84);
                     Assert.Equal(-92.55, marked.X, 6);
                     Assert.Equal(31.47, marked.Y, 6);
                 });

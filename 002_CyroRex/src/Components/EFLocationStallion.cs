@@ -284,7 +284,7 @@ namespace CyroRex.Components
                 ELS_GeocodeParams.OutputSpatialReference = ApplicationManager.MainMapView.SpatialReference;
                 ELS_GeocodeParams.MinScore = ConfigManager.LocationStallionSettings.MinScore;
 
-                var addresses = await ELS_LocalLocatorTask.GeocodeAsync(locationText).ConfigureAwait(false);
+                var addresses = await ELS_LocalLocatorTask.GeocodeAsync(locationText, ELS_GeocodeParams).ConfigureAwait(false);
 
                 if (addresses == null || addresses.Count == 0)
                     return null;
@@ -327,6 +327,8 @@ namespace CyroRex.Components
         /// </summary>
         private static async Task<IReadOnlyList<GeocodeResult>> FindSuggestions(string locationText, IReadOnlyList<GeocodeResult> localResults)
         {
+            if (ELS_LocalLocatorTask == null)
+                return localResults;
             if (localResults == null || localResults.Count < ELS_GeocodeParams.MaxResults)
             {
                 List<GeocodeResult> suggestionResults = new List<GeocodeResult>();
