@@ -323,18 +323,29 @@ namespace CyroRex.Components
             // throw.
             var relCmd = (RelayCommand)ecb.Command;
 
+            var oldCmd = oldValue as RelayCommand;
+            if (oldCmd != null)
+            {
+                oldCmd.IsEnabledChanged -= ecb.handleCommandEnabledChanged;
+            }
+
             if (relCmd != null)
             {
-                // A handler is added for every new command and is never removed from the old one,
-                // so a replaced command can still change CheckBoxEnabled.
-                relCmd.IsEnabledChanged += (s, e) =>
-                {
-                    ecb.CheckBoxEnabled = relCmd.IsEnabled;
-                };
+                // The handler is removed from the previous command before it is added to the new one.
+                relCmd.IsEnabledChanged += ecb.handleCommandEnabledChanged;
 
                 // The enabled state is copied immediately so the checkbox matches the command
                 // before its first change event.
                 ecb.CheckBoxEnabled = relCmd.IsEnabled;
+            }
+        }
+
+        private void handleCommandEnabledChanged(object sender, EventArgs e)
+        {
+            var relCmd = Command as RelayCommand;
+            if (relCmd != null)
+            {
+                CheckBoxEnabled = relCmd.IsEnabled;
             }
         }
     }
