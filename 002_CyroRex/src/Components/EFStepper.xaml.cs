@@ -119,9 +119,9 @@ namespace CyroRex.Components
             }
             else
             {
-                // Integer steps check the current value, so a value of 0.5 above a minimum of 0
-                // steps down to -0.5.
-                if (this.StepperValue > this.MinimumValue)
+                // Integer steps check the stepped value, so a value of 0.5 above a minimum of 0
+                // stays at 0.5.
+                if (this.StepperValue - 1 >= this.MinimumValue)
                 {
                     this.StepperValue = this.StepperValue - 1;
                 }
@@ -140,7 +140,7 @@ namespace CyroRex.Components
             }
             else
             {
-                if (this.StepperValue < this.MaximumValue)
+                if (this.StepperValue + 1 <= this.MaximumValue)
                 {
                     this.StepperValue = this.StepperValue + 1;
                 }
