@@ -44,6 +44,11 @@ namespace CyroRex.Components
         /// </summary>
         bool _firstTime = true;
 
+        /// <summary>
+        /// Set while Time is given the default for a null NullableTime, so that change is not copied back.
+        /// </summary>
+        bool _settingDefaultTime;
+
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
@@ -76,7 +81,7 @@ namespace CyroRex.Components
 
             if (propertyName == TimeProperty.PropertyName)
             {
-                if (!_firstTime)
+                if (!_firstTime && !_settingDefaultTime)
                 {
                     NullableTime = Time;
                 }
@@ -106,7 +111,9 @@ namespace CyroRex.Components
             }
             else
             {
+                _settingDefaultTime = true;
                 Time = (TimeSpan)TimeProperty.DefaultValue;
+                _settingDefaultTime = false;
             }
         }
     }
