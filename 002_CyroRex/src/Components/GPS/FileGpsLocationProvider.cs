@@ -80,7 +80,7 @@ namespace CyroRex.Components.GPS
             {
                 // While the seeded last-known location is still displayed, the first real fix
                 // zooms to ±1000 map units around it and reapplies auto-pan.
-                if (!ApplicationManager.MainMapView.LocationDisplay.Location.IsLastKnown && newLocation != null)
+                if (ApplicationManager.MainMapView.LocationDisplay.Location.IsLastKnown && newLocation != null)
                 {
                     var location = EFLocationStallion.GetLocationFromLatLong(newLocation.Position.Y, newLocation.Position.X, ApplicationManager.MainMapView.SpatialReference);
                     await CyroRex.Utils.EFUtils.SetMapViewpoint(new Envelope(location.X - 1000, location.Y - 1000, location.X + 1000, location.Y + 1000, ApplicationManager.MainMapView.SpatialReference), 0.5);
