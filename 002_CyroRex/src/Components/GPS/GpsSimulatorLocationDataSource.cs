@@ -49,7 +49,7 @@ namespace CyroRex.Components.GPS
                 _currentLocation = new Location(
                     new MapPoint(StartLongitude, StartLatitude, SpatialReferences.Wgs84), DEFAULT_ACCURACY, DEFAULT_SPEED, DEFAULT_HEADING, true);
 
-                ApplicationManager.MainMapView.LocationDisplay.AutoPanMode = (Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode) Enum.Parse(typeof(Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode), ConfigManager.GPSSettings.AutoPanMode);
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => ApplicationManager.MainMapView.LocationDisplay.AutoPanMode = (Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode) Enum.Parse(typeof(Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode), ConfigManager.GPSSettings.AutoPanMode));
             }
 
             var course = _currentLocation.Course;
