@@ -33,7 +33,7 @@ namespace CyroRex.Components.GPS
                 _oldPosition = new Location(
                     new MapPoint(StartLongitude, StartLatitude, SpatialReferences.Wgs84), 20, 0, 0, true);
 
-                ApplicationManager.MainMapView.LocationDisplay.AutoPanMode = (Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode) Enum.Parse(typeof(Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode), ConfigManager.GPSSettings.AutoPanMode);
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => ApplicationManager.MainMapView.LocationDisplay.AutoPanMode = (Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode) Enum.Parse(typeof(Esri.ArcGISRuntime.UI.LocationDisplayAutoPanMode), ConfigManager.GPSSettings.AutoPanMode));
             }
 
             // Positions come in at some interval (generally 1 second).
@@ -106,6 +106,7 @@ namespace CyroRex.Components.GPS
 
         protected override async Task OnStopAsync()
         {
+            _timer.Stop();
             if (this._oldPosition != null && this._oldPosition.IsLastKnown)
             {
                 ConfigManager.GPSSettings.SimulatorStartLatitude = this._oldPosition.Position.Y;
