@@ -573,6 +573,7 @@ namespace CyroRex.Tests
 
             Assert.True(nmea.ProcessNmeaSentence(ref fix, "$GPGGA,123519,4807.038,S,01131.000,W,1,08,2.5,545.4,M,46.9,M,,*47"));
             Assert.Equal((-11.516667, -48.1173, 75.0), (Math.Round(fix.Position.X, 6), Math.Round(fix.Position.Y, 4), fix.HorizontalAccuracy));
+            Assert.False(fix.IsLastKnown);
             Assert.True(nmea.ProcessNmeaSentence(ref fix, "$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47"));
             Assert.Equal(0, fix.HorizontalAccuracy);
             Assert.False(nmea.ProcessNmeaSentence(ref fix, "$GPRMC,123519,V,,,,,,,230394,,*6A"));

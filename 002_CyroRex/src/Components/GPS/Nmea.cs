@@ -178,8 +178,8 @@ namespace CyroRex.Components.GPS
                 ValidData = true;
             }
 
-            // Built even without lat/lon (the point is then null) and always flagged last-known.
-            location = new Location(pnt, accuracy, velocity, heading, true);
+            // Built even without lat/lon (the point is then null) and flagged as a live fix.
+            location = new Location(pnt, accuracy, velocity, heading, false);
             return ValidData;
         }
     }
