@@ -114,7 +114,7 @@ namespace CyroRex.Components
 
         private static void handleToolTextChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            ((HorizontalToolButtonWithTextControl)bindable).ToolText = newValue.ToString();
+            ((HorizontalToolButtonWithTextControl)bindable).ToolText = (string)newValue;
         }
 
         private static void handleToolEnabledChanged(BindableObject bindable, object oldValue, object newValue)
