@@ -152,8 +152,8 @@ namespace CyroRex.Components.IncrementalData
 
         /// <summary>
         /// Reads the server json once and caches it, and forceReload rereads it. On a parse error
-        /// the message is shown, ServerData keeps its previous value and the method still returns
-        /// true.
+        /// the message is shown, ServerData keeps its previous value and the method returns true
+        /// only if that previous value exists.
         /// </summary>
         private bool LoadServerData(bool forceReload = false)
         {
@@ -172,7 +172,7 @@ namespace CyroRex.Components.IncrementalData
                         catch (Exception exp)
                         {
                             EFMessenger.ShowAndLogExceptions(exp, "Incremntal Server JSON doesn't match the models: " + exp.Message);
-
+                            return ServerData != null;
                         }
                     }
                     else
