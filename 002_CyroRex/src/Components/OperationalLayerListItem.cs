@@ -24,12 +24,11 @@ namespace CyroRex.Components
                 defaultBindingMode: BindingMode.OneWay);
 
         /// <summary>
-        /// Registered under the name "ItemSelected", not "IsSelected", so bindings must target the
-        /// property object rather than that name.
+        /// Registered under the name "IsSelected", matching the property it backs.
         /// </summary>
         public static readonly BindableProperty IsSelectedProperty =
             BindableProperty.Create(
-                "ItemSelected",
+                nameof(IsSelected),
                 typeof(bool),
                 typeof(OperationalLayerListItem),
                 defaultValue: false,
