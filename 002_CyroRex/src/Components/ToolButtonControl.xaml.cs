@@ -49,7 +49,7 @@ namespace CyroRex.Components
     }
 
     public static readonly BindableProperty IsAnimatingProperty =
-           BindableProperty.Create(nameof(IsAnimating), typeof(bool), typeof(ToolButtonControl), false, BindingMode.OneWay, null, handleIsSelectedChanged);
+           BindableProperty.Create(nameof(IsAnimating), typeof(bool), typeof(ToolButtonControl), false, BindingMode.OneWay, null, null);
 
     public bool IsAnimating
     {
