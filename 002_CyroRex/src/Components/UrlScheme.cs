@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Threading.Tasks;
 using CyroRex.Components;
 using System.Web;
@@ -300,8 +301,8 @@ namespace CyroRex.Components
                 IsLatLongSupplied = true,
                 Coordinates = new Coord()
                 {
-                    lat = Convert.ToDouble(sLat),
-                    lng = Convert.ToDouble(sLong)
+                    lat = Convert.ToDouble(sLat, CultureInfo.InvariantCulture),
+                    lng = Convert.ToDouble(sLong, CultureInfo.InvariantCulture)
                 }
             };
         }
@@ -882,10 +883,9 @@ namespace CyroRex.Components
                             }
 
                             var res = await featureTable.QueryFeaturesAsync(queryParameters);
-                            // features is replaced, not appended to, on each layer. Only the last
-                            // matching layer's results survive, and an empty result on that layer
-                            // discards hits from earlier layers.
-                            features = res.ToList();
+                            // Each layer's results are appended to features, so hits from every
+                            // matching layer are kept.
+                            features.AddRange(res);
                         }
 
                         // The search stops at the first query object that yields features. Later
