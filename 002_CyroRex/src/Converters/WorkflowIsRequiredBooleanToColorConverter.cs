@@ -12,7 +12,7 @@ namespace CyroRex.Converters
             var retVal = false;
             // Parses the text form, so both a bool true and the string "True" give the required
             // colour; text that does not parse falls back to not-required.
-            if (Boolean.TryParse(value.ToString(), out retVal))
+            if (value != null && Boolean.TryParse(value.ToString(), out retVal))
             {
                 if (retVal)
                 {
