@@ -118,6 +118,12 @@ namespace CyroRex.Extensions
 
         public static DateTime FromServerToLocal(DateTime dateTime)
         {
+            if (dateTime.Kind == DateTimeKind.Unspecified && !string.IsNullOrEmpty(ConfigManager.GeneralAppSettings.ServerTimeZoneId))
+            {
+                var serverTimeZone = TimeZoneInfo.FindSystemTimeZoneById(ConfigManager.GeneralAppSettings.ServerTimeZoneId);
+                return TimeZoneInfo.ConvertTime(dateTime, serverTimeZone, TimeZoneInfo.Local);
+            }
+
             return TimeZoneInfo.ConvertTime(dateTime, TimeZoneInfo.Local);
         }
 
