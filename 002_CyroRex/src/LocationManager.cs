@@ -43,6 +43,7 @@ namespace CyroRex
 
             if (permissionStatus != PermissionStatus.Granted)
             {
+                IsAuthorizedToTakeLocation = false;
                 await Components.EFMessenger.infoMsg("Please check your location settings and adjust to give permission");
                 nlogLogger.Info("Device permissions setting do not allow location");
                 return false;
@@ -108,12 +109,15 @@ namespace CyroRex
         }
 
 		/// <summary>
-		/// Requires Start to have run the authorized branch first; otherwise locationCallback is
-		/// null and the unsubscribe throws before the mgr check.
+		/// Does nothing unless Start has run the authorized branch first; otherwise locationCallback
+		/// is null and it returns before the unsubscribe.
 		/// </summary>
 		public async void Stop() 
 		{
             nlogLogger.Trace("Stop Updating event triggered");
+            if (locationCallback == null) {
+                return;
+            }
             locationCallback.LocationCallbackEventHandler -= Mgr_LocationsUpdated;
             if (mgr == null) {
                 return;
