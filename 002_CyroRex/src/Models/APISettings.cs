@@ -1073,10 +1073,10 @@ namespace CyroRex.Models
         public List<string> ServerTimeZoneIds { get; set; }
 
         /// <summary>
-        /// Starts as the display text of the local zone rather than its Id; the Id is used only
-        /// when the value is set to null or empty.
+        /// Starts as the Id of the local zone; the Id is also used when the value is set to null
+        /// or empty.
         /// </summary>
-        string _ServerTimeZoneId = System.TimeZoneInfo.Local.ToString();
+        string _ServerTimeZoneId = System.TimeZoneInfo.Local.Id;
 
         /// <summary>
         /// Falls back to the device's local zone Id when configuration leaves the value empty.
