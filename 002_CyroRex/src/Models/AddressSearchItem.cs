@@ -77,7 +77,7 @@ namespace CyroRex.Models
             {
                 if (_addressType == value) return;
                 _addressType = value;
-                OnPropertyChanged("AddressType");
+                OnPropertyChanged("TypeOfAddress");
             }
         }
         /// <summary>
