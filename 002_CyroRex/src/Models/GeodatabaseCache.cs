@@ -34,8 +34,8 @@ namespace CyroRex.Models
 
         private async Task CacheFeatureClassNames()
         {
-            // With no tables cached there is nothing to query, and the name list stays empty.
-            if (FeatureTables.Count > 0)
+            // Until the code table is cached there is nothing to query, and the name list stays empty.
+            if (FeatureTables.ContainsKey("EF_FEATURE_CLASS_CODE"))
             {
                 QueryParameters qp = new QueryParameters();
                 qp.ReturnGeometry = false;
