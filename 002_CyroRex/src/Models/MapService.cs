@@ -61,7 +61,7 @@ namespace CyroRex.Models
             set
             {
                 //** Only keep the filename w/o the full URI.
-                if (value.Contains('/'))
+                if (value != null && value.Contains('/'))
                 {
                     // For example, ".../thumbs/roads.png" is stored as "roads.png".
                     _thumbnail = value.Substring(value.LastIndexOf('/') + 1);
@@ -94,7 +94,7 @@ namespace CyroRex.Models
             }
             set
             {
-                IsMobileMapPackage = false;
+                // The value is derived from MobileMapPackage, so an assigned value is ignored.
             }
         }
 
