@@ -185,8 +185,8 @@ namespace CyroRex.Models.WorkManagement
             }
         }
 
-        public List<WorkComment> WorkCommentsCol1 { get; set; }
-        public List<WorkComment> WorkCommentsCol2 { get; set; }
+        public List<WorkComment> WorkCommentsCol1 { get; set; } = new List<WorkComment>();
+        public List<WorkComment> WorkCommentsCol2 { get; set; } = new List<WorkComment>();
 
         /// <summary>
         /// Deals comments alternately by index into two columns, sorts each column, and swaps the
@@ -401,10 +401,10 @@ namespace CyroRex.Models.WorkManagement
                 // sort first by the defined order
                 if (SortWithHiddenComponents)
                 {
-                    // List.Sort is not stable, so the second sort by IsHidden is not guaranteed to
-                    // keep the sequence order inside the visible and hidden groups.
+                    // List.Sort is not stable, so the second sort compares IsHidden and then the
+                    // sequence to keep the sequence order inside the visible and hidden groups.
                     WorkflowCategories.Sort((a, b) => a.CategorySequence.CompareTo(b.CategorySequence));
-                    WorkflowCategories.Sort((a, b) => a.IsHidden.CompareTo(b.IsHidden));
+                    WorkflowCategories.Sort((a, b) => a.IsHidden != b.IsHidden ? a.IsHidden.CompareTo(b.IsHidden) : a.CategorySequence.CompareTo(b.CategorySequence));
                 }
                 else
                 {
