@@ -1,8 +1,8 @@
 namespace CyroRex.Models.WorkManagement
 {
     /// <summary>
-    /// Signature comment. Its Comment hides the base one and has its own separate field, so code
-    /// that reads the value through WorkCommentString sees a different value.
+    /// Signature comment. Its Comment hides the base one and has its own separate field, and also
+    /// passes each new value to the base Comment.
     /// </summary>
     public class WorkCommentSignature : WorkCommentString, IWorkFlowComment<string>
     {
@@ -16,7 +16,7 @@ namespace CyroRex.Models.WorkManagement
         }
 
         /// <summary>
-        /// Raises no change event, unlike the other comment types.
+        /// Passes the value to the base Comment, which raises the change event as the other comment types do.
         /// </summary>
         public new string Comment
         {
@@ -26,6 +26,7 @@ namespace CyroRex.Models.WorkManagement
                 if (_comment != value)
                 {
                     _comment = value;
+                    base.Comment = value;
                 }
             }
         }
