@@ -349,6 +349,10 @@ namespace CyroRex.Models.WorkManagement
             {
                 categories.Add(categoryGlobalID.ToUpper());
             }
+            if (workOrderAssetTable == null)
+            {
+                return (categories.Count == 0);
+            }
             // Looks for the JSON column case-insensitively. If it is absent, the upper-case
             // default name is used as the attribute key.
             foreach (Field field in workOrderAssetTable.Fields)
@@ -398,6 +402,10 @@ namespace CyroRex.Models.WorkManagement
             foreach(string commentGlobalID in requiredComments)
             {
                 comments.Add(commentGlobalID.ToUpper());
+            }
+            if (workOrderAssetTable == null)
+            {
+                return (comments.Count == 0);
             }
             foreach(Field field in workOrderAssetTable.Fields)
             {
