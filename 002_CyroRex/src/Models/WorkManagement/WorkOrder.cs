@@ -19,7 +19,10 @@ namespace CyroRex.Models.WorkManagement
     {
 
         #region Constructors
-        public WorkOrder() : base(string.Empty) { }
+        public WorkOrder() : base(string.Empty)
+        {
+            _workFeatures.CollectionChanged += _workFeatures_CollectionChanged;
+        }
         #endregion
 
         #region WorkOrder Stats
@@ -138,7 +141,7 @@ namespace CyroRex.Models.WorkManagement
             get
             {
                 // Builds a replacement collection on first access after it was cleared to null.
-                // Only a collection made here gets the HasWorkFeatures handler.
+                // The replacement also gets the HasWorkFeatures handler.
                 if (_workFeatures == null)
                 {
                     _workFeatures = new ObservableCollection<WorkFeature>();
@@ -153,7 +156,10 @@ namespace CyroRex.Models.WorkManagement
                 {
                     // Null is swapped for an empty collection, so the backing field stays non-null
                     // through this setter.
+                    if (_workFeatures != null)
+                        _workFeatures.CollectionChanged -= _workFeatures_CollectionChanged;
                     _workFeatures = value ?? new ObservableCollection<WorkFeature>();
+                    _workFeatures.CollectionChanged += _workFeatures_CollectionChanged;
                     OnPropertyChanged(nameof(WorkFeatures));
                 }
             }
