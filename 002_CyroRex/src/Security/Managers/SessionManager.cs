@@ -859,9 +859,9 @@ namespace CyroRex.Security.Managers
             }
             else
             {
-                // When the list is empty the task is never completed, so awaiting it does not
-                // return.
+                // When the list is empty the task completes with null, as on cancel.
                 EFMessenger.warningMsg($"You are not assigned to any other portal groups ...");
+                tcs.SetResult(null);
             }
             return tcs.Task;
         }
