@@ -62,11 +62,11 @@ namespace CyroRex.Syncfusion_Styles
         }
 
         /// <summary>
-        /// Foreground equals background here, so caption summary text blends into its row.
+        /// Caption summary text uses the label text color against its row background.
         /// </summary>
         public override Color GetCaptionSummaryRowForeGroundColor()
         {
-            return GetEFColor(EFColors.MainBackgroundColor);
+            return GetEFColor(EFColors.LabelTextColor);
         }
 
         public override Color GetBorderColor()
