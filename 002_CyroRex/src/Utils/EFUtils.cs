@@ -978,19 +978,19 @@ namespace CyroRex.Utils
 
                     try
                     {
-                        groupLayerSourceFromGroupLayer = sourceLayer.Layers[groupLayerIndex] as GroupLayer;
+                        groupLayerSourceFromGroupLayer = targetLayer.Layers[groupLayerIndex] as GroupLayer;
                     }
                     catch (Exception) { }
 
                     if (groupLayerSourceFromGroupLayer != null)
                     {
                         List<GroupLayer> groupLayerReferences = new List<GroupLayer>();
-                        // Enumerable.Append returns a new sequence and leaves the list unchanged,
-                        // so these lists stay empty and the recursive loop below never runs.
-                        groupLayerReferences.Append(lyr as GroupLayer);
-                        groupLayerReferences.Append(groupLayerSourceFromGroupLayer);
+                        // Each entry pairs the target group with its source group for the
+                        // recursive loop below.
+                        groupLayerReferences.Add(groupLayerSourceFromGroupLayer);
+                        groupLayerReferences.Add(lyr as GroupLayer);
 
-                        nestedGroupLayerReferences.Append(groupLayerReferences);
+                        nestedGroupLayerReferences.Add(groupLayerReferences);
                     }
                 }
             }
