@@ -736,7 +736,8 @@ namespace CyroRex.Utils
         private Dictionary<string, List<string>> GetGdbDataToDelete(Dictionary<string, List<string>> startGdb,
             Dictionary<string, List<string>> endGdb)
         {
-            Dictionary<string, List<string>> removals = new Dictionary<string, List<string>>(startGdb);
+            Dictionary<string, List<string>> removals = startGdb.ToDictionary(entry => entry.Key,
+                entry => entry.Value == null ? null : new List<string>(entry.Value));
             try
             {
                 foreach (var item in endGdb)
@@ -745,11 +746,12 @@ namespace CyroRex.Utils
                     try
                     {
                         List<string> endList = endGdb[key];
-                        if (endList != null)
+                        List<string> startList;
+                        if (endList != null && removals.TryGetValue(key, out startList))
                         {
                             foreach (var data in endList)
                             {
-                                removals[key].Remove(data);
+                                startList.Remove(data);
                             }
                         }
                     }
@@ -1102,7 +1104,8 @@ namespace CyroRex.Utils
                 {
                     // Only rows that came in through a replica-to-replica stitch carry the
                     // tracking value; rows already in the master have it NULL and are skipped.
-                    cmd.CommandText = $"select gdb_archive_oid, {ArchiveOidTrackingField} from {featureClassName} where {ArchiveOidTrackingField} is not null";
+                    string globalIDFieldName = GetGlobalIDFieldName(connection, featureClassName, transaction);
+                    cmd.CommandText = $"select m.gdb_archive_oid, m.{ArchiveOidTrackingField} from {featureClassName} as m inner join {AttachedSqliteName}.{featureClassName} as src on m.{globalIDFieldName} = src.{globalIDFieldName} and m.{ArchiveOidTrackingField} = src.gdb_archive_oid where m.{ArchiveOidTrackingField} is not null";
                 }
                 else
                 {
