@@ -11,6 +11,7 @@ namespace CyroRex.Utils
     class LayerObserver 
     {
         private HashSet<FeatureLayer> MapLayers;
+        private List<Map> ObservedMaps;
         private static LayerObserver _Instance = null;
 
         public static LayerObserver Instance
@@ -28,11 +29,20 @@ namespace CyroRex.Utils
         private LayerObserver()
         {
             MapLayers = new HashSet<FeatureLayer>();
+            ObservedMaps = new List<Map>();
+        }
+
+        private void AddLayersOf(Map aMap)
+        {
+            OperationalLayers_CollectionChanged(aMap.OperationalLayers,
+                new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, new List<Layer>(aMap.OperationalLayers)));
         }
 
         public void ObserveMap(Map aMap)
         {
             aMap.OperationalLayers.CollectionChanged += OperationalLayers_CollectionChanged;
+            ObservedMaps.Add(aMap);
+            AddLayersOf(aMap);
         }
 
        /// <summary>
@@ -42,6 +52,15 @@ namespace CyroRex.Utils
        /// </summary>
        private void OperationalLayers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                MapLayers.Clear();
+                foreach (var aMap in ObservedMaps)
+                {
+                    AddLayersOf(aMap);
+                }
+                return;
+            }
             Queue<GroupLayer> aGroupQueue = new Queue<GroupLayer>();
             if (e.NewItems != null)
             {
