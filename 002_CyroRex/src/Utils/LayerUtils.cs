@@ -122,10 +122,10 @@ namespace CyroRex.Utils
                 }
                 if (!String.IsNullOrEmpty(workOrderAssetKey))
                 {
-                    // Throws when the asset has no feature class attribute, or when no reference
-                    // matches and null is returned before keyField is read.
+                    // Throws when the asset has no feature class attribute. When no reference
+                    // matches, no key filter is added.
                     WorkOrderFeatureClassRef featureClassRef = GetWorkOrderFeatureClassRefByWOTTIdAndFeatureClassName(workOrderTaskTypeGlobalId, workAsset.Attributes[WorkManagementTool.WorkOrderAsset_FeatureClass_Name].ToString(), workOrderFeatureClassRefs);
-                    string keyField = featureClassRef.FeatureClassKeyFieldName;
+                    string keyField = featureClassRef?.FeatureClassKeyFieldName;
 
                     if (!String.IsNullOrEmpty(keyField))
                     {
