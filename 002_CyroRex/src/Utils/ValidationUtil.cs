@@ -90,14 +90,14 @@ namespace CyroRex.Utils
         /// <returns>A flag indicating whether or not the specified text to check passes simple validation.</returns>
         public static bool DoesTextPassSimpleValidation(string textToCheck)
         {
-            // Returns true only for non-empty text containing both '<' and '>'.
+            // Returns true only for non-empty text that does not contain both '<' and '>'.
             bool textPasses = false;
 
             // Check for empty string
             if (!string.IsNullOrEmpty(textToCheck))
             {
                 // Do a pass contains check (quite rude) for <script>
-                if (textToCheck.Contains("<") && textToCheck.Contains(">"))
+                if (!(textToCheck.Contains("<") && textToCheck.Contains(">")))
                 {
                     textPasses = true;
                 }
