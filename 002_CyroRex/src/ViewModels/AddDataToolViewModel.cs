@@ -523,7 +523,7 @@ namespace CyroRex.ViewModels
                                     // that are missing are skipped silently, and an unknown
                                     // ServiceType loads nothing even when the file exists.
                                     uri = new Uri(Path.Combine(appDir, msds.Url));
-                                    if (File.Exists(uri.AbsolutePath))
+                                    if (File.Exists(uri.LocalPath))
                                     {
                                         somethingExists = true;
                                         switch (ms.ServiceType.ToUpper())
@@ -623,6 +623,10 @@ namespace CyroRex.ViewModels
                             List<MapServiceDataSource> loadedDataSources = new List<MapServiceDataSource>();
                             foreach (var msds in ms.MapServiceDataSources)
                             {
+                                if (String.IsNullOrEmpty(msds.IdentifyGdb))
+                                {
+                                    continue;
+                                }
                                 uri = new Uri(Path.Combine(appDir, msds.IdentifyGdb));
                                 // Data sources that share one identify geodatabase load it only
                                 // once; only the FEATURELAYER identify type is loaded.
@@ -682,7 +686,7 @@ namespace CyroRex.ViewModels
         {
             try
             {
-                var serviceType = ms.ServiceType.ToUpper();
+                var serviceType = ms.ServiceType?.ToUpper();
                 var layers = ApplicationManager.MainMap.OperationalLayers.Where(l => l.Name == ms.Label || l.Id.Contains(ms.Label)).ToList();
                 foreach(Layer layer in layers)
                 {
@@ -939,7 +943,7 @@ namespace CyroRex.ViewModels
         {
             if (!(layer is ArcGISMapImageLayer))
             {
-                foreach (Layer sl in layer.SublayerContents)
+                foreach (Layer sl in layer.SublayerContents.OfType<Layer>())
                 {
                     string UniqueLayerId = uniqueLayerId + "_" + sl.Name;
                     if (!String.IsNullOrEmpty(UniqueLayerId))
