@@ -477,14 +477,14 @@ namespace CyroRex.ViewModels
                                             }
                                             else
                                             {
-                                                // The domain source is looked up by
-                                                // DomainLookupLayer even in this branch, where that
-                                                // value is empty.
-                                                FeatureLayer featureLayer = (FeatureLayer)FindMapLayerByServiceLayerName(assetField.DomainLookupLayer);
+                                                // DomainLookupLayer is empty in this branch, so the
+                                                // domain source is the search's own layer and
+                                                // field.
+                                                FeatureLayer featureLayer = (FeatureLayer)FindMapLayer(CurrentAssetSearch.Layer);
                                                 if (featureLayer == null)
-                                                    throw new Exception("Cannot find " + assetField.DomainLookupLayer + " layer in map ...");
+                                                    throw new Exception("Cannot find " + CurrentAssetSearch.Layer + " layer in map ...");
                                                 GeodatabaseFeatureTable gdbFeatTable = (GeodatabaseFeatureTable)featureLayer.FeatureTable;
-                                                Field theField = gdbFeatTable.Fields.FirstOrDefault(f => f.Name == assetField.DomainLookupColumn);
+                                                Field theField = gdbFeatTable.Fields.FirstOrDefault(f => f.Name == assetField.Name);
                                                 // A coded-value domain takes priority. Subtype
                                                 // values are used only when the field is the table's
                                                 // type id field.
@@ -515,10 +515,10 @@ namespace CyroRex.ViewModels
                                             // A default is matched on Description, not Code, so
                                             // config defaults must use the display text.
                                             ObservableCollection<LookupItem> items = bp.ItemsSource as ObservableCollection<LookupItem>;
-                                            // When the default text is not in the list, index 0 is
-                                            // selected. After FinalizePicker sorts the list, that
-                                            // is the blank entry.
-                                            int i = items.IndexOf(items.FirstOrDefault(l => l.Description == assetField.DefaultFieldValue));
+                                            // When the default text is not in the list, or the list
+                                            // is still loading, index 0 is selected. After
+                                            // FinalizePicker sorts the list, that is the blank entry.
+                                            int i = items == null ? -1 : items.IndexOf(items.FirstOrDefault(l => l.Description == assetField.DefaultFieldValue));
                                             if (i != -1)
                                             {
                                                 // Pickers that got a configured default are kept
@@ -1102,7 +1102,7 @@ namespace CyroRex.ViewModels
                     if (theField != null && childItem.Feature.Attributes.ContainsKey(theField.Alias))
                         childItem.ItemLabel = childItem.Feature.Attributes[theField.Alias] == null ? "Null" : childItem.Feature.Attributes[theField.Alias].ToString();
                     else
-                        excludedFeatures.Add(theField.Alias);
+                        excludedFeatures.Add(theField != null ? theField.Alias : dfName);
                     // The list of possible relationships is filled here. ShowChildren loads the
                     // actual related features only when the user asks for them.
                     childItem.SubItems = EFRelationships.GetPossibleRelationships(parentLyrName, feat.FeatureTable.TableName, childItem.ItemId, childItem.RealFeature);
@@ -1497,9 +1497,8 @@ namespace CyroRex.ViewModels
                 {
                     if (resultItem.Feature.Attributes.ContainsKey(field.Alias))
                     {
-                        // Calling ToString on a null attribute value would throw, which stops
-                        // decoding for that feature.
-                        LookupItem c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias].ToString());
+                        // A null attribute value matches no cached code, so it stays as is.
+                        LookupItem c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias]?.ToString());
                         if (c2 != null)
                         {
                             resultItem.Feature.Attributes["" + field.Alias + ""] = c2.Description;
@@ -1519,7 +1518,7 @@ namespace CyroRex.ViewModels
                                     li.FieldName = field.Alias;
                                     m_InMemoryLookupList.Add(li);
                                 }
-                                c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias].ToString());
+                                c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias]?.ToString());
                                 if (c2 != null)
                                 {
                                     resultItem.Feature.Attributes["" + field.Alias + ""] = c2.Description;
@@ -1531,7 +1530,7 @@ namespace CyroRex.ViewModels
                 else if (layerInfo.TypeIdFieldName != null && layerInfo.TypeIdFieldName.ToUpper() == field.Name.ToUpper() && resultItem.Feature.Attributes.ContainsKey(field.Alias))
                 {
 
-                    LookupItem c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias].ToString());
+                    LookupItem c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias]?.ToString());
                     if (c2 != null)
                     {
                         resultItem.Feature.Attributes["" + field.Alias + ""] = c2.Description;
@@ -1549,7 +1548,7 @@ namespace CyroRex.ViewModels
                                 lookupItem.FieldName = field.Alias;
                                 m_InMemoryLookupList.Add(lookupItem);
                             }
-                            c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias].ToString());
+                            c2 = m_InMemoryLookupList.FirstOrDefault(item => item.LayerName == resultItem.LayerName && item.FieldName == field.Alias && item.Code == resultItem.Feature.Attributes[field.Alias]?.ToString());
                             if (c2 != null)
                             {
                                 resultItem.Feature.Attributes["" + field.Alias + ""] = c2.Description;
