@@ -207,7 +207,7 @@ namespace CyroRex.ViewModels
 
                             // Each stored attachment is written out to the data directory so it
                             // can be opened by path. A file of the same name is overwritten.
-                            var data = attachment.GetDataAsync().ConfigureAwait(false);
+                            var data = attachment.GetDataAsync().ConfigureAwait(true);
                             var ms = await data;
                             string path = string.Empty;
                             // The cast assumes GetDataAsync returns a MemoryStream; any other
@@ -701,10 +701,10 @@ namespace CyroRex.ViewModels
                 string DestinationImagePath = Path.Combine(destFileDirectory, fileName);
                 var page = new Views.ImageEditor(SelectedAttachment.Uri, new Uri(DestinationImagePath));
 
-                await Application.Current.MainPage.Navigation.PushModalAsync(page, true).ConfigureAwait(false);
+                await Application.Current.MainPage.Navigation.PushModalAsync(page, true).ConfigureAwait(true);
 
                 // Waits until the editor page closes. A null result means the user saved nothing.
-                var tempFileName = await page.PageClosedTask.ConfigureAwait(false);
+                var tempFileName = await page.PageClosedTask.ConfigureAwait(true);
                 if(tempFileName != null)
                 {
                     //Add the new Photo as an attachment
@@ -712,9 +712,9 @@ namespace CyroRex.ViewModels
                     if ((_geodatabaseFeature != null) && (_commitAttachments))
                     {
                         var res = await _localGDBStallion.AddAttachment(_geodatabaseFeature, fileName,
-                                    "Unknown", File.ReadAllBytes(DestinationImagePath)).ConfigureAwait(false);
+                                    "Unknown", File.ReadAllBytes(DestinationImagePath)).ConfigureAwait(true);
 
-                        await _localGDBStallion.UpdateFeature(_geodatabaseFeatureTable, _geodatabaseFeature).ConfigureAwait(false);
+                        await _localGDBStallion.UpdateFeature(_geodatabaseFeatureTable, _geodatabaseFeature).ConfigureAwait(true);
                         Attachments.Add(new EFAttachment
                         {
                             Id = res.Id,
@@ -774,6 +774,7 @@ namespace CyroRex.ViewModels
                         var res = await _localGDBStallion.AddAttachment(_geodatabaseFeature, SelectedAttachment.Uri.LocalPath,
                                     "image/png", File.ReadAllBytes(SelectedAttachment.Uri.LocalPath)).ConfigureAwait(false);
                         SelectedAttachment.Id = res.Id;
+                        SelectedAttachment.Attachment = res;
                         await _localGDBStallion.UpdateFeature(_geodatabaseFeatureTable, _geodatabaseFeature).ConfigureAwait(false);
                     }
                     // While commits are held back, an edited stored image is turned into a pending
