@@ -468,7 +468,7 @@ namespace CyroRex.ViewModels
                                     }
                                     else
                                     {
-                                        whereClause += entry.StyleId + " like '%" + EFUtils.SanitizeTickInString(entry.Text.ToUpper()) + "%'";
+                                        whereClause += entry.StyleId + " like '%" + EFUtils.SanitizeTickInString(entry.Text) + "%'";
                                     }
                                 }
 
