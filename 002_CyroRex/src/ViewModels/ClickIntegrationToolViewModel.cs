@@ -2542,11 +2542,11 @@ namespace CyroRex.ViewModels
 
             SetActiveTool(m_PreviousActiveTool);
 
-            // SetAssetStatus loops on sketch selection, so it is started with Task.Run rather than
-            // blocking SetTool.
+            // SetAssetStatus loops on sketch selection, so it is posted to the main thread rather
+            // than blocking SetTool.
             if (_activeTool == ActiveTool.SetAssetStatus)
             {
-                Task.Run(() =>
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     SetAssetStatus(null);
                 });
