@@ -1241,6 +1241,10 @@ namespace CyroRex.ViewModels
             catch (Exception ex)
             {
                 EFMessenger.ShowAndLogExceptions<Exception>(ex, "Error downloading http file.");
+                lock (m_FilesDownloading)
+                {
+                    m_FilesDownloading.Remove(uri);
+                }
             }
             // The flag is cleared before dequeuing, so a concurrent EnqueueFileForDownload never
             // sees a running transfer that has actually finished.
@@ -1266,7 +1270,7 @@ namespace CyroRex.ViewModels
 
                 if (downloadFile.IsFromMirrorDirectory)
                 {
-                    File.Delete(Path.Combine(m_DownloadDirectory, uri.ToString().Replace(ConfigManager.DownloadToolSettings.DataDownloadUrl, string.Empty).Replace("/", "\\") + ".FileDownloading"));
+                    File.Delete(Path.Combine(m_DownloadDirectory, uri.ToString().Replace(ConfigManager.DownloadToolSettings.DataDownloadUrl, string.Empty).Replace('/', Path.DirectorySeparatorChar) + ".FileDownloading"));
                     // A mirror entry is complete only when every file listed from its directory
                     // has reached 100%.
                     foreach (DownloadFileStatus dfs in downloadFile.DownloadingMirrorFiles)
@@ -1330,7 +1334,7 @@ namespace CyroRex.ViewModels
                     downloadFile.Downloaded = true;
 
                     // Install stitch geodatabases
-                    if (!string.IsNullOrWhiteSpace(dataDownloadFile.StitchMasterFile))
+                    if (!string.IsNullOrWhiteSpace(dataDownloadFile?.StitchMasterFile))
                     {
                         BusyContent = "Installing " + downloadFile.Label + " ...";
                         IsBusy = true;
@@ -1471,7 +1475,7 @@ namespace CyroRex.ViewModels
 
                     // dataDownloadFile may be null on the incremental path, where this method is
                     // passed as a callback.
-                    nlogLogger.Info("Download package " + dataDownloadFile.Label);
+                    nlogLogger.Info("Download package " + dataDownloadFile?.Label);
                     if (CloseAfterDownload)
                     {
                         EFUtils.CloseApplication();
@@ -3388,6 +3392,8 @@ namespace CyroRex.ViewModels
 
                         // Delete the newer incomplete download...
                         if (File.Exists(localPath)) { File.Delete(localPath); }
+
+                        CreateFileMarker(localPath, lastModifiedDate);
                     }
                 }
                 else
