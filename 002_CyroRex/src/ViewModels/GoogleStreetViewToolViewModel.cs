@@ -6,6 +6,7 @@ using Esri.ArcGISRuntime.Mapping;
 using Plugin.Permissions;
 using Syncfusion.SfDataGrid.XForms;
 using System;
+using System.Globalization;
 using System.Net.Http;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -44,8 +45,8 @@ namespace CyroRex.ViewModels
 
         public void LaunchGoogleStreetView(object parameter)
         {
-            // Adds a handler on every launch; repeated launches without a tool change subscribe
-            // more than once, and each tap then opens the browser once per subscription.
+            // Removes any earlier handler first, so repeated launches keep a single subscription.
+            ApplicationManager.MainMapView.GeoViewTapped -= LaunchGoogleStreetView_GeoViewTapped;
             ApplicationManager.MainMapView.GeoViewTapped += LaunchGoogleStreetView_GeoViewTapped;
             EFEventManager.MapToolChanged(this, MapToolType.LaunchGoogleStreetView);
         }
@@ -74,9 +75,9 @@ namespace CyroRex.ViewModels
             // 4326 is WGS84 latitude/longitude, the order the URL expects as "lat,lon".
             MapPoint mapCenterProjected = GeometryEngine.Project(mapCenterPoint, new SpatialReference(4326)) as MapPoint;
 
-            // Six decimals is about 0.1 m. ToString uses the current culture, so a comma decimal
-            // separator would collide with the "," between latitude and longitude.
-            string coordinates = Math.Round(mapCenterProjected.Y, 6).ToString() + "," + Math.Round(mapCenterProjected.X, 6).ToString();
+            // Six decimals is about 0.1 m. ToString uses the invariant culture, so the decimal
+            // separator never collides with the "," between latitude and longitude.
+            string coordinates = Math.Round(mapCenterProjected.Y, 6).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(mapCenterProjected.X, 6).ToString(CultureInfo.InvariantCulture);
 
             string basePath = ConfigManager.GoogleStreetViewToolSettings.BasePath;
             // Five settings joined by commas in a fixed order; the order is part of the URL format
