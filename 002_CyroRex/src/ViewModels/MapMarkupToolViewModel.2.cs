@@ -160,6 +160,7 @@ namespace CyroRex.ViewModels
                             features.Add(MapMarkups[i].Feature);
                             await DeleteRelatedMapMarkupFeatures("MAPMARKUP_GLOBALID = '{" + MapMarkups[i].GlobalId.ToString().ToUpper() + "}'");
                             await DeleteRelatedSharedMapMarkups("MAPMARKUP_GLOBALID = '{" + MapMarkups[i].GlobalId.ToString().ToUpper() + "}'");
+                            m_OriginalMapMarkupList.Remove(MapMarkups[i]);
                             MapMarkups.Remove(MapMarkups[i]);
                         }
                     }
@@ -438,7 +439,7 @@ namespace CyroRex.ViewModels
                                 // stored.
                                 if (string.IsNullOrEmpty(Text))
                                 {
-                                    DrawMapMarkup();
+                                    continue;
                                 }
                                 else
                                 {
@@ -673,7 +674,7 @@ namespace CyroRex.ViewModels
                         var feature = featureQueryResult.FirstOrDefault();
                         // Barcodes are stored only on point and line features. Other geometry
                         // types are left unchanged.
-                        if (feature.Geometry.GeometryType == GeometryType.Point)
+                        if (feature.Geometry.GeometryType == GeometryType.Point && featureLayer.FeatureTable.TableName == m_MapMarkupPointFeatureTable.TableName)
                         {
                             featureTable = m_MapMarkupPointFeatureTable;
                         }
