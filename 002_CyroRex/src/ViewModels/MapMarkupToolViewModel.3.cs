@@ -709,10 +709,11 @@ namespace CyroRex.ViewModels
                     return;
                 }
 
-                // The location's Y and X are passed as latitude and longitude and turned into a
-                // point in the map's spatial reference.
-                MapPoint currLocation = EFLocationStallion.GetLocationFromLatLong(ApplicationManager.MainMapView.LocationDisplay.MapLocation.Y,
-                                                                                  ApplicationManager.MainMapView.LocationDisplay.MapLocation.X,
+                // The location is projected to WGS84, then its Y and X are passed as latitude and
+                // longitude and turned into a point in the map's spatial reference.
+                MapPoint gpsLatLong = (MapPoint)GeometryEngine.Project(ApplicationManager.MainMapView.LocationDisplay.MapLocation, SpatialReferences.Wgs84);
+                MapPoint currLocation = EFLocationStallion.GetLocationFromLatLong(gpsLatLong.Y,
+                                                                                  gpsLatLong.X,
                                                                                   ApplicationManager.MainMapView.SpatialReference);
                 // Only point, leak point and text shapes can be placed from GPS; other shapes do
                 // nothing here.
