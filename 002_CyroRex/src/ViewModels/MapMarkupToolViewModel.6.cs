@@ -482,9 +482,9 @@ namespace CyroRex.ViewModels
                 foreach (MapMarkupDrawTool tempDrawTool in MapMarkupDrawTools)
                 {
                     // The back entry is inserted at index 0 only for tools that have sub-tools, so
-                    // the sub-tool page always opens with a way back. Calling this again inserts a
-                    // second back entry and adds each tool to the fallback list again.
-                    if (tempDrawTool.SubTools.Count > 0)
+                    // the sub-tool page always opens with a way back. Calling this again keeps a
+                    // single back entry and adds each tool to the fallback list only once.
+                    if (tempDrawTool.SubTools.Count > 0 && tempDrawTool.SubTools[0].ToolLabel != BackDrawToolLabel)
                     {
                         MapMarkupDrawTool backTool = new MapMarkupDrawTool();
                         backTool.ToolLabel = BackDrawToolLabel;
@@ -493,7 +493,8 @@ namespace CyroRex.ViewModels
 
                     // Every top-level tool is copied to the fallback list, so the palette can be
                     // restored after it is filtered.
-                    m_OriginalDrawToolList.Add(tempDrawTool);
+                    if (!m_OriginalDrawToolList.Contains(tempDrawTool))
+                        m_OriginalDrawToolList.Add(tempDrawTool);
                 }
             }
             catch (Exception exp)
