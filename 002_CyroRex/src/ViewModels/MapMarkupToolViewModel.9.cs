@@ -136,7 +136,7 @@ namespace CyroRex.ViewModels
             //Set back the fill and line syles
             ApplicationManager.MainMapView.SketchEditor.Style.FillSymbol = m_DefaultFillSymbol;
             ApplicationManager.MainMapView.SketchEditor.Style.LineSymbol = m_DefaultLineSymbol;
-            ApplicationManager.MainMapView.SketchEditor.Style.SelectedVertexSymbol = m_DefaultVertexSymbol;
+            ApplicationManager.MainMapView.SketchEditor.Style.VertexSymbol = m_DefaultVertexSymbol;
 
             //Unsubscribe to Internet Connectvitiy changes
             EFEventManager.evIsConnectedChanged -= EFEventManager_evIsConnectedChanged;
