@@ -1308,13 +1308,13 @@ namespace CyroRex.ViewModels
 
                             Geometry buffPolyFinal = GeometryEngine.Buffer(latestPositionWebMercator, tolerance);
                             // The query goes against the feature's own table and the whole buffer,
-                            // not against that feature alone. Any other feature of the same table
-                            // inside the buffer keeps this key in the dictionary.
+                            // not against that feature alone. The key stays only when the result
+                            // holds the feature with the object id stored in the key.
                             GeodatabaseFeatureTable gft = (GeodatabaseFeatureTable)kvp.Value.FeatureTable;
                             FeatureQueryResult fr = await m_LocalGdbStallion.QueryFeatureTable(gft, buffPolyFinal, SpatialRelationship.Intersects).ConfigureAwait(true);
                             // Keys are only collected here. They are removed after the loop so the
                             // dictionary is not changed while it is being enumerated.
-                            if (fr == null || fr.Count() == 0)
+                            if (fr == null || !fr.Any(f => Convert.ToString(f.GetAttributeValue(gft.ObjectIdField)) == splitKey[0]))
                             {
                                 //Don't want to remove during a foreach
                                 kvpList.Add(kvp);
