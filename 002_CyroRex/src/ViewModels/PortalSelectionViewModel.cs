@@ -332,7 +332,7 @@ namespace CyroRex.ViewModels
 
 		/// <summary>
 		/// No file means no portal is set yet. An empty file means the public cloud. Otherwise the
-		/// first line must hold four non-empty separated fields, and fewer than four throws.
+		/// first line must hold four separated fields, and fewer than four throws.
 		/// </summary>
 		public PortalSelectionSettings ReadUserPortalFile()
 		{
@@ -347,7 +347,7 @@ namespace CyroRex.ViewModels
 				IsUseAGOL = true;
 				return new PortalSelectionSettings() { IsPortalSetAlready = true, IsAGOL = true };
 			}
-			var valueSplit = stringsFromSecondLine[0].Split(new[] { PortalGroupChosenFileSeparator }, StringSplitOptions.RemoveEmptyEntries);
+			var valueSplit = stringsFromSecondLine[0].Split(new[] { PortalGroupChosenFileSeparator }, StringSplitOptions.None);
 			bool iwa;
 			// An IWA value that cannot be parsed is read as false.
 			bool.TryParse(valueSplit[3], out iwa);
