@@ -166,6 +166,7 @@ namespace CyroRex.ViewModels
                     m_OpenValveItems.Clear();
                     OpenValveItems.Clear();
                     m_OpenValveList.Clear();
+                    m_OpenValvePointList.Clear();
                     CurrentBindableOpenValveItems.Clear();
                     RemoveOpenValvePointCommand.IsEnabled = false;
                     RemoveAllOpenValvePointsCommand.IsEnabled = false;
