@@ -72,9 +72,8 @@ namespace CyroRex.ViewModels
         /// </summary>
         private void PopulateTraceOptionLists()
         {
-            // This filter compares Type without upper-casing it, so only options whose Type is
-            // already upper case land in these lists, unlike the tab check above.
-            ElectricTraceOptions = new ObservableCollection<TraceOption>(ConfigManager.TracingToolSettings.TraceOptions.Where(x => x.Type == TracingType.Electric.ToString().ToUpper()));
+            // This filter compares Type upper-cased, the same way as the tab check above.
+            ElectricTraceOptions = new ObservableCollection<TraceOption>(ConfigManager.TracingToolSettings.TraceOptions.Where(x => x.Type.ToUpper() == TracingType.Electric.ToString().ToUpper()));
             if (ElectricTraceOptions.Count > 0)
             {
                 // Electric becomes the current trace type whenever any electric option exists,
@@ -82,7 +81,7 @@ namespace CyroRex.ViewModels
                 m_TracingType = TracingType.Electric;
                 CurrentElectricTraceOption = ElectricTraceOptions[0];
             }
-            GasTraceOptions = new ObservableCollection<TraceOption>(ConfigManager.TracingToolSettings.TraceOptions.Where(x => x.Type == TracingType.Gas.ToString().ToUpper()));
+            GasTraceOptions = new ObservableCollection<TraceOption>(ConfigManager.TracingToolSettings.TraceOptions.Where(x => x.Type.ToUpper() == TracingType.Gas.ToString().ToUpper()));
             if (GasTraceOptions.Count > 0)
             {
                 CurrentGasTraceOption = GasTraceOptions[0];
@@ -333,7 +332,7 @@ namespace CyroRex.ViewModels
             pointGraphic.Attributes.Add("FEATURE_TYPE", m_SelectedAsset.ObjectHeader.ToUpper());
 
             //If the graphic's already been added, another performance hit is present, so check the existing graphics first.
-            var matchingGraphic = (from x in m_TracingToolGraphicsLayer.Graphics where x.Attributes["ID"].ToString() == m_SelectedAsset.ObjectId.ToString() select x).FirstOrDefault();
+            var matchingGraphic = (from x in m_TracingToolGraphicsLayer.Graphics where x.Attributes.ContainsKey("ID") && x.Attributes["ID"].ToString() == m_SelectedAsset.ObjectId.ToString() select x).FirstOrDefault();
             // Skips adding a duplicate asset graphic when one with the same ID attribute already
             // exists; the start point graphic below is still added on every call.
             if (matchingGraphic == null)
@@ -342,7 +341,7 @@ namespace CyroRex.ViewModels
             }
 
             // find the closest coordinate between the trace point and the assets geometry
-            ProximityResult nearestResult = GeometryEngine.NearestCoordinate(m_TracingToolGraphicsLayer.Graphics[0].Geometry, mapPoint);
+            ProximityResult nearestResult = GeometryEngine.NearestCoordinate(pointGraphic.Geometry, mapPoint);
             var startPoinGraphic = new Graphic();
             m_startPoint = new MapPoint(nearestResult.Coordinate.X, nearestResult.Coordinate.Y, nearestResult.Coordinate.SpatialReference);
             startPoinGraphic.Geometry = m_startPoint;
@@ -353,8 +352,8 @@ namespace CyroRex.ViewModels
             //now save our entry zone features for future exporting and display
             if (m_TracingType == TracingType.Gas)
             {
-                // Each zone is keyed by EF_ZONE_OBJECTID; Dictionary.Add throws if the same zone
-                // id is already in m_gasZones from an earlier call.
+                // Each zone is keyed by EF_ZONE_OBJECTID; a zone already in m_gasZones from an
+                // earlier call gets the map point added to its saved points.
                 foreach (var zone in m_zones)
                 {
                     // The attribute is cast to int, so a null or non-integer EF_ZONE_OBJECTID
@@ -371,7 +370,14 @@ namespace CyroRex.ViewModels
                     gSZ.mapPoints.Add(m_LastMapPoint); 
 
                     //add this saves zone to the dictionary
-                    m_gasZones.Add((int)thisZone, gSZ);
+                    if (m_gasZones.ContainsKey((int)thisZone))
+                    {
+                        m_gasZones[(int)thisZone].mapPoints.Add(m_LastMapPoint);
+                    }
+                    else
+                    {
+                        m_gasZones.Add((int)thisZone, gSZ);
+                    }
                     
                 }
             }
@@ -701,7 +707,7 @@ namespace CyroRex.ViewModels
                     fieldType == FieldType.Int32 ||
                     fieldType == FieldType.OID)
                 {
-                    returnValue = aValue.ToString();
+                    returnValue = Convert.ToString(aValue, System.Globalization.CultureInfo.InvariantCulture);
                     // Commas are stripped so numbers formatted with grouping, such as 1,234, stay
                     // in one column as 1234.
                     returnValue = returnValue.Replace(",", string.Empty);
