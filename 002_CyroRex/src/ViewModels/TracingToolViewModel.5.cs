@@ -289,15 +289,15 @@ namespace CyroRex.ViewModels
                             // Every accepted item also goes to m_AssetList, which drives
                             // auto-selection and the "No features found" message.
                             m_AssetList.Add(item);
-
-                            // Sublayer results are processed with the same participating names and
-                            // tool rules.
-                            foreach (IdentifyLayerResult sublayerResult in identifyLayerResult.SublayerResults)
-                            {
-                                await ProcessIdentifyResult(sublayerResult, participatingLayerNames);
-                            }
                         }
                     }
+                }
+
+                // Sublayer results are processed with the same participating names and
+                // tool rules.
+                foreach (IdentifyLayerResult sublayerResult in identifyLayerResult.SublayerResults)
+                {
+                    await ProcessIdentifyResult(sublayerResult, participatingLayerNames);
                 }
             }
             catch (Exception ex)
@@ -319,7 +319,7 @@ namespace CyroRex.ViewModels
                 if (efhri.SubItems.Count() == 0)
                 {
                     await LoadRelationshipsForItem(efhri);
-                    if (efhri.SubItems == null)
+                    if (efhri.SubItems == null || efhri.SubItems.Count == 0)
                     {
                         EFMessenger.toastMsg("No related items found...");
                         return;
