@@ -135,7 +135,7 @@ namespace CyroRex.ViewModels
                         var addedFeatures = featureList[featureClassName];
                         if (addedFeatures != null)
                         {
-                            foreach (Feature aFeature in addedFeatures)
+                            foreach (Feature aFeature in addedFeatures.ToList())
                             {
                                 await AddFeaturesViaRelationshipsAsync(aFeature, featureList);
                             }
