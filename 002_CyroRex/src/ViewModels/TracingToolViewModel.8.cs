@@ -546,10 +546,11 @@ namespace CyroRex.ViewModels
                 // The recursive call starts with a fresh walk from the upstream zone but shares
                 // processedZones, so any zone already visited here or deeper stops that branch
                 // instead of looping.
-                await GetUpstreamStartFeaturesForZone(startZone, upstreamFeatures, true, oneStartFeatureOnly, processedZones, false, nextInFeature);
+                await GetUpstreamStartFeaturesForZone(startZone, upstreamFeatures, true, oneStartFeatureOnly, processedZones, false,
+                    restrictions, nextInFeature, tableNameWhitelist);
                 if (isStopPointOnZone)
                 {
-                    stoppedPolyline = await GetZoneGeometrySplitByStopPoints(startZone, true, inFeature);
+                    stoppedPolyline = await GetZoneGeometrySplitByStopPoints(startZone, true, nextInFeature);
                 }
                 else
                 {
@@ -724,7 +725,7 @@ namespace CyroRex.ViewModels
                 zoneDevicesFeatures = await ParseDueToStopPoints(isStopPointOnZone, stoppedPolyline, zoneDevicesFeatures);
 
                 // If this is the restriction zone, only pull out features that should be restricted.
-                if (restriction != null && restriction.Zone == zone)
+                if (restriction != null && GeometryEngine.Equals(restriction.Zone.Geometry, zone.Geometry))
                 {
                     // The restriction must hold whitelist entries under EF_ZONE_DEVICE,
                     // EF_ZONE_LINE and EF_ZONE_OTHER_FEATURE, or these lookups throw.
@@ -737,7 +738,7 @@ namespace CyroRex.ViewModels
 
                 zoneLinesFeatures = await GetZoneLinesAsync(zone);
                 zoneLinesFeatures = await ParseDueToStopPoints(isStopPointOnZone, stoppedPolyline, zoneLinesFeatures);
-                if (restriction != null && restriction.Zone == zone)
+                if (restriction != null && GeometryEngine.Equals(restriction.Zone.Geometry, zone.Geometry))
                 {
                     downstreamFeatures.AddRange(GetRestrictedZoneFeatures(zoneLinesFeatures, restriction.WhitelistZoneOIDs["EF_ZONE_LINE"]));
                 }
@@ -748,7 +749,7 @@ namespace CyroRex.ViewModels
 
                 zoneOthersFeatures = await GetZoneOthersAsync(zone);
                 zoneOthersFeatures = await ParseDueToStopPoints(isStopPointOnZone, stoppedPolyline, zoneOthersFeatures);
-                if (restriction != null && restriction.Zone == zone)
+                if (restriction != null && GeometryEngine.Equals(restriction.Zone.Geometry, zone.Geometry))
                 {
                     downstreamFeatures.AddRange(GetRestrictedZoneFeatures(zoneOthersFeatures, restriction.WhitelistZoneOIDs["EF_ZONE_OTHER_FEATURE"]));
                 }
