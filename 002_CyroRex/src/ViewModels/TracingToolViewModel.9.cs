@@ -202,9 +202,9 @@ namespace CyroRex.ViewModels
                 }
                 else
                 {
-                    // Only envBuilder gets the union; m_TraceExtent itself is not updated from it
-                    // in this method.
+                    // The union is built in envBuilder and then stored back into m_TraceExtent.
                     envBuilder.UnionOf(thisPolyline.Extent);
+                    m_TraceExtent = envBuilder.ToGeometry();
                 }
 
                 thisGraphic = new Graphic();
@@ -313,10 +313,9 @@ namespace CyroRex.ViewModels
                 }
                 else if (zone2id == zoneId)/* Current zone is ZONE2 */
                 {
-                    // Unlike the ZONE1 branch, this one also requires stopTraversal to be false,
-                    // so once a restriction stops one neighbor, later ZONE2-side neighbors are not
-                    // checked.
-                    if (zone2up == 1 && zone1up == 0 && !stopTraversal)
+                    // Like the ZONE1 branch, each neighbor is checked on its own, so a restriction
+                    // that stops one neighbor does not skip later ZONE2-side neighbors.
+                    if (zone2up == 1 && zone1up == 0)
                     {  /* sweet.  it is upstream of zone 1, give that buddy up. */
                         stopTraversal = await RestrictionsPreventDownstreamTraversalAsync(zone, restriction, zone1id, actualTraversed);
                         if (!stopTraversal) foundIDs.Add(zone1id);
