@@ -72,13 +72,13 @@ namespace CyroRex.ViewModels
             // Only the first row is returned. Without a zoneId filter, a feature referenced by
             // several zones yields whichever row the query returns first.
             Feature foundZoneDevice = qryZone.FirstOrDefault();
-            if (m_TracingType == TracingType.Gas && m_activeTool.ToString() != "Squeeze")
+            if (m_TracingType == TracingType.Gas && m_activeTool != MapToolType.AddSqueeze)
             {
                 foreach (Feature f in qryZone)
                 {
                     // Rows are compared by EF_ZONE_OBJECTID, so a zone already present in m_zones
                     // is not added again. This branch runs for gas traces unless the active tool's
-                    // name is "Squeeze".
+                    // is AddSqueeze.
                     if (!m_zones.Select(z => z.Attributes["EF_ZONE_OBJECTID"]).Contains(f.Attributes["EF_ZONE_OBJECTID"]))
                     {
                         m_zones.Add(f);
@@ -601,7 +601,7 @@ namespace CyroRex.ViewModels
                     if (m_zones != null && m_zones.Count > 0 && refType != null)
                     {
                         List<Feature> downstreamFeatures = new List<Feature>();
-                        foreach (Feature foundZone in m_zones)
+                        foreach (Feature foundZone in m_zones.ToList())
                         {
                             if (refType.Equals("EF_ZONE_DEVICE"))
                             {
