@@ -430,7 +430,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 
                         // A Date comment gets the current time when the field type is not Date,
                         // because the date switch below never leaves it unset.
-                        DateTime dtValue = DateTime.Now;
+                        DateTime? dtValue = DateTime.Now;
                         int? intValue = default(int?);
                         double? dblValue = default(double?);
 
@@ -448,10 +448,10 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                             case FieldType.Date:
                                 // Date attributes come back as DateTimeOffset and are turned into
                                 // local time before they are stored on the comment.
-                                dtValue = ((DateTimeOffset)SelectedRelatedItem.Feature.Attributes[classFieldName]).ToLocalDateTime();
+                                dtValue = (SelectedRelatedItem.Feature.Attributes[classFieldName] as DateTimeOffset?)?.ToLocalDateTime();
                                 break;
                             case FieldType.Text:
-                                activeFeatureValue = SelectedRelatedItem.Feature.Attributes[classFieldName].ToString();
+                                activeFeatureValue = Convert.ToString(SelectedRelatedItem.Feature.Attributes[classFieldName]);
                                 break;
                             default:
                                 break;
