@@ -273,9 +273,9 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     //Load the results from the Work Flow comments into controls
                     LoadWorkOrderCommentResults(asset);
 
-                    // From here on the loop and the rest of the method may resume off the UI
-                    // thread.
-                    await GetAttachmentCount(asset).ConfigureAwait(false);
+                    // The loop and the rest of the method resume on the captured context, so
+                    // they stay on the UI thread.
+                    await GetAttachmentCount(asset);
                     
 
                     // Each asset opens on its first category. With no categories,
