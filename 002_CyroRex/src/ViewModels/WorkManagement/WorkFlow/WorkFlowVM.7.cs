@@ -90,12 +90,16 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                 }
             }
             //load the UI validation categories
+            bool categoriesBuilt = CurrentWorkAsset.WorkflowCategories.Count == 0;
             LoadCategories();
             //Load the default category
             SelectCategory(WFCategories.FirstOrDefault());
 
             //Set the current asset values
-            SetValueResults(CurrentWorkAsset);
+            if (categoriesBuilt)
+            {
+                SetValueResults(CurrentWorkAsset);
+            }
 
             WorkCommentsCol1.Clear();
             WorkCommentsCol2.Clear();
@@ -569,12 +573,13 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
             while (returnVal.Contains("]"))
             {
                 var end = returnVal.LastIndexOf(']');
-                var start = returnVal.LastIndexOf('[');
+                var start = returnVal.LastIndexOf('[', end);
+                var cut = start < 0 ? end : Math.Max(start - 1, 0);
                 // Removes the last remaining bracketed token together with the character just
                 // before it, usually the "|" separator. Example: "PIPE|2|[Cond]" becomes "PIPE|2".
                 // The loop works from the end so earlier tokens keep their positions. A token at
-                // the very start gives a start of 0, and start - 1 is then negative.
-                returnVal = returnVal.Substring(0, start - 1) + returnVal.Substring(end + 1);
+                // the very start is cut from position 0, and a "]" with no "[" is removed alone.
+                returnVal = returnVal.Substring(0, cut) + returnVal.Substring(end + 1);
             }
             // The template always uses "|" as its separator. It is swapped for the configured
             // separator only at the end, after token removal has relied on "|" coming just before
