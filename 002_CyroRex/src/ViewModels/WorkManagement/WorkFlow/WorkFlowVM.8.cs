@@ -46,7 +46,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                         // text.
                         var valueGlobalId = GetValueGlobalIdFromResultAndCategory(category.GlobalId, category.Value, Guid.Empty);
                         var valueObject = category.Values.FirstOrDefault(w => w.GlobalId == valueGlobalId);
-                        categoryValues.Add(valueObject.Category.ToLower(), valueObject.Value); //csv
+                        categoryValues[valueObject.Category.ToLower()] = valueObject.Value; //csv
                     }
                     else
                     {
@@ -59,13 +59,13 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                         if (numberOfChecked == 1)
                         {
                             //need to find the one that matches the lookup
-                            categoryValues.Add(category.Category.ToLower(), selectedMultiSelectItems.FirstOrDefault(x => x.WorkflowCategoryLookupGlobalId == category.GlobalId).Label); //csv
+                            categoryValues[category.Category.ToLower()] = selectedMultiSelectItems.FirstOrDefault(x => x.WorkflowCategoryLookupGlobalId == category.GlobalId).Label; //csv
                         }
                         else if (numberOfChecked > 1)
                         {
                             // When more than one item is checked, the literal "MULTIPLE" is used
                             // instead of listing each item.
-                            categoryValues.Add(category.Category.ToLower(), "MULTIPLE");
+                            categoryValues[category.Category.ToLower()] = "MULTIPLE";
                         }
                     }
                 }
@@ -125,7 +125,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                 // Values cleared or defaulted by a result call SelectedWorkflowValueChanged, which
                 // re-enters this method. Evaluation can therefore cascade through several levels
                 // before returning here.
-                foreach (var wr in m_CachedWorkflowRules)
+                foreach (var wr in m_CachedWorkflowRules.ToList())
                     ApplyIntelligentWorkflowRules(wr, addedCachedWorkflowRules, removedCachedWorkflowRules);
                 m_CachedWorkflowRules.AddRange(addedCachedWorkflowRules);
                 removedCachedWorkflowRules.ForEach(r => m_CachedWorkflowRules.Remove(r));
