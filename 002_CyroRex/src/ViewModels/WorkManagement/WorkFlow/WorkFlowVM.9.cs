@@ -590,6 +590,9 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 
                     //Save results
                     workAsset.WorkOrderValueResultJson = string.Empty;
+                    workAsset.GeodatabaseFeature.Attributes[
+                            ApplicationManager.WorkManagementTool.WorkOrderAsset_WorkOrderValue_Result_Json] =
+                        workAsset.WorkOrderValueResultJson;
                     // Results are rebuilt from scratch from the current category answers, so
                     // choices the user cleared are not kept.
                     workAsset.WorkOrderValueResultFeatures.Clear();
@@ -639,6 +642,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
             catch (Exception ex)
             {
                 EFMessenger.ShowAndLogExceptions(ex, "");
+                throw;
             }
         }
 
