@@ -183,10 +183,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                         JsonConfigSettings = assetSettings
                     });
 
-                    // Unlike the FeatureClass_Name check above, this line calls ToString with no
-                    // null guard, so an asset row with no feature class name throws here and the
-                    // catch ends the whole load.
-                    var assetName = feature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderAsset_FeatureClass_Name].ToString();
+                    // An asset row with no feature class name is read as an empty name.
+                    var assetName = $"{feature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderAsset_FeatureClass_Name]}";
 
                     String layerTitle = EFUtils.MapFeatureClassNameToLayerName(assetName);
 
@@ -212,7 +210,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     {
                         var layersForFeatureClasses = EFUtils.GetMapLayersByFeatureClassName(assetName);
 
-                        WorkOrderFeatureClassRef workOrderFeatureClassRef = LayerUtils.GetWorkOrderFeatureClassRefByWOTTIdAndFeatureClassName(WorkFlowParams.WorkOrderTaskType.GlobalId.ToString(), feature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderAsset_FeatureClass_Name].ToString(), WorkFlowParams.WorkOrderFeatureClassRefs);
+                        WorkOrderFeatureClassRef workOrderFeatureClassRef = LayerUtils.GetWorkOrderFeatureClassRefByWOTTIdAndFeatureClassName(WorkFlowParams.WorkOrderTaskType.GlobalId.ToString(), assetName, WorkFlowParams.WorkOrderFeatureClassRefs);
 
                         foreach (FeatureLayer layerForFC in layersForFeatureClasses)
                         {
@@ -284,6 +282,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                     if (asset.GeodatabaseFeature != null)
                     {
                         newWorkAsset.Attributes[ApplicationManager.WorkManagementTool.WorkOrderAsset_FeatureClass_Name] = asset.GeodatabaseFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderAsset_FeatureClass_Name].ToString();
+                        foundWoFcRef = LayerUtils.GetWorkOrderFeatureClassRefByWOTTIdAndFeatureClassName(WorkFlowParams.WorkOrderTaskType.GlobalId.ToString(), asset.GeodatabaseFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderAsset_FeatureClass_Name].ToString(), WorkFlowParams.WorkOrderFeatureClassRefs);
 
                         if (foundWoFcRef?.FeatureClassKeyFieldName == null || foundWoFcRef?.FeatureClassKeyFieldName == String.Empty)
                         {
@@ -392,9 +391,9 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                             Assets.Add(asset);
                         }
 
-                        // The tab is only removed and the current asset only reset while more than
+                        // The tab is only removed and the current asset only reset while at least
                         // one asset remains.
-                        if (Assets.Count > 1)
+                        if (Assets.Count > 0)
                         {
                             AssetTabs.Remove(workAsset);
 
