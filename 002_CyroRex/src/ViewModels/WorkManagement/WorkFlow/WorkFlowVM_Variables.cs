@@ -86,8 +86,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
                                         // reported only as required.
                                         if (workCommentAddress.IsRequired)
                                         {
-                                            requiredItemsNotEntered.Add(asset.Header + " - " + workCommentAddress.Label,
-                                                "Required");
+                                            requiredItemsNotEntered[asset.Header + " - " + workCommentAddress.Label] =
+                                                "Required";
                                         }
                                         else if (workCommentAddress.IsOneOfManyRequired)
                                         {
