@@ -295,7 +295,13 @@ namespace CyroRex.ViewModels
                         Components.EFMessenger.toastMsg(
                             "There was an issue with the sync process, please check the logs for more details");
                     }
-                } catch {}
+                }
+                catch (Exception ex)
+                {
+                    nlogLogger.Error(ex, ex.StackTrace);
+                    Components.EFMessenger.toastMsg(
+                        "There was an issue with the sync process, please check the logs for more details");
+                }
             }
 
             nlogLogger.Trace("Exiting PerformSync");
