@@ -54,12 +54,16 @@ namespace CyroRex.ViewModels
                         }
                         catch (Exception)
                         {
+                            this.IsBusy = false;
+                            this.IsAutoSyncRunning = false;
                             EFMessenger.toastMsg("Internet connection has been lost ...");
                             return false;
                         }
                     }
                     else
                     {
+                        this.IsBusy = false;
+                        this.IsAutoSyncRunning = false;
                         EFMessenger.toastMsg("Internet connection has been lost ...");
                         return false;
                     }
@@ -218,7 +222,7 @@ namespace CyroRex.ViewModels
                 {
                     var jobResult = generateGeodatabaseJob.Start();
                     
-                    // If Start returns false, nothing is reported here and success stays false.
+                    // If Start returns false, the busy state is cleared, a message is shown and success stays false.
                     if (jobResult)
                     {
                         var geodb = await EFGeodatabase.GetGenerateGeodatabaseResultAsync(generateGeodatabaseJob, m_WorkAreaBasePath);
@@ -229,6 +233,11 @@ namespace CyroRex.ViewModels
                         {
                             EFMessenger.toastMsg("Unable to create offline database.  Please ensure your internet connection is active.  See log for details.");
                         }
+                    }
+                    else
+                    {
+                        this.IsBusy = false;
+                        EFMessenger.toastMsg("Unable to create offline database.  Please ensure your internet connection is active.  See log for details.");
                     }
                 }
                 finally
@@ -489,7 +498,7 @@ namespace CyroRex.ViewModels
         /// <summary>
         /// This is async void, so the caller does not wait for it. The work order layer is added
         /// only when the AddDataTool holds an entry whose Label equals the configured prefix.
-        /// Unlike the work feature layers, it has no duplicate check.
+        /// Like the work feature layers, it is skipped when the map already holds it.
         /// </summary>
         private async void AddWorkOrderLayerToMap(Esri.ArcGISRuntime.Data.Geodatabase workAreaGeodatabase)
         {
@@ -526,7 +535,8 @@ namespace CyroRex.ViewModels
             };
 
             // Add the feature layer to the operational layers collection
-            ApplicationManager.MainMapView.Map.OperationalLayers.Add(newLayer);
+            if (!MapContainsLayer(newLayer))
+                ApplicationManager.MainMapView.Map.OperationalLayers.Add(newLayer);
         }
 
         /// <summary>
