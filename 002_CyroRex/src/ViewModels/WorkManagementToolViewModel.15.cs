@@ -300,7 +300,7 @@ namespace CyroRex.ViewModels
                 DistrictName = null,
                 SourceWorkId = null,
                 StartDate = snapshotDateTimeNow.ToServerDateTime(),
-                FinishDate = snapshotDateTimeNow.ToServerDateTime(),
+                FinishDate = null,
                 CreationDate = snapshotDateTimeNow.ToServerDateTime(),
                 ScheduledStartDate = snapshotDateTimeNow.ToServerDateTime(),
                 ScheduledFinishDate = null,
