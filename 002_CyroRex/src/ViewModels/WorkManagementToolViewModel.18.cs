@@ -99,7 +99,7 @@ namespace CyroRex.ViewModels
                             // the value's string form to equal WorkOrderFilter["Value"]. A JSON
                             // value of 5 matches "5".
                             wofkvp = JsonConvert.DeserializeObject<Dictionary<string, object>>(wova).Where(
-                                x => x.Key == WorkOrderFilter["Field"] && x.Value.ToString() == WorkOrderFilter["Value"]).FirstOrDefault();
+                                x => x.Key == WorkOrderFilter["Field"] && x.Value != null && x.Value.ToString() == WorkOrderFilter["Value"]).FirstOrDefault();
                         }
 
                         // A pair found with a null value is still rejected.
