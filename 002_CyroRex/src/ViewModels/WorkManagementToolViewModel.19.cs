@@ -25,12 +25,13 @@ namespace CyroRex.ViewModels
     private async Task SetWorkFeatureLayerVisibility()
     {
       // The lookup matches the layer name exactly against the configured prefix, so it returns
-      // null when no layer has that name, and reading Name on the next line would then throw.
+      // null when no layer has that name, and the visibility change is then skipped.
       Layer workFeatureLayer = ApplicationManager.MainMapView.Map.OperationalLayers.FirstOrDefault(l => l.Name == ConfigManager.WorkManagementToolSettings.WorkFeatureMapLayerPrefix);
 
       // The layer is made visible before the per-feature visibility is applied, so that pass works
       // on a shown layer.
-      EFEventManager.LayerVisibilityChanged(this, workFeatureLayer.Name, true, true); 
+      if (workFeatureLayer != null)
+        EFEventManager.LayerVisibilityChanged(this, workFeatureLayer.Name, true, true); 
       await UpdateMapWithCurrentWorkOrdersAsync();
     }
 
