@@ -577,7 +577,7 @@ namespace CyroRex.ViewModels
 				if (_selectedAdHocWorkOrderFeature != value)
 				{
 					_selectedAdHocWorkOrderFeature = value;
-					OnPropertyChanged("SelectedAdhocWorkFeature");
+					OnPropertyChanged(nameof(SelectedAdHocWorkOrderFeature));
 				}
 			}
 		}
