@@ -255,15 +255,14 @@ namespace CyroRex.ViewModels
                 // Rules are kept in query order, and no sort is applied.
                 foreach (var feature in ruleFeatures)
                 {
-                    // The creation date is cast to DateTimeOffset without a null check, so a rule
-                    // with no creation date throws. The catch then ends all three loads.
+                    // A rule with no creation date gets the default date value.
                     WorkflowRule item = new WorkflowRule()
                     {
                         GlobalId = (Guid)feature.Attributes[WorkflowRule_GlobalId],
                         WorkOrderTaskTypeGlobalId = feature.Attributes[WorkflowRule_WorkOrderTaskTypeGlobalId] == null ? Guid.Empty : (Guid)feature.Attributes[WorkflowRule_WorkOrderTaskTypeGlobalId],
                         Description = feature.Attributes[WorkflowRule_Description] == null ? string.Empty : feature.Attributes[WorkflowRule_Description].ToString(),
                         Author = feature.Attributes[WorkflowRule_Author] == null ? string.Empty : feature.Attributes[WorkflowRule_Author].ToString(),
-                        CreationDate = ((DateTimeOffset)feature.Attributes[WorkflowRule_CreationDate]).ToLocalDateTime(),
+                        CreationDate = feature.Attributes[WorkflowRule_CreationDate] == null ? default : ((DateTimeOffset)feature.Attributes[WorkflowRule_CreationDate]).ToLocalDateTime(),
                     };
 
                     m_WorkflowRules.Add(item);
