@@ -448,9 +448,12 @@ namespace CyroRex.ViewModels
 				// init all work orders
 				foreach (WorkOrder workOrder in WorkOrders)
 				{
-					// Unlike the line pass, every work order is reset here before the polygons are
-					// counted.
-					SetStatusCodedValuesForWorkOrder(workOrder);
+					// As in the line pass, only work orders without count text are reset before the
+					// polygons are counted.
+					if (string.IsNullOrWhiteSpace(workOrder.CountText))
+					{
+						SetStatusCodedValuesForWorkOrder(workOrder);
+					}
 				}
 
 				QueryParameters queryParameters = new QueryParameters();
