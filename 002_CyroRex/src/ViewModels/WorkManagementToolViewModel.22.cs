@@ -94,10 +94,9 @@ namespace CyroRex.ViewModels
                             // conversion.
                             var status = Convert.ToSByte(point.Attributes[WorkOrderPoint_Status].ToString());
                             var workOrderTaskType = m_WorkOrderTaskTypes.FirstOrDefault(w => w.GlobalId == (Guid)point.Attributes[WorkOrderPoint_WorkOrderTaskType_GlobalID]);
-                            // workOrderTaskType is null when no task type matches the point's id,
-                            // and the dereference here then throws and stops loading the remaining
-                            // points.
-                            var workOrderFeatureClassRef = m_WorkOrderFeatureClassRefs.FirstOrDefault(w => w.WorkOrderTaskTypeGlobalId == workOrderTaskType.GlobalId && w.FeatureClassName == layerName);
+                            // workOrderTaskType is null when no task type matches the point's id;
+                            // the options that depend on the task type then stay disabled.
+                            var workOrderFeatureClassRef = m_WorkOrderFeatureClassRefs.FirstOrDefault(w => w.WorkOrderTaskTypeGlobalId == workOrderTaskType?.GlobalId && w.FeatureClassName == layerName);
 
                             var workFeature = new WorkFeature();
                             workFeature.WorkOrderTypeGlobalID = workOrder.WorkOrderTypeGlobalID;
@@ -121,8 +120,8 @@ namespace CyroRex.ViewModels
                             // already complete; the one-click option below is offered only while
                             // there are no results, so the two never both apply.
                             workFeature.CompleteWorkFeatureEnabled = hasGPS && (!(status == ConfigManager.WorkManagementToolSettings.CompleteWorkCode));
-                            workFeature.IsDeleteWorkFeatureEnabled = workOrderTaskType.CanDeleteWorkFeatures;
-                            workFeature.AllOkEnabled = !hasGPS && GetOneClickCompleteEnabledForType(workOrderTaskType.GlobalId) && (!(status == ConfigManager.WorkManagementToolSettings.CompleteWorkCode));
+                            workFeature.IsDeleteWorkFeatureEnabled = workOrderTaskType != null && workOrderTaskType.CanDeleteWorkFeatures;
+                            workFeature.AllOkEnabled = !hasGPS && workOrderTaskType != null && GetOneClickCompleteEnabledForType(workOrderTaskType.GlobalId) && (!(status == ConfigManager.WorkManagementToolSettings.CompleteWorkCode));
                             workFeature.CircuitId = point.Attributes[WorkOrderPoint_Circuit_Id] == null ? string.Empty : point.Attributes[WorkOrderPoint_Circuit_Id].ToString();
                             workFeature.EditWorkFeatureEnabled = await WorkFeatureHasWorkflow((Guid)point.Attributes[WorkOrderPoint_WorkOrderTaskType_GlobalID]);
                             workFeature.GeodatabaseFeature = point;
@@ -150,7 +149,7 @@ namespace CyroRex.ViewModels
                                 var layerName = GetFeatureLayerName(point);
                                 var status = Convert.ToSByte(point.Attributes[WorkOrderPoint_Status].ToString());
                                 var workOrderTaskType = m_WorkOrderTaskTypes.FirstOrDefault(w => w.GlobalId == (Guid)point.Attributes[WorkOrderPoint_WorkOrderTaskType_GlobalID]);
-                                var workOrderFeatureClassRef = m_WorkOrderFeatureClassRefs.FirstOrDefault(w => w.WorkOrderTaskTypeGlobalId == workOrderTaskType.GlobalId && w.FeatureClassName == layerName);
+                                var workOrderFeatureClassRef = m_WorkOrderFeatureClassRefs.FirstOrDefault(w => w.WorkOrderTaskTypeGlobalId == workOrderTaskType?.GlobalId && w.FeatureClassName == layerName);
 
                                 var workFeature = new WorkFeature();
                                 workFeature.WorkOrderTypeGlobalID = workOrder.WorkOrderTypeGlobalID;
@@ -174,7 +173,7 @@ namespace CyroRex.ViewModels
                                 workFeature.CompleteWorkFeatureEnabled = hasGPS && (!(status == ConfigManager.WorkManagementToolSettings.CompleteWorkCode));
                                 // Deleting a completed feature needs the task type to allow both
                                 // editing completed work and deleting features.
-                                workFeature.IsDeleteWorkFeatureEnabled = workOrderTaskType.CanEditCompletedWork && workOrderTaskType.CanDeleteWorkFeatures;
+                                workFeature.IsDeleteWorkFeatureEnabled = workOrderTaskType != null && workOrderTaskType.CanEditCompletedWork && workOrderTaskType.CanDeleteWorkFeatures;
                                 workFeature.AllOkEnabled = false;
                                 workFeature.CircuitId = point.Attributes[WorkOrderPoint_Circuit_Id] == null ? string.Empty : point.Attributes[WorkOrderPoint_Circuit_Id].ToString();
                                 workFeature.EditWorkFeatureEnabled = await WorkFeatureHasWorkflow((Guid)point.Attributes[WorkOrderPoint_WorkOrderTaskType_GlobalID]);
