@@ -63,10 +63,10 @@ namespace CyroRex.ViewModels
                 {
                     foreach (Feature feature in workPolygonFeatures)
                     {
-                        // The status is read through a byte conversion, so any negative or
+                        // The status is read through a signed byte conversion, so any
                         // out-of-range code throws and ends the whole load in the catch. The count
                         // lookup also needs this code to be a key in the domain, or it throws.
-                        short workCode = Convert.ToByte(feature.Attributes[WorkOrderPolygon_Status].ToString());
+                        short workCode = Convert.ToSByte(feature.Attributes[WorkOrderPolygon_Status].ToString());
 
                         // Set Work Code Counts
                         workOrder.WorkCodeCounts[workCode] = workOrder.WorkCodeCounts[workCode] + 1;
