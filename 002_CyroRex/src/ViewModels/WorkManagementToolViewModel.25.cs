@@ -443,10 +443,10 @@ namespace CyroRex.ViewModels
                                     IsChecked = true
                                 };
 
-                                // Features are removed as duplicates by ObjectId across every
-                                // class in this selection. Two features from different tables with
-                                // the same ObjectId keep only the first one.
-                                if (!AdhocWorkFeatureList.Any(x => x.ObjectId == ahwf.ObjectId))
+                                // Features are removed as duplicates by ObjectId within the same
+                                // feature class. Two features from different tables with the same
+                                // ObjectId are both kept.
+                                if (!AdhocWorkFeatureList.Any(x => x.ObjectId == ahwf.ObjectId && x.FeatureClassName == ahwf.FeatureClassName))
                                 {
                                     AdhocWorkFeatureList.Add(ahwf);
                                     count++;
