@@ -34,6 +34,8 @@ namespace CyroRex.ViewModels
 {
     public partial class WorkManagementToolViewModel : OfflineToolViewModel
     {
+        private int _autoSyncTimerGeneration;
+
         bool WorkOrderContainsFeatureClass(Guid workOrderTypeGlobalId)
         {
             // This returns true when any task type with the given id has at least one feature
@@ -190,7 +192,7 @@ namespace CyroRex.ViewModels
                         BusyContent = "Waiting for internet connection ...";
                     }
 
-                    if (ConfigManager.WorkManagementToolSettings != null && ConfigManager.WorkManagementToolSettings.SetDefaultFilterToCurrent)
+                    if (ConfigManager.WorkManagementToolSettings != null && ConfigManager.WorkManagementToolSettings.SetDefaultFilterToCurrent && WorkOrderFilterValues.Count > 0)
                     {
                         // The "Current" filter is used when it exists; otherwise the first filter
                         // value is chosen. ElementAt(0) throws if the list is empty.
@@ -214,13 +216,18 @@ namespace CyroRex.ViewModels
 
                 await _taskQueue.Enqueue(async () => await CheckNewAssignments());
 
-                // Each activation starts another timer, and returning true keeps it repeating. The
-                // guard skips a tick while a sync or busy state is active, so overlapping syncs do
-                // not start.
+                // Each activation starts a timer that repeats until the tool is unset or activated
+                // again. The guard skips a tick while a sync or busy state is active, so
+                // overlapping syncs do not start.
+                int autoSyncGeneration = ++_autoSyncTimerGeneration;
                 if (ConfigManager.GeneralAppSettings.AutoSync.Enabled)
                 {
                     Device.StartTimer(TimeSpan.FromSeconds(ConfigManager.GeneralAppSettings.AutoSync.DurationInSeconds), () =>
                     {
+                        if (autoSyncGeneration != _autoSyncTimerGeneration)
+                        {
+                            return false;
+                        }
                         if (!_isAutoSyncRunning && !IsBusy && !IsSyncingAll)
                         {
                             Sync(true);
@@ -507,6 +514,7 @@ namespace CyroRex.ViewModels
         public override void UnsetTool()
         {
             EFEventManager.evIsConnectedChanged -= EFEventManager_evIsConnectedChanged;
+            _autoSyncTimerGeneration++;
             SubscribeToMapViewTappedEvent(false);
 
             if (m_WorkManagementToolGraphicsLayer != null)
