@@ -73,8 +73,8 @@ namespace CyroRex.ViewModels
                 // Single quotes are doubled so the circuit id stays inside its string literal.
                 expression = $"circuit_id = '{HelicopterPatrolCircuitId?.Replace("'", "''")}'";
                 EditWorkFeatureFromMapCommand.IsEnabled = true;
-                // This is only true for a blank or whitespace circuit id.
-                CompleteMultipleWorkFeaturesCommand.IsEnabled = string.IsNullOrWhiteSpace(HelicopterPatrolCircuitId);
+                // This is only true for a non-blank circuit id.
+                CompleteMultipleWorkFeaturesCommand.IsEnabled = !string.IsNullOrWhiteSpace(HelicopterPatrolCircuitId);
             }
 
             // Filter based on work feature type.
