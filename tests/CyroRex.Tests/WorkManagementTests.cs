@@ -105,10 +105,12 @@ namespace CyroRex.Tests
             Assert.Equal("crew1", Row("WorkOrderPoint", Pole17, "EMPLOYEE_NAME"));
             Assert.InRange(DateTime.Parse((string)Row("WorkOrderPoint", Pole17, "COMPLETION_DATE")), DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
 
+            var counts = AppHost.OnMain(() => (tool.SelectedWorkOrder.WorkCodeCounts[0], tool.SelectedWorkOrder.WorkCodeCounts[1]));
             AllOkThenNotWorked(tool, "Lot 10", "WorkOrderPolygon", Lot10);
 
             Assert.Equal(DBNull.Value, Row("WorkOrderPolygon", Lot10, "COMPLETION_DATE"));
             AppHost.Until(() => tool.WorkFeatures.Single(f => f.GlobalId == Lot10).StatusDescription == "New");
+            AppHost.OnMain(() => Assert.Equal(counts, (tool.SelectedWorkOrder.WorkCodeCounts[0], tool.SelectedWorkOrder.WorkCodeCounts[1])));
         }
 
         /// <summary>Completes a work feature with its All OK button, then sets it back with Not Worked.</summary>

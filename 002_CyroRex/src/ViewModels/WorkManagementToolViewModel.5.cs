@@ -154,9 +154,8 @@ namespace CyroRex.ViewModels
                 // overwritten at 159; reading it afterwards would decrement the new-work bucket
                 // instead.
                 SelectedWorkOrder.WorkCodeCounts[SelectedWorkFeature.Status] -= 1;
-                // The complete-code count is set to the new-work count plus one, not decremented.
-                // With 3 new and 5 complete items, this writes 4 into the complete bucket.
-                SelectedWorkOrder.WorkCodeCounts[WorkFeatureCompleteCodedValue] =
+                // The new-work count is incremented, since the feature moves into that bucket.
+                SelectedWorkOrder.WorkCodeCounts[ConfigManager.WorkManagementToolSettings.NewWorkCode] =
                     SelectedWorkOrder.WorkCodeCounts[ConfigManager.WorkManagementToolSettings.NewWorkCode] + 1;
 
                 // The attribute is cast to Guid without a check, so a null task-type id throws.
