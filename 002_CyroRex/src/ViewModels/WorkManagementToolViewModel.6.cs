@@ -178,7 +178,7 @@ namespace CyroRex.ViewModels
 
                 // The sort compares strings, not numbers, so "9" comes before "10" when sorting
                 // descending. Points with no sort value compare as empty strings and end up last.
-                workOrder.WorkFeatures = new ObservableCollection<WorkFeature>(workOrder.WorkFeatures.OrderByDescending(i => i.SortValue));
+                workOrder.WorkFeatures = new ObservableCollection<WorkFeature>((workOrder.WorkFeatures ?? new ObservableCollection<WorkFeature>()).OrderByDescending(i => i.SortValue));
                 tempWorkOrders.Add(workOrder);
 
                 HPWorkOrder = workOrder;
@@ -384,9 +384,11 @@ namespace CyroRex.ViewModels
                 }
 
                 // Marking the order not fully loaded makes it reload from the geodatabase, so the
-                // cached work features are not reused. This assumes WorkOrders holds an order with
+                // cached work features are not reused. Nothing is marked when no loaded order has
                 // the patrol's GlobalId.
-                WorkOrders.FirstOrDefault(w => w.GlobalId == HPWorkOrder.GlobalId).IsFullyLoaded = false;
+                var loadedWorkOrder = WorkOrders.FirstOrDefault(w => w.GlobalId == HPWorkOrder.GlobalId);
+                if (loadedWorkOrder != null)
+                    loadedWorkOrder.IsFullyLoaded = false;
 
                 // All feature updates run side by side and must finish before the patrol is
                 // stopped and the changes are handed on.
