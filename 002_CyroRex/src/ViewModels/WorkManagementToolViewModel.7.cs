@@ -632,9 +632,10 @@ namespace CyroRex.ViewModels
             try
             {
                 // The value is reset to None first, so a work order type that has no breadcrumb
-                // task type never keeps the previous work order's interval. The meters, seconds
-                // and auto-complete values are not reset, though.
+                // task type never keeps the previous work order's interval. Auto-complete is reset
+                // to false as well. The meters and seconds values are not reset, though.
                 GpsBreadcrumbIntervalType = EFEnums.GpsBreadcrumbIntervalType.None;
+                GPSAutoCompletePatrolSegments = false;
                 // SelectedWorkOrder is used without a null check. With no work order selected, the
                 // exception gets logged and shown, and the interval type stays None.
                 WorkOrderType wot = m_WorkOrderTypes.FirstOrDefault(w => w.GlobalId == SelectedWorkOrder.WorkOrderTypeGlobalID);
