@@ -292,9 +292,8 @@ namespace CyroRex.ViewModels
                 // double makes the ratio below floating-point even though the other operand is an
                 // int.
                 var total = (double)pointsOnlyList.Where(wp => wp.Status == completedStatus.Key).Count();
-                // Counts every work feature with a non-zero status, taken from the unfiltered list
-                // with no geometry or exclusion filter.
-                var completed = workFeatures.Where(i => i.Status != 0).Count();
+                // Counts the filtered points whose status differs from the completed code.
+                var completed = pointsOnlyList.Where(wp => wp.Status != completedStatus.Key).Count();
 
                 if (units == "percent")
                 {
@@ -318,7 +317,7 @@ namespace CyroRex.ViewModels
             }
             else
             {
-                var features = workFeatures.Where(wp => wp.GeodatabaseFeature.Geometry.GeometryType == GeometryType.Polygon);
+                var features = workFeatures.Where(wp => wp.GeodatabaseFeature.Geometry?.GeometryType == GeometryType.Polygon);
 
                 if (ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Count > 0)
                 {
@@ -326,10 +325,10 @@ namespace CyroRex.ViewModels
                         wp => !ConfigManager.WorkManagementToolSettings.ExcludedFeatureClassesFromTotal.Contains(wp.FeatureClassName != null ? wp.FeatureClassName.ToLower() : string.Empty, StringComparer.OrdinalIgnoreCase));
                 }
 
-                // Same counting rule as the point branch, here over polygons. Geometry is
-                // dereferenced without a null check here.
+                // Same counting rule as the point branch, here over polygons. Features without
+                // geometry are dropped by the polygon filter above.
                 var total = (double)features.Where(wp => wp.Status == completedStatus.Key).Count();
-                var completed = workFeatures.Where(i => i.Status != 0).Count();
+                var completed = features.Where(wp => wp.Status != completedStatus.Key).Count();
                 if (units == "percent")
                 {
                     var activePcnt = 0.0;
