@@ -740,9 +740,8 @@ namespace CyroRex.ViewModels
                                 selWottGlobalId = types[0].GlobalId;
                                 processFeatures = features;
                             }
-                            // Confirmation uses the first task type, which can differ from the one
-                            // picked above when several exist.
-                            WorkOrderTaskType wott2 = this.m_WorkOrderTaskTypes.FirstOrDefault(t => t.GlobalId == types[0].GlobalId);
+                            // Confirmation uses the task type chosen above.
+                            WorkOrderTaskType wott2 = this.m_WorkOrderTaskTypes.FirstOrDefault(t => t.GlobalId == selWottGlobalId);
                             bool confirmEdit = await ConfirmMultiEdit(processFeatures, wott2);
                             if (!confirmEdit)
                             {
@@ -820,9 +819,9 @@ namespace CyroRex.ViewModels
                                     pageResults = await wfForm.PageClosedTask;
                                     if (pageResults != null && pageResults.PageClosed == true)
                                     {
-                                        // Workflow results are applied to SelectedWorkFeature's
-                                        // feature, not to processFeatures.
-                                        var x = new List<Feature>() { this.SelectedWorkFeature.GeodatabaseFeature };
+                                        // Workflow results are applied to every feature in
+                                        // processFeatures.
+                                        var x = processFeatures;
                                         ProcessWorkflowResults(x, pageResults);
 
                                         await UpdateMapWithCurrentWorkOrdersAsync();
