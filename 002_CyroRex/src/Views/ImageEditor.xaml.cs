@@ -65,29 +65,30 @@ namespace CyroRex.Views
 					// is created or overwritten.
 					if (DestinationImagePath != null)
 					{
-						// savedLocation is set before writing, so it holds the path even if the
-						// write then fails.
-						savedLocation = DestinationImagePath;
+						// savedLocation is set only after the write has completed.
 						FileStream fs = new FileStream(DestinationImagePath, FileMode.Create, FileAccess.ReadWrite);
 						mstream.WriteTo(fs);
 						fs.Close();
+						savedLocation = DestinationImagePath;
 					}
 					else
 					{
-						savedLocation = SourceImagePath;
-						// Without a destination, the source file is deleted and rewritten in
-						// place.
-						File.Delete(SourceImagePath);
-						FileStream fs = new FileStream(SourceImagePath, FileMode.Create, FileAccess.ReadWrite);
+						// Without a destination, the edited image is written to a temporary file
+						// which then replaces the source file.
+						string tempPath = SourceImagePath + ".tmp";
+						FileStream fs = new FileStream(tempPath, FileMode.Create, FileAccess.ReadWrite);
 						mstream.WriteTo(fs);
 						fs.Close();
+						File.Delete(SourceImagePath);
+						File.Move(tempPath, SourceImagePath);
+						savedLocation = SourceImagePath;
 					}
 					
 					Components.EFMessenger.infoMsg("Image has been updated");
 				}
 				catch
 				{
-
+					Components.EFMessenger.infoMsg("Image could not be saved");
 				}
 
       }
