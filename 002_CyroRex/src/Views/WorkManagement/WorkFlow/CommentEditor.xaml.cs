@@ -394,7 +394,7 @@ namespace CyroRex.Views.WorkManagement.WorkFlow
             // warning is shown and the editor stays open. If all four are blank, the comment is
             // set to null. For example, "1 Main St", "Springfield", "IL", "62701" is saved as "1
             // Main St, Springfield, IL, 62701".
-            if(CurrentComment.TypeOfComment == WorkComment.DataType.Address)
+            if(CurrentComment.TypeOfComment == WorkComment.DataType.Address && AddressComment != null)
             {
                 //null any comment if empty fields
                 if (string.IsNullOrWhiteSpace(AddressComment.Street)
@@ -459,9 +459,13 @@ namespace CyroRex.Views.WorkManagement.WorkFlow
             this.addressCommentCity.TextChanged -= this.Comment_TextChanged;
             this.addressCommentState.TextChanged -= this.Comment_TextChanged;
             this.addressCommentZip.TextChanged -= this.Comment_TextChanged;
+            if (tcs == null)
+            {
+                return;
+            }
             Application.Current.MainPage.Navigation.PopModalAsync();
-            // The task completes exactly once, and the field is then cleared. A second Save or
-            // Cancel on the same page would dereference null.
+            // The task completes exactly once, and the field is then cleared. A second Save on
+            // the same page returns early above.
             tcs.SetResult(CurrentComment);
             tcs = null;
         }
