@@ -56,7 +56,7 @@ namespace CyroRex.Views.WorkManagement.WorkFlow {
                 entry.Focused += root.Entry_Focused;
                 entry.HorizontalOptions = LayoutOptions.FillAndExpand;
                 entry.Keyboard = Keyboard.Numeric;
-                entry.SetBinding(Entry.TextProperty, new Binding("Comment", BindingMode.OneWay, FindConverter("NullableIntegerConverter")));
+                entry.SetBinding(Entry.TextProperty, new Binding("Comment", BindingMode.TwoWay, FindConverter("NullableIntegerConverter")));
                 entry.TextColor = Color.Black;
                 TextInputDataTypeBahaviour dataTypeBehaviour = new TextInputDataTypeBahaviour();
                 dataTypeBehaviour.SetValue(TextInputDataTypeBahaviour.DataTypeProperty, "Integer");
