@@ -45,5 +45,17 @@ namespace CyroRex.Views.WorkManagement
             // e.IsAnimating, so the two always match after this event.
             imgGPSBreadcrumb.IsAnimating = ((WorkManagementToolViewModel)BindingContext).IsBreadCrumbAnimationRunning = e.IsAnimating;
         }
+
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            EFEventManager.evToggleGPSBreadcrumbAnimation -= EFEventManager_evToggleGPSBreadcrumbAnimation;
+            EFEventManager.evStartGPSBreadcrumbing -= EFEventManager_evStartGPSBreadcrumbing;
+            if (Parent != null)
+            {
+                EFEventManager.evToggleGPSBreadcrumbAnimation += EFEventManager_evToggleGPSBreadcrumbAnimation;
+                EFEventManager.evStartGPSBreadcrumbing += EFEventManager_evStartGPSBreadcrumbing;
+            }
+        }
     }
 }
