@@ -253,8 +253,8 @@ namespace CyroRex.Views.WorkManagement
 
             if (WorkOrderFilterResult.Count > 0)
             {
-                // The source stays set here, so a later window-closed event calls SetResult again
-                // on a completed task.
+                // The source stays set here, so a later window-closed event finds a completed
+                // task.
                 this.tcs.SetResult(WorkOrderFilterResult);
             }
             else
@@ -271,7 +271,7 @@ namespace CyroRex.Views.WorkManagement
         /// </summary>
         private void GetInfoFromUser_evEFWindowClosed(object sender, System.EventArgs e)
         {
-            this.tcs.SetResult(null);
+            this.tcs?.TrySetResult(null);
             this.tcs = null;
         }
     }
