@@ -319,7 +319,7 @@ namespace CyroRex.ViewModels
 								// value or one outside 0 to 255 throws here. That exception ends
 								// the whole Task.Run, so the catch block sees it and the remaining
 								// counts for this pass stay partial.
-								lastWorkOrder.WorkCodeCounts[Convert.ToByte(feature.Attributes[WorkOrderPoint_Status].ToString())]++;
+								lastWorkOrder.WorkCodeCounts[Convert.ToSByte(feature.Attributes[WorkOrderPoint_Status].ToString())]++;
 							}
 						}
 					}
@@ -402,7 +402,7 @@ namespace CyroRex.ViewModels
 
 							if (lastWorkOrder != null)
 							{
-								lastWorkOrder.WorkCodeCounts[Convert.ToByte(feature.Attributes[WorkOrderLine_Status].ToString())]++;
+								lastWorkOrder.WorkCodeCounts[Convert.ToSByte(feature.Attributes[WorkOrderLine_Status].ToString())]++;
 							}
 						}
 					}
@@ -480,7 +480,7 @@ namespace CyroRex.ViewModels
 
 							if (lastWorkOrder != null)
 							{
-								lastWorkOrder.WorkCodeCounts[Convert.ToByte(feature.Attributes[WorkOrderPolygon_Status].ToString())]++;
+								lastWorkOrder.WorkCodeCounts[Convert.ToSByte(feature.Attributes[WorkOrderPolygon_Status].ToString())]++;
 							}
 						}
 					}

@@ -73,7 +73,7 @@ namespace CyroRex.ViewModels
                 {
                     foreach (var point in workPoints)
                     {
-                        var statusCode = Convert.ToByte(point.Attributes[WorkOrderPoint_Status].ToString());
+                        var statusCode = Convert.ToSByte(point.Attributes[WorkOrderPoint_Status].ToString());
 
                         // Every point is counted, including completed ones that are not listed, so
                         // the counts reflect the whole work order. The status code is used

@@ -57,11 +57,11 @@ namespace CyroRex.ViewModels
                 {
                     foreach (Feature workLine in workLines)
                     {
-                        // Convert.ToByte throws for non-numeric text or values outside 0–255. The
+                        // Convert.ToSByte throws for non-numeric text or values outside -128–127. The
                         // outer catch then ends the whole load, and the remaining lines are
                         // skipped. WorkCodeCounts is indexed by status code and counts every line,
                         // including lines that are not listed below.
-                        short statusCode = Convert.ToByte(workLine.Attributes[WorkOrderLine_Status].ToString());
+                        short statusCode = Convert.ToSByte(workLine.Attributes[WorkOrderLine_Status].ToString());
                         workOrder.WorkCodeCounts[statusCode] = workOrder.WorkCodeCounts[statusCode] + 1;
 
                         // Status codes above the complete code are treated as open work.

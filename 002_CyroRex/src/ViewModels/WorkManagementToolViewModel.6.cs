@@ -139,7 +139,7 @@ namespace CyroRex.ViewModels
                     {
                         // Only points whose status code is above the complete code are loaded. The
                         // text must parse as a byte, 0 to 255.
-                        if (Convert.ToByte(feature.Attributes[WorkOrderPoint_Status].ToString()) > WorkFeatureCompleteCodedValue)
+                        if (Convert.ToSByte(feature.Attributes[WorkOrderPoint_Status].ToString()) > WorkFeatureCompleteCodedValue)
                         {
                             var workPointGotResults = HasWorkPointGotResults(feature);
 
