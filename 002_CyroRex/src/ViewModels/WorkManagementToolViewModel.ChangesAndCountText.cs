@@ -291,19 +291,19 @@ namespace CyroRex.ViewModels
                 // Counts the filtered points whose status equals the completed code. The cast to
                 // double makes the ratio below floating-point even though the other operand is an
                 // int.
-                var total = (double)pointsOnlyList.Where(wp => wp.Status == completedStatus.Key).Count();
+                var completedCount = (double)pointsOnlyList.Where(wp => wp.Status == completedStatus.Key).Count();
                 // Counts the filtered points whose status differs from the completed code.
-                var completed = pointsOnlyList.Where(wp => wp.Status != completedStatus.Key).Count();
+                var activeCount = pointsOnlyList.Where(wp => wp.Status != completedStatus.Key).Count();
 
                 if (units == "percent")
                 {
                     var activePcnt = 0.0;
                     var completedPcnt = 0.0;
-                    if ((completed + total) != 0)
+                    if ((activeCount + completedCount) != 0)
                     {
                         // Example: 3 and 1 give 3 / (3 + 1) = 0.75, shown as 75 % active and 25 %
                         // completed.
-                        activePcnt = completed / (completed + total);
+                        activePcnt = activeCount / (activeCount + completedCount);
                         completedPcnt = 1 - activePcnt;
                     }
 
@@ -312,7 +312,7 @@ namespace CyroRex.ViewModels
                 }
                 else
                 {
-                    countText = "Active: " + completed.ToString("N0", CultureInfo.InvariantCulture) + " Completed: " + total.ToString("N0", CultureInfo.InvariantCulture);
+                    countText = "Active: " + activeCount.ToString("N0", CultureInfo.InvariantCulture) + " Completed: " + completedCount.ToString("N0", CultureInfo.InvariantCulture);
                 }
             }
             else
@@ -327,15 +327,15 @@ namespace CyroRex.ViewModels
 
                 // Same counting rule as the point branch, here over polygons. Features without
                 // geometry are dropped by the polygon filter above.
-                var total = (double)features.Where(wp => wp.Status == completedStatus.Key).Count();
-                var completed = features.Where(wp => wp.Status != completedStatus.Key).Count();
+                var completedCount = (double)features.Where(wp => wp.Status == completedStatus.Key).Count();
+                var activeCount = features.Where(wp => wp.Status != completedStatus.Key).Count();
                 if (units == "percent")
                 {
                     var activePcnt = 0.0;
                     var completedPcnt = 0.0;
-                    if ((completed + total) != 0)
+                    if ((activeCount + completedCount) != 0)
                     {
-                        activePcnt = completed / (completed + total);
+                        activePcnt = activeCount / (activeCount + completedCount);
                         completedPcnt = 1 - activePcnt;
                     }
 
@@ -344,7 +344,7 @@ namespace CyroRex.ViewModels
                 }
                 else
                 {
-                    countText = "Active: " + completed.ToString("N0", CultureInfo.InvariantCulture) + " Completed: " + total.ToString("N0", CultureInfo.InvariantCulture);
+                    countText = "Active: " + activeCount.ToString("N0", CultureInfo.InvariantCulture) + " Completed: " + completedCount.ToString("N0", CultureInfo.InvariantCulture);
                 }
             }
             return countText;
