@@ -821,8 +821,7 @@ namespace CyroRex.ViewModels
                                     {
                                         // Workflow results are applied to every feature in
                                         // processFeatures.
-                                        var x = processFeatures;
-                                        ProcessWorkflowResults(x, pageResults);
+                                        ProcessWorkflowResults(processFeatures, pageResults);
 
                                         await UpdateMapWithCurrentWorkOrdersAsync();
                                         await GeodatabaseChanges();
