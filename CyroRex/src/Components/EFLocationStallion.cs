@@ -328,7 +328,7 @@ namespace CyroRex.Components
         private static async Task<IReadOnlyList<GeocodeResult>> FindSuggestions(string locationText, IReadOnlyList<GeocodeResult> localResults)
         {
             if (ELS_LocalLocatorTask == null)
-                return localResults;
+                return null;
             if (localResults == null || localResults.Count < ELS_GeocodeParams.MaxResults)
             {
                 List<GeocodeResult> suggestionResults = new List<GeocodeResult>();
