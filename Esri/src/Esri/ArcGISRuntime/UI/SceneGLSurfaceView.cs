@@ -202,9 +202,10 @@ namespace Esri.ArcGISRuntime.UI
             _unloadTcs = new TaskCompletionSource<bool>();
             _surfaceCleared = false;
             OnUnloaded();
-            _unloadTcs.SetResult(true);
-            // Marks that the next surface change must raise Loaded instead of resuming.
+            // Marks that the next surface change must raise Loaded instead of resuming; set before
+            // the task completes, as its awaiters may resume at once.
             _destroyed = true;
+            _unloadTcs.SetResult(true);
             base.SurfaceDestroyed(holder);
         }
 

@@ -169,9 +169,10 @@ namespace Esri.ArcGISRuntime.UI.Controls
             _surfaceCleared = false;
             OnUnloaded();
 
-            _unloadTcs.SetResult(true);
-            // Set after Unloaded is raised so the next OnSurfaceChanged raises Loaded again.
+            // Set after Unloaded is raised, and before the task completes (its awaiters may resume
+            // at once), so the next OnSurfaceChanged raises Loaded again.
             _destroyed = true;
+            _unloadTcs.SetResult(true);
 
             // The base call runs last so Unloaded handlers still see the surface.
             base.SurfaceDestroyed(holder);
