@@ -316,13 +316,14 @@ namespace CyroRex.Components.IncrementalData
         {
             if (await NeedToDownloadRegion())
             {
-                DownloadAndStitchRegion();
+                await DownloadAndStitchRegion();
                 return 1;
             }
             else
             {
-                DownloadAndApplyIncrementalData(stitchGdb);
-                return GetFilesToBeDownloaded().Count;
+                var filesToBeDownloadedCount = GetFilesToBeDownloaded().Count;
+                await DownloadAndApplyIncrementalData(stitchGdb);
+                return filesToBeDownloadedCount;
             }
         }
 
