@@ -4,6 +4,7 @@ using Esri.ArcGISRuntime.Portal;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -69,7 +70,7 @@ namespace CyroRex.Utils
                 }
                 else
                 {
-                    baseEndPoint = String.Format("{0}://{1}/{2}/sharing/rest/", uri.Scheme, uri.Authority, uri.Segments[1]);
+                    baseEndPoint = String.Format("{0}://{1}/{2}/sharing/rest/", uri.Scheme, uri.Authority, uri.Segments.ElementAtOrDefault(1));
                 }
 
                 Dictionary<string, string> postValues = new Dictionary<string, string>();
