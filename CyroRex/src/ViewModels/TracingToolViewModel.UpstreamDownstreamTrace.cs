@@ -386,9 +386,10 @@ namespace CyroRex.ViewModels
 
                         if (zoneDevFeatures != null)
                         {
-                            // Only for EF_ZONE_DEVICE is the zone's own device considered, when it
-                            // starts a zone without also ending one; otherwise the zone's devices
-                            // are left out and the walk begins upstream.
+                            // For EF_ZONE_DEVICE, an asset that starts the zone without also ending
+                            // it is that zone's own start device, so the zone's devices are left out
+                            // and the walk begins upstream; otherwise they lie upstream of the asset
+                            // and are included.
                             if (refType.Equals("EF_ZONE_DEVICE"))
                             {
                                 bConsiderZone = (Convert.ToBoolean(zoneDevFeatures.Attributes["IS_START"]) && !Convert.ToBoolean(zoneDevFeatures.Attributes["IS_END"]));
