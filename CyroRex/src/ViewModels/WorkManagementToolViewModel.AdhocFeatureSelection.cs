@@ -196,7 +196,7 @@ namespace CyroRex.ViewModels
                     var featureGdid = workFeature.GlobalId;
                     var queryString = isPointLayer
                         ? WorkOrderAsset_WorkOrderPoint_GlobalID + " = '{" + featureGdid.ToString().ToUpper() + "}'"
-                        : WorkOrderAsset_WorkOrderPoint_GlobalID + " = '{" + featureGdid.ToString().ToUpper() + "}'";
+                        : (layerName == "WorkOrderLine" ? WorkOrderAsset_WorkOrderLine_GlobalID : WorkOrderAsset_WorkOrderPolygon_GlobalID) + " = '{" + featureGdid.ToString().ToUpper() + "}'";
                     var assetRecords = await m_LocalGDBStallion.QueryFeatureTable(workOrderAssetTable, queryString);
                     // Asset link records are deleted before the work feature itself, so no asset
                     // row points at a feature that is gone.

@@ -663,7 +663,7 @@ namespace CyroRex.ViewModels
                                     if (wt.AutoSaveStartDate && this.SelectedWorkOrder.StartDate == null)
                                     {
                                         this.SelectedWorkOrder.StartDate = DateTime.Now;
-                                        this.SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_StartDate] = DateTime.Now;
+                                        this.SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_StartDate] = DateTime.Now.ToServerDateTime();
                                         workOrderTable = m_LocalGDBStallion.GetGeodatabaseFeatureTable(m_WorkGeodatabase, "WorkOrder");
                                         await m_LocalGDBStallion.UpdateFeature(workOrderTable, this.SelectedWorkOrder.GeodatabaseFeature);
                                     }
@@ -674,7 +674,7 @@ namespace CyroRex.ViewModels
                                     if (wt.AutoSaveEndDate && allFeaturesComplete)
                                     {
                                         this.SelectedWorkOrder.FinishDate = DateTime.Now;
-                                        this.SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_FinishDate] = DateTime.Now;
+                                        this.SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_FinishDate] = DateTime.Now.ToServerDateTime();
                                         if (workOrderTable == null)
                                         {
                                             workOrderTable = m_LocalGDBStallion.GetGeodatabaseFeatureTable(m_WorkGeodatabase, "WorkOrder");

@@ -277,9 +277,7 @@ namespace CyroRex.ViewModels
                 }
                 else
                 {
-                    // Polygon work features are matched through the asset's point GlobalID field,
-                    // using the polygon's own GlobalID value.
-                    whereClause = $"{ApplicationManager.WorkManagementTool.WorkOrderAsset_WorkOrderPoint_GlobalID} = '{{{SelectedWorkFeature.GeodatabaseFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_GlobalID].ToString().ToUpper()}}}'";
+                    whereClause = $"{ApplicationManager.WorkManagementTool.WorkOrderAsset_WorkOrderPolygon_GlobalID} = '{{{SelectedWorkFeature.GeodatabaseFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPolygon_GlobalID].ToString().ToUpper()}}}'";
                 }
 
                 Esri.ArcGISRuntime.Data.GeodatabaseFeatureTable workOrderAssetTable = m_LocalGDBStallion.GetGeodatabaseFeatureTable(m_WorkGeodatabase, WorkOrderAssetLayer);
@@ -321,9 +319,7 @@ namespace CyroRex.ViewModels
                         if (!SelectedWorkOrder.StartDate.HasValue)
                         {
                             SelectedWorkOrder.StartDate = completionDate.ToServerDateTime();
-                            // The model holds the server-formatted value while the geodatabase
-                            // attribute gets the raw local DateTime.
-                            SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_StartDate] = completionDate;
+                            SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_StartDate] = completionDate.ToServerDateTime();
                             workGeodatabaseFeatureTable = m_LocalGDBStallion.GetGeodatabaseFeatureTable(m_WorkGeodatabase, "WorkOrder");
                             await m_LocalGDBStallion.UpdateFeature(workGeodatabaseFeatureTable, SelectedWorkOrder.GeodatabaseFeature);
                         }
@@ -337,7 +333,7 @@ namespace CyroRex.ViewModels
                     if (workOrderType.AutoSaveEndDate & allComplete)
                     {
                         SelectedWorkOrder.FinishDate = completionDate.ToServerDateTime();
-                        SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_FinishDate] = completionDate;
+                        SelectedWorkOrder.GeodatabaseFeature.Attributes[WorkOrder_FinishDate] = completionDate.ToServerDateTime();
 
                         // Reuses the table fetched for the start date when both dates are saved in
                         // the same call.

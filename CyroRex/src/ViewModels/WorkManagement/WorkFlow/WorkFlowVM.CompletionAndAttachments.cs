@@ -191,7 +191,7 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 							if (!WorkFlowParams.WorkOrder.StartDate.HasValue)
 							{
 								WorkFlowParams.WorkOrder.StartDate = DateTime.Now;
-								WorkFlowParams.WorkOrder.GeodatabaseFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrder_StartDate] = DateTime.Now;
+								WorkFlowParams.WorkOrder.GeodatabaseFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrder_StartDate] = DateTime.Now.ToServerDateTime();
 
 								workOrderFeatureTable = m_GDBStallion.GetGeodatabaseFeatureTable(WorkFlowParams.WorkGeodatabase, WorkOrderLayer);
 								await m_GDBStallion.UpdateFeature(workOrderFeatureTable, WorkFlowParams.WorkOrder.GeodatabaseFeature);
@@ -394,7 +394,8 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
 				// 2 uncommitted, 1 deleted gives 4.
 				workAsset.AttachmentCount += workAsset.UncommittedAttachments.Count - workAsset.DeletedAttachments.Count;
 
-				if (m_HyperlinkAttachmentsTable != null)
+				// An asset not yet stored has no linked documents.
+				if (m_HyperlinkAttachmentsTable != null && workAsset.GeodatabaseFeature != null)
 				{
 					// Global IDs are matched as uppercase text wrapped in braces, and single
 					// quotes are doubled so the value cannot end the string literal early.
