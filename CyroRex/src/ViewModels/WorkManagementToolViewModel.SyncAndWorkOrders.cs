@@ -76,6 +76,7 @@ namespace CyroRex.ViewModels
             {
                 nlogLogger.Trace("AutoSync disabled");
                 IsSyncingAll = false;
+                IsBreadcrumbQueuing = false;
                 return;
             }
 
@@ -165,7 +166,7 @@ namespace CyroRex.ViewModels
                     // The same assignment rule is applied on both sides. Local orders are limited
                     // to those assigned to all workers or to this user, and the server query below
                     // matches the same assignment text.
-                    IEnumerable<WorkOrder> filteredWorkOrders = this.WorkOrders.Where(wo => wo.AssignmentList.Contains(AllWorkersUserName) || wo.AssignmentList.Contains(ApplicationManager.SessionManager.UserName.ToLower()));
+                    IEnumerable<WorkOrder> filteredWorkOrders = this.WorkOrders.Where(wo => wo.AssignmentList.Contains(AllWorkersUserName) || wo.AssignmentList.Contains("\"" + ApplicationManager.SessionManager.UserName.ToLower() + "\""));
 
                     // Global IDs are upper-cased and wrapped in braces and quotes, for example
                     // '{0A1B...}', which is the literal form the where clause compares against. If

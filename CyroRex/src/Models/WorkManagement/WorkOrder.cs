@@ -355,9 +355,9 @@ namespace CyroRex.Models.WorkManagement
         #endregion
 
         /// <summary>
-        /// The match is a case-insensitive substring test on the whole list, not a split on
-        /// semicolons, so a user name inside a longer name also counts. An empty user name or list
-        /// gives false.
+        /// The match is a case-insensitive test for the user name in quotes, as the list holds
+        /// each name ("crew1"), so a user name inside a longer name does not count. An empty user
+        /// name or list gives false.
         /// </summary>
         public bool IsAssignedToCurrentUser
         {
@@ -369,7 +369,7 @@ namespace CyroRex.Models.WorkManagement
 				string assignmentList = AssignmentList;
 				if (!string.IsNullOrEmpty(userName) && !string.IsNullOrEmpty(assignmentList))
 				{
-					returnValue = assignmentList.ToLower().Contains(userName.ToLower());
+					returnValue = assignmentList.ToLower().Contains("\"" + userName.ToLower() + "\"");
 				}
 				return returnValue;
             }
