@@ -114,13 +114,13 @@ namespace CyroRex.Components
 
         /// <summary>
         /// Returns the stored feature when it can be read back, otherwise the feature that was
-        /// passed in.
+        /// passed in. A failed add throws.
         /// </summary>
         public async Task<Feature> AddFeature(GeodatabaseFeatureTable geodatabaseFeatureTable, Feature featureToBeAdded, Boolean isReturnNewFeature = true)
         {
+            await AddFeature(geodatabaseFeatureTable, featureToBeAdded); 
             try
             {
-                await AddFeature(geodatabaseFeatureTable, featureToBeAdded); 
                 if (isReturnNewFeature)
                 {
                     // The new feature is looked up again by its global ID, written upper-case

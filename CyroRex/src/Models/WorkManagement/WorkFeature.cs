@@ -223,9 +223,9 @@ namespace CyroRex.Models.WorkManagement
         #endregion
         
         /// <summary>
-        /// Answers true unless a required category or comment is found missing. With no linked
-        /// feature, no lookup tables, or an exception while checking, it also answers true, because
-        /// both flags start true and only the checks can clear them.
+        /// Answers true unless a required category or comment is found missing, or the check
+        /// fails with an exception. With no linked feature or no lookup tables it also answers
+        /// true, because both flags start true and only the checks can clear them.
         /// </summary>
         public async System.Threading.Tasks.Task<bool> HasAllRequiredData()   
         {
@@ -275,6 +275,7 @@ namespace CyroRex.Models.WorkManagement
             catch (Exception ex)
             {
                 DependencyService.Get<INLogManager>().GetLog().Error(ex, string.Format("WorkFeature.HasAllRequiredData: {0}", ex.Message));
+                return false;
             }
             return (hasAllCategories && hasAllComments);
         }
