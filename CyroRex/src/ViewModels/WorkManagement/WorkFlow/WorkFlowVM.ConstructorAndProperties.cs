@@ -100,13 +100,16 @@ namespace CyroRex.ViewModels.WorkManagement.WorkFlow
         {
             if (!string.IsNullOrEmpty(WorkFlowParams.FeatureClassAliasName))
             {
+                // The display value field of the feature's own geometry type, as below.
+                string displayValueField = m_WorkFeature.Geometry is MapPoint ? ApplicationManager.WorkManagementTool.WorkOrderPoint_Display_Value
+                    : m_WorkFeature.Geometry is Polyline ? ApplicationManager.WorkManagementTool.WorkOrderLine_Display_Value : ApplicationManager.WorkManagementTool.WorkOrderPolygon_Display_Value;
                 if (WorkFlowParams.WorkFeatures.Count > 1)
                 {
                     Title = WorkFlowParams.FeatureClassAliasName + " - Multiple asset";
                 }
-                else if (m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Display_Value] != null)
+                else if (m_WorkFeature.Attributes[displayValueField] != null)
                 {
-                    Title = $"{WorkFlowParams.FeatureClassAliasName} - {m_WorkFeature.Attributes[ApplicationManager.WorkManagementTool.WorkOrderPoint_Display_Value]}";
+                    Title = $"{WorkFlowParams.FeatureClassAliasName} - {m_WorkFeature.Attributes[displayValueField]}";
                 }
                 else
                 {
