@@ -327,15 +327,14 @@ namespace CyroRex.Components
                         // Move the output geodatabase to on device storage and open it
                         try
                         {
-                            // File.Move throws if copiedLocalPathSpec already exists. That
-                            // IOException also lands in the copy fallback below, and File.Copy
-                            // without overwrite throws again.
-                            File.Move(localPathSpec, copiedLocalPathSpec);
+                            // A geodatabase left at copiedLocalPathSpec by an earlier download is
+                            // replaced, by the move or by the copy fallback below.
+                            File.Move(localPathSpec, copiedLocalPathSpec, true);
                         }
                         // Sometimes ArcGIS runtime still has the file open for a brief amount of time that makes the move operation blow up - so try copy instead and live with the temp folder
                         catch (IOException e)
                         {
-                            File.Copy(localPathSpec, copiedLocalPathSpec);
+                            File.Copy(localPathSpec, copiedLocalPathSpec, true);
                         }
                         finally
                         {
