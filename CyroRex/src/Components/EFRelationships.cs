@@ -40,7 +40,7 @@ namespace CyroRex.Components
             HashSet<string> parentName = new HashSet<string>();
             parentName.Add(parentFeatureItem.FeatureTable.DisplayName.ToLower());
             parentName.Add(parentFeatureItem.FeatureTable.TableName.ToLower());
-            parentName.Add(parentFeatureItem.FeatureTable.FeatureLayer.Name.ToLower());
+            parentName.Add(parentFeatureItem.FeatureTable.FeatureLayer?.Name.ToLower());
 
             GeodatabaseFeatureTable gdbFeatureTable;
             if (parentName.Contains(relationship.OriginClass.ToLower()))
@@ -630,7 +630,7 @@ namespace CyroRex.Components
             HashSet<string> parentName = new HashSet<string>();
             parentName.Add(fromFeature.FeatureTable.DisplayName.ToLower());
             parentName.Add(fromFeature.FeatureTable.TableName.ToLower());
-            parentName.Add(fromFeature.FeatureTable.FeatureLayer.Name.ToLower());
+            parentName.Add(fromFeature.FeatureTable.FeatureLayer?.Name.ToLower());
 
             foreach (var configMapService in ConfigManager.OperationalLayers)
             {
@@ -698,7 +698,7 @@ namespace CyroRex.Components
             HashSet<string> parentName = new HashSet<string>();
             parentName.Add(startFeature.FeatureTable.DisplayName.ToLower());
             parentName.Add(startFeature.FeatureTable.TableName.ToLower());
-            parentName.Add(startFeature.FeatureTable.FeatureLayer.Name.ToLower());
+            parentName.Add(startFeature.FeatureTable.FeatureLayer?.Name.ToLower());
 
             GeodatabaseFeatureTable gdbFeatureTable;
             if (parentName.Contains(relationship.OriginClass.ToLower()))
@@ -779,7 +779,7 @@ namespace CyroRex.Components
                 HashSet<string> parentName = new HashSet<string>();
                 parentName.Add(startFeature.FeatureTable.DisplayName.ToLower());
                 parentName.Add(startFeature.FeatureTable.TableName.ToLower());
-                parentName.Add(startFeature.FeatureTable.FeatureLayer.Name.ToLower());
+                parentName.Add(startFeature.FeatureTable.FeatureLayer?.Name.ToLower());
                 bool originToDestination = parentName.Contains(relationship.OriginClass.ToLower());
 
                 if (originToDestination)
