@@ -45,6 +45,8 @@ namespace CyroRex.ViewModels
 
         //Mantains which address search type is selected.
         private AddressSearchTypes m_AddressSearchType;
+        // The route search set-up that turning route search on last started.
+        private Task m_RouteSearchSetUp = Task.CompletedTask;
 
         //A graphic that holds the currently selected route's information.
         private Graphic m_SelectedRouteGraphic;
@@ -233,7 +235,7 @@ namespace CyroRex.ViewModels
                     OnPropertyChanged("PerformRouteSearch");
                     if (value)
                     {
-                        SetUpAddressRouteSearchUI(AddressSearchTypes.RouteSearch);
+                        m_RouteSearchSetUp = SetUpAddressRouteSearchUI(AddressSearchTypes.RouteSearch);
                     }
                     else
                     {
@@ -1338,6 +1340,7 @@ namespace CyroRex.ViewModels
         {
             // Set the route search to true so it shows the correct UI
             PerformRouteSearch = true;
+            await m_RouteSearchSetUp;
             bool toFrom = false;
             // With an external app, no prompt is shown, toFrom stays false, and the point always
             // becomes the destination.
@@ -1969,9 +1972,8 @@ namespace CyroRex.ViewModels
         /// <param name="parameter"></param>
         protected override void AddAdditionalEntry(object parameter)
         {
-            // This runs on a worker thread and is not awaited. The collection is changed off the
-            // UI thread.
-            Task.Run(async () =>
+            // This is posted to the UI thread, which owns the bound collection, and is not awaited.
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 // The new stop is numbered after the existing stops, for example two stops give
                 // "Stop 3:".
