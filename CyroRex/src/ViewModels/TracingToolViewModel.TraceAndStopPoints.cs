@@ -215,9 +215,7 @@ namespace CyroRex.ViewModels
                         return;
                     case 1://Move forward with single asset
                         m_SelectedAsset = m_AssetList[0];
-                        // This call is async void and is not awaited, so the device flag it sets
-                        // can still be unset when the following steps run.
-                        IsSelectedAssetADevice();
+                        await IsSelectedAssetADevice();
                         FilterIdentifiedItems();
                         await MarkSelectedAssetOnMap(mapPoint);
                         SelectedAssetDescription = m_SelectedAsset.ObjectHeader + " - " + m_SelectedAsset.ObjectSubheader;
@@ -235,7 +233,7 @@ namespace CyroRex.ViewModels
                         if ((await sfmowAdd.PageClosedTask) != null)
                         {
                             m_SelectedAsset = sfmowAdd.SelectedObject;
-                            IsSelectedAssetADevice();
+                            await IsSelectedAssetADevice();
                             FilterIdentifiedItems();
                             await MarkSelectedAssetOnMap(mapPoint);
                             SelectedAssetDescription = m_SelectedAsset.ObjectHeader + " - " + m_SelectedAsset.ObjectSubheader;
@@ -504,16 +502,16 @@ namespace CyroRex.ViewModels
         /// Marks the selected feature as either either being an asset or device by setting the flag m_IsSelectedAssetADevice accordingly.
         /// Applies only to devices being assets and not devices being devices.
         /// </summary>
-        public async void IsSelectedAssetADevice()
+        public async Task IsSelectedAssetADevice()
         {
-            // The asset's graphic must hold the configured feature id attribute; a missing key or
-            // a null result from the lookup throws inside this async void method.
+            // The asset's graphic must hold the configured feature id attribute; a missing key
+            // throws to the caller. An asset that no zone table lists is not a device.
             Feature feature = await GetZoneDeviceForFeatureAsync(m_SelectedAsset.ObjectGraphic.Attributes[ConfigManager.TracingToolSettings.FeatureIdColumnName].ToString(), 0, m_SelectedAsset.ObjectGraphic.Geometry.GeometryType);
             // Once set to true the flag is left alone, so any device seen since the last reset
             // keeps it true.
             if (m_LastIdentifiedFeaturesHadEFZoneDevice == false)
             {
-                m_LastIdentifiedFeaturesHadEFZoneDevice = feature.Attributes.ContainsKey("DEV_FEATURE_CLASS_OBJECTID");
+                m_LastIdentifiedFeaturesHadEFZoneDevice = feature != null && feature.Attributes.ContainsKey("DEV_FEATURE_CLASS_OBJECTID");
             }
         }
 
