@@ -807,10 +807,10 @@ namespace CyroRex.ViewModels
                                     }
                                     else
                                     {
-                                        // The circuit clause is wrapped in parentheses before
-                                        // being ANDed on, so its ORs cannot combine with the
-                                        // existing expression and widen it.
-                                        featLyr.DefinitionExpression += $" AND ({whereClause})";
+                                        // The existing expression and the circuit clause are each
+                                        // wrapped in parentheses before being ANDed, so neither's
+                                        // ORs can combine with the other and widen it.
+                                        featLyr.DefinitionExpression = $"({featLyr.DefinitionExpression}) AND ({whereClause})";
                                     }
 
                                     // Labels are turned on for any layer that gets a circuit
