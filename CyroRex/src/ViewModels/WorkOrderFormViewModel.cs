@@ -71,6 +71,9 @@ namespace CyroRex.ViewModels
 
         const string WorkOrderCommentJsonFieldName = "WorkOrderComment";
         const string WorkOrderEquipmentJsonFieldName = "WorkOrderEquipment";
+        // A stored comment or equipment array that could not be read is saved back as it was.
+        private bool m_WorkOrderCommentsUnreadable = false;
+        private bool m_WorkOrderEquipmentUnreadable = false;
         const string LookupTableEquipmentTypeString = "Equipment";
 
         /// <summary>
@@ -779,7 +782,7 @@ namespace CyroRex.ViewModels
                                     HorizontalOptions = LayoutOptions.FillAndExpand,
                                     VerticalOptions = LayoutOptions.FillAndExpand,
                                     Margin = new Thickness(0, 0, 30, 15),
-                                    NullableDate = _currentWorkOrder.FinishDate,
+                                    // No date until the field's stored value is filled in.
                                     StyleId = jf.fieldNameCol,
                                     TextColor = ThemeUtil.GetEFColor(ThemeUtil.EFColors.LabelTextColor)
                                 };
@@ -857,11 +860,16 @@ namespace CyroRex.ViewModels
                                 jsonArray = ctrlValue as JArray;
                                 try
                                 {
-                                    // A comment array that fails to deserialize is silently
-                                    // ignored, and the list keeps its previous contents.
+                                    // A comment array that fails to deserialize is reported, the
+                                    // list keeps its previous contents and Save keeps the stored
+                                    // array.
                                     WorkOrderComments = jsonArray.ToObject<ObservableCollection<WorkOrderJsonFieldCommentValue>>();
                                 }
-                                catch { }
+                                catch (Exception exception)
+                                {
+                                    m_WorkOrderCommentsUnreadable = true;
+                                    EFMessenger.ShowAndLogExceptions(exception);
+                                }
                             }
                             else if (property.Name.ToUpper() == WorkOrderEquipmentJsonFieldName.ToUpper())
                             {
@@ -870,7 +878,11 @@ namespace CyroRex.ViewModels
                                 {
                                     WorkOrderEquipmentList = jsonArray.ToObject<ObservableCollection<WorkOrderEquipment>>();
                                 }
-                                catch { }
+                                catch (Exception exception)
+                                {
+                                    m_WorkOrderEquipmentUnreadable = true;
+                                    EFMessenger.ShowAndLogExceptions(exception);
+                                }
 
                                 // Goes backwards so RemoveAt does not shift entries that are still
                                 // to be checked. Entries with neither a description nor an ID are
@@ -1306,12 +1318,18 @@ namespace CyroRex.ViewModels
                     if (prop.Name == WorkOrderCommentJsonFieldName)
                     {
                         JArray tmpComments = JArray.FromObject(WorkOrderComments);
-                        prop.SetValue(_currentWorkOrder.WorkOrderJsonObject, tmpComments);
+                        if (!m_WorkOrderCommentsUnreadable)
+                        {
+                            prop.SetValue(_currentWorkOrder.WorkOrderJsonObject, tmpComments);
+                        }
                     }
                     else if (prop.Name == WorkOrderEquipmentJsonFieldName)
                     {
                         JArray tmpEquipment = JArray.FromObject(WorkOrderEquipmentList);
-                        prop.SetValue(_currentWorkOrder.WorkOrderJsonObject, tmpEquipment);
+                        if (!m_WorkOrderEquipmentUnreadable)
+                        {
+                            prop.SetValue(_currentWorkOrder.WorkOrderJsonObject, tmpEquipment);
+                        }
                     }
                     else
                     {
