@@ -613,9 +613,9 @@ namespace CyroRex.Components
 
         /// <summary>
         /// The input is split on spaces for OneLine and on commas for CommaSeparated. With OneLine,
-        /// a street that contains spaces spreads across the other fields. An input with fewer than
-        /// four pieces fails in the catch and returns an empty WorkAddressGeoCode. TwoLines, null
-        /// or empty input sets only FormattedAddressString.
+        /// the last three words are the city, state and ZIP and the words before them the street.
+        /// An input with too few pieces fails in the catch and returns an empty WorkAddressGeoCode.
+        /// TwoLines, null or empty input sets only FormattedAddressString.
         /// </summary>
         public static WorkAddressGeoCode updateAdressString(string result, AddressFormatType addressFormatType)
         {
@@ -629,10 +629,11 @@ namespace CyroRex.Components
                 if (addressFormatType == AddressFormatType.OneLine && !string.IsNullOrEmpty(result))
                 {
                     var stringEntries = result.Split(' ');
-                    waGeo.Street = stringEntries[0];
-                    waGeo.City = stringEntries[1];
-                    waGeo.State = stringEntries[2];
-                    waGeo.ZipCode = stringEntries[3];
+                    int cityEntry = stringEntries.Length - 3;
+                    waGeo.Street = string.Join(" ", stringEntries, 0, cityEntry);
+                    waGeo.City = stringEntries[cityEntry];
+                    waGeo.State = stringEntries[cityEntry + 1];
+                    waGeo.ZipCode = stringEntries[cityEntry + 2];
                 }
 
                 else if (addressFormatType == AddressFormatType.CommaSeparated && !string.IsNullOrEmpty(result))
