@@ -253,6 +253,13 @@ namespace CyroRex.Tests
             Assert.ThrowsAny<Exception>(() => EFHttp.FileExists(uri).GetAwaiter().GetResult());
         }
 
+        [Fact]
+        public void PortalCheckOfAnAddressWithoutAPathAnswersInsteadOfThrowing()
+        {
+            AppHost.LoadConfig();
+            Assert.True(PortalEndpointValidator.Instance.IsEndpointResolvable("http://127.0.0.1:8380", false).GetAwaiter().GetResult());
+        }
+
         /// <summary>Changes the settings until disposed, when the undo runs and their properties are put back.</summary>
         static IDisposable Changed<T>(T settings, Action<T> change, Action undo = null)
         {

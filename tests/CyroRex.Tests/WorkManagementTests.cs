@@ -75,6 +75,9 @@ namespace CyroRex.Tests
             var workOrders = AppHost.OnMain(() => tool.WorkOrders.Select(w => (w.SourceWorkId, w.StatusDescription)).ToList());
 
             Assert.Equal(new[] { ("WO-100", "Assigned") }, workOrders);
+            // crew1 is not assigned an order of crew10 only.
+            Assert.True(AppHost.OnMain(() => new WorkOrder { AssignmentList = "[\"Crew1\"]" }.IsAssignedToCurrentUser));
+            Assert.False(AppHost.OnMain(() => new WorkOrder { AssignmentList = "[\"crew10\"]" }.IsAssignedToCurrentUser));
         }
 
         [Fact]
@@ -185,15 +188,25 @@ namespace CyroRex.Tests
         [Fact]
         public void WorkOrderFormSaveWritesFieldValues()
         {
-            OpenTool();
+            var tool = OpenTool();
+            // Comments stored in another form than the form's own are reported and kept as they are.
+            AppHost.OnMain(() =>
+            {
+                var workOrder = tool.WorkOrders.Single(w => w.SourceWorkId == "WO-100");
+                var values = Newtonsoft.Json.Linq.JObject.Parse(workOrder.WorkOrderJSONFieldValues);
+                values["WorkOrderComment"] = new Newtonsoft.Json.Linq.JArray("Checked the span");
+                workOrder.WorkOrderJSONFieldValues = values.ToString();
+            });
 
             AppHost.Do("tap WO-100 > Details");
             AppHost.Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkOrderForm);
+            Answer("Error", "Ok");
             AppHost.Do("type CREW_NOTES Pole 17 leaning");
             AppHost.Do("tap Save");
             AppHost.Until(() => !(Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is WorkOrderForm));
 
             Assert.Contains("Pole 17 leaning", (string)Row("WorkOrder", WorkOrderId, "WORK_ORDER_JSON_FIELD_VALUES"));
+            Assert.Contains("Checked the span", (string)Row("WorkOrder", WorkOrderId, "WORK_ORDER_JSON_FIELD_VALUES"));
             Assert.True(Convert.ToInt64(Scalar("SELECT COUNT(*) FROM OutboundQueue WHERE CHANGE_TYPE = 'WorkOrderUpdate' AND EPOCH_WORK_GLOBALID = $p0", Stored(WorkOrderId))) > 0);
         }
 
