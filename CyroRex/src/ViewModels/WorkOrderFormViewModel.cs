@@ -1317,17 +1317,17 @@ namespace CyroRex.ViewModels
                 {
                     if (prop.Name == WorkOrderCommentJsonFieldName)
                     {
-                        JArray tmpComments = JArray.FromObject(WorkOrderComments);
                         if (!m_WorkOrderCommentsUnreadable)
                         {
+                            JArray tmpComments = JArray.FromObject(WorkOrderComments);
                             prop.SetValue(_currentWorkOrder.WorkOrderJsonObject, tmpComments);
                         }
                     }
                     else if (prop.Name == WorkOrderEquipmentJsonFieldName)
                     {
-                        JArray tmpEquipment = JArray.FromObject(WorkOrderEquipmentList);
                         if (!m_WorkOrderEquipmentUnreadable)
                         {
+                            JArray tmpEquipment = JArray.FromObject(WorkOrderEquipmentList);
                             prop.SetValue(_currentWorkOrder.WorkOrderJsonObject, tmpEquipment);
                         }
                     }
