@@ -1282,22 +1282,21 @@ namespace CyroRex.ViewModels
                                 switch (wildcardSearchType.ToLower())
                                 {
                                     // For example, value "ab12" with type x% gives "NAME like
-                                    // 'AB12%'". The value is uppercased in every wildcard branch,
-                                    // but the column is wrapped in Upper() only when
-                                    // forceUppercaseSearch is set.
+                                    // 'ab12%'". The value is taken as typed, as in the equality
+                                    // above; only forceUppercaseSearch uppercases both sides.
                                     case "x%":
-                                        whereClause += fieldName + " like '" + EFUtils.SanitizeTickInString(value.ToUpper()) + "%'";
+                                        whereClause += fieldName + " like '" + EFUtils.SanitizeTickInString(value) + "%'";
                                         break;
                                     case "%x":
-                                        whereClause += fieldName + " like '%" + EFUtils.SanitizeTickInString(value.ToUpper()) + "'";
+                                        whereClause += fieldName + " like '%" + EFUtils.SanitizeTickInString(value) + "'";
                                         break;
                                     case "%x%":
-                                        whereClause += fieldName + " like '%" + EFUtils.SanitizeTickInString(value.ToUpper()) + "%'";
+                                        whereClause += fieldName + " like '%" + EFUtils.SanitizeTickInString(value) + "%'";
                                         break;
                                     // "free" passes the text through as the LIKE pattern, so % and
                                     // _ typed by the user act as wildcards.
                                     case "free":
-                                        whereClause += fieldName + " like '" + EFUtils.SanitizeTickInString(value.ToUpper()) + "'";
+                                        whereClause += fieldName + " like '" + EFUtils.SanitizeTickInString(value) + "'";
                                         break;
                                 }
 
