@@ -398,7 +398,8 @@ namespace CyroRex.Utils
 
                                     // update spatial index - remove deleted and changed records
                                     insertCommand.CommandText = "DELETE FROM st_spindex__" + featureClass.Name + "_" + featureClass.GeometryColumnName +
-                                        " WHERE pkid IN (SELECT pkid FROM " + AttachedSqliteName + ".st_spindex__" + featureClass.Name + "_" + featureClass.GeometryColumnName + ")";
+                                        " WHERE pkid IN (SELECT pkid FROM " + AttachedSqliteName + ".st_spindex__" + featureClass.Name + "_" + featureClass.GeometryColumnName + ")" +
+                                        " OR pkid NOT IN (SELECT " + featureClass.PrimaryKey + " FROM " + featureClass.Name + ")";
                                     insertCommand.ExecuteNonQuery();
 
                                     insertCommand.CommandText = "INSERT INTO st_spindex__" + featureClass.Name + "_" + featureClass.GeometryColumnName +
