@@ -341,6 +341,9 @@ namespace CyroRex.Tests
             var tool = AppHost.OnMain(() => (AddressSearchToolViewModel)ToolView<AddressSearchTool>().BindingContext);
 
             AppHost.Do("tap Address Search");
+            // On a device whose locale writes a decimal comma, the entries still keep the period.
+            var culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try
             {
                 AppHost.Do("tap Lat/Long");
@@ -361,6 +364,7 @@ namespace CyroRex.Tests
             }
             finally
             {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
                 CloseAddressSearch(tool);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -646,10 +647,10 @@ namespace CyroRex.ViewModels
                 // stays false.
                 if(GeometryEngine.Project(toAddress.LocationPoint as Geometry, new SpatialReference(4326)) is MapPoint toLatLon)
                 {
-                    // ToString uses the current culture, so the decimal separator in the URL
-                    // follows the device locale.
-                    routeToUrl = routeToUrlScheme.Replace(X_LIT, toLatLon.X.ToString());
-                    routeToUrl = routeToUrl.Replace(Y_LIT, toLatLon.Y.ToString());
+                    // The invariant culture keeps a period as the decimal separator in the URL,
+                    // whatever the device locale.
+                    routeToUrl = routeToUrlScheme.Replace(X_LIT, toLatLon.X.ToString(CultureInfo.InvariantCulture));
+                    routeToUrl = routeToUrl.Replace(Y_LIT, toLatLon.Y.ToString(CultureInfo.InvariantCulture));
                     isSuccessfulOperation = !routeToUrl.Contains(X_LIT) && !routeToUrl.Contains(Y_LIT);
                 }
                 
@@ -1147,15 +1148,15 @@ namespace CyroRex.ViewModels
 
                 double latitude = 0.0;
 
-                // Parsing uses the current culture.
-                if (!System.Double.TryParse(latInput, out latitude))
+                // Parsing uses the invariant culture, as the text holds a period as its separator.
+                if (!System.Double.TryParse(latInput, NumberStyles.Float, CultureInfo.InvariantCulture, out latitude))
                 {
                     return null;
                 }
 
                 double longitude = 0.0;
 
-                if (!System.Double.TryParse(longInput, out longitude))
+                if (!System.Double.TryParse(longInput, NumberStyles.Float, CultureInfo.InvariantCulture, out longitude))
                 {
                     return null;
                 }
@@ -1224,7 +1225,7 @@ namespace CyroRex.ViewModels
                 //Make sure the lat is a number
                 double latitude = 0.0;
 
-                if (!System.Double.TryParse(LatitudeText.Trim(), out latitude))
+                if (!System.Double.TryParse(LatitudeText.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out latitude))
                 {
                     EFMessenger.toastMsg("Invalid latitude value.  Values should be between -90.0 and 90.0 ...");
                     return;
@@ -1233,7 +1234,7 @@ namespace CyroRex.ViewModels
                 //Make sure the long is a number
                 double longitude = 0.0;
 
-                if (!System.Double.TryParse(LongitudeText.Trim(), out longitude))
+                if (!System.Double.TryParse(LongitudeText.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out longitude))
                 {
                     EFMessenger.toastMsg("Invalid longitude value.  Values should be between -180.0 and 180.0 ...");
                     return;
@@ -1417,7 +1418,7 @@ namespace CyroRex.ViewModels
             try
             {
                 //Get the map point
-                MapPoint latLongPoint = GetLocationFromLatLong(Convert.ToDouble(LatitudeText.Trim()), Convert.ToDouble(LongitudeText.Trim()));
+                MapPoint latLongPoint = GetLocationFromLatLong(Convert.ToDouble(LatitudeText.Trim(), CultureInfo.InvariantCulture), Convert.ToDouble(LongitudeText.Trim(), CultureInfo.InvariantCulture));
 
                 //Build the address text from the lat/long
                 string addressText = "[" + LatitudeText.Trim() + ", " + LongitudeText.Trim() + "]";
